@@ -1,0 +1,19 @@
+namespace RDPConnManager.Models;
+
+public enum CalendarFrequency
+{
+    None = 0,
+    Daily = 1,
+    Weekly = 2,
+    Monthly = 3,
+    Yearly = 4,
+}
+
+/// <summary>
+/// Participant kinds are lowercase strings, not numeric enum values.
+/// </summary>
+public static class CalendarParticipantKinds
+{
+    public const string User = "user";
+    public const string Group = "group";
+}

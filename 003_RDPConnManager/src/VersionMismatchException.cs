@@ -1,0 +1,16 @@
+using System;
+
+namespace RDPConnManager {
+    /// <summary>Raised when client and server versions are not compatible.</summary>
+    public sealed class VersionMismatchException : Exception {
+        /// <summary>
+        /// clientTooOld defaults to false, so callers must set it explicitly to mark the client
+        /// side as outdated.
+        /// </summary>
+        public VersionMismatchException(string message, bool clientTooOld = false) : base(message) {
+            ClientTooOld = clientTooOld;
+        }
+
+        public bool ClientTooOld { get; }
+    }
+}

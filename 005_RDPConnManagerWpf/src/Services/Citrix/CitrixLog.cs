@@ -1,0 +1,29 @@
+using System.IO;
+
+namespace RDPConnManager.Wpf.Services.Citrix;
+
+/// <summary>
+/// Dziennik logowania do Citrixa (zobacz <see cref="CitrixPortal.ForLog"/>).
+/// </summary>
+public sealed class CitrixLog
+{
+    private static readonly object Gate = new();
+    private readonly bool _toFile;
+    private readonly List<string> _lines;
+
+    public CitrixLog(bool toFile = true)
+    {
+        _toFile = toFile;
+        _lines = new List<string>();
+    }
+
+    public event Action<string>? Added;
+
+    public IReadOnlyList<string> Lines => _lines;
+
+    /// <summary>Plik dziennika — obok podstawowego dziennika błędów, ten sam katalog konfiguracji.</summary>
+    public static string FilePath
+        => Path.Combine(Path.GetDirectoryName(ErrorLog.FilePath)!, "citrix.log");
+
+    public string Text => string.Join(Environment.NewLine, _lines);
+}

@@ -1,0 +1,4 @@
+namespace RDPConnManager.Wpf.ViewModels.Calendar;
+
+/// Pozycja wyboru celu połączenia.
+public sealed record CalendarPinChoice(string? NodeId, string Path, string Glyph);

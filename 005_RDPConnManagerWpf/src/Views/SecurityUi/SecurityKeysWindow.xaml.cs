@@ -1,0 +1,36 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using RDPConnManager.Data.Api;
+using RDPConnManager.Security;
+using RDPConnManager.Wpf.Services;
+using RDPConnManager.Wpf.ViewModels.SecurityUi;
+using WpfMessageBox = RDPConnManager.Wpf.Controls.MessageBox;
+
+namespace RDPConnManager.Wpf.Views.SecurityUi;
+
+public partial class SecurityKeysWindow : Window
+{
+    private readonly SecurityKeysViewModel _vm;
+
+    public SecurityKeysWindow(ApiConnectionStore api, string login, string? knownPassword = null)
+    {
+        InitializeComponent();
+        // The binding returns the view model that this window keeps for the busy cursor and the
+        // KeyAdded result.
+        _vm = ViewBinding.Bind(this, new SecurityKeysViewModel(api, login, knownPassword));
+        _vm.PropertyChanged += (_, e) =>
+        {
+            // Shows the wait cursor while the view model is busy. Null restores the inherited
+            // cursor.
+            if (e.PropertyName == nameof(SecurityKeysViewModel.IsBusy)) Cursor = _vm.IsBusy ? Cursors.Wait : null;
+        };
+    }
+
+    /// <summary>
+    /// Callers read this after the dialog closes to learn whether a key was registered.
+    /// </summary>
+    public bool KeyAdded => _vm.KeyAdded;
+
+    internal void ShowKeys(SecurityKeyOverview overview) => _vm.Show(overview);
+}
