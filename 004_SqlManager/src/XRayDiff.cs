@@ -58,12 +58,12 @@ public sealed class XRayDiff
     {
         var r = new XRayDiff();
 
-        // If a Sub appears more than once, only its first value is compared.
-        var f0 = before.Facts.GroupBy(f => f.Sub).ToDictionary(g => g.Key, g => g.First().Val);
-        var f1 = after.Facts.GroupBy(f => f.Sub).ToDictionary(g => g.Key, g => g.First().Val);
-        // After's keys come first, so new and changed facts precede removed ones. A Sub missing on
+        // If a Label appears more than once, only its first value is compared.
+        var f0 = before.Facts.GroupBy(f => f.Label).ToDictionary(g => g.Key, g => g.First().Value);
+        var f1 = after.Facts.GroupBy(f => f.Label).ToDictionary(g => g.Key, g => g.First().Value);
+        // After's keys come first, so new and changed facts precede removed ones. A Label missing on
         // one side gives null there.
-        foreach (var sub in after.Facts.Select(f => f.Sub).Concat(before.Facts.Select(f => f.Sub)).Distinct())
+        foreach (var sub in after.Facts.Select(f => f.Label).Concat(before.Facts.Select(f => f.Label)).Distinct())
         {
             f0.TryGetValue(sub, out var was);
             f1.TryGetValue(sub, out var now);

@@ -239,9 +239,7 @@ public static class XlXRay
                 ct.ThrowIfCancellationRequested();
                 try
                 {
-                    var r = new XRaySectionResult { Section = s };
-                    r.Table = await QueryAsync(conn, s.Sql, typ, numer, database, ct);
-                    res.Sections.Add(r);
+                    res.Sections.Add(new XRaySectionResult { Section = s, Table = await QueryAsync(conn, s.Sql, typ, numer, database, ct) });
                 }
                 catch (SqlException ex)
                 {

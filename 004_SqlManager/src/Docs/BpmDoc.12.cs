@@ -29,10 +29,10 @@ internal static partial class BpmDoc
             OptimaDocBuilder.C("DWS_IsMailSentToObservers", attrs: "bit", name: "Informacja czy dla dokumentu w etapie został\nwysłany mail zbiorczy do obserwatorów dokumentu\n0 – gdy mail nie został wysłany\n1 – gdy mail został wysłany"),
             OptimaDocBuilder.C("DWS_AutomaticPropagationTime", attrs: "datetime", name: "Kolumna dodana w wersji 2025.2.0; znajduje się\nw niej data i godzina automatycznego przekazania\ndokumentu, wyliczona z dokładnością do minuty,\nw przypadku, jeśli w ramach definicji obiegu\nw ramach zakładki „Schemat obiegu” na zakładce\n„Przekazanie\" na danym etapie poprawnie\nskonfigurowano sekcję „Przekazanie czasowe\""),
         ],
-        indxList:
+        indexes:
         [
         ],
-        relationList:
+        relations:
         [
             OptimaDocBuilder.R("DF_Work", "DF_WorkDS", "1:MANY", "DWD_ID = DWS_DWDId"),
             OptimaDocBuilder.R("DF_ConfDSDictionary", "DF_WorkDS", "1:MANY", "DDS_ID = DWS_DDSId"),
@@ -56,10 +56,10 @@ internal static partial class BpmDoc
             OptimaDocBuilder.C("WSA_TypeAccess", attrs: "int", name: "Rodzaj uprawienia (pracownik/dział)"),
             OptimaDocBuilder.C("WSA_Archival", attrs: "bit", name: "Czy rekord archiwalny"),
         ],
-        indxList:
+        indexes:
         [
         ],
-        relationList:
+        relations:
         [
             OptimaDocBuilder.R("DF_WorkDS", "DF_WorkDSAccess", "1:MANY", "DWS_ID = WSA_DWSId"),
             OptimaDocBuilder.R("DF_ConfOSDictionary", "DF_WorkDSAccess", "1:MANY", "DCD_ID = WSA_DCDId")
@@ -74,10 +74,10 @@ internal static partial class BpmDoc
             OptimaDocBuilder.C("ESA_DWSId", attrs: "int", name: "Relacja do etapu dokumentu DF_WorkDS", pk: true),
             OptimaDocBuilder.C("ESA_DCDId", attrs: "int", name: "Relacja do słownika użytkowników DF_ConfOSDictionary"),
         ],
-        indxList:
+        indexes:
         [
         ],
-        relationList:
+        relations:
         [
             OptimaDocBuilder.R("DF_WorkDS", "DF_WorkDSAccessLimited", "1:MANY", "DWS_ID = ESA_DWSId"),
             OptimaDocBuilder.R("DF_ConfOSDictionary", "DF_WorkDSAccessLimited", "1:MANY", "DCD_ID = ESA_DCDId")
@@ -93,10 +93,10 @@ internal static partial class BpmDoc
             OptimaDocBuilder.C("WSC_DCDId", attrs: "int", name: "ID pracownika - relacja do słownika użytkowników DF_ConfOSDictionary"),
             OptimaDocBuilder.C("WSC_DDSId", attrs: "int", name: "ID etapu – relacja do słownika etapów DF_ConfDSDictionary"),
         ],
-        indxList:
+        indexes:
         [
         ],
-        relationList:
+        relations:
         [
             OptimaDocBuilder.R("DF_WorkDS", "DF_WorkDSCurrentStageAccess", "1:MANY", "DWS_ID = WSC_DWSId"),
             OptimaDocBuilder.R("DF_ConfOSDictionary", "DF_WorkDSCurrentStageAccess", "1:MANY", "DCD_ID = WSC_DCDId"),
@@ -113,10 +113,10 @@ internal static partial class BpmDoc
             OptimaDocBuilder.C("SAL_DCDId", attrs: "int", name: "ID pracownika - relacja do słownika użytkowników DF_ConfOSDictionary"),
             OptimaDocBuilder.C("SAL_DDSId", attrs: "int", name: "Relacja do słownika etapów DF_ConfDSDictionary"),
         ],
-        indxList:
+        indexes:
         [
         ],
-        relationList:
+        relations:
         [
             OptimaDocBuilder.R("DF_WorkDS", "DF_WorkDSCurrentStageAccessLimited", "1:MANY", "DWS_ID = SAL_DWSId"),
             OptimaDocBuilder.R("DF_ConfOSDictionary", "DF_WorkDSCurrentStageAccessLimited", "1:MANY", "DCD_ID = SAL_DCDId"),
@@ -138,10 +138,10 @@ internal static partial class BpmDoc
             OptimaDocBuilder.C("DWP_Message", attrs: "varchar(900)", name: "Opis"),
             OptimaDocBuilder.C("DWP_Archival", attrs: "bit", name: "Czy rekord archiwalny"),
         ],
-        indxList:
+        indexes:
         [
         ],
-        relationList:
+        relations:
         [
             OptimaDocBuilder.R("DF_ConfOSDictionary", "DF_WorkDSParallelApproval", "1:MANY", "DCD_ID = DWP_DCDId"),
             OptimaDocBuilder.R("DF_WorkDS", "DF_WorkDSParallelApproval", "1:MANY", "DWS_ID = DWP_DWSId")
@@ -165,10 +165,10 @@ internal static partial class BpmDoc
             OptimaDocBuilder.C("XLN_DCDID", attrs: "int", name: "ID pracownika - relacja do słownika użytkowników DF_ConfOSDictionary"),
             OptimaDocBuilder.C("XLN_DDSID", attrs: "int", name: "Relacja do słownika etapów DF_ConfDSDictionary"),
         ],
-        indxList:
+        indexes:
         [
         ],
-        relationList:
+        relations:
         [
             OptimaDocBuilder.R("DF_WorkErpXLDocument", "DF_WorkErpXLAccrualNoteItem", "1:MANY", "XLD_Id = XLN_XLDId"),
             OptimaDocBuilder.R("DF_ConfOSDictionary", "DF_WorkErpXLAccrualNoteItem", "1:MANY", "DCD_ID = XLN_DCDID"),
@@ -200,10 +200,10 @@ internal static partial class BpmDoc
             OptimaDocBuilder.C("XLA_VatValue", attrs: "decimal(18,2)", name: "Kolumna dodana w wersji 2024.1.0; zawiera wartość, którą\noperator wpisał ręcznie do kolumny „Wartość Vat” w tabeli\nVAT na zakładce „Dokument” w przypadku wyboru obsługi\ntabeli VAT dla dokumentów typu (A)Faktura zakupu lub (A)\nKorekta faktury zakupu"),
             OptimaDocBuilder.C("XLA_VatDeduction", attrs: "tinyint", name: "Kolumna dodana w wersji 2024.1.0; określa wartość wybraną\nw kolumnie „Odliczenie VAT” w tabeli VAT na zakładce\n„Dokument” w przypadku wyboru obsługi tabeli VAT dla\ndokumentów typu (A)Faktura zakupu lub (A) Korekta faktury\nzakupu. Jeśli wartość to:\n1- w kolumnie „Odliczenie VAT” wybrano wartość „Tak”\n2 - w kolumnie „Odliczenie VAT” wybrano wartość „Nie”\n3 - w kolumnie „Odliczenie VAT” wybrano wartość\n„Warunkowe”"),
         ],
-        indxList:
+        indexes:
         [
         ],
-        relationList:
+        relations:
         [
             OptimaDocBuilder.R("DF_WorkErpXLDocument", "DF_WorkErpXLArticles", "1:MANY", "XLD_Id = XLA_XLDId"),
             OptimaDocBuilder.R("DF_ConfDSDictionary", "DF_WorkErpXLArticles", "1:MANY", "DDS_ID = XLA_DDSID"),
@@ -235,10 +235,10 @@ internal static partial class BpmDoc
             OptimaDocBuilder.C("XLH_DCDID", attrs: "int", name: "ID pracownika - relacja do słownika użytkowników\nDF_ConfOSDictionary"),
             OptimaDocBuilder.C("XLH_ModificationDate", attrs: "datetime", name: "Data modyfikacji"),
         ],
-        indxList:
+        indexes:
         [
         ],
-        relationList:
+        relations:
         [
             OptimaDocBuilder.R("DF_WorkErpXLArticles", "DF_WorkErpXLArticlesHistory", "1:MANY", "XLA_ID = XLH_XLAID"),
             OptimaDocBuilder.R("DF_WorkErpXLDocument", "DF_WorkErpXLArticlesHistory", "1:MANY", "XLD_Id = XLH_XLDId"),

@@ -5,7 +5,7 @@ namespace SqlManager.Docs;
 /// returns a new description on every call and shares nothing between calls. Every table passes the
 /// literal "do" as its last argument, so a new entry should copy that value.
 /// </summary>
-internal static class BpmDoc
+internal static partial class BpmDoc
 {
     /// <summary>
     /// Header table of an ERP XL document. Its columns run in the same order, with the same types,

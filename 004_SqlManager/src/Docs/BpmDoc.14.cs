@@ -28,7 +28,7 @@ internal static partial class BpmDoc
             OptimaDocBuilder.R("DM_HeadTree", "DF_WorkCFBin", "1:MANY", "DRT_ID = DWB_DRTID"),
             OptimaDocBuilder.R("DM_HeadTree", "DM_Access", "1:MANY", "DRT_ID = DRA_DRTId"),
             OptimaDocBuilder.R("DM_HeadTree", "DM_DocumentsBin", "1:MANY", "DRT_ID = DRB_DRTId"),
-        ],schemaHint:"do");
+        ],owner:"do");
     /// <summary>
     /// Error log for the registered-delivery service. It shares the EDR prefix with
     /// ESG_DisclosureRequirements, so a lookup keyed by prefix alone would not tell the two tables
@@ -44,7 +44,7 @@ internal static partial class BpmDoc
         OptimaDocBuilder.C("EDR_Message","nvarchar(max)","Wiadomość wyświetlana w przypadku wystąpienia błędu","","",false),
         ],[],[
             OptimaDocBuilder.R("DF_ConfAPDictionary","ED_Errors","1:MANY","APD_ID = EDR_APDId"),
-        ],schemaHint:"do");
+        ],owner:"do");
     /// <summary>
     /// Attachments hang off ED_Messages through EDA_EDMId. The same relation is also listed on
     /// ED_Messages, so it appears in both table entries. EDA_AngleofRotation documents only the
@@ -64,7 +64,7 @@ internal static partial class BpmDoc
         OptimaDocBuilder.C("EDA_Archival","bit","Czy rekord archiwalny","","",false),
         ],[],[
             OptimaDocBuilder.R("ED_Messages","ED_MessageAttachments","1:MANY","EDM_Id = EDA_EDMId"),
-        ],schemaHint:"do");
+        ],owner:"do");
     /// <summary>
     /// The relation list mirrors the child entries: ED_MessageAttachments and ED_WorkAPProcess each
     /// repeat the link with the same join text. Renaming EDM_Id means editing all three places.
@@ -81,7 +81,7 @@ internal static partial class BpmDoc
         ],[],[
             OptimaDocBuilder.R("ED_Messages","ED_MessageAttachments","1:MANY","EDM_Id = EDA_EDMId"),
             OptimaDocBuilder.R("ED_Messages","ED_WorkAPProcess","1:MANY","EDM_Id = EDW_EDMId"),
-        ],schemaHint:"do");
+        ],owner:"do");
     /// <summary>
     /// Links one message to one configuration point. Both parents appear as relations, so this
     /// table is the "many" side twice. EDW_Status documents only the values 1 and 5, and nothing in
@@ -99,7 +99,7 @@ internal static partial class BpmDoc
         ],[],[
             OptimaDocBuilder.R("DF_ConfAPDictionary","ED_WorkAPProcess","1:MANY","APD_ID = EDW_APDId"),
             OptimaDocBuilder.R("ED_Messages","ED_WorkAPProcess","1:MANY","EDM_Id = EDW_EDMId"),
-        ],schemaHint:"do");
+        ],owner:"do");
     /// <summary>
     /// The middle level of the ESG chain General → DisclosureRequirements → Indicators. EDR_ESNID
     /// joins to ESN_ID, and that link is also repeated on ESG_General.
@@ -113,7 +113,7 @@ internal static partial class BpmDoc
         OptimaDocBuilder.C("EDR_FullNameEN","varchar(1000)","Kolumna, która zawiera nazwę wymogu dotyczącego\nujawniania informacji w języku angielskim","","",false),
         ],[],[
             OptimaDocBuilder.R("ESG_General","ESG_DisclosureRequirements","1:MANY","ESN_ID = EDR_ESNID"),
-        ],schemaHint:"do");
+        ],owner:"do");
     /// <summary>
     /// The top of the ESG chain. FullNamePl is listed without the ESN_ prefix that the other
     /// columns carry, so any tool that derives the owning table from the prefix will not match it
@@ -127,7 +127,7 @@ internal static partial class BpmDoc
         OptimaDocBuilder.C("ESN_FullNameEN","varchar(1000)","Kolumna, która zawiera nazwę standardu w języku\nangielskim","","",false),
         ],[],[
             OptimaDocBuilder.R("ESG_General","ESG_DisclosureRequirements","1:MANY","ESN_ID = EDR_ESNID"),
-        ],schemaHint:"do");
+        ],owner:"do");
     /// <summary>
     /// The bottom of the ESG chain. Its relation list is empty, so the link to
     /// ESG_DisclosureRequirements through ESI_EDRID is stated only in the column description.
@@ -141,7 +141,7 @@ internal static partial class BpmDoc
         OptimaDocBuilder.C("ESI_FullNameEN","varchar(1000)","Kolumna, która zawiera nazwę wskaźnika ESG w języku\nangielskim","","",false),
         OptimaDocBuilder.C("ESI_Type","nvarchar(100)","Kolumna, która zawiera nazwę rodzaju wskaźnika ESG","","",false),
         OptimaDocBuilder.C("ESI_Unit","nvarchar(100)","Kolumna, która zawiera nazwę jednostki/miary wskaźnika\nESG","","",false),
-        ],[],[],schemaHint:"do");
+        ],[],[],owner:"do");
     /// <summary>
     /// The root of the structured-invoice attachment tables, keyed to a KSeF document through
     /// KAA_DocumentId. The long description relies on the rule of one attachment per invoice, which
@@ -153,7 +153,7 @@ internal static partial class BpmDoc
         OptimaDocBuilder.C("KAA_Id","int","Id rekordu","","",true),
         OptimaDocBuilder.C("KAA_DocumentId","int","Identyfikator dokumentu KSeF; relacja do tabeli\nKS_Documents","","",false),
         OptimaDocBuilder.C("KAA_ZNaglowek","varchar(512)","Nagłówek bloku danych","","",false),
-        ],[],[],schemaHint:"do");
+        ],[],[],owner:"do");
     /// <summary>
     /// Key/value metadata for one data block, with KAM_DataBlockId pointing at
     /// KA_AttachmentDataBlock.
@@ -164,7 +164,7 @@ internal static partial class BpmDoc
         OptimaDocBuilder.C("KAM_DataBlockId","int","Identyfikator bloku danych załącznika dokumentu KSeF;\nrelacja do tabeli KA_AttachmentDataBlock","","",false),
         OptimaDocBuilder.C("KAM_ZKlucz","varchar(256)","Klucz metadanych","","",false),
         OptimaDocBuilder.C("KAM_ZWartosc","varchar(256)","Wartość klucza metadanych","","",false),
-        ],[],[],schemaHint:"do");
+        ],[],[],owner:"do");
     /// <summary>
     /// One table inside a data block. KA_TableColumn, KA_TableMetaData, KA_TableRow and KA_TableSum
     /// all point here through their *_TableId columns.
@@ -174,7 +174,7 @@ internal static partial class BpmDoc
         OptimaDocBuilder.C("KAT_Id","int","Id rekordu","","",true),
         OptimaDocBuilder.C("KAT_DataBlockId","int","Identyfikator bloku danych załącznika dokumentu KSeF,\nrelacja do tabeli KA_AttachmentDataBlock","","",false),
         OptimaDocBuilder.C("KAT_Opis","varchar(512)","Opis tabeli","","",false),
-        ],[],[],schemaHint:"do");
+        ],[],[],owner:"do");
     /// <summary>
     /// Paragraph text for a data block. The long description allows a block to have no text at all,
     /// and KAD_Akapit gives 1–10 occurrences per attachment. The short description ends on an empty
@@ -185,7 +185,7 @@ internal static partial class BpmDoc
         OptimaDocBuilder.C("KAD_Id","int","Id rekordu","","",true),
         OptimaDocBuilder.C("KAD_DataBlockId","int","Identyfikator bloku danych załącznika dokumentu KSeF,\nrelacja do tabeli KA_AttachmentDataBlock","","",false),
         OptimaDocBuilder.C("KAD_Akapit","varchar(512)","Opis bloku danych. Ilość wystąpień dla jednego załącznika\nto 1-10.","","",false),
-        ],[],[],schemaHint:"do");
+        ],[],[],owner:"do");
     /// <summary>
     /// Header columns of one block table, allowing 1–20 per table with a single header. The KTC
     /// prefix breaks the KA* pattern used by its siblings. Both KA_TableRowCell and KA_TableSum
@@ -196,7 +196,7 @@ internal static partial class BpmDoc
         OptimaDocBuilder.C("KTC_Id","int","Id rekordu","","",true),
         OptimaDocBuilder.C("KTC_TableId","int","Identyfikator tabeli bloku danych załącznika dokumentu\nKSeF, relacja do tabeli KA_DataBlockTable","","",false),
         OptimaDocBuilder.C("KTC_NKom","varchar(256)","Nazwa kolumny","","",false),
-        ],[],[],schemaHint:"do");
+        ],[],[],owner:"do");
     /// <summary>
     /// Table-level metadata, allowing 0–1000 entries per block table according to the long
     /// description.
@@ -207,7 +207,7 @@ internal static partial class BpmDoc
         OptimaDocBuilder.C("KTM_TableId","int","Identyfikator tabeli bloku danych załącznika dokumentu\nKSeF, relacja do tabeli KA_DataBlockTable","","",false),
         OptimaDocBuilder.C("KTM_ZKlucz","varchar(256)","Klucz metadanych tabeli","","",false),
         OptimaDocBuilder.C("KTM_ZWartosc","varchar(256)","Wartość klucza metadanych tabeli","","",false),
-        ],[],[],schemaHint:"do");
+        ],[],[],owner:"do");
     /// <summary>
     /// Carries only its id and its parent table id. It exists so that cells in KA_TableRowCell can
     /// be grouped into rows.
@@ -216,7 +216,7 @@ internal static partial class BpmDoc
         [
         OptimaDocBuilder.C("KAR_Id","int","Id rekordu","","",true),
         OptimaDocBuilder.C("KAR_TableId","int","Identyfikator tabeli bloku danych załącznika dokumentu\nKSeF, relacja do tabeli KA_DataBlockTable","","",false),
-        ],[],[],schemaHint:"do");
+        ],[],[],owner:"do");
     /// <summary>
     /// One cell sits at the crossing of a row (KA_TableRow) and a column (KA_TableColumn). Both ids
     /// should belong to the same KA_DataBlockTable, but nothing declared here ties them together.
@@ -227,7 +227,7 @@ internal static partial class BpmDoc
         OptimaDocBuilder.C("KAC_TableRowId","int","Identyfikator wiersza tabeli bloku danych załącznika\ndokumentu KSeF, relacja do tabeli KA_TableRow","","",false),
         OptimaDocBuilder.C("KAC_TableColumnId","int","Identyfikator kolumny tabeli bloku danych załącznika\ndokumentu KSeF, relacja do tabeli KA_TableColumn","","",false),
         OptimaDocBuilder.C("KAC_WKom","varchar(256)","Wartość komórki wiersza tabeli","","",false),
-        ],[],[],schemaHint:"do");
+        ],[],[],owner:"do");
     /// <summary>
     /// One summary value per column, keyed by both the table and the column. It uses the same
     /// pair-of-parents pattern as KA_TableRowCell.
@@ -238,7 +238,7 @@ internal static partial class BpmDoc
         OptimaDocBuilder.C("KAS_TableId","int","Identyfikator tabeli bloku danych załącznika dokumentu\nKSeF, relacja do tabeli KA_DataBlockTable","","",false),
         OptimaDocBuilder.C("KAS_TableColumnId","int","Identyfikator kolumny tabeli bloku danych załącznika\ndokumentu KSeF, relacja do tabeli KA_TableColumn","","",false),
         OptimaDocBuilder.C("KAS_SKom","varchar(256)","Wartość podsumowania tabeli","","",false),
-        ],[],[],schemaHint:"do");
+        ],[],[],owner:"do");
     /// <summary>
     /// Reserve key/value lines from the invoice's additional-description element.
     /// KSO_DodatkowyOpisNrWiersza is varchar(14) even though it holds a line number. Its
@@ -251,7 +251,7 @@ internal static partial class BpmDoc
         OptimaDocBuilder.C("KSO_DodatkowyOpisNrWiersza","varchar(14)","Zmieniono liczbę wystąpień. (0-10000)","","",false),
         OptimaDocBuilder.C("KSO_DodatkowyOpisKlucz","varchar(256)","Pola rezerwowe przeznaczone dla wykazywania\ndodatkowych informacji na fakturze, w tym wymaganych\nprzepisami prawa, dla których nie zostały przewidziane\ninne pola/elementy.","","",false),
         OptimaDocBuilder.C("KSO_DodatkowyOpisWartosc","varchar(256)","Pola rezerwowe przeznaczone dla wykazywania\ndodatkowych informacji na fakturze, w tym wymaganych\nprzepisami prawa, dla których nie przewidziano innych\npól/elementów","","",false),
-        ],[],[],schemaHint:"do");
+        ],[],[],owner:"do");
     /// <summary>
     /// Advance-invoice numbers settled against an invoice. No document id column is listed, so the
     /// shown columns do not say which invoice a row belongs to.
@@ -261,7 +261,7 @@ internal static partial class BpmDoc
         OptimaDocBuilder.C("KSA_Id","int","Id rekordu","","",true),
         OptimaDocBuilder.C("KSA_FakturaZaliczkowaNumer","varchar(256)","Numer faktury zaliczkowej. Pole obowiązkowe dla faktury\nwystawianej po wydaniu towaru lub wykonaniu usługi, o\nktórej mowa w art. 106f ust. 3 ustawy i ostatniej z faktur, o\nktórej mowa w art. 106f ust. 4 ustawy","","",false),
         OptimaDocBuilder.C("KSA_FakturaZaliczkowaNumerKSeF","varchar(250)","Numer identyfikujący fakturę zaliczkową w KSeF. Pole\nobowiązkowe w przypadku, gdy faktura zaliczkowa była\nwystawiona za pomocą KSeF","","",false),
-        ],[],[],schemaHint:"do");
+        ],[],[],owner:"do");
     /// <summary>
     /// Bank accounts attached to a KSeF document. The 34-character number length and the
     /// 11-character SWIFT length match the IBAN and BIC maximum lengths. KSB_RachunekWlasnyBanku is
@@ -276,5 +276,5 @@ internal static partial class BpmDoc
         OptimaDocBuilder.C("KSB_RachunekWlasnyBanku","tinyint","Rachunek własny banku","","",false),
         OptimaDocBuilder.C("KSB_NazwaBanku","varchar(256)","Nazwa banku","","",false),
         OptimaDocBuilder.C("KSB_OpisRachunku","varchar(256)","Opis rachunku","","",false),
-        ],[],[],schemaHint:"do");
+        ],[],[],owner:"do");
 }

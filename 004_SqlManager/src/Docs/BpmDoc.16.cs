@@ -1,4 +1,3 @@
-using SqlManager.UI.Components;
 
 namespace SqlManager.Docs;
 

@@ -6,7 +6,7 @@ namespace SqlManager.Docs;
 /// Holds the schema documentation for the table that stores invoices imported from KSeF. Column
 /// descriptions are kept in Polish so they stay close to the wording of the fields they describe.
 /// </summary>
-internal static class BpmDoc
+internal static partial class BpmDoc
 {
     private static XlTableDoc T_KS_Documents() =>
         OptimaDocBuilder.Table("KS_Documents", "KSD", "Tabela przechowuje dane z pliku XML, które są przekazywane w lokalizacji /Faktura/Fa", "Tabela przechowuje dane z pliku XML, które są przekazywane w lokalizacji /Faktura/Fa", new XlColumnDoc[] {

@@ -1,4 +1,3 @@
-using SqlManager.Xlsx;
 namespace SqlManager.Docs;
 internal static partial class BpmDoc {
     /// <summary>
@@ -9,9 +8,9 @@ internal static partial class BpmDoc {
     /// </summary>
     private static XlTableDoc T_SL_Document_Items() => OptimaDocBuilder.Table(
             name: "SL_Document_Items",
-            alias: "",
-            purpose: "Tabela zawiera elementy dokumentów przeprocesowanych przez OCR SaldeoSMART w trybie bezinterfejsowym",
+            prefix: "",
             description: "Tabela zawiera elementy dokumentów przeprocesowanych przez OCR SaldeoSMART w trybie bezinterfejsowym",
+            longDescription: "Tabela zawiera elementy dokumentów przeprocesowanych przez OCR SaldeoSMART w trybie bezinterfejsowym",
             columns: [
                 OptimaDocBuilder.C("Id", "int", "Identyfikator elementu", PK: true),
                 OptimaDocBuilder.C("Code", "varchar(255)", "Kod towaru"),
@@ -35,9 +34,9 @@ internal static partial class BpmDoc {
     /// </summary>
     private static XlTableDoc T_SL_Document_Vat_Registries() => OptimaDocBuilder.Table(
             name: "SL_Document_Vat_Registries",
-            alias: "",
-            purpose: "Tabela zawiera zestawienia VAT dla dokumentów przeprocesowanych przez OCR SaldeoSMART w trybie bezinterfejsowym",
-            description:
+            prefix: "",
+            description: "Tabela zawiera zestawienia VAT dla dokumentów przeprocesowanych przez OCR SaldeoSMART w trybie bezinterfejsowym",
+            longDescription:
                 "Tabela zawiera zestawienia VAT dla dokumentów przeprocesowanych przez OCR SaldeoSMART w trybie\nbezinterfejsowym",
             columns: [
                 OptimaDocBuilder.C("id", "int", "Identyfikator rekordu", PK: true),
@@ -59,9 +58,9 @@ internal static partial class BpmDoc {
     /// </summary>
     private static XlTableDoc T_SL_Documents() => OptimaDocBuilder.Table(
             name: "SL_Documents",
-            alias: "SLD",
-            purpose: "Tabela przechowuje informacje o dokumentach przeprocesowanych przez OCR SaldeoSMART w trybie bezinterfejsowym",
-            description:
+            prefix: "SLD",
+            description: "Tabela przechowuje informacje o dokumentach przeprocesowanych przez OCR SaldeoSMART w trybie bezinterfejsowym",
+            longDescription:
                 "Tabela przechowuje informacje o dokumentach przeprocesowanych przez OCR SaldeoSMART w trybie\nbezinterfejsowym",
             columns: [
                 OptimaDocBuilder.C("id", "int", "Identyfikator rekordu", PK: true),
@@ -114,9 +113,9 @@ internal static partial class BpmDoc {
     /// </summary>
     private static XlTableDoc T_SL_Errors() => OptimaDocBuilder.Table(
             name: "SL_Errors",
-            alias: "SLE",
-            purpose: "Tabela przechowuje błędy zwrócone podczas procesowania plików OCR",
+            prefix: "SLE",
             description: "Tabela przechowuje błędy zwrócone podczas procesowania plików OCR",
+            longDescription: "Tabela przechowuje błędy zwrócone podczas procesowania plików OCR",
             columns: [
                 OptimaDocBuilder.C("SLE_Id", "int", "ID rekordu", PK: true),
                 OptimaDocBuilder.C("SLE_APDId", "int", "ID punktu konfiguracyjnego – relacja do tabeli DF_ConfAPDictionary"),
@@ -125,7 +124,7 @@ internal static partial class BpmDoc {
                 OptimaDocBuilder.C("SLE_Message", "nvarchar(max)", "Komunikat błędu"),
             ],
             relations: [
-                    OptimaDocBuilder.R(table: "DF_ConfAPDictionary", parentTable: "SL_Errors", type: "1:MANY", on: "APD_ID = SLE_APDId"),
+                    OptimaDocBuilder.R(parent: "DF_ConfAPDictionary", child: "SL_Errors", type: "1:MANY", join: "APD_ID = SLE_APDId"),
                 ]
         );
 
@@ -136,9 +135,9 @@ internal static partial class BpmDoc {
     /// </summary>
     private static XlTableDoc T_SL_Items() => OptimaDocBuilder.Table(
             name: "SL_Items",
-            alias: "",
-            purpose: "Tabela przechowuje informacje o wartościach elementów dokumentów przeprocesowanych przez OCR SaldeoSMART w trybie bezinterfejsowym",
-            description:
+            prefix: "",
+            description: "Tabela przechowuje informacje o wartościach elementów dokumentów przeprocesowanych przez OCR SaldeoSMART w trybie bezinterfejsowym",
+            longDescription:
                 "Tabela przechowuje informacje o wartościach elementów dokumentów przeprocesowanych przez OCR SaldeoSMART\nw trybie bezinterfejsowym",
             columns: [
                 OptimaDocBuilder.C("id", "int", "Identyfikator rekordu", PK: true),
@@ -164,9 +163,9 @@ internal static partial class BpmDoc {
     /// </summary>
     private static XlTableDoc T_SL_WorkAPProcess() => OptimaDocBuilder.Table(
             name: "SL_WorkAPProcess",
-            alias: "SLW",
-            purpose: "Tabela przechowuje informacje o dokumentach przeprocesowanych przez OCR SaldeoSMART w trybie bezinterfejsowym",
-            description:
+            prefix: "SLW",
+            description: "Tabela przechowuje informacje o dokumentach przeprocesowanych przez OCR SaldeoSMART w trybie bezinterfejsowym",
+            longDescription:
                 "Tabela przechowuje informacje o dokumentach przeprocesowanych przez OCR SaldeoSMART w trybie\nbezinterfejsowym",
             columns: [
                     OptimaDocBuilder.C("SLW_Id", "int", "Identyfikator rekordu", PK: true),
@@ -183,8 +182,8 @@ internal static partial class BpmDoc {
                     OptimaDocBuilder.C("SLW_Archival", "bit", "Czy archiwalny"),
                 ],
             relations: [
-                    OptimaDocBuilder.R(table: "DF_ConfAPDictionary", parentTable: "SL_WorkAPProcess", type: "1:MANY",
-                        on: "APD_ID = SLW_APDId"),
+                    OptimaDocBuilder.R(parent: "DF_ConfAPDictionary", child: "SL_WorkAPProcess", type: "1:MANY",
+                        join: "APD_ID = SLW_APDId"),
                 ]
         );
 
@@ -195,9 +194,9 @@ internal static partial class BpmDoc {
     /// </summary>
     private static XlTableDoc T_XF_Addresses() => OptimaDocBuilder.Table(
             name: "XF_Addresses",
-            alias: "XFR",
-            purpose: "Tabela dodana w wersji 2025.1.0; przechowuje informacje o adresach stron transakcji dla e-faktur niemieckich.",
-            description:
+            prefix: "XFR",
+            description: "Tabela dodana w wersji 2025.1.0; przechowuje informacje o adresach stron transakcji dla e-faktur niemieckich.",
+            longDescription:
                 "Tabela dodana w wersji 2025.1.0; przechowuje informacje o adresach stron transakcji dla e-faktur niemieckich.",
             columns: [
                 OptimaDocBuilder.C("XFR_AddressID", "int", "Unikalny identyfikator adresu", PK: true),
@@ -218,9 +217,9 @@ internal static partial class BpmDoc {
     /// </summary>
     private static XlTableDoc T_XF_BillingPeriods() => OptimaDocBuilder.Table(
             name: "XF_BillingPeriods",
-            alias: "XFB",
-            purpose: "Tabela dodana w wersji 2025.1.0; przechowuje informacje o okresach fakturowania dla e-faktur niemieckich",
-            description:
+            prefix: "XFB",
+            description: "Tabela dodana w wersji 2025.1.0; przechowuje informacje o okresach fakturowania dla e-faktur niemieckich",
+            longDescription:
                 "Tabela dodana w wersji 2025.1.0; przechowuje informacje o okresach fakturowania dla e-faktur niemieckich",
             columns: [
                 OptimaDocBuilder.C("XFB_BillingPeriodID", "int", "Unikalny identyfikator okresu fakturowania",
@@ -237,9 +236,9 @@ internal static partial class BpmDoc {
     /// </summary>
     private static XlTableDoc T_XF_Deliveries() => OptimaDocBuilder.Table(
             name: "XF_Deliveries",
-            alias: "XFV",
-            purpose: "Tabela dodana w wersji 2025.1.0; przechowuje informacje o dostawach dla e-faktur niemieckich",
-            description:
+            prefix: "XFV",
+            description: "Tabela dodana w wersji 2025.1.0; przechowuje informacje o dostawach dla e-faktur niemieckich",
+            longDescription:
                 "Tabela dodana w wersji 2025.1.0; przechowuje informacje o dostawach dla e-faktur niemieckich",
             columns: [
                 OptimaDocBuilder.C("XFV_DeliveryID", "int", "Unikalny identyfikator dostawy", PK: true),
@@ -260,9 +259,9 @@ internal static partial class BpmDoc {
     /// </summary>
     private static XlTableDoc T_XF_DocumentAllowances() => OptimaDocBuilder.Table(
             name: "XF_DocumentAllowances",
-            alias: "XFL",
-            purpose: "Tabela dodana w wersji 2025.1.0; przechowuje informacje o rabatach na dokumencie dla e-faktur niemieckich",
-            description:
+            prefix: "XFL",
+            description: "Tabela dodana w wersji 2025.1.0; przechowuje informacje o rabatach na dokumencie dla e-faktur niemieckich",
+            longDescription:
                 "Tabela dodana w wersji 2025.1.0; przechowuje informacje o rabatach na dokumencie dla e-faktur niemieckich",
             columns: [
                 OptimaDocBuilder.C("XFL_AllowanceID", "int", "Unikalny identyfikator rabatu", PK: true),
@@ -288,9 +287,9 @@ internal static partial class BpmDoc {
     /// </summary>
     private static XlTableDoc T_XF_DocumentCharges() => OptimaDocBuilder.Table(
             name: "XF_DocumentCharges",
-            alias: "XFC",
-            purpose: "Tabela dodana w wersji 2025.1.0; przechowuje informacje o opłatach na dokumencie dla e-faktur niemieckich",
-            description:
+            prefix: "XFC",
+            description: "Tabela dodana w wersji 2025.1.0; przechowuje informacje o opłatach na dokumencie dla e-faktur niemieckich",
+            longDescription:
                 "Tabela dodana w wersji 2025.1.0; przechowuje informacje o opłatach na dokumencie dla e-faktur niemieckich",
             columns: [
                 OptimaDocBuilder.C("XFC_ChargeID", "int", "Unikalny identyfikator opłaty", PK: true),
@@ -314,9 +313,9 @@ internal static partial class BpmDoc {
     /// </summary>
     private static XlTableDoc T_XF_DocumentHeaders() => OptimaDocBuilder.Table(
             name: "XF_DocumentHeaders",
-            alias: "XDH",
-            purpose: "Tabela dodana w wersji 2025.1.0; przechowuje dane nagłówkowe dokumentu dla e-faktur niemieckich 158",
-            description:
+            prefix: "XDH",
+            description: "Tabela dodana w wersji 2025.1.0; przechowuje dane nagłówkowe dokumentu dla e-faktur niemieckich 158",
+            longDescription:
                 "Tabela dodana w wersji 2025.1.0; przechowuje dane nagłówkowe dokumentu dla e-faktur niemieckich\n158",
             columns: [
                 OptimaDocBuilder.C("XDH_InvoiceID", "int", "Unikalny identyfikator faktury", PK: true),
@@ -355,9 +354,9 @@ internal static partial class BpmDoc {
     /// </summary>
     private static XlTableDoc T_XF_DocumentItems() => OptimaDocBuilder.Table(
             name: "XF_DocumentItems",
-            alias: "XFI",
-            purpose: "Tabela dodana w wersji 2025.1.0; przechowuje informacje o elementach dokumentu dla e-faktur niemieckich 159",
-            description:
+            prefix: "XFI",
+            description: "Tabela dodana w wersji 2025.1.0; przechowuje informacje o elementach dokumentu dla e-faktur niemieckich 159",
+            longDescription:
                 "Tabela dodana w wersji 2025.1.0; przechowuje informacje o elementach dokumentu dla e-faktur niemieckich\n159",
             columns: [
                 OptimaDocBuilder.C("XFI_DocumentItemID", "int", "Identyfikator rekordu", PK: true),
@@ -406,9 +405,9 @@ internal static partial class BpmDoc {
     /// </summary>
     private static XlTableDoc T_XF_DocumentNotes() => OptimaDocBuilder.Table(
             name: "XF_DocumentNotes",
-            alias: "XFN",
-            purpose: "Tabela dodana w wersji 2025.1.0; przechowuje informacje o notatkach/uwagach na dokumencie dla e-faktur niemieckich",
-            description:
+            prefix: "XFN",
+            description: "Tabela dodana w wersji 2025.1.0; przechowuje informacje o notatkach/uwagach na dokumencie dla e-faktur niemieckich",
+            longDescription:
                 "Tabela dodana w wersji 2025.1.0; przechowuje informacje o notatkach/uwagach na dokumencie dla e-faktur\nniemieckich",
             columns: [
                 OptimaDocBuilder.C("XFN_NoteID", "int", "Unikalny identyfikator notatki", PK: true),

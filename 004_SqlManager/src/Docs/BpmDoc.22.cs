@@ -6,7 +6,7 @@ namespace SqlManager.Docs;
 /// Static catalogue of table docs for the e-invoice add-on; each method builds one table entry
 /// through OptimaDocBuilder.Table and places it in schema "do", the last argument in every call.
 /// </summary>
-internal static class BpmDoc
+internal static partial class BpmDoc
 {
     /// <summary>
     /// Arguments run: table name, column prefix, a one-line description, the same text with line

@@ -1,5 +1,4 @@
 using System;
-using SqlManager.Erp;
 namespace SqlManager.Docs;
 internal static partial class BpmDoc
 {

@@ -8,7 +8,7 @@ namespace SqlManager.Docs;
 /// and are not checked against a live schema, so tables added to or dropped from a real database
 /// will not show up here until this list is edited.
 /// </summary>
-internal static class BpmDoc
+internal static partial class BpmDoc
 {
     /// <summary>
     /// Each entry is built from three positional arguments in a fixed order: object name, column

@@ -10,7 +10,7 @@ namespace SqlManager.Docs;
 /// is the same for every table here. Every column name starts with the prefix given as the second
 /// argument, so a new table should keep that pairing.
 /// </summary>
-internal static class BpmDoc {
+internal static partial class BpmDoc {
 
     /// <summary>
     /// Key columns are flagged with isPk: true, and C otherwise takes name, SQL type and

@@ -1,5 +1,4 @@
 using System;
-using SqlManager.Docs.Core;
 
 namespace SqlManager.Docs;
 
@@ -18,7 +17,7 @@ internal static partial class BpmDoc
             OptimaDocBuilder.C("APO_Archival", "bit", "Czy rekord archiwalny:\n0 - rekord nie jest archiwalny\n1 – rekord jest archiwalny", "", "", isPk: false),
         },
         Array.Empty<XlIndexDoc>(),
-        outgoing: new (string, string, string, string)[]
+        relations: new (string, string, string, string)[]
         {
             OptimaDocBuilder.R("DF_ConfAPDictionary", "DF_ConfAPDocumentFlow", "1:MANY", "APD_ID = APO_APDId"),
         },
@@ -42,7 +41,7 @@ internal static partial class BpmDoc
             OptimaDocBuilder.C("APF_WindowsLogin", "varchar(255)", "kolumna dodana w wersji 2024.0.0; przechowuje nazwę loginu\nwindowsowego użytkownika, dla którego zapisywana jest ścieżka.", "", "", isPk: false),
         },
         Array.Empty<XlIndexDoc>(),
-        outgoing: new (string, string, string, string)[]
+        relations: new (string, string, string, string)[]
         {
             OptimaDocBuilder.R("DF_ConfAPDictionary", "DF_ConfAPFolderPaths", "1:MANY", "APD_ID = APF_APDID"),
             OptimaDocBuilder.R("DF_ConfOSDictionary", "DF_ConfAPFolderPaths", "1:MANY", "DCD_ID = APF_DCDID"),
@@ -93,7 +92,7 @@ internal static partial class BpmDoc
             OptimaDocBuilder.C("DAA_Archival", "bit", "Czy rekord archiwalny", "", "", isPk: false),
         },
         Array.Empty<XlIndexDoc>(),
-        outgoing: new (string, string, string, string)[]
+        relations: new (string, string, string, string)[]
         {
             OptimaDocBuilder.R("DF_ConfCFCardDokFlow", "DF_ConfCFAttachmentArchiveDocumentTypeSettings", "1:MANY", "DKO_ID = DAA_DKOId"),
             OptimaDocBuilder.R("DF_ConfCFAttachmentArchiveDocumentTypeSettings", "DF_ConfCFAttachmentArchiveDocumentTypeSettingsMappings", "1:MANY", "DAA_Id = DAM_DAAId"),
@@ -127,7 +126,7 @@ internal static partial class BpmDoc
             OptimaDocBuilder.C("DAM_Archival", "bit", "Czy rekord archiwalny", "", "", isPk: false),
         },
         Array.Empty<XlIndexDoc>(),
-        outgoing: new (string, string, string, string)[]
+        relations: new (string, string, string, string)[]
         {
             OptimaDocBuilder.R("DF_ConfCFAttachmentArchiveDocumentTypeSettings", "DF_ConfCFAttachmentArchiveDocumentTypeSettingsMappings", "1:MANY", "DAA_Id = DAM_DAAId"),
             OptimaDocBuilder.R("DF_ConfCFCardDokFlow", "DF_ConfCFAttachmentArchiveDocumentTypeSettingsMappings", "1:MANY", "DKO_ID = DAM_DKOId"),

@@ -1,5 +1,4 @@
 using System;
-using Common;
 
 namespace SqlManager.Docs
 {
@@ -17,9 +16,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingLotDifferences",
-                caption: "",
+                prefix: "",
                 description: "Table containg list of differences after confirming stoctaking.",
-                remarks: "Table containg list of differences after confirming stoctaking. This data is used in creating items for warehouse documents. Data can be cleared after successfully closing stocktaking. .",
+                longDescription: "Table containg list of differences after confirming stoctaking. This data is used in creating items for warehouse documents. Data can be cleared after successfully closing stocktaking. .",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("Id", "", "Primary key.", "", "", true),
@@ -36,7 +35,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
 
         /// <summary>
@@ -47,9 +46,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingLots",
-                caption: "",
+                prefix: "",
                 description: "The table lists lots subject to the inventory of each sheet",
-                remarks: "The table lists lots subject to the inventory of each sheet",
+                longDescription: "The table lists lots subject to the inventory of each sheet",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("Id", "", "Primary key.", "", "", true),
@@ -60,7 +59,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
 
         /// <summary>
@@ -72,9 +71,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingReadings",
-                caption: "",
+                prefix: "",
                 description: "Table contains stocktaking readings.",
-                remarks: "Table contains stocktaking readings.",
+                longDescription: "Table contains stocktaking readings.",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("Id", "", "Primary key", "", "", true),
@@ -92,7 +91,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
 
         /// <summary>
@@ -105,9 +104,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingReadingsElements",
-                caption: "",
+                prefix: "",
                 description: "Contains elements of reading.",
-                remarks: "Contains elements of reading.",
+                longDescription: "Contains elements of reading.",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("Id", "", "Primary key", "", "", true),
@@ -127,7 +126,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
 
         /// <summary>
@@ -139,9 +138,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingReportDocuments",
-                caption: "",
+                prefix: "",
                 description: "The table contains the list of trade documents without generated warehouse documents and warehouse documents without generated trade documents in the report of documents blocking inventory.",
-                remarks: "The table contains the list of trade documents without generated warehouse documents and warehouse documents without generated trade documents in the report of documents blocking inventory.",
+                longDescription: "The table contains the list of trade documents without generated warehouse documents and warehouse documents without generated trade documents in the report of documents blocking inventory.",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("Id", "", "Primary key.", "", "", true),
@@ -151,7 +150,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
 
         /// <summary>
@@ -164,9 +163,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingReportHeaders",
-                caption: "",
+                prefix: "",
                 description: "The table contains the headers of inventory reports.",
-                remarks: "The table contains the headers of inventory reports.",
+                longDescription: "The table contains the headers of inventory reports.",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("Id", "", "Primary key.", "", "", true),
@@ -178,7 +177,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
 
         /// <summary>
@@ -188,9 +187,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingReportQueueMessages",
-                caption: "",
+                prefix: "",
                 description: "The table contains synchronization queue messages blocking inventory.",
-                remarks: "The table contains synchronization queue messages blocking inventory.",
+                longDescription: "The table contains synchronization queue messages blocking inventory.",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("Id", "", "Primary key.", "", "", true),
@@ -199,7 +198,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
 
         /// <summary>
@@ -211,9 +210,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingReportStatuses",
-                caption: "",
+                prefix: "",
                 description: "The table contains the status of reports blocking inventory for individual items",
-                remarks: "The table contains the status of reports blocking inventory for individual items",
+                longDescription: "The table contains the status of reports blocking inventory for individual items",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("ReportId", "", "Reference to the WMS.StocktakingReportHeaders table", "", "", true),
@@ -222,7 +221,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
 
         /// <summary>
@@ -234,9 +233,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingReportUnconfirmedDocuments",
-                caption: "",
+                prefix: "",
                 description: "The table contains list of unconfirmed document blocking acceptance of stocktaking",
-                remarks: "The table contains list of unconfirmed document blocking acceptance of stocktaking",
+                longDescription: "The table contains list of unconfirmed document blocking acceptance of stocktaking",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("Id", "", "Primary key.", "", "", true),
@@ -246,7 +245,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
 
         /// <summary>
@@ -256,9 +255,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingScheduleArticles",
-                caption: "",
+                prefix: "",
                 description: "The table lists items subject to lot inventory schedules.",
-                remarks: "The table lists items subject to lot inventory schedules.",
+                longDescription: "The table lists items subject to lot inventory schedules.",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("Id", "", "Primary key.", "", "", true),
@@ -268,7 +267,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
 
         /// <summary>
@@ -280,9 +279,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingScheduleLocalizations",
-                caption: "",
+                prefix: "",
                 description: "The table lists the items subject to item inventory schedules.",
-                remarks: "The table lists the items subject to item inventory schedules.",
+                longDescription: "The table lists the items subject to item inventory schedules.",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("StocktakingScheduleId", "", "Reference to the WMS.StocktakingSchedules table", "", "", true),
@@ -290,7 +289,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
 
         /// <summary>
@@ -308,9 +307,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingSchedules",
-                caption: "",
+                prefix: "",
                 description: "The table contains the headers of inventory schedules.",
-                remarks: "The table contains the headers of inventory schedules.",
+                longDescription: "The table contains the headers of inventory schedules.",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("Id", "", "Primary key.", "", "", true),
@@ -345,7 +344,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
 
         /// <summary>
@@ -356,9 +355,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingSchedulesOperators",
-                caption: "",
+                prefix: "",
                 description: "Table contains information about which operators are assigned to distribute locations on the stocktaking schedule.",
-                remarks: "Table contains information about which operators are assigned to distribute locations on the stocktaking schedule.",
+                longDescription: "Table contains information about which operators are assigned to distribute locations on the stocktaking schedule.",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("StocktakingScheduleId", "", "Id of stocktaking schedule, link to StocktakingSchedules table.", "", "", true),
@@ -366,7 +365,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
 
         /// <summary>
@@ -376,9 +375,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingScheduleTeams",
-                caption: "",
+                prefix: "",
                 description: "The table lists stocktaking teams assigned to inventory schedules.",
-                remarks: "The table lists stocktaking teams assigned to inventory schedules.",
+                longDescription: "The table lists stocktaking teams assigned to inventory schedules.",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("StocktakingScheduleId", "", "Reference key to WMS.StocktakingSchedules", "", "", true),
@@ -386,7 +385,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
 
         /// <summary>
@@ -398,9 +397,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingSheetArticles",
-                caption: "",
+                prefix: "",
                 description: "The table lists items assigned to inventory sheets",
-                remarks: "The table lists items assigned to inventory sheets",
+                longDescription: "The table lists items assigned to inventory sheets",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("Id", "", "Primary key.", "", "", true),
@@ -411,7 +410,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
 
         /// <summary>
@@ -428,9 +427,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingSheets",
-                caption: "",
+                prefix: "",
                 description: "Contains stocktaking sheets.",
-                remarks: "Contains stocktaking sheets.",
+                longDescription: "Contains stocktaking sheets.",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("Id", "", "Primary key", "", "", true),
@@ -477,7 +476,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
 
         /// <summary>
@@ -488,9 +487,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingSheetsOperators",
-                caption: "",
+                prefix: "",
                 description: "Contains informations about operators that have access to given stocktaking sheets.",
-                remarks: "Contains informations about operators that have access to given stocktaking sheets. Currently changes made in this table have no effects, but it was created for custome usage - additional changes in some procedures are needed in order to assign operators to stocktaking sheet.",
+                longDescription: "Contains informations about operators that have access to given stocktaking sheets. Currently changes made in this table have no effects, but it was created for custome usage - additional changes in some procedures are needed in order to assign operators to stocktaking sheet.",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("StocktakingSheetId", "", "Link to StocktakingSheets table", "", "", true),
@@ -498,7 +497,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
 
         /// <summary>
@@ -510,9 +509,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingSheetsOperatorsLocalizations",
-                caption: "",
+                prefix: "",
                 description: "Contains information about locations that are assigned to operators for stocktaking sheet.",
-                remarks: "Contains information about locations that are assigned to operators for stocktaking sheet.",
+                longDescription: "Contains information about locations that are assigned to operators for stocktaking sheet.",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("StocktakingSheetId", "", "Id of stocktaking sheet, link to StocktakingSheets table.", "", "", true),
@@ -521,7 +520,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
 
         /// <summary>
@@ -532,9 +531,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingSheetStates",
-                caption: "",
+                prefix: "",
                 description: "The table lists all posisible statuses of inventory sheets",
-                remarks: "The table lists all posisible statuses of inventory sheets",
+                longDescription: "The table lists all posisible statuses of inventory sheets",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("Id", "", "Primary key.", "", "", true),
@@ -542,7 +541,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
 
         /// <summary>
@@ -553,9 +552,9 @@ namespace SqlManager.Docs
             => OptimaDocBuilder.Table
             (
                 name: "StocktakingSheetTeams",
-                caption: "",
+                prefix: "",
                 description: "The table contains stocktaking teams assigned to inventory sheets",
-                remarks: "The table contains stocktaking teams assigned to inventory sheets",
+                longDescription: "The table contains stocktaking teams assigned to inventory sheets",
                 columns: new[]
                 {
                     OptimaDocBuilder.C("StocktakingSheetId", "", "Reference key to WMS.StocktakingSheets", "", "", true),
@@ -564,7 +563,7 @@ namespace SqlManager.Docs
                 },
                 Array.Empty<XlIndexDoc>(),
                 Array.Empty<(string, string, string, string)>(),
-                schemaName: "WMS"
+                owner: "WMS"
             );
     }
 }

@@ -5,8 +5,18 @@ internal static class OptimaDocBuilder
     /// <summary>
     /// SqlType is lower-cased, so "INT" and "int" are stored the same way.
     /// </summary>
-    public static XlColumnDoc C(string name, string type, string text, string options, string initial, bool key = false)
-        => new XlColumnDoc { SqlName = name, SqlType = type.ToLowerInvariant(), LongDescription = Nl(text), Options = options, Initial = initial, IsKey = key };
+    public static XlColumnDoc C(string name, string type, string text = "", string options = "", string initial = "", bool key = false,
+        bool pk = false, bool isPk = false, bool primaryKey = false, bool PK = false, bool isKey = false, bool isIdentity = false)
+        => new XlColumnDoc { SqlName = name, SqlType = type.ToLowerInvariant(), LongDescription = Nl(text), Options = options, Initial = initial,
+            IsKey = key || pk || isPk || primaryKey || PK || isKey || isIdentity };
+
+    /// <summary>
+    /// The form some catalogues call with named arguments: attrs is the SQL type, name the description.
+    /// It also takes plain three-argument calls, which then need no defaults filled in.
+    /// </summary>
+    public static XlColumnDoc C(string column, string attrs, string name) => C(column, attrs, name, "", "", false);
+
+    public static XlColumnDoc C(string column, string attrs, string name, bool pk) => C(column, attrs, name, "", "", pk);
 
     public static XlIndexDoc I(string name, bool primary, bool unique, string options, string description, params string[] columns)
     {
@@ -20,8 +30,10 @@ internal static class OptimaDocBuilder
 
     public static XlTableDoc Table(
         string name, string prefix, string description, string longDescription,
-        XlColumnDoc[] columns, XlIndexDoc[] indexes, (string Parent, string Child, string Type, string Join)[] relations, string owner = "CDN")
+        XlColumnDoc[] columns, XlIndexDoc[]? indexes = null, (string Parent, string Child, string Type, string Join)[]? relations = null, string owner = "CDN")
     {
+        indexes ??= [];
+        relations ??= [];
         var table = new XlTableDoc { Name = name, Prefix = prefix, Owner = owner, Description = Nl(description), LongDescription = Nl(longDescription) };
         // The first column with a given SqlName wins; later duplicates are dropped from both the
         // lookup and ColumnList, which keeps input order.

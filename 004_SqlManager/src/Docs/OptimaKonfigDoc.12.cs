@@ -46,7 +46,7 @@ internal static partial class OptimaKonfigDoc
         [
             OptimaDocBuilder.I("WdZ_Primary", true, true, "PRIMARY UNIQUE", "", "WdZ_Standardowy", "WdZ_ID"),
             OptimaDocBuilder.I("WdZWgNazwy", false, true, "UNIQUE NONCLUSTERED", "", "WdZ_Rodzaj", "WdZ_Standardowy", "WdZ_Nazwa", "WdZ_ID")
-        ], baseModule: "CDN");
+        ], owner: "CDN");
     /// <summary>
     /// Only the record identifier is indexed. Act_Type and Act_OpeID have no index, so filtering by
     /// type or operator scans the table. Act_EndTime and Act_Result are nullable and are left empty
@@ -65,7 +65,7 @@ internal static partial class OptimaKonfigDoc
         indexes:
         [
             OptimaDocBuilder.I("PK_Web_Actions", true, true, "PRIMARY UNIQUE", "Wg identyfikatora rekordu", "Act_ActID")
-        ], baseModule: "CDN");
+        ], owner: "CDN");
     /// <summary>
     /// The key column is spelled Sta_StaID while every other column uses the STa prefix. Relations
     /// and indexes refer to it by exactly that spelling, so rename all occurrences together. This
@@ -98,7 +98,7 @@ internal static partial class OptimaKonfigDoc
         [
             OptimaDocBuilder.R("Web_Tasks", "Web_Subtasks", "1:MANY", "Tas_TasID = STa_TasID"),
             OptimaDocBuilder.R("Web_Subtasks", "Web_SubtasksLogs", "1:MANY", "Sta_StaID = STL_StaID")
-        ], baseModule: "CDN");
+        ], owner: "CDN");
     /// <summary>
     /// This relation duplicates the one declared on Web_Subtasks. STL_StaID is NOT NULL and
     /// indexed, so every log row belongs to exactly one subtask and is found through IX_STL_StaID.
@@ -119,7 +119,7 @@ internal static partial class OptimaKonfigDoc
         relations:
         [
             OptimaDocBuilder.R("Web_Subtasks", "Web_SubtasksLogs", "1:MANY", "Sta_StaID = STL_StaID")
-        ], baseModule: "CDN");
+        ], owner: "CDN");
     /// <summary>
     /// This relation is repeated on Web_Subtasks with the same condition. Tas_ExpectedSubtaskNumber
     /// carries its DEFAULT 1 only inside the constraint text and passes no separate default
@@ -149,7 +149,7 @@ internal static partial class OptimaKonfigDoc
         relations:
         [
             OptimaDocBuilder.R("Web_Tasks", "Web_Subtasks", "1:MANY", "Tas_TasID = STa_TasID")
-        ], baseModule: "CDN");
+        ], owner: "CDN");
     /// <summary>
     /// VSe_Key is NVARCHAR(450), which is 450 × 2 = 900 bytes. IX_VSe_Key_OpeID is not unique and
     /// VSe_OpeID is nullable. The same key can therefore appear for several operators, for a NULL
@@ -167,7 +167,7 @@ internal static partial class OptimaKonfigDoc
         [
             OptimaDocBuilder.I("VSe_Primary", true, true, "PRIMARY UNIQUE", "Wg identyfikatora rekordu", "VSe_VSeID"),
             OptimaDocBuilder.I("IX_VSe_Key_OpeID", false, false, "NONCLUSTERED", "", "VSe_Key", "VSe_OpeID")
-        ], baseModule: "CDN");
+        ], owner: "CDN");
     /// <summary>
     /// Each column row points to both a view name and an attribute class. Both foreign keys are NOT
     /// NULL and separately indexed, so rows can be listed per view or per attribute class. WiC_Lp
@@ -193,7 +193,7 @@ internal static partial class OptimaKonfigDoc
         [
             OptimaDocBuilder.R("WidokiNazwy", "WidokiKolumny", "1:MANY", "WiN_WiNId = WiC_WiNId"),
             OptimaDocBuilder.R("KAtrybutyKlasy", "WidokiKolumny", "1:MANY", "KAK_KAKId = WiC_KAKId")
-        ], baseModule: "CDN");
+        ], owner: "CDN");
     /// <summary>
     /// WiNNazwa is unique while WiN_Nazwa is nullable. SQL Server treats NULLs as equal in a unique
     /// index, so at most one unnamed view can exist. The relation here is also declared on
@@ -214,7 +214,7 @@ internal static partial class OptimaKonfigDoc
         relations:
         [
             OptimaDocBuilder.R("WidokiNazwy", "WidokiKolumny", "1:MANY", "WiN_WiNId = WiC_WiNId")
-        ], baseModule: "CDN");
+        ], owner: "CDN");
     /// <summary>
     /// Print definitions follow the same composite key as WdrZestawy: (Wdr_Standardowy, Wdr_ID),
     /// with neither part unique on its own. Both secondary unique indexes end in Wdr_ID, so they
@@ -285,7 +285,7 @@ internal static partial class OptimaKonfigDoc
             OptimaDocBuilder.I("Wdr_Primary", true, true, "PRIMARY UNIQUE", "", "Wdr_Standardowy", "Wdr_ID"),
             OptimaDocBuilder.I("WdrWgRpX", false, true, "UNIQUE NONCLUSTERED", "", "Wdr_Standardowy", "Wdr_RpWID", "Wdr_RpFID", "Wdr_ID"),
             OptimaDocBuilder.I("WdrWgNazwy", false, true, "UNIQUE NONCLUSTERED", "", "Wdr_Rodzaj", "Wdr_Standardowy", "Wdr_Nazwa", "Wdr_ID")
-        ], baseModule: "CDN");
+        ], owner: "CDN");
     /// <summary>
     /// ZWT_Kind defaults to 1. Its description names only two stored kinds, so other values should
     /// not be expected when reading rows. ZWTWgRodzaju leads with ZWT_BazGuid and then ZWT_Kind,
@@ -317,6 +317,6 @@ internal static partial class OptimaKonfigDoc
         relations:
         [
             OptimaDocBuilder.R("Operatorzy", "ZadaniaWTle", "1:MANY", "Ope_OpeId = ZWT_OpeId")
-        ], baseModule: "CDN");
+        ], owner: "CDN");
     #endregion
 }

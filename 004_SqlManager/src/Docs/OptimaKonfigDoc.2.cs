@@ -51,7 +51,7 @@ internal static partial class OptimaKonfigDoc
             OptimaDocBuilder.R("Bazy", "Sync", "1:MANY", "Baz_BazID = Snc_BazID"),
             OptimaDocBuilder.R("Bazy", "CrmAutomatyWind", "1:MANY", "Baz_BazID = CrAK_BazID"),
             OptimaDocBuilder.R("Bazy", "UWDKonfig", "1:MANY", "Baz_BazID = UKn_BazID"),
-        ], schema: "CDN");
+        ], owner: "CDN");
 
     /// <summary>
     /// A row here is a ban, so an operator with no row for a base may open it. BZaOperator and
@@ -72,7 +72,7 @@ internal static partial class OptimaKonfigDoc
             OptimaDocBuilder.I("BZaBaza", false, true, "UNIQUE NONCLUSTERED", "Lista zabronionych operatorów w bazie", "BZa_BazID", "BZa_OpeID"),
         ],
         [OptimaDocBuilder.R("Operatorzy", "BazZakazy", "1:MANY", "Ope_OpeID = BZa_OpeID")],
-        schema: "CDN");
+        owner: "CDN");
 
     /// <summary>
     /// No descriptions are given for this table or its columns, so the entries carry names, types
@@ -100,7 +100,7 @@ internal static partial class OptimaKonfigDoc
             OptimaDocBuilder.I("BNaI_Primary", true, true, "PRIMARY UNIQUE", "", "BNaI_BNaId"),
             OptimaDocBuilder.I("BNaI_IX_Numer", false, false, "NONCLUSTERED", "", "BNaI_Numer"),
         ],
-        [], schema: "CDN");
+        [], owner: "CDN");
 
     /// <summary>
     /// GDzNumer is unique on CDz_Numer alone, with no list discriminator column. A number therefore
@@ -121,7 +121,7 @@ internal static partial class OptimaKonfigDoc
             OptimaDocBuilder.I("CDz_Primary", true, true, "PRIMARY UNIQUE", "Wg numeru rekordu", "CDz_CDzID"),
             OptimaDocBuilder.I("GDzNumer", false, true, "UNIQUE NONCLUSTERED", "Według numeru w ramach listy", "CDz_Numer"),
         ],
-        [], schema: "CDN");
+        [], owner: "CDN");
 
     /// <summary>
     /// CFKParent makes (CFK_ParentId, CFK_Nazwa, CFK_OkresOd) unique. A key name may repeat under
@@ -151,7 +151,7 @@ internal static partial class OptimaKonfigDoc
             OptimaDocBuilder.I("CFK_Primary", true, true, "PRIMARY UNIQUE", "Klucz główny", "CFK_CfkId"),
             OptimaDocBuilder.I("CFKParent", false, true, "UNIQUE NONCLUSTERED", "", "CFK_ParentId", "CFK_Nazwa", "CFK_OkresOd"),
         ],
-        [OptimaDocBuilder.R("CfgKlucze", "CfgWartosci", "1:MANY", "CFK_CfkId = CFW_CfkId")], schema: "CDN");
+        [OptimaDocBuilder.R("CfgKlucze", "CfgWartosci", "1:MANY", "CFK_CfkId = CFW_CfkId")], owner: "CDN");
 
     /// <summary>
     /// CFWCfkLink allows one value per name under each key, because (CFW_CfkId, CFW_Nazwa) is
@@ -182,5 +182,5 @@ internal static partial class OptimaKonfigDoc
             OptimaDocBuilder.I("CFW_Primary", true, true, "PRIMARY UNIQUE", "Klucz główny", "CFW_CfwId"),
             OptimaDocBuilder.I("CFWCfkLink", false, true, "UNIQUE NONCLUSTERED", "", "CFW_CfkId", "CFW_Nazwa"),
         ],
-        [OptimaDocBuilder.R("CfgKlucze", "CfgWartosci", "1:MANY", "CFK_CfkId = CFW_CfkId")], schema: "CDN");
+        [OptimaDocBuilder.R("CfgKlucze", "CfgWartosci", "1:MANY", "CFK_CfkId = CFW_CfkId")], owner: "CDN");
 }

@@ -1,5 +1,4 @@
 using System;
-using SqlManager.Docs.XmlGeneration;
 
 namespace SqlManager.Docs;
 

@@ -18,10 +18,10 @@ internal static partial class OptimaKonfigDoc
         },
         new XlIndexDoc[]
         {
-            OptimaDocBuilder.I("DoR_Primary", isClustered: true, isUnique: true, "PRIMARY UNIQUE", "Wg identyfikatora rekordu", "DoR_DoRId"),
-            OptimaDocBuilder.I("DoSDokument", isClustered: false, isUnique: false, "NONCLUSTERED", "Klucz obcy do skojarzonego dokumentu", "DoR_DokumentTyp", "DoR_DokumentId"),
-            OptimaDocBuilder.I("DosParent", isClustered: false, isUnique: false, "NONCLUSTERED", "Klucz obcy do dokumentu", "DoR_ParentTyp", "DoR_ParentId", "DoR_DoRId"),
-            OptimaDocBuilder.I("DoRUniqueDok", isClustered: false, isUnique: true, "UNIQUE NONCLUSTERED", "", "DoR_Flaga", "DoR_ParentTyp", "DoR_ParentId", "DoR_DokumentTyp", "DoR_DokumentId")
+            OptimaDocBuilder.I("DoR_Primary", primary: true, unique: true, "PRIMARY UNIQUE", "Wg identyfikatora rekordu", "DoR_DoRId"),
+            OptimaDocBuilder.I("DoSDokument", primary: false, unique: false, "NONCLUSTERED", "Klucz obcy do skojarzonego dokumentu", "DoR_DokumentTyp", "DoR_DokumentId"),
+            OptimaDocBuilder.I("DosParent", primary: false, unique: false, "NONCLUSTERED", "Klucz obcy do dokumentu", "DoR_ParentTyp", "DoR_ParentId", "DoR_DoRId"),
+            OptimaDocBuilder.I("DoRUniqueDok", primary: false, unique: true, "UNIQUE NONCLUSTERED", "", "DoR_Flaga", "DoR_ParentTyp", "DoR_ParentId", "DoR_DokumentTyp", "DoR_DokumentId")
         },
         relations: System.Array.Empty<(string, string, string, string)>(), "CDN");
 
@@ -37,7 +37,7 @@ internal static partial class OptimaKonfigDoc
         },
         new XlIndexDoc[] 
         {
-            OptimaDocBuilder.I("PK_ETE_EteId", isClustered: true, isUnique: true, "PRIMARY UNIQUE", "Klucz główny", "ETE_EteId")
+            OptimaDocBuilder.I("PK_ETE_EteId", primary: true, unique: true, "PRIMARY UNIQUE", "Klucz główny", "ETE_EteId")
         },
         relations: System.Array.Empty<(string, string, string, string)>(), "CDN");
 
@@ -59,7 +59,7 @@ internal static partial class OptimaKonfigDoc
         },
         new XlIndexDoc[] 
         {
-            OptimaDocBuilder.I("PK_ETC_EtcId", isClustered: true, isUnique: true, "PRIMARY UNIQUE", "Klucz główny", "ETC_EtcId")
+            OptimaDocBuilder.I("PK_ETC_EtcId", primary: true, unique: true, "PRIMARY UNIQUE", "Klucz główny", "ETC_EtcId")
         },
         relations: System.Array.Empty<(string, string, string, string)>(), "CDN");
 

@@ -1,4 +1,3 @@
-using SqlManager.Core.Model;
 
 namespace SqlManager.Docs;
 

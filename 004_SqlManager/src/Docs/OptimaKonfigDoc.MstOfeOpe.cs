@@ -1,4 +1,3 @@
-using SqlManager.Xml;
 
 namespace SqlManager.Docs;
 
@@ -74,7 +73,7 @@ internal static partial class OptimaKonfigDoc
             relations:
             [
                 OptimaDocBuilder.R("OfertySzablony", "OfertySzablonyDomyslne", "1:MANY",
-                    pkFk:   "OfdSza_OfdSzaId = OfdSD_OfdSzaId")
+                    join:   "OfdSza_OfdSzaId = OfdSD_OfdSzaId")
             ]);
 
     /// <summary>
@@ -95,8 +94,8 @@ internal static partial class OptimaKonfigDoc
             relations:
             [
                 OptimaDocBuilder.R("OfertySzablony",  "OfertySzablonyDomyslne", "1:MANY",
-                    pkFk:   "OfdSza_OfdSzaId = OfdSD_OfdSzaId"),
+                    join:   "OfdSza_OfdSzaId = OfdSD_OfdSzaId"),
                 OptimaDocBuilder.R("Operatorzy",      "OfertySzablonyDomyslne", "1:MANY",
-                    pkFk:   "Ope_OpeID = OfdSD_OpeId")
+                    join:   "Ope_OpeID = OfdSD_OpeId")
             ]);
 }

@@ -1,4 +1,3 @@
-using SqlManager.Xml;
 
 namespace SqlManager.Docs;
 
@@ -32,8 +31,8 @@ internal static partial class OptimaKonfigDoc
             },
             relations:
             [
-                OptimaDocBuilder.R("Operatorzy", "OpeInfoBaza", "1:MANY", pkFk: "Ope_OpeID = OIB_OpeId"),
-                OptimaDocBuilder.R("Bazy",       "OpeInfoBaza", "1:MANY", pkFk: "Baz_BazID = OIB_BazId")
+                OptimaDocBuilder.R("Operatorzy", "OpeInfoBaza", "1:MANY", join: "Ope_OpeID = OIB_OpeId"),
+                OptimaDocBuilder.R("Bazy",       "OpeInfoBaza", "1:MANY", join: "Baz_BazID = OIB_BazId")
             ]);
 
     /// <summary>
@@ -65,7 +64,7 @@ internal static partial class OptimaKonfigDoc
             },
             relations:
             [
-                OptimaDocBuilder.R("Operatorzy",    "OpeInformacje", "1:MANY", pkFk: "Ope_OpeID = OpI_OpeId"),
-                OptimaDocBuilder.R("Informacje",    "OpeInformacje", "1:MANY", pkFk: "Inf_InfId = OpI_InfId")
+                OptimaDocBuilder.R("Operatorzy",    "OpeInformacje", "1:MANY", join: "Ope_OpeID = OpI_OpeId"),
+                OptimaDocBuilder.R("Informacje",    "OpeInformacje", "1:MANY", join: "Inf_InfId = OpI_InfId")
             ]);
 }

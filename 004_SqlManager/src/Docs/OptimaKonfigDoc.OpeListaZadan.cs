@@ -1,4 +1,3 @@
-using SqlManager.Xml;
 
 namespace SqlManager.Docs;
 
@@ -123,9 +122,9 @@ internal static partial class OptimaKonfigDoc
             new[]
             {
                 OptimaDocBuilder.R("OpeListaZadanSzablony", "OpeListaZadanSzablonyElem", "1:MANY",
-                    pkFk:   "OpZS_OpZSId = OpZSE_SzablonId"),
+                    join:   "OpZS_OpZSId = OpZSE_SzablonId"),
                 OptimaDocBuilder.R("OpeListaZadanSzablony", "OpeListaZadanSzablonyBazy", "1:MANY",
-                    pkFk:   "OpZS_OpZSId = OpZSB_SzablonId")
+                    join:   "OpZS_OpZSId = OpZSB_SzablonId")
             });
 
     /// <summary>
@@ -153,7 +152,7 @@ internal static partial class OptimaKonfigDoc
             new[]
             {
                 OptimaDocBuilder.R("OpeListaZadanSzablony", "OpeListaZadanSzablonyBazy", "1:MANY",
-                    pkFk:   "OpZS_OpZSId = OpZSB_SzablonId")
+                    join:   "OpZS_OpZSId = OpZSB_SzablonId")
             });
 
     /// <summary>
@@ -178,6 +177,6 @@ internal static partial class OptimaKonfigDoc
             new[]
             {
                 OptimaDocBuilder.R("OpeListaZadanSzablony", "OpeListaZadanSzablonyElem", "1:MANY",
-                    pkFk:   "OpZS_OpZSId = OpZSE_SzablonId")
+                    join:   "OpZS_OpZSId = OpZSE_SzablonId")
             });
 }

@@ -3,7 +3,7 @@ namespace SqlManager.Docs;
 /// <summary>
 /// Schemat CDN (części "konfiguracyjnej") baz danych Optima (wersja 2026.5).
 /// </summary>
-internal static class OptimaKonfigDoc
+internal static partial class OptimaKonfigDoc
 {
     /// <summary>
     /// This is the schema release that every table description in this class documents. It should
@@ -32,7 +32,7 @@ internal static class OptimaKonfigDoc
             OptimaDocBuilder.C("AktB_Wersja", "nvarchar(50)", "wersja programu",
                 "NOT NULL CONSTRAINT DF_AktB_Wersja DEFAULT('')", "''", pk: true),
         },
-        new[] { OptimaDocBuilder.I("AktB_Primary", clust: true, uniq: true, "PRIMARY UNIQUE",
+        new[] { OptimaDocBuilder.I("AktB_Primary", primary: true, unique: true, "PRIMARY UNIQUE",
                     "Klucz główny", "AktB_Hash", "AktB_Wersja") },
         []);
 
@@ -53,7 +53,7 @@ internal static class OptimaKonfigDoc
             OptimaDocBuilder.C("AktL_Tytul", "nvarchar(200)", "Użytkownik", "NOT NULL"),
             OptimaDocBuilder.C("AktL_Opis", "nvarchar(1000)", "Użytkownik", "NOT NULL"),
         },
-        new[] { OptimaDocBuilder.I("AktL_Primary", clust: true, uniq: true, "PRIMARY UNIQUE",
+        new[] { OptimaDocBuilder.I("AktL_Primary", primary: true, unique: true, "PRIMARY UNIQUE",
                     "Klucz główny", "AktL_ID") },
         []);
 
@@ -78,7 +78,7 @@ internal static class OptimaKonfigDoc
             OptimaDocBuilder.C("AktP_Wersja", "nvarchar(50)", "wersja programu",
                 "NOT NULL CONSTRAINT DF_AktP_Wersja DEFAULT('')", "''", pk: true),
         },
-        new[] { OptimaDocBuilder.I("AktP_Primary", clust: true, uniq: true, "PRIMARY UNIQUE",
+        new[] { OptimaDocBuilder.I("AktP_Primary", primary: true, unique: true, "PRIMARY UNIQUE",
                     "Klucz główny", "AktP_Hash", "AktP_Wersja") },
         []);
 
@@ -95,7 +95,7 @@ internal static class OptimaKonfigDoc
             OptimaDocBuilder.C("AktS_Stanowisko", "nvarchar(200)", "Stanowisko", "NOT NULL"),
             OptimaDocBuilder.C("AktS_Operator", "nvarchar(200)", "Operator", "NOT NULL"),
         },
-        new[] { OptimaDocBuilder.I("AktS_Primary", clust: true, uniq: true, "PRIMARY UNIQUE",
+        new[] { OptimaDocBuilder.I("AktS_Primary", primary: true, unique: true, "PRIMARY UNIQUE",
                     "Klucz główny", "AktS_ID") },
         []);
 
@@ -252,7 +252,7 @@ internal static class OptimaKonfigDoc
                     "Adres API IBARD", "NOT NULL CONSTRAINT UN_BIB_ConnectionString UNIQUE"),
                 OptimaDocBuilder.C("BIB_Token", "VARBINARY(256)", "Token logowania do IBARD")
             },
-            new[] { OptimaDocBuilder.I("BIB_Primary", clust: true, uniq: true, "PRIMARY UNIQUE", "", "BIB_BIBId") },
+            new[] { OptimaDocBuilder.I("BIB_Primary", primary: true, unique: true, "PRIMARY UNIQUE", "", "BIB_BIBId") },
             []);
 
     /// <summary>
@@ -346,7 +346,7 @@ internal static class OptimaKonfigDoc
                     "Czy do logowania do bazy mają być brane moduły ogólne operatora, czy dedykowane z tej tabeli",
                     "(case when (((((((((((((((([BMO_ModulKP]+[BMO_ModulKH])+[BMO_ModulST])+[BMO_ModulFA])+[BMO_ModulHA])+[BMO_ModulPK])+[BMO_ModulPKP])+[BMO_ModulANL])+[BMO_ModulANLP])+[BMO_ModulCRM])+[BMO_ModulCRMP])+[BMO_ModulKHP])+[BMO_ModulSRW])+[BMO_ModulOBD])+[BMO_ModulKB])+[BMO_ModulKBP])+[BMO_ModulHAP])>(0) then (0) else (1) end)")
             },
-            new[] { OptimaDocBuilder.I("BMO_Primary", clust: true, uniq: true, "PRIMARY UNIQUE",
+            new[] { OptimaDocBuilder.I("BMO_Primary", primary: true, unique: true, "PRIMARY UNIQUE",
                     "Wg identyfikatora rekordu", "BMO_BmoId") },
             new[] {
                 OptimaDocBuilder.R("Bazy", "BazModulyOperatora", "1:MANY", "Baz_BazID = BMO_BazID"),
@@ -367,11 +367,11 @@ internal static class OptimaKonfigDoc
                 OptimaDocBuilder.C("BPr_BazID", "INTEGER", "Identyfikator bazy do której zabroniono dostępu operatorowi")
             },
             new[] {
-                OptimaDocBuilder.I("BPr_Primary", clust: true, uniq: true, "PRIMARY UNIQUE",
+                OptimaDocBuilder.I("BPr_Primary", primary: true, unique: true, "PRIMARY UNIQUE",
                     "Wg identyfikatora rekordu", "BPr_BPrID"),
-                OptimaDocBuilder.I("BPrOperator", clust: false, uniq: true, "UNIQUE NONCLUSTERED",
+                OptimaDocBuilder.I("BPrOperator", primary: false, unique: true, "UNIQUE NONCLUSTERED",
                     "Lista przypomnien z baz dla operatora", "BPr_OpeID", "BPr_BazID"),
-                OptimaDocBuilder.I("BPrBaza", clust: false, uniq: true, "UNIQUE NONCLUSTERED",
+                OptimaDocBuilder.I("BPrBaza", primary: false, unique: true, "UNIQUE NONCLUSTERED",
                     "Lista zabronionych operatorów w bazie", "BPr_BazID", "BPr_OpeID")
             },
             new[] {

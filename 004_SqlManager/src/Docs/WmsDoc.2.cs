@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SQLens.Core.Documentation;
 
 namespace SqlManager.Docs;
 

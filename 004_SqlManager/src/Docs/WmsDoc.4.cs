@@ -1,4 +1,3 @@
-using SqlManager.Core;
 
 namespace SqlManager.Docs;
 

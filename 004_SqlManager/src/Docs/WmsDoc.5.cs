@@ -3,14 +3,8 @@ namespace SqlManager.Docs;
 /// <summary>
 /// Documentation for WMS tables.
 /// </summary>
-internal static class WmsDoc
+internal static partial class WmsDoc
 {
-    /// <summary>
-    /// Being a public const, this value is copied into any assembly that reads it at compile time,
-    /// so a change reaches other assemblies only after they are rebuilt.
-    /// </summary>
-    public const string Version = "2026.0.0";
-
     // ── Tables ──────────────────────────────────────────────
 
     private static XlTableDoc T_Printers() => OptimaDocBuilder.Table("Printers", "", "Contains printers available in WMS", "Contains printers available in WMS", [

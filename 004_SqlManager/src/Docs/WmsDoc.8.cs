@@ -1,4 +1,3 @@
-using SplSchema;
 
 namespace SqlManager.Docs;
 

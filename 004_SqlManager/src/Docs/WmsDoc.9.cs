@@ -7,7 +7,7 @@ namespace SqlManager.Docs;
 //   Dokumentacja schematu bazy SQL WMS.
 // =====================================================================
 
-internal static class WmsDoc
+internal static partial class WmsDoc
 {
     public static readonly XlTableEntry[] Index = new XlTableEntry[] {
         new("AbcXyzMatrix", "", "The table is used to configure the algorithm of the ABC XYZ analysis."),

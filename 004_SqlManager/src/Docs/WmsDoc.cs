@@ -9,7 +9,7 @@ namespace SqlManager.Docs;
 /// arguments. Swapping two string arguments still compiles but puts text in the wrong place, so
 /// keep the argument order of the existing entries.
 /// </summary>
-internal static class WmsDoc
+internal static partial class WmsDoc
 {
     /// <summary>
     /// A plain version string kept with the descriptions. Because it is a const, code in other
