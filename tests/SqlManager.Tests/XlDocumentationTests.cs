@@ -1,0 +1,38 @@
+using SqlManager;
+
+namespace SqlManager.Tests;
+
+/// <summary>XlDocumentation keeps the active product in static state, so every case that switches it stays in this class.</summary>
+public class XlDocumentationTests
+{
+    [Fact]
+    public void ActiveProductLooksUpATableWithItsKeyAndRelations()
+    {
+        XlDocumentation.Activate(ErpProduct.Bpm);
+
+        var doc = XlDocumentation.GetTableDoc(new DbObject { Schema = "do", Name = "DF_WorkDS", TypeCode = "U", Kind = DbObjectKind.Table });
+
+        Assert.NotNull(doc);
+        Assert.True(doc.Columns["dws_id"].IsKey);
+        Assert.Equal("int", doc.Columns["DWS_DWDId"].SqlType);
+        var parent = Assert.Single(doc.Relations, r => r.Other == "DF_Work");
+        Assert.False(parent.Outgoing);
+        Assert.Equal("DWD_ID = DWS_DWDId", parent.Join);
+        Assert.Contains(doc.Relations, r => r.Outgoing && r.Other == "DF_WorkDSAccess");
+        Assert.Null(XlDocumentation.GetTableDoc(new DbObject { Schema = "dbo", Name = "DF_WorkDS", TypeCode = "U", Kind = DbObjectKind.Table }));
+    }
+
+    [Theory]
+    [InlineData(ErpProduct.Bpm)]
+    [InlineData(ErpProduct.OptimaKonfig)]
+    [InlineData(ErpProduct.Xl)]
+    public async Task EveryIndexedTableHasItsPage(ErpProduct product)
+    {
+        XlDocumentation.Activate(product);
+
+        var index = await XlDocumentation.GetIndexAsync();
+
+        Assert.NotEmpty(index);
+        Assert.All(index, e => Assert.Equal(e.Name, XlDocumentation.GetTableDoc(e.Name)?.Name, ignoreCase: true));
+    }
+}
