@@ -72,4 +72,16 @@ public class DbScripterTests
         Assert.Equal("[Order Lines]", DbObject.QuoteIfNeeded("Order Lines"));
         Assert.Equal("[1st]", DbObject.QuoteIfNeeded("1st"));
     }
+
+    [Fact]
+    public void CatalogTypesAndQuotedNamesReadBackAsWritten()
+    {
+        Assert.Equal("varchar(max)", DbMetadata.FormatType("varchar", -1, 0, 0));
+        Assert.Equal("nvarchar(50)", DbMetadata.FormatType("nvarchar", 100, 0, 0));
+        Assert.Equal("decimal(18,2)", DbMetadata.FormatType("decimal", 9, 18, 2));
+        Assert.Equal("datetime2", DbMetadata.FormatType("datetime2", 8, 27, 7));
+        Assert.Equal("time(3)", DbMetadata.FormatType("time", 4, 12, 3));
+        Assert.Equal("a]b", DbMetadata.Unquote(DbObject.Quote("a]b")));
+        Assert.Equal("x", DbMetadata.Unquote(" \"x\" "));
+    }
 }
