@@ -1,0 +1,59 @@
+using RDPConnManager.Localization;
+
+namespace RDPConnManager.Tests;
+
+public class LocalizationTests
+{
+    [Fact]
+    public void UnknownKeyRaisesMissingKeyAndShowsTheKey()
+    {
+        var missing = new List<string>();
+        EventHandler<string> handler = (_, key) => missing.Add(key);
+        L.MissingKey += handler;
+        try
+        {
+            Assert.Equal("tests.no.such.key", L.T("tests.no.such.key"));
+            Assert.Equal("tests.no.such.plural", L.N("tests.no.such.plural", 3));
+            Assert.False(L.Has("tests.no.such.key"));
+        }
+        finally { L.MissingKey -= handler; }
+        Assert.Equal(["tests.no.such.key", "tests.no.such.plural"], missing);
+    }
+
+    [Theory]
+    [InlineData(1, "one")]
+    [InlineData(2, "few")]
+    [InlineData(24, "few")]
+    [InlineData(5, "many")]
+    [InlineData(12, "many")]
+    [InlineData(22, "few")]
+    [InlineData(21, "many")]
+    [InlineData(0, "many")]
+    [InlineData(1.5, "other")]
+    public void PolishPluralCategories(double count, string expected)
+        => Assert.Equal(expected, PluralRules.Select("pl", count));
+
+    [Fact]
+    public void PolishTextPicksTheFormByCount()
+        => Assert.Equal("5 plików", PolishText.Count(5, "plik", "pliki", "plików"));
+
+    [Theory]
+    [InlineData("pl-PL", "pl")]
+    [InlineData("EN", "en")]
+    [InlineData("de", null)]
+    [InlineData(null, null)]
+    public void NormalizeKeepsOnlySupportedLanguages(string? tag, string? expected)
+        => Assert.Equal(expected, L.Normalize(tag));
+
+    [Fact]
+    public void UseSwitchesTheLanguageUntilDisposed()
+    {
+        var before = L.Language;
+        using (L.Use("uk"))
+        {
+            Assert.Equal("uk", L.Language);
+            Assert.Equal("uk", L.Culture.TwoLetterISOLanguageName);
+        }
+        Assert.Equal(before, L.Language);
+    }
+}
