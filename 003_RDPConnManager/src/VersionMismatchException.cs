@@ -4,11 +4,11 @@ namespace RDPConnManager {
     /// <summary>Raised when client and server versions are not compatible.</summary>
     public sealed class VersionMismatchException : Exception {
         /// <summary>
-        /// clientTooOld defaults to false, so callers must set it explicitly to mark the client
+        /// serverSaysUpgradeClient defaults to false, so callers must set it explicitly to mark the client
         /// side as outdated.
         /// </summary>
-        public VersionMismatchException(string message, bool clientTooOld = false) : base(message) {
-            ClientTooOld = clientTooOld;
+        public VersionMismatchException(string message, bool serverSaysUpgradeClient = false) : base(message) {
+            ClientTooOld = serverSaysUpgradeClient;
         }
 
         public bool ClientTooOld { get; }

@@ -60,7 +60,7 @@ WHERE Id = @Id AND Version = @OldVersion", parameters, transaction) == 0)
         // A client node is its own owner. Any other node takes the nearest client ancestor, which
         // may be null.
         var ownerClientId = node.IsClient ? node.Id : FindClientId(connection, transaction, node.ParentId);
-        this.AddHistory(connection, transaction, "node", node.Id, ownerClientId, action, summary, node.Name, this.Snapshot(node), logAudit: true);
+        this.AddHistory(connection, transaction, "node", node.Id, ownerClientId, action, summary, node.Name, Snapshot(node), logAudit: true);
         return true;
     }
 
@@ -93,15 +93,15 @@ WHERE Id = @Id AND Version = @OldVersion", parameters, transaction) == 0)
                 var clientId = node.IsClient ? node.Id : FindClientId(connection, transaction, node.ParentId);
                 // logAudit is false here because a deletion leaves only its history row and no
                 // audit entry.
-                this.AddHistory(connection, transaction, "node", node.Id, clientId, "delete", "Usunięto element", node.Name, this.Snapshot(node), logAudit: false);
+                this.AddHistory(connection, transaction, "node", node.Id, clientId, "delete", "Usunięto element", node.Name, Snapshot(node), logAudit: false);
                 if (node.IsClient)
                 {
                     // buffered: true reads every row before AddHistory runs its own commands on
                     // the same connection and transaction.
                     foreach (var it in connection.Query<ClientItem>("SELECT Id, ClientId, Category, Title, Login, SecretEnc, Address, Phone, Email, ValidUntil, Description, SortOrder, Version, ModifiedAt, ModifiedBy FROM RcmClientItems WHERE ClientId = @id", new { id }, transaction, buffered: true))
-                        this.AddHistory(connection, transaction, "item", it.Id, node.Id, "delete", "Usunięto razem z klientem", it.Title, this.Snapshot(it), logAudit: false);
+                        this.AddHistory(connection, transaction, "item", it.Id, node.Id, "delete", "Usunięto razem z klientem", it.Title, Snapshot(it), logAudit: false);
                     foreach (var cr in connection.Query<SharedCredential>("SELECT Id, ClientId, Name, Username, Domain, PasswordEnc, Description, Version, ModifiedAt, ModifiedBy FROM RcmCredentials WHERE ClientId = @id", new { id }, transaction, buffered: true))
-                        this.AddHistory(connection, transaction, "credential", cr.Id, node.Id, "delete", "Usunięto razem z klientem", cr.Name, this.Snapshot(cr), logAudit: false);
+                        this.AddHistory(connection, transaction, "credential", cr.Id, node.Id, "delete", "Usunięto razem z klientem", cr.Name, Snapshot(cr), logAudit: false);
                 }
             }
         }
@@ -119,7 +119,7 @@ WHERE Id = @Id AND Version = @OldVersion", parameters, transaction) == 0)
             connection.Execute("DELETE FROM RcmNodes WHERE " + InList("Id", "ids"), new { ids = chunk }, transaction);
         }
         transaction.Commit();
-        this.NodesChanged();
+        NodesChanged();
     }
 
     private static string? FindClientId(DbConnection connection, DbTransaction transaction, string? parentId)
@@ -194,7 +194,7 @@ WHERE Id = @Id AND Version = @OldVersion", parameters, transaction) == 0)
                 action = forcedAction ?? "update";
                 summary = (changes.Count == 0 ? "Bez zmian" : string.Join(", ", changes));
             }
-            this.AddHistory(connection, transaction, "item", item.Id, item.ClientId, action, summary, item.Title, this.Snapshot(item), logAudit: true);
+            this.AddHistory(connection, transaction, "item", item.Id, item.ClientId, action, summary, item.Title, Snapshot(item), logAudit: true);
             transaction.Commit();
         }
         catch
@@ -216,7 +216,7 @@ WHERE Id = @Id AND Version = @OldVersion", parameters, transaction) == 0)
         var old = connection.QueryFirstOrDefault<ClientItem>("SELECT Id, ClientId, Category, Title, Login, SecretEnc, Address, Phone, Email, ValidUntil, Description, SortOrder, Version, ModifiedAt, ModifiedBy FROM RcmClientItems WHERE Id = @Id", new { item.Id }, transaction);
         if (old != null)
         {
-            this.AddHistory(connection, transaction, "item", old.Id, old.ClientId, "delete", "Usunięto wpis", old.Title, this.Snapshot(old), logAudit: false);
+            this.AddHistory(connection, transaction, "item", old.Id, old.ClientId, "delete", "Usunięto wpis", old.Title, Snapshot(old), logAudit: false);
             connection.Execute("DELETE FROM RcmClientItems WHERE Id = @Id", new { item.Id }, transaction);
         }
         transaction.Commit();
@@ -286,10 +286,10 @@ WHERE Id = @Id AND Version = @OldVersion", parameters, transaction) == 0)
                 passwordChanged = !string.Equals(string.IsNullOrWhiteSpace(old.PasswordEnc) ? null : old.PasswordEnc,
                     string.IsNullOrWhiteSpace(credential.PasswordEnc) ? null : credential.PasswordEnc, StringComparison.Ordinal);
             }
-            this.AddHistory(connection, transaction, "credential", credential.Id, credential.ClientId, action, summary, credential.Name, this.Snapshot(credential), logAudit: true);
+            this.AddHistory(connection, transaction, "credential", credential.Id, credential.ClientId, action, summary, credential.Name, Snapshot(credential), logAudit: true);
             transaction.Commit();
             // NodesChanged is raised after a credential save as well, not only after node changes.
-            this.NodesChanged();
+            NodesChanged();
         }
         catch
         {
@@ -310,11 +310,11 @@ WHERE Id = @Id AND Version = @OldVersion", parameters, transaction) == 0)
         if (old != null)
         {
             // History is written before the delete, while the row still exists.
-            this.AddHistory(connection, transaction, "credential", old.Id, old.ClientId, "delete", "Usunięto poświadczenie", old.Name, this.Snapshot(old), logAudit: false);
+            this.AddHistory(connection, transaction, "credential", old.Id, old.ClientId, "delete", "Usunięto poświadczenie", old.Name, Snapshot(old), logAudit: false);
             connection.Execute("DELETE FROM RcmCredentials WHERE Id = @credentialId", new { credentialId }, transaction);
         }
         transaction.Commit();
-        this.NodesChanged();
+        NodesChanged();
     }
 
     public List<HistoryEntry> GetHistory(string entityType, string entityId)

@@ -15,7 +15,7 @@ public abstract partial class DbConnectionStore : IConnectionStore
     /// ids means no Id filter, and a null otherId means any counterpart. Both passes share one
     /// transaction, and the return value is the sum of rows touched by both.
     /// </summary>
-    private int SetMessageSide(string userId, string column, string value, string condition, IReadOnlyCollection<string> ids, string? otherId)
+    private int SetMessageSide(string userId, string column, string value, string condition, IReadOnlyCollection<string>? ids = null, string? otherId = null)
     {
         using var connection = Open();
         using var tx = connection.BeginTransaction();

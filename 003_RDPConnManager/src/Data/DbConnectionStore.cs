@@ -17,7 +17,7 @@ public abstract partial class DbConnectionStore : IConnectionStore
     private const string ChainBaseKey = "audit.chain.base";
     private const string SiemKeyColumns = "Id, Name, Prefix, KeyHash, CreatedAt, CreatedBy, LastUsedAt, RevokedAt, RevokedBy";
 
-    public RDPConnManager.Security.IRecordingCipher? RecordingCipher { get; set; }
+    public IRecordingCipher? RecordingCipher { get; set; }
 
     public abstract string Description { get; }
     public abstract string ProfileKey { get; }
@@ -29,7 +29,7 @@ public abstract partial class DbConnectionStore : IConnectionStore
     protected abstract string AuditQuerySql { get; }
     protected abstract string AuditFilteredSql { get; }
     /// <summary>Sonradan eklenen sütunlar: (tablo, sütun, SQL türü). Motor bunu programlı uygular.</summary>
-    protected abstract IEnumerable<(string Table, string Column, string Type)> AddedColumns { get; }
+    protected abstract IEnumerable<(string Table, string Column, string Definition)> AddedColumns { get; }
     protected abstract bool ColumnExists(DbConnection connection, string table, string column);
 
     protected virtual string AuditChainLockSql => null!;
@@ -59,7 +59,7 @@ public abstract partial class DbConnectionStore : IConnectionStore
             // predecessor. Reading the tail hash and inserting the new row must stay in one
             // transaction under the lock, or two writers could chain to the same predecessor and
             // fork the chain.
-            var hash = RDPConnManager.Security.AuditChain.Entry(
+            var hash = AuditChain.Entry(
                 previous, at, userLogin, action, nodeId, details);
             connection.Execute(
                 "INSERT INTO RcmAudit (At, UserLogin, Action, NodeId, Details, Hash) " +
@@ -233,13 +233,13 @@ public abstract partial class DbConnectionStore : IConnectionStore
     {
         // The hash is taken over the plaintext and its length, before encryption, so it stays
         // valid whichever cipher is configured and can only be checked after decryption.
-        var hash = RDPConnManager.Security.AuditChain.Segment(
+        var hash = AuditChain.Segment(
             PreviousSegmentHash(connection, sessionId, seq), sessionId, seq,
-            RDPConnManager.Security.AuditChain.Content(plain), plain.Length);
+            AuditChain.Content(plain), plain.Length);
         var cipher = RecordingCipher;
         return cipher == null
             ? (plain, hash, false)
-            : (cipher.Encrypt(plain, RDPConnManager.Security.RecordingCipherFormat.Context(sessionId, seq)), hash, true);
+            : (cipher.Encrypt(plain, RecordingCipherFormat.Context(sessionId, seq)), hash, true);
     }
 
     private byte[] ReadSegment(string sessionId, int seq, string path)
@@ -247,10 +247,10 @@ public abstract partial class DbConnectionStore : IConnectionStore
         var raw = File.ReadAllBytes(path);
         // Segments without the encryption marker are returned as they are, so recordings written
         // before a cipher was set still read back.
-        if (!RDPConnManager.Security.RecordingCipherFormat.IsEncrypted(raw)) return raw; // geriye dönük açık segment
+        if (!RecordingCipherFormat.IsEncrypted(raw)) return raw; // geriye dönük açık segment
         var cipher = RecordingCipher
             ?? throw new InvalidOperationException(L.T("audit62.recording.noKey"));
-        return cipher.Decrypt(raw, RDPConnManager.Security.RecordingCipherFormat.Context(sessionId, seq));
+        return cipher.Decrypt(raw, RecordingCipherFormat.Context(sessionId, seq));
     }
 
     public string? RecordingSegmentFile(string sessionId, int seq)

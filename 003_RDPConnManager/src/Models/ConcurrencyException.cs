@@ -8,7 +8,7 @@ public sealed class ConcurrencyException : Exception
     /// <summary>
     /// Deleted set to true means the object is gone, so ModifiedBy and ModifiedAt may both be null.
     /// </summary>
-    public ConcurrencyException(string message, string? modifiedBy, string? modifiedAt, bool deleted) : base(message)
+    public ConcurrencyException(string message, string? modifiedBy, string? modifiedAt, bool deleted = false) : base(message)
     {
         ModifiedBy = modifiedBy;
         ModifiedAt = modifiedAt;

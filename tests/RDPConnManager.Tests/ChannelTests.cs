@@ -1,0 +1,98 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Text;
+using RDPConnManager.Data.Api;
+
+namespace RDPConnManager.Tests;
+
+public class ChannelTests
+{
+    private static readonly byte[] SessionKey = RandomNumberGenerator.GetBytes(32);
+
+    /// <summary>Two connected loopback TCP streams.</summary>
+    internal static (Stream A, Stream B) StreamPair()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var a = new TcpClient();
+        a.Connect((IPEndPoint)listener.LocalEndpoint);
+        var b = listener.AcceptTcpClient();
+        listener.Stop();
+        return (a.GetStream(), b.GetStream());
+    }
+
+    internal static (WebSocket Client, WebSocket Server) SocketPair()
+    {
+        var (a, b) = StreamPair();
+        return (WebSocket.CreateFromStream(a, false, null, TimeSpan.Zero), WebSocket.CreateFromStream(b, true, null, TimeSpan.Zero));
+    }
+
+    private static async Task<byte[]> ReceiveFrame(WebSocket socket)
+    {
+        var buffer = new byte[70_000];
+        var r = await socket.ReceiveAsync(buffer, CancellationToken.None);
+        return buffer[..r.Count];
+    }
+
+    [Fact]
+    public async Task RelayPumpSealsTcpBytesBothWaysAndStopsOnATamperedFrame()
+    {
+        var (upload, download) = RelayChannel.Keys(SessionKey, "lease-1", RelayChannel.NewNonce());
+        var (client, server) = SocketPair();
+        var (local, app) = StreamPair();
+        var pump = RelayChannel.PumpAsync(client, local, upload, download, CancellationToken.None);
+
+        // The relay (test side) opens what the app sent with the upload key and counter nonce 0.
+        await app.WriteAsync(Encoding.UTF8.GetBytes("SSH-2.0-client"));
+        var frame = await ReceiveFrame(server);
+        var plain = new byte[frame.Length - NetChannel.TagSize];
+        using (var opener = new NetChannel.Opener(upload)) opener.Open(frame, plain);
+        Assert.Equal("SSH-2.0-client", Encoding.UTF8.GetString(plain));
+        using (var wrongKey = new NetChannel.Opener(download))
+            Assert.ThrowsAny<CryptographicException>(() => wrongKey.Open(frame, new byte[frame.Length])); 
+
+        using var sealer = new NetChannel.Sealer(download);
+        await server.SendAsync(sealer.Seal("SSH-2.0-server"u8), WebSocketMessageType.Binary, true, CancellationToken.None);
+        var back = new byte[64];
+        var n = await app.ReadAsync(back);
+        Assert.Equal("SSH-2.0-server", Encoding.UTF8.GetString(back, 0, n));
+
+        var forged = sealer.Seal("rm -rf /"u8);
+        forged[0] ^= 1;
+        await server.SendAsync(forged, WebSocketMessageType.Binary, true, CancellationToken.None);
+        await pump.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(0, await app.ReadAsync(back).AsTask().WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public async Task NetChannelBatchesOpenOnlyInOrderUnderTheirDirectionKey()
+    {
+        var query = NetChannel.Query(SessionKey, "sid-1", "att-1", out var nonce);
+        var fields = query.Split('&').Select(p => p.Split('=', 2)).ToDictionary(p => p[0], p => p[1]);
+        Assert.Equal(NetChannel.Mac(SessionKey, "sid-1", "att-1", long.Parse(fields["ts"]), nonce), fields["mac"]);
+        Assert.NotEqual(RelayChannel.Mac(SessionKey, "sid-1", "att-1", long.Parse(fields["ts"]), nonce), fields["mac"]);
+
+        var (upload, download) = NetChannel.Keys(SessionKey, "att-1", nonce);
+        Assert.NotEqual(RelayChannel.Keys(SessionKey, "att-1", nonce).Upload, upload);
+        var (client, server) = SocketPair();
+        using var sealer = new NetChannel.Sealer(upload);
+        using var opener = new NetChannel.Opener(upload);
+        var frame = new byte[NetChannel.MaxFrame];
+        var plain = new byte[NetChannel.MaxBatch];
+
+        await NetChannel.SendAsync(client, sealer, new byte[] { 0x45, 1, 2 }, CancellationToken.None);
+        Assert.Equal(3, await NetChannel.ReceiveAsync(server, opener, frame, plain, CancellationToken.None));
+        Assert.Equal(new byte[] { 0x45, 1, 2 }, plain[..3]);
+
+        // A replayed first batch no longer matches the opener's counter.
+        using var replay = new NetChannel.Sealer(upload);
+        await NetChannel.SendAsync(client, replay, new byte[] { 0x45, 1, 2 }, CancellationToken.None);
+        await Assert.ThrowsAnyAsync<CryptographicException>(() => NetChannel.ReceiveAsync(server, opener, frame, plain, CancellationToken.None));
+        Assert.ThrowsAny<CryptographicException>(() => new NetChannel.Opener(download).Open(new byte[8], plain));
+
+        await client.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+        Assert.Equal(-1, await NetChannel.ReceiveAsync(server, opener, frame, plain, CancellationToken.None));
+    }
+}
