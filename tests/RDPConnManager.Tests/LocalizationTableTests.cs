@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using RDPConnManager.Localization;
+using RDPConnManager.Security;
 
 namespace RDPConnManager.Tests;
 
@@ -70,7 +71,7 @@ public class LocalizationTableTests
         var pl = L.In(L.Fallback);
         string[] texts =
         [
-            pl.F("core.password.requirements", ("min", 12), ("phrase", 16)),
+            PasswordPolicy.Requirements,
             pl.F("admin.crowdsec.status", ("machine", "gw1"), ("time", "10:00"), ("url", "http://127.0.0.1:8080")),
             pl.F("ui.app.openFailed", ("error", "disk full"), ("file", "rdp.db")),
             pl.F("main.tunnel.usedByOthers", ("name", "SRV1"), ("others", "Anna"), ("problem", "timeout"), ("tunnel", "VPN A")),
