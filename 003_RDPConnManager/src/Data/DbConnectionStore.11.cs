@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using Dapper;
-using RDPConnManager.Core.Api;
 using RDPConnManager.Models;
 
 namespace RDPConnManager.Data;

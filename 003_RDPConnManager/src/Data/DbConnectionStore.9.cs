@@ -36,7 +36,7 @@ foreach (ItemHitRow row in connection.Query<ItemHitRow>(
 $"SELECT Id, ClientId, Title, Description, Address, ModifiedAt FROM RcmClientItems WHERE (Title {op} @like OR Description {op} @like OR Address {op} @like)"
 + ClientFilter("ClientId") + " ORDER BY ModifiedAt DESC", new {like, ids}, buffered: false)
 .Where(r => IsAllowed(r.ClientId)).Take(fetch).ToList().Take(limit)) {
-var (field, snippet) = MatchSnippet(normalized, new[] {
+var (field, snippet) = BestSnippet(normalized, new[] {
 (L.T("core.store.search.title"), row.Title),
 (L.T("core.store.search.description"), row.Description),
 (L.T("core.store.search.address"), row.Address)});
@@ -46,7 +46,7 @@ foreach (AttachmentHitRow row in connection.Query<AttachmentHitRow>(
 $"SELECT Id, ClientId, FileName, Description, AddedAt FROM RcmAttachments WHERE (FileName {op} @like OR Description {op} @like)"
 + ClientFilter("ClientId") + " ORDER BY AddedAt DESC", new {like, ids}, buffered: false)
 .Where(r => IsAllowed(r.ClientId)).Take(fetch).ToList().Take(limit)) {
-var (field, snippet) = MatchSnippet(normalized, new[] {
+var (field, snippet) = BestSnippet(normalized, new[] {
 (L.T("core.store.search.fileName"), row.FileName),
 (L.T("core.store.search.description"), row.Description)});
 hits.Add(new ContentHit {Kind = "attachment", Id = row.Id, ClientId = row.ClientId, Title = row.FileName ?? "", Field = field, Snippet = snippet, At = row.AddedAt});
@@ -57,7 +57,7 @@ $"SELECT Id, EntityType, EntityId, ClientId, ChangedAt, Summary, Title FROM RcmH
 + ClientFilter("ClientId") + " ORDER BY Id DESC", new {like, ids}, buffered: false)
 .Where(r => IsAllowed(r.ClientId)).Take(fetch).ToList()
 .DistinctBy(r => (r.EntityType, r.EntityId)).Take(Math.Max(1, limit / 2))) {
-var (field, snippet) = MatchSnippet(normalized, new[] {
+var (field, snippet) = BestSnippet(normalized, new[] {
 (L.T("core.store.search.title"), row.Title),
 (L.T("core.store.search.changes"), row.Summary)});
 hits.Add(new ContentHit {Kind = "history", Id = row.Id.ToString(CultureInfo.InvariantCulture), ClientId = row.ClientId,

@@ -46,6 +46,8 @@ public static class L
 
     public static string F(string key, params (string Name, object? Value)[] args) => Current.F(key, args);
 
+    public static string F(string key, IReadOnlyDictionary<string, string> args) => Current.F(key, args);
+
     public static string N(string key, double count, params (string Name, object? Value)[] args) => Current.N(key, count, args);
 
     public static bool Has(string key) => Current.Has(key);

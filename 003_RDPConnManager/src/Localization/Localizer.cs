@@ -38,6 +38,10 @@ public sealed class Localizer
         return text == key ? key : Fill(text, args);
     }
 
+    /// <summary><see cref="F(string, ValueTuple{string, object}[])"/> with named arguments from a map, as servers send them.</summary>
+    public string F(string key, IReadOnlyDictionary<string, string> args)
+        => F(key, [.. args.Select(a => (a.Key, (object?)a.Value))]);
+
     /// <summary>The plural form of <paramref name="key"/> that fits <paramref name="count"/>, filled like <see cref="F"/> with <c>{count}</c>.</summary>
     public string N(string key, double count, params (string Name, object? Value)[] args)
     {

@@ -7,6 +7,8 @@ public enum CalendarFrequency
     Weekly = 2,
     Monthly = 3,
     Yearly = 4,
+    /// <summary>A stored rule this client cannot expand; it is kept verbatim.</summary>
+    Unsupported = 99,
 }
 
 /// <summary>

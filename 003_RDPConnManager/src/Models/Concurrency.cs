@@ -30,9 +30,9 @@ public static class Concurrency
         value == ConnectionConcurrency.Inherit || !Enum.IsDefined(value) ? null : (ConcurrencyPolicy)value;
 
     /// <summary>
-    /// Only Single and MaxConcurrent limit concurrent access; any other policy lets every request
+    /// Only the two blocking policies limit concurrent access; any other policy lets every request
     /// through.
     /// </summary>
     public static bool Blocks(ConcurrencyPolicy policy) =>
-        policy == ConcurrencyPolicy.Single || policy == ConcurrencyPolicy.MaxConcurrent;
+        policy == ConcurrencyPolicy.BlockAccount || policy == ConcurrencyPolicy.BlockResource;
 }

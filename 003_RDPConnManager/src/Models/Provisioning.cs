@@ -56,7 +56,7 @@ public enum InventorySkip
 public enum OsSupportState
 {
     Unknown = 0,
-    Supported = 1,
-    EndingSoon = 2,
-    Unsupported = 3,
+    Ok = 1,
+    Warning = 2,
+    Expired = 3,
 }

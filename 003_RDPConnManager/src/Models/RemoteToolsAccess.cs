@@ -16,7 +16,7 @@ public static class RemoteToolsAccess
             return L.T("core.remoteTools.selectRdp");
         if (string.IsNullOrWhiteSpace(node.Host))
             return L.F("core.remoteTools.noHost", ("name", node.Name));
-        if (node.Settings.Protocol != RemoteProtocol.Rdp)
+        if (node.Settings.Protocol != ConnectionProtocol.Rdp)
             return L.T("core.remoteTools.rdpOnly");
         return null;
     }

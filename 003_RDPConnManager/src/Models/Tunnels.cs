@@ -46,10 +46,18 @@ public sealed record TunnelPreset(
     string     Key,
     string     Name,
     TunnelType Type,
-    string     Protocol,              // ssh | rdp | http | ws — how the target is reached
-    string[]   Fields,                // subset of: local, remote, agentUrl, target, port
-    string?    ExtraLabel   = null,   // label override for the ExtraFlags box
-    string?    StartCommand = null,   // template with {key}/{port} — from this salt's open-tunnel
-    string?    StopCommand  = null,   // template with {key}/{port} — from this salt's close-tunnel
-    string?    Hint         = null,   // short guidance shown under the form
-    TunnelLocation Location = TunnelLocation.Server);
+    string?    Protocol,              // ssh | rdp | http | ws — how the target is reached
+    string[]   Fields)                // subset of: local, remote, agentUrl, target, port
+{
+    public TunnelPreset(string key, string name, TunnelType type, string? protocol, string[] fields,
+        string? extraLabel = null, string? startCommand = null, string? stopCommand = null,
+        string? hint = null, TunnelLocation location = TunnelLocation.Server)
+        : this(key, name, type, protocol, fields)
+        => (ExtraLabel, StartCommand, StopCommand, Hint, Location) = (extraLabel, startCommand, stopCommand, hint, location);
+
+    public string?    ExtraLabel   { get; init; }   // label override for the ExtraFlags box
+    public string?    StartCommand { get; init; }   // template with {key}/{port} — from this salt's open-tunnel
+    public string?    StopCommand  { get; init; }   // template with {key}/{port} — from this salt's close-tunnel
+    public string?    Hint         { get; init; }   // short guidance shown under the form
+    public TunnelLocation Location { get; init; } = TunnelLocation.Server;
+}

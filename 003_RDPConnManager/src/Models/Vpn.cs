@@ -23,6 +23,10 @@ public enum TunnelState
     Connecting = 1,
     Up = 2,
     Failed = 3,
+    /// <summary>A lease was granted and waits for the tunnel to start.</summary>
+    Pending = 4,
+    /// <summary>The tunnel process ended unexpectedly.</summary>
+    Crashed = 5,
 }
 
 public enum OtpMode

@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using RDPConnManager.IO;
 using RDPConnManager.Models;
 
 namespace RDPConnManager.Data.Api;
