@@ -20,6 +20,16 @@ public class LocalizationTests
         Assert.Equal(["tests.no.such.key", "tests.no.such.plural"], missing);
     }
 
+    [Fact]
+    public void OtherLanguagesFallBackToThePolishTable()
+    {
+        var pl = L.In("pl").T("common.yes");
+        Assert.NotEqual("common.yes", pl);
+        Assert.Equal(pl, L.In("en").T("common.yes"));
+        Assert.Equal("[" + pl + "]", L.In("qps").T("common.yes"));
+        Assert.Equal("pl", L.In("qps").Culture.TwoLetterISOLanguageName);
+    }
+
     [Theory]
     [InlineData(1, "one")]
     [InlineData(2, "few")]
