@@ -60,7 +60,7 @@ WHERE Id = @Id AND Version = @OldVersion", parameters, transaction) == 0)
         // A client node is its own owner. Any other node takes the nearest client ancestor, which
         // may be null.
         var ownerClientId = node.IsClient ? node.Id : FindClientId(connection, transaction, node.ParentId);
-        this.AddHistory(connection, transaction, "node", node.Id, ownerClientId, action, summary, node.Name, Snapshot(node), logAudit: true);
+        this.AddHistory(connection, transaction, "node", node.Id, ownerClientId, action, summary, node.Name, Snapshot(node), merge: true);
         return true;
     }
 
@@ -91,17 +91,16 @@ WHERE Id = @Id AND Version = @OldVersion", parameters, transaction) == 0)
             if (node != null)
             {
                 var clientId = node.IsClient ? node.Id : FindClientId(connection, transaction, node.ParentId);
-                // logAudit is false here because a deletion leaves only its history row and no
-                // audit entry.
-                this.AddHistory(connection, transaction, "node", node.Id, clientId, "delete", "Usunięto element", node.Name, Snapshot(node), logAudit: false);
+                // merge is false here: a deletion always adds its own history row.
+                this.AddHistory(connection, transaction, "node", node.Id, clientId, "delete", "Usunięto element", node.Name, Snapshot(node), merge: false);
                 if (node.IsClient)
                 {
                     // buffered: true reads every row before AddHistory runs its own commands on
                     // the same connection and transaction.
                     foreach (var it in connection.Query<ClientItem>("SELECT Id, ClientId, Category, Title, Login, SecretEnc, Address, Phone, Email, ValidUntil, Description, SortOrder, Version, ModifiedAt, ModifiedBy FROM RcmClientItems WHERE ClientId = @id", new { id }, transaction, buffered: true))
-                        this.AddHistory(connection, transaction, "item", it.Id, node.Id, "delete", "Usunięto razem z klientem", it.Title, Snapshot(it), logAudit: false);
+                        this.AddHistory(connection, transaction, "item", it.Id, node.Id, "delete", "Usunięto razem z klientem", it.Title, Snapshot(it), merge: false);
                     foreach (var cr in connection.Query<SharedCredential>("SELECT Id, ClientId, Name, Username, Domain, PasswordEnc, Description, Version, ModifiedAt, ModifiedBy FROM RcmCredentials WHERE ClientId = @id", new { id }, transaction, buffered: true))
-                        this.AddHistory(connection, transaction, "credential", cr.Id, node.Id, "delete", "Usunięto razem z klientem", cr.Name, Snapshot(cr), logAudit: false);
+                        this.AddHistory(connection, transaction, "credential", cr.Id, node.Id, "delete", "Usunięto razem z klientem", cr.Name, Snapshot(cr), merge: false);
                 }
             }
         }
@@ -194,7 +193,7 @@ WHERE Id = @Id AND Version = @OldVersion", parameters, transaction) == 0)
                 action = forcedAction ?? "update";
                 summary = (changes.Count == 0 ? "Bez zmian" : string.Join(", ", changes));
             }
-            this.AddHistory(connection, transaction, "item", item.Id, item.ClientId, action, summary, item.Title, Snapshot(item), logAudit: true);
+            this.AddHistory(connection, transaction, "item", item.Id, item.ClientId, action, summary, item.Title, Snapshot(item), merge: true);
             transaction.Commit();
         }
         catch
@@ -216,7 +215,7 @@ WHERE Id = @Id AND Version = @OldVersion", parameters, transaction) == 0)
         var old = connection.QueryFirstOrDefault<ClientItem>("SELECT Id, ClientId, Category, Title, Login, SecretEnc, Address, Phone, Email, ValidUntil, Description, SortOrder, Version, ModifiedAt, ModifiedBy FROM RcmClientItems WHERE Id = @Id", new { item.Id }, transaction);
         if (old != null)
         {
-            this.AddHistory(connection, transaction, "item", old.Id, old.ClientId, "delete", "Usunięto wpis", old.Title, Snapshot(old), logAudit: false);
+            this.AddHistory(connection, transaction, "item", old.Id, old.ClientId, "delete", "Usunięto wpis", old.Title, Snapshot(old), merge: false);
             connection.Execute("DELETE FROM RcmClientItems WHERE Id = @Id", new { item.Id }, transaction);
         }
         transaction.Commit();
@@ -286,7 +285,7 @@ WHERE Id = @Id AND Version = @OldVersion", parameters, transaction) == 0)
                 passwordChanged = !string.Equals(string.IsNullOrWhiteSpace(old.PasswordEnc) ? null : old.PasswordEnc,
                     string.IsNullOrWhiteSpace(credential.PasswordEnc) ? null : credential.PasswordEnc, StringComparison.Ordinal);
             }
-            this.AddHistory(connection, transaction, "credential", credential.Id, credential.ClientId, action, summary, credential.Name, Snapshot(credential), logAudit: true);
+            this.AddHistory(connection, transaction, "credential", credential.Id, credential.ClientId, action, summary, credential.Name, Snapshot(credential), merge: true);
             transaction.Commit();
             // NodesChanged is raised after a credential save as well, not only after node changes.
             NodesChanged();
@@ -310,7 +309,7 @@ WHERE Id = @Id AND Version = @OldVersion", parameters, transaction) == 0)
         if (old != null)
         {
             // History is written before the delete, while the row still exists.
-            this.AddHistory(connection, transaction, "credential", old.Id, old.ClientId, "delete", "Usunięto poświadczenie", old.Name, Snapshot(old), logAudit: false);
+            this.AddHistory(connection, transaction, "credential", old.Id, old.ClientId, "delete", "Usunięto poświadczenie", old.Name, Snapshot(old), merge: false);
             connection.Execute("DELETE FROM RcmCredentials WHERE Id = @credentialId", new { credentialId }, transaction);
         }
         transaction.Commit();
