@@ -81,4 +81,46 @@ public class CalendarTests
         Assert.Equal(new DateTime(2025, 7, 1, 12, 0, 0), CalendarTime.FromUtc(new DateTime(2025, 7, 1, 10, 0, 0, DateTimeKind.Utc), Warsaw));
         Assert.Equal("Europe/Warsaw", CalendarTime.NormalizeZone("no/such-zone"));
     }
+
+    [Fact]
+    public void FeedWritesOccurrencesAsUtcEventsWithFoldedLines()
+    {
+        var ev = Event("2025-01-06T09:00:00", "2025-01-06T10:00:00", "FREQ=DAILY;COUNT=2");
+        ev.Id = "ev1";
+        ev.Title = "Przegląd; serwerów, " + new string('x', 80);
+        ev.Reminders = [15];
+        var calendar = new CalendarInfo { Kind = CalendarKinds.Shared, Name = "Serwis" };
+        var items = CalendarExpander.Expand(ev, new DateTime(2025, 1, 1), new DateTime(2025, 2, 1), Warsaw).Select(o => (calendar, o));
+
+        var ics = CalendarIcs.Build("Mój kalendarz", items, new DateTime(2025, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+
+        Assert.Contains("UID:ev1-2025-01-07@rcm\r\n", ics);
+        Assert.Contains("DTSTART:20250106T080000Z\r\n", ics);
+        Assert.Contains("SUMMARY:Przegląd\\; serwerów\\, xx", ics);
+        Assert.Contains("TRIGGER:-PT15M", ics);
+        Assert.Equal(2, ics.Split("BEGIN:VEVENT").Length - 1);
+        Assert.All(ics.Split("\r\n"), line => Assert.True(System.Text.Encoding.UTF8.GetByteCount(line) <= 75));
+    }
+
+    [Fact]
+    public void CalendarVisibilityFollowsOwnerGroupsAndTeams()
+    {
+        var anna = new AppUser { Id = "anna", Role = UserRole.User };
+        var boss = new AppUser { Id = "boss", Role = UserRole.User };
+        var teams = new List<Team> { new() { Id = "t1", ManagerUserId = "boss", MemberIds = ["anna"], GroupIds = ["g9"] } };
+        var annaPersonal = new CalendarInfo { Kind = CalendarKinds.Personal, OwnerUserId = "anna" };
+        var groupShared = new CalendarInfo { Kind = CalendarKinds.Shared, Everyone = false, GroupIds = ["g1"] };
+        var teamCalendar = new CalendarInfo { Kind = CalendarKinds.Team, OwnerUserId = "t1" };
+
+        Assert.True(CalendarAccess.CanSee(annaPersonal, anna, []));
+        Assert.False(CalendarAccess.CanSee(annaPersonal, boss, []));
+        Assert.True(CalendarAccess.CanSee(annaPersonal, boss, [], CalendarTeamView.Of(teams, "boss")));
+        Assert.False(CalendarAccess.CanSee(groupShared, anna, ["g2"]));
+        Assert.True(CalendarAccess.CanSee(groupShared, anna, ["g1"]));
+        Assert.True(CalendarAccess.CanSee(teamCalendar, anna, [], CalendarTeamView.Of(teams, "anna")));
+        Assert.True(CalendarAccess.CanWrite(teamCalendar, anna, CalendarTeamView.Of(teams, "anna")));
+        Assert.False(CalendarAccess.CanSee(teamCalendar, anna, []));
+        Assert.False(CalendarAccess.CanSee(annaPersonal, new AppUser { Id = "anna", IsActive = false }, []));
+        Assert.Equal(["g9"], TeamDirectory.GroupIdsOf(teams, "anna"));
+    }
 }
