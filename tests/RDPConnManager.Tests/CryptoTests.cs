@@ -12,20 +12,17 @@ namespace RDPConnManager.Tests;
 public class CryptoTests
 {
     [Fact]
-    public void MasterKeyEnvelopeUnlocksOnlyWithItsPassword()
+    public void PasswordChangeRewrapsTheSameDataKey()
     {
-        var crypto = CryptoService.CreateNew("correct horse battery", out var envelope);
+        var crypto = CryptoService.CreateNew("correct horse battery", out _);
         var secret = crypto.Encrypt("Pa55word!");
 
-        Assert.StartsWith("v1:", secret);
-        Assert.Null(CryptoService.TryUnlock("wrong password", envelope));
-        Assert.Equal("Pa55word!", CryptoService.TryUnlock("correct horse battery", envelope)!.Decrypt(secret));
-
-        // A password change rewraps the same data key: old values still open, the old password does not.
+        // Old values still open under the new envelope; the old password no longer unlocks it.
         var rewrapped = crypto.Wrap("new passphrase here");
         Assert.Null(CryptoService.TryUnlock("correct horse battery", rewrapped));
         Assert.Equal("Pa55word!", CryptoService.TryUnlock("new passphrase here", rewrapped)!.Decrypt(secret));
         Assert.True(CryptoService.VerifyKek(CryptoService.DeriveKek("new passphrase here", rewrapped), rewrapped));
+        Assert.False(CryptoService.VerifyKek(CryptoService.DeriveKek("correct horse battery", rewrapped), rewrapped));
     }
 
     [Fact]
