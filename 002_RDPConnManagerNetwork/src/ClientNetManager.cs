@@ -131,8 +131,8 @@ public sealed class ClientNetManager : IDisposable
             // s, not exactly 10 s.
             var deadline = DateTime.UtcNow.AddSeconds(10);
             // The loop never sets LocalState itself. It ends only when SendAttachAsync or a
-            // concurrent RefreshAsync sets the state to "client".
-            while (entry.LocalState != "client")
+            // concurrent RefreshAsync sets the state to "up".
+            while (entry.LocalState != "up")
             {
                 progress?.Report(L.T("tunnels.clientNet.connecting"));
                 if (DateTime.UtcNow >= deadline)
@@ -143,11 +143,11 @@ public sealed class ClientNetManager : IDisposable
                 var snapshot = await Task.Run(() => _api.Status(id), cancel);
                 // Only server-side "rejected" or "closed" ends the wait early. Any other state
                 // keeps polling until the deadline.
-                switch (snapshot.State)
+                switch (snapshot?.State)
                 {
                     case "rejected":
                         throw new InvalidOperationException(
-                            L.F("tunnels.clientNet.sendFailed", ("error", snapshot.LastError ?? "error")));
+                            L.F("tunnels.clientNet.sendFailed", ("error", snapshot.Message ?? "error")));
                     case "closed":
                         throw new InvalidOperationException(L.T("tunnels.clientNet.connectTimeout"));
                 }
@@ -282,8 +282,8 @@ public sealed class ClientNetManager : IDisposable
                         ? L.T("tunnels.clientNet.serviceStateLost")
                         : snapshot.State switch
                         {
-                            "rejected" => snapshot.LastError ?? L.T("tunnels.autoStart.status.rejected"),
-                            "closed" => snapshot.LastError ?? L.T("tunnels.autoStart.status.closed"),
+                            "rejected" => snapshot.Message ?? L.T("tunnels.autoStart.status.rejected"),
+                            "closed" => snapshot.Message ?? L.T("tunnels.autoStart.status.closed"),
                             _ => L.T("tunnels.clientNet.serviceClosed")
                         };
                     Closed?.Invoke(entry, reason);
@@ -295,6 +295,9 @@ public sealed class ClientNetManager : IDisposable
                 // If the local service no longer lists this attachment, the state falls back to
                 // "connecting" and the entry is not closed.
                 entry.LocalState = local?.State ?? "connecting";
+                if (local is not null)
+                    (entry.Error, entry.BytesUp, entry.BytesDown, entry.Dropped) =
+                        (local.Error, local.BytesUp, local.BytesDown, local.Dropped);
             }
             Changed?.Invoke();
         }

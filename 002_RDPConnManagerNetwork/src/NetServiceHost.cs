@@ -13,6 +13,7 @@ namespace RDPConnManager.Network
     /// Słucha na potoku nazwanym; każde połączenie to jedno polecenie (JSON w
     /// linii) i jedna odpowiedź, a potem zamknięcie. Przy wyłączeniu zwalnia usługę.
     /// </summary>
+    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
     public sealed class NetServiceHost : ServiceBase
     {
         public const string Name = "RDPConnManagerNetwork";

@@ -8,8 +8,8 @@ namespace RDPConnManager.Network
     /// <summary>Podłączanie klientów do sieci.</summary>
     public interface IClientNetApi
     {
-        ClientNetAttachment Attach(string nodeId, string mode, string otp);
-        ClientNetAttachment Status(string id);
+        ClientNetAttachment Attach(string nodeId, string mode, string? otp);
+        ClientNetAttachment? Status(string id);
         void Detach(string id);
         ClientNetCheatSheet CheatSheet(string nodeId);
         NetTicket Ticket(string id);
@@ -46,6 +46,6 @@ namespace RDPConnManager.Network
             System.Threading.CancellationToken cancel = default);
 
         /// <summary>Tani sprawdzian: czy usługa działa.</summary>
-        System.Threading.Tasks.Task<NetPipeResponse> HelloAsync(System.Threading.CancellationToken cancel = default);
+        System.Threading.Tasks.Task<NetPipeResponse?> HelloAsync(System.Threading.CancellationToken cancel = default);
     }
 }

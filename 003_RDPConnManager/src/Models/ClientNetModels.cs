@@ -46,7 +46,7 @@ public sealed class ClientNetAttachment
     /// tunnel overhead.
     /// </summary>
     public int Mtu { get; set; } = 1380;
-    public ClientNetState State { get; set; }
+    public string State { get; set; } = "";
     public string? Message { get; set; }
     public string? Reason { get; set; }
     public string? Login { get; set; }
