@@ -29,7 +29,7 @@ public sealed class ClientNetEntry
 {
     public required ClientNetAttachment Server { get; set; }
 
-    /// <summary>服务报出的本机状态 —— <c>client</c> / <c>reconnecting</c>。</summary>
+    /// <summary>服务报出的本机状态 —— <c>connecting</c> / <c>up</c> / <c>dropped</c> / <c>closed</c>。</summary>
     public string LocalState { get; set; } = "connecting";
 
     public string? Error { get; set; }
