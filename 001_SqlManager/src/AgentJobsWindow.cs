@@ -4,7 +4,6 @@ using System.Windows.Media;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Highlighting;
 using Microsoft.Data.SqlClient;
-using SqlManager.Core;
 
 namespace SqlManager;
 

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace SqlManager;
 
 public enum DataSearchKind { Integer, Decimal, Date, Guid, Text }
-public enum DataSearchMode { Values, Columns }   // Wartości / Nazwy kolumn
+public enum DataSearchMode { Values, Columns, Exact, Contains, StartsWith }   // Wartości / Nazwy kolumn; dopasowanie tekstu
 
 /// <summary>Opcje wyszukiwania: tryb (wartości czy nazwy kolumn), NumbersInText and XlDates dla wartości liczbowych.</summary>
 public sealed class DataSearchOptions

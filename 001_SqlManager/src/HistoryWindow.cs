@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Highlighting;
-using SQLens.Core;
 
 namespace SqlManager;
 

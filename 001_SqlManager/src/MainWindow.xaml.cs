@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Linq;
 using Microsoft.Data.SqlClient;
 using Microsoft.Win32;
-using SQLens.Core;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;

@@ -11,15 +11,8 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.Folding;
 using ICSharpCode.AvalonEdit.Rendering;
 using Microsoft.Data.SqlClient;
-using DbKind = SQLens.Core.DbKind;
-using GitObjectState = SQLens.Core.GitObjectState;
-using GitObjectStates = SQLens.Core.GitObjectStates;
-using GitHubSync = SQLens.Core.GitHubSync;
-using ObjectVersionStore = SQLens.Core.ObjectVersionStore;
-using SqlProfileStore = SQLens.Core.SqlProfileStore;
 using Win32 = Microsoft.Win32;
 
 namespace SqlManager;

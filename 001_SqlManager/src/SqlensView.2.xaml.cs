@@ -8,8 +8,6 @@ using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
 using ICSharpCode.AvalonEdit.Rendering;
 using Microsoft.Data.SqlClient;
-using SQLens.Core;
-using SQLens.UI;
 using System;
 using System.Collections;
 using System.Collections.Generic;

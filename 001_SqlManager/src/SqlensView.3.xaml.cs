@@ -6,8 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using SqlManager.Models;
-using SqlManager.Services;
 
 namespace SqlManager;
 

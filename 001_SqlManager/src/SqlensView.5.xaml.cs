@@ -11,8 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Data.SqlClient;
-using Sqlens.Core;
-using Syntax;
 using System.Security.Cryptography;
 
 namespace SqlManager;

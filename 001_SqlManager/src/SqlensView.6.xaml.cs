@@ -11,8 +11,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using Microsoft.Data.SqlClient;
 using Microsoft.Win32;
-using Core;
-using ICSharpCode.AvalonEdit.Folding;
 using ICSharpCode.AvalonEdit.Highlighting;
 using ICSharpCode.AvalonEdit.Search;
 using TextEditor = ICSharpCode.AvalonEdit.TextEditor;

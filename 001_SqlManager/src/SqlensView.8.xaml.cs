@@ -13,7 +13,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.CodeCompletion;
-using SQLens.Core;
 
 namespace SqlManager
 {

@@ -4,17 +4,10 @@ using System.Windows;
 namespace SqlManager;
 
     public enum QueryParamType { Text, Int, Decimal, Date, XlDate, XlTimestamp, Bool, List }
-    public enum DataSearchKind { Integer, Decimal, Text, Date, Guid }
-    public enum DataSearchMode { Exact, Contains, StartsWith }
-    public enum ParKind { Date, Number, Text, Check, Options, Customer, CustomerGroup, Warehouse, ProductGroup }
-    public enum TablePart { Column, PrimaryKey, Index, ForeignKey, Check, ColumnOrder }
+    public enum TablePart { Column, ColumnOrder, PrimaryKey, Index, ForeignKey, Check }
     public enum SchemaObjectType
     {
         Table, View, Procedure, ScalarFunction, TableFunction, Trigger
-    }
-    public enum SkeletonKind
-    {
-        ReportPar, CrystalSelection, FilterSql, ScalarFunction, TableFunction, Trigger, HydraCallback
     }
     public enum DcRowStatus
     {
@@ -27,7 +20,7 @@ namespace SqlManager;
     // ── Typy ─────────────────────────────────────────────────────────────────
     public enum ConnectionEnv { None, Development, Test, Production }
     public enum AppTheme { Light, Dark, System }
-    public enum SqlensLook { Standard, Graphite }
+    public enum SqlensLook { Standard, Graphite, Classic = Standard, Gecos = Graphite }
     public enum SqlParamKind
     {
         Bit, Integer, Decimal, Float, Date, DateTime, DateTimeOffset, Time, String, Guid, Binary, Xml, Table, Other
@@ -60,7 +53,9 @@ namespace SqlManager;
         /// <summary>
         /// Header rows carry no data and only split the diff into groups.
         /// </summary>
-        Header     // sztuczny wiersz podziału (persystentna grupa)
+        Header,    // sztuczny wiersz podziału (persystentna grupa)
+        /// <summary>A note line of a schema diff, with no line numbers.</summary>
+        Info
     }
     /// <summary>Status wiersza przy por­ównywaniu dwóch wyników: w obu jednakowo, tylko po lewej/prawej, w obu, lecz różnie.</summary>
     public enum DiffStatus

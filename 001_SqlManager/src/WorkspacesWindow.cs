@@ -3,8 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using SqlensView;
-using SQLens.Core;
 
 namespace SqlManager;
 

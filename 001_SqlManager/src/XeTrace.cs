@@ -1,5 +1,4 @@
 using Microsoft.Data.SqlClient;
-using SQLens.Core;
 
 namespace SqlManager;
 
