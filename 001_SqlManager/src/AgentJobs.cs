@@ -141,7 +141,7 @@ public static class AgentJobs
         return overview;
     }
 
-    public static async Task<AgentJobDetails> LoadDetailsAsync(string connectionString, Guid job, CancellationToken ct)
+    public static async Task<AgentJobDetails> LoadDetailsAsync(string connectionString, Guid job, CancellationToken ct = default)
     {
         var d = new AgentJobDetails();
         await using var conn = new SqlConnection(connectionString);
@@ -273,7 +273,7 @@ public static class AgentJobs
     /// <summary>
     /// Run a one-off statement (start, stop, enable) on its own connection.
     /// </summary>
-    public static async Task ExecuteAsync(string connectionString, string sql, CancellationToken ct)
+    public static async Task ExecuteAsync(string connectionString, string sql, CancellationToken ct = default)
     {
         await using var conn = new SqlConnection(connectionString);
         await conn.OpenAsync(ct);

@@ -1,6 +1,7 @@
 using System.Windows.Media;
 
 using System.ComponentModel;
+using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Data.SqlClient;

@@ -98,7 +98,7 @@ public sealed class DataSearchValue
     public int XlDays => Date is { } d ? (int)(d - XlTypes.DateBase).TotalDays : 0;
 
     /// <summary>Data jako zakres sekund XL timestamp od północy do 23:59:59.</summary>
-    public (int From, int To)? XlTimestampRange => Date is not { } d ? null
+    public (int Lo, int Hi)? XlTimestampRange => Date is not { } d ? null
         : ((d - XlTypes.TimestampBase).TotalSeconds) is var s
           && (s < 0 || s + 86399 > 2147483647)
             ? null
@@ -195,7 +195,7 @@ public sealed class DataSearchValue
         DataSearchKind.Decimal => "liczba dziesiętna: kolumny decimal/numeric/money" + (numbersInText ? " i tekstowe" : ""),
         DataSearchKind.Date => $"data {Date:yyyy-MM-dd}: kolumny date/datetime" +
                            $" (+ daty XL: {XlDays}" +
-                           (XlTimestampRange is { } r ? $", TS {r.From}…{r.To})" : ")"),
+                           (XlTimestampRange is { } r ? $", TS {r.Lo}…{r.Hi})" : ")"),
         DataSearchKind.Guid => "GUID: kolumny uniqueidentifier i tekstowe",
         _ => "tekst: kolumny char/varchar/nchar/nvarchar",
     };

@@ -267,7 +267,7 @@ public static class DataSearchEngine
                     // An XL date is matched only in int or bigint columns whose name XlTypes
                     // classifies as a day or timestamp date, and only when XlDays is positive.
                     case "int" or "bigint" when o.XlDates && v.XlDays > 0
-                        && XlTypes.GetDateKind(c.Name) is XlDateKind.Days or XlDateKind.Timestamp:
+                        && XlTypes.GetDateKind(c.Name) is XlDateKind.Date or XlDateKind.Timestamp:
                     {
                         // data ERP XL zapisana jako liczba dni; przy zakresie TimeStamp
                         // (data z godziną) dochodzi odcinek obok równości

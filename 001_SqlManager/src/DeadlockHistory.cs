@@ -75,6 +75,16 @@ WHERE s.name = N'system_health' AND t.target_name = N'ring_buffer';";
     public static bool IsPermission(SqlException ex) =>
         ex.Errors.Cast<SqlError>().Any(e => e.Number is 229 or 262 or 297 or 300 or 916);
 
+    /// <summary>Dzieli zawartość pierścienia (wszystkie zdarzenia sesji w jednym XML) na zdarzenia <c>xml_deadlock_report</c>.</summary>
+    static void SplitEvents(string ringXml, List<string> output)
+    {
+        XElement ring;
+        try { ring = XElement.Parse(ringXml); } catch (System.Xml.XmlException) { return; }
+        foreach (var e in ring.Descendants("event"))
+            if ((string?)e.Attribute("name") == "xml_deadlock_report")
+                output.Add(e.ToString(SaveOptions.DisableFormatting));
+    }
+
     /// <summary>Rozbiera <c>&lt;deadlock&gt;</c> (bezpośrednio albo zagnieżdżony w zdarzeniu) na procesy, zasoby i krawędzie oczekiwania.</summary>
     public static DeadlockReport? Parse(string xml)
     {

@@ -17,7 +17,7 @@ namespace SqlManager
         private const int MaxCellText = 32_767;   // limit Excel/OpenXML
 
         /// <summary>Returns the number of rows that were cut off. Writes one sheet per entry.</summary>
-        public static long Write(string path, IReadOnlyList<XlsxSheet> sheets)
+        public static long Write(string path, params IReadOnlyList<XlsxSheet> sheets)
         {
             long trimmed = 0;
             using var wb = new ClosedXML.Excel.XLWorkbook();

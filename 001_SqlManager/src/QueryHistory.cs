@@ -77,7 +77,7 @@ public static class QueryHistory
     private static readonly List<HistoryEntry> Memory = new(); // Persist wyłączone
     private static int? _count; // liczba linii w pliku (null = jeszcze nie policzona)
     private static string FilePath => Path.Combine(ConnectionStore.Folder, "history.jsonl");
-    private static bool Persist => TeltadexHost.Options.PersistHistory;
+    private static bool Persist => SqlensHost.Options.PersistHistory;
 
     public static event Action Changed;
 

@@ -390,7 +390,7 @@ public static class SqlSnippets {
         editor.TextArea.PreviewKeyDown += (_, e) => {
             // The handler does nothing unless this editor has an active session and no earlier
             // handler has handled the key.
-            if (e.Handled || !Sessions.TryGetValue(editor, out _)) return;
+            if (e.Handled || !Sessions.TryGetValue(editor, out var _)) return;
 
             if (e.Key == Key.Escape && Keyboard.Modifiers == ModifierKeys.None) {
                 // While the completion list is open, Esc is left for the list.

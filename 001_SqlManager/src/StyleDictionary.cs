@@ -18,7 +18,7 @@ namespace SqlManager;
         OnlyInSource, OnlyInTarget, Different
     }
     // ── Typy ─────────────────────────────────────────────────────────────────
-    public enum ConnectionEnv { None, Development, Test, Production }
+    public enum ConnectionEnv { None, Development, Test, Production, Standard = None }
     public enum AppTheme { Light, Dark, System }
     public enum SqlensLook { Standard, Graphite, Classic = Standard, Gecos = Graphite }
     public enum SqlParamKind
@@ -29,16 +29,16 @@ namespace SqlManager;
     public enum XeKind { Batch, Rpc, Statement, Error }
     public enum HealthLevel { Ok, Info, Warn, Crit }
     enum Agg { Sum, Avg, Count, Min, Max }
-    enum ChartKind { Bar, BarH, Line, Donut }
+    enum ChartKind { Bar, BarH, Line, Donut, Column = Bar }
     enum DateGroup { Day, Month, Year }
     enum SlowQuerySort { TotalTime, AvgTime, Cpu, Reads, Executions }
     public enum InvOrigin { Own, LikelyOwn, LikelyComarch }
-    public enum ParamValueMode { Value, Null, Default }
+    public enum ParamValueMode { Value, Null, Default, Sql }
     public enum ExportFormat { Csv, Xlsx }
     public enum GitObjectState { Pushed, Pending }
     public enum CompletionKind
     {
-        Keyword, Function, DataType, Schema, Table, View, Procedure, Function2, Column, Alias, Variable, Join
+        Keyword, Function, DataType, Schema, Table, View, Procedure, Function2, Column, Alias, Variable, Join, TableName
     }
     public enum DiffKind
     {

@@ -46,4 +46,7 @@ public enum DbObjectKind
     ScalarFunction,
     TableFunction,
     Trigger,
+    Database,
+    SystemTable,
+    Other,
 }

@@ -15,6 +15,21 @@ public interface ISegment
 /// <summary>Line and column, both counted from 1.</summary>
 public readonly record struct TextLocation(int Line, int Column);
 
+/// <summary>A point in the edit history of one document.</summary>
+public interface ITextSourceVersion
+{
+    bool BelongsToSameDocumentAs(ITextSourceVersion other);
+    /// <summary>Negative when this version is older than <paramref name="other"/>, zero when equal.</summary>
+    int CompareAge(ITextSourceVersion other);
+}
+
+internal sealed record DocumentVersion(TextDocument Document, int Number) : ITextSourceVersion
+{
+    public bool BelongsToSameDocumentAs(ITextSourceVersion other) => other is DocumentVersion v && v.Document == Document;
+    public int CompareAge(ITextSourceVersion other)
+        => BelongsToSameDocumentAs(other) ? Number.CompareTo(((DocumentVersion)other).Number) : throw new ArgumentException("Other document.", nameof(other));
+}
+
 public enum AnchorMovementType { Default, BeforeInsertion, AfterInsertion }
 
 /// <summary>An offset that follows the text around it as the document changes.</summary>
@@ -81,12 +96,34 @@ public sealed class TextDocument
     public event EventHandler<DocumentChangeEventArgs>? Changing;
     public event EventHandler<DocumentChangeEventArgs>? Changed;
     public event EventHandler? TextChanged;
+    public event EventHandler? UpdateStarted;
+    public event EventHandler? UpdateFinished;
 
     public string Text { get => _text.ToString(); set => Replace(0, TextLength, value ?? ""); }
     public int TextLength => _text.Length;
     public int LineCount => Lines.Count;
-    /// <summary>Counts edits, so cached views of the text know when to rebuild.</summary>
-    public int Version { get; private set; }
+    private int _edits;
+    private int _updates;
+    /// <summary>The current point in the edit history, so cached views of the text know when to rebuild.</summary>
+    public ITextSourceVersion Version => new DocumentVersion(this, _edits);
+
+    /// <summary>Groups the edits made until disposal into one update (one undo step in the editor).</summary>
+    public IDisposable RunUpdate()
+    {
+        if (_updates++ == 0) UpdateStarted?.Invoke(this, EventArgs.Empty);
+        return new UpdateScope(this);
+    }
+
+    private sealed class UpdateScope(TextDocument doc) : IDisposable
+    {
+        private bool _done;
+        public void Dispose()
+        {
+            if (_done) return;
+            _done = true;
+            if (--doc._updates == 0) doc.UpdateFinished?.Invoke(doc, EventArgs.Empty);
+        }
+    }
 
     public IReadOnlyList<DocumentLine> Lines => _lines ??= BuildLines();
 
@@ -106,7 +143,7 @@ public sealed class TextDocument
         Changing?.Invoke(this, e);
         _text.Remove(offset, length).Insert(offset, text);
         _lines = null;
-        Version++;
+        _edits++;
         _anchors.RemoveAll(w => !w.TryGetTarget(out _));
         foreach (var w in _anchors)
         {

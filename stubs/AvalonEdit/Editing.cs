@@ -52,9 +52,16 @@ public sealed class TextArea : Border
         set
         {
             if (_document == value) return;
-            if (_document != null) _document.Changed -= Document_Changed;
+            if (_document != null)
+            {
+                _document.Changed -= Document_Changed;
+                _document.UpdateStarted -= Document_UpdateStarted;
+                _document.UpdateFinished -= Document_UpdateFinished;
+            }
             _document = value;
             _document.Changed += Document_Changed;
+            _document.UpdateStarted += Document_UpdateStarted;
+            _document.UpdateFinished += Document_UpdateFinished;
             _syncing = true;
             try { Box.Text = value.Text; } finally { _syncing = false; }
             TextView.Document = value;
@@ -68,6 +75,15 @@ public sealed class TextArea : Border
     public double SelectionCornerRadius { get; set; }
 
     public void ClearSelection() => Box.Select(Box.CaretIndex, 0);
+
+    public Selection Selection
+    {
+        get => Selection.Create(this, Box.SelectionStart, Box.SelectionStart + Box.SelectionLength);
+        set => Box.Select(value.StartOffset, value.Length);
+    }
+
+    private void Document_UpdateStarted(object? sender, EventArgs e) => Box.BeginChange();
+    private void Document_UpdateFinished(object? sender, EventArgs e) => Box.EndChange();
 
     protected override void OnGotKeyboardFocus(KeyboardFocusChangedEventArgs e)
     {
@@ -150,4 +166,15 @@ public sealed class Caret
         int line = box.GetLineIndexFromCharacterIndex(box.CaretIndex);
         if (line >= 0 && (line < box.GetFirstVisibleLineIndex() || line > box.GetLastVisibleLineIndex())) box.ScrollToLine(line);
     }
+}
+
+/// <summary>A selected range of a text area.</summary>
+public sealed class Selection
+{
+    private Selection(int start, int end) { StartOffset = Math.Min(start, end); EndOffset = Math.Max(start, end); }
+    public int StartOffset { get; }
+    public int EndOffset { get; }
+    public int Length => EndOffset - StartOffset;
+    public bool IsEmpty => Length == 0;
+    public static Selection Create(TextArea textArea, int startOffset, int endOffset) => new(startOffset, endOffset);
 }

@@ -36,7 +36,7 @@ public sealed class TextView : Decorator
     private Point _hoverPoint;
     private bool _hovering;
     private TextDocument? _document;
-    private (int Version, IHighlightingDefinition? Definition, List<(int Start, int Length, HighlightingColor Color)> Ranges)? _cache;
+    private (ITextSourceVersion Version, IHighlightingDefinition? Definition, List<(int Start, int Length, HighlightingColor Color)> Ranges)? _cache;
 
     internal TextView(TextBox box)
     {
@@ -197,7 +197,7 @@ public sealed class TextView : Decorator
     private List<(int Start, int Length, HighlightingColor Color)> Ranges(TextDocument doc)
     {
         if (Highlighting is not HighlightingDefinition def) return [];
-        if (_cache is { } c && c.Version == doc.Version && c.Definition == def) return c.Ranges;
+        if (_cache is { } c && c.Version.BelongsToSameDocumentAs(doc.Version) && c.Version.CompareAge(doc.Version) == 0 && c.Definition == def) return c.Ranges;
         var ranges = def.Highlight(doc.Text);
         _cache = (doc.Version, def, ranges);
         return ranges;
