@@ -153,4 +153,22 @@ public class ModelTests
         Assert.Null(MessageImage.Detect([1, 2, 3]));
         Assert.Equal(".jpg", MessageImage.Extension("image/jpeg"));
     }
+
+    [Fact]
+    public void InventoryHostSearchFindsNodesByTheirFacts()
+    {
+        var data = new InventoryData { ComputerName = "KSIEGOWOSC-01", SerialNumber = "CZC1234XYZ" };
+        data.Network.Add(new InventoryNetwork { Mac = "00-1A-2B-3C-4D-5E", Ip = ["10.0.5.17"] });
+        var facts = new[]
+        {
+            InventoryHostFacts.From(new InventoryRecord { NodeId = "n1", CollectedAt = "2025-01-01", DataJson = data.ToJson() }),
+            InventoryHostFacts.From(new InventoryRecord { NodeId = "hidden", CollectedAt = "2025-01-01", DataJson = data.ToJson() }),
+        };
+        (string Name, string? Client)? Resolve(string id) => id == "n1" ? ("PC księgowości", "Firma") : null;
+
+        Assert.Equal(new InventoryHostHit("n1", "PC księgowości", "Firma", "ip", "10.0.5.17"), Assert.Single(InventoryHostSearch.Search(facts, "10.0.5", Resolve, 10)));
+        Assert.Equal("mac", Assert.Single(InventoryHostSearch.Search(facts, "2b:3c:4d", Resolve, 10)).Field);
+        Assert.Equal("serial", Assert.Single(InventoryHostSearch.Search(facts, "czc1234", Resolve, 10)).Field);
+        Assert.Empty(InventoryHostSearch.Search(facts, "drukarka", Resolve, 10));
+    }
 }

@@ -114,4 +114,7 @@ public sealed record CalendarOccurrence(
     DateTime EndUtc)
 {
     public bool AllDay => Event.AllDay;
+
+    /// <summary>True while <paramref name="utcNow"/> lies between the start and the end.</summary>
+    public bool IsActiveAt(DateTime utcNow) => StartUtc <= utcNow && utcNow < EndUtc;
 }

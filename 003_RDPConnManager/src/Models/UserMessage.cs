@@ -11,6 +11,9 @@ public sealed class UserMessage
 
     public string Id { get; set; } = Guid.NewGuid().ToString();
     public string FromUserId { get; set; } = "";
+    /// <summary>The sender's name and login, filled in by the server for group messages.</summary>
+    public string? FromName { get; set; }
+    public string? FromLogin { get; set; }
     public string ToUserId { get; set; } = "";
     public string? ChatId { get; set; }
     public string Body { get; set; } = "";
