@@ -1,15 +1,15 @@
 namespace RDPConnManager.Models;
 
 /// <summary>
-/// The user name, domain and encrypted password a node connects with. <see cref="InheritedFrom"/>
-/// names the ancestor they came from; <see cref="SharedName"/> the vaulted credential, or the
-/// reason it is unavailable.
+/// The user name, domain and encrypted password a node connects with. <see cref="Source"/> names
+/// the ancestor they were inherited from (null for the node's own); <see cref="SharedName"/> the
+/// vaulted credential, or the reason it is unavailable.
 /// </summary>
 public sealed record ResolvedCredentials(
     string? Username,
     string? Domain,
     string? PasswordEnc,
-    string? InheritedFrom,
+    string? Source,
     string? SharedName);
 
 /// <summary>A stored one-time-password generator (TOTP), personal or attached to a node.</summary>
@@ -32,6 +32,8 @@ public sealed class AuthenticatorEntry
     public List<string> GeneratorUserIds { get; set; } = [];
     public List<string> GeneratorGroupIds { get; set; } = [];
     public bool HasSecret { get; set; }
+    /// <summary>Names of the tunnels that take their one-time codes from this entry.</summary>
+    public List<string>? UsedByTunnels { get; set; }
     public bool CanEdit { get; set; }
     public bool CanGenerate { get; set; }
 

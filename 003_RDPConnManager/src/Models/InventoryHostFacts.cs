@@ -37,6 +37,13 @@ public sealed record InventoryHostHit(string NodeId, string NodeName, string? Cl
 /// <summary>Finds nodes by the identity facts of their inventory, as the API server does for its own store.</summary>
 public static class InventoryHostSearch
 {
+    /// <summary>The trimmed, lower-case query, or null when it is shorter than two characters.</summary>
+    public static string? Normalize(string? query)
+    {
+        var q = (query ?? "").Trim().ToLowerInvariant();
+        return q.Length < 2 ? null : q;
+    }
+
     /// <summary>
     /// Nodes whose IP starts with <paramref name="query"/>, whose MAC holds it (separators ignored)
     /// or whose serial, computer name, model, manufacturer or OS holds it. <paramref name="resolve"/>
@@ -45,9 +52,8 @@ public static class InventoryHostSearch
     public static List<InventoryHostHit> Search(IEnumerable<InventoryHostFacts> facts, string query,
         Func<string, (string Name, string? Client)?> resolve, int limit)
     {
-        var q = query.Trim();
         var hits = new List<InventoryHostHit>();
-        if (q.Length < 2) return hits;
+        if (Normalize(query) is not { } q) return hits;
         foreach (var fact in facts)
         {
             if (hits.Count >= limit) break;

@@ -74,7 +74,7 @@ public sealed class NotificationPrefs
 }
 
 /// <summary>A user connected to the server right now.</summary>
-public sealed record OnlineUser(string UserId, string Login, string? Name, string? Machine, string? Since);
+public sealed record OnlineUser(string Login, string? Ip, string Since);
 
 /// <summary>One service the server checks, with its state.</summary>
 public sealed record ServiceCheck(string Name, string? Category, ServiceHealth Health, string? Detail);
@@ -85,7 +85,22 @@ public sealed class DashboardLayout
     public const int MaxTiles = 30;
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
 
+    /// <summary>The tile types this client knows.</summary>
+    public static IReadOnlySet<string> Types { get; } = new HashSet<string>(StringComparer.Ordinal)
+    {
+        "weather", "clock", "tunnels", "messages", "people", "worktime", "recent", "favorites",
+        "terms", "quick", "note", "admin", "budgets", "report", "events", "stats",
+    };
+
     public List<DashboardTile> Tiles { get; set; } = [];
+
+    /// <summary>A stored layout; null for empty or unreadable JSON.</summary>
+    public static DashboardLayout? Parse(string? json)
+    {
+        if (string.IsNullOrWhiteSpace(json)) return null;
+        try { return JsonSerializer.Deserialize<DashboardLayout>(json, Json); }
+        catch (JsonException) { return null; }
+    }
 
     /// <summary>The layout a new user starts with.</summary>
     public static DashboardLayout Default(bool isAdmin)

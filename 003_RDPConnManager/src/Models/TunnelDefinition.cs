@@ -47,7 +47,13 @@ public sealed class TunnelDefinition
     public string? AgentFingerprint { get; set; }
     public string? AgentInfo { get; set; }
 
-    // Which secrets the server holds; the secrets themselves never come back.
+    // Secrets are sent when saving and never come back; null keeps the stored one.
+    public string? Password { get; set; }
+    public string? PreSharedKey { get; set; }
+    /// <summary>A WireGuard or OpenVPN configuration file's text.</summary>
+    public string? ConfigText { get; set; }
+
+    // Which secrets the server holds.
     public bool HasPassword { get; set; }
     public bool HasPreSharedKey { get; set; }
     public bool HasConfig { get; set; }
