@@ -171,4 +171,21 @@ public class ModelTests
         Assert.Equal("serial", Assert.Single(InventoryHostSearch.Search(facts, "czc1234", Resolve, 10)).Field);
         Assert.Empty(InventoryHostSearch.Search(facts, "drukarka", Resolve, 10));
     }
+
+    [Fact]
+    public void InventoryProgramSearchExportsQuotedCsvCells()
+    {
+        var data = new InventoryData();
+        data.Programs.Add(new InventoryProgram { Name = "Comarch ERP; Optima", Version = "2024.1", Publisher = "Comarch \"SA\"" });
+        data.Programs.Add(new InventoryProgram { Name = "Comarch ERP Optima", Version = "2023.5" });
+        var records = new[] { new InventoryRecord { NodeId = "n1", CollectedAt = "2025-01-01T10:00:00Z", DataJson = data.ToJson() } };
+
+        var hits = InventorySearch.Search(records, "optima", "2024", id => ("Księgowość", "Firma / Biuro"));
+        var csv = InventorySearch.ToCsv(hits);
+
+        Assert.Single(hits);
+        Assert.Contains("Księgowość;Firma / Biuro;\"Comarch ERP; Optima\";2024.1;\"Comarch \"\"SA\"\"\";", csv);
+        Assert.Equal("\"a\"", CsvText.Quoted("a", true));
+        Assert.Equal("a", CsvText.Quoted("a", false));
+    }
 }
