@@ -112,6 +112,47 @@ public sealed class SqliteStoreTests : IDisposable
     }
 
     [Fact]
+    public void MessagesAreTrashedRestoredAndPurgedPerSide()
+    {
+        var store = (DbConnectionStore)NewStore();
+        var sent = Enumerable.Range(1, 3).Select(i => new UserMessage
+            { FromUserId = "jan", ToUserId = "ewa", Body = "m" + i, SentAt = $"2026-01-01T10:0{i}:00Z" }).ToList();
+        sent.ForEach(store.AddMessage);
+        Assert.Equal(["m1", "m2", "m3"], store.GetMessages("ewa", "jan", null, 10).Select(m => m.Body));
+
+        Assert.Equal(1, store.TrashMessages("jan", [sent[0].Id]));
+        Assert.Equal(["m2", "m3"], store.GetMessages("jan", "ewa", null, 10).Select(m => m.Body));
+        Assert.Equal(3, store.GetMessages("ewa", "jan", null, 10).Count);
+        Assert.Equal(1, store.RestoreMessages("jan", [sent[0].Id]));
+
+        Assert.Equal(3, store.TrashConversation("jan", "ewa"));
+        Assert.Empty(store.GetMessages("jan", "ewa", null, 10));
+        Assert.Equal(3, store.PurgeMessages("jan", null));
+        Assert.Equal(0, store.RestoreMessages("jan", [sent[0].Id]));
+        Assert.Equal(3, store.GetMessages("ewa", "jan", null, 10).Count);
+    }
+
+    [Fact]
+    public void RecordingSegmentsAreStoredAsFilesAndHashChained()
+    {
+        var store = (DbConnectionStore)NewStore();
+        byte[] first = [1, 2, 3], second = [4, 5];
+        store.AddRecordingSegment("s1", new RecordingSegment { At = "2026-01-01T10:00:00Z", DurationMs = 1000, Data = first });
+        store.AddRecordingSegment("s1", new RecordingSegment { At = "2026-01-01T10:00:01Z", DurationMs = 1000, Data = second });
+
+        Assert.Equal([1, 2], store.GetRecording("s1")!.Segments.Select(s => s.Seq));
+        Assert.Equal(second, store.GetRecordingSegment("s1", 2));
+        Assert.StartsWith(Path.Combine(_dir, "recordings", "s1"), store.RecordingSegmentFile("s1", 2));
+        var hashes = store.GetRecordingHashes("s1");
+        Assert.Equal(AuditChain.Segment(hashes[0].Hash!, "s1", 2, AuditChain.Content(second), second.Length), hashes[1].Hash);
+
+        store.DeleteRecording("s1");
+        Assert.Null(store.GetRecording("s1"));
+        Assert.Null(store.GetRecordingSegment("s1", 1));
+        Assert.Throws<ArgumentException>(() => store.AddRecordingSegment("s1", new RecordingSegment()));
+    }
+
+    [Fact]
     public void SchemaFromANewerVersionIsRefusedAndSqlServerIsNotOffered()
     {
         var store = NewStore();

@@ -88,8 +88,8 @@ public abstract partial class DbConnectionStore : IConnectionStore
             conn.Execute(
                 "INSERT INTO RcmRecordings (SessionId, Seq, At, DurationMs, Width, Height, Fps, Size, Hash, Enc) " +
                 "VALUES (@sessionId, @seq, @at, @durationMs, @width, @height, @fps, @size, @hash, @enc)",
-                new { sessionId, seq, segment.At, segment.DurationMs, segment.Width,
-                      segment.Height, Fps = 0, size, hash, enc = encrypted ? 1 : 0 });
+                new { sessionId, seq, at = segment.At, durationMs = segment.DurationMs, width = segment.Width,
+                      height = segment.Height, fps = 0, size, hash, enc = encrypted ? 1 : 0 });
         }
         catch
         {
@@ -187,8 +187,8 @@ public abstract partial class DbConnectionStore : IConnectionStore
             conn.Execute(
                 "INSERT INTO RcmRecordings (SessionId, Seq, At, DurationMs, Width, Height, Fps, Size, Hash, Enc) " +
                 "VALUES (@sessionId, @seq, @at, @durationMs, @width, @height, @fps, @size, @hash, @enc)",
-                new { sessionId, seq, segment.At, segment.DurationMs, segment.Width,
-                      segment.Height, segment.Fps, size = (long)data.Length, hash, enc = encrypted ? 1 : 0 });
+                new { sessionId, seq, at = segment.At, durationMs = segment.DurationMs, width = segment.Width,
+                      height = segment.Height, fps = segment.Fps, size = (long)data.Length, hash, enc = encrypted ? 1 : 0 });
         }
         catch
         {
