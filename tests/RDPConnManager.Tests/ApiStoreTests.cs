@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
+using RDPConnManager.Security;
 
 namespace RDPConnManager.Tests;
 
@@ -92,6 +93,44 @@ public class ApiStoreTests
 
         store.Logout();
         Assert.Throws<InvalidOperationException>(() => store.GetSetting("k"));
+    }
+
+    [Fact]
+    public void SetupAndActivationSealCredentialsUnderTheOneTimeCode()
+    {
+        var (store, server) = Connect();
+        Assert.Throws<ApiAuthException>(() => store.Setup("WRONG-CODE-0000", new AppUser { Login = "owner" }, "Owner-pass-123"));
+        store.Setup("abcd efgh 2345", new AppUser { Login = "owner" }, "Owner-pass-123");
+        Assert.Equal("owner", server.AdminLogin);
+        store.Login("owner", "Owner-pass-123");
+
+        Assert.Equal("Invalid activation code", Assert.Throws<ApiAuthException>(() => store.Activate("WRONG-CODE-0000", "ewa", "Ewa-pass-1234")).Message);
+        store.Activate("ABCD-EFGH-2345", "ewa", "Ewa-pass-1234");
+        var kek = CryptoService.DeriveKek("Ewa-pass-1234", new KeyEnvelope(ApiCrypto.B64(server.KeySalt), 1000, ""));
+        Assert.Equal(ApiCrypto.B64(kek), server.ActivatedKek);
+        store.Login("ewa", "Ewa-pass-1234");
+    }
+
+    [Fact]
+    public void EventChannelPollsSealedBatchesFromItsBookmark()
+    {
+        var (store, server) = Connect();
+        store.Login(FakeApiServer.Account, FakeApiServer.Password);
+        server.Methods["OpenEventChannel"] = _ => FakeApiServer.Ok(new EventChannelInfo(server.LastSid!, 1));
+        server.Queued.AddRange([new ServerEvent(1, "old", "t"), new ServerEvent(2, "access.request", "t", FromLogin: "ewa"), new ServerEvent(3, "nodes", "t")]);
+
+        var events = store.OpenEvents();
+        Assert.Equal(["access.request", "nodes"], events.Poll(CancellationToken.None).Select(e => e.Type));
+        Assert.Equal(3, events.Seq);
+        Assert.Empty(events.Poll(CancellationToken.None));
+
+        // A reply that fails to open leaves the bookmark where it was.
+        server.Queued.Add(new ServerEvent(4, "nodes", "t"));
+        server.TamperReplies = true;
+        Assert.ThrowsAny<CryptographicException>(() => events.Poll(CancellationToken.None));
+        Assert.Equal(3, events.Seq);
+        server.ExpireSessions();
+        Assert.Throws<UnauthorizedAccessException>(() => events.Poll(CancellationToken.None));
     }
 
     [Fact]

@@ -39,6 +39,23 @@ public class CryptoTests
         Assert.Null(crypto.EncryptOrNull(""));
     }
 
+    [Fact]
+    public void UpdateSignatureCoversFileVersionAndHash()
+    {
+        using var publisher = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var key = Convert.ToBase64String(publisher.ExportSubjectPublicKeyInfo());
+        var hash = Convert.ToHexString(SHA256.HashData("installer"u8));
+        var signature = UpdateSignature.Sign(publisher, "RDPConnManager.exe", "6.4.0", hash);
+
+        Assert.True(UpdateSignature.Verify("RDPConnManager.exe", "6.4.0", hash.ToLowerInvariant(), signature, key));
+        Assert.False(UpdateSignature.Verify("RDPConnManager.exe", "6.4.1", hash, signature, key));
+        Assert.False(UpdateSignature.Verify("Agent.exe", "6.4.0", hash, signature, key));
+        // Only the embedded publisher key is trusted by default.
+        Assert.False(UpdateSignature.Verify("RDPConnManager.exe", "6.4.0", hash, signature));
+        Assert.False(UpdateSignature.Verify("RDPConnManager.exe", "6.4.0", hash, "not base64", key));
+        Assert.Equal(("k1", "c2ln"), UpdateSignature.ParseAgentSignature("k1| c2ln "));
+    }
+
     // RFC 6238 appendix B: the SHA-1 key is "12345678901234567890".
     private static readonly string Rfc6238Secret = Totp.ToBase32(Encoding.ASCII.GetBytes("12345678901234567890"));
 

@@ -15,8 +15,8 @@ internal sealed class FakeApiServer : HttpMessageHandler
 {
     public const string Account = "admin";
     public const string Password = "S3cret-pass!";
-    private readonly byte[] _salt = RandomNumberGenerator.GetBytes(16);
-    private readonly byte[] _authKey;
+    private byte[] _salt = RandomNumberGenerator.GetBytes(16);
+    private byte[] _authKey;
     private readonly Dictionary<string, byte[]> _challenges = [];
     private readonly Dictionary<string, (byte[] Key, long Counter)> _sessions = [];
 
@@ -27,9 +27,19 @@ internal sealed class FakeApiServer : HttpMessageHandler
     public ServerInfo Info { get; set; } = new("fake", "6.3.0", 1, false, 8, "6.0.0");
     public List<string> Calls { get; } = [];
     public int Logins { get; private set; }
+    public string? LastSid { get; private set; }
     public bool ForgeServerProof { get; set; }
     public bool TamperReplies { get; set; }
     public bool RequireCode { get; set; }
+
+    /// <summary>Events queued for the event channel; a poll returns those after its bookmark.</summary>
+    public List<ServerEvent> Queued { get; } = [];
+
+    /// <summary>The one-time code that claims the server (setup) or an invited account (activation).</summary>
+    public string SetupCode { get; set; } = "ABCD-EFGH-2345";
+    public byte[] KeySalt { get; } = RandomNumberGenerator.GetBytes(16);
+    public string? AdminLogin { get; private set; }
+    public string? ActivatedKek { get; private set; }
 
     public void ExpireSessions() => _sessions.Clear();
 
@@ -44,7 +54,11 @@ internal sealed class FakeApiServer : HttpMessageHandler
             "/api/info" => Json(Info),
             "/api/auth/challenge" => Challenge(Read<ChallengeRequest>(request)),
             "/api/auth/login" => Login(Read<LoginRequest>(request)),
+            "/api/auth/setup" => Setup(Read<SetupRequest>(request)),
+            "/api/auth/activate-info" => Json(new ActivationInfoResponse(ApiCrypto.B64(KeySalt), 1000)),
+            "/api/auth/activate" => Activate(Read<SetupRequest>(request)),
             "/api/rpc" => Rpc(Read<RpcRequest>(request)),
+            "/api/events" => Events(Read<RpcRequest>(request)),
             _ => new HttpResponseMessage(HttpStatusCode.NotFound),
         };
 
@@ -70,6 +84,7 @@ internal sealed class FakeApiServer : HttpMessageHandler
         var sid = Guid.NewGuid().ToString("N");
         var sessionKey = ApiCrypto.SessionKey(_authKey, login, sn, cn);
         _sessions[sid] = (sessionKey, 0);
+        LastSid = sid;
         var proof = ApiCrypto.ServerProof(ForgeServerProof ? RandomNumberGenerator.GetBytes(32) : _authKey, login, sn, cn);
         var payload = new LoginPayload(new AppUser { Login = Account, Role = UserRole.Admin }, 30);
         return Json(new LoginResponse(sid, ApiCrypto.B64(proof), ApiCrypto.SealJson(sessionKey, payload, "RCM-LOGIN-PAYLOAD|" + sid)));
@@ -86,9 +101,40 @@ internal sealed class FakeApiServer : HttpMessageHandler
         var result = Methods.TryGetValue(call.Method, out var method) ? method(call.Args)
             : new RpcResult(false, null, "Unknown method", "unknownmethod", null, "server.errors.unknownMethod");
         var sealedResult = ApiCrypto.SealJson(session.Key, result, ApiCrypto.ResponseAad(request.Sid, request.Ctr));
-        if (TamperReplies) sealedResult = sealedResult with { T = ApiCrypto.B64(RandomNumberGenerator.GetBytes(16)) };
-        return Json(new RpcResponse(sealedResult));
+        return Json(new RpcResponse(TamperReplies ? Tampered(sealedResult) : sealedResult));
     }
+
+    private HttpResponseMessage Setup(SetupRequest request)
+    {
+        SetupPayload payload;
+        try { payload = ApiCrypto.OpenJson<SetupPayload>(ApiCrypto.SetupKey(SetupCode, ApiCrypto.FromB64(request.Salt)), request.Msg, ApiCrypto.SetupAad); }
+        catch (CryptographicException) { return Error(HttpStatusCode.Forbidden, new { error = "code" }); }
+        AdminLogin = payload.Admin.Login;
+        (_salt, _authKey) = (ApiCrypto.FromB64(payload.AuthSalt), ApiCrypto.FromB64(payload.AuthKey));
+        return Json(new { ok = true });
+    }
+
+    private HttpResponseMessage Activate(SetupRequest request)
+    {
+        ActivatePayload payload;
+        try { payload = ApiCrypto.OpenJson<ActivatePayload>(ApiCrypto.SetupKey(SetupCode, ApiCrypto.FromB64(request.Salt)), request.Msg, ApiCrypto.ActivateAad); }
+        catch (CryptographicException) { return Error(HttpStatusCode.Forbidden, new { error = "Invalid activation code" }); }
+        ActivatedKek = payload.Kek;
+        (_salt, _authKey) = (ApiCrypto.FromB64(payload.AuthSalt), ApiCrypto.FromB64(payload.AuthKey));
+        return Json(new { ok = true });
+    }
+
+    private HttpResponseMessage Events(RpcRequest request)
+    {
+        if (!_sessions.TryGetValue(request.Sid, out var session)) return Error(HttpStatusCode.Unauthorized, new { error = "session" });
+        var key = ApiCrypto.EventKey(session.Key);
+        var since = ApiCrypto.OpenJson<EventsRequest>(key, request.Msg, ApiCrypto.RequestAad(request.Sid, request.Ctr, request.Ts, "api/events")).Since;
+        var batch = Queued.Where(e => e.Seq > since).ToList();
+        var reply = ApiCrypto.SealJson(key, new EventsBatch(batch.Count == 0 ? since : batch[^1].Seq, batch), ApiCrypto.ResponseAad(request.Sid, request.Ctr));
+        return Json(new RpcResponse(TamperReplies ? Tampered(reply) : reply));
+    }
+
+    private static SealedMessage Tampered(SealedMessage message) => message with { T = ApiCrypto.B64(RandomNumberGenerator.GetBytes(16)) };
 
     private static T Read<T>(HttpRequestMessage request)
         => JsonSerializer.Deserialize<T>(request.Content!.ReadAsStream(), ApiCrypto.Json)!;
