@@ -112,6 +112,60 @@ public class ApiStoreTests
     }
 
     [Fact]
+    public void SecurityKeyIsAskedForOnlyForThisServersRelyingParty()
+    {
+        var (store, server) = Connect();
+        server.KeyRequest = new SecurityKeyRequest("ch1", "example.test", "https://rcm.example.test", [], "required", 60000);
+        var asked = Assert.Throws<ApiTotpRequiredException>(() => store.Login(FakeApiServer.Account, FakeApiServer.Password));
+        Assert.Equal(("ch1", false), (asked.Key!.Challenge, asked.TotpAllowed));
+        store.Login(FakeApiServer.Account, FakeApiServer.Password, key: new SecurityKeyAssertion("id", "{}", "ad", "signed:ch1"));
+        Assert.True(store.IsLoggedIn);
+
+        // A relying party or origin that isn't this server's is refused before any key is touched.
+        server.KeyRequest = server.KeyRequest with { RpId = "evil.test" };
+        Assert.IsNotType<ApiTotpRequiredException>(Assert.ThrowsAny<ApiAuthException>(() => store.Login(FakeApiServer.Account, FakeApiServer.Password)));
+    }
+
+    [Theory]
+    [InlineData("rcm.example.test", "example.test", "https://login.example.test", true)]
+    [InlineData("rcm.example.test", "rcm.example.test", "https://rcm.example.test/", true)]
+    [InlineData("localhost", "localhost", "https://localhost", true)]
+    [InlineData("rcm.evilexample.test", "example.test", "https://example.test", false)]
+    [InlineData("rcm.acme.com.pl", "com.pl", "https://acme.com.pl", false)]
+    [InlineData("rcm.example.test", "test", "https://example.test", false)]
+    [InlineData("10.0.0.5", "10.0.0.5", "https://10.0.0.5", false)]
+    [InlineData("rcm.example.test", "example.test", "http://rcm.example.test", false)]
+    [InlineData("rcm.example.test", "example.test", "https://rcm.example.test/login", false)]
+    [InlineData("rcm.example.test", "example.test", "https://other.test", false)]
+    public void SecurityKeyTrustMatchesRelyingPartyAndOriginToTheServer(string host, string rpId, string origin, bool trusted)
+        => Assert.Equal(trusted, SecurityKeyTrust.Check(host, rpId, origin) is null);
+
+    [Fact]
+    public void EntraLoginChecksTheDeploymentSignatureAndRefreshesTheTokenOnExpiry()
+    {
+        var (store, server) = Connect();
+        server.Methods["GetSetting"] = _ => FakeApiServer.Ok("value");
+        Assert.Equal("jan@acme.example", store.LoginEntra(server.EntraToken).Login);
+        Assert.Equal(32, store.EntraDataKey!.Length);
+        Assert.Equal("value", store.GetSetting("k"));
+
+        // Expired: the session comes back through a fresh token, not a password.
+        server.ExpireSessions();
+        server.EntraToken = "entra-token-2";
+        store.EntraTokenProvider = interactive => interactive ? null : "entra-token-2";
+        Assert.Equal("value", store.GetSetting("k"));
+        Assert.Equal(2, server.Logins);
+
+        // A server that can't sign as the advertised deployment is refused.
+        var (other, impostor) = Connect();
+        impostor.SigningIdentity = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        Assert.Throws<ApiAuthException>(() => other.LoginEntra(impostor.EntraToken));
+        Assert.Throws<ApiAuthException>(() => other.LoginEntra("stolen"));
+        Assert.True(EntraCrypto.IsEntraLogin("Jan@ACME.example", ["@acme.example"]));
+        Assert.False(EntraCrypto.IsEntraLogin("@acme.example", ["acme.example"]));
+    }
+
+    [Fact]
     public void EventChannelPollsSealedBatchesFromItsBookmark()
     {
         var (store, server) = Connect();

@@ -31,6 +31,8 @@ internal sealed class FakeApiServer : HttpMessageHandler
     public bool ForgeServerProof { get; set; }
     public bool TamperReplies { get; set; }
     public bool RequireCode { get; set; }
+    /// <summary>When set, a login must carry a security-key assertion over this challenge.</summary>
+    public SecurityKeyRequest? KeyRequest { get; set; }
 
     /// <summary>Events queued for the event channel; a poll returns those after its bookmark.</summary>
     public List<ServerEvent> Queued { get; } = [];
@@ -40,6 +42,11 @@ internal sealed class FakeApiServer : HttpMessageHandler
     public byte[] KeySalt { get; } = RandomNumberGenerator.GetBytes(16);
     public string? AdminLogin { get; private set; }
     public string? ActivatedKek { get; private set; }
+
+    /// <summary>The deployment identity that signs Entra logins; the token it accepts.</summary>
+    public ECDsa Identity { get; set; } = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    public ECDsa? SigningIdentity { get; set; }
+    public string EntraToken { get; set; } = "entra-token-1";
 
     public void ExpireSessions() => _sessions.Clear();
 
@@ -57,6 +64,9 @@ internal sealed class FakeApiServer : HttpMessageHandler
             "/api/auth/setup" => Setup(Read<SetupRequest>(request)),
             "/api/auth/activate-info" => Json(new ActivationInfoResponse(ApiCrypto.B64(KeySalt), 1000)),
             "/api/auth/activate" => Activate(Read<SetupRequest>(request)),
+            "/api/auth/options" => Json(new LoginOptions(EntraLoginMode.Mixed, "tenant", "client", null, null, ["acme.example"],
+                Convert.ToBase64String(Identity.ExportSubjectPublicKeyInfo()), true)),
+            "/api/auth/entra" => Entra(Read<EntraLoginRequest>(request)),
             "/api/rpc" => Rpc(Read<RpcRequest>(request)),
             "/api/events" => Events(Read<RpcRequest>(request)),
             _ => new HttpResponseMessage(HttpStatusCode.NotFound),
@@ -79,6 +89,8 @@ internal sealed class FakeApiServer : HttpMessageHandler
         if (!CryptographicOperations.FixedTimeEquals(ApiCrypto.LoginProof(_authKey, login, sn, cn), ApiCrypto.FromB64(request.Proof)))
             return Error(HttpStatusCode.Unauthorized, new { error = "bad login" });
         if (RequireCode && request.Totp != "123456") return Error(HttpStatusCode.Unauthorized, new { totp = true });
+        if (KeyRequest is not null && request.Key?.Signature != "signed:" + KeyRequest.Challenge)
+            return Error(HttpStatusCode.Unauthorized, new { key = KeyRequest, totp = KeyRequest.TotpAllowed });
 
         Logins++;
         var sid = Guid.NewGuid().ToString("N");
@@ -102,6 +114,23 @@ internal sealed class FakeApiServer : HttpMessageHandler
             : new RpcResult(false, null, "Unknown method", "unknownmethod", null, "server.errors.unknownMethod");
         var sealedResult = ApiCrypto.SealJson(session.Key, result, ApiCrypto.ResponseAad(request.Sid, request.Ctr));
         return Json(new RpcResponse(TamperReplies ? Tampered(sealedResult) : sealedResult));
+    }
+
+    private HttpResponseMessage Entra(EntraLoginRequest request)
+    {
+        if (request.Token != EntraToken) return Error(HttpStatusCode.Unauthorized, new { error = "token" });
+        Logins++;
+        using var ecdh = EntraCrypto.NewKey();
+        var sid = Guid.NewGuid().ToString("N");
+        var sn = RandomNumberGenerator.GetBytes(EntraCrypto.NonceBytes);
+        var serverKey = EntraCrypto.PublicKey(ecdh);
+        var sessionKey = EntraCrypto.SessionKey(ecdh, request.ClientKey, ApiCrypto.FromB64(request.Cn!), sn, sid);
+        _sessions[sid] = (sessionKey, 0);
+        LastSid = sid;
+        var signature = EntraCrypto.Sign(SigningIdentity ?? Identity, EntraCrypto.Transcript(sid, serverKey, request.ClientKey, request.Cn!, ApiCrypto.B64(sn)));
+        var payload = new LoginPayload(new AppUser { Login = "jan@acme.example" }, 30, DataKey: ApiCrypto.B64(new byte[32]), AuthMethod: SessionAuthMethod.Entra);
+        return Json(new EntraLoginResponse(sid, serverKey, ApiCrypto.B64(sn), signature,
+            ApiCrypto.SealJson(sessionKey, payload, "RCM-LOGIN-PAYLOAD|" + sid)));
     }
 
     private HttpResponseMessage Setup(SetupRequest request)
