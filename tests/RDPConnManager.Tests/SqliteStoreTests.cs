@@ -62,11 +62,15 @@ public sealed class SqliteStoreTests : IDisposable
         store.Upsert(node);
         node.Host = "sql02";
         store.Upsert(node);
+        // A quick second save by the same user folds into the same history entry.
+        node.Port = 3390;
+        store.Upsert(node);
 
         var history = store.GetHistory("node", node.Id);
         Assert.Equal(["update", "create"], history.Select(h => h.Action));
+        Assert.Equal("Host, Port", history[0].Summary);
         var restored = (ConnectionNode)store.Restore(history[1])!;
-        Assert.Equal(("sql01", 3), (store.GetNode(node.Id)!.Host, restored.Version));
+        Assert.Equal(("sql01", 3389, 4), (store.GetNode(node.Id)!.Host, store.GetNode(node.Id)!.Port, restored.Version));
 
         // A deleted node comes back from its delete snapshot.
         store.Delete([node.Id]);
