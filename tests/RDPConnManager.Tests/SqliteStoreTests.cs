@@ -116,6 +116,29 @@ public sealed class SqliteStoreTests : IDisposable
     }
 
     [Fact]
+    public void UsersReachNodesDirectlyAndThroughGroups()
+    {
+        var store = NewStore();
+        Assert.False(store.HasUsers());
+        CryptoService.CreateNew("Ewa-pass-1234", out var envelope);
+        var user = new AppUser { Login = "ewa", Role = UserRole.Editor, Envelope = envelope };
+        store.SaveUser(user);
+        store.SetUserNodes(user.Id, ["n1", "n1"]);
+        var group = new AccessGroup { Name = "Support", NodeIds = ["n2"] };
+        store.SaveGroup(group);
+        store.SetUserGroups(user.Id, [group.Id]);
+
+        var found = store.FindUser(" EWA ")!;
+        Assert.NotNull(CryptoService.TryUnlock("Ewa-pass-1234", found.Envelope));
+        Assert.Equal(["n1", "n2"], store.GetAccessNodes(found.Id).Order());
+        Assert.Equal([user.Id], store.GetGroups().Single().UserIds);
+
+        store.DeleteUser(user.Id);
+        Assert.Null(store.FindUser("ewa"));
+        Assert.Empty(store.GetAccessNodes(user.Id));
+    }
+
+    [Fact]
     public void MessagesAreTrashedRestoredAndPurgedPerSide()
     {
         var store = (DbConnectionStore)NewStore();
