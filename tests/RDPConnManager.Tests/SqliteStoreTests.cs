@@ -99,6 +99,10 @@ public sealed class SqliteStoreTests : IDisposable
         }
         Assert.Equal(["logout", "secret.reveal"], store.GetAudit(2).Select(a => a.Action));
         Assert.Equal(rows[1..].Select(r => r.Id), store.GetAuditPage(rows[0].Id, 100).Select(r => r.Id));
+
+        // Retention removes old rows but records where the remaining chain starts.
+        Assert.Equal(3, store.DeleteOlderThan("audit", DateTime.UtcNow.AddMinutes(1)));
+        Assert.Equal((rows[^1].Id, rows[^1].Hash!), store.GetAuditChainBase());
     }
 
     [Fact]

@@ -122,7 +122,7 @@ public abstract partial class DbConnectionStore : IConnectionStore
         var hash = connection.ExecuteScalar<string>(
             "SELECT Hash FROM RcmAudit WHERE Id = @id", new { id = last });
         if (hash != null)
-            connection.Execute(UpsertMetaSql, new { Key = ChainBaseKey, Value = $"{last}|{hash}" });
+            connection.Execute(UpsertMetaSql, new { key = ChainBaseKey, value = $"{last}|{hash}" });
     }
 
     /// <summary>Kaydedilmiş zincir tabanı (son kimlik, hash); yoksa null.</summary>
