@@ -143,6 +143,77 @@ public sealed class SqliteStoreTests : IDisposable
     }
 
     [Fact]
+    public void ClientItemsKeepTheirOwnVersionsAndGoWithTheClient()
+    {
+        var store = NewStore();
+        var client = new ConnectionNode { Kind = NodeKind.Client, Name = "Acme" };
+        store.Upsert(client);
+        var item = new ClientItem { ClientId = client.Id, Title = "Router", Login = "admin" };
+        store.SaveClientItem(item);
+        var stale = store.GetClientItems(client.Id).Single();
+        item.Login = "root";
+        store.SaveClientItem(item);
+
+        Assert.Throws<ConcurrencyException>(() => store.SaveClientItem(stale));
+        Assert.Equal(["update", "create"], store.GetClientHistory(client.Id).Where(h => h.EntityType == "item").Select(h => h.Action));
+        store.Delete([client.Id]);
+        Assert.Empty(store.GetClientItems(client.Id));
+        Assert.Contains(store.GetClientHistory(client.Id), h => h.EntityType == "item" && h.Action == "delete");
+    }
+
+    [Fact]
+    public void SessionsCarryWorkNotesAndEnd()
+    {
+        var store = NewStore();
+        var session = new SessionInfo { NodeId = "n1", NodeName = "DC01", UserLogin = "jan", ClientId = "c1" };
+        store.StartSession(session);
+        store.SetSessionNote(session.Id!, "Restarted the spooler");
+        Assert.Equal(session.Id, store.GetActiveSessions().Single().Id);
+
+        store.EndSession(session.Id!);
+        Assert.Empty(store.GetActiveSessions());
+        var ended = store.GetSessionsSince(DateTime.UtcNow.AddHours(-1), "c1").Single();
+        Assert.Equal("Restarted the spooler", ended.WorkNote);
+        Assert.NotNull(ended.EndedAt);
+        Assert.Empty(store.GetSessionsSince(DateTime.UtcNow.AddHours(-1), "c2"));
+    }
+
+    [Fact]
+    public void AttachmentsAndInventoryAreStoredPerClientAndNode()
+    {
+        var store = NewStore();
+        var attachment = new Attachment { ClientId = "c1", FileName = "network.pdf", AddedBy = "jan" };
+        store.AddAttachment(attachment, [1, 2, 3]);
+        Assert.Equal(("network.pdf", 3L), (store.GetAttachments("c1").Single().FileName, store.GetAttachments("c1").Single().Size));
+        Assert.Equal(new byte[] { 1, 2, 3 }, store.GetAttachmentData(attachment.Id));
+        store.DeleteAttachment(attachment.Id);
+        Assert.Null(store.GetAttachmentData(attachment.Id));
+
+        var db = (DbConnectionStore)store;
+        db.SaveInventory(new InventoryRecord { NodeId = "n1", CollectedAt = "2026-01-01T10:00:00Z", DataJson = "{\"ComputerName\":\"PC-01\"}" });
+        db.SaveInventory(new InventoryRecord { NodeId = "n1", CollectedAt = "2026-01-02T10:00:00Z", DataJson = "{\"ComputerName\":\"PC-02\"}" });
+        Assert.Equal("PC-02", db.GetInventory("n1").Data().ComputerName);
+        Assert.Equal("2026-01-02T10:00:00Z", db.GetInventoryStatuses().Single().CollectedAt);
+        Assert.Throws<ArgumentException>(() => db.SaveInventory(new InventoryRecord()));
+    }
+
+    [Fact]
+    public void KnowledgeArticlesAreVersionedAndFound()
+    {
+        var store = (DbConnectionStore)NewStore();
+        var article = store.SaveKbArticle(new KbArticle { ClientId = "c1", Title = "VPN timeout", Body = "Raise the idle timeout on the firewall." });
+        var stale = store.GetKbArticle(article.Id);
+        article.Body += " Then reconnect.";
+        store.SaveKbArticle(article);
+
+        Assert.Throws<ConcurrencyException>(() => store.SaveKbArticle(stale));
+        Assert.Equal([2, 1], store.GetKbHistory(article.Id).Select(v => v.Version));
+        Assert.Equal(article.Id, store.SearchKb("firewall timeout").First().Id);
+        Assert.Equal(3, store.RestoreKbArticle(article.Id, 1, 2).Version);
+        Assert.Equal("Raise the idle timeout on the firewall.", store.GetKbArticle(article.Id).Body);
+    }
+
+    [Fact]
     public void MessagesAreTrashedRestoredAndPurgedPerSide()
     {
         var store = (DbConnectionStore)NewStore();
