@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Security.Cryptography;
 using RDPConnManager.Data.Share;
 
@@ -47,6 +50,40 @@ public class ShareTests
         var input = viewer.Seal(ShareMessageType.Mouse, 3, SharePayload.Mouse(1, 10, 20, 1, 40000));
         Assert.ThrowsAny<CryptographicException>(() => viewer.Open(ShareHeader.Read(input), input.AsSpan(ShareHeader.Size)));
         Assert.Equal(((byte)1, 10, 20, (byte)1, 32767), SharePayload.ReadMouse(owner.Open(ShareHeader.Read(input), input.AsSpan(ShareHeader.Size))));
+    }
+
+    [Fact]
+    public async Task ConnectionDeliversRelayedMessagesAndReportsTheRelaysClose()
+    {
+        // The share relay's side: a loopback WebSocket endpoint.
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var relay = new HttpListener();
+        relay.Prefixes.Add($"http://localhost:{port}/api/share/");
+        relay.Start();
+        var accepted = Task.Run(async () => (await (await relay.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket);
+
+        var connection = await ShareConnection.ConnectAsync(new Uri($"ws://localhost:{port}/api/share/"), CancellationToken.None);
+        var socket = await accepted.WaitAsync(TimeSpan.FromSeconds(10));
+        var received = new TaskCompletionSource<(ShareHeader, byte[])>();
+        var closed = new TaskCompletionSource<string?>();
+        connection.Received += (header, body) => received.TrySetResult((header, body));
+        connection.Closed += reason => closed.TrySetResult(reason);
+
+        await connection.SendAsync(ShareMessage.Plain(ShareMessageType.Hello, 0, [1, 2]));
+        var buffer = new byte[64];
+        Assert.Equal(ShareHeader.Size + 2, (await socket.ReceiveAsync(buffer, CancellationToken.None)).Count);
+
+        await socket.SendAsync(ShareMessage.Plain(ShareMessageType.Joined, 7, ShareMessage.Text("ewa")), WebSocketMessageType.Binary, true, CancellationToken.None);
+        var (joined, body) = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal((ShareMessageType.Joined, (ushort)7, "ewa"), (joined.Type, joined.Peer, System.Text.Encoding.UTF8.GetString(body)));
+
+        await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "owner left", CancellationToken.None);
+        Assert.Equal("owner left", await closed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal(ShareHeader.Size + 2, connection.BytesSent);
+        await connection.DisposeAsync();
     }
 
     [Fact]
