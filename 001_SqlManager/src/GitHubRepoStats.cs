@@ -9,7 +9,7 @@ public sealed record GitHubRepoStats(
     string FullName, string HtmlUrl, string Branch, bool Private, DateTime LinkedAt,
     int Commits, DateTime? FirstCommit, DateTime? LastCommit, string? LastMessage, string? LastAuthor,
     int Commits7d, int Commits30d, int? Pending, int Objects, int ObjectsChanged30d,
-    IReadOnlyList<(string A, int N)> Authors, IReadOnlyList<(string Name, int N, DateTime Last)> TopObjects, string? Error)
+    IReadOnlyList<(string A, int Count)> Authors, IReadOnlyList<(string Name, int Count, DateTime Last)> TopObjects, string? Error)
 {
     public static GitHubRepoStats? Compute(string server, string database)
     {
