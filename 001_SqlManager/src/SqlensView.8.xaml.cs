@@ -455,18 +455,10 @@ namespace SqlManager
 
                 if (!aborted)
                 {
-                    var r = await Task.Run(() => SqlensBatchRunner.Run(
-                        conn, batches, before, after, new SqlensBatchRunner.Options
-                        {
-                            CommandTimeout = timeout,
-                            MaxRows = maxRows,
-                            StopOnFirstError = true,
-                            PrintToMessages = msg => AddMessage(msg),
-                            ResultSink = tables,
-                            CancellationToken = token
-                        }));
-                    hadError = r.HadError;
-                    affected = r.RecordsAffected;
+                    // RunBatches returns (anyError, affected) under the names (ok, affected).
+                    var r = await Task.Run(() => RunBatches(conn, batches, before, after, timeout, maxRows, tables, token));
+                    hadError = r.ok;
+                    affected = r.affected;
                 }
                 else
                     AddMessage("Skrypt NIE został wykonany (przerwano po nieudanej kopii zapasowej).");
