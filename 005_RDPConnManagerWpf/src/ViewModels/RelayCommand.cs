@@ -1,0 +1,139 @@
+using System.Windows.Input;
+
+namespace RDPConnManager.Wpf.ViewModels;
+
+/// <summary>
+/// A command from delegates. <see cref="Refresh"/> asks every command to re-evaluate CanExecute.
+/// </summary>
+public class RelayCommand : ICommand
+{
+    private readonly Action _execute;
+    private readonly Func<bool>? _canExecute;
+
+    public RelayCommand(Action execute, Func<bool>? canExecute = null)
+    {
+        _execute = execute;
+        _canExecute = canExecute;
+    }
+
+    /// <summary>Raised for all commands at once by <see cref="Refresh"/>.</summary>
+    internal static event EventHandler? RequerySuggested;
+
+    /// <summary>Re-evaluates CanExecute of every command bound in the views.</summary>
+    public static void Refresh() => RequerySuggested?.Invoke(null, EventArgs.Empty);
+
+    public event EventHandler? CanExecuteChanged
+    {
+        add => RequerySuggested += value;
+        remove => RequerySuggested -= value;
+    }
+
+    public bool CanExecute(object? parameter) => _canExecute?.Invoke() ?? true;
+
+    public void Execute(object? parameter)
+    {
+        if (CanExecute(parameter))
+        {
+            _execute();
+        }
+    }
+}
+
+/// <summary>A command with a typed parameter; a parameter of another type is converted or passed as default.</summary>
+public class RelayCommand<T> : ICommand
+{
+    private readonly Action<T> _execute;
+    private readonly Func<T, bool>? _canExecute;
+
+    public RelayCommand(Action<T> execute, Func<T, bool>? canExecute = null)
+    {
+        _execute = execute;
+        _canExecute = canExecute;
+    }
+
+    public event EventHandler? CanExecuteChanged
+    {
+        add => RelayCommand.RequerySuggested += value;
+        remove => RelayCommand.RequerySuggested -= value;
+    }
+
+    public bool CanExecute(object? parameter) => _canExecute?.Invoke(Convert(parameter)) ?? true;
+
+    public void Execute(object? parameter)
+    {
+        var value = Convert(parameter);
+        if (_canExecute?.Invoke(value) ?? true)
+        {
+            _execute(value);
+        }
+    }
+
+    // XAML hands command parameters over as strings, e.g. CommandParameter="2" for an int.
+    private static T Convert(object? parameter)
+    {
+        if (parameter is T typed)
+        {
+            return typed;
+        }
+
+        var target = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+        if (parameter is IConvertible && typeof(IConvertible).IsAssignableFrom(target))
+        {
+            return (T)System.Convert.ChangeType(parameter, target, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        return default!;
+    }
+}
+
+/// <summary>A command running an asynchronous job; it cannot execute again while the job runs.</summary>
+public class AsyncRelayCommand : ICommand
+{
+    private readonly Func<Task> _execute;
+    private readonly Func<bool>? _canExecute;
+    private readonly Action<Exception>? _onError;
+
+    public AsyncRelayCommand(Func<Task> execute, Func<bool>? canExecute = null, Action<Exception>? onError = null)
+    {
+        _execute = execute;
+        _canExecute = canExecute;
+        _onError = onError;
+    }
+
+    public bool IsRunning { get; private set; }
+
+    public event EventHandler? CanExecuteChanged
+    {
+        add => RelayCommand.RequerySuggested += value;
+        remove => RelayCommand.RequerySuggested -= value;
+    }
+
+    public bool CanExecute(object? parameter) => !IsRunning && (_canExecute?.Invoke() ?? true);
+
+    public async void Execute(object? parameter) => await ExecuteAsync();
+
+    /// <summary>Runs the job unless it cannot execute; errors go to the handler, or up when there is none.</summary>
+    public async Task ExecuteAsync()
+    {
+        if (!CanExecute(null))
+        {
+            return;
+        }
+
+        IsRunning = true;
+        RelayCommand.Refresh();
+        try
+        {
+            await _execute();
+        }
+        catch (Exception ex) when (_onError is not null)
+        {
+            _onError(ex);
+        }
+        finally
+        {
+            IsRunning = false;
+            RelayCommand.Refresh();
+        }
+    }
+}
