@@ -70,6 +70,67 @@ public sealed class DatabaseSession
     public void Audit(string action, string? nodeId = null, string? details = null) =>
         Store.AddAudit(UserLogin ?? Environment.UserName, action, nodeId, details);
 
+    /// <summary>
+    /// Opens a store and signs in to it: the store picker when it is asked for (a forced switch, Shift
+    /// held, or the start dialog not skipped), else the configured store; then the step for its kind —
+    /// server login, account login, or the master password of a local file. Null when the user gave up
+    /// or an update is being installed.
+    /// </summary>
+    public static DatabaseSession? Open(ISessionPrompts ui, AppConfig config, bool forceDialog = false,
+        bool skipRememberedLogin = false, IConnectionStore? reuseStore = null)
+    {
+        while (true)
+        {
+            var session = OpenOnce(ui, config, forceDialog, skipRememberedLogin, reuseStore);
+            if (session is not null || !ui.ChangeStoreRequested)
+            {
+                return session;
+            }
+
+            forceDialog = true;
+            reuseStore = null;
+        }
+    }
+
+    private static DatabaseSession? OpenOnce(ISessionPrompts ui, AppConfig config, bool forceDialog,
+        bool skipRememberedLogin, IConnectionStore? reuseStore)
+    {
+        var store = reuseStore;
+        if (store is null && (forceDialog || ui.ShiftPressed || !config.SkipStartupDialog))
+        {
+            // The picker opens the store and checks its schema before it returns it.
+            store = ui.ChooseStore(config);
+            if (store is null || ui.ExitRequested)
+            {
+                return null;
+            }
+        }
+        else if (store is null)
+        {
+            store = config.CreateStore();
+            try
+            {
+                store.EnsureSchema();
+            }
+            catch (VersionMismatchException mismatch) when (store is ApiConnectionStore tooOld)
+            {
+                if (ui.UpdateBecauseTooOld(tooOld, mismatch))
+                {
+                    return null;
+                }
+
+                throw;
+            }
+        }
+
+        return store switch
+        {
+            ApiConnectionStore api => LoginApi(ui, config, api, skipRememberedLogin),
+            _ when store.IsShared || store.HasUsers() => LoginShared(ui, config, store, skipRememberedLogin),
+            _ => UnlockLocal(ui, config, store),
+        };
+    }
+
     /// <summary>Plik lokalny: zapamiętanie kojarzymy z plikiem, a nie z jego nazwą — żeby się wzajemnie nie nadpisywały.</summary>
     private static DatabaseSession? UnlockLocal(ISessionPrompts ui, AppConfig config, IConnectionStore store)
     {
@@ -80,7 +141,7 @@ public sealed class DatabaseSession
         {
             // When creating a new database, remembering is on by default and the dialog does not
             // offer the choice.
-            var created = ui.MasterPassword(new MasterPasswordRequest(MasterPasswordMode.Create, store.Description, OfferRemember: false, Remember: true));
+            var created = ui.MasterPassword(new MasterPasswordRequest(MasterPasswordMode.Create, store.Description, IsShared: false, RememberDefault: true));
             if (created is null)
             {
                 return null;
@@ -113,8 +174,8 @@ public sealed class DatabaseSession
             RememberPassword(config, MasterKey(store), null);
         }
 
-        var result = ui.MasterPassword(new MasterPasswordRequest(MasterPasswordMode.Unlock, store.Description, OfferRemember: false, Remember: false,
-            Verify: pwd => (unlocked = CryptoService.TryUnlock(pwd, envelope)) is not null));
+        var result = ui.MasterPassword(new MasterPasswordRequest(MasterPasswordMode.Unlock, store.Description, IsShared: false, RememberDefault: false,
+            Validate: pwd => (unlocked = CryptoService.TryUnlock(pwd, envelope)) is not null));
         // Both checks are needed: the dialog can close with a result even though Verify never
         // succeeded, and then there is no unlocked key.
         if (result is null || unlocked is null)
@@ -234,7 +295,7 @@ public sealed class DatabaseSession
 
         if (user.MustChangePassword)
         {
-            var changed = ui.MasterPassword(new MasterPasswordRequest(MasterPasswordMode.Change, store.Description, OfferRemember: true, Remember: result.Remember, Headline: L.T("core.session.setOwnPasswordTitle"), Warning: L.F("core.session.temporaryPassword", ("login", user.Login)), WarningCaption: user.Login));
+            var changed = ui.MasterPassword(new MasterPasswordRequest(MasterPasswordMode.Change, store.Description, IsShared: true, RememberDefault: result.Remember, Title: L.T("core.session.setOwnPasswordTitle"), Info: L.F("core.session.temporaryPassword", ("login", user.Login)), Login: user.Login));
             if (changed is null)
             {
                 return null;
@@ -444,7 +505,7 @@ public sealed class DatabaseSession
 
         // Zapamiętane hasło próbujemy tylko wtedy, gdy nic wcześniej nie zawiodło, a serwer nie wymaga
         // wyłącznie logowania Entra.
-        if (!skipRemembered && lastLogin is not null && error is null && (entra?.Options.Mode != EntraLoginMode.Only))
+        if (!skipRemembered && lastLogin is not null && error is null && (entra?.Options.Mode != EntraLoginMode.EntraOnly))
         {
             // Najpierw hasło zapamiętane dla konta Windows, potem dla loginu.
             foreach (var candidateKey in new[] { WindowsKey(api, lastLogin), UserKey(api, lastLogin) })
@@ -640,7 +701,7 @@ public sealed class DatabaseSession
 
         if (user2.MustChangePassword)
         {
-            var changed = ui.MasterPassword(new MasterPasswordRequest(MasterPasswordMode.Change, api.Description, OfferRemember: true, Remember: result.Remember, Headline: L.T("core.session.setOwnPasswordTitle"), Warning: L.F("core.session.temporaryPassword", ("login", user2.Login)), WarningCaption: user2.Login));
+            var changed = ui.MasterPassword(new MasterPasswordRequest(MasterPasswordMode.Change, api.Description, IsShared: true, RememberDefault: result.Remember, Title: L.T("core.session.setOwnPasswordTitle"), Info: L.F("core.session.temporaryPassword", ("login", user2.Login)), Login: user2.Login));
             if (changed is null)
             {
                 return null;
@@ -795,7 +856,7 @@ public sealed class DatabaseSession
         // An older database with a master password but no accounts must be unlocked first, so its
         // existing data key is carried over to the administrator.
         if (legacy is not null
-            && (ui.MasterPassword(new MasterPasswordRequest(MasterPasswordMode.Unlock, store.Description, OfferRemember: true, Remember: false, Verify: pwd => (crypto = CryptoService.TryUnlock(pwd, legacy)) is not null, Warning: L.T("core.session.migrateMaster"))) is null
+            && (ui.MasterPassword(new MasterPasswordRequest(MasterPasswordMode.Unlock, store.Description, IsShared: true, RememberDefault: false, Validate: pwd => (crypto = CryptoService.TryUnlock(pwd, legacy)) is not null, Info: L.T("core.session.migrateMaster"))) is null
                 || crypto is null))
         {
             return null;

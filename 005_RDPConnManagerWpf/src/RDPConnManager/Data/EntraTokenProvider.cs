@@ -64,7 +64,7 @@ namespace RDPConnManager.Data
         /// <summary>True when the login response's options can drive an interactive sign-in.</summary>
         public static bool Usable(LoginOptions? options) =>
             options is not null
-            && options.Mode != EntraLoginMode.Off
+            && options.Mode != EntraLoginMode.RcmOnly
             && !string.IsNullOrWhiteSpace(options.ClientId)
             && !string.IsNullOrWhiteSpace(options.Authority)
             && options.Scopes is { Count: > 0 };

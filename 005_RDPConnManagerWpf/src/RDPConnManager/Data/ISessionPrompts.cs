@@ -3,8 +3,8 @@ using RDPConnManager.Data.Api;
 
 namespace RDPConnManager.Data;
 
-/// <summary>Result of <see cref="ISessionPrompts.MasterPassword"/> and <see cref="ISessionPrompts.Login"/>. <paramref name="Password"/> is <c>null</c> when the user cancelled the dialog.</summary>
-public sealed record PasswordPromptResult(string? Password, bool Remember);
+/// <summary>Result of <see cref="ISessionPrompts.MasterPassword"/> and <see cref="ISessionPrompts.Login"/>; the prompts return <c>null</c> when the user cancelled the dialog.</summary>
+public sealed record PasswordPromptResult(string Password, bool Remember);
 
 /// <summary>
 /// Host-supplied prompts for a login session; default members let a host without a feature decline
@@ -29,35 +29,38 @@ public interface ISessionPrompts
     /// <summary>When the API is older than this client: offer the update now (true = updating, exit) or defer (false).</summary>
     bool UpdateBecauseTooOld(ApiConnectionStore api, VersionMismatchException mismatch);
 
-    /// <summary>Uncredentialed-connection question — which store to open.</summary>
-    IConnectionStore ChooseStore(AppConfig config);
+    /// <summary>Uncredentialed-connection question — which store to open; null when the user quit.</summary>
+    IConnectionStore? ChooseStore(AppConfig config);
 
     /// <summary>
-    /// A null Password in the result means the user cancelled, not an empty password.
+    /// A null result means the user cancelled, not an empty password.
     /// </summary>
-    PasswordPromptResult MasterPassword(MasterPasswordRequest request);
+    PasswordPromptResult? MasterPassword(MasterPasswordRequest request);
 
     /// <summary>
-    /// Same cancel rule as MasterPassword: null Password means cancelled.
+    /// Same cancel rule as MasterPassword: null means cancelled.
     /// </summary>
-    PasswordPromptResult Login(LoginPromptRequest request);
+    PasswordPromptResult? Login(LoginPromptRequest request);
     /// <summary>
     /// Null return is treated as no code entered.
     /// </summary>
     string? Code(CodePromptRequest request);
     string? Text(string title, string prompt);
 
-    /// <summary>First-run admin bootstrap choice.</summary>
-    AdminSetupResult AdminSetup(string databaseDescription);
+    /// <summary>First-run admin bootstrap choice; null when cancelled.</summary>
+    AdminSetupResult? AdminSetup(string databaseDescription);
 
     /// <summary>True when the prompt layer has asked the session to exit ("Quit", nothing opened).</summary>
     bool ExitRequested => false;
 
+    /// <summary>True when the user left the login asking for another store; the session then shows the store picker.</summary>
+    bool ChangeStoreRequested => false;
+
     /// <summary>Setup-required session → the forced TOTP enrolment.</summary>
     bool SetupTotp(ApiConnectionStore api, string login) => false;
 
-    /// <summary>A security-key challenge → the choose-key prompt.</summary>
-    SecurityKeyPromptResult SecurityKey(SecurityKeyRequest request, string login, string? error) =>
+    /// <summary>A security-key challenge → the choose-key prompt; null when the prompt was closed.</summary>
+    SecurityKeyPromptResult? SecurityKey(SecurityKeyRequest request, string login, string? error) =>
         new(null, L.T("core.session.securityKeyUnsupported"));
 
     /// <summary>Setup-required session → the forced security-key enrolment.</summary>

@@ -1,5 +1,5 @@
 namespace RDPConnManager.UI
 {
-    /// <summary>How the Login dialog presents the master-password field. Resolved by the host from the API Server's state.</summary>
-    public enum MasterPasswordMode { New, SetOnLogin, Existing }
+    /// <summary>How the master-password dialog presents its fields: create a new password, unlock with the current one, or change it.</summary>
+    public enum MasterPasswordMode { Create, Unlock, Change }
 }

@@ -70,7 +70,7 @@ namespace RDPConnManager.Wpf.ViewModels.Login
         {
             // Validate returns null when the input is acceptable; it is mapped to "" so the length
             // check below decides whether the dialog closes.
-            Error = UserValidation.Validate(Login, Password, Confirm, setup: true) ?? "";
+            Error = UserValidation.Validate(Login, Password, Confirm, requirePassword: true) ?? "";
             if (Error.Length == 0)
                 RequestClose(true);
         }

@@ -55,8 +55,8 @@ namespace RDPConnManager.Wpf.ViewModels.Login
 
             // Entra sign-in stays off without an Entra callback, whatever the options say.
             _entraMode = request.AuthenticateEntra != null
-                ? request.EntraOptions?.Mode ?? EntraLoginMode.Off
-                : EntraLoginMode.Off;
+                ? request.EntraOptions?.Mode ?? EntraLoginMode.RcmOnly
+                : EntraLoginMode.RcmOnly;
             EntraLoginCommand = new RelayCommand(() => SignInEntra(EntraHint()), () => ShowEntra && !_busy);
             BreakGlassCommand = new RelayCommand(() =>
             {
@@ -71,10 +71,10 @@ namespace RDPConnManager.Wpf.ViewModels.Login
 
         public EntraLoginMode EntraMode => _entraMode;
 
-        public bool ShowEntra => _entraMode != EntraLoginMode.Off;
+        public bool ShowEntra => _entraMode != EntraLoginMode.RcmOnly;
 
         /// <summary>U PasswordOr je heslo i Entra zároveň — mezi nimi oddělovač.</summary>
-        public bool ShowOrSeparator => _entraMode == EntraLoginMode.PasswordOr;
+        public bool ShowOrSeparator => _entraMode == EntraLoginMode.Mixed;
 
         /// <summary>
         /// In EntraOnly mode the password fields stay hidden until the break-glass link is used.

@@ -24,7 +24,7 @@ public sealed class StartupViewModel : WindowViewModel {
 
 	public StartupViewModel(AppConfig config) {
 		_config = config;
-		_isLocal = config.DatabaseType == DatabaseType.SQLite;
+		_isLocal = config.DatabaseType == DatabaseType.Sqlite;
 		_apiUrl = config.ApiUrl;
 		// Zapisany adres http (nie lokalny) pokaż jako https na domyślnym hoście, z tym samym portem
 		if(Uri.TryCreate(config.ApiUrl, UriKind.Absolute, out var current) &&
@@ -135,11 +135,11 @@ public sealed class StartupViewModel : WindowViewModel {
 			Dialogs.Warning(L.T("ui.startup.urlMissing"), Title);
 			return false;
 		}
-		_config.DatabaseType = isLocal ? DatabaseType.SQLite : DatabaseType.API;
+		_config.DatabaseType = isLocal ? DatabaseType.Sqlite : DatabaseType.Api;
 		var newApiUrl = ApiUrl.Trim();
 		// Carry-over runs before ApiUrl is overwritten, because it needs the old address to build
 		// the old key. A trailing slash or a case change alone counts as the same server.
-		if(_config.DatabaseType == DatabaseType.API && !string.Equals(_config.ApiUrl.TrimEnd('/'), newApiUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase)) {
+		if(_config.DatabaseType == DatabaseType.Api && !string.Equals(_config.ApiUrl.TrimEnd('/'), newApiUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase)) {
 			CarryOverFavorites(_config.ApiUrl, newApiUrl);
 		}
 		_config.ApiUrl = newApiUrl;
@@ -154,7 +154,7 @@ public sealed class StartupViewModel : WindowViewModel {
 		}
 		try {
 			WaitCursor.Show();
-			if(_config.DatabaseType == DatabaseType.API) {
+			if(_config.DatabaseType == DatabaseType.Api) {
 				// Test połączenia bez zarządzania credentialami
 				using var probe = new ApiConnectionStore(_config.ApiUrl);
 				var info = probe.GetInfo();
