@@ -18,6 +18,8 @@ public partial class ClientPasswordPromptWindow
         var vm = ViewBinding.Bind(this, new ClientPasswordPromptViewModel(api, nodeId, what));
         // On a wrong password the view model raises RetryRequested, and the box takes the focus
         // again for the next attempt.
+        // PasswordBox cannot bind its password, so it is handed over on every change.
+        PasswordBox.PasswordChanged += (_, _) => vm.Password = PasswordBox.Password;
         vm.RetryRequested += () => PasswordBox.Focus();
 
         Loaded += (_, _) => PasswordBox.Focus();
