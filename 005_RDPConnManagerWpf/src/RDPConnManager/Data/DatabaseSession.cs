@@ -815,7 +815,7 @@ public sealed class DatabaseSession
         {
             Login = result.Login,
             DisplayName = result.DisplayName,
-            Role = UserRole.Administrator,
+            Role = UserRole.Admin,
             Envelope = envelope,
         };
 
@@ -880,7 +880,7 @@ public sealed class DatabaseSession
             envelope = crypto.Wrap(result.Password);
         }
 
-        var user = new AppUser { Login = result.Login, DisplayName = result.DisplayName, Role = UserRole.Administrator, Envelope = envelope };
+        var user = new AppUser { Login = result.Login, DisplayName = result.DisplayName, Role = UserRole.Admin, Envelope = envelope };
         store.SaveUser(user);
         store.AddAudit(user.Login, "user.create", null, "Pierwsze konto administratora");
 
