@@ -75,13 +75,13 @@ public static class NodeVisuals
     /// </summary>
     public static (string Glyph, Brush Brush) ForProtocol(ConnectionProtocol protocol) => protocol switch
     {
-        ConnectionProtocol.Vpn => (Glyph("code", "\uE756"), BrushOf(71, 85, 105)),          // VS code
+        ConnectionProtocol.Sql => (Glyph("code", "\uE756"), BrushOf(71, 85, 105)),          // VS code
         ConnectionProtocol.Vnc => (Glyph("laptop", "\uE7F8"), BrushOf(147, 51, 234)),       // laptop
         ConnectionProtocol.Ssh => (Glyph("repair", "\uE90F"), BrushOf(220, 38, 38)),        // red
-        ConnectionProtocol.WebProxy => (Glyph("people", "\uE716"), BrushOf(8, 145, 178)),   // users
-        ConnectionProtocol.WebUrl => (Glyph("globe", "\uE774"), BrushOf(13, 148, 136)),     // globe
-        // Azure Bastion: teal cloud glyph, darker teal than the web-proxy badge
-        ConnectionProtocol.AzureBastion => (Glyph("cloud", "\uE753"), BrushOf(15, 118, 110)),
+        ConnectionProtocol.TeamViewer => (Glyph("people", "\uE716"), BrushOf(8, 145, 178)),   // users
+        ConnectionProtocol.Web => (Glyph("globe", "\uE774"), BrushOf(13, 148, 136)),     // globe
+        // Citrix: teal cloud glyph, darker teal than the remote-support badge
+        ConnectionProtocol.Citrix => (Glyph("cloud", "\uE753"), BrushOf(15, 118, 110)),
         ConnectionProtocol.Rdp => (Glyph("server", "\uE950"), BrushOf(79, 70, 229)),        // server
         _ => (Glyph("desktop", "\uE7F4"), BrushOf(37, 99, 235)),                            // monitor
     };
@@ -111,8 +111,8 @@ public static class NodeVisuals
     /// </summary>
     public static (string Glyph, Brush Brush) TunnelBadge(TunnelStatus status)
     {
-        // Only AzureIap tunnels use the agent labels; every other tunnel type uses the VPN labels.
-        var agent = status.Tunnel.Type == TunnelType.AzureIap;
+        // Only agent tunnels use the agent labels; every other tunnel type uses the VPN labels.
+        var agent = status.Tunnel.Type == TunnelType.Agent;
         bool dark = ThemeService.IsDark;
         // The badge colors are already picked per theme, so they do not pass through Themed. Any
         // state other than Up, Failed or Connecting falls to the gray arm.

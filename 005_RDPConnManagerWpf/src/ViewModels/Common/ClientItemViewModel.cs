@@ -188,7 +188,7 @@ public sealed class ClientItemViewModel : WindowViewModel
             ClientItemCategory.Credential => (L.T("main.clientItem.captionCredentialTitle"), L.T("main.clientItem.captionCredentialAddress"), "\uE8D7"),
             ClientItemCategory.License => (L.T("main.clientItem.captionLicenseTitle"), L.T("main.clientItem.captionLicenseAddress"), "\uEB95"),
             ClientItemCategory.Device => (L.T("main.clientItem.captionDeviceTitle"), L.T("main.clientItem.captionDeviceAddress"), "\uE7F8"),
-            ClientItemCategory.Website => (L.T("main.clientItem.captionName"), "URL", "\uE71B"),
+            ClientItemCategory.Link => (L.T("main.clientItem.captionName"), "URL", "\uE71B"),
             _ => (L.T("main.clientItem.captionName"), L.T("main.clientItem.captionAddress"), "\uE8FD"),
         };
         TitleCaption = title;
