@@ -1,0 +1,221 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using RDPConnManager.Data;
+using RDPConnManager.Data.Api;
+using RDPConnManager.Localization;
+using RDPConnManager.Models;
+using RDPConnManager.UI;
+
+namespace RDPConnManager.Tests;
+
+/// <summary>DatabaseSession.Open as the program runs it, with scripted prompts in place of the login windows.</summary>
+public class WpfSessionTests : IDisposable
+{
+    private const string Master = "Master-Pass-1234";
+    private const string AdminPassword = "Admin-Pass-1234";
+    private readonly string _folder = Directory.CreateTempSubdirectory("rcm-session-").FullName;
+
+    // The session saves the configuration; tests keep it out of the user's profile.
+    [ModuleInitializer]
+    internal static void UseTemporaryConfigFolder()
+    {
+        if (Environment.GetEnvironmentVariable("RDPCONNMANAGER_CONFIG_DIR") is not { Length: > 0 })
+        {
+            Environment.SetEnvironmentVariable("RDPCONNMANAGER_CONFIG_DIR", Directory.CreateTempSubdirectory("rcm-config-").FullName);
+        }
+    }
+
+    public void Dispose() => Directory.Delete(_folder, recursive: true);
+
+    private AppConfig LocalConfig() => new() { DatabaseType = DatabaseType.Sqlite, SqlitePath = Path.Combine(_folder, "connections.db"), SkipStartupDialog = true };
+
+    /// <summary>The master-password window: each typed password is checked as the window checks it; null when all failed (cancelled).</summary>
+    private static Func<MasterPasswordRequest, PasswordPromptResult?> Typed(params string[] passwords) => request =>
+        passwords.FirstOrDefault(p => request.Validate?.Invoke(p) ?? true) is { } accepted ? new PasswordPromptResult(accepted, false) : null;
+
+    [Fact]
+    public void LocalFileCreatesTheMasterPasswordAndUnlocksWithIt()
+    {
+        var config = LocalConfig();
+        var first = new ScriptedPrompts();
+        first.Master.Enqueue(request => new PasswordPromptResult(Master, false));
+        var created = DatabaseSession.Open(first, config);
+        var secret = created!.Crypto.Encrypt("secret");
+
+        var second = new ScriptedPrompts();
+        second.Master.Enqueue(Typed("wrong", Master));
+        var reopened = DatabaseSession.Open(second, config);
+
+        Assert.Null(created.User);
+        Assert.Equal(["master:Create"], first.Asked);
+        Assert.Equal(["master:Unlock"], second.Asked);
+        Assert.Equal("secret", reopened!.Crypto.Decrypt(secret));
+    }
+
+    [Fact]
+    public void LocalFileRefusesAWrongOrCancelledMasterPassword()
+    {
+        var config = LocalConfig();
+        var setup = new ScriptedPrompts();
+        setup.Master.Enqueue(_ => new PasswordPromptResult(Master, false));
+        DatabaseSession.Open(setup, config);
+
+        var wrong = new ScriptedPrompts();
+        // A window that closes with a password its check never accepted.
+        wrong.Master.Enqueue(_ => new PasswordPromptResult("wrong", false));
+        var cancelled = new ScriptedPrompts();
+        cancelled.Master.Enqueue(Typed("wrong", "also wrong"));
+        var newFile = new ScriptedPrompts();
+        newFile.Master.Enqueue(_ => null);
+
+        Assert.Null(DatabaseSession.Open(wrong, config));
+        Assert.Null(DatabaseSession.Open(cancelled, config));
+        Assert.Null(DatabaseSession.Open(newFile, LocalConfig(), reuseStore: new SqliteConnectionStore(Path.Combine(_folder, "other.db")).Schema()));
+    }
+
+    [Fact]
+    public void RememberedMasterPasswordThatNoLongerOpensIsForgottenAndAsked()
+    {
+        var config = LocalConfig();
+        var setup = new ScriptedPrompts();
+        setup.Master.Enqueue(_ => new PasswordPromptResult(Master, false));
+        var created = DatabaseSession.Open(setup, config)!;
+        var key = DatabaseSession.MasterKey(created.Store);
+        config.RememberedMasterPasswords[key] = "not a protected password";
+
+        var prompts = new ScriptedPrompts();
+        prompts.Master.Enqueue(Typed(Master));
+
+        Assert.NotNull(DatabaseSession.Open(prompts, config));
+        Assert.Equal(["master:Unlock"], prompts.Asked);
+        Assert.False(config.RememberedMasterPasswords.ContainsKey(key));
+    }
+
+    [Fact]
+    public void SharedFileCreatesTheFirstAdminThenLogsInWithTheAccount()
+    {
+        var config = LocalConfig();
+        var shared = SharedStore.Over(new SqliteConnectionStore(config.SqlitePath).Schema());
+        var setup = new ScriptedPrompts();
+        setup.Admins.Enqueue(new AdminSetupResult("admin", "Admin", AdminPassword, false));
+        var first = DatabaseSession.Open(setup, config, reuseStore: shared);
+
+        // The file now has an account, so a plain open goes to the login window.
+        var prompts = new ScriptedPrompts();
+        string? wrong = null, right = null;
+        prompts.Logins.Enqueue(request =>
+        {
+            wrong = request.Authenticate("admin", "wrong");
+            right = request.Authenticate("admin", AdminPassword);
+            return new PasswordPromptResult(AdminPassword, false);
+        });
+        var session = DatabaseSession.Open(prompts, config);
+
+        Assert.Equal(["admin"], setup.Asked);
+        Assert.Equal(UserRole.Admin, first!.User!.Role);
+        Assert.Equal(L.T("core.api.badLogin"), wrong);
+        Assert.Null(right);
+        Assert.Equal("admin", session!.User!.Login);
+        Assert.Equal("admin", config.LastLogins[session.Store.ProfileKey]);
+    }
+
+    [Fact]
+    public void AccountLoginRefusesUnknownAndBlockedAccountsAndACancelledWindow()
+    {
+        var config = LocalConfig();
+        var shared = SharedStore.Over(new SqliteConnectionStore(config.SqlitePath).Schema());
+        var setup = new ScriptedPrompts();
+        setup.Admins.Enqueue(new AdminSetupResult("admin", "Admin", AdminPassword, false));
+        var admin = DatabaseSession.Open(setup, config, reuseStore: shared)!.User!;
+        admin.IsActive = false;
+        shared.SaveUser(admin);
+
+        var prompts = new ScriptedPrompts();
+        string? unknown = null, blocked = null;
+        prompts.Logins.Enqueue(request =>
+        {
+            unknown = request.Authenticate("nobody", AdminPassword);
+            blocked = request.Authenticate("admin", AdminPassword);
+            return null;
+        });
+
+        Assert.Null(DatabaseSession.Open(prompts, config));
+        Assert.Equal(L.T("core.api.badLogin"), unknown);
+        Assert.Equal(L.T("core.session.accountBlocked"), blocked);
+    }
+
+    /// <summary>A store seen as shared (a file with accounts), over a SQLite file.</summary>
+    public class SharedStore : DispatchProxy
+    {
+        private IConnectionStore _inner = null!;
+
+        public static IConnectionStore Over(IConnectionStore inner)
+        {
+            var proxy = Create<IConnectionStore, SharedStore>();
+            ((SharedStore)(object)proxy)._inner = inner;
+            return proxy;
+        }
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            if (method!.Name == "get_" + nameof(IConnectionStore.IsShared))
+            {
+                return true;
+            }
+
+            try
+            {
+                return method.Invoke(_inner, args);
+            }
+            catch (TargetInvocationException ex) when (ex.InnerException is not null)
+            {
+                throw ex.InnerException;
+            }
+        }
+    }
+
+    private sealed class ScriptedPrompts : ISessionPrompts
+    {
+        public Queue<Func<MasterPasswordRequest, PasswordPromptResult?>> Master { get; } = new();
+        public Queue<Func<LoginPromptRequest, PasswordPromptResult?>> Logins { get; } = new();
+        public Queue<AdminSetupResult?> Admins { get; } = new();
+        public List<string> Asked { get; } = [];
+
+        public bool ShiftPressed => false;
+        public void SetStatus(string status) { }
+        public void HideSplash() { }
+        public void Warning(string title, string message) => Asked.Add("warning");
+        public void Info(string title, string message) => Asked.Add("info");
+        public bool UpdateBecauseTooOld(ApiConnectionStore api, VersionMismatchException mismatch) => false;
+        public IConnectionStore? ChooseStore(AppConfig config) => throw new InvalidOperationException("no picker in these tests");
+        public string? Code(CodePromptRequest request) => null;
+        public string? Text(string title, string prompt) => null;
+
+        public PasswordPromptResult? MasterPassword(MasterPasswordRequest request)
+        {
+            Asked.Add("master:" + request.Mode);
+            return Master.Dequeue()(request);
+        }
+
+        public PasswordPromptResult? Login(LoginPromptRequest request)
+        {
+            Asked.Add("login");
+            return Logins.Dequeue()(request);
+        }
+
+        public AdminSetupResult? AdminSetup(string databaseDescription)
+        {
+            Asked.Add("admin");
+            return Admins.Dequeue();
+        }
+    }
+}
+
+internal static class StoreTestExtensions
+{
+    public static IConnectionStore Schema(this IConnectionStore store)
+    {
+        store.EnsureSchema();
+        return store;
+    }
+}
