@@ -93,3 +93,48 @@ public class WpfFoundationTests
         Assert.Null(AppLink.FromArgs(["plain"]));
     }
 }
+
+public class WpfStartChainTests
+{
+    [Fact]
+    public void ErrorLogEntriesAreReadBackAfterTheMarker()
+    {
+        var before = DateTime.Now.AddSeconds(-2);
+        RDPConnManager.ErrorLog.Write("Test place", new InvalidOperationException("first line\nsecond line"), source: "test");
+
+        var entry = RDPConnManager.ErrorLog.ReadSince(before).Last();
+
+        Assert.Equal("Test place [test]", entry.Where);
+        Assert.Equal(Versions.CurrentText, entry.Version);
+        Assert.Contains("second line", entry.Text);
+        Assert.DoesNotContain(RDPConnManager.ErrorLog.ReadSince(DateTime.Now.AddMinutes(1)), e => e.Where == entry.Where);
+    }
+
+    [Fact]
+    public void StartupGuardCountsStartsThatNeverCompleted()
+    {
+        RDPConnManager.Wpf.Services.StartupGuard.Exit();
+        var first = RDPConnManager.Wpf.Services.StartupGuard.Begin();
+        var afterCrash = RDPConnManager.Wpf.Services.StartupGuard.Begin();
+        RDPConnManager.Wpf.Services.StartupGuard.Complete();
+        var afterSuccess = RDPConnManager.Wpf.Services.StartupGuard.Begin();
+        RDPConnManager.Wpf.Services.StartupGuard.Exit();
+
+        Assert.Equal([0, 1, 0], new[] { first, afterCrash, afterSuccess });
+        Assert.False(RDPConnManager.Wpf.Services.StartupGuard.OfferRollback(afterSuccess));
+    }
+
+    [Fact]
+    public void AccountFormsNeedALoginAndAPolicyPasswordThatMatches()
+    {
+        var generated = RDPConnManager.Security.PasswordGenerator.Generate(16);
+
+        Assert.NotNull(RDPConnManager.UI.UserValidation.Validate("", generated, generated, requirePassword: true));
+        Assert.NotNull(RDPConnManager.UI.UserValidation.Validate("jan kowalski", generated, generated, requirePassword: true));
+        Assert.NotNull(RDPConnManager.UI.UserValidation.Validate("jan", generated, generated + "x", requirePassword: true));
+        Assert.NotNull(RDPConnManager.UI.UserValidation.Validate("jan", "", "", requirePassword: true));
+        Assert.Null(RDPConnManager.UI.UserValidation.Validate("jan", "", "", requirePassword: false));
+        Assert.Null(RDPConnManager.UI.UserValidation.Validate("jan", generated, generated, requirePassword: true));
+        Assert.Equal(16, generated.Length);
+    }
+}

@@ -144,6 +144,41 @@ public class WpfSessionTests : IDisposable
         Assert.Equal(L.T("core.session.accountBlocked"), blocked);
     }
 
+    [Fact]
+    public void TemporaryPasswordIsReplacedAtLoginAndKeepsTheData()
+    {
+        const string NewPassword = "Own-Pass-567890";
+        var config = LocalConfig();
+        var shared = SharedStore.Over(new SqliteConnectionStore(config.SqlitePath).Schema());
+        var setup = new ScriptedPrompts();
+        setup.Admins.Enqueue(new AdminSetupResult("admin", "Admin", AdminPassword, false));
+        var first = DatabaseSession.Open(setup, config, reuseStore: shared)!;
+        var secret = first.Crypto.Encrypt("secret");
+        first.User!.MustChangePassword = true;
+        shared.SaveUser(first.User);
+
+        var prompts = new ScriptedPrompts();
+        prompts.Logins.Enqueue(request => request.Authenticate("admin", AdminPassword) is null ? new PasswordPromptResult(AdminPassword, false) : null);
+        MasterPasswordRequest? asked = null;
+        prompts.Master.Enqueue(request => { asked = request; return new PasswordPromptResult(NewPassword, false); });
+        var changed = DatabaseSession.Open(prompts, config);
+
+        var later = new ScriptedPrompts();
+        string? oldPassword = null;
+        later.Logins.Enqueue(request =>
+        {
+            oldPassword = request.Authenticate("admin", AdminPassword);
+            return request.Authenticate("admin", NewPassword) is null ? new PasswordPromptResult(NewPassword, false) : null;
+        });
+        var relogged = DatabaseSession.Open(later, config);
+
+        Assert.Equal(MasterPasswordMode.Change, asked!.Mode);
+        Assert.Equal("admin", asked.Login);
+        Assert.False(changed!.User!.MustChangePassword);
+        Assert.Equal(L.T("core.api.badLogin"), oldPassword);
+        Assert.Equal("secret", relogged!.Crypto.Decrypt(secret));
+    }
+
     /// <summary>A store seen as shared (a file with accounts), over a SQLite file.</summary>
     public class SharedStore : DispatchProxy
     {

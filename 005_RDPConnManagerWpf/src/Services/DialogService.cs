@@ -23,8 +23,8 @@ public sealed class DialogService : IDialogService
     public void Warning(string text, string? title = null) => Dialogs.Warning(Owner, text, title);
     public void Error(string text, string? title = null) => Dialogs.Error(Owner, text, title);
     public void Error(string message, Exception ex) => Dialogs.Error(Owner, message, ex);
-    public bool Ask(string text, string? title = null, bool defaultNo = false, DialogKind kind = DialogKind.Question) =>
-        Dialogs.Ask(Owner, text, title, defaultNo, kind);
+    public bool Ask(string text, string? title = null, bool destructive = false, DialogKind kind = DialogKind.Question) =>
+        Dialogs.Ask(Owner, text, title, destructive, kind);
     public (bool Yes, bool OptionChecked) AskWithOption(string text, string optionText, string? title = null,
         bool defaultNo = false, bool optionChecked = false) =>
         Dialogs.AskWithOption(Owner, text, optionText, title, defaultNo, optionChecked);

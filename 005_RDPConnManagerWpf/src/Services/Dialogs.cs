@@ -37,12 +37,12 @@ public static class Dialogs
     public static void Error(Window? owner, string message, Exception ex) =>
         Error(owner, message + "\n\n" + ex.Message);
 
-    /// <summary>Yes/No question; true = yes. defaultNo designates No as
-    /// the focused default for destructive actions.</summary>
-    public static bool Ask(Window? owner, string text, string? title = null, bool defaultNo = false,
+    /// <summary>Yes/No question; true = yes. destructive designates No as
+    /// the focused default.</summary>
+    public static bool Ask(Window? owner, string text, string? title = null, bool destructive = false,
         DialogKind kind = DialogKind.Question) =>
         Show(owner, title ?? AppTitle, null, text, kind,
-            new[] { L.T("common.yes"), L.T("common.no") }, defaultNo ? 1 : 0, cancelButton: 1) == 0;
+            new[] { L.T("common.yes"), L.T("common.no") }, destructive ? 1 : 0, cancelButton: 1) == 0;
 
     /// <summary>A yes/no question with a checkbox above the buttons.</summary>
     public static (bool Yes, bool OptionChecked) AskWithOption(Window? owner, string text, string optionText,

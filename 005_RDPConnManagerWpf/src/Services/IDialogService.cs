@@ -15,7 +15,7 @@ public interface IDialogService
     void Warning(string text, string? title = null);
     void Error(string text, string? title = null);
     void Error(string message, Exception ex);
-    bool Ask(string text, string? title = null, bool defaultNo = false, DialogKind kind = DialogKind.Question);
+    bool Ask(string text, string? title = null, bool destructive = false, DialogKind kind = DialogKind.Question);
     /// <summary>Yes/No plus a checkbox above the buttons. The default
     /// implementation drops the checkbox: it asks a plain question and
     /// reports the option as passed in.</summary>

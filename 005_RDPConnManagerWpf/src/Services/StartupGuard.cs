@@ -43,7 +43,7 @@ public static class StartupGuard
         }
 
         return Dialogs.Ask(null, L.F("ui.startup.rollbackQuestion", ("count", failedStarts), ("version", Versions.CurrentText)),
-                   L.T("ui.startup.rollbackTitle"), defaultNo: true, DialogKind.Warning)
+                   L.T("ui.startup.rollbackTitle"), destructive: true, DialogKind.Warning)
                && UpdateService.Run(installer);
     }
 
