@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using System.Windows.Threading;
 
 namespace RDPConnManager.Wpf.Controls;
 
@@ -75,5 +76,63 @@ public static class Motion
         }
 
         return false;
+    }
+    /// <summary>
+    /// An idle wiggle: every <c>pace</c> seconds (with a little randomness) the transform swings by
+    /// <c>amplitude</c> degrees and back, alternating sides, while the element is visible.
+    /// </summary>
+    public sealed class Reel : IDisposable
+    {
+        private readonly UIElement _target;
+        private readonly RotateTransform _spin;
+        private readonly Func<double> _amplitude;
+        private readonly Func<double> _pace;
+        private readonly DispatcherTimer _timer;
+        private bool _left;
+
+        public Reel(UIElement target, RotateTransform spin, Func<double> amplitude, Func<double> pace)
+        {
+            _target = target;
+            _spin = spin;
+            _amplitude = amplitude;
+            _pace = pace;
+            _timer = new DispatcherTimer { Interval = NextInterval() };
+            _timer.Tick += (_, _) =>
+            {
+                Swing(_amplitude());
+                _timer.Interval = NextInterval();
+            };
+            _timer.Start();
+        }
+
+        /// <summary>One livelier swing, at twice the amplitude.</summary>
+        public void Spark() => Swing(_amplitude() * 2);
+
+        /// <summary>Stops swinging and lets the transform rest at its own angle.</summary>
+        public void Stop()
+        {
+            _timer.Stop();
+            _spin.BeginAnimation(RotateTransform.AngleProperty, null);
+        }
+
+        public void Dispose() => Stop();
+
+        private TimeSpan NextInterval() => TimeSpan.FromSeconds(Math.Max(0.2, _pace())) + RandomSpan(0.3);
+
+        private void Swing(double degrees)
+        {
+            if (!Enabled || !_target.IsVisible)
+            {
+                return;
+            }
+
+            _left = !_left;
+            _spin.BeginAnimation(RotateTransform.AngleProperty, new DoubleAnimation(_spin.Angle, _spin.Angle + (_left ? -degrees : degrees), Normal)
+            {
+                AutoReverse = true,
+                EasingFunction = Decelerate,
+                FillBehavior = FillBehavior.Stop,
+            });
+        }
     }
 }
