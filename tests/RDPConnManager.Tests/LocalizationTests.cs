@@ -1,4 +1,6 @@
 using RDPConnManager.Localization;
+using RDPConnManager.Models;
+using RDPConnManager.UI;
 
 namespace RDPConnManager.Tests;
 
@@ -65,5 +67,16 @@ public class LocalizationTests
             Assert.Equal("uk", L.Culture.TwoLetterISOLanguageName);
         }
         Assert.Equal(before, L.Language);
+    }
+
+    [Fact]
+    public void EnumConverterShowsAndReadsTheLocalizedDescription()
+    {
+        var converter = new EnumDescriptionConverter(typeof(ClientItemCategory));
+        var text = (string)converter.ConvertTo(null!, null!, ClientItemCategory.Access, typeof(string));
+
+        Assert.Equal(L.T("core.clientItem.category.access"), text);
+        Assert.NotEqual("core.clientItem.category.access", text);
+        Assert.Equal(ClientItemCategory.Access, converter.ConvertFrom(null, null, text));
     }
 }
