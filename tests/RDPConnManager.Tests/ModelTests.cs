@@ -188,4 +188,28 @@ public class ModelTests
         Assert.Equal("\"a\"", CsvText.Quoted("a", true));
         Assert.Equal("a", CsvText.Quoted("a", false));
     }
+
+    [Fact]
+    public void TeamGroupsGrantNodeAccessAndFollowGroupDeletion()
+    {
+        var dir = Directory.CreateTempSubdirectory("rcm-teams-").FullName;
+        try
+        {
+            var store = (DbConnectionStore)new AppConfig { DatabaseType = DatabaseType.Sqlite, SqlitePath = Path.Combine(dir, "c.db") }.CreateStore();
+            store.EnsureSchema();
+            store.SaveGroup(new AccessGroup { Id = "g1", Name = "Serwis", NodeIds = ["srv"] });
+            TeamDirectory.Save(store, [new Team { Id = "t1", Name = "Wsparcie", MemberIds = ["anna"], GroupIds = ["g1"] }]);
+
+            Assert.Contains("srv", store.GetAccessNodes("anna"));
+            Assert.Empty(store.GetAccessNodes("piotr"));
+
+            store.DeleteGroup("g1");
+            Assert.Empty(Assert.Single(TeamDirectory.Load(store)).GroupIds);
+        }
+        finally
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(dir, true);
+        }
+    }
 }
