@@ -9,8 +9,6 @@ namespace RDPConnManager.Tests;
 
 public class ChannelTests
 {
-    private static readonly byte[] SessionKey = RandomNumberGenerator.GetBytes(32);
-
     /// <summary>Two connected loopback TCP streams.</summary>
     internal static (Stream A, Stream B) StreamPair()
     {
@@ -36,10 +34,25 @@ public class ChannelTests
         return buffer[..r.Count];
     }
 
+    private static (ApiConnectionStore Store, FakeApiServer Server) SignedIn()
+    {
+        var server = new FakeApiServer();
+        var store = new ApiConnectionStore("https://rcm.example.test", server);
+        store.Login(FakeApiServer.Account, FakeApiServer.Password);
+        return (store, server);
+    }
+
     [Fact]
     public async Task RelayPumpSealsTcpBytesBothWaysAndStopsOnATamperedFrame()
     {
-        var (upload, download) = RelayChannel.Keys(SessionKey, "lease-1", RelayChannel.NewNonce());
+        var (store, fake) = SignedIn();
+        var (uri, sendKey, receiveKey) = store.PrepareRelay("lease-1");
+        Assert.Equal(("wss", "/api/tunnel/relay"), (uri.Scheme, uri.AbsolutePath));
+        // The relay recomputes the MAC and the keys from the session key alone.
+        var fields = fake.VerifyChannelUrl(uri, RelayChannel.Mac, "lease");
+        var (upload, download) = RelayChannel.Keys(fake.SessionKeyOf(fields["sid"]), "lease-1", fields["n"]);
+        Assert.Equal(upload, sendKey);
+        Assert.Equal(download, receiveKey);
         var (client, server) = SocketPair();
         var (local, app) = StreamPair();
         var pump = RelayChannel.PumpAsync(client, local, upload, download, CancellationToken.None);
@@ -69,13 +82,14 @@ public class ChannelTests
     [Fact]
     public async Task NetChannelBatchesOpenOnlyInOrderUnderTheirDirectionKey()
     {
-        var query = NetChannel.Query(SessionKey, "sid-1", "att-1", out var nonce);
-        var fields = query.Split('&').Select(p => p.Split('=', 2)).ToDictionary(p => p[0], p => p[1]);
-        Assert.Equal(NetChannel.Mac(SessionKey, "sid-1", "att-1", long.Parse(fields["ts"]), nonce), fields["mac"]);
-        Assert.NotEqual(RelayChannel.Mac(SessionKey, "sid-1", "att-1", long.Parse(fields["ts"]), nonce), fields["mac"]);
-
-        var (upload, download) = NetChannel.Keys(SessionKey, "att-1", nonce);
-        Assert.NotEqual(RelayChannel.Keys(SessionKey, "att-1", nonce).Upload, upload);
+        var (store, fake) = SignedIn();
+        var (uri, upload, download) = store.PrepareNetRelay("att-1");
+        var fields = fake.VerifyChannelUrl(uri, NetChannel.Mac, "att");
+        Assert.Throws<CryptographicException>(() => fake.VerifyChannelUrl(uri, RelayChannel.Mac, "att"));
+        var keys = NetChannel.Keys(fake.SessionKeyOf(fields["sid"]), "att-1", fields["n"]);
+        Assert.Equal(keys.Upload, upload);
+        Assert.Equal(keys.Download, download);
+        Assert.NotEqual(RelayChannel.Keys(fake.SessionKeyOf(fields["sid"]), "att-1", fields["n"]).Upload, upload);
         var (client, server) = SocketPair();
         using var sealer = new NetChannel.Sealer(upload);
         using var opener = new NetChannel.Opener(upload);

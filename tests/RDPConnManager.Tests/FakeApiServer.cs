@@ -50,6 +50,17 @@ internal sealed class FakeApiServer : HttpMessageHandler
 
     public void ExpireSessions() => _sessions.Clear();
 
+    public byte[] SessionKeyOf(string sid) => _sessions[sid].Key;
+
+    /// <summary>The relay's check of a channel URL: its MAC over sid, id, time and nonce; returns the query fields.</summary>
+    public Dictionary<string, string> VerifyChannelUrl(Uri uri, Func<byte[], string, string, long, string, string> mac, string idField)
+    {
+        var fields = uri.Query.TrimStart('?').Split('&').Select(p => p.Split('=', 2)).ToDictionary(p => p[0], p => Uri.UnescapeDataString(p[1]));
+        var expected = mac(SessionKeyOf(fields["sid"]), fields["sid"], fields[idField], long.Parse(fields["ts"]), fields["n"]);
+        if (expected != fields["mac"]) throw new CryptographicException("relay mac");
+        return fields;
+    }
+
     public static RpcResult Ok(object? value) => new(true, JsonSerializer.SerializeToElement(value, ApiCrypto.Json), null, null, null);
 
     protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
+using RDPConnManager.Data.Api;
 using RDPConnManager.Data.Share;
 
 namespace RDPConnManager.Tests;
@@ -61,12 +62,19 @@ public class ShareTests
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         using var relay = new HttpListener();
-        relay.Prefixes.Add($"http://localhost:{port}/api/share/");
+        relay.Prefixes.Add($"http://localhost:{port}/api/");
         relay.Start();
         var accepted = Task.Run(async () => (await (await relay.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket);
 
-        var connection = await ShareConnection.ConnectAsync(new Uri($"ws://localhost:{port}/api/share/"), CancellationToken.None);
+        var fake = new FakeApiServer();
+        using var store = new ApiConnectionStore($"http://localhost:{port}", fake);
+        store.Login(FakeApiServer.Account, FakeApiServer.Password);
+        var uri = store.PrepareShare("ABCDEFGHJKMN", owner: false);
+        var connection = await ShareConnection.ConnectAsync(uri, CancellationToken.None);
         var socket = await accepted.WaitAsync(TimeSpan.FromSeconds(10));
+        // The relay admits the viewer only with a MAC bound to this code and role.
+        fake.VerifyChannelUrl(uri, (key, sid, _, ts, n) => RelayChannel.Mac(key, sid, "share:ABCDEFGHJKMN:viewer", ts, n), "code");
+        Assert.Throws<CryptographicException>(() => fake.VerifyChannelUrl(uri, (key, sid, _, ts, n) => RelayChannel.Mac(key, sid, "share:ABCDEFGHJKMN:owner", ts, n), "code"));
         var received = new TaskCompletionSource<(ShareHeader, byte[])>();
         var closed = new TaskCompletionSource<string?>();
         connection.Received += (header, body) => received.TrySetResult((header, body));
