@@ -214,6 +214,32 @@ public sealed class SqliteStoreTests : IDisposable
     }
 
     [Fact]
+    public void CalendarEventsAreFoundByRangeAndInvitationWithVersionChecks()
+    {
+        var store = (DbConnectionStore)NewStore();
+        var calendar = store.EnsurePersonalCalendar("u1");
+        Assert.Equal(calendar.Id, store.EnsurePersonalCalendar("u1").Id);
+        var meeting = store.SaveCalendarEvent(new CalendarEvent
+        {
+            CalendarId = calendar.Id, Title = "Weekly review", Start = "2026-03-02T09:00", End = "2026-03-02T10:00",
+            Recurrence = "FREQ=WEEKLY;COUNT=3", Meeting = true, Participants = [new CalendarParticipant { Kind = "group", Id = "g1" }],
+        });
+        var stale = store.GetCalendarEvent(meeting.Id)!;
+        meeting.Title = "Weekly review (moved)";
+        store.SaveCalendarEvent(meeting);
+
+        Assert.Throws<ConcurrencyException>(() => store.SaveCalendarEvent(stale));
+        // The series runs three weeks: found in its last week, not after it.
+        Assert.Single(store.GetCalendarEvents([calendar.Id], new DateTime(2026, 3, 16), new DateTime(2026, 3, 17)));
+        Assert.Empty(store.GetCalendarEvents([calendar.Id], new DateTime(2026, 3, 24), new DateTime(2026, 3, 25)));
+        Assert.Equal("Weekly review (moved)", store.GetInvitedCalendarEvents("u2", ["g1"], new DateTime(2026, 3, 1), new DateTime(2026, 4, 1)).Single().Title);
+        Assert.Empty(store.GetInvitedCalendarEvents("u2", ["g2"], new DateTime(2026, 3, 1), new DateTime(2026, 4, 1)));
+
+        store.DeleteCalendarEvent(meeting.Id);
+        Assert.True(Assert.Throws<ConcurrencyException>(() => store.SaveCalendarEvent(meeting)).Deleted);
+    }
+
+    [Fact]
     public void MessagesAreTrashedRestoredAndPurgedPerSide()
     {
         var store = (DbConnectionStore)NewStore();
