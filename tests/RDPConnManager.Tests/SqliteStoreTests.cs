@@ -198,6 +198,21 @@ public sealed class SqliteStoreTests : IDisposable
     }
 
     [Fact]
+    public void ContentSearchStaysWithinTheAllowedClients()
+    {
+        var store = (DbConnectionStore)NewStore();
+        store.SaveClientItem(new ClientItem { ClientId = "c1", Title = "Router", Description = "Main VPN gateway" });
+        store.AddAttachment(new Attachment { ClientId = "c2", FileName = "vpn-config.pdf" }, [1]);
+
+        var hit = store.SearchContent("vpn", ["c1"]).Single();
+        Assert.Equal(("item", "c1", "Router"), (hit.Kind, hit.ClientId, hit.Title));
+        Assert.Contains("VPN", hit.Snippet);
+        Assert.Equal(["item", "attachment"], store.SearchContent("vpn", null).Select(h => h.Kind));
+        Assert.Equal("history", store.SearchContent("router", null).Last().Kind);
+        Assert.Empty(store.SearchContent("vpn", []));
+    }
+
+    [Fact]
     public void KnowledgeArticlesAreVersionedAndFound()
     {
         var store = (DbConnectionStore)NewStore();
