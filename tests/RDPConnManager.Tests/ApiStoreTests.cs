@@ -188,6 +188,44 @@ public class ApiStoreTests
     }
 
     [Fact]
+    public void UpdateDownloadKeepsOnlyASignedFileWithTheAnnouncedHash()
+    {
+        var installer = "MZ installer bytes"u8.ToArray();
+        var hash = Convert.ToHexString(SHA256.HashData(installer));
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var web = new System.Net.HttpListener();
+        web.Prefixes.Add($"http://localhost:{port}/api/update/");
+        web.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var context = await web.GetContextAsync();
+                await context.Response.OutputStream.WriteAsync(installer);
+                context.Response.Close();
+            }
+        });
+        using var store = new ApiConnectionStore($"http://localhost:{port}", new FakeApiServer());
+        using var publisher = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var target = Path.Combine(Directory.CreateTempSubdirectory("rcm-update-").FullName, "setup.exe");
+        var signed = new ClientUpdateInfo("9.0.0", hash, installer.Length, UpdateSignature.Sign(publisher, "RDPConnManager.exe", "9.0.0", hash));
+
+        // Signed by a key other than the publisher's: refused and removed.
+        Assert.ThrowsAny<CryptographicException>(() => store.DownloadUpdate(signed, target, null, CancellationToken.None));
+        Assert.False(File.Exists(target));
+        Assert.ThrowsAny<CryptographicException>(() => store.DownloadUpdate(signed with { Sha256 = new string('0', 64) }, target, null, CancellationToken.None));
+        Assert.False(File.Exists(target));
+
+        UpdateSignature.TestPublisherKey = Convert.ToBase64String(publisher.ExportSubjectPublicKeyInfo());
+        try { store.DownloadUpdate(signed, target, null, CancellationToken.None); }
+        finally { UpdateSignature.TestPublisherKey = null; }
+        Assert.Equal(installer, File.ReadAllBytes(target));
+    }
+
+    [Fact]
     public void ServerErrorKindsMapToTheirExceptions()
     {
         var (store, server) = Connect();
