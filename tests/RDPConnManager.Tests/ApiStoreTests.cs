@@ -249,6 +249,20 @@ public class ApiStoreTests
     }
 
     [Fact]
+    public void UpgradeRequiredAndRateLimitAnswersAreReportedAsSuch()
+    {
+        var (store, server) = Connect();
+        server.ForcedStatus = System.Net.HttpStatusCode.UpgradeRequired;
+        var tooOld = Assert.Throws<VersionMismatchException>(() => store.EnsureSchema());
+        Assert.Equal((true, "forced 426"), (tooOld.ClientTooOld, tooOld.Message));
+
+        server.ForcedStatus = System.Net.HttpStatusCode.TooManyRequests;
+        Assert.Throws<ApiAuthException>(() => store.Login(FakeApiServer.Account, FakeApiServer.Password));
+        server.ForcedStatus = System.Net.HttpStatusCode.InternalServerError;
+        Assert.Contains("forced 500", Assert.Throws<InvalidOperationException>(() => store.GetInfo()).Message);
+    }
+
+    [Fact]
     public void PlainHttpIsAcceptedOnlyForLoopback()
     {
         Assert.Throws<ArgumentException>(() => new ApiConnectionStore("http://rcm.example.test"));

@@ -66,8 +66,11 @@ internal sealed class FakeApiServer : HttpMessageHandler
     protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
         => Task.FromResult(Send(request, cancel));
 
+    /// <summary>When set, every request is answered with this status and an error text.</summary>
+    public HttpStatusCode? ForcedStatus { get; set; }
+
     protected override HttpResponseMessage Send(HttpRequestMessage request, CancellationToken cancel)
-        => request.RequestUri!.AbsolutePath switch
+        => ForcedStatus is { } forced ? Error(forced, new { error = "forced " + (int)forced }) : request.RequestUri!.AbsolutePath switch
         {
             "/api/info" => Json(Info),
             "/api/auth/challenge" => Challenge(Read<ChallengeRequest>(request)),
