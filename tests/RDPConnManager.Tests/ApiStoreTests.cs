@@ -210,7 +210,8 @@ public class ApiStoreTests
         });
         using var store = new ApiConnectionStore($"http://localhost:{port}", new FakeApiServer());
         using var publisher = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var target = Path.Combine(Directory.CreateTempSubdirectory("rcm-update-").FullName, "setup.exe");
+        var folder = Directory.CreateTempSubdirectory("rcm-update-");
+        var target = Path.Combine(folder.FullName, "setup.exe");
         var signed = new ClientUpdateInfo("9.0.0", hash, installer.Length, UpdateSignature.Sign(publisher, "RDPConnManager.exe", "9.0.0", hash));
 
         // Signed by a key other than the publisher's: refused and removed.
@@ -223,6 +224,7 @@ public class ApiStoreTests
         try { store.DownloadUpdate(signed, target, null, CancellationToken.None); }
         finally { UpdateSignature.TestPublisherKey = null; }
         Assert.Equal(installer, File.ReadAllBytes(target));
+        folder.Delete(true);
     }
 
     [Fact]
