@@ -44,6 +44,29 @@ public class ApiStoreTests
     }
 
     [Fact]
+    public void ImportTakesTheServersVersionsAndOlderServersGetSingleCalls()
+    {
+        var (store, server) = Connect();
+        store.Login(FakeApiServer.Account, FakeApiServer.Password);
+        server.Methods["ImportNodes"] = args => FakeApiServer.Ok(args.GetProperty("nodes").EnumerateArray()
+            .Select(n => new ConnectionNode { Id = n.GetProperty("id").GetString()!, Version = 7, ModifiedBy = "server" }).ToList());
+        var imported = new ConnectionNode { Kind = NodeKind.Connection, Name = "DC01" };
+        store.ImportNodes([imported], "import");
+        Assert.Equal((7, "server"), (imported.Version, imported.ModifiedBy));
+
+        // A server without the batch or stamp methods is served one call at a time.
+        server.Methods.Remove("ImportNodes");
+        server.Methods["Upsert"] = args => FakeApiServer.Ok(new ConnectionNode { Version = 1 });
+        server.Methods["LoadAll"] = _ => FakeApiServer.Ok(new List<ConnectionNode> { imported });
+        var single = new ConnectionNode { Kind = NodeKind.Connection, Name = "DC02" };
+        store.UpsertMany([single]);
+        Assert.Equal(1, single.Version);
+        Assert.Equal("DC01", store.LoadAll().Single().Name);
+        store.LoadAll();
+        Assert.Equal(["ImportNodes", "ImportNodes", "Upsert", "LoadAllIfChanged", "LoadAll", "LoadAll"], server.Calls);
+    }
+
+    [Fact]
     public void WrongPasswordAndAServerWithoutTheKeyAreRefused()
     {
         var (store, server) = Connect();
