@@ -138,3 +138,58 @@ public class WpfStartChainTests
         Assert.Equal(16, generated.Length);
     }
 }
+
+public class WpfLoginViewModelTests
+{
+    private const string Strong = "Master-Pass-1234";
+
+    [Fact]
+    public void MasterPasswordUnlockClosesOnlyWithAPasswordThatOpens()
+    {
+        var vm = new RDPConnManager.Wpf.ViewModels.Login.MasterPasswordViewModel(
+            new RDPConnManager.Data.MasterPasswordRequest(RDPConnManager.UI.MasterPasswordMode.Unlock, "db", IsShared: false,
+                RememberDefault: false, Validate: p => p == Strong));
+        var closed = new List<bool?>();
+        var retries = 0;
+        vm.CloseRequested += closed.Add;
+        vm.RetryPasswordRequested += () => retries++;
+
+        vm.Password = "wrong";
+        vm.OkCommand.Execute(null);
+        Assert.Empty(closed);
+        Assert.Equal(1, retries);
+        Assert.False(vm.ShowConfirm);
+
+        vm.Password = Strong;
+        vm.OkCommand.Execute(null);
+        Assert.Equal([true], closed);
+    }
+
+    [Fact]
+    public void NewMasterPasswordAndFirstAdminNeedPolicyAndConfirmation()
+    {
+        var create = new RDPConnManager.Wpf.ViewModels.Login.MasterPasswordViewModel(
+            new RDPConnManager.Data.MasterPasswordRequest(RDPConnManager.UI.MasterPasswordMode.Create, "db", IsShared: false, RememberDefault: true));
+        var admin = new RDPConnManager.Wpf.ViewModels.Login.AdminSetupViewModel("db") { LoginText = "admin", Password = Strong, Confirm = Strong + "!" };
+        var closed = new List<bool?>();
+        create.CloseRequested += closed.Add;
+        admin.CloseRequested += closed.Add;
+
+        create.Password = "short";
+        create.Confirm = "short";
+        create.OkCommand.Execute(null);
+        var weak = create.Error;
+        create.Password = Strong;
+        create.OkCommand.Execute(null);
+        var mismatch = create.Error;
+        create.Confirm = Strong;
+        create.OkCommand.Execute(null);
+        admin.OkCommand.Execute(null);
+
+        Assert.True(create.Remember);
+        Assert.NotEmpty(weak);
+        Assert.NotEqual(weak, mismatch);
+        Assert.NotEmpty(admin.Error);
+        Assert.Equal([true], closed);
+    }
+}
