@@ -3,6 +3,8 @@ namespace SqlManager;
 /// <summary>Dane repozytorium podłączonego do bazy.</summary>
 public sealed class GitHubRepoLink
 {
+    public void OpenInBrowser() => GitHubUi.Open(HtmlUrl);
+
     public string Owner     { get; set; } = "";
     public string Name      { get; set; } = "";
     /// <summary>

@@ -444,7 +444,7 @@ public partial class SqlensView : UserControl, IResultHost
              () => { if (link is not null) _ = SyncGitHubNowAsync(link); });
         Item("Otwórz repozytorium w przeglądarce", link is not null, () => link?.OpenInBrowser());
         Item("Statystyki repozytorium…", link is not null,
-             () => { if (link is not null) new GitHubStatsWindow(this, link).ShowDialog(); },
+             () => { if (link is not null && scope is { } s) new GitHubStatsWindow(this, s.Server, s.Database).ShowDialog(); },
              "Commity, autorzy, najczęściej zmieniane obiekty, niewysłane zmiany");
         // The export is also disabled while a query is running, matching the _busy guard in
         // ExportTablesToGitHubAsync.

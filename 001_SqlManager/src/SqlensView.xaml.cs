@@ -33,15 +33,15 @@ public partial class SqlensView : UserControl, IResultHost
     private void UpdateGitHubButton()
     {
         var scope = GitHubScope();
-        var link = scope is { } s ? GitHubSync.Link(s.OwnerRepo, s.LinkedRepo) : null;
+        var link = scope is { } s ? GitHubSync.Link(s.Server, s.Database) : null;
         GitHubIcon.SetResourceReference(System.Windows.Shapes.Path.FillProperty,
             link != null ? "SuccessBrush" : GitHubSync.HasAccount ? "AccentBrush" : "TextBrush");
         GitHubState.Visibility = link != null ? Visibility.Visible : Visibility.Collapsed;
         GitHubButton.ToolTip = !GitHubSync.HasAccount
             ? "GitHub: brak połączonego konta – kliknij, aby połączyć (token)"
             : link != null
-                ? $"GitHub: {GitHubSync.Login} • baza {scope!.Value.LinkedRepo} → {link.FullName}"
-                : scope is { } s2 ? $"GitHub: {GitHubSync.Login} • baza {s2.LinkedRepo} bez repozytorium" : $"GitHub: {GitHubSync.Login}";
+                ? $"GitHub: {GitHubSync.Login} • baza {scope!.Value.Database} → {link.FullName}"
+                : scope is { } s2 ? $"GitHub: {GitHubSync.Login} • baza {s2.Database} bez repozytorium" : $"GitHub: {GitHubSync.Login}";
     }
 
     /// <summary>Okno historii wersji obiektu; bez obiektu – historia ogólna.</summary>
