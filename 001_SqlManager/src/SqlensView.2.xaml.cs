@@ -144,10 +144,10 @@ public partial class SqlensView : UserControl, IResultHost
                 // cursor.
                 Action a = o.Kind is DbObjectKind.Table or DbObjectKind.View
                     ? () => _ = LoadTableAsync(o)
-                    : () => InsertIntoEditor(o.FullName, atCursor: true);
+                    : () => InsertIntoEditor(o.FullName, newLine: false);
                 // The secondary action exists only for objects with a documentation page;
                 // otherwise it is null.
-                Action b = XlDocumentation.PagePath(o) is null ? null : () => InsertIntoEditor(o.FullName, atCursor: true);
+                Action b = XlDocumentation.PagePath(o) is null ? null : () => InsertIntoEditor(o.FullName, newLine: false);
                 // The category is the kind label with its first letter capitalised. An empty label
                 // becomes "Obiekt".
                 items.Add(new PaletteItem(glyph, o.DisplayName, label, o.KindLabel is { Length: > 0 } kl ? char.ToUpper(kl[0]) + kl[1..] : "Obiekt", a, null, copy, b));
@@ -173,7 +173,7 @@ public partial class SqlensView : UserControl, IResultHost
         // Marked as used only after parameters were supplied, so a cancelled or failed prompt does
         // not count as a use.
         QueryLibrary.MarkUsed(q);
-        if (insert) InsertIntoEditor(sql, atCursor: true);
+        if (insert) InsertIntoEditor(sql, newLine: false);
         else OpenTab(q.Name, sql, null, execute);
     }
 

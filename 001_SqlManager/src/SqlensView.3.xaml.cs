@@ -289,7 +289,7 @@ public partial class SqlensView
         Group("Szukanie i porównanie");
         Add("\uE721", "Szukaj w kodzie obiektów…", "Ctrl+Shift+F", connected, OpenCodeSearch, "Procedury, widoki, funkcje i wyzwalacze zawierające tekst – w jednej lub wielu bazach");
         Add("\uE71E", "Szukaj wartości w danych…", null, connected, OpenValueSearch, "W których tabelach i kolumnach występuje wartość (GID, numer dokumentu, akronim, NIP…)");
-        Add("\uE8AB", "Porównanie danych tabel…", null, true, OpenDataCompare, "Różnice w wierszach tabeli między dwiema bazami (np. test i produkcja) + skrypt synchronizacji");
+        Add("\uE8AB", "Porównanie danych tabel…", null, true, () => OpenDataCompare(), "Różnice w wierszach tabeli między dwiema bazami (np. test i produkcja) + skrypt synchronizacji");
         Add("\uE8AB", "Porównanie struktury baz…", null, true, OpenSchemaCompare, "Różnice w tabelach, kolumnach, indeksach i kodzie obiektów dwóch baz + skrypt synchronizacji");
         Group("ERP XL");
         Add("\uE9D9", "Rentgen dokumentu…", "Ctrl+Shift+R", connected, OpenDocumentXray, "Numer albo GID dokumentu → pozycje, VAT, płatności, rozliczenia, opisy, atrybuty, załączniki i wszystkie dokumenty powiązane");
@@ -302,7 +302,7 @@ public partial class SqlensView
         Add("\uE82D", "Dokumentacja Optima…", null, true, OpenOptimaDocumentation, "Struktura bazy firmowej Optimy (wbudowana, wersja " + XlDocumentation.OptimaVersion + ")");
         Add("\uE82D", "Dokumentacja Optima – baza konfiguracyjna…", null, true, OpenOptimaConfigDocumentation, "Struktura bazy konfiguracyjnej Optimy (wbudowana, wersja " + XlDocumentation.OptimaVersion + ")");
         Add("\uE82D", "Dokumentacja BPM…", null, true, OpenBpmDocumentation, "Struktura bazy BPM – tabele i widoki schematu „do” (wbudowana, wersja " + XlDocumentation.BpmVersion + ")");
-        Add("\uE71B", "Diagram relacji tabeli XL / Optima / BPM…", null, XlDocumentation.IsAvailable, OpenRelationDiagram, "Tabele nadrzędne i podrzędne z dokumentacji ERP XL, Optima lub BPM (wg bieżącej bazy)");
+        Add("\uE71B", "Diagram relacji tabeli XL / Optima / BPM…", null, XlDocumentation.IsAvailable, () => OpenRelationDiagram(null), "Tabele nadrzędne i podrzędne z dokumentacji ERP XL, Optima lub BPM (wg bieżącej bazy)");
         Add("\uE8B7", "Wskaż folder dokumentacji XL…", null, true, ChooseXlDocumentationFolder, DocStatusText);
         Group("Serwer i diagnostyka");
         Add("\uE95E", "Pulpit zdrowia serwera", null, connected, OpenServerHealth, "Ocena serwera: procesor, pamięć, blokady, kopie zapasowe, logi, dyski, zadania SQL Agenta – z listą problemów");

@@ -206,7 +206,7 @@ public partial class SqlensView : UserControl, IResultHost
         if (_settings.Tabs is { Count: > 0 } && !SqlensHost.Embedded)
             foreach (var tab in _settings.Tabs) RestoreTab(tab);
         else
-            AddTab(content: SqlensHost.Embedded ? "" : _settings.Query ?? "SELECT @@VERSION;");
+            AddTab(null, SqlensHost.Embedded ? "" : _settings.Query ?? "SELECT @@VERSION;");
 
         RenumberTabCounter();
         UpdateWorkspaceButton();
@@ -307,7 +307,7 @@ public partial class SqlensView : UserControl, IResultHost
             if (existing != _active) await ActivateAsync(existing);
             // Switching to the session first makes the transaction check and DisconnectAsync apply
             // to the chosen connection, not the previously active one.
-            if (!ConfirmOpenTransaction(editingOnly: false)) return;
+            if (!ConfirmOpenTransaction()) return;
             await DisconnectAsync();
             return;
         }

@@ -268,7 +268,7 @@ public partial class SqlensView : UserControl, IResultHost
     }
 
     private static StackPanel IconHeader(string glyph, Brush color, string text,
-        string? suffix = null, bool code = false)
+        string? suffix = null, bool code = false, bool italic = false)
     {
         var p = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 1, 0, 1) };
         p.Children.Add(new TextBlock
@@ -282,6 +282,7 @@ public partial class SqlensView : UserControl, IResultHost
         });
         var label = new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center };
         if (code) label.FontFamily = CodeFont;   // names are code; group labels are UI
+        if (italic) label.FontStyle = FontStyles.Italic;
         p.Children.Add(label);
         if (!string.IsNullOrEmpty(suffix))
             p.Children.Add(new TextBlock

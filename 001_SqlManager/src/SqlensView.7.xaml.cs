@@ -11,7 +11,7 @@ namespace SqlManager;
 
 public partial class SqlensView : UserControl, IResultHost
 {
-    private async Task ModifyObjectAsync(DbObject o, bool alter)
+    private async Task ModifyObjectAsync(DbObject o, bool alter = true)
     {
         var cs = ConnectionStringFor(o.Database);
         if (cs == null) return;
@@ -609,7 +609,7 @@ public partial class SqlensView : UserControl, IResultHost
     {
         if (e.Key == Key.Space && Keyboard.Modifiers == ModifierKeys.Control)
         {
-            ShowCompletion(tab, force: true);
+            ShowCompletion(tab, manual: true);
             e.Handled = true;
         }
         else if (e.Key == Key.K && Keyboard.Modifiers == ModifierKeys.Control)

@@ -569,7 +569,7 @@ namespace SqlManager
             // Przy dużych wynikach budowanie zakładek chwilę trwa
             if (tables.Sum(t => t.Rows.Count) > 20_000)
             {
-                SetBusyStage("Wyświetlanie wyników…", cancellable: false);
+                SetBusyStage("Wyświetlanie wyników…", canCancel: false);
                 await YieldToRender();
             }
             // A safe-mode run that left a transaction open and returned no tables is shown like an

@@ -96,7 +96,7 @@ public partial class SqlensView : UserControl, IResultHost
     private HistoryWindow? _historyWindow;
     private DispatcherTimer? _dbChangeTimer;
     private string? _dbBeforeDropDown;
-    private (Session, string)? _appliedDatabase;
+    private (Session Session, string Database)? _appliedDatabase;
     private static readonly CategoryNode[] Categories;
     private static readonly FontFamily IconFont;
     private static readonly FontFamily CodeFont;

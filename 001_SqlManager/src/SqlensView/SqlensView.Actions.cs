@@ -75,6 +75,13 @@ public partial class SqlensView
         return Task.CompletedTask;
     }
 
+    /// <summary>Gotowy skrypt (np. SELECT TOP z menu obiektu) wykonany w nowej zakładce.</summary>
+    private Task ExecuteAsync(string sql)
+    {
+        OpenTab(null, sql, null, execute: true);
+        return Task.CompletedTask;
+    }
+
     private void ToggleRowBackup()
     {
         _settings.RowBackup = !_settings.RowBackup;
