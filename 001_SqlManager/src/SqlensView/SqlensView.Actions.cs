@@ -82,6 +82,30 @@ public partial class SqlensView
         return Task.CompletedTask;
     }
 
+    /// <summary>Historia zapytań (Ctrl+H): jedno okno; wpis otwierany w nowej zakładce albo wstawiany do edytora.</summary>
+    private void HistoryButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (_historyWindow is { IsLoaded: true }) { _historyWindow.Activate(); return; }
+        _historyWindow = new HistoryWindow(this, this, () => _profile?.Name,
+            entry => OpenTab(entry.Kind, entry.Sql), entry => InsertIntoEditor(entry.Sql));
+        _historyWindow.Closed += (_, _) => _historyWindow = null;
+        _historyWindow.Show();
+    }
+
+    /// <summary>Formularz parametrów procedury lub funkcji; gotowe wywołanie trafia do zakładki.</summary>
+    private Task ExecuteProcedureAsync(DbObject o)
+    {
+        if (ConnectionStringFor(o.Database is { Length: > 0 } db ? db : null) is not { } cs) return Task.CompletedTask;
+        new ProcedureRunWindow(this, cs, o.Database is { Length: > 0 } d ? d : _conn!.Database, o.Schema, o.Name,
+            (title, sql, execute) => OpenTab(title, sql, null, execute)).Show();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Porównanie danych tej tabeli z inną bazą.</summary>
+    private void StartCompare(string table) => OpenDataCompare(table);
+
+    private void ChooseXlDocumentationFolder() => ChooseDocFolder();
+
     private void ToggleRowBackup()
     {
         _settings.RowBackup = !_settings.RowBackup;
