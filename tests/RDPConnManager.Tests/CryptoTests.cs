@@ -12,20 +12,17 @@ namespace RDPConnManager.Tests;
 public class CryptoTests
 {
     [Fact]
-    public void MasterKeyEnvelopeUnlocksOnlyWithItsPassword()
+    public void PasswordChangeRewrapsTheSameDataKey()
     {
-        var crypto = CryptoService.CreateNew("correct horse battery", out var envelope);
+        var crypto = CryptoService.CreateNew("correct horse battery", out _);
         var secret = crypto.Encrypt("Pa55word!");
 
-        Assert.StartsWith("v1:", secret);
-        Assert.Null(CryptoService.TryUnlock("wrong password", envelope));
-        Assert.Equal("Pa55word!", CryptoService.TryUnlock("correct horse battery", envelope)!.Decrypt(secret));
-
-        // A password change rewraps the same data key: old values still open, the old password does not.
+        // Old values still open under the new envelope; the old password no longer unlocks it.
         var rewrapped = crypto.Wrap("new passphrase here");
         Assert.Null(CryptoService.TryUnlock("correct horse battery", rewrapped));
         Assert.Equal("Pa55word!", CryptoService.TryUnlock("new passphrase here", rewrapped)!.Decrypt(secret));
         Assert.True(CryptoService.VerifyKek(CryptoService.DeriveKek("new passphrase here", rewrapped), rewrapped));
+        Assert.False(CryptoService.VerifyKek(CryptoService.DeriveKek("correct horse battery", rewrapped), rewrapped));
     }
 
     [Fact]
@@ -40,6 +37,23 @@ public class CryptoTests
         Assert.ThrowsAny<CryptographicException>(() => crypto.Decrypt("v1:AAAA"));
         Assert.ThrowsAny<CryptographicException>(() => CryptoService.CreateNew("other", out _).Decrypt(crypto.Encrypt("x")));
         Assert.Null(crypto.EncryptOrNull(""));
+    }
+
+    [Fact]
+    public void UpdateSignatureCoversFileVersionAndHash()
+    {
+        using var publisher = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var key = Convert.ToBase64String(publisher.ExportSubjectPublicKeyInfo());
+        var hash = Convert.ToHexString(SHA256.HashData("installer"u8));
+        var signature = UpdateSignature.Sign(publisher, "RDPConnManager.exe", "6.4.0", hash);
+
+        Assert.True(UpdateSignature.Verify("RDPConnManager.exe", "6.4.0", hash.ToLowerInvariant(), signature, key));
+        Assert.False(UpdateSignature.Verify("RDPConnManager.exe", "6.4.1", hash, signature, key));
+        Assert.False(UpdateSignature.Verify("Agent.exe", "6.4.0", hash, signature, key));
+        // Only the embedded publisher key is trusted by default.
+        Assert.False(UpdateSignature.Verify("RDPConnManager.exe", "6.4.0", hash, signature));
+        Assert.False(UpdateSignature.Verify("RDPConnManager.exe", "6.4.0", hash, "not base64", key));
+        Assert.Equal(("k1", "c2ln"), UpdateSignature.ParseAgentSignature("k1| c2ln "));
     }
 
     // RFC 6238 appendix B: the SHA-1 key is "12345678901234567890".

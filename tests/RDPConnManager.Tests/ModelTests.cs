@@ -153,4 +153,63 @@ public class ModelTests
         Assert.Null(MessageImage.Detect([1, 2, 3]));
         Assert.Equal(".jpg", MessageImage.Extension("image/jpeg"));
     }
+
+    [Fact]
+    public void InventoryHostSearchFindsNodesByTheirFacts()
+    {
+        var data = new InventoryData { ComputerName = "KSIEGOWOSC-01", SerialNumber = "CZC1234XYZ" };
+        data.Network.Add(new InventoryNetwork { Mac = "00-1A-2B-3C-4D-5E", Ip = ["10.0.5.17"] });
+        var facts = new[]
+        {
+            InventoryHostFacts.From(new InventoryRecord { NodeId = "n1", CollectedAt = "2025-01-01", DataJson = data.ToJson() }),
+            InventoryHostFacts.From(new InventoryRecord { NodeId = "hidden", CollectedAt = "2025-01-01", DataJson = data.ToJson() }),
+        };
+        (string Name, string? Client)? Resolve(string id) => id == "n1" ? ("PC księgowości", "Firma") : null;
+
+        Assert.Equal(new InventoryHostHit("n1", "PC księgowości", "Firma", "ip", "10.0.5.17"), Assert.Single(InventoryHostSearch.Search(facts, "10.0.5", Resolve, 10)));
+        Assert.Equal("mac", Assert.Single(InventoryHostSearch.Search(facts, "2b:3c:4d", Resolve, 10)).Field);
+        Assert.Equal("serial", Assert.Single(InventoryHostSearch.Search(facts, "czc1234", Resolve, 10)).Field);
+        Assert.Empty(InventoryHostSearch.Search(facts, "drukarka", Resolve, 10));
+    }
+
+    [Fact]
+    public void InventoryProgramSearchExportsQuotedCsvCells()
+    {
+        var data = new InventoryData();
+        data.Programs.Add(new InventoryProgram { Name = "Comarch ERP; Optima", Version = "2024.1", Publisher = "Comarch \"SA\"" });
+        data.Programs.Add(new InventoryProgram { Name = "Comarch ERP Optima", Version = "2023.5" });
+        var records = new[] { new InventoryRecord { NodeId = "n1", CollectedAt = "2025-01-01T10:00:00Z", DataJson = data.ToJson() } };
+
+        var hits = InventorySearch.Search(records, "optima", "2024", id => ("Księgowość", "Firma / Biuro"));
+        var csv = InventorySearch.ToCsv(hits);
+
+        Assert.Single(hits);
+        Assert.Contains("Księgowość;Firma / Biuro;\"Comarch ERP; Optima\";2024.1;\"Comarch \"\"SA\"\"\";", csv);
+        Assert.Equal("\"a\"", CsvText.Quoted("a", true));
+        Assert.Equal("a", CsvText.Quoted("a", false));
+    }
+
+    [Fact]
+    public void TeamGroupsGrantNodeAccessAndFollowGroupDeletion()
+    {
+        var dir = Directory.CreateTempSubdirectory("rcm-teams-").FullName;
+        try
+        {
+            var store = (DbConnectionStore)new AppConfig { DatabaseType = DatabaseType.Sqlite, SqlitePath = Path.Combine(dir, "c.db") }.CreateStore();
+            store.EnsureSchema();
+            store.SaveGroup(new AccessGroup { Id = "g1", Name = "Serwis", NodeIds = ["srv"] });
+            TeamDirectory.Save(store, [new Team { Id = "t1", Name = "Wsparcie", MemberIds = ["anna"], GroupIds = ["g1"] }]);
+
+            Assert.Contains("srv", store.GetAccessNodes("anna"));
+            Assert.Empty(store.GetAccessNodes("piotr"));
+
+            store.DeleteGroup("g1");
+            Assert.Empty(Assert.Single(TeamDirectory.Load(store)).GroupIds);
+        }
+        finally
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(dir, true);
+        }
+    }
 }

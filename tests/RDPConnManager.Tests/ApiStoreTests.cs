@@ -1,0 +1,221 @@
+using System.Security.Cryptography;
+using RDPConnManager.Data.Api;
+using RDPConnManager.Models;
+using RDPConnManager.Security;
+
+namespace RDPConnManager.Tests;
+
+public class ApiStoreTests
+{
+    private static (ApiConnectionStore Store, FakeApiServer Server) Connect(FakeApiServer? server = null)
+    {
+        server ??= new FakeApiServer();
+        return (new ApiConnectionStore("https://rcm.example.test/", server), server);
+    }
+
+    [Fact]
+    public void LoginHandshakeThenSealedCallsLoadAndSaveTheTree()
+    {
+        var (store, server) = Connect();
+        var node = new ConnectionNode { Kind = NodeKind.Connection, Name = "DC01", Host = "dc01", Version = 4 };
+        var sent = new List<string>();
+        server.Methods["LoadAllIfChanged"] = args => FakeApiServer.Ok(!args.TryGetProperty("tree", out _)
+            ? new TreeSnapshot("s1", [node]) : new TreeSnapshot("s1", null!));
+        server.Methods["Upsert"] = args =>
+        {
+            sent.Add(args.GetProperty("node").GetProperty("host").GetString()!);
+            return new RpcResult(false, null, null, "concurrency", new ConcurrencyInfo("ewa", "2026-01-01T10:00:00Z", false));
+        };
+
+        store.EnsureSchema();
+        var user = store.Login(" Admin ", FakeApiServer.Password);
+        Assert.Equal((FakeApiServer.Account, true), (user.Login, store.IsLoggedIn));
+
+        var first = store.LoadAll();
+        first[0].Host = "edited locally";
+        // The second load sends the stamp and gets "unchanged": the cache is served, not the caller's edit.
+        Assert.Equal("dc01", store.LoadAll().Single().Host);
+
+        first[0].Host = "dc02";
+        var conflict = Assert.Throws<ConcurrencyException>(() => store.Upsert(first[0]));
+        Assert.Equal(("ewa", false), (conflict.ModifiedBy, conflict.Deleted));
+        Assert.Equal(["dc02"], sent);
+        Assert.Equal(["LoadAllIfChanged", "LoadAllIfChanged", "Upsert"], server.Calls);
+    }
+
+    [Fact]
+    public void WrongPasswordAndAServerWithoutTheKeyAreRefused()
+    {
+        var (store, server) = Connect();
+        Assert.True(Assert.Throws<ApiAuthException>(() => store.Login(FakeApiServer.Account, "wrong")).PasswordRejected);
+
+        server.RequireCode = true;
+        Assert.Throws<ApiTotpRequiredException>(() => store.Login(FakeApiServer.Account, FakeApiServer.Password));
+        store.Login(FakeApiServer.Account, FakeApiServer.Password, "123456");
+
+        // An impostor that accepts any proof still can't prove it knows the key.
+        var (other, impostor) = Connect();
+        impostor.ForgeServerProof = true;
+        Assert.Throws<ApiAuthException>(() => other.Login(FakeApiServer.Account, FakeApiServer.Password));
+        Assert.False(other.IsLoggedIn);
+        Assert.Throws<InvalidOperationException>(() => other.LoadAll());
+    }
+
+    [Fact]
+    public void TamperedReplyIsRejected()
+    {
+        var (store, server) = Connect();
+        server.Methods["GetSetting"] = _ => FakeApiServer.Ok("value");
+        store.Login(FakeApiServer.Account, FakeApiServer.Password);
+        Assert.Equal("value", store.GetSetting("k"));
+
+        server.TamperReplies = true;
+        Assert.ThrowsAny<CryptographicException>(() => store.GetSetting("k"));
+    }
+
+    [Fact]
+    public void ExpiredSessionSignsInAgainOnceAndRetries()
+    {
+        var (store, server) = Connect();
+        server.Methods["GetSetting"] = _ => FakeApiServer.Ok("value");
+        store.Login(FakeApiServer.Account, FakeApiServer.Password);
+
+        server.ExpireSessions();
+        Assert.Equal("value", store.GetSetting("k"));
+        Assert.Equal(2, server.Logins);
+
+        // A relogin that now needs a code, with no one to ask, surfaces as an expired session.
+        server.ExpireSessions();
+        server.RequireCode = true;
+        Assert.Throws<InvalidOperationException>(() => store.GetSetting("k"));
+        store.ReloginCodeProvider = _ => "123456";
+        Assert.Equal("value", store.GetSetting("k"));
+
+        store.Logout();
+        Assert.Throws<InvalidOperationException>(() => store.GetSetting("k"));
+    }
+
+    [Fact]
+    public void SetupAndActivationSealCredentialsUnderTheOneTimeCode()
+    {
+        var (store, server) = Connect();
+        Assert.Throws<ApiAuthException>(() => store.Setup("WRONG-CODE-0000", new AppUser { Login = "owner" }, "Owner-pass-123"));
+        store.Setup("abcd efgh 2345", new AppUser { Login = "owner" }, "Owner-pass-123");
+        Assert.Equal("owner", server.AdminLogin);
+        store.Login("owner", "Owner-pass-123");
+
+        Assert.Equal("Invalid activation code", Assert.Throws<ApiAuthException>(() => store.Activate("WRONG-CODE-0000", "ewa", "Ewa-pass-1234")).Message);
+        store.Activate("ABCD-EFGH-2345", "ewa", "Ewa-pass-1234");
+        var kek = CryptoService.DeriveKek("Ewa-pass-1234", new KeyEnvelope(ApiCrypto.B64(server.KeySalt), 1000, ""));
+        Assert.Equal(ApiCrypto.B64(kek), server.ActivatedKek);
+        store.Login("ewa", "Ewa-pass-1234");
+    }
+
+    [Fact]
+    public void SecurityKeyIsAskedForOnlyForThisServersRelyingParty()
+    {
+        var (store, server) = Connect();
+        server.KeyRequest = new SecurityKeyRequest("ch1", "example.test", "https://rcm.example.test", [], "required", 60000);
+        var asked = Assert.Throws<ApiTotpRequiredException>(() => store.Login(FakeApiServer.Account, FakeApiServer.Password));
+        Assert.Equal(("ch1", false), (asked.Key!.Challenge, asked.TotpAllowed));
+        store.Login(FakeApiServer.Account, FakeApiServer.Password, key: new SecurityKeyAssertion("id", "{}", "ad", "signed:ch1"));
+        Assert.True(store.IsLoggedIn);
+
+        // A relying party or origin that isn't this server's is refused before any key is touched.
+        server.KeyRequest = server.KeyRequest with { RpId = "evil.test" };
+        Assert.IsNotType<ApiTotpRequiredException>(Assert.ThrowsAny<ApiAuthException>(() => store.Login(FakeApiServer.Account, FakeApiServer.Password)));
+    }
+
+    [Theory]
+    [InlineData("rcm.example.test", "example.test", "https://login.example.test", true)]
+    [InlineData("rcm.example.test", "rcm.example.test", "https://rcm.example.test/", true)]
+    [InlineData("localhost", "localhost", "https://localhost", true)]
+    [InlineData("rcm.evilexample.test", "example.test", "https://example.test", false)]
+    [InlineData("rcm.acme.com.pl", "com.pl", "https://acme.com.pl", false)]
+    [InlineData("rcm.example.test", "test", "https://example.test", false)]
+    [InlineData("10.0.0.5", "10.0.0.5", "https://10.0.0.5", false)]
+    [InlineData("rcm.example.test", "example.test", "http://rcm.example.test", false)]
+    [InlineData("rcm.example.test", "example.test", "https://rcm.example.test/login", false)]
+    [InlineData("rcm.example.test", "example.test", "https://other.test", false)]
+    public void SecurityKeyTrustMatchesRelyingPartyAndOriginToTheServer(string host, string rpId, string origin, bool trusted)
+        => Assert.Equal(trusted, SecurityKeyTrust.Check(host, rpId, origin) is null);
+
+    [Fact]
+    public void EntraLoginChecksTheDeploymentSignatureAndRefreshesTheTokenOnExpiry()
+    {
+        var (store, server) = Connect();
+        server.Methods["GetSetting"] = _ => FakeApiServer.Ok("value");
+        Assert.Equal("jan@acme.example", store.LoginEntra(server.EntraToken).Login);
+        Assert.Equal(32, store.EntraDataKey!.Length);
+        Assert.Equal("value", store.GetSetting("k"));
+
+        // Expired: the session comes back through a fresh token, not a password.
+        server.ExpireSessions();
+        server.EntraToken = "entra-token-2";
+        store.EntraTokenProvider = interactive => interactive ? null : "entra-token-2";
+        Assert.Equal("value", store.GetSetting("k"));
+        Assert.Equal(2, server.Logins);
+
+        // A server that can't sign as the advertised deployment is refused.
+        var (other, impostor) = Connect();
+        impostor.SigningIdentity = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        Assert.Throws<ApiAuthException>(() => other.LoginEntra(impostor.EntraToken));
+        Assert.Throws<ApiAuthException>(() => other.LoginEntra("stolen"));
+        Assert.True(EntraCrypto.IsEntraLogin("Jan@ACME.example", ["@acme.example"]));
+        Assert.False(EntraCrypto.IsEntraLogin("@acme.example", ["acme.example"]));
+    }
+
+    [Fact]
+    public void EventChannelPollsSealedBatchesFromItsBookmark()
+    {
+        var (store, server) = Connect();
+        store.Login(FakeApiServer.Account, FakeApiServer.Password);
+        server.Methods["OpenEventChannel"] = _ => FakeApiServer.Ok(new EventChannelInfo(server.LastSid!, 1));
+        server.Queued.AddRange([new ServerEvent(1, "old", "t"), new ServerEvent(2, "access.request", "t", FromLogin: "ewa"), new ServerEvent(3, "nodes", "t")]);
+
+        var events = store.OpenEvents();
+        Assert.Equal(["access.request", "nodes"], events.Poll(CancellationToken.None).Select(e => e.Type));
+        Assert.Equal(3, events.Seq);
+        Assert.Empty(events.Poll(CancellationToken.None));
+
+        // A reply that fails to open leaves the bookmark where it was.
+        server.Queued.Add(new ServerEvent(4, "nodes", "t"));
+        server.TamperReplies = true;
+        Assert.ThrowsAny<CryptographicException>(() => events.Poll(CancellationToken.None));
+        Assert.Equal(3, events.Seq);
+        server.ExpireSessions();
+        Assert.Throws<UnauthorizedAccessException>(() => events.Poll(CancellationToken.None));
+    }
+
+    [Fact]
+    public void ServerErrorKindsMapToTheirExceptions()
+    {
+        var (store, server) = Connect();
+        server.Methods["GetSetting"] = _ => new RpcResult(false, null, "no", "forbidden", null, "server.errors.forbidden");
+        store.Login(FakeApiServer.Account, FakeApiServer.Password);
+
+        Assert.Equal("server.errors.forbidden", Assert.Throws<ApiForbiddenException>(() => store.GetSetting("k")).Code);
+        Assert.True(ApiErrors.IsUnknownMethod(Assert.ThrowsAny<Exception>(() => store.GetUsers())));
+    }
+
+    [Theory]
+    [InlineData("6.3.0", 2, 8, "6.0.0", true)]
+    [InlineData("6.3.0", 1, 8, "99.0.0", true)]
+    [InlineData("6.3.0", 1, 9, "6.0.0", true)]
+    [InlineData("1.0.0", 1, 8, "6.0.0", false)]
+    [InlineData("6.3.0", 0, 8, "6.0.0", false)]
+    public void IncompatibleServersAreRefusedNamingTheSideToUpdate(string version, int protocol, int schema, string minClient, bool updateClient)
+    {
+        var info = new ServerInfo("fake", version, protocol, false, schema, minClient);
+        Assert.Equal(updateClient, Assert.Throws<VersionMismatchException>(() => ApiConnectionStore.CheckCompatibility(info)).ClientTooOld);
+    }
+
+    [Fact]
+    public void PlainHttpIsAcceptedOnlyForLoopback()
+    {
+        Assert.Throws<ArgumentException>(() => new ApiConnectionStore("http://rcm.example.test"));
+        Assert.Throws<ArgumentException>(() => new ApiConnectionStore("ftp://rcm.example.test"));
+        using var local = new ApiConnectionStore("http://localhost:5000");
+        Assert.Equal("api:http://localhost:5000", local.ProfileKey);
+    }
+}
