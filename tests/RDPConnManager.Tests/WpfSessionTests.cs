@@ -179,6 +179,31 @@ public class WpfSessionTests : IDisposable
         Assert.Equal("secret", relogged!.Crypto.Decrypt(secret));
     }
 
+    [Fact]
+    public void ServerWaitingForSetupGetsItsFirstAdminBeforeTheLogin()
+    {
+        var server = new FakeApiServer { Info = new ServerInfo("fake", "6.3.0", 1, true, 8, "6.0.0") };
+        var api = new ApiConnectionStore("https://rcm.example.test/", server);
+        var config = LocalConfig();
+        var prompts = new ScriptedPrompts { TextAnswer = server.SetupCode };
+        prompts.Admins.Enqueue(new AdminSetupResult("boss", "Boss", AdminPassword, false));
+        LoginPromptRequest? shown = null;
+        prompts.Logins.Enqueue(request => { shown = request; return null; });
+
+        Assert.Null(DatabaseSession.Open(prompts, config, reuseStore: api));
+        Assert.Equal(["text", "admin", "info", "login"], prompts.Asked);
+        Assert.Equal("boss", server.AdminLogin);
+        Assert.Equal("boss", shown!.LastLogin);
+
+        // A wrong setup code is refused by the server and ends the start without a login window.
+        var refused = new ScriptedPrompts { TextAnswer = "WRONG-CODE" };
+        refused.Admins.Enqueue(new AdminSetupResult("boss", "Boss", AdminPassword, false));
+        var fresh = new FakeApiServer { Info = server.Info };
+        Assert.Null(DatabaseSession.Open(refused, config, reuseStore: new ApiConnectionStore("https://rcm.example.test/", fresh)));
+        Assert.Equal(["text", "admin", "warning"], refused.Asked);
+        Assert.Null(fresh.AdminLogin);
+    }
+
     /// <summary>A store seen as shared (a file with accounts), over a SQLite file.</summary>
     public class SharedStore : DispatchProxy
     {
@@ -224,7 +249,13 @@ public class WpfSessionTests : IDisposable
         public bool UpdateBecauseTooOld(ApiConnectionStore api, VersionMismatchException mismatch) => false;
         public IConnectionStore? ChooseStore(AppConfig config) => throw new InvalidOperationException("no picker in these tests");
         public string? Code(CodePromptRequest request) => null;
-        public string? Text(string title, string prompt) => null;
+        public string? TextAnswer { get; set; }
+
+        public string? Text(string title, string prompt)
+        {
+            Asked.Add("text");
+            return TextAnswer;
+        }
 
         public PasswordPromptResult? MasterPassword(MasterPasswordRequest request)
         {
