@@ -1332,10 +1332,10 @@ public sealed partial class UsersViewModel
                     var dlg = new MasterPasswordWindow(new MasterPasswordRequest(
                         MasterPasswordMode.Unlock,
                         _db.Store.Description,
-                        AllowCancel: true, RememberPassword: false,
-                        verify: pwd => CryptoService.TryUnlock(pwd, envelope) is not null,
-                        titleOverride: L.T("admin.users.currentPassword.title"),
-                        infoOverride: L.F("admin.users.currentPassword.info",
+                        IsShared: true, RememberDefault: false,
+                        Validate: pwd => CryptoService.TryUnlock(pwd, envelope) is not null,
+                        Title: L.T("admin.users.currentPassword.title"),
+                        Info: L.F("admin.users.currentPassword.info",
                             ("login", user.Login))));
                     // Cancelling the prompt stops the save with the form left as it is; nothing
                     // has been saved yet.

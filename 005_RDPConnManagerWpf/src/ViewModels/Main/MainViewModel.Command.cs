@@ -280,7 +280,7 @@ public partial class MainViewModel {
             MasterPasswordMode.Change, _db.Store.Description, user != null, remembered,
             Title: user != null ? L.T("main.password.changeTitle") : null,
             Info: user != null ? L.T("main.password.changeInfo") : null,
-            AccountLogin: user?.Login)) { WindowStartupLocation = WindowStartupLocation.CenterOwner };
+            Login: user?.Login)) { WindowStartupLocation = WindowStartupLocation.CenterOwner };
         if (Dialogs.ShowDialog(dlg) != true) return;
         try {
             // A new envelope is wrapped with the new password before anything is stored, so a

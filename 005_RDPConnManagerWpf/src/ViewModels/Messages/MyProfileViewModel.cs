@@ -80,7 +80,7 @@ public sealed class MyProfileViewModel : WindowViewModel
         // The section shows only with a session and a user, and then either when Microsoft sign-in
         // is required or when the account is already not a local one.
         ShowEntra = _entra is not null && user is not null &&
-                    (_entra.Options.Mode == EntraLoginMode.Required ||
+                    (_entra.Options.Mode == EntraLoginMode.EntraOnly ||
                      user.AuthSource != UserAuthSource.Local);
         // The user null check repeats the one above so the compiler sees user as non-null below.
         if (!ShowEntra || user is null) return;
@@ -97,7 +97,7 @@ public sealed class MyProfileViewModel : WindowViewModel
 
         // Linking is offered only when sign-in is required, the account is still local and it is
         // not a break-glass account; the null-forgiving operator holds because ShowEntra was true.
-        CanLinkEntra = _entra!.Options.Mode == EntraLoginMode.Required
+        CanLinkEntra = _entra!.Options.Mode == EntraLoginMode.EntraOnly
             && user.AuthSource == UserAuthSource.Local
             && !user.BreakGlass;
         // ShowEntra has a private setter with no change notification, so it is raised here by hand
