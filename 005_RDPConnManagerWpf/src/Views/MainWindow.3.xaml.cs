@@ -62,7 +62,7 @@ public partial class MainWindow : Window, INodePageActions, IMainHost, IMainView
         // all read from it.
         _vm = new MainViewModel(db, config);
 
-        Loaded += (_, _) => Motion.PlayEntrance(MainGrid, rise: 10);
+        Loaded += (_, _) => Motion.PlayEntrance(MainGrid, offset: 10);
         ViewBinding.Bind(this, _vm);
         TitleBarChrome.Attach(this, TitleBar, MinButton, MaxButton, CloseButton, RootGrid);
         _vm.Attach(this);
@@ -346,7 +346,7 @@ public partial class MainWindow : Window, INodePageActions, IMainHost, IMainView
                 break;
             case nameof(MainViewModel.IsHomeVisible):
                 if (_vm.IsHomeVisible)
-                    Motion.PlayEntrance(HomeHost, rise: 12);
+                    Motion.PlayEntrance(HomeHost, offset: 12);
                 break;
         }
     }

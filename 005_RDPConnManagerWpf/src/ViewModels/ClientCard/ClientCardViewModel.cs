@@ -803,7 +803,7 @@ public sealed class ClientCardViewModel : WindowViewModel
     {
         if (SelectedItem is not { } item || !CanEdit)
             return;
-        if (!Dialogs.Ask(L.F("main.card.itemDeleteQuestion", ("title", item.Title)), CardTitle, danger: true))
+        if (!Dialogs.Ask(L.F("main.card.itemDeleteQuestion", ("title", item.Title)), CardTitle, destructive: true))
             return;
         try
         {
@@ -1037,7 +1037,7 @@ public sealed class ClientCardViewModel : WindowViewModel
             saveAs = true;
         }
         else if (!saveAs && AttachmentPolicy.IsArchive(fileName)
-            && !Dialogs.Ask(L.F("main.card.attachmentArchiveQuestion", ("file", fileName)), L.T("main.card.attachments"), danger: true))
+            && !Dialogs.Ask(L.F("main.card.attachmentArchiveQuestion", ("file", fileName)), L.T("main.card.attachments"), destructive: true))
             return;
         try
         {
@@ -1073,7 +1073,7 @@ public sealed class ClientCardViewModel : WindowViewModel
         if (!CanEdit || SelectedAttachment is not { } row)
             return;
         var attachment = row.Attachment;
-        if (!Dialogs.Ask(L.F("main.card.attachmentDeleteQuestion", ("file", attachment.FileName)), L.T("main.card.attachments"), danger: true))
+        if (!Dialogs.Ask(L.F("main.card.attachmentDeleteQuestion", ("file", attachment.FileName)), L.T("main.card.attachments"), destructive: true))
             return;
         try
         {
@@ -1209,7 +1209,7 @@ public sealed class ClientCardViewModel : WindowViewModel
     private void DeleteInventoryAccount()
     {
         if (_host.Api is not { } api) return;
-        if (!Dialogs.Ask(L.F("remote.invAccount.deleteQuestion", ("client", Client?.Name)), L.T("remote.invAccount.title"), danger: true))
+        if (!Dialogs.Ask(L.F("remote.invAccount.deleteQuestion", ("client", Client?.Name)), L.T("remote.invAccount.title"), destructive: true))
             return;
         try
         {

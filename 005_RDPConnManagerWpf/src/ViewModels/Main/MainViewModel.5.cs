@@ -882,7 +882,7 @@ public sealed partial class MainViewModel : WindowViewModel
         }
 
         // Only ask when the group still holds favorites
-        if (group.Items.Count > 0 && !Dialogs.Ask(L.N("main.favorites.deleteGroupQuestion", group.Items.Count, ("name", group.Name)), L.T("main.favorites.deleteGroup"), defaultYes: true))
+        if (group.Items.Count > 0 && !Dialogs.Ask(L.N("main.favorites.deleteGroupQuestion", group.Items.Count, ("name", group.Name)), L.T("main.favorites.deleteGroup"), destructive: false))
         {
             return;
         }

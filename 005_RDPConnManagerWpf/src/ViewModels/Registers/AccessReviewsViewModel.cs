@@ -182,7 +182,7 @@ public sealed class AccessReviewsViewModel : WindowViewModel
 
     public override void OnLoaded() => _ = LoadAsync(_openId);
 
-    private void ShowError(Exception ex) => Info.Show(InfoBarSeverity.Error, close: null, ex.Message);
+    private void ShowError(Exception ex) => Info.Show(InfoBarSeverity.Error, null, ex.Message);
 
     public async Task LoadAsync(string? selectId = null)
     {
@@ -257,7 +257,7 @@ public sealed class AccessReviewsViewModel : WindowViewModel
         if (_review is null || _selectedItem is null) return;
         if (decision == AccessReviewDecision.Keep && _justification.Trim().Length < 3)
         {
-            Info.Show(InfoBarSeverity.Warning, close: null, L.T("certs.review.errors.justificationRequired"));
+            Info.Show(InfoBarSeverity.Warning, null, L.T("certs.review.errors.justificationRequired"));
             return;
         }
         if (decision == AccessReviewDecision.Revoke &&
@@ -277,7 +277,7 @@ public sealed class AccessReviewsViewModel : WindowViewModel
             var justification = string.IsNullOrWhiteSpace(_justification) ? null : _justification.Trim();
             Apply(_api.DecideAccessReviewItem(_review.Id, item.Item.Id, decision, justification));
             if (decision == AccessReviewDecision.Revoke)
-                Info.Show(InfoBarSeverity.Warning, close: null,
+                Info.Show(InfoBarSeverity.Warning, null,
                     L.F("certs.review.ui.revoked", ("person", item.Person)));
         }
         catch (Exception ex) when (RegistryText.IsExpected(ex)) { ShowError(ex); }
@@ -295,7 +295,7 @@ public sealed class AccessReviewsViewModel : WindowViewModel
         try
         {
             Apply(_api.CompleteAccessReview(_review.Id, note.Trim().Length == 0 ? null : note.Trim()));
-            Info.Show(InfoBarSeverity.Success, close: null,
+            Info.Show(InfoBarSeverity.Success, null,
                 L.F("certs.review.ui.completed", ("client", _review.ClientName)));
         }
         catch (Exception ex) when (RegistryText.IsExpected(ex)) { ShowError(ex); }
@@ -324,7 +324,7 @@ public sealed class AccessReviewsViewModel : WindowViewModel
             var target = _files.Save(file.FileName, L.T("certs.ui.csvFilter") + "|*.csv");
             if (target is null) return;
             _files.Write(target, Convert.FromBase64String(file.Data));
-            Info.Show(InfoBarSeverity.Success, close: null,
+            Info.Show(InfoBarSeverity.Success, null,
                 L.F("certs.export.saved", ("file", Path.GetFileName(target))));
         }
         catch (Exception ex) when (RegistryText.IsExpected(ex)) { ShowError(ex); }
@@ -339,7 +339,7 @@ public sealed class AccessReviewsViewModel : WindowViewModel
         try
         {
             var review = _api.StartAccessReview(clientId, _newReviewer?.Id, days);
-            Info.Show(InfoBarSeverity.Success, close: null,
+            Info.Show(InfoBarSeverity.Success, null,
                 L.F("certs.review.ui.started", ("client", review.ClientName), ("reviewer", review.ReviewerName ?? "")));
             _filter = Filters[^1];
             OnPropertyChanged(nameof(Filter));

@@ -301,7 +301,7 @@ public sealed class RemoteToolsViewModel : WindowViewModel
             _session.ConfirmInsecureCertificate = message =>
                 Dialogs.Ask(L.F("remote.tools.certQuestion", ("name", Node.Name),
                         ("message", message)),
-                    L.T("remote.tools.certTitle"), isDangerous: true, kind: DialogKind.Warning);
+                    L.T("remote.tools.certTitle"), destructive: true, kind: DialogKind.Warning);
             // Zaufanie ustawiamy, dopiero gdy sonda tego żąda; mówimy wprost
             // o 127.0.0.1, bo to jej zawsze dotyczy.
             _session.ConfirmTrustedHosts = message =>
@@ -663,7 +663,7 @@ public sealed class RemoteToolsViewModel : WindowViewModel
                 ("host", Node.Name))
             : L.F("remote.tools.killQuestionUser", ("name", process.Name), ("pid", process.Id),
                 ("user", process.User), ("host", Node.Name));
-        if (!Dialogs.Ask(question, L.T("remote.tools.killTitle"), isDangerous: true,
+        if (!Dialogs.Ask(question, L.T("remote.tools.killTitle"), destructive: true,
                 kind: DialogKind.Warning))
         {
             return;
@@ -852,7 +852,7 @@ public sealed class RemoteToolsViewModel : WindowViewModel
 
         if (!Dialogs.Ask(L.F("remote.tools.logoffQuestion", ("user", session.User),
                 ("id", session.Id), ("state", session.StateText.ToLower(L.Culture)),
-                ("host", Node.Name)), L.T("remote.tools.logoffTitle"), isDangerous: true,
+                ("host", Node.Name)), L.T("remote.tools.logoffTitle"), destructive: true,
                 kind: DialogKind.Warning))
         {
             return;
@@ -950,7 +950,7 @@ public sealed class RemoteToolsViewModel : WindowViewModel
             ? L.F("remote.tools.restartQuestionUsers", ("host", Node.Name),
                 ("address", Address), ("users", string.Join(", ", users)))
             : L.F("remote.tools.restartQuestion", ("host", Node.Name), ("address", Address));
-        if (!Dialogs.Ask(question, L.T("remote.tools.restartTitle"), isDangerous: true,
+        if (!Dialogs.Ask(question, L.T("remote.tools.restartTitle"), destructive: true,
                 kind: DialogKind.Warning))
         {
             return;
@@ -959,7 +959,7 @@ public sealed class RemoteToolsViewModel : WindowViewModel
         // Stację potwierdza się wpisaną nazwą, nie kliknięciem.
         var typed = Dialogs.Prompt(L.T("remote.tools.restartConfirmTitle"),
             L.F("remote.tools.restartTypeName", ("host", Node.Name)),
-            isDangerous: true, okText: L.T("remote.tools.restartOk"));
+            destructive: true, okText: L.T("remote.tools.restartOk"));
         if (typed is null)
             return;
 

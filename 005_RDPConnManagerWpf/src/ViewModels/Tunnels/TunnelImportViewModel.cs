@@ -142,7 +142,7 @@ internal sealed class TunnelImportViewModel : WindowViewModel
             var detail = Overwrite || !Rows.Any(r => r.Checked && r.Existing != null)
                 ? L.T("tunnels.import.selectRows")
                 : L.T("tunnels.import.allExist");
-            Info.Show(InfoBarSeverity.Info, L.T("tunnels.import.nothing"), detail);
+            Info.Show(InfoBarSeverity.Informational, L.T("tunnels.import.nothing"), detail);
             return;
         }
 
