@@ -93,7 +93,7 @@ public partial class SqlensView : UserControl, IResultHost
             { new ConnectionManagerWindow(_sessionPasswords) { Owner = Window.GetWindow(this) }.ShowDialog(); LoadProfiles(); }));
         if (!SqlensHost.Embedded)
             items.Add(new PaletteItem("\uE713", "Ustawienia…", null, "Polecenie", () =>
-            { new SettingsWindow { Owner = Window.GetWindow(this) }.ShowDialog(); }));
+            { SettingsButton_Click(this, new RoutedEventArgs()); }));
         if (!SqlensHost.Embedded)
             items.Add(new PaletteItem("\uE946", "O programie", null, "Polecenie", () =>
             { new AboutWindow { Owner = Window.GetWindow(this) }.ShowDialog(); }));
