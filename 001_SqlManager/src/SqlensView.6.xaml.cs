@@ -459,7 +459,7 @@ public partial class SqlensView : UserControl, IResultHost
         var objects = FilterObjects(
             meta.Objects.Where(o => cat.Kinds.Contains(o.Kind)), filter);
         var header = IconHeader("\uE8B7", ThemeManager.Brush("IconMutedBrush"), cat.Label, objects.Count.ToString());
-        var node = new TreeViewItem { Header = header, Tag = cat, FontWeight = FontWeights.SemiBold };
+        var node = new TreeViewItem { Header = header, Tag = cat with { Owner = new DatabaseNode(meta.Database) }, FontWeight = FontWeights.SemiBold };
         if (objects.Count > 0)
         {
             node.Items.Add(new TreeViewItem());   // real children are built lazily on expand

@@ -156,6 +156,8 @@ public partial class SqlensView : UserControl, IResultHost
         /// A node with a Children array, even an empty one, is a group; null makes it a leaf.
         /// </summary>
         public bool IsGroup => Children != null;
+        /// <summary>The database whose tree shows this category (set on the tree item's copy).</summary>
+        public DatabaseNode? Owner { get; init; }
     }
 
     /// <summary>Kolumna tabeli/widoku w drzewku.</summary>

@@ -101,6 +101,17 @@ public partial class SqlensView
         return Task.CompletedTask;
     }
 
+    /// <summary>Szablon nowego obiektu danego rodzaju w nowej zakładce, w bazie wskazanej w drzewie.</summary>
+    private Task DesignObjectAsync(DbObjectKind kind, string database)
+    {
+        var db = string.IsNullOrEmpty(database) ? _conn?.Database : database;
+        var text = (db is null ? "" : $"USE {DbObject.Quote(db)};{Environment.NewLine}GO{Environment.NewLine}{Environment.NewLine}")
+                   + DbScripter.NewObjectTemplate(kind);
+        var tab = OpenTab(null, text);
+        tab.Database = db;
+        return Task.CompletedTask;
+    }
+
     /// <summary>Porównanie danych tej tabeli z inną bazą.</summary>
     private void StartCompare(string table) => OpenDataCompare(table);
 

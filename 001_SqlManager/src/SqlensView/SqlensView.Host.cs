@@ -26,7 +26,7 @@ public partial class SqlensView
         [
             new("Tabele", [DbObjectKind.Table], DbObjectKind.Table),
             new("Widoki", [DbObjectKind.View], DbObjectKind.View),
-            new("Programowalność", null, null,
+            new("Programowalność", [DbObjectKind.Procedure, DbObjectKind.ScalarFunction, DbObjectKind.TableFunction, DbObjectKind.Trigger], null,
             [
                 new("Procedury", [DbObjectKind.Procedure], DbObjectKind.Procedure),
                 new("Funkcje", [DbObjectKind.ScalarFunction, DbObjectKind.TableFunction], DbObjectKind.ScalarFunction),
