@@ -343,7 +343,7 @@ namespace SqlManager
                 // CanInline, so ids can have gaps. The same id links the inserted query to its
                 // result table through the "__sqlens_backup_<id>" column caption.
                 foreach (var (b, i) in analysis.Backups.Select((b, i) => (Value: b, Id: i))
-                             .Where(p => p.Value.CanInline)
+                             .Where(p => p.Value.Inline)
                              .OrderByDescending(p => p.Value.Offset))
                 {
                     // Backups are inserted from the highest offset down, so each insertion leaves
