@@ -393,7 +393,7 @@ public partial class SqlensView : UserControl, IResultHost
                         Add("Skrypt CREATE", () => InsertIntoEditor(DbScripter.ModuleCreateScript(o)));
                         Add("Skrypt DROP", () => InsertIntoEditor(DbScripter.DropScript(o)));
                         break;
-                    case DbObjectKind.Function:
+                    case DbObjectKind.ScalarFunction:
                     case DbObjectKind.TableFunction:
                         Add("Modyfikuj (ALTER)", () => _ = ModifyObjectAsync(o), "2× klik", true);
                         Add("Wywołaj… (skrypt SELECT)", () => InsertIntoEditor(DbScripter.FunctionCallScript(o)));

@@ -126,7 +126,7 @@ public partial class SqlensView : UserControl, IResultHost
                     // name.
                     string n = name;
                     items.Add(new PaletteItem("\uEE94", name, "Ustaw jako bieżącą bazę", "Baza", () => DatabaseCombo.SelectedItem = n,
-                        copy: () => Clipboard.SetText(n)));
+                        Alternate: () => Clipboard.SetText(n)));
                 }
         }
         if (_meta is not null)

@@ -112,6 +112,14 @@ public partial class SqlensView
         return Task.CompletedTask;
     }
 
+    /// <summary>Skrypt obiektu do schowka (paleta, Shift+Enter): SELECT tabeli lub widoku, EXEC procedury, inaczej nazwa.</summary>
+    private static string ScriptFor(DbObject o) => o.Kind switch
+    {
+        DbObjectKind.Table or DbObjectKind.View => DbScripter.SelectScript(o),
+        DbObjectKind.Procedure => DbScripter.ExecScript(o),
+        _ => o.FullName,
+    };
+
     /// <summary>Porównanie danych tej tabeli z inną bazą.</summary>
     private void StartCompare(string table) => OpenDataCompare(table);
 
