@@ -139,6 +139,8 @@ public class TextEditor : ContentControl
     protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
     {
         base.OnPropertyChanged(e);
+        // Property changes can arrive while the base constructor runs, before the text area exists.
+        if (TextArea is null) return;
         if (e.Property == FontSizeProperty || e.Property == FontFamilyProperty || e.Property == ForegroundProperty)
         {
             TextArea.TextView.Redraw();
