@@ -6,12 +6,12 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
-using RDPConnManager.Core.Localization;
+using Localizer = RDPConnManager.Localization.L;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Views.Terminal;
 using E = System.Environment;
-using L = RDPConnManager.Core.Localization.Localizer;
+using L = RDPConnManager.Localization.L;
 
 // Vienas paslėptas WebView2 egzempliorius visiems skambučiams ir pasirinkimo garsui.
 // Puslapis ir jo ištekliai tiekiami iš "https://rcm-calls.local/" adreso per
