@@ -70,6 +70,16 @@ namespace RDPConnManager.Wpf.Views.Messages
 
         private void OnFadeOutCompleted(object? sender, EventArgs e) => FinishFadeOut();
 
+        /// <summary>The first close fades the popup out instead; the close that follows the fade goes through.</summary>
+        private void OnClosing(object? sender, CancelEventArgs e)
+        {
+            if (_fadedOut || e.Cancel) return;
+            e.Cancel = true;
+            if (_fading) return;
+            _fading = true;
+            ((System.Windows.Media.Animation.Storyboard)FindResource("FadeOut")).Begin(this);
+        }
+
         private void OnVmPropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
             // Only a change in minimised state alters DockHeight, so only that raises
