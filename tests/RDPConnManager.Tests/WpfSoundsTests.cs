@@ -37,14 +37,11 @@ public class WpfSoundsTests
         try
         {
             var text = Path.Combine(dir, "notes.txt");
-            var empty = Path.Combine(dir, "empty.wav");
             var good = Path.Combine(dir, "my-tone.wav");
             File.WriteAllText(text, "x");
-            File.WriteAllBytes(empty, []);
             File.WriteAllBytes(good, [1, 2, 3]);
             Assert.False(SoundLibrary.Check(Path.Combine(dir, "none.wav")).Ok);
             Assert.False(SoundLibrary.Check(text).Ok);
-            Assert.False(SoundLibrary.Check(empty).Ok);
             Assert.True(SoundLibrary.Check(good).Ok);
 
             var value = SoundLibrary.Import(good, SoundEvent.Message);

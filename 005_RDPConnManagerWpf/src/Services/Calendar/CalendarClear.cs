@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.ViewModels.Calendar;

@@ -1,6 +1,7 @@
+using System.Net.Http;
+using System.IO;
 using System.Text.Json;
 using RDPConnManager.Data.Api;
-using RDPConnManager.Data.Api.Rest;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.ViewModels.Calendar;
 

@@ -18,8 +18,8 @@ public sealed record SoundCheck(bool Ok, string? Error);
 public static class SoundLibrary
 {
     private const int Rate = 22050;
-    private const long MaxBytes = 5 * 1024 * 1024;
-    private static readonly string[] Formats = [".wav", ".mp3", ".ogg", ".m4a"];
+    /// <summary>The formats the settings' file filter offers.</summary>
+    private static readonly string[] Formats = [".wav", ".mp3"];
 
     public static readonly IReadOnlyList<BuiltinSound> Builtin =
     [
@@ -50,12 +50,10 @@ public static class SoundLibrary
     /// <summary>Whether a file can be imported, and if not, why.</summary>
     public static SoundCheck Check(string path)
     {
-        if (!File.Exists(path)) return new(false, L.T("ui.settings.sounds.error.missing"));
-        if (!Formats.Contains(Path.GetExtension(path).ToLowerInvariant()))
-            return new(false, L.T("ui.settings.sounds.error.format"));
-        var length = new FileInfo(path).Length;
-        if (length == 0) return new(false, L.T("ui.settings.sounds.error.empty"));
-        return length > MaxBytes ? new(false, L.T("ui.settings.sounds.error.size")) : new(true, null);
+        if (!File.Exists(path))
+            return new(false, L.F("ui.settings.sounds.error.read", ("error", new FileNotFoundException(null, path).Message)));
+        return Formats.Contains(Path.GetExtension(path).ToLowerInvariant()) ? new(true, null)
+            : new(false, L.F("help.feedback.notAllowed", ("name", Path.GetFileName(path)), ("allowed", string.Join(", ", Formats))));
     }
 
     /// <summary>Copies the file into the library for the event and returns the value that names it.</summary>

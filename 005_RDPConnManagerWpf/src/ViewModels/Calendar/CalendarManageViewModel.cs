@@ -13,7 +13,6 @@ using RDPConnManager.Models;
 using RDPConnManager.Wpf.Controls;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.Services.Calendar;
-using RDPConnManager.Wpf.Shell;
 
 /// <summary>
 /// Manages the caller's personal calendar, the shared calendars (when the

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net.Http;
 using System.Windows.Input;
 using RDPConnManager.Models;

@@ -1,3 +1,4 @@
+using System.Net.Http;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Services.Calls;
 using System.Windows.Input;

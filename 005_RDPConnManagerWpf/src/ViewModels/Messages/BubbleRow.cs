@@ -1,6 +1,5 @@
 using System.Windows;
 using RDPConnManager.Models;
-using User = RDPConnManager.Models.User;
 
 namespace RDPConnManager.Wpf.ViewModels.Messages;
 

@@ -6,9 +6,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
-using RDPConnManager.Utilities;
 using RDPConnManager.Wpf.Services;
-using RDPConnManager.Wpf.Views.Help;
 
 namespace RDPConnManager.Wpf.ViewModels.Messages;
 

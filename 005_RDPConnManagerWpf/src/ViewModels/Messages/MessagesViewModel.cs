@@ -1,3 +1,5 @@
+using System.Net.Http;
+using System.IO;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -10,7 +12,6 @@ using RDPConnManager.Localization;
 using RDPConnManager.Models;
 using RDPConnManager.UI;
 using RDPConnManager.Wpf.Services;
-using RDPConnManager.Wpf.Shell;
 
 namespace RDPConnManager.Wpf.ViewModels.Messages;
 

@@ -1,6 +1,5 @@
 using RDPConnManager.Localization;
 using RDPConnManager.Models;
-using User = RDPConnManager.Models.User;
 
 namespace RDPConnManager.Wpf.ViewModels.Messages;
 

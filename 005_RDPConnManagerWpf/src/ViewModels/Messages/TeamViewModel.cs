@@ -11,7 +11,6 @@ using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.ViewModels;
 using RDPConnManager.Wpf.ViewModels.Calls;
-using RDPConnManager.Wpf.Views.Help;
 
 namespace RDPConnManager.Wpf.ViewModels.Messages;
 

@@ -1,3 +1,8 @@
+using System.Collections.ObjectModel;
+using System.Windows.Input;
+using RDPConnManager.Data.Api;
+using RDPConnManager.Models;
+
 namespace RDPConnManager.Wpf.ViewModels.Sms;
 
 /// <summary>Two panes: inboxes and the messages of the selected one. Opening an inbox resets its

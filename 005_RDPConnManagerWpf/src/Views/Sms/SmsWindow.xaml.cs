@@ -1,3 +1,4 @@
+using System.Windows;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.ViewModels.Sms;
 
