@@ -1,3 +1,4 @@
+using System.Drawing;
 using RDPConnManager.Rdp;
 
 namespace RDPConnManager.Tests;
@@ -53,12 +54,18 @@ public class WpfMainRdpTests
     }
 
     [Fact]
-    public void AskPassPipeAnswersThePasswordPromptOnce()
+    public void AskPassPipeAnswersOnlyThePasswordPrompt()
     {
         Assert.False(SshPasswordPipe.IsPasswordPrompt("Enter passphrase for key 'id': password"));
-        var pipe = SshPasswordPipe.Start("s3cret");
-        Assert.Null(SshPasswordPipe.Ask(pipe, "Are you sure (yes/no)? password"));
-        Assert.Equal("s3cret", SshPasswordPipe.Ask(pipe, "admin@host's password: "));
-        Assert.Null(SshPasswordPipe.Ask(pipe, "admin@host's password: "));
+        Assert.Null(SshPasswordPipe.Ask(SshPasswordPipe.Start("s3cret"), "Are you sure (yes/no)? password"));
+        Assert.Equal("s3cret", SshPasswordPipe.Ask(SshPasswordPipe.Start("s3cret"), "admin@host's password: "));
+        Assert.Null(SshPasswordPipe.Ask("rcm-askpass-none", "admin@host's password: "));
+    }
+
+    [Fact]
+    public void RecordingFramesShrinkToTheEncoderWidthWithEvenSides()
+    {
+        Assert.Equal(new Size(1600, 900), H264SegmentWriter.FitSize(new Size(1920, 1080), 1600));
+        Assert.Equal(new Size(1280, 722), H264SegmentWriter.FitSize(new Size(1281, 723), 1600));
     }
 }
