@@ -29,21 +29,10 @@ namespace RDPConnManager.Wpf.ViewModels.Main;
 
 public sealed partial class MainViewModel : WindowViewModel
 {
-    public AppConfig Config => _config;
     private readonly DatabaseSession _db;
     private readonly AppConfig _config;
-    private readonly NodeTree _tree;
-    /// <summary>
-    /// Keys are compared ordinal and case-insensitive, so two node ids that differ only in letter
-    /// case map to the same tree item.
-    /// </summary>
-    private readonly Dictionary<string, TreeNodeItem> _items = new(StringComparer.OrdinalIgnoreCase);
 
     private IMainView _view = null!;
-    private AccessPolicy _access = AccessPolicy.Personal();
-    public bool IsApi => _db.IsApi;
-    public bool IsShared => _db.Shared is not null;
-    public bool IsSharedAdmin => _db.Shared?.IsAdmin is true;
     private bool _discardingChanges;
     private bool _closing;
     private bool _closed;
@@ -80,19 +69,6 @@ public sealed partial class MainViewModel : WindowViewModel
     private bool _contentSearchUnsupported;
     private const int InventoryHitsLimit = 20;
     private bool _inventorySearchUnsupported;
-
-    /// <summary>
-    /// Editing applies only to folders. Connection nodes never make this true, even when the policy
-    /// would allow the edit.
-    /// </summary>
-    public bool CanEditShownNode => _shownNode is { IsFolder: true } && _access.CanEdit(_shownNode);
-    public bool CanEditSelectedNode => SelectedNode is { IsFolder: true } && _access.CanEdit(SelectedNode);
-    /// <summary>
-    /// For a selected folder this needs edit rights. For a selected connection it depends on
-    /// whether that connection can be opened in a browser.
-    /// </summary>
-    public bool CanOpenTreeLayout => CanEditShownNode
-        || (SelectedNode is not null && (SelectedNode.IsFolder ? CanEditSelectedNode : CanOpenInBrowser(SelectedNode)));
 
     /// <summary>
     /// AnyChanged is a static event, so it holds a reference to this view model until
@@ -196,28 +172,10 @@ public sealed partial class MainViewModel : WindowViewModel
     }
 
     private SessionTab? _selectedTab;
-    public SessionTab? SelectedTab
-    {
-        get => _selectedTab;
-        set => Set(ref _selectedTab, value);
-    }
-
-    public bool HasTabs => Tabs.Count > 0;
 
     private TreeNodeItem? _selectedItem;
-    public ConnectionNode? SelectedNode => _selectedItem?.Node;
 
     private ConnectionNode? _shownNode;
-    public string SearchText
-    {
-        get => _searchText;
-        set
-        {
-            // The search is applied only when the text actually changes, so setting the same value
-            // does not re-filter the tree.
-            if (Set(ref _searchText, value)) ApplySearch();
-        }
-    }
 
     private bool _treeInitialized;
     private bool _rebuilding;
