@@ -1,4 +1,5 @@
 using System.Drawing;
+using RDPConnManager.Models;
 using RDPConnManager.Rdp;
 
 namespace RDPConnManager.Tests;
@@ -67,5 +68,36 @@ public class WpfMainRdpTests
     {
         Assert.Equal(new Size(1600, 900), H264SegmentWriter.FitSize(new Size(1920, 1080), 1600));
         Assert.Equal(new Size(1280, 722), H264SegmentWriter.FitSize(new Size(1281, 723), 1600));
+    }
+}
+
+public class WpfMainLaunchTests
+{
+    private static RdpConnectInfo Info(string user, int port, RdpSettings settings, string password = "")
+        => new("n1", "Server", "srv01.example.local", port, user, "CORP", password, settings);
+
+    [Fact]
+    public void RdpFileCarriesTargetUserAndScreenAndNoExtraLines()
+    {
+        var settings = new RdpSettings { ScreenSize = ScreenSize.Custom, Width = 1280, Height = 720, GatewayHost = "gw.example.local", GatewayUsage = GatewayUsage.Always };
+        var file = ExternalRdpLauncher.BuildRdpFile(Info("admin\nfull address:s:evil", 3390, settings));
+        var lines = file.Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal("full address:s:srv01.example.local:3390", lines[0]);
+        Assert.Contains(@"username:s:CORP\admin full address:s:evil", lines);
+        Assert.Contains("desktopwidth:i:1280", lines);
+        Assert.Contains("gatewayhostname:s:gw.example.local", lines);
+        Assert.Single(lines, l => l.StartsWith("full address"));
+        Assert.DoesNotContain(lines, l => l.StartsWith("password"));
+    }
+
+    [Fact]
+    public void ScpPutsOptionsBeforeFilesAndTheTargetLast()
+    {
+        var settings = new RdpSettings { SshJumpHost = "ops@bastion" };
+        var psi = ProtocolLauncher.ScpForUpload(Info("deploy", 3389, settings), ["-rf.txt", "a b.txt"], "/srv/in");
+        Assert.Equal(["-r", "-P", "22", "-J", "ops@bastion", "--", "-rf.txt", "a b.txt", "deploy@srv01.example.local:/srv/in"],
+            psi.ArgumentList);
+        Assert.Throws<ArgumentException>(() => ProtocolLauncher.ScpForUpload(Info("deploy", 22, settings), ["x"], "-oProxyCommand=x"));
+        Assert.Throws<InvalidOperationException>(() => ProtocolLauncher.ScpForUpload(Info("-l root", 22, settings), ["x"], "/tmp"));
     }
 }

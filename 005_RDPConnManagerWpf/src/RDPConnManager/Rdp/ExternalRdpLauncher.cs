@@ -44,6 +44,8 @@ public static class ExternalRdpLauncher
     /// </summary>
     public static string BuildRdpFile(RdpConnectInfo info)
     {
+        static System.Drawing.Rectangle PrimaryWorkingArea()
+            => System.Windows.Forms.Screen.PrimaryScreen?.WorkingArea ?? new System.Drawing.Rectangle(0, 0, 1600, 900);
         static int Flag(bool value) => value ? 1 : 0;
         var s = info.Settings;
         var sb = new System.Text.StringBuilder();
@@ -68,16 +70,18 @@ public static class ExternalRdpLauncher
 
         switch (s.ScreenSize)
         {
-            case ScreenSize.Explicit:
+            case ScreenSize.Custom:
                 Line("screen mode id", "i", 1);
                 Line("desktopwidth", "i", s.Width);
                 Line("desktopheight", "i", s.Height);
                 break;
-            case ScreenSize.Auto:
+            case ScreenSize.FitToWindow:
                 {
                     // Without a primary screen, 1600x900 is assumed; 40 and 60 pixels are taken
                     // off to leave room for the window frame, e.g. 1920x1040 becomes 1880x980.
-                    var b = System.Windows.Forms.Screen.PrimaryScreen?.WorkingArea ?? new System.Drawing.Rectangle(0, 0, 1600, 900);
+                    // The screen is read in its own method, so building a file with another screen mode
+                    // does not load WinForms.
+                    var b = PrimaryWorkingArea();
                     Line("screen mode id", "i", 1);
                     Line("desktopwidth", "i", b.Width - 40);
                     Line("desktopheight", "i", b.Height - 60);
@@ -110,7 +114,7 @@ public static class ExternalRdpLauncher
         if (!string.IsNullOrWhiteSpace(s.LoadBalanceInfo)) Line("loadbalanceinfo", "s", s.LoadBalanceInfo);
         // Gateway settings are written only when a gateway is enabled and a host is set; a host
         // alone without a usage mode writes nothing.
-        if (s.GatewayUsage != GatewayUsage.Disabled && !string.IsNullOrWhiteSpace(s.GatewayHost))
+        if (s.GatewayUsage != GatewayUsage.None && !string.IsNullOrWhiteSpace(s.GatewayHost))
         {
             Line("gatewayhostname", "s", s.GatewayHost);
             Line("gatewayusagemethod", "i", (int)s.GatewayUsage);

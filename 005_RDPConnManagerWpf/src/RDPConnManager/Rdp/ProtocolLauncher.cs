@@ -17,8 +17,8 @@ public static class ProtocolLauncher
         ConnectionProtocol.Ssh => 22,
         ConnectionProtocol.Vnc => 5900,
         ConnectionProtocol.Web => 443,
-        ConnectionProtocol.Database => 1433,
-        ConnectionProtocol.Sm2K => 443,
+        ConnectionProtocol.Sql => 1433,
+        ConnectionProtocol.Citrix => 443,
         _ => 3389
     };
 

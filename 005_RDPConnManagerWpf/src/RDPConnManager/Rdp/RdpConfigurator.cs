@@ -21,7 +21,7 @@ internal static class RdpConfigurator
         var (w, h) = s.ScreenSize switch
         {
             ScreenSize.FullScreen => (screenBounds.Width, screenBounds.Height),
-            ScreenSize.SetInScript => (s.Width, s.Height),
+            ScreenSize.Custom => (s.Width, s.Height),
             _ => (clientSize.Width, clientSize.Height),
         };
         ocx.DesktopWidth = ClampDimension(w);
@@ -76,7 +76,7 @@ internal static class RdpConfigurator
         });
 
         // ── Gateway / TransportSettings2 ───────────────────────────────────────
-        if (s.GatewayUsage != GatewayUsage.Off && !string.IsNullOrWhiteSpace(s.GatewayHost))
+        if (s.GatewayUsage != GatewayUsage.None && !string.IsNullOrWhiteSpace(s.GatewayHost))
         {
             Try(() =>
             {
