@@ -4,17 +4,10 @@ using System.Windows;
 namespace SqlManager;
 
     public enum QueryParamType { Text, Int, Decimal, Date, XlDate, XlTimestamp, Bool, List }
-    public enum DataSearchKind { Integer, Decimal, Text, Date, Guid }
-    public enum DataSearchMode { Exact, Contains, StartsWith }
-    public enum ParKind { Date, Number, Text, Check, Options, Customer, CustomerGroup, Warehouse, ProductGroup }
-    public enum TablePart { Column, PrimaryKey, Index, ForeignKey, Check, ColumnOrder }
+    public enum TablePart { Column, ColumnOrder, PrimaryKey, Index, ForeignKey, Check }
     public enum SchemaObjectType
     {
         Table, View, Procedure, ScalarFunction, TableFunction, Trigger
-    }
-    public enum SkeletonKind
-    {
-        ReportPar, CrystalSelection, FilterSql, ScalarFunction, TableFunction, Trigger, HydraCallback
     }
     public enum DcRowStatus
     {
@@ -25,9 +18,9 @@ namespace SqlManager;
         OnlyInSource, OnlyInTarget, Different
     }
     // ── Typy ─────────────────────────────────────────────────────────────────
-    public enum ConnectionEnv { None, Development, Test, Production }
+    public enum ConnectionEnv { None, Development, Test, Production, Standard = None }
     public enum AppTheme { Light, Dark, System }
-    public enum SqlensLook { Standard, Graphite }
+    public enum SqlensLook { Standard, Graphite, Classic = Standard, Gecos = Graphite }
     public enum SqlParamKind
     {
         Bit, Integer, Decimal, Float, Date, DateTime, DateTimeOffset, Time, String, Guid, Binary, Xml, Table, Other
@@ -36,16 +29,16 @@ namespace SqlManager;
     public enum XeKind { Batch, Rpc, Statement, Error }
     public enum HealthLevel { Ok, Info, Warn, Crit }
     enum Agg { Sum, Avg, Count, Min, Max }
-    enum ChartKind { Bar, BarH, Line, Donut }
+    enum ChartKind { Bar, BarH, Line, Donut, Column = Bar }
     enum DateGroup { Day, Month, Year }
     enum SlowQuerySort { TotalTime, AvgTime, Cpu, Reads, Executions }
     public enum InvOrigin { Own, LikelyOwn, LikelyComarch }
-    public enum ParamValueMode { Value, Null, Default }
+    public enum ParamValueMode { Value, Null, Default, Sql }
     public enum ExportFormat { Csv, Xlsx }
     public enum GitObjectState { Pushed, Pending }
     public enum CompletionKind
     {
-        Keyword, Function, DataType, Schema, Table, View, Procedure, Function2, Column, Alias, Variable, Join
+        Keyword, Function, DataType, Schema, Table, View, Procedure, Function2, Column, Alias, Variable, Join, TableName
     }
     public enum DiffKind
     {
@@ -60,7 +53,9 @@ namespace SqlManager;
         /// <summary>
         /// Header rows carry no data and only split the diff into groups.
         /// </summary>
-        Header     // sztuczny wiersz podziału (persystentna grupa)
+        Header,    // sztuczny wiersz podziału (persystentna grupa)
+        /// <summary>A note line of a schema diff, with no line numbers.</summary>
+        Info
     }
     /// <summary>Status wiersza przy por­ównywaniu dwóch wyników: w obu jednakowo, tylko po lewej/prawej, w obu, lecz różnie.</summary>
     public enum DiffStatus
