@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using RDPConnManager.Data;
+using RDPConnManager.Wpf.Views.Help;
 
 namespace RDPConnManager.Wpf.Services.Calls;
 

@@ -8,6 +8,7 @@ using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Services;
 
+using RDPConnManager.Wpf.Views.Help;
 namespace RDPConnManager.Wpf.ViewModels.Messages;
 
 /// <summary>A picked picture, fitted and prepared for sending.</summary>

@@ -5,6 +5,7 @@ using RDPConnManager.Data;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Services;
+using RDPConnManager.Wpf.Views.Help;
 
 namespace RDPConnManager.Wpf.ViewModels.Messages;
 

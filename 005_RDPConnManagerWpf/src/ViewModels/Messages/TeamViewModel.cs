@@ -11,6 +11,7 @@ using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.ViewModels;
 using RDPConnManager.Wpf.ViewModels.Calls;
+using RDPConnManager.Wpf.Views.Help;
 
 namespace RDPConnManager.Wpf.ViewModels.Messages;
 
@@ -40,7 +41,7 @@ public sealed record PersonCard(
 
 /// <summary>
 /// Экран «Команда чатов»: каждый сотрудник — карточка с кнопками Написать / Почта / Call.
-/// Данные тянутся с сервера (<see cref="IMessagingApi.DirectoryAsync"/>).
+/// Данные тянутся с сервера (<see cref="IMessagingApi.GetDirectory"/>).
 /// </summary>
 public sealed class TeamViewModel : WindowViewModel
 {
@@ -172,7 +173,7 @@ public sealed class TeamViewModel : WindowViewModel
             ShowOnLoad = null;
             // Online with Available status gives the plain "online" text. Online with any other
             // status gives that status name in lower case. Offline gives the last-seen text.
-            _all = [.. (await _api.DirectoryAsync()).Select(d => new PersonCard(
+            _all = [.. (await Task.Run(_api.GetDirectory)).Select(d => new PersonCard(
                 d.Id, d.Login, d.Name, d.Position, d.Email, d.Phone, d.Bio, d.Online,
                 d.Online ? d.Status == PresenceStatus.Available ? L.T("main.team.online")
                     : MyPresence.NameOf(d.Status).ToLower(L.Culture) : LastSeenText(d.LastSeenAt, now),

@@ -9,6 +9,7 @@ using Microsoft.Win32;
 using RDPConnManager.Wpf.Controls;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.ViewModels.Messages;
+using RDPConnManager.Wpf.Views.Help;
 
 namespace RDPConnManager.Wpf.Views.Messages;
 

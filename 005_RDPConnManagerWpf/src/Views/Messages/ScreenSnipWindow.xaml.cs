@@ -7,6 +7,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
+using RDPConnManager.Wpf.Views.Help;
 
 namespace RDPConnManager.Wpf.Views.Messages;
 
