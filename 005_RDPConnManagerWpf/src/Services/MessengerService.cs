@@ -36,8 +36,8 @@ public sealed class MessengerService
         // Any message event refreshes the open lists and the count at once instead of at the next tick.
         host.ServerEvents += events =>
         {
-            if (events.Any(e => e.Type.StartsWith("message", StringComparison.OrdinalIgnoreCase)
-                                || e.Type.StartsWith("chat", StringComparison.OrdinalIgnoreCase)))
+            if (events.Any(e => e.Type is ServerEventType.Message or ServerEventType.Reaction
+                                or ServerEventType.ChatMessage or ServerEventType.ChatReaction or ServerEventType.ChatChanged))
                 host.Owner.Dispatcher.BeginInvoke(Changed);
         };
         _ = RefreshUnreadAsync();
@@ -56,6 +56,8 @@ public sealed class MessengerService
         if (host.Api is not { } api || host.Db.User?.Id is not { } myId) return;
         var messenger = new MessengerService(host, api, myId);
         Current = messenger;
+        // Calls go with messaging: the same server, the same people.
+        Calls.CallUiController.Attach(host.Owner, api, myId);
         host.Owner.Closed += (_, _) =>
         {
             messenger.Close();
