@@ -40,7 +40,7 @@ public interface ICallManager
     Task<CallInfo> JoinAdhocMeetingAsync(string meetingId) => throw new NotSupportedException();
 
     /// <summary>Start a meeting with the named participants. Not supported by default.</summary>
-    Task<CallInfo> StartMeetingAsync(IReadOnlyCollection<string> userIds, string title) => throw new NotSupportedException();
+    Task<CallInfo> StartMeetingAsync(IReadOnlyCollection<string> userIds, string? title = null) => throw new NotSupportedException();
 
     /// <summary>
     /// Members from here on have no default and every call manager must supply them.

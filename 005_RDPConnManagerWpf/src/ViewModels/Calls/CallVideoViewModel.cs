@@ -471,7 +471,7 @@ namespace RDPConnManager.Wpf.ViewModels.Calls
                 manager.CameraOn, manager.ScreenSharing, false);
 
             var others = new List<CallVideoTile>();
-            foreach (var p in (call?.Participants ?? System.Array.Empty<CallParticipant>())
+            foreach (var p in (call?.Participants ?? [])
                 .Where(p => p.UserId != myId && p.State != CallParticipantState.Left))
             {
                 // A participant with no peer entry gets the default state and falls through to the

@@ -136,7 +136,7 @@ namespace RDPConnManager.Wpf.ViewModels.Calls
                 .Where(p => p.UserId != _myId && p.UserId != CallerId && p.State != CallParticipantState.Left)
                 .Select(p =>
             {
-                var item = new CallPeerItem(p.UserId, p.Login, p.Name, isLocal: false);
+                var item = new CallPeerItem(p.UserId, p.Login, p.Name, isMe: false);
                 // Peers are shown as connected with level zero, since this window has no media
                 // state for them.
                 item.Update(p, PeerState.Connected, 0, false);

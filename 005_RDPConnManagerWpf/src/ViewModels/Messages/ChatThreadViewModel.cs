@@ -194,7 +194,7 @@ public sealed class ChatThreadViewModel : ObservableObject
     public string Login => _chat is null ? _person?.Login ?? "" : "";
     public bool Online => _person?.Online == true;
     public string? Position => _person?.Position;
-    public PresenceStatus Status => _person?.Status ?? PresenceStatus.Online;
+    public PresenceStatus Status => _person?.Status ?? PresenceStatus.Available;
 
     /// <summary>A person's presence text without the position, which has its own place under the header; a group's member count
     /// and members.</summary>
@@ -610,7 +610,7 @@ public sealed class ChatThreadViewModel : ObservableObject
         {
             IMessagingApi api = _api;
             string id = item.Meta.Id;
-            MessageImageData data = await Task.Run(() => api.GetMessageImage(id, thumbnail: true));
+            MessageImageData data = await Task.Run(() => api.GetMessageImage(id, thumb: true));
             image = ChatImages.Decode(data.Data);
         }
         catch (Exception ex) when (IsServerError(ex))
@@ -625,7 +625,7 @@ public sealed class ChatThreadViewModel : ObservableObject
         if (item.LocalData is { } local) return local;
         IMessagingApi api = _api;
         string id = item.Meta.Id;
-        return (await Task.Run(() => api.GetMessageImage(id))).Data;
+        return (await Task.Run(() => api.GetMessageImage(id, thumb: false))).Data;
     }
 
     /// <summary>Evens an observable list to match a new list of rows while disturbing it as little as possible.

@@ -166,10 +166,10 @@ public sealed class GroupChatEditorViewModel : WindowViewModel
                 // only; nobody can remove themselves here, since leaving has its own command.
                 Members.Add(new ChatMemberRow(member.UserId, member.Login, mine ? member.Name + " (" + L.T("main.msg.you") + ")" : member.Name,
                     role, mine, member.Online,
-                    canRemove: !mine && member.Role != GroupChatRole.Owner
+                    CanRemove: !mine && member.Role != GroupChatRole.Owner
                         && (myRole == GroupChatRole.Owner || (myRole == GroupChatRole.Admin && member.Role == GroupChatRole.Member)),
-                    canToggleAdmin: !mine && myRole == GroupChatRole.Owner && member.Role != GroupChatRole.Owner,
-                    isAdmin: member.Role == GroupChatRole.Admin));
+                    CanToggleAdmin: !mine && myRole == GroupChatRole.Owner && member.Role != GroupChatRole.Owner,
+                    IsAdmin: member.Role == GroupChatRole.Admin));
             }
         }
 
