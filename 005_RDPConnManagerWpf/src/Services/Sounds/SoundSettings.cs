@@ -1,68 +1,42 @@
-using System.IO;
-
 namespace RDPConnManager.Wpf.Services.Sounds;
 
-/// <summary>The events that can play a sound.</summary>
-public enum SoundEvent
-{
-    IncomingCall,
-    OutgoingCall,
-    CallConnected,
-    CallEnded,
-    Message,
-    CalendarReminder,
-    PersonOnline,
-}
-
-/// <summary>One event's sound: on or off, the sound (a built-in name or a file) and its volume, 0 to 1.</summary>
+/// <summary>One event's sound: on or off, which sound and how loud (0..1).</summary>
 public sealed class SoundEventSettings
 {
     public bool Enabled { get; set; } = true;
-
-    public string? Sound { get; set; }
-
-    public double Volume { get; set; } = 1.0;
+    public string Sound { get; set; } = "";
+    public double Volume { get; set; } = 0.8;
 }
 
-/// <summary>Who coming online plays the PersonOnline sound.</summary>
-public static class OnlineScopes
-{
-    public const string Selected = "selected";
-    public const string All = "all";
-
-    public static string Normalize(string? scope) => scope == All ? All : Selected;
-}
-
-/// <summary>The sound settings saved with the program's settings: master volume, mute, and one entry per event.</summary>
+/// <summary>The program's sound settings, stored in WpfSettings.</summary>
 public sealed class SoundSettings
 {
-    public double MasterVolume { get; set; } = 1.0;
+    /// <summary>Prefix of a sound the person imported into the library.</summary>
+    public const string CustomPrefix = "custom:";
 
     public bool MuteAll { get; set; }
-
+    public double MasterVolume { get; set; } = 1.0;
     public bool QuietWhenDoNotDisturb { get; set; } = true;
+    /// <summary>One of Calls.Native.OnlineScopes; read it through OnlineScopes.Normalize.</summary>
+    public string? OnlineScope { get; set; } = "selected";
+    public Dictionary<SoundEvent, SoundEventSettings> Events { get; set; } = [];
 
-    public string OnlineScope { get; set; } = OnlineScopes.Selected;
+    /// <summary>The master volume as a scalar, whatever the file holds.</summary>
+    public double Master => Clamp(MasterVolume, 1.0);
 
-    public Dictionary<SoundEvent, SoundEventSettings> Events { get; set; } = new();
-
-    /// <summary>The master volume in effect: 0 while everything is muted.</summary>
-    public double Master => MuteAll ? 0 : Clamp(MasterVolume, 1.0);
-
-    /// <summary>The event's entry, created with defaults on first use.</summary>
+    /// <summary>The event's settings, created with its default sound on first use.</summary>
     public SoundEventSettings For(SoundEvent e)
     {
         if (!Events.TryGetValue(e, out var settings))
-        {
-            Events[e] = settings = new SoundEventSettings();
-        }
-
+            Events[e] = settings = new SoundEventSettings { Sound = SoundLibrary.DefaultFor(e) };
+        if (string.IsNullOrEmpty(settings.Sound)) settings.Sound = SoundLibrary.DefaultFor(e);
         return settings;
     }
 
-    /// <summary>A sound chosen from a file rather than one of the built-in names.</summary>
-    public static bool IsCustom(string? sound) => sound is { Length: > 0 } && Path.IsPathRooted(sound);
+    public static bool IsCustom(string? value) =>
+        value != null && value.StartsWith(CustomPrefix, StringComparison.Ordinal);
 
-    /// <summary>A stored volume kept between 0 and 1; a value that is not a number gives the default.</summary>
-    public static double Clamp(double volume, double fallback) => double.IsFinite(volume) ? Math.Clamp(volume, 0, 1) : fallback;
+    /// <summary>A volume in 0..1; a value that is not a number gives the fallback.</summary>
+    public static double Clamp(double value, double fallback) =>
+        double.IsFinite(value) ? Math.Clamp(value, 0, 1) : fallback;
 }

@@ -6,10 +6,9 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
-using RDPConnManager.Utilities;
 using RDPConnManager.Wpf.Services;
-using RDPConnManager.Wpf.Views.Help;
 
+using RDPConnManager.Wpf.Views.Help;
 namespace RDPConnManager.Wpf.ViewModels.Messages;
 
 /// <summary>A picked picture, fitted and prepared for sending.</summary>
