@@ -305,7 +305,7 @@ public sealed class TunnelCheckViewModel : WindowViewModel
             + (string.IsNullOrEmpty(fix.Warning) ? "" : "\n\n" + fix.Warning)
             + (pinsCertificate ? "\n\n" + L.F("tunnels.check.fixThumbprint", ("value", fix.Value)) : "")
             + "\n\n" + L.T("tunnels.check.fixWillSave");
-        var dlgKind = pinsCertificate ? DialogKind.Warning : DialogKind.SelectedItem;
+        var dlgKind = pinsCertificate ? DialogKind.Warning : DialogKind.Question;
         // Declining leaves the row and its fix untouched and makes no server call.
         if (!Dialogs.Ask(msg, Title, pinsCertificate, dlgKind))
         {
