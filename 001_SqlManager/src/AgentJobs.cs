@@ -3,94 +3,6 @@ namespace SqlManager;
 using System.Text;
 using Microsoft.Data.SqlClient;
 
-/// <summary>Zadanie SQL Agent with its last execution, next scheduled run and active/successful state.</summary>
-public sealed class AgentJob
-{
-    public Guid Id;
-    public string Name = "";
-    public bool Enabled;
-    public string Description = "";
-    public string Category = "";
-    public string Owner = "";
-    public int StepCount;
-    public string StepDatabases = ""; // distinct target databases of the steps
-    public string Schedules = ""; // enabled schedules, human readable
-    public DateTime? Created, Modified;
-    // last finished run (headline row, step 0)
-    public int? LastOutcome; // 0 failed, 1 succeeded, 3 canceled
-    public DateTime? LastRun;
-    public int? LastDurationSec;
-    public string LastMessage = "";
-    // current run (sysjobactivity: last session)
-    public DateTime? RunningSince;
-    public int? CurrentStep; // step being executed while running
-    public DateTime? NextRun;
-}
-
-public sealed class AgentStep
-{
-    public int Id;
-    public string Name = "";
-    public string Subsystem = "";
-    public string Database = "";
-    public string Command = "";
-    public string OnSuccess = "";
-    public string OnFail = "";
-    public int? LastOutcome;
-    public DateTime? LastRun;
-    public int? LastDurationSec;
-
-    public bool IsTsql => Subsystem.Equals("TSQL", StringComparison.OrdinalIgnoreCase);
-}
-
-public sealed class AgentRunStep
-{
-    public int Instance;
-    public int StepId;
-    public string StepName = "";
-    public int Status; // run_status: 0 failed, 1 succeeded, 2 retry, 3 canceled, 4 in progress
-    public DateTime Run;
-    public int DurationSec;
-    public string Message = "";
-    public int Severity;
-
-    public bool InProgress => Status == 4;
-}
-
-public sealed class AgentRun
-{
-    public AgentRunStep Outcome = null!; // the step_id = 0 row
-    public List<AgentRunStep> Steps { get; } = [];
-    public DateTime Started => Steps.Count > 0 ? Steps[0].Run : Outcome.Run;
-}
-
-public sealed class AgentSchedule
-{
-    public string Name = "";
-    public bool Enabled;
-    public string Description = "";
-    public DateTime? NextRun;
-}
-
-public sealed class AgentJobDetails
-{
-    public List<AgentStep> Steps { get; } = [];
-    public List<AgentRun> Runs { get; } = []; // newest first
-    public List<AgentSchedule> Schedules { get; } = [];
-}
-
-public sealed class AgentOverview
-{
-    public List<AgentJob> Jobs { get; } = [];
-    public string? AgentStatus;
-    public bool IsExpress;
-    public string Server = "";
-}
-
-/// <summary>
-/// Reading and managing SQL Server Agent jobs (the msdb job tables) on the same SQL Server connection
-/// the worksheet uses – plain ADO.NET, no SMO.
-/// </summary>
 public static class AgentJobs
 {
     private const int Timeout = 60; // seconds; msdb queries are tiny, a long wait is a stuck connection
@@ -229,7 +141,7 @@ public static class AgentJobs
         return overview;
     }
 
-    public static async Task<AgentJobDetails> LoadDetailsAsync(string connectionString, Guid job, CancellationToken ct)
+    public static async Task<AgentJobDetails> LoadDetailsAsync(string connectionString, Guid job, CancellationToken ct = default)
     {
         var d = new AgentJobDetails();
         await using var conn = new SqlConnection(connectionString);
@@ -361,7 +273,7 @@ public static class AgentJobs
     /// <summary>
     /// Run a one-off statement (start, stop, enable) on its own connection.
     /// </summary>
-    public static async Task ExecuteAsync(string connectionString, string sql, CancellationToken ct)
+    public static async Task ExecuteAsync(string connectionString, string sql, CancellationToken ct = default)
     {
         await using var conn = new SqlConnection(connectionString);
         await conn.OpenAsync(ct);
