@@ -56,7 +56,7 @@ public sealed record RemoteFrame(uint Number, long CapturedMs, bool Key, int Wid
     public static RemoteFrame Decode(ReadOnlySpan<byte> data)
     {
         if (data.Length < HeaderSize)
-            throw new InvalidDataException(L.T("stations.frame.damaged"));
+            throw new InvalidDataException(L.T("core.api.relayFrameDamaged"));
         var number = BinaryPrimitives.ReadUInt32BigEndian(data);
         var captured = BinaryPrimitives.ReadInt64BigEndian(data[4..]);
         var key = (data[12] & 1) != 0;
@@ -68,10 +68,10 @@ public sealed record RemoteFrame(uint Number, long CapturedMs, bool Key, int Wid
         for (var i = 0; i < count; i++)
         {
             if (data.Length - at < TileHeaderSize)
-                throw new InvalidDataException(L.T("stations.frame.damaged"));
+                throw new InvalidDataException(L.T("core.api.relayFrameDamaged"));
             var length = BinaryPrimitives.ReadInt32BigEndian(data[(at + 9)..]);
             if (length < 0 || length > data.Length - at - TileHeaderSize)
-                throw new InvalidDataException(L.T("stations.frame.damaged"));
+                throw new InvalidDataException(L.T("core.api.relayFrameDamaged"));
             tiles.Add(new RemoteTile(
                 BinaryPrimitives.ReadUInt16BigEndian(data[at..]),
                 BinaryPrimitives.ReadUInt16BigEndian(data[(at + 2)..]),
@@ -82,7 +82,7 @@ public sealed record RemoteFrame(uint Number, long CapturedMs, bool Key, int Wid
             at += TileHeaderSize + length;
         }
         if (at != data.Length)
-            throw new InvalidDataException(L.T("stations.frame.damaged"));
+            throw new InvalidDataException(L.T("core.api.relayFrameDamaged"));
         return new RemoteFrame(number, captured, key, width, height, tiles);
     }
 }

@@ -108,7 +108,7 @@ public sealed class StationClient : IAsyncDisposable
         }
         handshake.SessionId = connect.SessionId;
 
-        status(connect.Mode == StationAccessMode.Ask
+        status(connect.Mode == StationAccessMode.Consent
             ? L.F("stations.client.waitingConsent", ("seconds", connect.ConsentSeconds))
             : L.T("stations.client.connecting"));
 
@@ -163,7 +163,7 @@ public sealed class StationClient : IAsyncDisposable
                 await session.DisposeAsync();
                 throw new InvalidOperationException(refused);
             }
-            if (connect.Mode == StationAccessMode.Ask)
+            if (connect.Mode == StationAccessMode.Consent)
                 status(L.F("stations.client.waitingConsent",
                     ("seconds", Math.Max(0, connect.ConsentSeconds - (int)(DateTime.UtcNow - started).TotalSeconds))));
         }

@@ -1,3 +1,4 @@
+using System.Windows.Input;
 namespace RDPConnManager.Wpf.ViewModels.Share;
 
 /// <summary>The floating panel shown while a screen share is being served. Session events from other

@@ -15,10 +15,11 @@ public static class StationCodeFlow
     public static async Task<StationInfo?> ClaimAsync(
         IDialogService dialogs, ApiConnectionStore api, ConnectionNode client)
     {
-        var dlg = new StationCodeViewModel();
+        // The new-connection chooser, opened on its "claim by code" row for this one client.
+        var dlg = new NewConnectionKindViewModel([client], client) { IsStationClaim = true };
 
         // Cancel or close gives null, which callers treat as nothing claimed.
-        if (dialogs.ShowDialog(dlg) != true) return null;
+        if (dialogs.ShowDialog(new RDPConnManager.Wpf.Views.Stations.NewConnectionKindWindow(dlg)) != true) return null;
 
         var code = dlg.Code;
 

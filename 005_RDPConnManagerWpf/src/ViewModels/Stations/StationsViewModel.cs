@@ -46,7 +46,7 @@ public sealed class StationsViewModel : WindowViewModel
 
         ModeOptions =
         [
-            new ModeOption(StationAccessMode.OnConsent, L.T("stations.manager.modeConsent")),
+            new ModeOption(StationAccessMode.Consent, L.T("stations.manager.modeConsent")),
             new ModeOption(StationAccessMode.Unattended, L.T("stations.manager.modeUnattended")),
         ];
 
@@ -341,7 +341,7 @@ public sealed class StationsViewModel : WindowViewModel
         // A negative result or index 2, the cancel button, aborts. Only index 1 chooses unattended
         // mode; everything else means on-consent.
         if (context is < 0 or 2) return;
-        var mode = context == 1 ? StationAccessMode.Unattended : StationAccessMode.OnConsent;
+        var mode = context == 1 ? StationAccessMode.Unattended : StationAccessMode.Consent;
 
         _ = Task.Run(async () =>
         {
@@ -382,7 +382,7 @@ public sealed class StationsViewModel : WindowViewModel
         // selection cannot change which station is deleted.
         var station = _selected!.Info;
         if (!Dialogs.Ask(L.F("stations.manager.deleteQuestion", ("name", station.Name)),
-                Title, defaultButton: true, kind: DialogKind.Warning))
+                Title, defaultNo: true, kind: DialogKind.Warning))
         {
             return;
         }

@@ -34,10 +34,10 @@ public sealed class ClientNetworksViewModel : WindowViewModel
         _installService = installService;
         _copy = copy;
 
-        DisconnectCommand = new AsyncRelayCommand(DisconnectAsync, () => Selected is not null, ShowError);
+        DisconnectCommand = new AsyncRelayCommand(DisconnectAsync, () => Selected is not null, onError: ShowError);
         CopyAddressCommand = new RelayCommand(CopyAddress, () => SelectedHost is not null);
-        RefreshCommand = new AsyncRelayCommand(RefreshAsync, errorHandler: ShowError);
-        InstallServiceCommand = new AsyncRelayCommand(InstallAsync, errorHandler: ShowError);
+        RefreshCommand = new AsyncRelayCommand(RefreshAsync, onError: ShowError);
+        InstallServiceCommand = new AsyncRelayCommand(InstallAsync, onError: ShowError);
 
         _timer.Tick += (_, _) => Sync();
     }

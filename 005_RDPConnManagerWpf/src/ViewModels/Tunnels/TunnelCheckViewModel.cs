@@ -39,18 +39,18 @@ public sealed class TunnelCheckViewModel : WindowViewModel
         IsAdmin = isAdmin;
 
         Title = L.F("tunnels.check.title", ("name", tunnel.Name));
-        SubText = tunnel.Type == TunnelType.Wireguard
+        SubText = tunnel.Type == TunnelType.WireGuard
             ? L.T("tunnels.check.subAgent")
-            : tunnel.Location == TunnelLocation.Local
+            : tunnel.Location == TunnelLocation.Gateway
                 ? L.T("tunnels.check.subGateway")
                 : L.T("tunnels.check.subServer");
         // Wireguard tunnels have no trace.
-        CanTrace = tunnel.Type != TunnelType.Wireguard;
+        CanTrace = tunnel.Type != TunnelType.WireGuard;
 
         // Diagnosis is offered to admins for local, non-Wireguard tunnels.
         CanDiagnose = isAdmin
-            && tunnel.Type != TunnelType.Wireguard
-            && tunnel.Location == TunnelLocation.Local;
+            && tunnel.Type != TunnelType.WireGuard
+            && tunnel.Location == TunnelLocation.Gateway;
 
         // All three commands share the one busy flag, so a check, diagnosis and fix never overlap.
         CheckCommand = new RelayCommand(Check, () => !_checking);
@@ -305,7 +305,7 @@ public sealed class TunnelCheckViewModel : WindowViewModel
             + (string.IsNullOrEmpty(fix.Warning) ? "" : "\n\n" + fix.Warning)
             + (pinsCertificate ? "\n\n" + L.F("tunnels.check.fixThumbprint", ("value", fix.Value)) : "")
             + "\n\n" + L.T("tunnels.check.fixWillSave");
-        var dlgKind = pinsCertificate ? DialogKind.Warning : DialogKind.SelectedItem;
+        var dlgKind = pinsCertificate ? DialogKind.Warning : DialogKind.Question;
         // Declining leaves the row and its fix untouched and makes no server call.
         if (!Dialogs.Ask(msg, Title, pinsCertificate, dlgKind))
         {

@@ -1,3 +1,4 @@
+using System.Windows;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.Services.Share;
 using RDPConnManager.Wpf.ViewModels.Share;

@@ -25,7 +25,7 @@ public sealed class StationCipher(byte[] key) : IDisposable
     /// <exception cref="CryptographicException">The message is damaged, forged or out of order.</exception>
     public byte[] Open(ReadOnlySpan<byte> message)
     {
-        if (message.Length < TagSize) throw new CryptographicException(L.T("stations.frame.damaged"));
+        if (message.Length < TagSize) throw new CryptographicException(L.T("core.api.relayFrameDamaged"));
         var plain = new byte[message.Length - TagSize];
         lock (_gcm)
             _gcm.Decrypt(Nonce(_counter++), message[..plain.Length], message[plain.Length..], plain);

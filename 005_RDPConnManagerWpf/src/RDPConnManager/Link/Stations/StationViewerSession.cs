@@ -271,13 +271,13 @@ public sealed class StationViewerSession : IAsyncDisposable
     private void Hello(byte[] message)
     {
         if (message.Length < 3 || message[0] != (byte)Message.AgentHello)
-            throw new InvalidDataException(L.T("stations.frame.damaged"));
+            throw new InvalidDataException(L.T("core.api.relayFrameDamaged"));
         var span = message.AsSpan(1);
         int keyLength = BinaryPrimitives.ReadUInt16BigEndian(span);
-        if (span.Length < 4 + keyLength) throw new InvalidDataException(L.T("stations.frame.damaged"));
+        if (span.Length < 4 + keyLength) throw new InvalidDataException(L.T("core.api.relayFrameDamaged"));
         var agentKey = span.Slice(2, keyLength).ToArray();
         int signatureLength = BinaryPrimitives.ReadUInt16BigEndian(span[(2 + keyLength)..]);
-        if (span.Length != 4 + keyLength + signatureLength) throw new InvalidDataException(L.T("stations.frame.damaged"));
+        if (span.Length != 4 + keyLength + signatureLength) throw new InvalidDataException(L.T("core.api.relayFrameDamaged"));
         var keys = _handshake.Complete(agentKey, span.Slice(4 + keyLength).ToArray(), _stationKey);
         _send = new StationCipher(keys.Send);
         _receive = new StationCipher(keys.Receive);
@@ -294,7 +294,7 @@ public sealed class StationViewerSession : IAsyncDisposable
 
     private void Dispatch(byte[] plain)
     {
-        if (plain.Length == 0) throw new InvalidDataException(L.T("stations.frame.damaged"));
+        if (plain.Length == 0) throw new InvalidDataException(L.T("core.api.relayFrameDamaged"));
         var body = plain.AsSpan(1);
         switch ((Message)plain[0])
         {
@@ -311,7 +311,7 @@ public sealed class StationViewerSession : IAsyncDisposable
             case Message.FileList:
             {
                 var list = JsonSerializer.Deserialize<FileListing>(body, JsonOptions)
-                    ?? throw new InvalidDataException(L.T("stations.frame.damaged"));
+                    ?? throw new InvalidDataException(L.T("core.api.relayFrameDamaged"));
                 FilesListed?.Invoke(list.Path, list.Entries);
                 break;
             }
@@ -344,7 +344,7 @@ public sealed class StationViewerSession : IAsyncDisposable
     {
         if (Interlocked.Exchange(ref _closed, 1) != 0) return;
         _stop.Cancel();
-        var text = reason ?? L.T("stations.client.ended");
+        var text = reason ?? L.T("main.tabs.disconnected");
         _connected.TrySetException(new IOException(text));
         foreach (var id in _transfers.Keys)
             if (_transfers.TryRemove(id, out var t)) t.Done.TrySetException(new IOException(text));
