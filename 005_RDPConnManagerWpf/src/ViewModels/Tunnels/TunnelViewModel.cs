@@ -1112,7 +1112,7 @@ sealed partial class TunnelViewModel : WindowViewModel
                 {
                     // A one-pass code is asked for on every attempt, and the previous rejection
                     // text is passed in so the prompt can show why the last code failed.
-                    otp = TunnelUi.AskOtp(Dialogs.Owner, _api, _existing, null, lastError);
+                    otp = OtpCodeWindow.Ask(Dialogs.Owner, _api, _existing, null, lastError);
                     if (otp is null)
                     {
                         // Cancelling the prompt after a rejection keeps the rejection visible with
@@ -1151,7 +1151,7 @@ sealed partial class TunnelViewModel : WindowViewModel
 
                 // Abgelehnter Code: neu fragen statt aufzugeben.
                 if (status is { State: TunnelState.Error } failed
-                    && (TunnelUi.NeedsNewCode(_existing, failed.LastError, otp is not null)
+                    && (OtpCodeWindow.NeedsNewCode(_existing, failed.LastError, otp is not null)
                         || (_existing.OtpMode == OtpMode.OnePass && TunnelOtpMessages.NeedsCode(failed))))
                 {
                     ShowState(failed, true);

@@ -1187,7 +1187,7 @@ internal sealed class VpnPanelViewModel : WindowViewModel
         string? otp = null;
         if (s.Tunnel.OtpMode == OtpMode.Manual)
         {
-            if ((otp = TunnelUi.AskOtp(Owner, _api, s.Tunnel, error: otpError)) is null)
+            if ((otp = Views.SecurityUi.OtpCodeWindow.Ask(Owner, _api, s.Tunnel, null, otpError)) is null)
             {
                 return;
             }
@@ -1213,7 +1213,7 @@ internal sealed class VpnPanelViewModel : WindowViewModel
             retry: s.Tunnel.OtpMode == OtpMode.Manual && attempt < 3
                 ? message =>
                 {
-                    if (!TunnelUi.NeedsNewCode(s.Tunnel, message, otp != null))
+                    if (!Views.SecurityUi.OtpCodeWindow.NeedsNewCode(s.Tunnel, message, otp != null))
                     {
                         return null;
                     }
