@@ -910,8 +910,8 @@ internal sealed class VpnPanelViewModel : WindowViewModel
             // set.
             row.Place = PlaceOf(r.Tunnel)
                         + (r.Tunnel.KeepAlive ? " · " + L.T("tunnels.panel.keepAliveSuffix") : "")
-                        + (r.Tunnel.OtpMode != OtpMode.Disabled ? " · " + L.T("tunnels.panel.otpSuffix") : "");
-            row.Manual = r.Tunnel.OtpMode == OtpMode.Manual;
+                        + (r.Tunnel.OtpMode != OtpMode.None ? " · " + L.T("tunnels.panel.otpSuffix") : "");
+            row.Manual = r.Tunnel.OtpMode == OtpMode.Prompt;
             row.ModeText = (row.Manual ? L.T("tunnels.panel.modeManual") : L.T("tunnels.panel.modeAuto"))
                            + (r.Tunnel.KeepAlive ? " · " + L.T("tunnels.panel.modePersistent") : "");
             row.ModeTip = (row.Manual ? L.T("tunnels.panel.modeTipManual")
@@ -1185,7 +1185,7 @@ internal sealed class VpnPanelViewModel : WindowViewModel
         }
 
         string? otp = null;
-        if (s.Tunnel.OtpMode == OtpMode.Manual)
+        if (s.Tunnel.OtpMode == OtpMode.Prompt)
         {
             if ((otp = Views.SecurityUi.OtpCodeWindow.Ask(Owner, _api, s.Tunnel, null, otpError)) is null)
             {
@@ -1210,7 +1210,7 @@ internal sealed class VpnPanelViewModel : WindowViewModel
             },
             L.T("tunnels.panel.connecting"),
             waitUp: true,
-            retry: s.Tunnel.OtpMode == OtpMode.Manual && attempt < 3
+            retry: s.Tunnel.OtpMode == OtpMode.Prompt && attempt < 3
                 ? message =>
                 {
                     if (!Views.SecurityUi.OtpCodeWindow.NeedsNewCode(s.Tunnel, message, otp != null))

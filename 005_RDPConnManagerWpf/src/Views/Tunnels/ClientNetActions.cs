@@ -1,6 +1,5 @@
 using System.Windows;
 using RDPConnManager.Data.Api;
-using RDPConnManager.Data.Connections;
 using RDPConnManager.Link;
 using RDPConnManager.Models;
 using RDPConnManager.Network;
@@ -196,9 +195,9 @@ internal static partial class ClientNetActions
 
             string? otp = null;
             // A tunnel that is already running needs no OTP to carry the connection.
-            if (tunnel.OtpMode == OtpMode.Required && TunnelUi.StateOf(host, tunnel) != TunnelState.Running)
+            if (tunnel.OtpMode == OtpMode.Prompt && TunnelUi.StateOf(host, tunnel) != TunnelState.Up)
             {
-                otp = TunnelUi.AskOtp(owner, api, tunnel, node.Id);
+                otp = Views.SecurityUi.OtpCodeWindow.Ask(owner, api, tunnel, node.Id);
                 if (otp == null)
                 {
                     return;
@@ -238,7 +237,7 @@ internal static partial class ClientNetActions
                 catch (ConnectCodeRequiredException) when (attempt < 2)
                 {
                     if (!busy.IsClosed) busy.Close();
-                    ConnectCodePromptWindow code = new(api, tunnel.NodeId, summary)
+                    ConnectCodePromptWindow code = new(api, tunnel.NodeId, summary, 15)
                     {
                         Owner = Dialogs.Owner(owner)
                     };

@@ -22,9 +22,9 @@ internal static class TunnelActions
         var owner = host.Owner;
 
         string? otp = null;
-        if (tunnel.OtpMode == OtpMode.Ask)
+        if (tunnel.OtpMode == OtpMode.Prompt)
         {
-            if ((otp = TunnelUi.AskOtp(owner, api, tunnel, node.Id, otpError)) is null) return;
+            if ((otp = Views.SecurityUi.OtpCodeWindow.Ask(owner, api, tunnel, node.Id, otpError)) is null) return;
         }
 
         host.SetStatus(L.F("tunnels.actions.connectingStatus", ("name", tunnel.Name)));
@@ -75,7 +75,7 @@ internal static class TunnelActions
             if (t.Exception?.InnerException is { } ex)
             {
                 // Neplatný kód: zkusíme to znovu s novým.
-                if (attempt < 3 && TunnelUi.NeedsNewCode(tunnel, ex.Message, otp is not null))
+                if (attempt < 3 && Views.SecurityUi.OtpCodeWindow.NeedsNewCode(tunnel, ex.Message, otp is not null))
                     ConnectTunnelOf(host, node, ex.Message, attempt + 1);
                 else Dialogs.Error(owner, L.F("tunnels.actions.connectFailed", ("name", tunnel.Name)), ex);
                 return;
@@ -95,8 +95,8 @@ internal static class TunnelActions
             var message = status?.LastError ?? L.T("tunnels.actions.timeout");
             // Neplatný nebo chybějící kód: zkusíme to znovu s novým.
             if (status?.State == TunnelState.Failed && attempt < 3 &&
-                (TunnelUi.NeedsNewCode(tunnel, message, otp is not null) ||
-                 (tunnel.OtpMode == OtpMode.Ask && TunnelOtpMessages.NeedsCode(status))))
+                (Views.SecurityUi.OtpCodeWindow.NeedsNewCode(tunnel, message, otp is not null) ||
+                 (tunnel.OtpMode == OtpMode.Prompt && TunnelOtpMessages.NeedsCode(status))))
             {
                 host.SetStatus(L.F("tunnels.actions.statusMessage",
                     ("name", tunnel.Name), ("message", message)));

@@ -3,7 +3,7 @@ using RDPConnManager.Models;
 namespace RDPConnManager.Wpf.Views.Tunnels;
 
 /// <summary>How tunnel states and times read in the tunnel windows.</summary>
-public static class TunnelUi
+public static partial class TunnelUi
 {
     /// <summary>Segoe MDL2 glyph of a state: check, sync, warning or disconnected plug.</summary>
     public static string StateGlyph(TunnelState state) => state switch
