@@ -382,7 +382,7 @@ public sealed class StationsViewModel : WindowViewModel
         // selection cannot change which station is deleted.
         var station = _selected!.Info;
         if (!Dialogs.Ask(L.F("stations.manager.deleteQuestion", ("name", station.Name)),
-                Title, defaultNo: true, kind: DialogKind.Warning))
+                Title, true, DialogKind.Warning))
         {
             return;
         }
