@@ -35,7 +35,7 @@ public sealed class H264Decoder : IDisposable
     {
         var probe = MediaFoundationRuntime.Probe();
         if (!probe.Available)
-            throw new NotSupportedException(L.F("stations.video.unavailable", ("error", probe.Error ?? "?")));
+            throw new NotSupportedException("Media Foundation: " + (probe.Error ?? "?"));
         _input = MediaFactory.MFCreateMediaType();
         _input.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
         _input.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.H264);
@@ -54,7 +54,7 @@ public sealed class H264Decoder : IDisposable
     public bool Decode(byte[] data, long timeMs, int width, int height, byte[] pixels)
     {
         _input.Set(MediaTypeAttributeKeys.FrameSize, MediaFactory.PackSize((uint)width, (uint)height));
-        throw new NotSupportedException(L.F("stations.video.unavailable", ("error", "H.264")));
+        throw new NotSupportedException("Media Foundation: H.264");
     }
 
     /// <summary>Drops the reference pictures; the next picture must be a key frame.</summary>
