@@ -123,4 +123,19 @@ public class WpfTunnelsTests
         Assert.True(EgressAddress.Matches("198.51.100.1, 203.0.113.0/24", "203.0.113.7"));
         Assert.False(EgressAddress.Matches("203.0.113.8", "203.0.113.7"));
     }
+
+    [Fact]
+    public void ScanRangesAreReadAsBlocksOrSpansAndWideOnesRefused()
+    {
+        Assert.True(NetworkScan.TryParseRange("10.1.2.77/24", out var block, out _));
+        Assert.Equal(("10.1.2.0", "10.1.2.255"), (block.First.ToString(), block.Last.ToString()));
+        Assert.True(NetworkScan.TryParseRange(" 10.1.2.10-60 ", out var span, out _));
+        Assert.Equal("10.1.2.60", span.Last.ToString());
+        Assert.False(NetworkScan.TryParseRange("10.0.0.0/8", out _, out var wide));
+        Assert.NotNull(wide);
+        foreach (var bad in new[] { "10.1.2.60-10.1.2.10", "10.1.2", "host", "10.0.0.0-10.2.0.0" })
+            Assert.False(NetworkScan.TryParseRange(bad, out _, out _));
+        Assert.Equal(["10.0.0.9", "10.0.0.10", "fe80::1"],
+            new[] { "fe80::1", "10.0.0.10", "10.0.0.9" }.OrderBy(NetworkScan.SortKey, StringComparer.Ordinal));
+    }
 }
