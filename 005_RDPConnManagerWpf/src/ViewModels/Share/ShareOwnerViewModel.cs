@@ -24,7 +24,7 @@ public sealed class ShareOwnerViewModel : WindowViewModel
 		GrantCommand = new RelayCommand<Services.Share.ShareViewerState>(viewer => _session.Grant(viewer.Id),
 			viewer => viewer is not null && !viewer.HasControl && viewer.Sas is not null);
 		// Revoke takes no viewer id, so the argument is ignored.
-		RevokeCommand = new RelayCommand<Services.Share.ShareViewerState>(_ => _session.Revoke());
+		RevokeCommand = new RelayCommand<Services.Share.ShareViewerState>(_ => _session.Revoke(null));
 		session.Changed += QueueUpdate;
 		// Ended may be raised off the UI thread, so the text and refresh are marshalled to the
 		// dispatcher; Current can be null during shutdown.
