@@ -207,7 +207,7 @@ public sealed class ShareOwnerSession : IAsyncDisposable
         // The sealed refusal is sent only to a viewer that is still known and handshaken, and
         // never after the session ended.
         if (_viewers.TryGetValue(previous, out var viewer) && viewer.Cipher is { } cipher && !_ended)
-            _connection.Post(() => cipher.Seal(ShareMessageType.Refused, previous, ShareMessage.Text(reason ?? L.T("remote.share.ownerRevoked"))));
+            _connection.Post(() => cipher.Seal(ShareMessageType.ControlRevoke, previous, ShareMessage.Text(reason ?? L.T("remote.share.ownerRevoked"))));
         Activity?.Invoke(viewer is null ? L.T("remote.share.activityControlEnd") : L.F("remote.share.activityControlEndFor", ("name", viewer.Name)));
         Changed?.Invoke();
     }
@@ -216,7 +216,7 @@ public sealed class ShareOwnerSession : IAsyncDisposable
     public void Deny(ushort peer, string reason)
     {
         if (_viewers.TryGetValue(peer, out var viewer) && viewer.Cipher is { } cipher && !_ended)
-            _connection.Post(() => cipher.Seal(ShareMessageType.Refused, peer, ShareMessage.Text(reason)));
+            _connection.Post(() => cipher.Seal(ShareMessageType.ControlRevoke, peer, ShareMessage.Text(reason)));
     }
 
     // --- Frame capture & fan-out -------------------------------------------------------------------------------
@@ -257,7 +257,7 @@ public sealed class ShareOwnerSession : IAsyncDisposable
                 _paused = true;
                 Revoke(L.T("remote.share.hiddenAtOwner"));
                 foreach (var viewer in ready)
-                    _connection.Post(() => viewer.Cipher!.Seal(ShareMessageType.SharePaused, viewer.Id,
+                    _connection.Post(() => viewer.Cipher!.Seal(ShareMessageType.Pause, viewer.Id,
                         ShareMessage.Text(L.T("remote.share.hiddenAtOwner"))));
                 Changed?.Invoke();
             }
@@ -270,7 +270,7 @@ public sealed class ShareOwnerSession : IAsyncDisposable
             // Viewers may have missed changes during the pause, so the next frame is a full key
             // frame.
             _forceKey = true;
-            foreach (var viewer in ready) _connection.Post(() => viewer.Cipher!.Seal(ShareMessageType.ShareResumed, viewer.Id, default));
+            foreach (var viewer in ready) _connection.Post(() => viewer.Cipher!.Seal(ShareMessageType.Resume, viewer.Id, default));
             Changed?.Invoke();
         }
 
@@ -349,7 +349,7 @@ public sealed class ShareOwnerSession : IAsyncDisposable
         {
             switch (header.Type)
             {
-                case ShareMessageType.ViewerJoined when header.Flags.HasFlag(ShareFlags.Plain):
+                case ShareMessageType.PeerJoin when header.Flags.HasFlag(ShareFlags.Plain):
                     // The plain join body is "login\nname"; without a newline the login doubles as
                     // the display name, and a repeated join replaces the entry.
                     var info = Encoding.UTF8.GetString(body).Split('\n', 2);
@@ -357,7 +357,7 @@ public sealed class ShareOwnerSession : IAsyncDisposable
                         new ShareHandshake(_dataKey, Info.Code));
                     break;
 
-                case ShareMessageType.ViewerLeft when header.Flags.HasFlag(ShareFlags.Plain):
+                case ShareMessageType.PeerLeave when header.Flags.HasFlag(ShareFlags.Plain):
                     // Control is cleared without sending Revoke because the viewer has already
                     // gone.
                     if (_controller == header.Peer)
@@ -425,10 +425,10 @@ public sealed class ShareOwnerSession : IAsyncDisposable
                                 ok.LatencyMs = (int)Math.Max(0, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - stamp);
                                 break;
                             }
-                            case ShareMessageType.KeyFrameRequest:
+                            case ShareMessageType.Keyframe:
                                 _forceKey = true;
                                 break;
-                            case ShareMessageType.ViewerCursor:
+                            case ShareMessageType.Pointer:
                             {
                                 var (x, y, inside) = SharePayload.ReadCursor(payload);
                                 Pointer?.Invoke(x, y, inside, ok.Name);

@@ -150,7 +150,7 @@ public sealed class ShareViewerSession : IAsyncDisposable  {
     {
         if (HasControl)
         {
-            Send(RDPConnManager.Data.Share.ShareMessageType.MouseEvent,
+            Send(RDPConnManager.Data.Share.ShareMessageType.Mouse,
                 RDPConnManager.Data.Share.SharePayload.Mouse(kind, x, y, button, delta));
         }
     }
@@ -159,7 +159,7 @@ public sealed class ShareViewerSession : IAsyncDisposable  {
     {
         if (HasControl)
         {
-            Send(RDPConnManager.Data.Share.ShareMessageType.KeyEvent,
+            Send(RDPConnManager.Data.Share.ShareMessageType.Key,
                 RDPConnManager.Data.Share.SharePayload.Key(virtualKey, scanCode, extended, up));
         }
     }
@@ -191,7 +191,7 @@ public sealed class ShareViewerSession : IAsyncDisposable  {
         RDPConnManager.Data.Api.ShareInfo info, byte[] dataKey)
     {
         var connection = await RDPConnManager.Data.Share.ShareConnection.ConnectAsync(
-            api.PrepareShare(info.Code));
+            api.PrepareShare(info.Code, false), CancellationToken.None);
         var session = new ShareViewerSession(info, connection, dataKey);
         // The hello loop runs without being awaited; the first hello is only sent once an offer
         // has created the handshake.
@@ -226,11 +226,11 @@ public sealed class ShareViewerSession : IAsyncDisposable  {
         {
             // Control-flagged packets carry the handshake in the clear and are handled before any
             // decryption.
-            if (header.Flags.HasFlag(RDPConnManager.Data.Share.ShareFlags.Control))
+            if (header.Flags.HasFlag(RDPConnManager.Data.Share.ShareFlags.Plain))
             {
                 // Only the first offer starts a handshake; later offers are ignored so the peer id
                 // and handshake stay fixed.
-                if (header.Type == RDPConnManager.Data.Share.ShareMessageType.Offer
+                if (header.Type == RDPConnManager.Data.Share.ShareMessageType.Joined
                     && _handshake is null)
                 {
                     _peer = header.Peer;
@@ -249,7 +249,7 @@ public sealed class ShareViewerSession : IAsyncDisposable  {
                     // seals with this cipher.
                     var readCipher = _cipher;
                     _connection.Post(() => readCipher.Seal(
-                        RDPConnManager.Data.Share.ShareMessageType.KeyframeRequest, 0, []));
+                        RDPConnManager.Data.Share.ShareMessageType.Keyframe, 0, []));
                     // A keyframe is requested first so the viewer gets a full picture before the
                     // incremental tiles.
                     Connected?.Invoke();
@@ -278,13 +278,13 @@ public sealed class ShareViewerSession : IAsyncDisposable  {
                 case RDPConnManager.Data.Share.ShareMessageType.Resume:
                     PauseChanged?.Invoke(null);
                     break;
-                case RDPConnManager.Data.Share.ShareMessageType.ControlAccepted:
+                case RDPConnManager.Data.Share.ShareMessageType.ControlGrant:
                     // The clipboard is allowed only when the payload is exactly the single byte 1.
                     ClipboardAllowed = payload != null && payload.Length == 1 && payload[0] == 1;
                     HasControl = true;
                     ControlChanged?.Invoke(true, null);
                     break;
-                case RDPConnManager.Data.Share.ShareMessageType.ControlDenied:
+                case RDPConnManager.Data.Share.ShareMessageType.ControlRevoke:
                     HasControl = false;
                     ControlChanged?.Invoke(false, Encoding.UTF8.GetString(payload));
                     break;
@@ -308,7 +308,7 @@ public sealed class ShareViewerSession : IAsyncDisposable  {
                 // later.
                 var gapCipher = _cipher;
                 _connection.Post(() => gapCipher.Seal(
-                    RDPConnManager.Data.Share.ShareMessageType.KeyframeRequest, 0, []));
+                    RDPConnManager.Data.Share.ShareMessageType.Keyframe, 0, []));
             }
         }
     }
@@ -358,7 +358,7 @@ public sealed class ShareViewerSession : IAsyncDisposable  {
     {
         if (_cipher is { } cipher && !_ended)
         {
-            _connection.Post(() => cipher.Seal(RDPConnManager.Data.Share.ShareMessageType.KeyframeRequest, 0, []));
+            _connection.Post(() => cipher.Seal(RDPConnManager.Data.Share.ShareMessageType.Keyframe, 0, []));
         }
     }
 

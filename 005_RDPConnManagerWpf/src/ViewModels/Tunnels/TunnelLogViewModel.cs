@@ -61,7 +61,7 @@ internal sealed class TunnelLogViewModel : WindowViewModel
     _tunnel = tunnel;
     Title = L.F("tunnels.log.title", ("name", tunnel.Name));
     SubText = L.F("tunnels.log.subText", ("kind", TunnelPresets.DisplayName(tunnel)));
-    HasGateway = tunnel.Location == TunnelLocation.WindowsGateway;
+    HasGateway = tunnel.Location == TunnelLocation.Gateway;
     _filterTimer.Tick += (_, _) =>
     {
       // The timer is one-shot: it is stopped before filtering so it fires once per pause in
@@ -357,7 +357,7 @@ public static class TunnelGatewayFit
   {
     // Presets located outside the gateway, or a missing gateway status, are never a problem, so
     // null is returned.
-    if (preset is not { Location: TunnelLocation.WindowsGateway } || gateway == null) return null;
+    if (preset is not { Location: TunnelLocation.Gateway } || gateway == null) return null;
     var problems = new List<string>();
     var unsupported = gateway.UnsupportedReason(preset.Type, preset.Protocol);
     if (unsupported != null)

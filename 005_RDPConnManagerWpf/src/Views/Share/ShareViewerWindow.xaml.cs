@@ -1,3 +1,5 @@
+using System.Windows;
+using System.Windows.Input;
 using System.Runtime.InteropServices;
 
 using RDPConnManager.Wpf.Services;

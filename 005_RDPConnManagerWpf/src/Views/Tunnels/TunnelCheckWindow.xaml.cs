@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Text.Json;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;

@@ -1,0 +1,141 @@
+using System.IO;
+using RDPConnManager.Link;
+using RDPConnManager.Models;
+using RDPConnManager.Wpf.Controls;
+using RDPConnManager.Wpf.ViewModels.Tunnels;
+using RDPConnManager.Wpf.Views.Tunnels;
+
+namespace RDPConnManager.Tests;
+
+public class WpfTunnelsTests
+{
+    private static TunnelCheckViewModel Check() =>
+        new(null!, new TunnelDefinition { Name = "hq", Type = TunnelType.OpenVpn, Location = TunnelLocation.Gateway }, isAdmin: true);
+
+    [Fact]
+    public void TunnelCheckNamesTheBrokenLinkBeforeDeadHosts()
+    {
+        var vm = Check();
+        vm.Show(new TunnelCheck
+        {
+            Steps =
+            [
+                new("gateway", "Gateway", "gw1", false, null, "gateway offline"),
+                new("host", "srv1", "10.0.0.5", false, 12, "no answer"),
+            ],
+        });
+        Assert.Equal(InfoBarSeverity.Error, vm.Info.Severity);
+        Assert.Equal("gateway offline", vm.Info.Message);
+        Assert.Equal(["fail", "fail"], vm.Steps.Select(s => s.State));
+
+        vm.Show(new TunnelCheck { Steps = [new("host", "a", null, true, 3, null), new("host", "b", null, false, null, null), new("host", "c", null, null, null, null)] });
+        Assert.Equal(InfoBarSeverity.Warning, vm.Info.Severity);
+        Assert.Equal(["ok", "fail", "skip"], vm.Steps.Select(s => s.State));
+        Assert.Equal("3 ms", vm.Steps[0].Time);
+
+        vm.Show(new TunnelCheck { Steps = [new("host", "a", null, true, 3, null)] });
+        Assert.Equal(InfoBarSeverity.Success, vm.Info.Severity);
+        Assert.Null(vm.Diagnosis);
+    }
+
+    [Fact]
+    public void TunnelDiagnosisOffersFixesAndFallsBackToTheFirstFailure()
+    {
+        var vm = Check();
+        var fix = new TunnelFix("serverCertificate", "AB12", "Pin certificate");
+        vm.ShowDiagnosis(new TunnelDiagnosis
+        {
+            Gateway = "gw1",
+            Steps = [new("tls", "TLS", null, false, null, "untrusted", null, fix), new("route", "Route", null, true, 1, null)],
+        });
+        Assert.Equal(InfoBarSeverity.Warning, vm.Info.Severity);
+        Assert.True(vm.Steps[0].HasFix);
+        Assert.Equal("Pin certificate", vm.Steps[0].FixToolTip);
+
+        vm.ShowDiagnosis(new TunnelDiagnosis { Steps = [new("route", "Route", null, false, null, "no route"), new("dns", "DNS", null, false, null, "no dns")] });
+        Assert.Equal(InfoBarSeverity.Error, vm.Info.Severity);
+        Assert.Equal("no route", vm.Info.Message);
+    }
+
+    [Fact]
+    public void FortiClientProfilesBecomeTunnelPresets()
+    {
+        var list = FortiClientImport.Parse("""
+            <forticlient_configuration>
+              <sslvpn><connections>
+                <connection><name>Office SSL</name><server>vpn.example.com:443</server></connection>
+                <connection><name>Blank</name><server> </server></connection>
+              </connections></sslvpn>
+              <ipsecvpn><connections><connection>
+                <name>Site</name>
+                <ike_settings><server>203.0.113.9</server><version>1</version><mode>aggressive</mode><dhgroup>14;19</dhgroup>
+                  <localid>branch</localid><proposals><proposal>AES256|SHA256</proposal><proposal>BLOWFISH|SHA1</proposal></proposals></ike_settings>
+                <ipsec_settings><pfs>0</pfs><proposals><proposal>AES128GCM|SHA256</proposal></proposals>
+                  <remote_networks><network><addr>10.1.0.0</addr><mask>255.255.0.0</mask></network><network><addr>0.0.0.0</addr><mask>0.0.0.0</mask></network></remote_networks></ipsec_settings>
+              </connection></connections></ipsecvpn>
+            </forticlient_configuration>
+            """);
+        Assert.Equal(2, list.Count);
+        Assert.Equal(("gw-fortissl", "vpn.example.com"), (list[0].Preset, list[0].Server));
+        var ipsec = list[1];
+        Assert.Equal("gw-ipsec-xauth", ipsec.Preset);
+        Assert.Equal("aes256-sha256-modp2048,aes256-sha256-ecp256", ipsec.IkeProposals);
+        Assert.Equal("aes128gcm16", ipsec.EspProposals);
+        Assert.Equal("10.1.0.0/16", ipsec.Routes);
+        Assert.Equal("branch", ipsec.LocalId);
+
+        Assert.Throws<InvalidOperationException>(() => FortiClientImport.Parse("<other/>"));
+        Assert.ThrowsAny<System.Xml.XmlException>(() => FortiClientImport.Parse("<!DOCTYPE x [<!ENTITY e SYSTEM \"file:///etc/passwd\">]><forticlient_configuration>&e;</forticlient_configuration>"));
+    }
+
+    [Fact]
+    public void StormshieldProfileInlinesItsFilesAndRefusesMissingOnes()
+    {
+        var folder = Directory.CreateTempSubdirectory("rcm-sns").FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(folder, "openvpn_client.ovpn"),
+                "client\nremote 198.51.100.4 1194\nca \"/old/ca.crt\"\ntls-auth ta.key 1\nauth-retry interact\nverb 0\n");
+            File.WriteAllText(Path.Combine(folder, "ca.crt"), "CA-PEM");
+            File.WriteAllText(Path.Combine(folder, "ta.key"), "TA-KEY");
+            var site = new StormshieldImport.Site("198.51.100.4", folder, DateTime.Now, false);
+
+            var config = StormshieldImport.Build(site, compatibility: true);
+            Assert.Contains("<ca>\nCA-PEM\n</ca>", config.ReplaceLineEndings("\n"));
+            Assert.Contains("key-direction 1\n<tls-auth>\nTA-KEY\n</tls-auth>", config.ReplaceLineEndings("\n"));
+            Assert.Contains("auth-retry none", config);
+            Assert.Contains("verb 3", config);
+
+            File.Delete(Path.Combine(folder, "ta.key"));
+            Assert.Throws<InvalidOperationException>(() => StormshieldImport.Build(site, false));
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public void EgressRequirementMatchesAddressesAndRanges()
+    {
+        Assert.Null(EgressAddress.Matches(" ", "203.0.113.7"));
+        Assert.Null(EgressAddress.Matches("203.0.113.7", null));
+        Assert.True(EgressAddress.Matches("198.51.100.1, 203.0.113.0/24", "203.0.113.7"));
+        Assert.False(EgressAddress.Matches("203.0.113.8", "203.0.113.7"));
+    }
+
+    [Fact]
+    public void ScanRangesAreReadAsBlocksOrSpansAndWideOnesRefused()
+    {
+        Assert.True(NetworkScan.TryParseRange("10.1.2.77/24", out var block, out _));
+        Assert.Equal(("10.1.2.0", "10.1.2.255"), (block.First.ToString(), block.Last.ToString()));
+        Assert.True(NetworkScan.TryParseRange(" 10.1.2.10-60 ", out var span, out _));
+        Assert.Equal("10.1.2.60", span.Last.ToString());
+        Assert.False(NetworkScan.TryParseRange("10.0.0.0/8", out _, out var wide));
+        Assert.NotNull(wide);
+        foreach (var bad in new[] { "10.1.2.60-10.1.2.10", "10.1.2", "host", "10.0.0.0-10.2.0.0" })
+            Assert.False(NetworkScan.TryParseRange(bad, out _, out _));
+        Assert.Equal(["10.0.0.9", "10.0.0.10", "fe80::1"],
+            new[] { "fe80::1", "10.0.0.10", "10.0.0.9" }.OrderBy(NetworkScan.SortKey, StringComparer.Ordinal));
+    }
+}
