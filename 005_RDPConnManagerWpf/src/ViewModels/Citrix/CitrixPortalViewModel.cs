@@ -249,7 +249,7 @@ public sealed class CitrixPortalViewModel : WindowViewModel
         if (_page is null || (string.IsNullOrEmpty(_session.Login) && string.IsNullOrEmpty(_session.Password))) return;
         // The script may submit the form only when MFA is not Manual, no earlier fill has
         // submitted, and a password exists. Otherwise it only fills the fields.
-        var allow = _session.Settings.Mfa != CitrixMfaMode.Manual && !_submitUsed
+        var allow = _session.Settings.Mfa != CitrixMfaMode.BrowserOnly && !_submitUsed
             && !string.IsNullOrEmpty(_session.Password);
         await _page.RunAsync(CitrixScripts.Autofill(_page.Nonce, _page.Origin, _session.Login, _session.Password ?? "", allow, _session.Settings.Mfa));
     }
@@ -278,7 +278,7 @@ public sealed class CitrixPortalViewModel : WindowViewModel
                 _log.Write("Portal pyta o kod MFA");
                 // In Manual mode the code bar stays hidden and the user types the code directly on
                 // the page.
-                if (_session.Settings.Mfa == CitrixMfaMode.Manual)
+                if (_session.Settings.Mfa == CitrixMfaMode.BrowserOnly)
                 {
                     Status = L.T("ui.citrix.status.codeOnPage");
                 }
