@@ -1,5 +1,4 @@
 using System.Windows.Media;
-using RDPConnManager.Core.Models;
 using RDPConnManager.Models;
 using RDPConnManager.Rdp;
 using RDPConnManager.Wpf.Services;
