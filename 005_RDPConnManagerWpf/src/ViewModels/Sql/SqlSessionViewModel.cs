@@ -35,7 +35,7 @@ public sealed class SqlSessionViewModel
         // default.
         var port = info.Port > 0 && info.Port != 3389
             ? info.Port
-            : ProtocolLauncher.DefaultPort(ConnectionProtocol.SqlServer); // 1433
+            : ProtocolLauncher.DefaultPort(ConnectionProtocol.Sql); // 1433
         // A named instance is kept as typed only on the default port 1433; otherwise the instance
         // is dropped and the port appended, e.g. "db\SQLEXPRESS" on 1500 gives "db,1500".
         Server = info.Host.Contains('\\') && port == 1433 ? info.Host : $"{info.Host.Split('\\')[0]},{port}";
@@ -162,7 +162,7 @@ public sealed class SqlSessionViewModel
         // Without a host on the node, the label itself serves as the key.
         if (string.IsNullOrEmpty(host)) return server;
         var c = node.Port;
-        var port = c > 0 && c != 3389 ? node.Port : ProtocolLauncher.DefaultPort(ConnectionProtocol.SqlServer);
+        var port = c > 0 && c != 3389 ? node.Port : ProtocolLauncher.DefaultPort(ConnectionProtocol.Sql);
         // Must produce the same form as Server so all editors on one server share a key; e.g. host
         // "db" on port 0 gives "db", on 1500 gives "db,1500".
         return port != 1433 ? $"{host.Split('\\')[0]},{port}" : host;

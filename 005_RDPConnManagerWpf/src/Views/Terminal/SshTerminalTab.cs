@@ -38,7 +38,7 @@ public static class SshTerminalTab
         // Started fires.
         string target = "";
         var pane = new SshTerminalPane(
-            createTerminal: () =>
+            createView: () =>
             {
                 var terminal = new SshTerminalView
                 {
@@ -60,9 +60,9 @@ public static class SshTerminalTab
                 };
                 return terminal;
             },
-            uploadProcess: (files, dir) => ProtocolLauncher.ScpForUpload(info, files, dir),
+            upload: (files, dir) => ProtocolLauncher.ScpForUpload(info, files, dir),
             snippets: () => node.Settings.SshSnippets?.ToList() ?? new List<string>(),
-            applySnippets: list =>
+            saveSnippets: list =>
             {
                 var previous = node.Settings.SshSnippets;
                 // An empty list is stored as null, so a node without snippets keeps no empty
