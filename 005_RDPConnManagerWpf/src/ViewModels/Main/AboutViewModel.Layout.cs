@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Windows.Media;
-using RDPConnManager.Services.AutoLogin;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.ViewModels.Main;
 

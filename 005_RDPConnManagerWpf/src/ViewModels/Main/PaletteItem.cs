@@ -3,7 +3,6 @@ using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
 using RDPConnManager.UI;
 using RDPConnManager.Wpf.Services;
-using RDPConnManager.Wpf.ViewModels.Knowledge;
 
 namespace RDPConnManager.Wpf.ViewModels.Main;
 

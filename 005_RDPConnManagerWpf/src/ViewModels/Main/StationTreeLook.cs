@@ -4,7 +4,6 @@ using RDPConnManager.Models;
 using RDPConnManager.Wpf.Localization;
 using RDPConnManager.Wpf.Services;
 
-using RDPConnManager.Resources;
 namespace RDPConnManager.Wpf.ViewModels.Main;
 
 /// <summary>The look of a sticky station in the tree, shared by the placement

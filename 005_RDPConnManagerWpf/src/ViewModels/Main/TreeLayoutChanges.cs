@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using RDPConnManager.Models;
-using RDPConnManager.Wpf.Dialogs;
 
 namespace RDPConnManager.Wpf.ViewModels.Main;
 
