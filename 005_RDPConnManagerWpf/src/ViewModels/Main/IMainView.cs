@@ -3,11 +3,8 @@ using System.Windows;
 using System.Windows.Media;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.Controls;
-using RDPConnManager.Models.ClientCard;
-using RDPConnManager.Models.ClientCard.Options;
 using RDPConnManager.Rdp;
 using RDPConnManager.Wpf.Views;
-using RDPConnManager.Wpf.Views.Main;
 using System.Collections.Generic;
 
 namespace RDPConnManager.Wpf.ViewModels.Main;
