@@ -22,15 +22,9 @@ using RDPConnManager.Wpf.Views.Admin;
 using RDPConnManager.Wpf.Views.Dashboard;
 using RDPConnManager.Wpf.Views.Help;
 using RDPConnManager.Wpf.Views.Import;
-using RDPConnManager.Wpf.Views.List;
-using RDPConnManager.Wpf.Views.Nodes;
-using RDPConnManager.Wpf.Views.Planner;
-using RDPConnManager.Wpf.Views.Profile;
 using RDPConnManager.Wpf.Views.Reports;
-using RDPConnManager.Wpf.Views.Session;
 using RDPConnManager.Wpf.Views.Stations;
 using RDPConnManager.Wpf.Views.Tunnels;
-using RDPConnManager.Wpf.Views.Sandbox;
 
 using System.Windows.Documents;
 

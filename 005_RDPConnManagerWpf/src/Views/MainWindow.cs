@@ -23,12 +23,8 @@ using RDPConnManager.UI;
 using RDPConnManager.Wpf.Controls;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.ViewModels;
-using RDPConnManager.Wpf.Views.Connect;
 using RDPConnManager.Wpf.Views.Dashboard;
-using RDPConnManager.Wpf.Views.Favorites;
-using RDPConnManager.Wpf.Views.Forms;
 using RDPConnManager.Wpf.Views.Help;
-using RDPConnManager.Wpf.Views.Preview;
 using RDPConnManager.Wpf.Views.Reports;
 using RDPConnManager.Wpf.ViewModels.Main;
 
