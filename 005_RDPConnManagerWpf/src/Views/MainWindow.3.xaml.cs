@@ -35,7 +35,6 @@ namespace RDPConnManager.Wpf.Views;
 /// </summary>
 public partial class MainWindow : Window, INodePageActions, IMainHost, IMainView, IConnectSecretsHost
 {
-    private ContextMenu _favoriteMenu = new();
     private ContextMenu _accountMenu = new() { Placement = PlacementMode.Top };
     private MenuItem _accountHeader = new() { IsEnabled = false };
     private ContextMenu _tabMenu = new();

@@ -59,16 +59,6 @@ public partial class MainWindow : Window, INodePageActions, IMainHost, IMainView
         cm.IsOpen = true;
     }
 
-    // Context-menu item factory.
-    private static MenuItem Item(string header, System.Windows.Input.ICommand command,
-        object? parameter = null, string? gesture = null, string? glyph = null)
-    {
-        // A null gesture becomes an empty string so no shortcut text is shown.
-        var mi = new MenuItem { Header = header, InputGestureText = gesture ?? "", Command = command, CommandParameter = parameter };
-        if (glyph != null) mi.Icon = GlyphIcon(glyph);
-        return mi;
-    }
-
     // Fluent icon glyph renderer (shared menu icon)
     private static TextBlock GlyphIcon(string glyph) => new()
     {
