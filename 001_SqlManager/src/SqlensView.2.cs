@@ -365,14 +365,14 @@ public partial class SqlensView : UserControl, IResultHost
                         Add("Skrypt UPDATE", () => InsertIntoEditor(DbScripter.UpdateScript(o)));
                         if (o.Kind == DbObjectKind.Table)
                         {
-                            Add("Skrypt CREATE TABLE", () => InsertIntoEditor(DbScripter.CreateTableScript(_conn!.Database, o, _meta!.KeyColumns(o))));
+                            Add("Skrypt CREATE TABLE", () => _ = InsertCreateTableScriptAsync(o));
                             var tableDb = o.Database.Length > 0 ? o.Database : _meta?.Database;
                             if (tableDb != null && _conn != null && GitHubSync.IsLinked(VersionServer, tableDb))
                                 Add("Eksportuj strukturę tabeli do GitHub", () => _ = ExportTableStructureAsync(tableDb, o.ObjectId));
                         }
                         else
                         {
-                            Add("Skrypt CREATE", () => InsertIntoEditor(DbScripter.ModuleCreateScript(o)));
+                            Add("Skrypt CREATE", () => _ = ModifyObjectAsync(o, alter: false));
                         }
                         Add("Skrypt DROP", () => InsertIntoEditor(DbScripter.DropScript(o)));
                         m.Items.Add(new Separator());
@@ -388,22 +388,22 @@ public partial class SqlensView : UserControl, IResultHost
                     case DbObjectKind.Procedure:
                         Add("Modyfikuj (ALTER)", () => _ = ModifyObjectAsync(o), "2× klik", true);
                         Add("Wykonaj z formularzem parametrów…", () => _ = ExecuteProcedureAsync(o));
-                        Add("Wykonaj… (skrypt EXEC)", () => InsertIntoEditor(DbScripter.ExecScript(o, true)));
+                        Add("Wykonaj… (skrypt EXEC)", () => InsertIntoEditor(DbScripter.ExecScript(o)));
                         m.Items.Add(new Separator());
-                        Add("Skrypt CREATE", () => InsertIntoEditor(DbScripter.ModuleCreateScript(o)));
+                        Add("Skrypt CREATE", () => _ = ModifyObjectAsync(o, alter: false));
                         Add("Skrypt DROP", () => InsertIntoEditor(DbScripter.DropScript(o)));
                         break;
                     case DbObjectKind.ScalarFunction:
                     case DbObjectKind.TableFunction:
                         Add("Modyfikuj (ALTER)", () => _ = ModifyObjectAsync(o), "2× klik", true);
-                        Add("Wywołaj… (skrypt SELECT)", () => InsertIntoEditor(DbScripter.FunctionCallScript(o)));
+                        Add("Wywołaj… (skrypt SELECT)", () => InsertIntoEditor(DbScripter.ExecScript(o)));
                         m.Items.Add(new Separator());
-                        Add("Skrypt CREATE", () => InsertIntoEditor(DbScripter.ModuleCreateScript(o)));
+                        Add("Skrypt CREATE", () => _ = ModifyObjectAsync(o, alter: false));
                         Add("Skrypt DROP", () => InsertIntoEditor(DbScripter.DropScript(o)));
                         break;
                     case DbObjectKind.Trigger:
                         Add("Modyfikuj (ALTER)", () => _ = ModifyObjectAsync(o), "2× klik", true);
-                        Add("Skrypt CREATE", () => InsertIntoEditor(DbScripter.ModuleCreateScript(o)));
+                        Add("Skrypt CREATE", () => _ = ModifyObjectAsync(o, alter: false));
                         Add("Skrypt DROP", () => InsertIntoEditor(DbScripter.DropScript(o)));
                         if (o.Parent != null)
                         {

@@ -175,7 +175,7 @@ public partial class SqlensView : UserControl, IResultHost
     {
         // With no product and no XL folder, the user must pick a folder first; cancelling or
         // choosing an invalid folder aborts without opening a tab.
-        if (product == ErpProduct.None && XlDocumentation.XlFolder == null && !ChooseDocFolder())
+        if (product == ErpProduct.Xl && XlDocumentation.XlFolder == null && !ChooseDocFolder())
             return;
         if (XlDocumentation.Product != product)
         {

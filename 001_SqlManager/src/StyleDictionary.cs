@@ -32,7 +32,7 @@ namespace SqlManager;
     enum ChartKind { Bar, BarH, Line, Donut, Column = Bar }
     enum DateGroup { Day, Month, Year }
     enum SlowQuerySort { TotalTime, AvgTime, Cpu, Reads, Executions }
-    public enum InvOrigin { Own, LikelyOwn, LikelyComarch }
+    public enum InvOrigin { Own, LikelyOwn, LikelyComarch, LikelyModified, Unknown }
     public enum ParamValueMode { Value, Null, Default, Sql }
     public enum ExportFormat { Csv, Xlsx }
     public enum GitObjectState { Pushed, Pending }
