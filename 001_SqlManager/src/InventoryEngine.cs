@@ -66,9 +66,11 @@ WHERE SCHEMA_NAME(t.schema_id) = 'CDN' GROUP BY t.name, t.create_date", rd =>
             r.Tables.Add(new InvTable { Schema = "CDN", Name = rd.GetString(0), Created = rd.GetDateTime(1), Rows = rd.GetInt64(2),
                 SizeMb = (double)rd.GetDecimal(3), Origin = InvOrigin.LikelyOwn, Reason = "brak w dokumentacji" });
         }, ct);
+        var dbColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         await ReadAsync(conn, r, "kolumny", @"SELECT t.name, c.name, TYPE_NAME(c.user_type_id), c.is_nullable, OBJECT_DEFINITION(c.default_object_id)
 FROM sys.columns c JOIN sys.tables t ON t.object_id = c.object_id WHERE SCHEMA_NAME(t.schema_id) = 'CDN'", rd =>
         {
+            dbColumns.Add(rd.GetString(1));
             if (XlDocumentation.GetTableDoc(rd.GetString(0)) is not { } doc || doc.Columns.ContainsKey(rd.GetString(1))) return;
             r.Columns.Add(new InvColumn { Table = rd.GetString(0), Name = rd.GetString(1), Type = rd.GetString(2), Nullable = rd.GetBoolean(3),
                 Default = rd.IsDBNull(4) ? null : rd.GetString(4), Origin = InvOrigin.LikelyOwn });
@@ -94,6 +96,16 @@ WHERE SCHEMA_NAME(t.schema_id) = 'CDN' AND i.index_id > 0 AND i.is_primary_key =
             });
         }, ct);
 
+        if (r.DocsAvailable)
+        {
+            progress.Report("Zgodność kodu z dokumentacją…");
+            var byPrefix = (await XlDocumentation.GetIndexAsync()).Where(e => e.Prefix.Length > 0)
+                .GroupBy(e => e.Prefix.TrimEnd('_'), StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.Select(e => e.Name).ToList(), StringComparer.OrdinalIgnoreCase);
+            foreach (var o in r.Objects.Concat(r.Triggers).Where(o => o.Origin != InvOrigin.LikelyComarch))
+                r.Compat.AddRange(Compat(o, r.Definition(o.ObjectId) ?? "", byPrefix, dbColumns));
+        }
+
         progress.Report("Zadania SQL Agenta…");
         await ReadAsync(conn, r, "zadania SQL Agenta", @"SELECT j.name, j.enabled, s.step_name, s.step_id, s.subsystem, s.database_name, s.command,
        CASE h.run_status WHEN 0 THEN N'błąd' WHEN 1 THEN N'sukces' WHEN 3 THEN N'przerwane' ELSE N'' END, msdb.dbo.agent_datetime(NULLIF(h.run_date, 0), h.run_time)
@@ -117,6 +129,35 @@ WHERE s.database_name = @db OR s.command LIKE '%' + @db + '%' ORDER BY j.name, s
             });
         r.Elapsed = DateTime.Now - started;
         return r;
+    }
+
+    private static readonly System.Text.RegularExpressions.Regex Comments = new(@"--[^\n]*|/\*.*?\*/", System.Text.RegularExpressions.RegexOptions.Singleline);
+    private static readonly System.Text.RegularExpressions.Regex ColumnToken = new(@"(?<![@#\w])(?<!\bAS\s+)(?<prefix>[A-Za-z]{2,4})_\w+", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+
+    /// <summary>
+    /// Odwołania kodu (bez komentarzy) do kolumn z prefiksem tabeli XL, których nie zna dokumentacja
+    /// żadnej tabeli o tym prefiksie; pomijane zmienne (@x), tabele tymczasowe (#x) i aliasy (AS x).
+    /// </summary>
+    internal static IEnumerable<InvCompat> Compat(InvObject o, string definition, IReadOnlyDictionary<string, List<string>> tablesByPrefix,
+        ISet<string> dbColumns)
+    {
+        // Comments are blanked, not removed, so line numbers stay those of the definition.
+        var code = Comments.Replace(definition, m => new string('\n', m.Value.Count(c => c == '\n')));
+        var lines = code.Split('\n');
+        var found = new Dictionary<string, (int Line, string Text, int Count, List<string> Tables)>(StringComparer.OrdinalIgnoreCase);
+        for (int i = 0; i < lines.Length; i++)
+            foreach (System.Text.RegularExpressions.Match m in ColumnToken.Matches(lines[i]))
+            {
+                if (!tablesByPrefix.TryGetValue(m.Groups["prefix"].Value, out var tables)) continue;
+                if (found.TryGetValue(m.Value, out var seen)) { found[m.Value] = seen with { Count = seen.Count + 1 }; continue; }
+                if (tables.Any(t => XlDocumentation.GetTableDoc(t)?.Columns.ContainsKey(m.Value) == true)) continue;
+                found[m.Value] = (i + 1, lines[i].Trim(), 1, tables);
+            }
+        return found.Select(f => new InvCompat
+        {
+            Object = o.FullName, Schema = o.Schema, Name = o.Name, Token = f.Key, Tables = string.Join(", ", f.Value.Tables),
+            Line = f.Value.Line, LineText = f.Value.Text, Count = f.Value.Count, InDatabase = dbColumns.Contains(f.Key),
+        });
     }
 
     // One part of the inventory; a failure (no permission, no msdb) is noted in Errors and the

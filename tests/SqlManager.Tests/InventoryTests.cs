@@ -51,4 +51,19 @@ public class InventoryTests
         Assert.Contains("CREATE PROCEDURE galtevik.sp_Own AS SELECT 1", script);
         Assert.Contains("definicja niedostępna", Inventory.DefinitionScript(r, new InvObject { ObjectId = 8, Schema = "dbo", Name = "x" }));
     }
+
+    [Fact]
+    public void Compat_reports_prefixed_columns_outside_comments_variables_and_aliases()
+    {
+        var o = new InvObject { Schema = "galtevik", Name = "sp_Own", TypeCode = "P" };
+        var def = "CREATE PROCEDURE galtevik.sp_Own @Zz_Param int AS\n-- Zz_Komentarz\nSELECT Zz_Kolumna, Zz_Kolumna AS Zz_Alias, #Zz_Tmp.x\n/* Zz_Blok\n */ FROM ZzTabela WHERE Zz_Inna = 1";
+        var prefixes = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase) { ["Zz"] = ["ZzTabela"] };
+
+        var found = Inventory.Compat(o, def, prefixes, new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "Zz_Inna" })
+            .OrderBy(c => c.Line).ToList();
+
+        Assert.Equal(["Zz_Kolumna", "Zz_Inna"], found.Select(c => c.Token));
+        Assert.Equal((3, 2, false), (found[0].Line, found[0].Count, found[0].InDatabase));
+        Assert.Equal((5, true), (found[1].Line, found[1].InDatabase));
+    }
 }
