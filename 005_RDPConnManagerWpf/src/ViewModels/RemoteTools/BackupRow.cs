@@ -1,6 +1,6 @@
 using RDPConnManager.Localization;
 using RDPConnManager.Models;
-using RDPConnManager.Services.RemoteTools;
+using RDPConnManager.Wpf.Services.RemoteTools;
 
 namespace RDPConnManager.Wpf.ViewModels.RemoteTools;
 

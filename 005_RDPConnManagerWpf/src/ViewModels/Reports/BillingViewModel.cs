@@ -5,7 +5,7 @@ using Microsoft.Win32;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Controls;
-using static RDPConnManager.Wpf.Services.L;
+using static RDPConnManager.Localization.L;
 using RDPConnManager.Wpf.Services;
 
 namespace RDPConnManager.Wpf.ViewModels.Reports;
@@ -20,7 +20,7 @@ public sealed class BillingViewModel : WindowViewModel
     private string _status = "";
     private string _totals = "";
 
-    private static System.Globalization.CultureInfo Pl => RDPConnManager.Wpf.Services.L.Culture;
+    private static System.Globalization.CultureInfo Pl => L.Culture;
     public InfoBarState Info { get; } = new();
 
     public ObservableCollection<MonthOption> Months { get; } = [];
@@ -303,7 +303,7 @@ public sealed class BillingViewModel : WindowViewModel
             return;
 
         var dialog = new SaveFileDialog { Filter = T("reports.work.xlsxFilter"), FileName = $"{T("reports.work.billingFile")}-{_month.Key}.xlsx" };
-        if (!RDPConnManager.Wpf.Services.FileDialogs.Show(dialog, Dialogs))
+        if (!FileDialogs.Show(dialog, Dialogs))
             return;
 
         var workbook = new XlsxWriter();

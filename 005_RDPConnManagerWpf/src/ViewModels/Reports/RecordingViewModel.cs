@@ -600,7 +600,7 @@ public sealed class RecordingViewModel : WindowViewModel
     private void Delete()
     {
         if (!Dialogs.Ask(L.T("reports.recording.deleteAsk"),
-                         WindowTitle, danger: true, kind: DialogKind.Warning)) return;
+                         WindowTitle, destructive: true, kind: DialogKind.Warning)) return;
         try
         {
             // The view is asked to let go of the player before the recording is removed from the

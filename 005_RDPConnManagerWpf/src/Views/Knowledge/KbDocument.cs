@@ -38,7 +38,7 @@ public static class KbDocument
 
         foreach (var block in blocks)
         {
-            if (block.Kind is KbBlockKind.ListItem or KbBlockKind.OrderedItem)
+            if (block.Kind is KbBlockKind.Bullet or KbBlockKind.Numbered)
             {
                 // A change of kind, e.g. bullet then numbered, starts a new list even without a
                 // block in between.
@@ -48,9 +48,9 @@ public static class KbDocument
                     // or 3 gives StartIndex 1 or 3.
                     list = new List
                     {
-                        MarkerStyle = block.Kind == KbBlockKind.OrderedItem ? TextMarkerStyle.Decimal : TextMarkerStyle.Disc,
+                        MarkerStyle = block.Kind == KbBlockKind.Numbered ? TextMarkerStyle.Decimal : TextMarkerStyle.Disc,
                         Margin = new Thickness(0, 0, 0, 8),
-                        StartIndex = block.Kind == KbBlockKind.OrderedItem ? Math.Max(1, block.Level) : 1,
+                        StartIndex = block.Kind == KbBlockKind.Numbered ? Math.Max(1, block.Level) : 1,
                     };
                     listKind = block.Kind;
                     document.Blocks.Add(list);
@@ -70,7 +70,7 @@ public static class KbDocument
                     heading.FontWeight = FontWeights.SemiBold;
                     document.Blocks.Add(heading);
                     break;
-                case KbBlockKind.Callout:
+                case KbBlockKind.Quote:
                     var callout = Paragraph(block.Inlines, openLink, new Thickness(0, 0, 0, 10));
                     callout.Padding = new Thickness(12, 6, 8, 6);
                     callout.BorderThickness = new Thickness(3, 0, 0, 0);

@@ -163,7 +163,7 @@ public partial class HistoryWindow : Window
         // dimmed.
         if (kind == LineDiff.Kind.Removed)
             text.SetResourceReference(TextElement.ForegroundProperty, "TextFillColorSecondaryBrush");
-        else if (kind == LineDiff.Kind.Unchanged)
+        else if (kind == LineDiff.Kind.Same)
             text.SetResourceReference(TextElement.ForegroundProperty, "TextFillColorSecondaryBrush");
         p.Inlines.Add(text);
 
