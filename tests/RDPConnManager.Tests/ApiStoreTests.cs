@@ -44,6 +44,29 @@ public class ApiStoreTests
     }
 
     [Fact]
+    public void ImportTakesTheServersVersionsAndOlderServersGetSingleCalls()
+    {
+        var (store, server) = Connect();
+        store.Login(FakeApiServer.Account, FakeApiServer.Password);
+        server.Methods["ImportNodes"] = args => FakeApiServer.Ok(args.GetProperty("nodes").EnumerateArray()
+            .Select(n => new ConnectionNode { Id = n.GetProperty("id").GetString()!, Version = 7, ModifiedBy = "server" }).ToList());
+        var imported = new ConnectionNode { Kind = NodeKind.Connection, Name = "DC01" };
+        store.ImportNodes([imported], "import");
+        Assert.Equal((7, "server"), (imported.Version, imported.ModifiedBy));
+
+        // A server without the batch or stamp methods is served one call at a time.
+        server.Methods.Remove("ImportNodes");
+        server.Methods["Upsert"] = args => FakeApiServer.Ok(new ConnectionNode { Version = 1 });
+        server.Methods["LoadAll"] = _ => FakeApiServer.Ok(new List<ConnectionNode> { imported });
+        var single = new ConnectionNode { Kind = NodeKind.Connection, Name = "DC02" };
+        store.UpsertMany([single]);
+        Assert.Equal(1, single.Version);
+        Assert.Equal("DC01", store.LoadAll().Single().Name);
+        store.LoadAll();
+        Assert.Equal(["ImportNodes", "ImportNodes", "Upsert", "LoadAllIfChanged", "LoadAll", "LoadAll"], server.Calls);
+    }
+
+    [Fact]
     public void WrongPasswordAndAServerWithoutTheKeyAreRefused()
     {
         var (store, server) = Connect();
@@ -188,6 +211,46 @@ public class ApiStoreTests
     }
 
     [Fact]
+    public void UpdateDownloadKeepsOnlyASignedFileWithTheAnnouncedHash()
+    {
+        var installer = "MZ installer bytes"u8.ToArray();
+        var hash = Convert.ToHexString(SHA256.HashData(installer));
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var web = new System.Net.HttpListener();
+        web.Prefixes.Add($"http://localhost:{port}/api/update/");
+        web.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var context = await web.GetContextAsync();
+                await context.Response.OutputStream.WriteAsync(installer);
+                context.Response.Close();
+            }
+        });
+        using var store = new ApiConnectionStore($"http://localhost:{port}", new FakeApiServer());
+        using var publisher = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var folder = Directory.CreateTempSubdirectory("rcm-update-");
+        var target = Path.Combine(folder.FullName, "setup.exe");
+        var signed = new ClientUpdateInfo("9.0.0", hash, installer.Length, UpdateSignature.Sign(publisher, "RDPConnManager.exe", "9.0.0", hash));
+
+        // Signed by a key other than the publisher's: refused and removed.
+        Assert.ThrowsAny<CryptographicException>(() => store.DownloadUpdate(signed, target, null, CancellationToken.None));
+        Assert.False(File.Exists(target));
+        Assert.ThrowsAny<CryptographicException>(() => store.DownloadUpdate(signed with { Sha256 = new string('0', 64) }, target, null, CancellationToken.None));
+        Assert.False(File.Exists(target));
+
+        UpdateSignature.TestPublisherKey = Convert.ToBase64String(publisher.ExportSubjectPublicKeyInfo());
+        try { store.DownloadUpdate(signed, target, null, CancellationToken.None); }
+        finally { UpdateSignature.TestPublisherKey = null; }
+        Assert.Equal(installer, File.ReadAllBytes(target));
+        folder.Delete(true);
+    }
+
+    [Fact]
     public void ServerErrorKindsMapToTheirExceptions()
     {
         var (store, server) = Connect();
@@ -208,6 +271,20 @@ public class ApiStoreTests
     {
         var info = new ServerInfo("fake", version, protocol, false, schema, minClient);
         Assert.Equal(updateClient, Assert.Throws<VersionMismatchException>(() => ApiConnectionStore.CheckCompatibility(info)).ClientTooOld);
+    }
+
+    [Fact]
+    public void UpgradeRequiredAndRateLimitAnswersAreReportedAsSuch()
+    {
+        var (store, server) = Connect();
+        server.ForcedStatus = System.Net.HttpStatusCode.UpgradeRequired;
+        var tooOld = Assert.Throws<VersionMismatchException>(() => store.EnsureSchema());
+        Assert.Equal((true, "forced 426"), (tooOld.ClientTooOld, tooOld.Message));
+
+        server.ForcedStatus = System.Net.HttpStatusCode.TooManyRequests;
+        Assert.Throws<ApiAuthException>(() => store.Login(FakeApiServer.Account, FakeApiServer.Password));
+        server.ForcedStatus = System.Net.HttpStatusCode.InternalServerError;
+        Assert.Contains("forced 500", Assert.Throws<InvalidOperationException>(() => store.GetInfo()).Message);
     }
 
     [Fact]
