@@ -15,10 +15,10 @@ public static class BackupBadges
         var threshold = BackupHealth.WarnHoursFor(status, client);
         var state = BackupHealth.StateOf(status, threshold);
         // Only stale, overdue and unreported backups get a badge; any other state gets none.
-        if (state is not (BackupState.Stale or BackupState.Overdue or BackupState.Unreported)) return null;
+        if (state is not (BackupState.Stale or BackupState.Failed or BackupState.Missing)) return null;
 
         // An unreported backup is drawn amber; stale and overdue are drawn red.
-        var color = state == BackupState.Unreported
+        var color = state == BackupState.Missing
             ? NodeVisuals.Themed(NodeVisuals.BrushOf(0xD9, 0x9A, 0x06))
             : NodeVisuals.Themed(NodeVisuals.BrushOf(0xDC, 0x26, 0x26));
 

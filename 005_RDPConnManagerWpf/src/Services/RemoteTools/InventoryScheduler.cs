@@ -33,8 +33,8 @@ public sealed class InventoryScheduler : IDisposable
             host.Db.User?.RequireConnectCode ?? false,
             InventoryPlanner.CredentialWithheld(host.Tree, node),
             RemoteChannel.TunnelOf(host, node) != null,
-            RemoteChannel.TunnelOf(host, node) is { State: TunnelState.Listening or TunnelState.Connected },
-            RemoteChannel.TunnelOf(host, node)?.Tunnel.OtpMode == OtpMode.Ticket,
+            RemoteChannel.TunnelOf(host, node) is { State: TunnelState.Up },
+            RemoteChannel.TunnelOf(host, node)?.Tunnel.OtpMode == OtpMode.Prompt,
             true);
 
     public static InventoryScheduler? Start(IMainHost host)

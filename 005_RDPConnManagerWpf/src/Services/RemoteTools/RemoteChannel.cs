@@ -70,7 +70,7 @@ public sealed class RemoteChannel : IAsyncDisposable, IDisposable
             var tunnel = coverage.Tunnel;
             string? otp = null; // only known now (a listening tunnel needs none)
             // A listening or connected ticket tunnel is already open and needs no new code.
-            if (tunnel.OtpMode == OtpMode.Ticket && coverage.State is not TunnelState.Listening and not TunnelState.Connected)
+            if (tunnel.OtpMode == OtpMode.Prompt && coverage.State is not TunnelState.Up)
             {
                 otp = OtpCodeWindow.Ask(owner ?? WindowOwnership.ActiveWindow(host.Owner, null), api, tunnel, node.Id);
                 if (otp == null) throw new OperationCanceledException(L.T("remote.channel.otpCancelled"));
@@ -94,7 +94,7 @@ public sealed class RemoteChannel : IAsyncDisposable, IDisposable
         var raw = node.Host.Trim();
         // HTTPS hosts may be full URLs; a scheme is added when it is missing so that Uri can
         // extract the host.
-        if (node.Settings.Protocol == ConnectionProtocol.Https
+        if (node.Settings.Protocol == ConnectionProtocol.Web
             && Uri.TryCreate(raw.Contains("://") ? raw : "https://" + raw, UriKind.Absolute, out var uri))
             return uri.Host;
         var colon = raw.LastIndexOf(':');
@@ -118,7 +118,7 @@ public sealed class RemoteChannel : IAsyncDisposable, IDisposable
         var deadline = DateTime.UtcNow.AddSeconds(Math.Clamp(tunnel.ConnectTimeoutSeconds, 5, 300) + 30);
         // Pending and Listening both mean the lease is not settled yet; the status is polled every
         // 1.5 seconds.
-        while (lease.State is TunnelState.Pending or TunnelState.Listening)
+        while (lease.State is TunnelState.Pending or TunnelState.Connecting)
         {
             cancel.ThrowIfCancellationRequested();
             if (DateTime.UtcNow > deadline)

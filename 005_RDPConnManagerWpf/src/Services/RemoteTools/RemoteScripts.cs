@@ -78,7 +78,7 @@ public static class RemoteScripts
         $"Stop-Process -Id {id.ToString(CultureInfo.InvariantCulture)} -Force; [pscustomobject]@{{ Id = {id.ToString(CultureInfo.InvariantCulture)} }}";
 
     /// <summary>Zdarzenia błędów z dziennika. Dozwolone dzienniki: tylko System i Application.</summary>
-    public static string Events(string log, int max, int days)
+    public static string Events(string log, int max, int days = 7)
     {
         // Only these two names are allowed because log is put into the script without quoting.
         if (log is not ("System" or "Application"))

@@ -116,6 +116,38 @@ public sealed class RemoteToolsSession : IAsyncDisposable
         };
     }
 
+    /// <summary>Limit for a script when the caller names none.</summary>
+    public static readonly TimeSpan DefaultTimeout = TimeSpan.FromMinutes(1);
+
+    /// <summary>
+    /// Runs a PowerShell script on the machine over WinRM and returns its JSON output. The channel
+    /// opens on the first call; an untrusted certificate or a missing TrustedHosts entry is put to
+    /// the operator once, and the call is repeated when they agree.
+    /// </summary>
+    public async Task<string> RunAsync(string script, CancellationToken cancel, TimeSpan? timeout = null)
+    {
+        _channel ??= await RemoteChannel.OpenAsync(_host, Node, WinRmPort, cancel);
+        for (var attempt = 0; ; attempt++)
+        {
+            var endpoint = new WinRmEndpoint($"{(Https ? "https" : "http")}://{_channel.Host}:{_channel.Port}/wsman",
+                User, Password, _skipCertificateChecks);
+            try
+            {
+                return await RemotePowerShell.InvokeJsonAsync(endpoint, script, timeout ?? DefaultTimeout, cancel);
+            }
+            catch (WinRmException ex) when (attempt < 2 && ex.Problem == WinRmProblem.Certificate && !_skipCertificateChecks
+                                            && ConfirmInsecureCertificate?.Invoke(ex.Message) == true)
+            {
+                _skipCertificateChecks = true;
+            }
+            catch (WinRmException ex) when (attempt < 2 && ex.Problem == WinRmProblem.TrustedHosts
+                                            && ConfirmTrustedHosts?.Invoke(ex.Message) == true)
+            {
+                await TrustedHostsSetup.AddLoopbackAsync();
+            }
+        }
+    }
+
     // MARK: =========================================================================
     // Usuwanie
 

@@ -72,12 +72,12 @@ public static class WinRmClient
             {
                 // A missing WsmSvc.dll is reported as a "no client" error instead of a raw
                 // DllNotFoundException.
-                throw new WinRmException(WinRmProblem.Other, 0,
+                throw new WinRmException(WinRmProblem.Unknown, 0,
                     L.T("remote.winrm.noClient"));
             }
 
             if (result != 0)
-                throw new WinRmException(WinRmProblem.Other, result,
+                throw new WinRmException(WinRmProblem.Unknown, result,
                     L.F("remote.winrm.initFailed", ("code", result)));
             return _api;
         }
@@ -131,7 +131,7 @@ public static class WinRmClient
             message = L.F("remote.winrm.errorCode", ("code", code),
                 ("hex", code.ToString("X8", CultureInfo.InvariantCulture)));
         // Known codes decide the category first. Message text is consulted only when the code maps
-        // to Other.
+        // to Unknown.
         var problem = code switch
         {
             5 or 0x052E or 0x8009030C or 0x80090311 => WinRmProblem.AccessDenied,
@@ -140,9 +140,9 @@ public static class WinRmClient
             12038 or 12045 or 12057 or 12175 or 0x80072F06 or 0x80072F0D or 0x80072F8F => WinRmProblem.Certificate,
             12002 or 0x80072EE2 or 0x80338029 => WinRmProblem.Timeout,
             0x803380E4 => WinRmProblem.TrustedHosts,
-            _ => WinRmProblem.Other
+            _ => WinRmProblem.Unknown
         };
-        if (problem == WinRmProblem.Other)
+        if (problem == WinRmProblem.Unknown)
         {
             // The English, Polish, Ukrainian and Russian texts cover localized system messages
             // whose code did not match above.

@@ -285,7 +285,7 @@ public sealed class ServerImportViewModel : WindowViewModel
     {
         // An early denial returns a finished null task, so Load shows nothing more than this
         // message.
-        var deny = RemoteToolsFeatures.RemoteToolsDenied(_host, node);
+        var deny = Features.RemoteToolsDenied(_host, node);
         if (deny is not null) { Info.Show(InfoBarSeverity.Error, ImportTexts.ReadFailed, deny); return Task.FromResult<ImportList?>(null); }
 
         if (RemoteToolsSession.Create(_host, node, out var denial) is not { } session)
@@ -299,12 +299,12 @@ public sealed class ServerImportViewModel : WindowViewModel
                             ("name", node.Name),
                             ("message", message)),
                         L.T("remote.tools.certTitle"),
-                        defaultNo: true, DialogKind.Warning);
+                        destructive: true, DialogKind.Warning);
         session.ConfirmTrustedHosts = message =>
             Dialogs.Ask(L.F("remote.features.trustedHostsQuestion",
                             ("message", message),
-                            ("entry", 1.ToString())),
-                        ImportScripts.TrustedHosts, defaultNo: false, DialogKind.Question);
+                            ("entry", TrustedHostsSetup.Entry)),
+                        "WinRM – TrustedHosts", destructive: false, DialogKind.Question);
 
         return Run();
 

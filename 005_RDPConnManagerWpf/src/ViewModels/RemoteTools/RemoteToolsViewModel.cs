@@ -124,10 +124,10 @@ public sealed class RemoteToolsViewModel : WindowViewModel
     private static string StateText(BackupCheck check, int hours) => check.State switch
     {
         BackupState.Ok => L.T("remote.backup.state.ok"),
-        BackupState.Stale => L.F(check.Limit == BackupLimit.LogOnly
+        BackupState.Stale => L.F(check.Limit == BackupLimit.Log
             ? "remote.backup.state.staleLog" : "remote.backup.state.stale",
             ("hours", hours)),
-        BackupState.Missing => L.T(check.Limit == BackupLimit.LogOnly
+        BackupState.Missing => L.T(check.Limit == BackupLimit.Log
             ? "remote.backup.state.missingLog" : "remote.backup.state.missing"),
         BackupState.Failed => L.T("remote.backup.state.failed"),
         _ => hours <= 0 && check.Entry.LastResult != "Unavailable"
@@ -546,7 +546,7 @@ public sealed class RemoteToolsViewModel : WindowViewModel
         // Stop and restart are flagged as dangerous; start is asked as a plain warning.
         if (!Dialogs.Ask(L.F(question, ("display", service.DisplayName),
                 ("name", service.Name), ("host", Node.Name)), L.T("remote.tools.serviceTitle"),
-                isDangerous: action != "start",
+                destructive: action != "start",
                 kind: action == "start" ? DialogKind.Warning : DialogKind.Question))
         {
             return;
@@ -879,7 +879,7 @@ public sealed class RemoteToolsViewModel : WindowViewModel
     private async Task<bool> LoadInfo()
     {
         var json = await Run(L.T("remote.tools.loadingInfo"),
-            RemoteScripts.Inventory(collectBackups: false));
+            RemoteScripts.Inventory(includePrograms: false));
         if (json is null) return false;
 
         var data = RDPConnManager.Models.InventoryData.Parse(json);
@@ -959,7 +959,7 @@ public sealed class RemoteToolsViewModel : WindowViewModel
         // Stację potwierdza się wpisaną nazwą, nie kliknięciem.
         var typed = Dialogs.Prompt(L.T("remote.tools.restartConfirmTitle"),
             L.F("remote.tools.restartTypeName", ("host", Node.Name)),
-            destructive: true, okText: L.T("remote.tools.restartOk"));
+            okText: L.T("remote.tools.restartOk"));
         if (typed is null)
             return;
 
@@ -1142,7 +1142,7 @@ public sealed class RemoteToolsViewModel : WindowViewModel
     private async Task CollectInventory()
     {
         var json = await Run(L.T("remote.tools.collecting"),
-            RemoteScripts.Inventory(collectBackups: true), TimeSpan.FromMinutes(4));
+            RemoteScripts.Inventory(includePrograms: true), TimeSpan.FromMinutes(4));
         if (json is null)
             return;
 
