@@ -1,4 +1,5 @@
 using ClosedXML.Excel;
+using RDPConnManager.Data;
 using RDPConnManager.Link;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Services.Import;
@@ -166,5 +167,45 @@ public class WpfRemoteToolsTests
         Assert.Equal("Get-Thing: not found", failed.Message);
         Assert.Throws<ArgumentException>(() => RemoteScripts.Events("Security", 50));
         Assert.Contains("AddDays(-7)", RemoteScripts.Events("System", 50));
+    }
+}
+
+public sealed class WpfRecordingTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("rcm-rec-").FullName;
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public async Task PlayerTimelineLaysSegmentsEndToEndAndFetchesTheChosenOne()
+    {
+        var store = new AppConfig { DatabaseType = DatabaseType.Sqlite, SqlitePath = Path.Combine(_dir, "c.db") }.CreateStore();
+        store.EnsureSchema();
+        var at = DateTime.UtcNow.AddHours(-1);
+        foreach (var (ms, fill) in new[] { (1000, (byte)1), (2000, (byte)2), (1500, (byte)3) })
+        {
+            store.AddRecordingSegment("s1", new RecordingSegment { At = at.ToString("o"), DurationMs = ms, Width = 800, Height = 600, Fps = 5, Data = [fill, fill] });
+            at = at.AddMilliseconds(ms);
+        }
+        var db = new RDPConnManager.Data.DatabaseSession(store, RDPConnManager.Security.CryptoService.FromKey(new byte[32]), null);
+        var session = new SessionInfo { Id = "s1", NodeName = "srv", UserLogin = "jan", StartedAt = DateTime.UtcNow.ToString("o") };
+        var vm = new RecordingViewModel(db, session, isAdmin: true, startAtMs: 2500);
+        var ready = new TaskCompletionSource();
+        vm.IndexReady += () => ready.TrySetResult();
+        vm.OnLoaded();
+        await ready.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal([0L, 1000L, 3000L], Enumerable.Range(0, 3).Select(vm.SegmentOffsetMs));
+        Assert.Equal(4500, vm.TimelineMaximum);
+        Assert.Equal(2500, vm.InitialSeekMs);
+
+        var path = new TaskCompletionSource<string>();
+        vm.EnsureSegment(1, p => path.TrySetResult(p));
+        Assert.Equal(new byte[] { 2, 2 }, File.ReadAllBytes(await path.Task.WaitAsync(TimeSpan.FromSeconds(10))));
+        vm.OnClosed();
     }
 }
