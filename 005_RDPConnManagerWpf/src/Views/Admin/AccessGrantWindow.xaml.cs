@@ -23,7 +23,7 @@ public partial class AccessGrantWindow : AdminWindow
         Width = isAdmin ? 1100 : 920;
         Height = isAdmin ? 640 : 720;
         AdminUi.ApplyRowStyle(GrantList);
-        StatusColumn.CellTemplate = AdminUi.BadgeCell(nameof(AdminRow.Status), nameof(AdminRow.StatusTone));
+        StatusColumn.CellTemplate = AdminUi.BadgeCell(nameof(AccessGrantViewModel.GrantRow.Status), nameof(AccessGrantViewModel.GrantRow.StatusTone));
         if (isAdmin)
         {
             // Admins grant access directly, so the request row is collapsed to zero height rather

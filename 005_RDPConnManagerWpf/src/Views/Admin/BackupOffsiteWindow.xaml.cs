@@ -20,7 +20,7 @@ public partial class BackupOffsiteWindow : Window
         // them.
         AdminUi.ApplyRowStyle(TargetList);
         // The last-run column shows a toned badge driven by LastTone.
-        LastColumn.CellTemplate = AdminUi.BadgeCell(nameof(BackupTargetRow.Last), nameof(BackupTargetRow.LastTone), true);
+        LastColumn.CellTemplate = AdminUi.BadgeCell(nameof(BackupOffsiteViewModel.TargetRow.Last), nameof(BackupOffsiteViewModel.TargetRow.LastTone), true);
         _vm = this.Bind(new BackupOffsiteViewModel(api));
     }
 

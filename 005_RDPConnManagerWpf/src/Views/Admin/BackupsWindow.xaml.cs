@@ -13,8 +13,8 @@ public partial class BackupsWindow : AdminWindow
     {
         InitializeComponent();
         // Names and paths use a monospace cell so long, similar entries are easier to compare.
-        NameColumn.CellTemplate = AdminUi.MonoCell(nameof(RestoreBackupRow.Name));
-        PathColumn.CellTemplate = AdminUi.MonoCell(nameof(RestoreBackupRow.Path));
+        NameColumn.CellTemplate = AdminUi.MonoCell(nameof(BackupsViewModel.BackupRow.Name));
+        PathColumn.CellTemplate = AdminUi.MonoCell(nameof(BackupsViewModel.BackupRow.Path));
         // Bound through BindModel, unlike the other windows, since this is an AdminWindow hosted
         // as a page.
         _vm = this.BindModel(new BackupsViewModel(api));

@@ -22,7 +22,7 @@ public partial class CrowdSecPage : UserControl, IManagerPage
         AdminUi.ApplyRowStyle(DecisionList);
         AdminUi.ApplyRowStyle(AlertList);
         // Banned shows a toned badge from BannedTone.
-        BannedColumn.CellTemplate = AdminUi.BadgeCell(nameof(DecisionRow.Banned), nameof(DecisionRow.BannedTone), false);
+        BannedColumn.CellTemplate = AdminUi.BadgeCell(nameof(CrowdSecViewModel.AlertRow.Banned), nameof(CrowdSecViewModel.AlertRow.BannedTone), false);
         _vm = this.Bind(new CrowdSecViewModel(api));
         // Visibility is forwarded so the view model can stop work while the page is hidden.
         IsVisibleChanged += (_, e) => _vm.SetVisible(e.NewValue is true);

@@ -16,7 +16,11 @@ public partial class ManagerWindow : Window
 {
 	private const double CompactWidth = 1180;
 
-	public static ManagerWindow? Current { get; private set; }
+	public static ManagerWindow? Current { get; set; }
+
+	/// <summary>The users and groups sections once opened, so other ways into them reuse the same models.</summary>
+	public UsersPageViewModel? Users { get; private set; }
+	public GroupsPageViewModel? Groups { get; private set; }
 
 	/// <summary>Widoki sekcji tworzone leniwie po kliknięciu w nav i tak pozostają otwarte przy przechodzeniu dalej.</summary>
 	private readonly Dictionary<string, (FrameworkElement View, object Source)> _created = [];
@@ -120,6 +124,8 @@ public partial class ManagerWindow : Window
 			{
 				// Błąd otwieranego widoku to komunikat w zakładce, a nie wylot z całej sesji.
 				created = page.Create();
+				Users ??= page.Model as UsersPageViewModel;
+				Groups ??= page.Model as GroupsPageViewModel;
 				content = created switch
 				{
 					AdminWindow aw => aw.Embed(),
