@@ -134,13 +134,13 @@ public sealed class RecoveryPasswordViewModel : WindowViewModel
         LengthText = count >= MinLength
             ? L.N("admin.recoveryPassword.length", count)
             : L.N("admin.recoveryPassword.lengthShort", count, ("min", MinLength));
-        LengthTone = count == 0 ? Tone.Idle : count >= MinLength ? Tone.Valid : Tone.Warning;
+        LengthTone = count == 0 ? Tone.Muted : count >= MinLength ? Tone.Success : Tone.Warning;
 
         // An empty repeat never counts as a match, even when the password is empty too.
         var match = _repeat.Length > 0 && _password == _repeat;
         MatchText = _repeat.Length == 0 ? "" : match ? L.T("admin.recoveryPassword.match") : L.T("admin.recoveryPassword.mismatch");
         // With an empty repeat the tone is Danger, but MatchText is empty, so nothing is shown.
-        MatchTone = match ? Tone.Valid : Tone.Danger;
+        MatchTone = match ? Tone.Success : Tone.Error;
 
         // OK requires all three: saved confirmed, at least 12 units, and an exact case-sensitive
         // match.
