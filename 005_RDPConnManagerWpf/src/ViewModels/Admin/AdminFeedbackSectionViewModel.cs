@@ -1,8 +1,6 @@
 using System.Windows.Media;
-using RDPConnManager.Client;
 using RDPConnManager.Localization;
 using RDPConnManager.Models;
-using RDPConnManager.Services;
 using RDPConnManager.Wpf.Views.Admin;
 
 namespace RDPConnManager.Wpf.ViewModels.Admin;

@@ -10,7 +10,6 @@ using System.Windows.Threading;
 
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
-using RDPConnManager.Services;
 using RDPConnManager.Wpf.Controls;
 
 /// <summary>

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using RDPConnManager.Data.Api;
-using RDPConnManager.LocalHost;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Controls;
 using RDPConnManager.Wpf.Services;

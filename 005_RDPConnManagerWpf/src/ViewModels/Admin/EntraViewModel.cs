@@ -1080,7 +1080,7 @@ public sealed class EntraViewModel : AdminPageViewModel
 	}
 
 	// Checkliste der angelegten Zugriffsgruppen statt einer Rohliste von Guids.
-	public sealed class AccessGroupCheck : ViewModels.Common.ObservableObject
+	public sealed class AccessGroupCheck : ObservableObject
 	{
 		public AccessGroup Group { get; }
 		public string Name => Group.Name;
@@ -1121,7 +1121,7 @@ public sealed class EntraViewModel : AdminPageViewModel
 	}
 
 	// Eine Zuordnung in der Liste — die Felder werden an Ort und Stelle gepflegt.
-	public sealed class MappingItem : ViewModels.Common.ObservableObject
+	public sealed class MappingItem : ObservableObject
 	{
 		private readonly EntraViewModel _owner;
 
@@ -1313,7 +1313,7 @@ public sealed class EntraViewModel : AdminPageViewModel
 		RelayCommand.Refresh();
 	}
 
-	public sealed class CandidateRow : ViewModels.Common.ObservableObject
+	public sealed class CandidateRow : ObservableObject
 	{
 		public EntraLinkCandidate Candidate { get; }
 		public string Text => L.F("entraui.admin.link.row",

@@ -1,8 +1,6 @@
 using System.Windows.Input;
-using RDPConnManager.Core.Helpers;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
-using RDPConnManager.Tunnel;
 using RDPConnManager.Wpf.Controls;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.Views.Admin;

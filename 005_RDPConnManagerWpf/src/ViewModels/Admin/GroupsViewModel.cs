@@ -4,7 +4,6 @@ using System.Windows.Input;
 using RDPConnManager.Data;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Controls;
-using RDPConnManager.Wpf.Converters;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.Views.Admin;
 

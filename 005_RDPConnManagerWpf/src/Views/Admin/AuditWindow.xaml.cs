@@ -5,7 +5,6 @@ using RDPConnManager.Data;
 using RDPConnManager.Localization;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.ViewModels.Admin;
-using RDPConnManager.Wpf.ViewModels.User;
 using static RDPConnManager.Localization.L;
 
 namespace RDPConnManager.Wpf.Views.Admin;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using RDPConnManager.Data.Api;
-using RDPConnManager.Communities;
 using RDPConnManager.Localization;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Services;

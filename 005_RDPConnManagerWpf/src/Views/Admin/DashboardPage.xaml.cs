@@ -3,13 +3,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using RDPConnManager.Data.Api;
-using RDPConnManager.Communities;
-using RDPConnManager.Login;
 using RDPConnManager.Models;
 using RDPConnManager.Security;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.ViewModels.Admin;
-using RDPConnManager.Wpf.ViewModels.Network;
 using static RDPConnManager.Localization.L;
 
 namespace RDPConnManager.Wpf.Views.Admin;

@@ -2,7 +2,6 @@ using System.Windows;
 using RDPConnManager.Localization;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.ViewModels.Admin;
-using RdpClient = RDPConnManager.Security.RdpClient;
 using static RDPConnManager.Localization.L;
 
 namespace RDPConnManager.Wpf.Views.Admin;
