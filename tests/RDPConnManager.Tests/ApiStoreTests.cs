@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
+using RDPConnManager.Security;
 
 namespace RDPConnManager.Tests;
 
@@ -92,6 +93,98 @@ public class ApiStoreTests
 
         store.Logout();
         Assert.Throws<InvalidOperationException>(() => store.GetSetting("k"));
+    }
+
+    [Fact]
+    public void SetupAndActivationSealCredentialsUnderTheOneTimeCode()
+    {
+        var (store, server) = Connect();
+        Assert.Throws<ApiAuthException>(() => store.Setup("WRONG-CODE-0000", new AppUser { Login = "owner" }, "Owner-pass-123"));
+        store.Setup("abcd efgh 2345", new AppUser { Login = "owner" }, "Owner-pass-123");
+        Assert.Equal("owner", server.AdminLogin);
+        store.Login("owner", "Owner-pass-123");
+
+        Assert.Equal("Invalid activation code", Assert.Throws<ApiAuthException>(() => store.Activate("WRONG-CODE-0000", "ewa", "Ewa-pass-1234")).Message);
+        store.Activate("ABCD-EFGH-2345", "ewa", "Ewa-pass-1234");
+        var kek = CryptoService.DeriveKek("Ewa-pass-1234", new KeyEnvelope(ApiCrypto.B64(server.KeySalt), 1000, ""));
+        Assert.Equal(ApiCrypto.B64(kek), server.ActivatedKek);
+        store.Login("ewa", "Ewa-pass-1234");
+    }
+
+    [Fact]
+    public void SecurityKeyIsAskedForOnlyForThisServersRelyingParty()
+    {
+        var (store, server) = Connect();
+        server.KeyRequest = new SecurityKeyRequest("ch1", "example.test", "https://rcm.example.test", [], "required", 60000);
+        var asked = Assert.Throws<ApiTotpRequiredException>(() => store.Login(FakeApiServer.Account, FakeApiServer.Password));
+        Assert.Equal(("ch1", false), (asked.Key!.Challenge, asked.TotpAllowed));
+        store.Login(FakeApiServer.Account, FakeApiServer.Password, key: new SecurityKeyAssertion("id", "{}", "ad", "signed:ch1"));
+        Assert.True(store.IsLoggedIn);
+
+        // A relying party or origin that isn't this server's is refused before any key is touched.
+        server.KeyRequest = server.KeyRequest with { RpId = "evil.test" };
+        Assert.IsNotType<ApiTotpRequiredException>(Assert.ThrowsAny<ApiAuthException>(() => store.Login(FakeApiServer.Account, FakeApiServer.Password)));
+    }
+
+    [Theory]
+    [InlineData("rcm.example.test", "example.test", "https://login.example.test", true)]
+    [InlineData("rcm.example.test", "rcm.example.test", "https://rcm.example.test/", true)]
+    [InlineData("localhost", "localhost", "https://localhost", true)]
+    [InlineData("rcm.evilexample.test", "example.test", "https://example.test", false)]
+    [InlineData("rcm.acme.com.pl", "com.pl", "https://acme.com.pl", false)]
+    [InlineData("rcm.example.test", "test", "https://example.test", false)]
+    [InlineData("10.0.0.5", "10.0.0.5", "https://10.0.0.5", false)]
+    [InlineData("rcm.example.test", "example.test", "http://rcm.example.test", false)]
+    [InlineData("rcm.example.test", "example.test", "https://rcm.example.test/login", false)]
+    [InlineData("rcm.example.test", "example.test", "https://other.test", false)]
+    public void SecurityKeyTrustMatchesRelyingPartyAndOriginToTheServer(string host, string rpId, string origin, bool trusted)
+        => Assert.Equal(trusted, SecurityKeyTrust.Check(host, rpId, origin) is null);
+
+    [Fact]
+    public void EntraLoginChecksTheDeploymentSignatureAndRefreshesTheTokenOnExpiry()
+    {
+        var (store, server) = Connect();
+        server.Methods["GetSetting"] = _ => FakeApiServer.Ok("value");
+        Assert.Equal("jan@acme.example", store.LoginEntra(server.EntraToken).Login);
+        Assert.Equal(32, store.EntraDataKey!.Length);
+        Assert.Equal("value", store.GetSetting("k"));
+
+        // Expired: the session comes back through a fresh token, not a password.
+        server.ExpireSessions();
+        server.EntraToken = "entra-token-2";
+        store.EntraTokenProvider = interactive => interactive ? null : "entra-token-2";
+        Assert.Equal("value", store.GetSetting("k"));
+        Assert.Equal(2, server.Logins);
+
+        // A server that can't sign as the advertised deployment is refused.
+        var (other, impostor) = Connect();
+        impostor.SigningIdentity = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        Assert.Throws<ApiAuthException>(() => other.LoginEntra(impostor.EntraToken));
+        Assert.Throws<ApiAuthException>(() => other.LoginEntra("stolen"));
+        Assert.True(EntraCrypto.IsEntraLogin("Jan@ACME.example", ["@acme.example"]));
+        Assert.False(EntraCrypto.IsEntraLogin("@acme.example", ["acme.example"]));
+    }
+
+    [Fact]
+    public void EventChannelPollsSealedBatchesFromItsBookmark()
+    {
+        var (store, server) = Connect();
+        store.Login(FakeApiServer.Account, FakeApiServer.Password);
+        server.Methods["OpenEventChannel"] = _ => FakeApiServer.Ok(new EventChannelInfo(server.LastSid!, 1));
+        server.Queued.AddRange([new ServerEvent(1, "old", "t"), new ServerEvent(2, "access.request", "t", FromLogin: "ewa"), new ServerEvent(3, "nodes", "t")]);
+
+        var events = store.OpenEvents();
+        Assert.Equal(["access.request", "nodes"], events.Poll(CancellationToken.None).Select(e => e.Type));
+        Assert.Equal(3, events.Seq);
+        Assert.Empty(events.Poll(CancellationToken.None));
+
+        // A reply that fails to open leaves the bookmark where it was.
+        server.Queued.Add(new ServerEvent(4, "nodes", "t"));
+        server.TamperReplies = true;
+        Assert.ThrowsAny<CryptographicException>(() => events.Poll(CancellationToken.None));
+        Assert.Equal(3, events.Seq);
+        server.ExpireSessions();
+        Assert.Throws<UnauthorizedAccessException>(() => events.Poll(CancellationToken.None));
     }
 
     [Fact]
