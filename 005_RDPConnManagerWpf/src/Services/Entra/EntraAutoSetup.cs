@@ -245,9 +245,9 @@ public sealed class EntraAutoSetup
             if (settings.Domains.Count == 0) settings.Domains = [.. org.VerifiedDomains];
             if (!string.IsNullOrWhiteSpace(options.PublicUrl))
                 settings.PublicUrl = options.PublicUrl.Trim().TrimEnd('/');
-            // SetMixed only lifts the mode out of Off; a mode the operator already chose is left
+            // SetMixed only lifts the mode out of RcmOnly; a mode the operator already chose is left
             // as it is.
-            if (options.SetMixed && settings.Mode == EntraLoginMode.Off)
+            if (options.SetMixed && settings.Mode == EntraLoginMode.RcmOnly)
                 settings.Mode = EntraLoginMode.Mixed;
             // These secret fields are cleared before the save so nothing read through GetSettings
             // is written back; the auto setup relies on the certificate only.

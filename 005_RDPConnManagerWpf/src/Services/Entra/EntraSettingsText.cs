@@ -12,7 +12,7 @@ public static class EntraSettingsText
     public static string ModeName(EntraLoginMode mode)
         => mode switch
         {
-            EntraLoginMode.RcmAndEntra => L.T("entraui.admin.mode.mixed"),
+            EntraLoginMode.Mixed => L.T("entraui.admin.mode.mixed"),
             EntraLoginMode.EntraOnly => L.T("entraui.admin.mode.entraOnly"),
             _ => L.T("entraui.admin.mode.rcmOnly")
         };

@@ -298,7 +298,7 @@ public sealed class AccessGrantViewModel : AdminPageViewModel
         if (Selected is not { IsActive: true } g)
             return;
         if (!Dialogs.Ask(L.F("admin.grants.revoke.question", ("user", g.UserName ?? g.UserLogin), ("node", g.NodeName)), Title,
-                isDestructive: true))
+                destructive: true))
             return;
         try
         {
@@ -370,9 +370,9 @@ public sealed class AccessGrantViewModel : AdminPageViewModel
                 Grant = g,
                 ToolTip = string.IsNullOrEmpty(g.Reason) ? null : g.Reason,
                 Bold = g.Status == AccessGrantStatus.Pending,
-                StatusTone = g.Status == AccessGrantStatus.Pending ? Tone.Shared
-                           : g.IsActive ? Tone.Own
-                           : g.Status == AccessGrantStatus.Revoked ? Tone.Inherited : Tone.None
+                StatusTone = g.Status == AccessGrantStatus.Pending ? Tone.Warning
+                           : g.IsActive ? Tone.Success
+                           : g.Status == AccessGrantStatus.Revoked ? Tone.Muted : Tone.Normal
             })
             .ToList();
         Grants = rows;

@@ -330,7 +330,7 @@ public sealed class AccessTreeViewModel : ObservableObject
                 // covered by another group.
                 var isChecked = ownExplicit || inherited || coveringGroup != null;
                 item.SetChecked(isChecked);
-                item.Tone = ownExplicit ? Tone.Green : coveringGroup != null ? Tone.Blue : inherited ? Tone.Red : Tone.None;
+                item.Tone = ownExplicit ? Tone.Success : coveringGroup != null ? Tone.Info : inherited ? Tone.Error : Tone.Normal;
                 item.ToolTip = coveringGroup != null
                     ? L.F(ownExplicit ? "admin.accessTree.tip.fromGroupAndHere" : "admin.accessTree.tip.fromGroup",
                         ("group", coveringGroup))

@@ -450,7 +450,7 @@ public sealed class AlertSettingsViewModel : WindowViewModel
             Text     = e.Text.Replace('\n', ' '),   // ve sloupci na jednom řádku
             Channels = e.Channels,
             State    = e.Resolved ? L.T("admin.alerts.history.resolved") : L.T("admin.alerts.history.failure"),
-            StateTone = e.Resolved ? Views.Admin.Tone.Ok : Views.Admin.Tone.Danger,
+            StateTone = e.Resolved ? Views.Admin.Tone.Success : Views.Admin.Tone.Error,
             ToolTip  = e.Text,                      // plný text v popisku
         }).ToList();
         // This is set only after a successful load, so an empty list shows the notice, while a

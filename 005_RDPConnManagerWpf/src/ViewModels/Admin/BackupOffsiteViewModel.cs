@@ -364,7 +364,7 @@ public sealed class BackupOffsiteViewModel : WindowViewModel
                 LastTone = state?.LastUpload is { Ok: false } ? Tone.Error
                     : state?.LastUpload is not null ? Tone.Success
                     : Tone.Normal,
-                Tone = t.Enabled ? Tone.Normal : Tone.Disabled,
+                Tone = t.Enabled ? Tone.Normal : Tone.Muted,
                 ToolTip = state?.LastUpload?.Message
             });
         }
@@ -501,7 +501,7 @@ public sealed class BackupOffsiteViewModel : WindowViewModel
         var dialog = new BackupTargetWindow(existing?.Clone() ?? new BackupTarget
         {
             Name = "",
-            Kind = BackupTargetKind.Local
+            Kind = BackupTargetKind.Folder
         });
         if (Dialogs.ShowDialog(dialog) != true) return;
 

@@ -355,8 +355,8 @@ public sealed class CrowdSecViewModel : WindowViewModel
                 Time = AdminUi.Local(alert.CreatedAt),
                 Country = alert.Country ?? "",
                 Banned = L.T(alert.Banned ? "admin.crowdsec.alerts.yes" : "admin.crowdsec.alerts.no"),
-                BannedTone = alert.Banned ? Tone.Ok : Tone.Neutral,
-                Tone = alert.Simulated ? Tone.Neutral : Tone.None,
+                BannedTone = alert.Banned ? Tone.Success : Tone.Normal,
+                Tone = alert.Simulated ? Tone.Muted : Tone.Normal,
                 ToolTip = Where(alert.Country, alert.AsName, alert.Message),
             }).ToList();
             AlertsEmpty = Alerts.Count == 0;

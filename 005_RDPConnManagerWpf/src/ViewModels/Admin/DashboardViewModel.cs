@@ -147,7 +147,7 @@ public sealed class DashboardViewModel : WindowViewModel
         // The backup tile takes its colour from the first service check in the "backups" section,
         // and shows Unknown when there is none.
         var backupHealth = s.Services.FirstOrDefault(x => ServiceSections.Of(x) == "backups")?.Health
-                           ?? ServiceHealth.Unknown;
+                           ?? ServiceHealth.Off;
 
         var tiles = new List<StatTile>
         {
@@ -158,7 +158,7 @@ public sealed class DashboardViewModel : WindowViewModel
                 svcErr > 0 && svcWarn > 0
                     ? L.N("admin.dashboard.tiles.services.checkedWithWarnings", s.Services.Count, ("warnings", svcWarn))
                     : L.N("admin.dashboard.tiles.services.checked", s.Services.Count),
-                HealthTone(svcErr > 0 ? ServiceHealth.Error : svcWarn > 0 ? ServiceHealth.Warning : ServiceHealth.Healthy),
+                HealthTone(svcErr > 0 ? ServiceHealth.Error : svcWarn > 0 ? ServiceHealth.Warning : ServiceHealth.Ok),
                 "services", "\uE9D9"),
             new(L.T("admin.dashboard.tiles.server.title"),
                 L.F("admin.dashboard.tiles.server.version", ("version", s.Version)),
@@ -175,15 +175,15 @@ public sealed class DashboardViewModel : WindowViewModel
                 Tone.Normal, "users", "\uE716"),
             new(L.T("admin.dashboard.tiles.tunnels.title"), $"{s.TunnelsUp} / {s.TunnelsTotal}",
                 s.TunnelsFailed > 0 ? L.N("admin.dashboard.tiles.tunnels.failed", s.TunnelsFailed) : L.T("admin.dashboard.tiles.tunnels.detail"),
-                s.TunnelsFailed > 0 ? Tone.Warning : (s.TunnelsTotal > 0 ? Tone.Success : Tone.Neutral),
+                s.TunnelsFailed > 0 ? Tone.Warning : (s.TunnelsTotal > 0 ? Tone.Success : Tone.Normal),
                 "vpn", "\uE72E"),
             new(L.T("admin.dashboard.tiles.gateways.title"), $"{s.GatewaysOnline} / {s.GatewaysTotal}",
                 L.T("admin.dashboard.tiles.gateways.detail"),
-                HealthTone(s.GatewaysOnline < s.GatewaysTotal ? ServiceHealth.Error : s.GatewaysTotal == 0 ? ServiceHealth.Unknown : ServiceHealth.Healthy),
+                HealthTone(s.GatewaysOnline < s.GatewaysTotal ? ServiceHealth.Error : s.GatewaysTotal == 0 ? ServiceHealth.Off : ServiceHealth.Ok),
                 "gateways", "\uE839"),
             new(L.T("admin.dashboard.tiles.agents.title"), $"{s.AgentsOnline} / {s.AgentsTotal}",
                 L.T("admin.dashboard.tiles.agents.detail"),
-                HealthTone(s.AgentsOnline < s.AgentsTotal ? ServiceHealth.Warning : s.AgentsTotal == 0 ? ServiceHealth.Unknown : ServiceHealth.Healthy),
+                HealthTone(s.AgentsOnline < s.AgentsTotal ? ServiceHealth.Warning : s.AgentsTotal == 0 ? ServiceHealth.Off : ServiceHealth.Ok),
                 "services", "\uE7F4"),
             new(L.T("admin.dashboard.tiles.backup.title"),
                 s.LastBackup is null ? L.T("admin.dashboard.tiles.backup.none")

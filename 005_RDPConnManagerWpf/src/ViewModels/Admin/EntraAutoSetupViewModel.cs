@@ -55,7 +55,7 @@ public sealed class EntraAutoSetupViewModel : WindowViewModel
         // dialog maps to cancel.
         _setup.ChooseExisting = ChooseExisting;
         _setup.AskDataKey = () => Dialogs.Ask(L.T("entraui.admin.dataKey.setWarning"), L.T("entraui.setup.title"),
-            defaultYes: true, kind: DialogKind.Warning);
+            kind: DialogKind.Warning);
 
         StartCommand = new RelayCommand(() => _ = RunAsync(), () => !_running);
     }
@@ -175,7 +175,7 @@ public sealed class EntraAutoSetupViewModel : WindowViewModel
         // Closing while a run is active needs confirmation; declining keeps the window open.
         if (!_running) return true;
         if (!Dialogs.Ask(L.T("entraui.setup.closeQuestion"), L.T("entraui.setup.title"),
-                defaultYes: true, kind: DialogKind.Question))
+                kind: DialogKind.Question))
             return false;
         // Only requests cancellation; the run ends on its own and its finally block resets the
         // running state.

@@ -104,8 +104,8 @@ public sealed class FeedbackListViewModel : WindowViewModel
     public string KindText{ get => _kindText; private set => Set(ref _kindText, value); }
 
     // ikona + ton rodzaju i statusu — drugi podpis obok tytułu mówi to samo kształtem i kolorem
-    private static Tone KindToneOf(FeedbackKind kind) => kind switch{ FeedbackKind.Bug => Tone.Error, FeedbackKind.Idea => Tone.Accent, _ => Tone.Info };
-    private static string KindGlyphOf(FeedbackKind kind) => kind switch{ FeedbackKind.Bug => "\uEBE8", FeedbackKind.Idea => "\uEA80", _ => "\uE9CE" }; // Bug / Lightbulb / Support
+    private static Tone KindToneOf(FeedbackKind kind) => kind switch{ FeedbackKind.Bug => Tone.Error, FeedbackKind.Suggestion => Tone.Accent, _ => Tone.Info };
+    private static string KindGlyphOf(FeedbackKind kind) => kind switch{ FeedbackKind.Bug => "\uEBE8", FeedbackKind.Suggestion => "\uEA80", _ => "\uE9CE" }; // Bug / Lightbulb / Support
     private static Tone StatusToneOf(FeedbackStatus status) => status switch{
         FeedbackStatus.New => Tone.Accent,
         FeedbackStatus.InProgress => Tone.Warning,

@@ -292,7 +292,7 @@ public sealed class GatewaysViewModel : WindowViewModel
         // Captures the status now, so the Id deleted is the one confirmed even if the selection
         // changes while the call runs.
         if (Selected is not { } row ||
-            !Dialogs.Ask(L.F("admin.gateways.delete.question", ("name", row.Gateway.Name)), WindowTitle, danger: true,
+            !Dialogs.Ask(L.F("admin.gateways.delete.question", ("name", row.Gateway.Name)), WindowTitle, destructive: true,
                 kind: DialogKind.Warning)) return;
 
         Run(() => _api.DeleteGateway(row.Gateway.Id), L.T("admin.gateways.delete.done"));

@@ -303,7 +303,7 @@ public sealed class PasswordAuditViewModel : AdminPageViewModel
                 Changed = when,
                 DaysTone = age is null
                     ? Tone.Warning
-                    : overdue ? Tone.Danger : age >= size * 3 / 4 ? Tone.Warning : Tone.Valid,
+                    : overdue ? Tone.Error : age >= size * 3 / 4 ? Tone.Warning : Tone.Success,
             });
         }
 

@@ -161,7 +161,7 @@ public sealed class ServicesViewModel : WindowViewModel
                 Detail = check.Detail,
                 ToolTip = check.Detail,
                 StateTone = AdminUi.HealthTone(check.Health),
-                Tone = check.Health == RDPConnManager.Models.ServiceHealth.Unknown ? Tone.Error : Tone.Ok,
+                Tone = check.Health == RDPConnManager.Models.ServiceHealth.Off ? Tone.Error : Tone.Success,
                 Target = DashboardViewModel.TargetOf(check),
                 Section = RDPConnManager.Models.ServiceSections.Of(check),
             }));

@@ -133,8 +133,8 @@ namespace RDPConnManager.Wpf.ViewModels.Admin
             {
                 // Both API calls run off the UI thread; results are applied after the awaits, back
                 // on the captured UI context, because Apply and Keys touch bound properties.
-                var config = await Task.Run(() => _api.GetSiemConfiguration());
-                var keys = await Task.Run(() => _api.ListSiemApiKeys());
+                var config = await Task.Run(() => _api.GetSiemSettings());
+                var keys = await Task.Run(() => _api.GetSiemApiKeys());
                 // Apply runs only after both calls succeed, so a failure in either leaves the
                 // previous form values and key list unchanged.
                 Apply(config);
@@ -360,7 +360,7 @@ namespace RDPConnManager.Wpf.ViewModels.Admin
             IsBusy = true;
             try
             {
-                var result = await Task.Run(() => _api.VerifyAuditLog());
+                var result = await Task.Run(() => _api.VerifyAuditIntegrity());
                 if (result.Ok)
                 {
                     IntegrityOk = true;

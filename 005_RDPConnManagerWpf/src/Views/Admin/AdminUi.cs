@@ -397,7 +397,7 @@ public static class AdminUi
     /// Binds an admin page's view model to the window and to the page root that
     /// may be embedded; <c>OnLoaded</c> runs once, from the root, when embedded.
     /// </summary>
-    public static T Bind<T>(AdminWindow window, FrameworkElement root, T viewModel)
+    public static T Bind<T>(this AdminWindow window, FrameworkElement root, T viewModel)
         where T : AdminPageViewModel
     {
         // Links the view model to the window as well, so the standalone path keeps working when
