@@ -90,10 +90,10 @@ public partial class SqlensView : UserControl, IResultHost
         items.Add(new PaletteItem("\uE8A7", "Powiększ wyniki / przywróć edytor", "Ctrl+Shift+M", "Polecenie", ToggleMaximizeResults, "Ctrl+Shift+M"));
         if (SqlensHost.Options.PersistProfiles)
             items.Add(new PaletteItem("\uE77B", "Menedżer połączeń…", null, "Polecenie", () =>
-            { new ProfileManagerWindow { Owner = Window.GetWindow(this) }.ShowDialog(); LoadProfiles(); }));
+            { new ConnectionManagerWindow(_sessionPasswords) { Owner = Window.GetWindow(this) }.ShowDialog(); LoadProfiles(); }));
         if (!SqlensHost.Embedded)
             items.Add(new PaletteItem("\uE713", "Ustawienia…", null, "Polecenie", () =>
-            { new SettingsWindow { Owner = Window.GetWindow(this) }.ShowDialog(); }));
+            { SettingsButton_Click(this, new RoutedEventArgs()); }));
         if (!SqlensHost.Embedded)
             items.Add(new PaletteItem("\uE946", "O programie", null, "Polecenie", () =>
             { new AboutWindow { Owner = Window.GetWindow(this) }.ShowDialog(); }));
@@ -126,7 +126,7 @@ public partial class SqlensView : UserControl, IResultHost
                     // name.
                     string n = name;
                     items.Add(new PaletteItem("\uEE94", name, "Ustaw jako bieżącą bazę", "Baza", () => DatabaseCombo.SelectedItem = n,
-                        copy: () => Clipboard.SetText(n)));
+                        Alternate: () => Clipboard.SetText(n)));
                 }
         }
         if (_meta is not null)

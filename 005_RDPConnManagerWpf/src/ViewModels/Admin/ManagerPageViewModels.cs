@@ -4,10 +4,7 @@ using RDPConnManager.Data;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Services;
-using RDPConnManager.Wpf.Services.Sms;
 using RDPConnManager.Wpf.Views.Admin;
-using RDPConnManager.Wpf.Views.Reports;
-using RDPConnManager.Wpf.Views.Sms;
 
 namespace RDPConnManager.Wpf.ViewModels.Admin;
 
@@ -86,11 +83,6 @@ public sealed class GatewaysPageViewModel(ApiConnectionStore api) : ManagerPageV
     public override object CreateView() => new GatewaysWindow(api);
 }
 
-public sealed class SmsPageViewModel(ApiConnectionStore api) : ManagerPageViewModel
-{
-    public override object CreateView() => new SmsInboxesWindow(new ApiSmsApi(api), Features.SmsClientChoices(Host.Tree));
-}
-
 public sealed class EntraPageViewModel(ApiConnectionStore api) : ManagerPageViewModel
 {
     /// <summary>The data key goes to the server only when the admin agrees, so it is read then.</summary>
@@ -105,11 +97,6 @@ public sealed class BackupsPageViewModel(ApiConnectionStore api) : ManagerPageVi
 public sealed class PasswordsPageViewModel(DatabaseSession db, NodeTree tree) : ManagerPageViewModel
 {
     public override object CreateView() => new PasswordAuditWindow(db, tree, age => Features.OpenPasswordAge(Host, age));
-}
-
-public sealed class RecordingsPageViewModel(DatabaseSession db, NodeTree tree) : ManagerPageViewModel
-{
-    public override object CreateView() => new RecordingsWindow(Host);
 }
 
 public sealed class AuditPageViewModel(DatabaseSession db) : ManagerPageViewModel
