@@ -245,7 +245,7 @@ public sealed class EntraAutoSetup
             if (settings.Domains.Count == 0) settings.Domains = [.. org.VerifiedDomains];
             if (!string.IsNullOrWhiteSpace(options.PublicUrl))
                 settings.PublicUrl = options.PublicUrl.Trim().TrimEnd('/');
-            // SetMixed only lifts the mode out of Off; a mode the operator already chose is left
+            // SetMixed only lifts the mode out of RcmOnly; a mode the operator already chose is left
             // as it is.
             if (options.SetMixed && settings.Mode == EntraLoginMode.RcmOnly)
                 settings.Mode = EntraLoginMode.Mixed;
