@@ -98,7 +98,7 @@ public sealed partial class CertificatesViewModel : WindowViewModel
         SavePublicCommand = new RelayCommand(SavePublic, () => _details?.CertificatePem is not null);
         ExportKeyCommand = new RelayCommand(ExportKey, () => _details is { CanExportKey: true } && !_busy);
         RevokeCommand = new RelayCommand(Revoke, () => _details is { CanEdit: true, State: CertificateState.Active or CertificateState.Pending } && !_busy);
-        RestoreCommand = new RelayCommand(Restore, () => IsAdmin && _details is { State: CertificateState.Revoked or CertificateState.Deleted } && !_busy);
+        RestoreCommand = new RelayCommand(Restore, () => IsAdmin && _details is { State: CertificateState.Revoked } && !_busy);
         DeleteCommand = new RelayCommand(Delete, () => IsAdmin && _details is not null && !_busy);
         CopyThumbprintCommand = new RelayCommand(() =>
         {
@@ -268,7 +268,7 @@ public sealed partial class CertificatesViewModel : WindowViewModel
             if (_users.Count == 0 && users.Count > 0)
             {
                 _users = users;
-                Owners = RegistryChoices.Users(users, includeNone: true);
+                Owners = RegistryChoices.Users(users, withNone: true);
                 OnPropertyChanged(nameof(Owners));
             }
             ApplyFilter(selectId ?? _selected?.Entry.Id);
@@ -288,13 +288,13 @@ public sealed partial class CertificatesViewModel : WindowViewModel
     /// </summary>
     public static bool Matches(CertificateEntry e, string filter) => filter switch
     {
-        "current" => e.Status is CertificateStatus.Active or CertificateStatus.Expiring or CertificateStatus.Expired
-            or CertificateStatus.Pending or CertificateStatus.LongLived,
-        "attention" => e.Status is CertificateStatus.Expiring or CertificateStatus.Expired
-            || (e.Violations.Count > 0 && e.Status != CertificateStatus.Archived),
+        "current" => e.Status is CertificateStatus.Active or CertificateStatus.RenewalDue or CertificateStatus.Expired
+            or CertificateStatus.Pending or CertificateStatus.NotYetValid,
+        "attention" => e.Status is CertificateStatus.RenewalDue or CertificateStatus.Expired
+            || (e.Violations.Count > 0 && e.Status != CertificateStatus.Superseded),
         "pending" => e.Status == CertificateStatus.Pending,
         "violations" => e.Violations.Count > 0,
-        "archived" => e.Status is CertificateStatus.Archived or CertificateStatus.Deleted,
+        "archived" => e.Status is CertificateStatus.Superseded or CertificateStatus.Revoked,
         _ => true
     };
 
@@ -521,6 +521,23 @@ public sealed partial class CertificatesViewModel : WindowViewModel
             Guard(() => _files.Write(path, Encoding.ASCII.GetBytes(pem + (_details.ChainPem is { } chain ? "\n" + chain : ""))));
     }
 
+    private void ExportKey()
+    {
+        if (_details is null) return;
+        var details = _details;
+        Guard(() =>
+        {
+            CertificateFile file;
+            // An error that a confirmed code prompt answers is retried once.
+            try { file = _api.ExportCertificateKey(details.Id, "pfx"); }
+            catch (Exception ex) when (ConfirmCode?.Invoke(ex, details.NodeId ?? "") == true)
+            { file = _api.ExportCertificateKey(details.Id, "pfx"); }
+            if (_files.Save(file.FileName, L.T("certs.import.filter") + "|*.pfx;*.p12") is not { } path) return;
+            _files.Write(path, Convert.FromBase64String(file.Data));
+            SetInfo(L.F("certs.export.saved", ("file", Path.GetFileName(path))), InfoBarSeverity.Success);
+        });
+    }
+
     /// <summary>
     /// Invalid file-name characters and '*' become '_', e.g. "a/b" gives "a_b". An empty name
     /// becomes "certificate".
@@ -587,7 +604,7 @@ public sealed partial class CertificatesViewModel : WindowViewModel
         /// <summary>
         /// No day count is shown for pending, archived or deleted certificates.
         /// </summary>
-        public string Days => Entry.Status is CertificateStatus.Pending or CertificateStatus.Archived or CertificateStatus.Deleted ? ""
+        public string Days => Entry.Status is CertificateStatus.Pending or CertificateStatus.Superseded or CertificateStatus.Revoked ? ""
             : RegistryText.DaysText(Entry.DaysLeft);
         public string StatusText => RegistryText.StatusName(Entry.Status);
         public Brush StatusBrush => RegistryText.StatusBrush(Entry.Status);

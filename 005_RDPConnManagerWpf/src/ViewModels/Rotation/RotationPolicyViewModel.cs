@@ -90,10 +90,10 @@ public sealed class RotationPolicyViewModel : WindowViewModel
         Systems = [
             new Choice<RotationSystem>(RotationSystem.None, RotationText.SystemName(RotationSystem.None)),
             new Choice<RotationSystem>(RotationSystem.ActiveDirectory, RotationText.SystemName(RotationSystem.ActiveDirectory)),
-            new Choice<RotationSystem>(RotationSystem.WinRm, RotationText.SystemName(RotationSystem.WinRm)),
+            new Choice<RotationSystem>(RotationSystem.WindowsLocal, RotationText.SystemName(RotationSystem.WindowsLocal)),
             new Choice<RotationSystem>(RotationSystem.Ssh, RotationText.SystemName(RotationSystem.Ssh)),
-            new Choice<RotationSystem>(RotationSystem.Sql, RotationText.SystemName(RotationSystem.Sql)),
-            new Choice<RotationSystem>(RotationSystem.Postgres, RotationText.SystemName(RotationSystem.Postgres)),
+            new Choice<RotationSystem>(RotationSystem.SqlServer, RotationText.SystemName(RotationSystem.SqlServer)),
+            new Choice<RotationSystem>(RotationSystem.PostgreSql, RotationText.SystemName(RotationSystem.PostgreSql)),
         ];
         _system = Systems[0];
 
@@ -192,10 +192,10 @@ public sealed class RotationPolicyViewModel : WindowViewModel
 
     public bool HasRotation => _system.Value != RotationSystem.None;
     public bool IsAd => _system.Value == RotationSystem.ActiveDirectory;
-    public bool IsWinRm => _system.Value == RotationSystem.WinRm;
+    public bool IsWinRm => _system.Value == RotationSystem.WindowsLocal;
     public bool IsSsh => _system.Value == RotationSystem.Ssh;
-    public bool IsSql => _system.Value == RotationSystem.Sql;
-    public bool IsPg => _system.Value == RotationSystem.Postgres;
+    public bool IsSql => _system.Value == RotationSystem.SqlServer;
+    public bool IsPg => _system.Value == RotationSystem.PostgreSql;
     public bool IsDatabase => IsSql || IsPg;
     // The custom command is read only in its own mode, so switching the system or the
     // mode hides the field rather than leaving stale text on screen.
@@ -211,10 +211,10 @@ public sealed class RotationPolicyViewModel : WindowViewModel
     public string ServiceHint => _system.Value switch
     {
         RotationSystem.ActiveDirectory => L.T("rotation.ui.service.hintAd"),
-        RotationSystem.WinRm => L.T("rotation.ui.service.hintWinRm"),
+        RotationSystem.WindowsLocal => L.T("rotation.ui.service.hintWinRm"),
         RotationSystem.Ssh => L.T("rotation.ui.service.hintSsh"),
-        RotationSystem.Sql => L.T("rotation.ui.service.hintSql"),
-        RotationSystem.Postgres => L.T("rotation.ui.service.hintPg"),
+        RotationSystem.SqlServer => L.T("rotation.ui.service.hintSql"),
+        RotationSystem.PostgreSql => L.T("rotation.ui.service.hintPg"),
         _ => "",
     };
 
@@ -283,16 +283,16 @@ public sealed class RotationPolicyViewModel : WindowViewModel
         : L.F("rotation.ui.state.last", ("when", RotationText.Local(_policy.LastRunAt)!), ("result", RotationText.ResultName(_policy.LastResult)));
     public Tone LastTone => _policy.LastResult switch
     {
-        RotationResult.Success => Tone.Success,
-        RotationResult.Failed or RotationResult.Partial => Tone.Warning,
-        RotationResult.SavePending => Tone.Error,
+        RotationResult.Ok => Tone.Success,
+        RotationResult.Failed or RotationResult.Restored => Tone.Warning,
+        RotationResult.RestoreFailed => Tone.Error,
         _ => Tone.Muted,
     };
     public string? LastError => _policy.LastError;
     /// <summary>
     /// An error text left over from an earlier run is hidden once the last result is a success.
     /// </summary>
-    public bool HasLastError => !string.IsNullOrEmpty(_policy.LastError) && _policy.LastResult != RotationResult.Success;
+    public bool HasLastError => !string.IsNullOrEmpty(_policy.LastError) && _policy.LastResult != RotationResult.Ok;
     public string NextText
     {
         get
@@ -314,7 +314,7 @@ public sealed class RotationPolicyViewModel : WindowViewModel
     /// <summary>
     /// Only administrators see the action to write back a generated password.
     /// </summary>
-    public bool ShowSavePending => _isAdmin && _policy.LastResult == RotationResult.SavePending;
+    public bool ShowSavePending => _isAdmin && _policy.LastResult == RotationResult.RestoreFailed;
 
     public IReadOnlyList<RunRow> Runs { get => _runs; private set { if (Set(ref _runs, value)) OnPropertyChanged(nameof(HasRuns)); } }
     public bool HasRuns => _runs.Count > 0;
@@ -400,8 +400,8 @@ public sealed class RotationPolicyViewModel : WindowViewModel
         var actor = run.Actor ?? "";
         var tone = run.Result switch
         {
-            RotationResult.Success => Tone.Success,
-            RotationResult.SavePending => Tone.Error,
+            RotationResult.Ok => Tone.Success,
+            RotationResult.RestoreFailed => Tone.Error,
             RotationResult.Skipped => Tone.Muted,
             _ => Tone.Warning,
         };
@@ -608,15 +608,15 @@ public sealed class RotationPolicyViewModel : WindowViewModel
                 var runs = await Task.Run(() => _api.GetRotationRuns(now.Id, 30));
                 Runs = runs.Select(ToRow).ToList();
 
-                if (now.LastResult == RotationResult.Success)
+                if (now.LastResult == RotationResult.Ok)
                     Info.Show(InfoBarSeverity.Success, L.T("rotation.ui.rotatedOk"), null);
                 else
-                    Info.Show(now.LastResult == RotationResult.SavePending ? InfoBarSeverity.Error : InfoBarSeverity.Warning,
+                    Info.Show(now.LastResult == RotationResult.RestoreFailed ? InfoBarSeverity.Error : InfoBarSeverity.Warning,
                         RotationText.ResultName(now.LastResult), now.LastError);
 
                 // Rotated is raised only on this path, after a finished run has been observed. It
                 // is not raised on timeout, when the policy disappears, or on an error.
-                Rotated?.Invoke(now.LastResult == RotationResult.Success);
+                Rotated?.Invoke(now.LastResult == RotationResult.Ok);
                 return;
             }
         }
