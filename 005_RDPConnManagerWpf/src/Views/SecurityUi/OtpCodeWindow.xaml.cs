@@ -38,7 +38,7 @@ public partial class OtpCodeWindow : Window
     /// — a fixed one cannot be regenerated.
     /// </summary>
     public static bool NeedsNewCode(TunnelDefinition tunnel, string? message, bool codeSent)
-        => tunnel.OtpMode == OtpMode.NewStyle
+        => tunnel.OtpMode == OtpMode.Totp
            && (TunnelOtpMessages.IsRequired(message)
                || TunnelOtpMessages.IsRejected(message)
                || (codeSent && message is not null));
