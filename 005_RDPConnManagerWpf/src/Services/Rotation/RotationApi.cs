@@ -5,7 +5,6 @@ using System.Resources;
 using System.Text.Json;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
-using RDPConnManager.Properties;
 
 namespace RDPConnManager.Wpf.Services.Rotation;
 
@@ -55,7 +54,7 @@ public static class RotationText
     /// <summary>
     /// Any value not listed, including no result, reads as "never".
     /// </summary>
-    public static string ResultName(RotationResult result) => result switch
+    public static string ResultName(RotationResult? result) => result switch
     {
         RotationResult.Ok => L.T("rotation.result.ok"),
         RotationResult.Failed => L.T("rotation.result.failed"),
