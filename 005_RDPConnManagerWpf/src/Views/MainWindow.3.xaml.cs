@@ -22,15 +22,9 @@ using RDPConnManager.Wpf.Views.Admin;
 using RDPConnManager.Wpf.Views.Dashboard;
 using RDPConnManager.Wpf.Views.Help;
 using RDPConnManager.Wpf.Views.Import;
-using RDPConnManager.Wpf.Views.List;
-using RDPConnManager.Wpf.Views.Nodes;
-using RDPConnManager.Wpf.Views.Planner;
-using RDPConnManager.Wpf.Views.Profile;
 using RDPConnManager.Wpf.Views.Reports;
-using RDPConnManager.Wpf.Views.Session;
 using RDPConnManager.Wpf.Views.Stations;
 using RDPConnManager.Wpf.Views.Tunnels;
-using RDPConnManager.Wpf.Views.Sandbox;
 
 using System.Windows.Documents;
 
@@ -41,7 +35,6 @@ namespace RDPConnManager.Wpf.Views;
 /// </summary>
 public partial class MainWindow : Window, INodePageActions, IMainHost, IMainView, IConnectSecretsHost
 {
-    private ContextMenu _favoriteMenu = new();
     private ContextMenu _accountMenu = new() { Placement = PlacementMode.Top };
     private MenuItem _accountHeader = new() { IsEnabled = false };
     private ContextMenu _tabMenu = new();
