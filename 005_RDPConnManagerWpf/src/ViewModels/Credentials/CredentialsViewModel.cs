@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 
-using RDPConnManager.Core.Services;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Controls;
 using RDPConnManager.Wpf.Services;

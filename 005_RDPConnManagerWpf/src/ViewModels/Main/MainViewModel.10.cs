@@ -3,11 +3,8 @@ using RDPConnManager.Data.Api;
 using RDPConnManager.Link;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Controls;
-using RDPConnManager.Wpf.Helpers;
 using RDPConnManager.Wpf.Services;
-using RDPConnManager.Wpf.Themes;
 using RDPConnManager.Wpf.Views;
-using RDPConnManager.Wpf.Views.AdminTabs;
 using RDPConnManager.Wpf.Views.Help;
 using RDPConnManager.Wpf.Views.Tunnels;
 

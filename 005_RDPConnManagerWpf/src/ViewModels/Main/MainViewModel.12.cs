@@ -7,13 +7,10 @@ using System.Threading.Tasks;
 using System.Windows.Threading;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
-using RDPConnManager.Services;
-using RDPConnManager.Wpf.Dialogs;
 using RDPConnManager.Wpf.Localization;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.Services.RemoteTools;
 
-using RDPConnManager.Resources;
 namespace RDPConnManager.Wpf.ViewModels.Main;
 
 /// <summary>The main window.</summary>

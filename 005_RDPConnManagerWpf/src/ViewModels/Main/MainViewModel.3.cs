@@ -1,12 +1,8 @@
-using RDPConnManager.Core.Utils;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
 using RDPConnManager.Rdp;
-using RDPConnManager.Validation;
 using RDPConnManager.Wpf.Services;
-using RDPConnManager.Wpf.ViewModels.Nodes;
 using RDPConnManager.Wpf.Views.Common;
-using RDPConnManager.Wpf.Views.Main;
 using RDPConnManager.Wpf.Views.SecurityUi;
 
 namespace RDPConnManager.Wpf.ViewModels.Main;

@@ -1,7 +1,5 @@
-using RDPConnManager.Core.Localization;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Localization;
-using RDPConnManager.Wpf.ViewModels.Popups;
 
 namespace RDPConnManager.Wpf.ViewModels.Main;
 

@@ -7,12 +7,10 @@ using RDPConnManager.Models;
 using RDPConnManager.Rdp;
 using RDPConnManager.Security;
 using RDPConnManager.UI;
-using RDPConnManager.Util;
 using RDPConnManager.Wpf.Controls;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.ViewModels.Stations;
 using RDPConnManager.Wpf.Views;
-using RDPConnManager.Wpf.Views.Tunnel;
 using RDPConnManager.Wpf.Views.Help;
 using RDPConnManager.Wpf.Views.Login;
 
@@ -37,7 +35,7 @@ public partial class MainViewModel {
         var allowed = node.IsFolder
             ? _tree.Nodes.Values.Count(n => !n.IsFolder && _tree.IsDescendantOf(n, node) && _access.HasAccess(n))
             : 0;
-        return new NodePageInfo(node, visual.Icon, visual.Brush, kind, address, path,
+        return new NodePageInfo(node, visual.Glyph, visual.Brush, kind, address, path,
             item?.Reachable, item?.ReachableNote,
             item?.PresencePeople, item?.PresenceText,
             item?.TunnelText, item?.TunnelBrush,

@@ -19,9 +19,7 @@ using RDPConnManager.Network;
 using RDPConnManager.Rdp;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.Services.RemoteTools;
-using RDPConnManager.Wpf.Services.Session;
 using RDPConnManager.Wpf.ViewModels.Reports;
-using RDPConnManager.Wpf.ViewModels.Shared;
 using RDPConnManager.Wpf.ViewModels.Stations;
 using RDPConnManager.Stations;
 

@@ -1,7 +1,6 @@
 using System.Windows.Input;
 using RDPConnManager.UI;
 using RDPConnManager.Wpf.Services;
-using RDPConnManager.Wpf.ViewModels.Knowledge;
 
 namespace RDPConnManager.Wpf.ViewModels.Main;
 

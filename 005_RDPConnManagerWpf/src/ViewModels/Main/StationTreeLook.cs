@@ -19,7 +19,7 @@ public static class StationTreeLook
         // Assigned only on change, so an unchanged name raises no change notification.
         if (item.Name != station.Name) item.Name = station.Name;
         item.Glyph = Glyph;
-        item.IconBrush = NodeVisuals.BrushOf(8, 145, 178).Themed();
+        item.IconBrush = NodeVisuals.Themed(NodeVisuals.BrushOf(8, 145, 178));
 
         // online = active, offline = dimmed
         item.IsActive = station.Online;
