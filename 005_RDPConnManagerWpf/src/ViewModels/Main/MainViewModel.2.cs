@@ -11,6 +11,7 @@ using RDPConnManager.Data.Api;
 using RDPConnManager.Localization;
 using RDPConnManager.Models;
 using RDPConnManager.Rdp;
+using RDPConnManager.UI;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.Services.Citrix;
 using RDPConnManager.Wpf.Views.Common;
@@ -35,7 +36,7 @@ public sealed partial class MainViewModel : WindowViewModel
     }
 
     /// <summary>Otevře připojení k uzlu – ve vestavěné kartě, externím klientem nebo v prohlížeči.</summary>
-    public void Connect(ConnectionNode node, bool forceExternal)
+    public void Connect(ConnectionNode node, bool forceExternal = false)
     {
         // Pending notes are saved before any dialog or early return below.
         FlushNotes();

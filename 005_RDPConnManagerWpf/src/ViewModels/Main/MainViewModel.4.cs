@@ -72,7 +72,7 @@ public sealed partial class MainViewModel : WindowViewModel
     int _inventoryPaletteGeneration = -1;
 
     // id węzła → (stan, czas wejścia w stan).
-    readonly Dictionary<string, (string State, DateTime Since)> _pendingLocks = new();
+    readonly Dictionary<string, (string Lease, DateTime Since)> _pendingLocks = new();
 
     readonly HashSet<string> _sessionLocks = new(StringComparer.Ordinal);
 

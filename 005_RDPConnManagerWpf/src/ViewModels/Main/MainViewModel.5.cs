@@ -176,10 +176,10 @@ public sealed partial class MainViewModel : WindowViewModel
     private void Exit() => RequestClose();
 
     /// <summary>Shows the text of the bottom status bar.</summary>
-    public void SetStatus(string text, bool warning = false)
+    public void SetStatus(string text, bool isError = false)
     {
         StatusText = text;
-        StatusWarning = warning;
+        StatusWarning = isError;
     }
 
     /// <summary>Shows an unexpected error (details/copy via the "Technical details" button).</summary>

@@ -144,7 +144,7 @@ public sealed partial class MainViewModel : WindowViewModel
 
         session.Disconnected += (_, e) =>
         {
-            SetStatus(info.Name + ": " + e.Message.Replace('\n', ' '), warning: false);
+            SetStatus(info.Name + ": " + e.Message.Replace('\n', ' '), isError: false);
 
             // Deliberate disconnect, Exit, or logoff on the server: close the tab.
             var logoff = e.Reason is RdpDisconnectReason.LocalDisconnect or RdpDisconnectReason.RemoteByUser
@@ -175,7 +175,7 @@ public sealed partial class MainViewModel : WindowViewModel
         var name = session.Info?.Name ?? tab.Title;
         if (session.State == RdpSessionState.Connected)
         {
-            SetStatus(L.F("main.sessions.connected", ("name", name)), warning: false);
+            SetStatus(L.F("main.sessions.connected", ("name", name)), isError: false);
             RegisterSession(session);
             if (_config.AutoInventory && _tree.Get(session.Info?.NodeId) is { } node)
                 Features.Open("remote.inventory.auto", Context(node));
@@ -318,7 +318,7 @@ public sealed partial class MainViewModel : WindowViewModel
 
         if (!_db.Store.SupportsRecording)
         {
-            if (manual) SetStatus(L.T("main.sessions.recordingNeedsApi"), warning: false);
+            if (manual) SetStatus(L.T("main.sessions.recordingNeedsApi"), isError: false);
             return;
         }
 
@@ -329,7 +329,7 @@ public sealed partial class MainViewModel : WindowViewModel
         {
             var recorder = new SessionRecorder(session, sessionId, fps,
                 segment => _db.Store.AddRecordingSegment(sessionId, segment),
-                message => _view!.OnUiThread(() => SetStatus(message, warning: true)));
+                message => _view!.OnUiThread(() => SetStatus(message, isError: true)));
             _recorders[session] = recorder;
         }
         catch (Exception ex)
@@ -352,7 +352,7 @@ public sealed partial class MainViewModel : WindowViewModel
                 && ClientOf(node) is { Client.RecordingRequired: true } clientNode
                 && _db.User is { Role: not UserRole.Admin })
             {
-                SetStatus(L.F("main.sessions.recordingRequired", ("client", clientNode.Name)), warning: false);
+                SetStatus(L.F("main.sessions.recordingRequired", ("client", clientNode.Name)), isError: false);
                 return;
             }
 
@@ -360,14 +360,14 @@ public sealed partial class MainViewModel : WindowViewModel
             StopRecording(session);
             SetStatus(L.F("main.sessions.recordingStopped",
                     ("name", session.Info?.Name),
-                    ("duration", SessionInfo.FormatDuration(elapsed))), warning: false);
+                    ("duration", SessionInfo.FormatDuration(elapsed))), isError: false);
         }
         else
         {
             if (!_registeredSessions.TryGetValue(session, out var sessionId)
                 || session.Info == null || _tree.Get(session.Info.NodeId) is not { } node)
             {
-                SetStatus(L.T("main.sessions.recordingNotSignedIn"), warning: false);
+                SetStatus(L.T("main.sessions.recordingNotSignedIn"), isError: false);
                 return;
             }
 
@@ -378,7 +378,7 @@ public sealed partial class MainViewModel : WindowViewModel
                 SetStatus(L.F("main.sessions.recordingStarted",
                         ("name", session.Info.Name),
                         ("fps", started.Fps),
-                        ("seconds", 60)), warning: false);
+                        ("seconds", 60)), isError: false);
         }
     }
 
@@ -439,7 +439,7 @@ public sealed partial class MainViewModel : WindowViewModel
         RefreshActiveSessions();
     }
 
-    private void SessionProblem(string what, Exception ex) => SetStatus(what + ": " + ex.Message, warning: true);
+    private void SessionProblem(string what, Exception ex) => SetStatus(what + ": " + ex.Message, isError: true);
 
     /// <summary>
     /// Host registration renewal and visibility of others' sessions.
@@ -554,7 +554,7 @@ public sealed partial class MainViewModel : WindowViewModel
         var recording = _recorders.Keys.ToList().Select(StopRecording).ToArray();
         if (recording.Length > 0)
         {
-            SetStatus(L.T("main.sessions.recordingsFlushing"), warning: false);
+            SetStatus(L.T("main.sessions.recordingsFlushing"), isError: false);
             try
             {
                 // Waits at most 15 seconds in total for every recorder, not per recorder; an

@@ -104,7 +104,7 @@ namespace RDPConnManager.Wpf.ViewModels.Main
       }
       catch (Exception ex) when (ex is not (NullReferenceException or OutOfMemoryException))
       {
-        log.Warn("MainViewModel.refreshStations failed: " + ex.Message);
+        ErrorLog.Write("MainViewModel.refreshStations", ex);
         // The status message is shown once per outage; _stationsUnavailable is cleared again by
         // the next successful refresh or by a claim.
         if (!_stationsUnavailable)

@@ -436,6 +436,6 @@ public sealed partial class MainViewModel : WindowViewModel
             && !Dialogs.Ask(L.N("main.connect.openManySessions", leaves.Count), WindowTitle))
             return;
         // All sessions open embedded in tabs, never externally, one after another in tree order.
-        foreach (var leaf in leaves) Connect(leaf, external: false);
+        foreach (var leaf in leaves) Connect(leaf, forceExternal: false);
     }
 }
