@@ -1,7 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using RDPConnManager.Wpf.ViewModels;
 using RDPConnManager.Wpf.ViewModels.Common;
+using RDPConnManager.Wpf.ViewModels.Main;
 using RDPConnManager.Wpf.Views.Help;
 
 namespace RDPConnManager.Wpf.Views;

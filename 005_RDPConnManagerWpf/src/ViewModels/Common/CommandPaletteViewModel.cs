@@ -4,7 +4,6 @@ using System.Windows.Input;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.ViewModels.Common;
 using RDPConnManager.Wpf.ViewModels.Main;
-using RDPConnManager.Wpf.ViewModels.Main.Items;
 
 namespace RDPConnManager.Wpf.ViewModels.Common;
 
