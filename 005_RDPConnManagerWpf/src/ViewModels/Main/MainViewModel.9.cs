@@ -655,8 +655,9 @@ namespace RDPConnManager.Wpf.ViewModels.Main
               ? _stationsByClient.TryGetValue(item.StationClientId, out var stations)
                 ? stations.FirstOrDefault(s => s.Matches(node.Settings)) : null
               : null;
-            StationTreeLook.Apply(item, station);
-            if (station == null)
+            if (station != null)
+              StationTreeLook.Apply(item, station);
+            else
               item.Concurrency = activeIds.Count > 0 && SecondaryBadge(node, activeIds);
             _items[node.Id] = item;
             if (item.IsStation)
