@@ -20,20 +20,12 @@ using RDPConnManager.Data.Api;
 using RDPConnManager.Localization;
 using RDPConnManager.Models;
 using RDPConnManager.Rdp;
-using RDPConnManager.Service;
 using RDPConnManager.Stations;
-using RDPConnManager.Stations.Media.Export;
-using RDPConnManager.Wpf.Commands;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.Services.Share;
 using RDPConnManager.Wpf.ViewModels.Credentials;
-using RDPConnManager.Wpf.ViewModels.Host;
-using RDPConnManager.Wpf.Views.Connections;
 using RDPConnManager.Wpf.Views.Credentials;
 using RDPConnManager.Wpf.Views.Help;
-using RDPConnManager.Wpf.Views.Integration;
-using RDPConnManager.Wpf.Views.Main;
-using RDPConnManager.Wpf.Views.Maintenance;
 using RDPConnManager.Wpf.Views.Share;
 using RDPConnManager.Wpf.Views.Stations;
 
@@ -80,7 +72,7 @@ public sealed partial class MainViewModel : WindowViewModel
     int _inventoryPaletteGeneration = -1;
 
     // id węzła → (stan, czas wejścia w stan).
-    readonly Dictionary<string, (string State, DateTime Since)> _pendingLocks = new();
+    readonly Dictionary<string, (string Lease, DateTime Since)> _pendingLocks = new();
 
     readonly HashSet<string> _sessionLocks = new(StringComparer.Ordinal);
 

@@ -104,7 +104,7 @@ namespace RDPConnManager.Wpf.ViewModels.Main
       }
       catch (Exception ex) when (ex is not (NullReferenceException or OutOfMemoryException))
       {
-        log.Warn("MainViewModel.refreshStations failed: " + ex.Message);
+        ErrorLog.Write("MainViewModel.refreshStations", ex);
         // The status message is shown once per outage; _stationsUnavailable is cleared again by
         // the next successful refresh or by a claim.
         if (!_stationsUnavailable)
@@ -655,8 +655,9 @@ namespace RDPConnManager.Wpf.ViewModels.Main
               ? _stationsByClient.TryGetValue(item.StationClientId, out var stations)
                 ? stations.FirstOrDefault(s => s.Matches(node.Settings)) : null
               : null;
-            StationTreeLook.Apply(item, station);
-            if (station == null)
+            if (station != null)
+              StationTreeLook.Apply(item, station);
+            else
               item.Concurrency = activeIds.Count > 0 && SecondaryBadge(node, activeIds);
             _items[node.Id] = item;
             if (item.IsStation)

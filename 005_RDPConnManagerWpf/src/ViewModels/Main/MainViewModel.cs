@@ -19,9 +19,7 @@ using RDPConnManager.Network;
 using RDPConnManager.Rdp;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.Services.RemoteTools;
-using RDPConnManager.Wpf.Services.Session;
 using RDPConnManager.Wpf.ViewModels.Reports;
-using RDPConnManager.Wpf.ViewModels.Shared;
 using RDPConnManager.Wpf.ViewModels.Stations;
 using RDPConnManager.Stations;
 
@@ -438,6 +436,6 @@ public sealed partial class MainViewModel : WindowViewModel
             && !Dialogs.Ask(L.N("main.connect.openManySessions", leaves.Count), WindowTitle))
             return;
         // All sessions open embedded in tabs, never externally, one after another in tree order.
-        foreach (var leaf in leaves) Connect(leaf, external: false);
+        foreach (var leaf in leaves) Connect(leaf, forceExternal: false);
     }
 }
