@@ -257,14 +257,14 @@ public static partial class Features
     /// The picker feed of the per-client SMS page: every folder of the
     /// tree, clients first, then by path.
     /// </summary>
-    private static IEnumerable<SmsInboxesViewModel.Choice> SmsClientChoices(NodeTree tree) =>
+    internal static IEnumerable<SmsInboxesViewModel.Choice> SmsClientChoices(NodeTree tree) =>
         tree.Nodes.Values.Where(n => n.IsFolder)
             .OrderByDescending(n => n.IsClient)
             .ThenBy(tree.PathOf, StringComparer.CurrentCultureIgnoreCase)
             .Select(n => new SmsInboxesViewModel.Choice(n.Id, tree.PathOf(n)))
             .ToList();
 
-    private static void OpenPasswordAge(IMainHost host, PasswordAge age)
+    internal static void OpenPasswordAge(IMainHost host, PasswordAge age)
     {
         // Node entries are selected in the tree; other entries open their client card only if the
         // client still exists.
