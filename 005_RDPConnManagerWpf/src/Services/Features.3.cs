@@ -4,16 +4,10 @@ using RDPConnManager.Data;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
 using RDPConnManager.Rdp;
-using RDPConnManager.SmartLinks;
-using RDPConnManager.Scripts;
 using RDPConnManager.Wpf.Services.Calendar;
 using RDPConnManager.Wpf.Services.Registers;
-using RDPConnManager.Wpf.Services.Remote;
 using RDPConnManager.Wpf.Services.Sms;
 using RDPConnManager.Wpf.Services.Stations;
-using RDPConnManager.Wpf.Services.Script;
-using RDPConnManager.Wpf.Services.Updates;
-using RDPConnManager.Wpf.Services.Wizards;
 using RDPConnManager.Wpf.ViewModels;
 using RDPConnManager.Wpf.ViewModels.Wizards;
 using RDPConnManager.Wpf.Views.Appearance;
@@ -30,7 +24,6 @@ using RDPConnManager.Wpf.Views.Sms;
 using RDPConnManager.Wpf.Views.Stations;
 using RDPConnManager.Wpf.Views.Wizards;
 using RDPConnManager.Localization;
-using RDPConnManager.Wpf.Views.Connections;
 
 namespace RDPConnManager.Wpf.Services;
 

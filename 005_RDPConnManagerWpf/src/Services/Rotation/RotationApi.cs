@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Resources;
 using System.Text.Json;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
-using RDPConnManager.Properties;
 
 namespace RDPConnManager.Wpf.Services.Rotation;
 

@@ -1,5 +1,5 @@
 using System.Collections.ObjectModel;
-using L = RDPConnManager.Wpf.Services.L;
+using L = RDPConnManager.Localization.L;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Windows.Input;

@@ -3,7 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using RDPConnManager.Wpf;
-using RDPConnManager.Wpf.Services.Localization;
+using RDPConnManager.Localization;
 
 namespace RDPConnManager.Wpf.Views.Help;
 

@@ -6,7 +6,6 @@ using RDPConnManager.Data.Api;
 using RDPConnManager.Security;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.ViewModels.SecurityUi;
-using WpfMessageBox = RDPConnManager.Wpf.Controls.MessageBox;
 
 namespace RDPConnManager.Wpf.Views.SecurityUi;
 
