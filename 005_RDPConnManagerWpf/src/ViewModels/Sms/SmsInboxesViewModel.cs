@@ -120,7 +120,7 @@ public sealed class SmsInboxesViewModel : AdminPageViewModel
 
     public SmsSource Source => _kind switch
     {
-        SourceKind.Modem => SmsSource.Modem,
+        SourceKind.Modem => SmsSource.GatewayModem,
         SourceKind.Android => SmsSource.Android,
         _ => _twilio ? SmsSource.Twilio : SmsSource.SmsApi,
     };
@@ -145,7 +145,7 @@ public sealed class SmsInboxesViewModel : AdminPageViewModel
             if (_webhookHint is { Length: > 0 } hint) return hint;
             return Source switch
             {
-                SmsSource.Modem => L.T("smsui.admin.setup.modem"),
+                SmsSource.GatewayModem => L.T("smsui.admin.setup.modem"),
                 SmsSource.Android => L.T("smsui.admin.setup.android"),
                 SmsSource.SmsApi => L.T("smsui.admin.setup.smsApi"),
                 _ => L.T("smsui.admin.setup.twilio"),
@@ -504,7 +504,7 @@ public sealed class SmsInboxesViewModel : AdminPageViewModel
         // SourceChanged runs once further down instead.
         _kind = inbox.Source switch
         {
-            SmsSource.Modem => SourceKind.Modem,
+            SmsSource.GatewayModem => SourceKind.Modem,
             SmsSource.Android => SourceKind.Android,
             _ => SourceKind.Cloud,
         };
@@ -557,7 +557,7 @@ public sealed class SmsInboxesViewModel : AdminPageViewModel
 
         // This starts after _loading is false, and LoadModemsAsync sets _loading itself while it
         // replaces the list.
-        if (inbox.Source == SmsSource.Modem && inbox.GatewayId is not null)
+        if (inbox.Source == SmsSource.GatewayModem && inbox.GatewayId is not null)
             _ = LoadModemsAsync();
     }
 
@@ -696,7 +696,7 @@ public sealed class SmsInboxesViewModel : AdminPageViewModel
         ShowInbox(new SmsInbox
         {
             Name = "",
-            Source = SmsSource.Modem,
+            Source = SmsSource.GatewayModem,
             GatewayId = Gateways.FirstOrDefault()?.Id,
         });
         LastReceived = "";
@@ -787,7 +787,7 @@ public sealed class SmsInboxesViewModel : AdminPageViewModel
         }
 
         SmsSource source = Source;
-        bool modem = source == SmsSource.Modem;
+        bool modem = source == SmsSource.GatewayModem;
         if (modem && _gateway?.Id is null)
         {
             Info.Show(InfoBarSeverity.Error, L.T("smsui.admin.notSaved"), L.T("smsui.admin.errors.gateway"));
