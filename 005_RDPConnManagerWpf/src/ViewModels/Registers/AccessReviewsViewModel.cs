@@ -267,7 +267,7 @@ public sealed class AccessReviewsViewModel : WindowViewModel
                          + (_selectedItem.Item.Scope > 1
                              ? "\n\n" + L.N("certs.review.ui.revokeScope", _selectedItem.Item.Scope)
                              : ""),
-                L.T("certs.review.ui.revokeTitle"), dialogKind: DialogKind.Warning))
+                L.T("certs.review.ui.revokeTitle"), kind: DialogKind.Warning))
             return;
 
         var item = _selectedItem;
@@ -399,7 +399,7 @@ public sealed class AccessReviewsViewModel : WindowViewModel
         public string Decision => RegistryText.DecisionName(Item.Decision);
         public string Justification => Item.Justification ?? "";
         public string Result => RegistryText.ResultName(Item.Result);
-        public bool IsPending => Item.Decision == AccessReviewDecision.None;
+        public bool IsPending => Item.Decision == AccessReviewDecision.Pending;
         public bool IsInactive => !Item.IsActive;
 
         public string ScopeText => Item.Scope <= 1 ? "" : L.N("certs.review.ui.scope", Item.Scope);
