@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Resources;
 using System.Text.Json;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
