@@ -14,7 +14,7 @@ using RDPConnManager.Models;
 using RDPConnManager.Network;
 using RDPConnManager.Rdp;
 using RDPConnManager.Wpf.Controls;
-using RDPConnManager.Wpf.Models;
+using RDPConnManager.Models;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.ViewModels;
 using RDPConnManager.Wpf.ViewModels.Main;

@@ -1,5 +1,5 @@
 using RDPConnManager.Models;
-using RDPConnManager.Wpf.Models;
+using RDPConnManager.Models;
 using RDPConnManager.Wpf.ViewModels.Calendar;
 using RDPConnManager.Wpf.Views.Dashboard;
 using System;

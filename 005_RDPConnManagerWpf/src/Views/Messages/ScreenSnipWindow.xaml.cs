@@ -31,7 +31,7 @@ public sealed class ScreenSnipWindow : Window
         Stroke = Brushes.White, StrokeThickness = 1.5,
         StrokeDashArray = { 4, 2 }, Visibility = Visibility.Collapsed,
     };
-    private readonly Path _shade = new() { Fill = new SolidColorBrush(Color.FromArgb(110, 0, 0, 0)) };
+    private readonly System.Windows.Shapes.Path _shade = new() { Fill = new SolidColorBrush(Color.FromArgb(110, 0, 0, 0)) };
     private readonly Border _size = new()
     {
         Background = new SolidColorBrush(Color.FromArgb(200, 20, 20, 20)),

@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using RDPConnManager.Data.Api;
+using RDPConnManager.Models;
 using RDPConnManager.Wpf.ViewModels.SecurityUi;
 
 namespace RDPConnManager.Wpf.Views.SecurityUi;
