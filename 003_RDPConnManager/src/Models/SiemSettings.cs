@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace RDPConnManager.Models;
 
 /// <summary>
@@ -215,6 +217,22 @@ public sealed class AuditIntegrityResult
     /// </summary>
     public string CheckedAt { get; set; } = "";
     public string Message { get; set; } = "";
+
+    /// <summary>Entries checked, as the integrity display names them.</summary>
+    [JsonIgnore] public long Lines => Checked;
+
+    /// <summary>Entry id where the chain first breaks; null when no break was found.</summary>
+    [JsonIgnore] public long? FirstBadSeq => BrokenAtId;
+
+    /// <summary>Links that failed to verify across the chain.</summary>
+    [JsonIgnore] public int InvalidSignatures => Breaks;
+
+    /// <summary>
+    /// The server's message when the check failed without finding a break, i.e. the log
+    /// could not be checked at all; null otherwise.
+    /// </summary>
+    [JsonIgnore] public string? Error =>
+        !Ok && Breaks == 0 && BrokenAtId is null && !string.IsNullOrWhiteSpace(Message) ? Message : null;
 }
 
 /// <summary>

@@ -619,7 +619,7 @@ public sealed partial class UsersViewModel : AdminPageViewModel
         // list as "the server-only fields are not offered".
         ConnectCodeChoices = _api
             ? ConnectCodeWindow.Choices
-                .Select(c => new WindowChoice(c.Minutes, c.Name)).ToList()
+                .Select(c => new WindowChoice(c.Minutes, c.Label)).ToList()
             : new List<WindowChoice>();
         // The order of Roles must follow the enum values, because RoleIndex is assigned from the
         // role's numeric value.
@@ -1005,12 +1005,12 @@ public sealed partial class UsersViewModel
                 HasTotp = _totpUsers.Contains(user.Id),
                 ConnectCode = _api && user.RequireConnectCode
                     ? ConnectCodeWindow.Name(user.ConnectCodeMinutes) : "",
-                LoginKind = _entra && (user.AuthSource != UserAuthSource.Native || user.BreakGlass)
+                LoginKind = _entra && (user.AuthSource != UserAuthSource.Rcm || user.BreakGlass)
                     ? EntraAccountText.LoginKind(user) : "",
                 LoginKindTip = _entra ? EntraAccountText.LoginKindTip(user) : "",
                 Connected = connected,
                 ConnectedTip = connectedTip,
-                Tone = user.IsActive ? Tone.Default : Tone.Muted,
+                Tone = user.IsActive ? Tone.Normal : Tone.Muted,
                 ToolTip = user.Login
                     + "\n" + L.F("admin.users.row.lastSignInTip",
                         ("when", string.IsNullOrEmpty(user.LastLoginAt)
@@ -1096,7 +1096,7 @@ public sealed partial class UsersViewModel
         _loading = false;
         _current = new AppUser
         {
-            Role = UserRole.Standard,
+            Role = UserRole.User,
             MustChangePassword = true,
             // On a connection to the server a new account requires TOTP.
             RequireTotp = _api,
@@ -1190,7 +1190,7 @@ public sealed partial class UsersViewModel
         HeaderStateText = _isNew
             ? L.T("admin.users.header.stateNew")
             : active ? L.T("admin.users.header.stateActive") : L.T("admin.users.header.stateLocked");
-        HeaderStateTone = _isNew ? Tone.Neutral : active ? Tone.Success : Tone.Warning;
+        HeaderStateTone = _isNew ? Tone.Normal : active ? Tone.Success : Tone.Warning;
         IsHeaderTotp = !_isNew && _totpUsers.Contains(user.Id);
         HeaderLastLogin = _isNew
             ? ""
@@ -1257,7 +1257,7 @@ public sealed partial class UsersViewModel
 
         var login = _login.Trim();
         var validation = UserValidation.Validate(login, _password, _confirm, _isNew);
-        var role = SelectedRole ?? UserRole.Standard;
+        var role = SelectedRole ?? UserRole.User;
         var active = _isActive;
 
         if (validation is null)
@@ -1452,7 +1452,7 @@ public sealed partial class UsersViewModel
     /// connections of such an account cannot be changed even from the panel.
     /// </summary>
     public bool IsEntraManaged => _entraStrict && _current is { } u
-        && u.AuthSource != UserAuthSource.Native && !_isNew;
+        && u.AuthSource != UserAuthSource.Rcm && !_isNew;
 
     public bool IsAssignmentsEditable => !IsEntraManaged;
 
@@ -1481,7 +1481,7 @@ public sealed partial class UsersViewModel
 
     /// <summary>Whether the Unlink button is active — only an Entra-bound account of an existing account.</summary>
     public bool CanUnlinkEntra =>
-        _entra && _current is { } u && u.AuthSource != UserAuthSource.Native && !_isNew;
+        _entra && _current is { } u && u.AuthSource != UserAuthSource.Rcm && !_isNew;
 
     private ICommand? _unlinkEntraCommand;
     public ICommand UnlinkEntraCommand => _unlinkEntraCommand ??= new RelayCommand(
@@ -1501,7 +1501,7 @@ public sealed partial class UsersViewModel
         // Strict mode needs both the strict flag and an Entra mode other than Off; settings that
         // cannot be read leave it off.
         try
-        { _entraStrict = api.GetEntraSettings() is { StrictAssignments: true, Mode: not EntraMode.Off }; }
+        { _entraStrict = api.GetEntraSettings() is { StrictAssignments: true, Mode: not EntraLoginMode.RcmOnly }; }
         catch (Exception e) when (e is InvalidOperationException or UnauthorizedAccessException
             or HttpRequestException)
         { _entraStrict = false; }
