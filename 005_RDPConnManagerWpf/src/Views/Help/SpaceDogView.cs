@@ -101,6 +101,6 @@ internal sealed class SpaceDogView : FrameworkElement
 
         // The dog fills the whole element; nothing is painted before the first layout gives it a
         // size.
-        SpaceDog.Draw (dc, new Rect (0, 0, ActualWidth, ActualHeight), now, pose, Tilt, Thrust, spin: 0, flash: false);
+        SpaceDog.Draw (dc, new Rect (0, 0, ActualWidth, ActualHeight), now, pose, Tilt, Thrust, flameSway: 0, calm: false);
     }
 }

@@ -150,7 +150,7 @@ internal sealed class SydanorHeadView : FrameworkElement
             IsHitTestVisible = false,
             Focusable = false,
             PopupAnimation = ReducedMotion ? PopupAnimation.None : PopupAnimation.Fade,
-            Child = new Border
+            Child = new System.Windows.Controls.Border
             {
                 Background = SpaceDog.Solid (System.Windows.Media.Colors.White),
                 BorderBrush = SpaceDog.Solid (BrandColors.Red),
@@ -323,7 +323,7 @@ internal sealed class SydanorHeadView : FrameworkElement
         // base.
         dc.PushTransform (new RotateTransform (turn, width / 2, height));
         dc.PushTransform (new ScaleTransform (1 + compress, 1 - compress, width / 2, height));
-        SpaceDog.DrawHead (dc, new Rect (0, lift, width, height), now, pose, glow, ear: true);
+        SpaceDog.DrawHead (dc, new Rect (0, lift, width, height), now, pose, glow, icon: true);
         dc.Pop();
         dc.Pop();
     }

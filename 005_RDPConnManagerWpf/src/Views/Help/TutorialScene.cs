@@ -80,9 +80,9 @@ internal sealed class TutorialScene : FrameworkElement
         // hop of 60 or more).
         SpaceDog.DrawShadow(dc, dog, t, window.DogThrust, window.Flying ? 1 : Math.Min(1.2, pose.Hop / 50.0));
         DrawParticles(dc, window, false);
-        Spacewalkers.Draw(dc, dog, t, over: false, window.ReducedMotion);
+        Spacewalkers.Draw(dc, dog, t, front: false, window.ReducedMotion);
         SpaceDog.Draw(dc, dog, t, pose, window.DogTilt, window.DogThrust, window.FlameSway, window.ReducedMotion);
-        Spacewalkers.Draw(dc, dog, t, over: true, window.ReducedMotion);
+        Spacewalkers.Draw(dc, dog, t, front: true, window.ReducedMotion);
 
         double dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         double textLeft = dog.Right + 4, textRight = w - 14;

@@ -107,7 +107,7 @@ public partial class TutorialWindow : Window
 
         // The height is fitted to the step texts and both celebration texts.
         Height = TutorialScene.FitHeight(Width, Height, steps,
-            CelebrationDock, CelebrationStartup);
+            [CelebrationDock, CelebrationStartup]);
         Scene.Owner = this;
         DisableCheck.IsChecked = !config.TutorialEnabled;
 
@@ -721,7 +721,7 @@ public partial class TutorialWindow : Window
         if (!ReducedMotion && distance >= 360)
         {
             // Long flights alternate: the first gets a roll, the second a flip, and so on.
-            _trick = _tricks++ % 2 == 0 ? FlightTrick.Roll : FlightTrick.Flip;
+            _trick = _tricks++ % 2 == 0 ? FlightTrick.Roll : FlightTrick.Salto;
             _flyDuration += 0.2;
         }
 
@@ -920,7 +920,7 @@ public partial class TutorialWindow : Window
         get
         {
             var step = _steps[_index];
-            if (step.Mood != DogMood.Default)
+            if (step.Mood != DogMood.Auto)
                 return step.Mood;
             if (_index == 0)
                 return DogMood.Wave;

@@ -122,7 +122,7 @@ public static class Tutorials
 
         steps.Add(new TutorialStep(
             L.T("tutorial.main.newItems.title"), L.T("tutorial.main.newItems.text"),
-            Of(Tool("NewClientButton") ?? tools), DogMood.Happy));
+            Of((FrameworkElement?)Tool("NewClientButton") ?? tools), DogMood.Happy));
 
         // Optional steps are added only when their element exists at build time, so the tour
         // changes length with the window's current state.
@@ -131,7 +131,7 @@ public static class Tutorials
             steps.Add(new TutorialStep(
                 L.T("tutorial.main.wizards.title"), L.T("tutorial.main.wizards.text"),
                 Of(wizards), DogMood.Surprised,
-                onShown: () => (window as MainWindow)?.WandBurst()));
+                Shown: () => (window as MainWindow)?.WandBurst()));
 
         steps.Add(new TutorialStep(
             L.T("tutorial.main.favourites.title"), L.T("tutorial.main.favourites.text"),
@@ -159,7 +159,7 @@ public static class Tutorials
         steps.Add(new TutorialStep(
             L.T("tutorial.main.cards.title"), L.T("tutorial.main.cards.text"),
             Of(window.FindName("SessionHost") as FrameworkElement), DogMood.Surprised,
-            fullWindow: true));
+            Steam: true));
 
         var vpn = Tool("VpnButton");
         if (vpn != null)
