@@ -21,6 +21,9 @@ public partial class SydanorHelpWindow : Window
         InitializeComponent();
         _slot = slot;
         _workArea = workArea;
+        // A first place before layout, refined once the height is known.
+        Left = slot.Right - Width;
+        Top = slot.Bottom;
         var model = ViewBinding.Bind(this, new SydanorHelpViewModel(tutorial, shortcuts, manual));
         // Each new tip makes him hop.
         model.TipShown += Dog.Cheer;
