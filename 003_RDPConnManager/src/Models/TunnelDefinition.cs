@@ -52,6 +52,11 @@ public sealed class TunnelDefinition
     public string? PreSharedKey { get; set; }
     /// <summary>A WireGuard or OpenVPN configuration file's text.</summary>
     public string? ConfigText { get; set; }
+    /// <summary>The tunnel's own TOTP secret (Base32 or otpauth://), when no authenticator entry is used.</summary>
+    public string? OtpSecret { get; set; }
+    /// <summary>A new client certificate: PEM text, or Base64 of a PFX/DER file.</summary>
+    public string? ClientCertificate { get; set; }
+    public string? ClientCertificatePassword { get; set; }
 
     // Which secrets the server holds.
     public bool HasPassword { get; set; }

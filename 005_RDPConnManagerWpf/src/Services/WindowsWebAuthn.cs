@@ -5,7 +5,7 @@ using System.Windows.Interop;
 namespace RDPConnManager.Wpf.Services;
 
 /// <summary>Windows security-key (WebAuthn) and sign-in prompts: the window they are shown over.</summary>
-public static class WindowsWebAuthn
+public static partial class WindowsWebAuthn
 {
     /// <summary>The handle of the program's active window, else the foreground window: the parent of the system's prompts.</summary>
     public static nint ActiveWindowHandle()

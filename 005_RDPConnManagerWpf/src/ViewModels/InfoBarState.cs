@@ -38,9 +38,36 @@ public sealed class InfoBarState : ObservableObject
     /// <summary>Shows a message without a title.</summary>
     public void Show(InfoBarSeverity severity, string message) => Show(severity, null, message);
 
+    private string? _actionText;
+    private System.Windows.Input.ICommand? _actionCommand;
+
+    /// <summary>The label of the bar's action button (e.g. "Retry"); null shows no button.</summary>
+    public string? ActionText
+    {
+        get => _actionText;
+        private set => Set(ref _actionText, value);
+    }
+
+    public System.Windows.Input.ICommand? ActionCommand
+    {
+        get => _actionCommand;
+        private set => Set(ref _actionCommand, value);
+    }
+
+    /// <summary>Shows the bar with an action button that runs <paramref name="Command"/>.</summary>
+    public void Show(InfoBarSeverity severity, string? title, string? message, string? ActionText,
+        System.Windows.Input.ICommand? Command)
+    {
+        Show(severity, title, message);
+        this.ActionText = ActionText;
+        ActionCommand = Command;
+    }
+
     /// <summary>Shows the bar with the given severity, title and message.</summary>
     public void Show(InfoBarSeverity severity, string? title, string? message)
     {
+        ActionText = null;
+        ActionCommand = null;
         Severity = severity;
         Title = title;
         Message = message;

@@ -87,7 +87,7 @@ public class RelayCommand<T> : ICommand
 }
 
 /// <summary>A command running an asynchronous job; it cannot execute again while the job runs.</summary>
-public class AsyncRelayCommand : ICommand
+public class AsyncRelayCommand : ObservableObject, ICommand
 {
     private readonly Func<Task> _execute;
     private readonly Func<bool>? _canExecute;
@@ -100,7 +100,10 @@ public class AsyncRelayCommand : ICommand
         _onError = onError;
     }
 
-    public bool IsRunning { get; private set; }
+    private bool _isRunning;
+
+    /// <summary>True while the job runs; announced, so a view can follow it (e.g. a wait cursor).</summary>
+    public bool IsRunning { get => _isRunning; private set => Set(ref _isRunning, value); }
 
     public event EventHandler? CanExecuteChanged
     {

@@ -159,8 +159,8 @@ public sealed class RotationOverviewViewModel : WindowViewModel
                 r.Message ?? "",
                 r.Result switch
                 {
-                    RotationResult.Success => Tone.Success,
-                    RotationResult.Error => Tone.Error,
+                    RotationResult.Ok => Tone.Success,
+                    RotationResult.Failed or RotationResult.RestoreFailed => Tone.Error,
                     _ => Tone.Warning
                 })).ToList();
 
@@ -249,9 +249,9 @@ public sealed class RotationOverviewViewModel : WindowViewModel
         Next = RotationText.Local(p.NextDueAt),
         Tone = p.LastResult switch
         {
-            RotationResult.Success => Tone.Success,
-            RotationResult.Error => Tone.Error,
-            RotationResult.Expired or RotationResult.Skipped => Tone.Warning,
+            RotationResult.Ok => Tone.Success,
+            RotationResult.Failed or RotationResult.RestoreFailed => Tone.Error,
+            RotationResult.Restored or RotationResult.Skipped => Tone.Warning,
             _ => Tone.Muted
         }
     };

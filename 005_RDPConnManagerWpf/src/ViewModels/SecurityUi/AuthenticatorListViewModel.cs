@@ -382,7 +382,7 @@ public sealed class AuthenticatorListViewModel : WindowViewModel
       return;
     }
     var window = new AuthenticatorEntryWindow(_api, null, _isAdmin, places,
-        nodeId == "" ? places[0].Id : nodeId, personal: true, initialOtp: null, initialSecret: null);
+        nodeId == "" ? places[0].Id : nodeId);
     if (Dialogs.ShowDialog(window) == true && window.Saved is { } saved)
     {
       Info.Show(InfoBarSeverity.Success, L.F("security.authenticator.added.title", ("name", saved.Name)), L.T("security.authenticator.added.text"));
@@ -393,7 +393,7 @@ public sealed class AuthenticatorListViewModel : WindowViewModel
   public void EditSelected()
   {
     if (_selected?.Entry is not { CanEdit: true } entry) return;
-    var window = new AuthenticatorEntryWindow(_api, entry, _isAdmin, _places(), entry.NodeId, personal: false, initialOtp: null, initialSecret: null);
+    var window = new AuthenticatorEntryWindow(_api, entry, _isAdmin, _places(), entry.NodeId);
     if (Dialogs.ShowDialog(window) == true && window.Saved is { } saved)
     {
       Info.Show(InfoBarSeverity.Success, L.F("security.authenticator.saved", ("name", saved.Name)), null);

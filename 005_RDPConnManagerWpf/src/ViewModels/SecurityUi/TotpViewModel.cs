@@ -124,7 +124,7 @@ public sealed class TotpViewModel : WindowViewModel
         {
             // The store call runs on a worker thread so the window stays responsive; the result is
             // applied back on the UI thread after the await.
-            var enabled = await Task.Run(_api.GetTotpStatus);
+            var enabled = await Task.Run(_api.GetTotpEnabled);
             Info.Close();
             ShowStatus(enabled);
         }
@@ -288,7 +288,7 @@ public sealed class TotpViewModel : WindowViewModel
     {
         // A null result means the prompt was cancelled and nothing is sent; an empty string is
         // still sent.
-        var code = Dialogs.Prompt(L.T("security.totp.disable.title"), L.T("security.totp.disable.prompt"), secret: true);
+        var code = Dialogs.Prompt(L.T("security.totp.disable.title"), L.T("security.totp.disable.prompt"));
         if (code is null) return;
 
         try

@@ -70,7 +70,7 @@ sealed partial class TunnelViewModel : WindowViewModel
             // Only active non-administrators are listed, sorted by label using the current culture
             // and ignoring case.
             ControlUsers = _api.GetUsers()
-                .Where(u => u.Role != UserRole.Administrator && u.IsActive)
+                .Where(u => u.Role != UserRole.Admin && u.IsActive)
                 .OrderBy(u => u.Label, StringComparer.CurrentCultureIgnoreCase)
                 .Select(u => new ControlOption(u.Id, u.Label,
                     u.Role == UserRole.Editor ? L.T("tunnels.edit.roleEditor")
@@ -355,7 +355,7 @@ sealed partial class TunnelViewModel : WindowViewModel
             text += " · " + L.F("tunnels.gateway.egress", ("ip", ip));
         // Only remote (gateway-side) presets can be unsupported on a gateway; local presets never
         // add a reason.
-        if (preset is not null && preset.Location == TunnelLocation.Remote
+        if (preset is not null && preset.Location == TunnelLocation.Gateway
             && g.UnsupportedReason(preset.Type, preset.Protocol) is { } reason)
             text += " · " + reason;
         return text;
@@ -411,7 +411,7 @@ sealed partial class TunnelViewModel : WindowViewModel
     private static string BackupDetail(GatewayStatus g, TunnelPreset? preset) =>
         g.Gateway.Host + " (" + (g.Online ? L.T("tunnels.gateway.online") : L.T("tunnels.gateway.offline")) + ")"
         + (g.PublicIp is { } ip ? " · " + L.F("tunnels.gateway.egress", ("ip", ip)) : "")
-        + (preset is not null && preset.Location == TunnelLocation.Remote &&
+        + (preset is not null && preset.Location == TunnelLocation.Gateway &&
            g.UnsupportedReason(preset.Type, preset.Protocol) is { } reason ? " · " + reason : "");
 
     public string AgentInfo { get => _agentInfo; private set =>
@@ -586,8 +586,8 @@ sealed partial class TunnelViewModel : WindowViewModel
         var preset = found != null && _presets.Contains(found)
             ? found
             : _gateways.Count <= 0
-                ? _presets.FirstOrDefault(p => p.Location == TunnelLocation.Local &&
-                    p.Type is not (TunnelType.MsSstp or TunnelType.ClientAgent)) ?? _presets[0]
+                ? _presets.FirstOrDefault(p => p.Location == TunnelLocation.Server &&
+                    p.Type is not (TunnelType.Script or TunnelType.Agent)) ?? _presets[0]
                 : _presets[0];
 
         // An unknown or missing gateway id gives -1 from FindIndex, which becomes the first
@@ -641,7 +641,7 @@ sealed partial class TunnelViewModel : WindowViewModel
         // value actually changes.
         RoutedMappingEnabled = t.MapAddresses;
         MapInfo = string.IsNullOrEmpty(t.AddressMap) ? "" : L.F("tunnels.edit.mapAssigned", ("map", t.AddressMap.Replace("=", " → ")));
-        AgentInfo = t.Type != TunnelType.ClientAgent ? ""
+        AgentInfo = t.Type != TunnelType.Agent ? ""
             : t.AgentFingerprint is null ? L.T("tunnels.edit.agentNotRegistered")
             : L.F("tunnels.edit.agentRegistered", ("info", t.AgentInfo));
         KeepAlive = t.KeepAlive;
@@ -754,7 +754,7 @@ sealed partial class TunnelViewModel : WindowViewModel
     private void NewOtpEntry()
     {
         var created = AuthenticatorEntryWindow.Edit(Dialogs.Owner, _api, null, true,
-            (_node.Id, _node.Name), _node.Id, true);
+            [(_node.Id, _node.Name)], _node.Id, true);
         if (created is null)
             return;
         LoadOtpEntries();
@@ -768,7 +768,7 @@ sealed partial class TunnelViewModel : WindowViewModel
         if (SelectedOtpEntry is not { } entry)
             return;
         if (AuthenticatorEntryWindow.Edit(Dialogs.Owner, _api, entry, true,
-            (entry.NodeId, entry.NodeName ?? _node.Name), entry.NodeId, false) is null)
+            [(entry.NodeId!, entry.NodeName ?? _node.Name)], entry.NodeId, false) is null)
             return;
         LoadOtpEntries();
         ShowOtp();
@@ -924,7 +924,7 @@ sealed partial class TunnelViewModel : WindowViewModel
         var mode = (OtpMode)Math.Max(0, OtpModeIndex);
         var active = mode != OtpMode.None;
         // Der erste Eintrag ist je nach Modus anders beschriftet.
-        var first = mode == OtpMode.Own ? L.T("tunnels.edit.otpFirstOwn") : L.T("tunnels.edit.otpFirstNone");
+        var first = mode == OtpMode.Totp ? L.T("tunnels.edit.otpFirstOwn") : L.T("tunnels.edit.otpFirstNone");
         // Replacing item 0 resets the selection in the combo box. The index is set to -1 first so
         // that setting it back raises a change.
         if (OtpEntryItems.Count > 0 && !Equals(OtpEntryItems[0], first))
@@ -952,8 +952,8 @@ sealed partial class TunnelViewModel : WindowViewModel
         OtpEntryInfo = !active
             ? ""
             : selected is null
-                ? mode == OtpMode.OnePass ? L.T("tunnels.edit.otpPromptNoMaster") : ""
-                : (mode == OtpMode.OnePass
+                ? mode == OtpMode.Prompt ? L.T("tunnels.edit.otpPromptNoMaster") : ""
+                : (mode == OtpMode.Prompt
                    ? L.F("tunnels.edit.otpPromptGenerators",
                          ("accounts", L.N("tunnels.edit.accountsCount", selected.GeneratorUserIds.Count)),
                          ("groups", L.N("tunnels.edit.groupsCount", selected.GeneratorGroupIds.Count)))
@@ -984,7 +984,7 @@ sealed partial class TunnelViewModel : WindowViewModel
         // the one stored.
         ShowOtpShowCode = active && hasOut && OtpSecret.Trim().Length == 0
                           && (selected?.Id == _existing!.OtpEntryId || (selected is null && _existing!.OtpEntryId is null));
-        ShowOtpMove = mode == OtpMode.Own && selected is null && _existing is { HasOtpSecret: true, OtpEntryId: null };
+        ShowOtpMove = mode == OtpMode.Totp && selected is null && _existing is { HasOtpSecret: true, OtpEntryId: null };
     }
 
     private void ApplyPreset()
@@ -999,10 +999,10 @@ sealed partial class TunnelViewModel : WindowViewModel
         ShowWireGuardQr = preset.Type == TunnelType.WireGuard;
 
         ExtraLabel = preset.ExtraLabel ?? L.T("tunnels.edit.extraLabelDefault");
-        ShowRoutedMapping = preset.Location == TunnelLocation.Remote;
+        ShowRoutedMapping = preset.Location == TunnelLocation.Gateway;
         Hint = preset.Hint ?? "";
-        KindText = preset.Type == TunnelType.ClientAgent ? L.T("tunnels.kind.agent")
-                 : preset.Location == TunnelLocation.Remote ? L.T("tunnels.kind.gateway") : L.T("tunnels.kind.server");
+        KindText = preset.Type == TunnelType.Agent ? L.T("tunnels.kind.agent")
+                 : preset.Location == TunnelLocation.Gateway ? L.T("tunnels.kind.gateway") : L.T("tunnels.kind.server");
 
         // Gateway labels and warnings depend on the preset, so they are rebuilt on every type
         // change.
@@ -1031,7 +1031,7 @@ sealed partial class TunnelViewModel : WindowViewModel
         // Das Passwort des Zertifikats gibt es nur zusammen mit dem Zertifikat.
         "certpass" => preset.Fields.Contains("cert"),
         // Beim Agenten gibt es keinen Dauerbetrieb zu schalten.
-        "keepalive" => preset.Type != TunnelType.ClientAgent,
+        "keepalive" => preset.Type != TunnelType.Agent,
         "stormshield" => preset.Key == "gw-stormshield",
         _ => preset.Fields.Contains(key),
     };
@@ -1043,9 +1043,9 @@ sealed partial class TunnelViewModel : WindowViewModel
         // SSTP is hidden only when the server reports ScriptTunnels as false; unknown server info
         // keeps every preset. A tunnel that already is SSTP always keeps it.
         if (api.LastInfo?.ScriptTunnels != false
-            || existing is { Type: TunnelType.MsSstp })
+            || existing is { Type: TunnelType.Script })
             return TunnelPresets.All;
-        return [.. TunnelPresets.All.Where(p => p.Type != TunnelType.MsSstp)];
+        return [.. TunnelPresets.All.Where(p => p.Type != TunnelType.Script)];
     }
 
     private void SaveClicked()
@@ -1108,7 +1108,7 @@ sealed partial class TunnelViewModel : WindowViewModel
             {
                 // Abgefragtes OTP: bei jedem Versuch neu, mit der letzten Ablehnung als Hinweis.
                 string? otp = null;
-                if (_existing.OtpMode == OtpMode.OnePass)
+                if (_existing.OtpMode == OtpMode.Prompt)
                 {
                     // A one-pass code is asked for on every attempt, and the previous rejection
                     // text is passed in so the prompt can show why the last code failed.
@@ -1150,9 +1150,9 @@ sealed partial class TunnelViewModel : WindowViewModel
                 }
 
                 // Abgelehnter Code: neu fragen statt aufzugeben.
-                if (status is { State: TunnelState.Error } failed
+                if (status is { State: TunnelState.Failed } failed
                     && (OtpCodeWindow.NeedsNewCode(_existing, failed.LastError, otp is not null)
-                        || (_existing.OtpMode == OtpMode.OnePass && TunnelOtpMessages.NeedsCode(failed))))
+                        || (_existing.OtpMode == OtpMode.Prompt && TunnelOtpMessages.NeedsCode(failed))))
                 {
                     ShowState(failed, true);
                     lastError = failed.LastError;
@@ -1181,9 +1181,9 @@ sealed partial class TunnelViewModel : WindowViewModel
     {
         StateBadge = state switch
         {
-            TunnelState.Connected => "Success",
+            TunnelState.Up => "Success",
             TunnelState.Connecting => "Warning",
-            TunnelState.Error => "Danger",
+            TunnelState.Failed => "Danger",
             null => "Accent",
             _ => "Neutral",
         };
@@ -1192,7 +1192,7 @@ sealed partial class TunnelViewModel : WindowViewModel
         StateText = state switch
         {
             null => L.T("tunnels.edit.stateNew"),
-            TunnelState.Connected when leases > 0 => L.N("tunnels.edit.upWithLeases", leases),
+            TunnelState.Up when leases > 0 => L.N("tunnels.edit.upWithLeases", leases),
             { } s => TunnelUi.StateText(s),
         };
     }
@@ -1228,18 +1228,18 @@ sealed partial class TunnelViewModel : WindowViewModel
         // Outside a test, only errors raise the info bar; other states update just the header.
         switch (status.State)
         {
-            case TunnelState.Connected when fromTest:
+            case TunnelState.Up when fromTest:
                 Notify(InfoBarSeverity.Success, L.T("tunnels.edit.upTitle"),
                     L.F(status.Tunnel.KeepAlive ? "tunnels.edit.upKeepAlive" : "tunnels.edit.upIdle",
                         ("leases", status.ActiveLeases)));
                 break;
-            case TunnelState.Error:
+            case TunnelState.Failed:
                 Notify(InfoBarSeverity.Error, L.T("tunnels.edit.connectFailed"), status.LastError, InfoExtra.Log);
                 break;
             case TunnelState.Connecting when fromTest:
                 Notify(InfoBarSeverity.Informational, L.T("tunnels.state.connecting"), null, InfoExtra.Progress);
                 break;
-            case TunnelState.Disconnected when fromTest:
+            case TunnelState.Down when fromTest:
                 Notify(InfoBarSeverity.Informational, L.T("tunnels.edit.downTitle"), L.T("tunnels.edit.downDetail"));
                 break;
         }

@@ -7,6 +7,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
+using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.ViewModels.SecurityUi;
 
 namespace RDPConnManager.Wpf.Views.SecurityUi;

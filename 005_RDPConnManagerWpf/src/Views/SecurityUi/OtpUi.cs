@@ -48,7 +48,7 @@ public static partial class OtpUi
             {
                 // The connect code prompt is offered only on the first attempt; a later demand for
                 // it propagates to the caller.
-                if (new ConnectCodePromptWindow(api, nodeId, what) { Owner = Dialogs.Owner(owner) }.ShowDialog() != true)
+                if (new ConnectCodePromptWindow(api, nodeId, what, ConnectCodeWindow.Default) { Owner = Dialogs.Owner(owner) }.ShowDialog() != true)
                 {
                     error(L.T("security.otp.cancelledConnectCode"));
                     return null;
@@ -173,7 +173,7 @@ public static partial class OtpUi
             // index.
             var list = string.Join("\n", accounts.Select((a, i) => $"{i + 1}. {a.Label}"));
             var pick = Dialogs.Prompt(owner, L.T("security.otp.export.title"),
-                L.T("security.otp.export.prompt") + "\n" + list, defaultValue: "1");
+                L.T("security.otp.export.prompt") + "\n" + list, initial: "1");
             // An input that is not a number, or lies outside 1..Count, gives null, as a cancelled
             // prompt does.
             return pick is not null && int.TryParse(pick, out var n) && n >= 1 && n <= accounts.Count

@@ -18,6 +18,8 @@ public partial class SecurityKeysWindow : Window
         // The binding returns the view model that this window keeps for the busy cursor and the
         // KeyAdded result.
         _vm = ViewBinding.Bind(this, new SecurityKeysViewModel(api, login, knownPassword));
+        // A PasswordBox does not bind; the typed password is handed over as it changes.
+        PasswordBox.PasswordChanged += (_, _) => _vm.Password = PasswordBox.Password;
         _vm.PropertyChanged += (_, e) =>
         {
             // Shows the wait cursor while the view model is busy. Null restores the inherited

@@ -86,8 +86,8 @@ internal static partial class ClientNetActions
             return false;
         }
         TunnelDefinition? t = TunnelUi.TunnelFor(host, node);
-        // ADDRTCP tunnels are excluded, as are tunnels not located at the client or without routes.
-        if (t == null || t.Type == TunnelType.AddrTcp || t.Location != TunnelLocation.Client || string.IsNullOrWhiteSpace(t.Routes))
+        // Agent tunnels (TCP relays) are excluded, as are tunnels not run by the server or without routes.
+        if (t == null || t.Type == TunnelType.Agent || t.Location != TunnelLocation.Server || string.IsNullOrWhiteSpace(t.Routes))
         {
             return false;
         }
