@@ -577,12 +577,12 @@ sealed partial class TunnelViewModel : WindowViewModel
     {
         FillControl(t);
         Name = t?.Name ?? _node.Name;
-        // Gespeichertes Preset; sonst ohne Gateways ein lokales (kein SSTP, kein Agent),
+        // Gespeichertes Preset; sonst ohne Gateways ein lokales (kein Skript, kein Agent),
         // sonst das erste.
         var found = TunnelPresets.Find(t?.Preset);
-        // A stored preset counts only if it is still offered, since SSTP can be filtered out.
-        // Without gateways, the first local preset that is neither SSTP nor an agent is chosen,
-        // and _presets[0] when there is none.
+        // A stored preset counts only if it is still offered, since script tunnels can be filtered
+        // out. Without gateways, the first server preset that is neither a script nor an agent is
+        // chosen, and _presets[0] when there is none.
         var preset = found != null && _presets.Contains(found)
             ? found
             : _gateways.Count <= 0
@@ -1040,8 +1040,8 @@ sealed partial class TunnelViewModel : WindowViewModel
     internal static TunnelPreset[] AvailablePresets(ApiConnectionStore api,
         TunnelDefinition? existing = null)
     {
-        // SSTP is hidden only when the server reports ScriptTunnels as false; unknown server info
-        // keeps every preset. A tunnel that already is SSTP always keeps it.
+        // Script tunnels are hidden only when the server reports ScriptTunnels as false; unknown
+        // server info keeps every preset. A tunnel that already is a script tunnel always keeps it.
         if (api.LastInfo?.ScriptTunnels != false
             || existing is { Type: TunnelType.Script })
             return TunnelPresets.All;
