@@ -262,7 +262,7 @@ public sealed class InventoryData
 
     // The agent stamps UTC ("2026-07-19T08:31:44Z"); the rest of the program
     // speaks local time, so parse with RoundtripKind and convert UTC stamps.
-    internal static DateTime? ParseDate(string? text) =>
+    public static DateTime? ParseDate(string? text) =>
         DateTime.TryParse(text, System.Globalization.CultureInfo.InvariantCulture,
             System.Globalization.DateTimeStyles.RoundtripKind, out var d)
             ? d.Kind == DateTimeKind.Utc ? d.ToLocalTime() : d

@@ -157,7 +157,7 @@ public sealed class CredentialsViewModel : WindowViewModel
         try { _host.Db.Store.SaveCredential(credential); }
         catch (ConcurrencyException exception)
         {
-            Dialogs.Warning(L.F("security.credentials.conflict", ("name", credential.Name), ("error", exception.Message), ("who", ClientCardView.WhoWhen(exception))), WindowTitle);
+            Dialogs.Warning(L.F("security.credentials.conflict", ("name", credential.Name), ("error", exception.Message), ("who", ClientCard.ClientCardViewModel.WhoWhen(exception))), WindowTitle);
             Reload();
             return false;
         }

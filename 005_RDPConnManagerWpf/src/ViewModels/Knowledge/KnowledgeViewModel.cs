@@ -808,7 +808,7 @@ public sealed class KnowledgeViewModel : WindowViewModel
     /// Preparation and decoding are the chat's rules (<see cref="ChatImages"/>);
     /// only the storage differs.
     /// </summary>
-    public async Task AttachImageAsync(BitmapSource source, string fileName, byte[]? original = null)
+    public async Task AttachImageAsync(BitmapSource source, string fileName = "", byte[]? original = null)
     {
         if (_editing is null || _busy)
         {
