@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.ViewModels;
 using RDPConnManager.Wpf.ViewModels.Common;
 using RDPConnManager.Wpf.ViewModels.Main;

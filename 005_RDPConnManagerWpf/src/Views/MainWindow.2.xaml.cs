@@ -165,9 +165,9 @@ public partial class MainWindow : Window, INodePageActions, IMainHost, ViewModel
         return item;
     }
     private void KeepTreeClearOfScrollBar() {
-        Tree.Loaded += (_, _) => FitTrees();
+        Tree.Loaded += (_, _) => UpdateTreeScrollBarGap();
         Tree.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) => {
-            if (e.ExtentHeightChange != 0 || e.ViewportHeightChange != 0) FitTrees();
+            if (e.ExtentHeightChange != 0 || e.ViewportHeightChange != 0) UpdateTreeScrollBarGap();
         }));
     }
     private static T? FindTreeChild<T>(DependencyObject root) where T : DependencyObject {
@@ -199,7 +199,7 @@ public partial class MainWindow : Window, INodePageActions, IMainHost, ViewModel
         Tree.MouseDoubleClick += (_, e) => {
             if ((ItemAt(e.OriginalSource) as FrameworkElement)?.DataContext is TreeNodeItem item && _vm.ActivateItem(item)) e.Handled = true;
         };
-        Tree.KeyDown += WindowTree_KeyDown;
+        Tree.KeyDown += OnKeyDown;
         Tree.ContextMenu = _treeMenu;
         BuildStationMenu();
 
@@ -246,7 +246,7 @@ public partial class MainWindow : Window, INodePageActions, IMainHost, ViewModel
     public void FocusTree() {
         // The sidebar is revealed only for an active window whose sidebar popup is not already
         // open.
-        if (SidebarMode != SidebarMode.Off && IsActive && _sidebarPopup?.IsOpen != true) RevealSidebar();
+        if (SidebarMode != SidebarMode.Pinned && IsActive && _sidebarPopup?.IsOpen != true) RevealSidebar();
         if (_vm.SelectedItem is { } selected && ItemAt(Tree.ItemContainerGenerator.ContainerFromItem(selected)) is { } row) row.Focus();
         else Tree.Focus();
     }

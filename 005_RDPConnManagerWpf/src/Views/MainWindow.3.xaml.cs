@@ -47,6 +47,50 @@ public partial class MainWindow : Window, INodePageActions, IMainHost, IMainView
     private List<MenuItem> _menuMoved = new();
     private ContextMenu _treeMenu = new();
     private ContextMenu _stationMenu = new();
+    private readonly MainViewModel _vm;
+    private bool _closed;
+
+    // tree drag to favourites
+    private Point _dragStart;
+    private TreeNodeItem? _dragItem;
+    private DragGhost? _dragGhost;
+    private TreeNodeItem? _dropTarget;
+
+    // sidebar
+    private const double SidebarMinWidth = 220;
+    private const double SidebarMaxWidth = 640;
+    private const double SidebarRailWidth = 28;
+    private const double TreeScrollBarGap = 14;
+    private SidebarMode _sidebarMode = SidebarMode.Pinned;
+    private Border? _sidebarHost;
+    private Popup? _sidebarPopup;
+    private static bool _menuTrackingInstalled;
+    private static int _openMenus;
+
+    // title bar fitting
+    private const double TitleDragMin = 48;
+    private bool _titleFitReady;
+    private bool _titleFitQueued;
+    private bool _titleFitting;
+    private int _titleLevel;
+
+    private SessionTab? _tabMenuTab;
+    private Action? _wandBurst;
+
+    // names and tags the tutorials and features look menu entries up by
+    private const string MenuFile = "MenuFile";
+    private const string MenuConnection = "MenuConnection";
+    private const string MenuWizards = "MenuWizards";
+    private const string MenuClients = "MenuClients";
+    private const string MenuSession = "MenuSession";
+    private const string MenuTools = "MenuTools";
+    private const string MenuView = "MenuView";
+    private const string MenuReports = "MenuReports";
+    private const string MenuAdmin = "MenuAdmin";
+    private const string MenuHelp = "MenuHelp";
+    private const string MenuHelpFeedback = "MenuHelpFeedback";
+    private const string WizardsTag = "wizards";
+    private const string FeedbackTag = "feedback";
 
     public MainWindow(DatabaseSession db, AppConfig config)
     {
@@ -223,7 +267,7 @@ public partial class MainWindow : Window, INodePageActions, IMainHost, IMainView
 
     void IMainHost.SetStatus(string text)
     {
-        _vm.SetStatus(text, persist: false);
+        _vm.SetStatus(text);
     }
 
     void IMainHost.RefreshExpiringStatus()

@@ -261,12 +261,12 @@ public partial class MainWindow : Window,
         _favoriteMenu.Items.Clear();
         if (row is { IsItem: true })
         {
-            var connect = Cmd(L.T("main.menu.connect"), vm.FavoriteConnectCommand, row, "\uE768", "Enter");
+            var connect = MakeMenuItem(L.T("main.menu.connect"), vm.FavoriteConnectCommand, row, "\uE768", "Enter");
             connect.FontWeight = FontWeights.SemiBold;
             // The connect entry is built every time but added only for non-folder nodes. A row
             // with no node gets no connect entry either.
             if (row.Node is { IsFolder: false }) _favoriteMenu.Items.Add(connect);
-            _favoriteMenu.Items.Add(Cmd(L.T("main.menu.showInTree"), vm.FavoriteShowInTreeCommand, row, "\uE8A7", null));
+            _favoriteMenu.Items.Add(MakeMenuItem(L.T("main.menu.showInTree"), vm.FavoriteShowInTreeCommand, row, "\uE8A7", null));
 
             var moveGroup = new MenuItem { Header = L.T("main.favorites.moveToGroup"), Icon = GlyphIcon("\uE8B7") };
             // The current group is shown checked and disabled, so choosing it again cannot be a
@@ -289,29 +289,29 @@ public partial class MainWindow : Window,
             _favoriteMenu.Items.Add(moveGroup);
 
             _favoriteMenu.Items.Add(new Separator());
-            _favoriteMenu.Items.Add(Cmd(L.T("main.favorites.moveUp"), vm.FavoriteMoveUpCommand, row, "\uE70E", null));
-            _favoriteMenu.Items.Add(Cmd(L.T("main.favorites.moveDown"), vm.FavoriteMoveDownCommand, row, "\uE70D", null));
+            _favoriteMenu.Items.Add(MakeMenuItem(L.T("main.favorites.moveUp"), vm.FavoriteMoveUpCommand, row, "\uE70E", null));
+            _favoriteMenu.Items.Add(MakeMenuItem(L.T("main.favorites.moveDown"), vm.FavoriteMoveDownCommand, row, "\uE70D", null));
             _favoriteMenu.Items.Add(new Separator());
-            _favoriteMenu.Items.Add(Cmd(L.T("main.favorites.remove"), vm.FavoriteRemoveCommand, row, "\uE711", "Del"));
+            _favoriteMenu.Items.Add(MakeMenuItem(L.T("main.favorites.remove"), vm.FavoriteRemoveCommand, row, "\uE711", "Del"));
         }
         else if (row is { IsGroup: true })
         {
-            var connectAll = Cmd(L.T("main.favorites.connectAll"), vm.FavoriteGroupConnectAllCommand, row, "\uE768", null);
+            var connectAll = MakeMenuItem(L.T("main.favorites.connectAll"), vm.FavoriteGroupConnectAllCommand, row, "\uE768", null);
             connectAll.FontWeight = FontWeights.SemiBold;
             _favoriteMenu.Items.Add(connectAll);
-            _favoriteMenu.Items.Add(Cmd(L.T(row.IsCollapsed ? "main.favorites.expandGroup" : "main.favorites.collapseGroup"), vm.FavoriteGroupToggleCommand, row, null, null));
+            _favoriteMenu.Items.Add(MakeMenuItem(L.T(row.IsCollapsed ? "main.favorites.expandGroup" : "main.favorites.collapseGroup"), vm.FavoriteGroupToggleCommand, row, null, null));
             _favoriteMenu.Items.Add(new Separator());
-            _favoriteMenu.Items.Add(Cmd(L.T("main.favorites.renameGroup"), vm.FavoriteGroupRenameCommand, row, "\uE70F", null));
-            _favoriteMenu.Items.Add(Cmd(L.T("main.favorites.deleteGroup"), vm.FavoriteGroupDeleteCommand, row, "\uE74D", null));
+            _favoriteMenu.Items.Add(MakeMenuItem(L.T("main.favorites.renameGroup"), vm.FavoriteGroupRenameCommand, row, "\uE70F", null));
+            _favoriteMenu.Items.Add(MakeMenuItem(L.T("main.favorites.deleteGroup"), vm.FavoriteGroupDeleteCommand, row, "\uE74D", null));
             _favoriteMenu.Items.Add(new Separator());
             // This new-group entry passes no row, so it creates an empty group rather than moving
             // the clicked group.
-            _favoriteMenu.Items.Add(Cmd(L.T("main.favorites.newGroupMenu"), vm.NewFavoriteGroupCommand, null, "\uE8F4", null));
+            _favoriteMenu.Items.Add(MakeMenuItem(L.T("main.favorites.newGroupMenu"), vm.NewFavoriteGroupCommand, null, "\uE8F4", null));
         }
         else
         {
             // Empty area: only the new-group entry.
-            _favoriteMenu.Items.Add(Cmd(L.T("main.favorites.newGroupMenu"), vm.NewFavoriteGroupCommand, null, "\uE8F4", null));
+            _favoriteMenu.Items.Add(MakeMenuItem(L.T("main.favorites.newGroupMenu"), vm.NewFavoriteGroupCommand, null, "\uE8F4", null));
         }
     }
 }

@@ -16,9 +16,6 @@ using ICSharpCode.AvalonEdit;
 using RDPConnManager;
 using RDPConnManager.Rdp;
 using RDPConnManager.Models;
-using RDPConnManager.Images;
-using RDPConnManager.Mail;
-using RDPConnManager.NodeIo;
 using RDPConnManager.UI;
 using RDPConnManager.Wpf.Controls;
 using RDPConnManager.Wpf.Services;
@@ -379,7 +376,7 @@ public partial class MainWindow : Window, INodePageActions, IMainHost, IMainView
     void INodePageActions.ShowMore(FrameworkElement anchor)
     {
         // Меню общее с деревом, открывается под кнопкой страницы.
-        _treeMenu.Closed += TreeMenu_Closed;
+        _treeMenu.Closed += OnTreeMenuClosed;
         _treeMenu.PlacementTarget = anchor;
         _treeMenu.Placement = PlacementMode.Bottom;
         _treeMenu.IsOpen = true;
@@ -489,20 +486,18 @@ public partial class MainWindow : Window, INodePageActions, IMainHost, IMainView
             // If no tab was right-clicked, the menu acts on the selected tab. When there is no tab
             // at all, every item that depends on a tab turns off.
             SessionTab? tab = _tabMenuTab ?? _vm.SelectedTab;
-            bool connected = tab?.Runner.IsConnected == true;
-            bool finished = tab?.Status == "finished";
-            NodeSnap? snap = tab is { Runner.Node: { } n } ? NodeSnap.Of(n) : null;
-            // The connect info is built only when the runner has a node. Without one, reconnect
-            // and full screen stay disabled.
-            RdpConnectInfo? info = snap == null ? null : tab!.Runner.Build(snap);
-            bool rdp = tab?.Rdp != null;
+            bool connected = tab?.Session?.State == RdpSessionState.Connected;
+            bool finished = tab?.Session?.State == RdpSessionState.Disconnected;
+            // The connect info exists only once the session has dialled a node. Without one,
+            // reconnect and full screen stay disabled.
+            RdpConnectInfo? info = tab?.Session?.Info;
+            bool rdp = tab?.Session != null;
             // Пункт включён только когда действие выполнимо.
             share.IsEnabled = rdp;
             record.IsEnabled = rdp;
-            reconnect.IsEnabled = info?.CanReconnect == true;
-            // Full screen is enabled only when the info explicitly says it is not a window. A null
-            // info disables it.
-            fullScreen.IsEnabled = info?.IsWindow == false;
+            reconnect.IsEnabled = info != null;
+            // Full screen needs a connected session in the tab; a null info disables it.
+            fullScreen.IsEnabled = info != null && connected;
             // Disconnect stays available for a tab that has finished as well as one that is
             // connected.
             disconnect.IsEnabled = connected || finished;
@@ -512,6 +507,14 @@ public partial class MainWindow : Window, INodePageActions, IMainHost, IMainView
             // current state as the menu opens.
             TabCloseItems_CanChange(null, EventArgs.Empty);
         };
+    }
+
+    /// <summary>The close-other and close-all items follow their commands for the tab the menu is on.</summary>
+    private void TabCloseItems_CanChange(object? sender, EventArgs e)
+    {
+        foreach (var item in _tabMenu.Items.OfType<MenuItem>())
+            if (item.Command is { } command && (command == _vm.TabCloseOthersCommand || command == _vm.TabCloseAllCommand))
+                item.IsEnabled = command.CanExecute(item.CommandParameter);
     }
 
     (FrameworkElement, RdpSessionControl, Action<RdpConnectInfo>) IMainView.CreateRdpSession()

@@ -19,79 +19,79 @@ public partial class MainWindow
     private void BuildTreeMenu()
     {
         var vm = _vm;
-        var connect = cfs(L.T("main.menu.connect"), vm.ConnectCommand, null, "Enter", "\uE768");
+        var connect = Item(L.T("main.menu.connect"), vm.ConnectCommand, null, "Enter", "\uE768");
         connect.FontWeight = FontWeights.SemiBold;                       // výchozí akce nabídky
-        var connectExternal = cfs(L.T("main.menu.connectExternal"), vm.ConnectExternalCommand, null, "Shift+Enter", "\uE8A7");
-        var openInBrowser = cfs(L.T("main.tree.openInBrowser"), vm.OpenInBrowserCommand, null, null, "\uE774");
-        var connectAll = cfs(L.T("main.tree.connectFolder"), vm.ConnectFolderCommand, null, null, "\uE768");
-        var card = cfs(L.T("main.menu.clientCard"), vm.OpenClientCardCommand, null, "Ctrl+L", "\uE779");
-        var edit = cfs(L.T("main.tree.edit"), vm.EditNodeCommand, null, "F4", "\uE70F");
-        var tunnelConnect = cfs(L.T("main.tree.tunnelConnect"), vm.OpenFeatureForSelectedCommand, "vpn.tunnel.connect");
-        var tunnelDisconnect = cfs(L.T("main.tree.tunnelDisconnect"), vm.OpenFeatureForSelectedCommand, "vpn.tunnel.disconnect");
-        var tunnelCheck = cfs(L.T("main.tree.tunnelCheck"), vm.OpenFeatureForSelectedCommand, "vpn.tunnel.check");
-        var tunnelLog = cfs(L.T("main.tree.tunnelLog"), vm.OpenFeatureForSelectedCommand, "vpn.tunnel.log");
-        var clientNetConnect = cfs(L.T("main.tree.clientNetConnect"), vm.OpenFeatureForSelectedCommand, "vpn.clientnet.connect");
+        var connectExternal = Item(L.T("main.menu.connectExternal"), vm.ConnectExternalCommand, null, "Shift+Enter", "\uE8A7");
+        var openInBrowser = Item(L.T("main.tree.openInBrowser"), vm.OpenInBrowserCommand, null, null, "\uE774");
+        var connectAll = Item(L.T("main.tree.connectFolder"), vm.ConnectFolderCommand, null, null, "\uE768");
+        var card = Item(L.T("main.menu.clientCard"), vm.OpenClientCardCommand, null, "Ctrl+L", "\uE779");
+        var edit = Item(L.T("main.tree.edit"), vm.EditNodeCommand, null, "F4", "\uE70F");
+        var tunnelConnect = Item(L.T("main.tree.tunnelConnect"), vm.OpenFeatureForSelectedCommand, "vpn.tunnel.connect");
+        var tunnelDisconnect = Item(L.T("main.tree.tunnelDisconnect"), vm.OpenFeatureForSelectedCommand, "vpn.tunnel.disconnect");
+        var tunnelCheck = Item(L.T("main.tree.tunnelCheck"), vm.OpenFeatureForSelectedCommand, "vpn.tunnel.check");
+        var tunnelLog = Item(L.T("main.tree.tunnelLog"), vm.OpenFeatureForSelectedCommand, "vpn.tunnel.log");
+        var clientNetConnect = Item(L.T("main.tree.clientNetConnect"), vm.OpenFeatureForSelectedCommand, "vpn.clientnet.connect");
         var clientNetConnectOriginal = new MenuItem { Header = L.T("main.tree.clientNetConnectOriginal") };
         clientNetConnectOriginal.Click += (_, _) => Features.Open(
             "vpn.clientnet.connect", new FeatureContext(this, vm.SelectedNode, "original"));
-        var clientNetDisconnect = cfs(L.T("main.tree.clientNetDisconnect"), vm.OpenFeatureForSelectedCommand, "vpn.clientnet.disconnect");
-        var tunnelEdit = cfs(L.T("main.tree.tunnelEdit"), vm.OpenFeatureForSelectedCommand, "vpn.tunnel", null, "\uE713");
-        var tunnelMenu = cft(L.T("main.tree.tunnelMenu"), "\uE968", tunnelConnect, tunnelDisconnect,
+        var clientNetDisconnect = Item(L.T("main.tree.clientNetDisconnect"), vm.OpenFeatureForSelectedCommand, "vpn.clientnet.disconnect");
+        var tunnelEdit = Item(L.T("main.tree.tunnelEdit"), vm.OpenFeatureForSelectedCommand, "vpn.tunnel", null, "\uE713");
+        var tunnelMenu = Submenu(L.T("main.tree.tunnelMenu"), "\uE968", tunnelConnect, tunnelDisconnect,
             new Separator(), tunnelCheck, tunnelLog,
             new Separator(), clientNetConnect, clientNetConnectOriginal, clientNetDisconnect,
             new Separator(), tunnelEdit);
-        var remoteTools = cfs(
+        var remoteTools = Item(
             L.T("main.tree.remoteTools"), vm.OpenFeatureForSelectedCommand, "remote.tools");
         remoteTools.FontWeight = FontWeights.SemiBold;                    // výchozí akce vzdáleného nástroje
-        var remoteInventory = cfs(
+        var remoteInventory = Item(
             L.T("main.tree.inventoryRefresh"), vm.OpenFeatureForSelectedCommand, "remote.inventory.refresh");
-        var remoteWake = cfs(
+        var remoteWake = Item(
             L.T("main.feature.remoteWake"), vm.OpenFeatureForSelectedCommand, "remote.wol");
-        var remoteSummary = cfs(
+        var remoteSummary = Item(
             L.T("main.tree.inventoryClient"), vm.OpenFeatureForSelectedCommand, "remote.inventory");
-        var remoteSearch = cfs(L.T("main.tree.whereIsProgram"), new RelayCommand(() => Features.Open(
+        var remoteSearch = Item(L.T("main.tree.whereIsProgram"), new RelayCommand(() => Features.Open(
             "remote.inventory", new FeatureContext(this, vm.SelectedNode, "search"))));
-        var whoIsConnected = cfs(
+        var whoIsConnected = Item(
             L.T("main.tree.whoIsConnected"), vm.MonitorCommand);
-        var shadow = cfs(L.T("main.tree.shadow"), vm.OpenFeatureForSelectedCommand, "reports.shadow");
-        var agent = cfs(L.T("main.tree.agent"), vm.OpenFeatureForSelectedCommand, "vpn.agent");
-        var remoteMenu = cft(L.T("main.tree.remoteMenu"), "\uE90F",
+        var shadow = Item(L.T("main.tree.shadow"), vm.OpenFeatureForSelectedCommand, "reports.shadow");
+        var agent = Item(L.T("main.tree.agent"), vm.OpenFeatureForSelectedCommand, "vpn.agent");
+        var remoteMenu = Submenu(L.T("main.tree.remoteMenu"), "\uE90F",
             remoteTools, remoteInventory, remoteWake, new Separator(),
             remoteSummary, remoteSearch, new Separator(), whoIsConnected, shadow, agent);
-        var stations = cfs(L.T("stations.menu.stations"), vm.OpenFeatureForSelectedCommand, "stations.manager", null, "\uE7F8");
-        var claimStation = cfs(L.T("stations.claim.menu"), vm.ClaimStationCommand);
-        var knowledge = cfs(L.T("knowledge.menu.open"), vm.OpenFeatureForSelectedCommand, "knowledge.base", null, "\uE82D");
-        var sharedCredentials = cfs(L.T("main.menu.sharedCredentials"), vm.ManageCredentialsCommand, null, null, "\uE8D7");
-        var toSharedCredential = cfs(L.T("main.tree.toSharedCredential"), vm.ConvertToSharedCredentialCommand);
-        var serverImport = cfs(L.T("main.tree.serverImport"), vm.OpenFeatureForSelectedCommand, "import.servers", null, "\uE8B5");
-        var rotation = cfs(L.T("rotation.ui.menu") + "…",
+        var stations = Item(L.T("stations.menu.stations"), vm.OpenFeatureForSelectedCommand, "stations.manager", null, "\uE7F8");
+        var claimStation = Item(L.T("stations.claim.menu"), vm.ClaimStationCommand);
+        var knowledge = Item(L.T("knowledge.menu.open"), vm.OpenFeatureForSelectedCommand, "knowledge.base", null, "\uE82D");
+        var sharedCredentials = Item(L.T("main.menu.sharedCredentials"), vm.ManageCredentialsCommand, null, null, "\uE8D7");
+        var toSharedCredential = Item(L.T("main.tree.toSharedCredential"), vm.ConvertToSharedCredentialCommand);
+        var serverImport = Item(L.T("main.tree.serverImport"), vm.OpenFeatureForSelectedCommand, "import.servers", null, "\uE8B5");
+        var rotation = Item(L.T("rotation.ui.menu") + "…",
             vm.OpenFeatureForSelectedCommand, "rotation.policy", null, "\uE72C");
-        var clientMenu = cft(L.T("main.tree.clientMenu"), "\uE731",
+        var clientMenu = Submenu(L.T("main.tree.clientMenu"), "\uE731",
             stations, claimStation, knowledge, new Separator(),
             sharedCredentials, toSharedCredential, rotation, new Separator(), serverImport);
-        var requestAccess = cfs(L.T("main.tree.requestAccess"), vm.RequestAccessCommand, null, null, "\uE72E");
-        var notes = cfs(L.T("main.menu.notes"), vm.ShowNotesCommand, null, "Ctrl+M", "\uE70B");
-        var history = cfs(L.T("main.menu.history"), vm.ShowHistoryCommand, null, "Ctrl+H", "\uE81C");
-        var favorite = cfs(L.T("main.tree.addFavorite"), vm.ToggleFavoriteCommand);
-        var copyLink = cfs(L.T("main.tree.copyLink"), vm.CopyLinkCommand, null, null, "\uE71B");
-        var addConn = cfs(L.T("main.menu.newConnection"), vm.AddNodeCommand, NodeKind.Connection, "Ctrl+N", "\uE710");
-        var addFolder = cfs(L.T("main.menu.newFolder"), vm.AddNodeCommand, NodeKind.Folder, "Ctrl+Shift+N", "\uE8F4");
-        var addClient = cfs(L.T("main.menu.newClient"), vm.AddNodeCommand, NodeKind.Client, "Ctrl+Alt+K", "\uE731");
-        var newMenu = cft(L.T("main.tree.newMenu"), "\uE710", addConn, addFolder, addClient);
-        var duplicate = cfs(L.T("main.menu.duplicate"), vm.DuplicateCommand, null, "Ctrl+D", "\uE8C8");
-        var rename = cfs(L.T("main.menu.rename"), vm.RenameCommand, null, "F2", "\uE8AC");
-        var delete = cfs(L.T("main.menu.delete"), vm.DeleteCommand, null, "Del", "\uE74D");
-        var makeClient = cfs(L.T("main.tree.makeClient"), vm.ConvertToClientCommand);
-        var applyFolder = cfs(L.T("main.tree.applyFolder"), vm.ApplySettingsCommand, "folder");
-        var applyClient = cfs(L.T("main.tree.applyClient"), vm.ApplySettingsCommand, "client");
+        var requestAccess = Item(L.T("main.tree.requestAccess"), vm.RequestAccessCommand, null, null, "\uE72E");
+        var notes = Item(L.T("main.menu.notes"), vm.ShowNotesCommand, null, "Ctrl+M", "\uE70B");
+        var history = Item(L.T("main.menu.history"), vm.ShowHistoryCommand, null, "Ctrl+H", "\uE81C");
+        var favorite = Item(L.T("main.tree.addFavorite"), vm.ToggleFavoriteCommand);
+        var copyLink = Item(L.T("main.tree.copyLink"), vm.CopyLinkCommand, null, null, "\uE71B");
+        var addConn = Item(L.T("main.menu.newConnection"), vm.AddNodeCommand, NodeKind.Connection, "Ctrl+N", "\uE710");
+        var addFolder = Item(L.T("main.menu.newFolder"), vm.AddNodeCommand, NodeKind.Folder, "Ctrl+Shift+N", "\uE8F4");
+        var addClient = Item(L.T("main.menu.newClient"), vm.AddNodeCommand, NodeKind.Client, "Ctrl+Alt+K", "\uE731");
+        var newMenu = Submenu(L.T("main.tree.newMenu"), "\uE710", addConn, addFolder, addClient);
+        var duplicate = Item(L.T("main.menu.duplicate"), vm.DuplicateCommand, null, "Ctrl+D", "\uE8C8");
+        var rename = Item(L.T("main.menu.rename"), vm.RenameCommand, null, "F2", "\uE8AC");
+        var delete = Item(L.T("main.menu.delete"), vm.DeleteCommand, null, "Del", "\uE74D");
+        var makeClient = Item(L.T("main.tree.makeClient"), vm.ConvertToClientCommand);
+        var applyFolder = Item(L.T("main.tree.applyFolder"), vm.ApplySettingsCommand, "folder");
+        var applyClient = Item(L.T("main.tree.applyClient"), vm.ApplySettingsCommand, "client");
         var applySettings = new MenuItem { Header = L.T("main.tree.applySettings") };
         applySettings.Items.Add(applyFolder);
         applySettings.Items.Add(applyClient);
-        var iconColor = cfs(
+        var iconColor = Item(
             L.T("main.tree.iconColor"), vm.OpenFeatureForSelectedCommand, "help.icon-picker", null, "\uE790");
         var groups = new MenuItem { Header = L.T("main.tree.groups"), Icon = GlyphIcon("\uE902") };
-        var treeLayout = cfs(L.T("main.layout.menu"), vm.TreeLayoutCommand, null, null, "\uE8A9");
-        var moreMenu = cft(L.T("main.tree.moreMenu"), "\uE712", iconColor, groups, makeClient, applySettings,
+        var treeLayout = Item(L.T("main.layout.menu"), vm.TreeLayoutCommand, null, null, "\uE8A9");
+        var moreMenu = Submenu(L.T("main.tree.moreMenu"), "\uE712", iconColor, groups, makeClient, applySettings,
             new Separator(), treeLayout);
 
         foreach (var item in new object[] { connect, connectExternal, openInBrowser, connectAll, card, edit, new Separator(),
@@ -108,22 +108,22 @@ public partial class MainWindow
             var s = vm.GetTreeMenuState();    // stav se spočítá JEDNOU pro všechny položky
             var n = vm.SelectedNode;
 
-            cfu(connect, s.Connect);
-            cfu(connectExternal, s.Connect);
+            Show(connect, s.Connect);
+            Show(connectExternal, s.Connect);
             connect.IsEnabled = connectExternal.IsEnabled = s.ConnectEnabled;
-            cfu(openInBrowser, s.OpenInBrowser);
-            cfu(connectAll, s.ConnectAll);
+            Show(openInBrowser, s.OpenInBrowser);
+            Show(connectAll, s.ConnectAll);
             connectAll.IsEnabled = s.ConnectAllEnabled;
-            cfu(card, s.Card);
+            Show(card, s.Card);
             card.FontWeight = s.CardBold ? FontWeights.SemiBold : FontWeights.Normal;
-            cfu(edit, n is not null);
-            cfu(requestAccess, s.RequestAccess);
+            Show(edit, n is not null);
+            Show(requestAccess, s.RequestAccess);
             bool tunnel = s.Tunnel;
             tunnelMenu.Header = tunnel ? s.TunnelHeader : L.T("main.tree.tunnelMenu");
-            cfu(tunnelConnect, tunnel);
-            cfu(tunnelCheck, tunnel);
-            cfu(tunnelLog, tunnel);
-            cfu(tunnelDisconnect, tunnel && s.TunnelDisconnect);
+            Show(tunnelConnect, tunnel);
+            Show(tunnelCheck, tunnel);
+            Show(tunnelLog, tunnel);
+            Show(tunnelDisconnect, tunnel && s.TunnelDisconnect);
             if (tunnel)
             {
                 tunnelConnect.IsEnabled = s.TunnelConnectEnabled;
@@ -136,45 +136,45 @@ public partial class MainWindow
             // A live entry for the node means the client network is already up, so the connect
             // items are hidden and only disconnect is offered.
             bool clientNetUp = tunnel && n is not null && ClientNetActions.EntryFor(this, n) is not null;
-            cfu(clientNetConnect, clientNet && !clientNetUp);
-            cfu(clientNetConnectOriginal, clientNet && !clientNetUp);
-            cfu(clientNetDisconnect, clientNetUp);
-            cfu(tunnelEdit, s.TunnelEdit);
+            Show(clientNetConnect, clientNet && !clientNetUp);
+            Show(clientNetConnectOriginal, clientNet && !clientNetUp);
+            Show(clientNetDisconnect, clientNetUp);
+            Show(tunnelEdit, s.TunnelEdit);
             // Jedna skupina pro cíl, který není složkou: vzdálené nástroje, soupis
             // programů i hledání v soupisu.
             bool remote = n is not null && !n.IsFolder && RemoteToolsAccess.NotApplicable(n) is null;
-            cfu(remoteTools, remote);
-            cfu(remoteInventory, remote);
-            cfu(remoteWake, remote);
+            Show(remoteTools, remote);
+            Show(remoteInventory, remote);
+            Show(remoteWake, remote);
             // The item stays visible but greyed out when remote tools are denied, so the user
             // still sees that the action exists.
             remoteTools.IsEnabled = remote && Features.RemoteToolsDenied(this, n) is null;
             remoteInventory.IsEnabled = remote && Features.RemoteToolsDenied(this, n) is null;
-            cfu(remoteSummary, n is not null && (remote || n.IsFolder));
+            Show(remoteSummary, n is not null && (remote || n.IsFolder));
             // Searching the inventory follows the summary item exactly. It reads the visibility
             // that was just set above, so this line must stay after it.
-            cfu(remoteSearch, remoteSummary.Visibility == Visibility.Visible);
+            Show(remoteSearch, remoteSummary.Visibility == Visibility.Visible);
             remoteSummary.Header = L.T(n is not null && n.IsFolder ? "main.tree.inventoryFolder" : "main.tree.inventoryClient");
-            cfu(whoIsConnected, s.WhoIsConnected);
-            cfu(shadow, s.Shadow);
+            Show(whoIsConnected, s.WhoIsConnected);
+            Show(shadow, s.Shadow);
             shadow.IsEnabled = s.ShadowEnabled;
-            cfu(agent, s.Agent);
-            cfu(stations, n is not null && Features.StationsDenied(this, n) is null);
+            Show(agent, s.Agent);
+            Show(stations, n is not null && Features.StationsDenied(this, n) is null);
             // Claiming depends on the stations item being visible, so this line must stay after
             // the stations line.
-            cfu(claimStation, stations.Visibility == Visibility.Visible && vm.ClaimStationCommand.CanExecute(null));
-            cfu(knowledge, n is not null && Features.KnowledgeDenied(this, n) is null);
-            cfu(sharedCredentials, vm.CredentialsMenuVisible);
-            cfu(toSharedCredential, vm.ConvertToSharedMenuVisible);
-            cfu(rotation, Features.RotationAvailableFor(this, n));
-            cfu(serverImport, n is not null && n.IsFolder
+            Show(claimStation, stations.Visibility == Visibility.Visible && vm.ClaimStationCommand.CanExecute(null));
+            Show(knowledge, n is not null && Features.KnowledgeDenied(this, n) is null);
+            Show(sharedCredentials, vm.CredentialsMenuVisible);
+            Show(toSharedCredential, vm.ConvertToSharedMenuVisible);
+            Show(rotation, Features.RotationAvailableFor(this, n));
+            Show(serverImport, n is not null && n.IsFolder
                 && Features.ImportScope(this, n) is ConnectionNode scope
                 && ((IMainHost)this).Access.CanEdit(scope));
 
             notes.IsEnabled = s.NotesEnabled;
             history.IsEnabled = s.HistoryEnabled;
-            cfu(favorite, s.Favorite);
-            cfu(copyLink, s.CopyLink);
+            Show(favorite, s.Favorite);
+            Show(copyLink, s.CopyLink);
             favorite.Header = s.FavoriteHeader;
             // The favorite item is rebuilt on every opening. Without Clear, the group entries from
             // earlier openings would pile up.
@@ -189,13 +189,13 @@ public partial class MainWindow
                 // Přidání do oblíbených jde přes podnabídku, aby šlo uložit do kterékoli
                 // skupiny; „bez skupiny" se vždy nabídne.
                 favorite.Command = null;
-                favorite.Items.Add(cfs(L.T("main.favorites.noGroup"),
-                    vm.AddFavoriteToGroupCommand, param: null));
+                favorite.Items.Add(Item(L.T("main.favorites.noGroup"),
+                    vm.AddFavoriteToGroupCommand, parameter: null));
                 foreach (var (key, name) in vm.FavoriteGroupChoices())
-                    favorite.Items.Add(cfs(MenuText(name),
-                        vm.AddFavoriteToGroupCommand, param: key));
+                    favorite.Items.Add(Item(MenuText(name),
+                        vm.AddFavoriteToGroupCommand, parameter: key));
                 favorite.Items.Add(new Separator());
-                favorite.Items.Add(cfs(L.T("main.favorites.newGroupMenu"),
+                favorite.Items.Add(Item(L.T("main.favorites.newGroupMenu"),
                     vm.AddFavoriteToNewGroupCommand));
             }
             addClient.IsEnabled = s.AddClientEnabled;
@@ -207,14 +207,14 @@ public partial class MainWindow
             // Clear before filling, so that group entries from the last selection do not stay when
             // Groups is now false.
             groups.Items.Clear();
-            cfu(groups, s.Groups);
+            Show(groups, s.Groups);
             if (s.Groups && n is not null) Features.FillGroupMenu(groups, n, this);
-            cfu(makeClient, s.MakeClient);
+            Show(makeClient, s.MakeClient);
             makeClient.IsEnabled = s.MakeClientEnabled;
-            cfu(applySettings, s.ApplySettings);
+            Show(applySettings, s.ApplySettings);
             applySettings.IsEnabled = s.ApplySettingsEnabled;
             applyClient.IsEnabled = s.ApplyClientEnabled;
-            cfu(treeLayout, vm.CanOpenTreeLayout);
+            Show(treeLayout, vm.CanOpenTreeLayout);
 
             // Každá podnabídka upraví své oddělovače, nadřazená položka se pak ukáže
             // jen tehdy, když je v ní něco vidět.
@@ -222,10 +222,10 @@ public partial class MainWindow
                 TidyMenu(sub.Items);
             // The tunnel parent also needs the tunnel flags. Without them, the always-visible
             // client-network items could keep it shown.
-            cfu(tunnelMenu, (s.Tunnel || s.TunnelEdit) && HasVisibleItem(tunnelMenu));
-            cfu(remoteMenu, HasVisibleItem(remoteMenu));
-            cfu(clientMenu, HasVisibleItem(clientMenu));
-            cfu(moreMenu, HasVisibleItem(moreMenu));
+            Show(tunnelMenu, (s.Tunnel || s.TunnelEdit) && HasVisibleItem(tunnelMenu));
+            Show(remoteMenu, HasVisibleItem(remoteMenu));
+            Show(clientMenu, HasVisibleItem(clientMenu));
+            Show(moreMenu, HasVisibleItem(moreMenu));
             // The top level is tidied last because the submenu parents above have just changed
             // their visibility.
             TidyMenu(_treeMenu.Items);
@@ -270,19 +270,19 @@ public partial class MainWindow
     private void BuildStationMenu()
     {
         var vm = _vm;
-        var connect = cfv(L.T("stations.manager.connect"), vm.StationOpenCommand, "desktop", "Enter", "\uE7F4");
+        var connect = Menu(L.T("stations.manager.connect"), vm.StationOpenCommand, "desktop", "Enter", "\uE7F4");
         connect.FontWeight = FontWeights.SemiBold;
-        var chat = cfv(L.T("stations.manager.chat"), vm.StationOpenCommand, "chat", null, "\uE8BD");
-        var files = cfv(L.T("stations.window.files"), vm.StationOpenCommand, "files", null, "\uE8B7");
-        var view = cfv(L.T("stations.window.viewOnly"), vm.StationOpenCommand, "view", null, "\uE890");
+        var chat = Menu(L.T("stations.manager.chat"), vm.StationOpenCommand, "chat", null, "\uE8BD");
+        var files = Menu(L.T("stations.window.files"), vm.StationOpenCommand, "files", null, "\uE8B7");
+        var view = Menu(L.T("stations.window.viewOnly"), vm.StationOpenCommand, "view", null, "\uE890");
         var mode = new MenuItem { Header = L.T("stations.tree.modeMenu") };
-        var consent = cfv(L.T("stations.manager.modeConsent"), vm.StationModeCommand, StationAccessMode.RequireConsent);
-        var unattended = cfv(L.T("stations.manager.modeUnattended"), vm.StationModeCommand, StationAccessMode.Unattended);
+        var consent = Menu(L.T("stations.manager.modeConsent"), vm.StationModeCommand, StationAccessMode.Consent);
+        var unattended = Menu(L.T("stations.manager.modeUnattended"), vm.StationModeCommand, StationAccessMode.Unattended);
         mode.Items.Add(consent);
         mode.Items.Add(unattended);
-        var rename = cfv(L.T("main.menu.rename"), vm.StationRenameCommand, null, "F2", null);
-        var delete = cfv(L.T("main.menu.delete"), vm.StationDeleteCommand, null, "Del", "\uE74D");
-        var manage = cfv(L.T("stations.panel.manage"), vm.StationManageCommand, null, null, "\uE713");
+        var rename = Menu(L.T("main.menu.rename"), vm.StationRenameCommand, null, "F2", null);
+        var delete = Menu(L.T("main.menu.delete"), vm.StationDeleteCommand, null, "Del", "\uE74D");
+        var manage = Menu(L.T("stations.panel.manage"), vm.StationManageCommand, null, null, "\uE713");
         foreach (var item in new object[] { connect, chat, files, view, new Separator(), mode, rename, delete, new Separator(), manage })
             _stationMenu.Items.Add(item);
 
@@ -296,7 +296,7 @@ public partial class MainWindow
                 _stationMenu.IsOpen = false;
                 return;
             }
-            consent.IsChecked = state.Mode == StationAccessMode.RequireConsent;
+            consent.IsChecked = state.Mode == StationAccessMode.Consent;
             unattended.IsChecked = state.Mode == StationAccessMode.Unattended;
             // Mode, rename and delete need edit rights. The open actions only need the station to
             // be enrolled.
@@ -329,6 +329,8 @@ public partial class MainWindow
         wand.Children.Add(staff);
         wand.Children.Add(wool);
         canvas.Children.Add(wand);
+        (System.Windows.Shapes.Path node, ScaleTransform scale, RotateTransform spin) Star(double cx, double cy, double r, System.Windows.Media.Color color)
+            => new SparkleAnimation { canvas = canvas }.Star(cx, cy, r, color);
         var stars = new[]
         {
             Star(15.2, 3.6, 3.6, yellow),
@@ -444,4 +446,15 @@ public partial class MainWindow
     /// </summary>
     private static System.Windows.Media.Brush Frozen(System.Windows.Media.Brush brush)
     { brush.Freeze(); return brush; }
+
+    /// <summary>Idle pacing of the title-bar animations in seconds; 0 (no idle motion) while
+    /// the system asks for no animation.</summary>
+    private static double Pace(double seconds) => Motion.Enabled ? seconds : 0;
+
+    private static class EasingFunctions
+    {
+        public static readonly System.Windows.Media.Animation.IEasingFunction Out = Motion.Decelerate;
+        public static readonly System.Windows.Media.Animation.IEasingFunction InOut =
+            new System.Windows.Media.Animation.CubicEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseInOut };
+    }
 }

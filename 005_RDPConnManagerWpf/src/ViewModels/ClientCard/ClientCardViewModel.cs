@@ -8,6 +8,7 @@ using RDPConnManager.Models.Help;
 using RDPConnManager.UI;
 using RDPConnManager.Wpf.Helpers;
 using RDPConnManager.Wpf.Services;
+using RDPConnManager.Wpf.Services.RemoteTools;
 using RDPConnManager.Wpf.ViewModels.Clients;
 using RDPConnManager.Wpf.ViewModels.Knowledge;
 using RDPConnManager.Wpf.ViewModels.Registers;
@@ -521,7 +522,7 @@ public sealed class ClientCardViewModel : WindowViewModel
         var info = client.Client;
         var parts = new[] { info.FullName, string.IsNullOrEmpty(info.TaxId) ? null : L.F("main.card.taxId", ("id", info.TaxId)), info.Phone, info.Email }
             .Where(p => !string.IsNullOrWhiteSpace(p));
-        var status = info.Status == ClientStatus.None ? ""
+        var status = info.Status == ClientStatus.Active ? ""
             : $"[{new EnumDescriptionConverter(typeof(ClientStatus)).ConvertToString(info.Status)}]  ";
         Subtitle = status + string.Join("  •  ", parts) + (CanEdit ? "" : $"   {L.T("main.card.readOnlySuffix")}");
         OnPropertyChanged(nameof(DirtyText));

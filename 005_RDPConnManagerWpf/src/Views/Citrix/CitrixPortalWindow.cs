@@ -36,7 +36,7 @@ public partial class CitrixPortalWindow
     public CitrixPortalWindow(CitrixSession session)
     {
         InitializeComponent();
-        _vm = new VM(session, new CitrixWorkspace(), new CitrixLog(admin: true));
+        _vm = new VM(session, new CitrixWorkspace(), new CitrixLog(toFile: true));
         this.Bind(_vm);
 
         // The async handler means a failure not caught in StartBrowserAsync surfaces on the
