@@ -4,13 +4,9 @@ using System.Windows.Input;
 
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
-using RDPConnManager.Models.Help;
 using RDPConnManager.UI;
-using RDPConnManager.Wpf.Helpers;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.Services.RemoteTools;
-using RDPConnManager.Wpf.ViewModels.Clients;
-using RDPConnManager.Wpf.ViewModels.Knowledge;
 using RDPConnManager.Wpf.ViewModels.Registers;
 using RDPConnManager.Wpf.Views;
 using RDPConnManager.Wpf.Views.Credentials;
