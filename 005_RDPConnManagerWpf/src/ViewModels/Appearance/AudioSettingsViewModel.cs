@@ -430,7 +430,7 @@ public sealed class AudioSettingsViewModel : ObservableObject
             Filter = L.T("ui.settings.audio.backgroundFilter") + "|*.jpg;*.jpeg;*.png;*.bmp;*.gif",
             CheckFileExists = true
         };
-        var owner = Dialogs.Owner();
+        var owner = Dialogs.Owner(null);
         var ok = owner is not null ? dialog.ShowDialog(owner) == true : dialog.ShowDialog() == true;
         return ok ? dialog.FileName : null;
     }

@@ -273,7 +273,7 @@ public sealed class SettingsViewModel : WindowViewModel
             if (previous == AudioPage) _ = Audio.DeactivateAsync();
             if (_pageIndex == AudioPage) _ = Audio.ActivateAsync();
             if (previous == SoundsPage) _ = Sounds.DeactivateAsync();
-            if (_pageIndex == SoundsPage) _ = Sounds.Refresh();
+            if (_pageIndex == SoundsPage) Sounds.Refresh();
 
             // Loaded on demand the first time the page opens, not in OnLoaded.
             if (_pageIndex == SiemPage) _ = Siem?.EnsureLoadedAsync();
@@ -1224,11 +1224,11 @@ public sealed class SettingsViewModel : WindowViewModel
 
         ApplyReminders(reminders);
 
-        ShareEnabled = share.Enabled;
-        ShareMaxShares = share.MaxShares.ToString(CultureInfo.InvariantCulture);
-        ShareMaxViewers = share.MaxViewersPerShare.ToString(CultureInfo.InvariantCulture);
-        ShareMaxKbps = share.MaxKbpsPerShare.ToString(CultureInfo.InvariantCulture);
-        ShareMaxHours = share.MaxHours.ToString(CultureInfo.InvariantCulture);
+        ShareEnabled = share.Settings.Enabled;
+        ShareMaxShares = share.Settings.MaxShares.ToString(CultureInfo.InvariantCulture);
+        ShareMaxViewers = share.Settings.MaxViewersPerShare.ToString(CultureInfo.InvariantCulture);
+        ShareMaxKbps = share.Settings.MaxKbpsPerShare.ToString(CultureInfo.InvariantCulture);
+        ShareMaxHours = share.Settings.MaxHours.ToString(CultureInfo.InvariantCulture);
         _shareActive = share.Active;
         // UpdateShareInfo has already run for each field set above, so ShareInfo shows the worst
         // case for the loaded limits.
@@ -1242,7 +1242,7 @@ public sealed class SettingsViewModel : WindowViewModel
         try
         {
             ApplyInventory(await Task.Run(_api.GetInventorySchedule));
-            ApplyInventoryWorker(await Task.Run(() => _api.GetInventoryWorkerStatus(refresh: true)));
+            ApplyInventoryWorker(await Task.Run(() => _api.GetInventoryWorkerStatus(check: true)));
         }
         catch (Exception ex) when (ex is InvalidOperationException or UnauthorizedAccessException)
         {

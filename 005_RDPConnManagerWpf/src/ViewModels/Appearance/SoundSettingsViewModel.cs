@@ -2,7 +2,6 @@ using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.Services.Calls.Native;
 using RDPConnManager.Wpf.Services.Sounds;
 using LM = RDPConnManager.Localization.L;
-using RDPConnManager.Wpf.Threading;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -29,7 +29,7 @@ public sealed class AdminTileViewModel : DashTileViewModel
 
     /// <summary>Problemove sluzby (varovani nebo chyba), nejhorsi nahore.</summary>
     public List<ServiceCheck> Problems => _status?.Services
-        .Where(s => s.Health is ServiceHealth.Warn or ServiceHealth.Error)
+        .Where(s => s.Health is ServiceHealth.Warning or ServiceHealth.Error)
         .OrderByDescending(s => s.Health).ToList() ?? [];
 
     /// <summary>

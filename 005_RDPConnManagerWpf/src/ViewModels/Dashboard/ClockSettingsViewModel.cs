@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using RDPConnManager.Wpf.Localization;
-using RDPConnManager.Wpf.ViewModels.Dialogs;
 using RDPConnManager.Wpf.Views.Dashboard;
 
 namespace RDPConnManager.Wpf.ViewModels.Dashboard;

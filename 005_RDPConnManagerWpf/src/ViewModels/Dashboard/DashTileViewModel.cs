@@ -133,11 +133,11 @@ public abstract class DashTileViewModel : ObservableObject
 
     /// <summary>Re-asks for this tile&apos;s value when its minimum age has passed. Called on
     /// demand, so nothing runs on a timer of its own.</summary>
-    public async void RefreshRemote(bool force)
+    public async void RefreshRemote(bool forceForeground = false)
     {
         // A tile with no RefreshEvery never loads. A load already in flight is never doubled, even
         // when forced; without force, a tile loaded under its interval ago is skipped.
-        if (RefreshEvery is not { } every || _loading || (!force && DateTime.UtcNow - _loadedAt < every)) return;
+        if (RefreshEvery is not { } every || _loading || (!forceForeground && DateTime.UtcNow - _loadedAt < every)) return;
         _loading = true;
         // The time is stamped before the load, not after it, so a failed load still waits a full
         // interval before an unforced retry.

@@ -175,7 +175,7 @@ public sealed class TunnelsTileViewModel : DashTileViewModel
         [TunnelState.Up]         = L.T("reports.dashboard.state.up"),
         [TunnelState.Failed]     = L.T("reports.dashboard.state.failed"),
         [TunnelState.Connecting] = L.T("reports.dashboard.state.connecting"),
-        [TunnelState.Disconnected] = L.T("reports.dashboard.state.down"),
+        [TunnelState.Down] = L.T("reports.dashboard.state.down"),
     };
 
     /// <summary>

@@ -182,7 +182,7 @@ public sealed class StationWizardViewModel : WizardViewModel
         // the station claimed here.
         var targetStation = station;
         SuccessActions.Add(CloseAction("session", L.T("wizards.station.nextSession"), L.T("wizards.station.nextSessionText"), "\uE768",
-            () => Features.OpenStationSession(_host, targetStation, "desktop"), recommended: true));
+            () => Features.OpenStationSession(_host, targetStation, "desktop"), primary: true));
         SuccessActions.Add(CloseAction("stations", L.T("wizards.station.nextStations"), L.T("wizards.station.nextStationsText"), "\uE7F8",
             () => Features.OpenStations(_host, client)));
         return true;
@@ -261,7 +261,7 @@ public sealed class GatewayWizardViewModel : WizardViewModel
         SuccessTitle = L.F("wizards.gateway.done", ("name", gateway.Name));
         SuccessText = L.T("wizards.gateway.doneText");
         SuccessActions.Add(CloseAction("gateways", L.T("wizards.gateway.nextGateways"), L.T("wizards.gateway.nextGatewaysText"), "\uE968",
-            () => Features.Open("admin.gateways", new FeatureContext(_host)), recommended: true));
+            () => Features.Open("admin.gateways", new FeatureContext(_host)), primary: true));
         SuccessActions.Add(CloseAction("tunnel", L.T("wizards.client.nextTunnel"), L.T("wizards.client.nextTunnelText"), "\uE710",
             () => Features.Open("wizards.tunnel", new FeatureContext(_host))));
         return true;

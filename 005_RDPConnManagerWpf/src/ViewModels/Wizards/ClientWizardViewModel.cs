@@ -38,7 +38,7 @@ public sealed class ClientWizardViewModel : WizardViewModel
 
         // kontenery, nie bezpośrednio karty klientów (te nie mogą mieć dzieci) — wspólny wybór miejsca z kreatorem połączenia
         Placements = new ObservableCollection<PickItem>(
-            WizardAccess.Placements(host, includeTreeRoot: false, includeDefaultClientsRoot: true)
+            WizardAccess.Placements(host, includeRoot: true)
                 .Where(p => p.Tag is not ConnectionNode node || !node.IsClient));
         // A preselection only counts when the selected node is a folder that is not a client.
         // Anything else, or no match, falls back to the first placement, or null when the list is
@@ -75,7 +75,7 @@ public sealed class ClientWizardViewModel : WizardViewModel
             try
             {
                 // nieaktywni pomijani; admini mają pełny dostęp zawsze — nie wymagają przydziału
-                users = [.. host.Db.Store.GetUsers().Where(u => u.IsActive && u.Role != UserRole.SuperAdmin)];
+                users = [.. host.Db.Store.GetUsers().Where(u => u.IsActive && u.Role != UserRole.Admin)];
             }
             catch (Exception ex) when (ex is InvalidOperationException or NotSupportedException or UnauthorizedAccessException or System.Data.Common.DbException) { }
         }
@@ -510,7 +510,7 @@ public sealed class ClientWizardViewModel : WizardViewModel
             !_addCredential
                 ? [new SummaryRow(L.T("wizards.client.stepCredential"), L.T("wizards.client.noCredential"))]
                 : [new SummaryRow(L.T("wizards.client.credentialName"), EffectiveCredentialName),
-                   new SummaryRow(L.T("wizards.connection.username"), CredentialLogin, mono: true),
+                   new SummaryRow(L.T("wizards.connection.username"), CredentialLogin, Mono: true),
                    new SummaryRow(L.T("wizards.connection.password"),
                        L.T(_credentialPassword.Length > 0 ? "wizards.client.passwordSet" : "wizards.client.passwordEmpty"))]);
 
@@ -715,7 +715,7 @@ public sealed class ClientWizardViewModel : WizardViewModel
             .Where(p => p.Type != TunnelType.Agent && p.Key is not ("script" or "gw-script"))];
         // The default is the first local, non-script preset, falling back to the first in the
         // list. The indexer throws if the filtered list is empty.
-        _tunnelPreset = TunnelPresetList.FirstOrDefault(p => p.Location == TunnelLocation.Local && p.Type != TunnelType.Script)
+        _tunnelPreset = TunnelPresetList.FirstOrDefault(p => p.Location == TunnelLocation.Server && p.Type != TunnelType.Script)
                         ?? TunnelPresetList[0];
         // These are assigned after construction so tests can replace them. The save delegate
         // throws InvalidOperationException without an API, which IsStoreError catches.
@@ -926,7 +926,7 @@ public sealed class ClientWizardViewModel : WizardViewModel
             Dns = F("dns") ? Clean(_tunnelDns) : null,
             Location = preset.Location,
             GatewayId = preset.Location == TunnelLocation.Gateway ? SelectedGateway?.Gateway.Id : null,
-            OtpMode = OtpMode.Off,
+            OtpMode = OtpMode.None,
             ConnectTimeoutSeconds = 45
         };
     }

@@ -96,7 +96,7 @@ public sealed class ConnectionWizardViewModel : WizardViewModel
         // none had been passed.
         _type = protocol is { } p ? Types.FirstOrDefault(t => t.Protocol == p) : null;
 
-        Placements = new ObservableCollection<PickItem>(WizardAccess.Placements(host, includeResellers: false, includeRoot: true));
+        Placements = new ObservableCollection<PickItem>(WizardAccess.Placements(host, includeRoot: true));
         // Vorgewählt ist der Knoten, auf dem man schon ist: ist es ein Ordner, dieser selbst, andernfalls sein Parent.
         var container = selected is null ? null : selected.IsFolder ? selected : host.Tree.Get(host.Tree.EffectiveParentId(selected));
         // Falls back to the first placement (the root, since includeRoot is true) when the
@@ -823,7 +823,7 @@ public sealed class ConnectionWizardViewModel : WizardViewModel
             new(L.T("wizards.connection.name"), _name.Trim()),
             new(HostLabel, Protocol == ConnectionProtocol.Web ? WebUrl(host)
                 : IsCitrix ? CitrixUrl(host)
-                : HasPort ? $"{host}:{port}" : host, mono: true)
+                : HasPort ? $"{host}:{port}" : host, Mono: true)
         };
         if (IsCitrix)
         {
@@ -873,7 +873,7 @@ public sealed class ConnectionWizardViewModel : WizardViewModel
         {
             // The RDP-only options are written only for RDP, so toggles left over from a protocol
             // switch do not leak into other protocols.
-            settings.OpenMode = _external ? OpenMode.External : OpenMode.Inline;
+            settings.OpenMode = _external ? OpenMode.External : OpenMode.Embedded;
             settings.AdminSession = _adminSession;
             settings.RedirectDrives = _redirectDrives;
             settings.RedirectClipboard = _redirectClipboard;
@@ -973,7 +973,7 @@ public sealed class ConnectionWizardViewModel : WizardViewModel
         {
             _host.SelectInTree(node.Id);
             _host.Connect(node);
-        }, isDefault: true));
+        }, primary: true));
         SuccessActions.Add(StayAction("another", L.T("wizards.connection.nextAnother"), L.T("wizards.connection.nextAnotherText"), "\uE710", Restart));
         SuccessActions.Add(CloseAction("tree", L.T("wizards.connection.nextTree"), L.T("wizards.connection.nextTreeText"), "\uE8A0", () => _host.SelectInTree(node.Id)));
         if (_host.Tree.ClientOf(node) is { } client)

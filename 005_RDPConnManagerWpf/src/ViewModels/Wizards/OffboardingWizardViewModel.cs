@@ -151,7 +151,7 @@ public sealed class OffboardingWizardViewModel : WizardViewModel
     public bool HasSessions => _snapshot.Sessions.Count > 0;
 
     private List<AccessGrant> ActiveGrants => _snapshot.Grants
-        .Where(g => g.Status is AccessGrantStatus.Pending or AccessGrantStatus.Active).ToList();
+        .Where(g => g.Status is AccessGrantStatus.Pending or AccessGrantStatus.Approved).ToList();
 
     public string SessionsText => L.F("wizards.offboard.sessionsOpen",
         ("count", _snapshot.Sessions.Count),

@@ -143,7 +143,7 @@ public sealed class FieldErrors : ObservableObject
 /// <summary>Une ligne du panel « Résumé et ce qui se passe à la confirmation » :
 /// <paramref name="Label"/> et <paramref name="Value"/>. <paramref name="Mono"/> marque les
 /// jetons techniques (noms de variable, chemins).</summary>
-public sealed record SummaryRow(string Label, string Value, bool Mono = false);
+public sealed record SummaryRow(string Label, string Value, bool Mono = false, bool Copyable = false);
 
 /// <summary>Une section du panel résumé, rattachée à son étape ; les lignes sont des
 /// éléments <see cref="SummaryRow"/>.</summary>

@@ -254,7 +254,7 @@ public sealed class AppearancePreview : FrameworkElement
 	/// is on.
 	/// </summary>
 	private static FormattedText MakeText(string s, double size, Color c, ref TextContext z, bool bold = false, FontFamily? family = null) =>
-		new(s, RDPConnManager.Wpf.Services.L.Culture, FlowDirection.LeftToRight,
+		new(s, L.Culture, FlowDirection.LeftToRight,
 			new Typeface(family ?? z.ui, FontStyles.Normal, bold ? FontWeights.SemiBold : FontWeights.Normal, FontStretches.Normal),
 			size, PreviewPalette.Brush(c), z.dpi);
 }

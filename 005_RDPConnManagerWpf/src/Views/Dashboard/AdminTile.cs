@@ -15,6 +15,8 @@ public sealed class AdminTile : DashTile
 {
     AdminTileViewModel _vm = null!;
 
+    public AdminTile(DashboardView board, AdminTileViewModel vm) : base(board, vm) => _vm = vm;
+
     protected override UIElement BuildBody()
     {
         var status = _vm.Status;

@@ -11,6 +11,8 @@ public sealed class BudgetsTile : DashTile
 {
     BudgetsTileViewModel _vm = null!;
 
+    public BudgetsTile(DashboardView board, BudgetsTileViewModel vm) : base(board, vm) => _vm = vm;
+
     protected override UIElement BuildBody()
     {
         var rows = _vm.Rows;

@@ -38,9 +38,9 @@ public static class DashColors
     /// <summary>Kolor stanu tunelu.</summary>
     public static Color State(TunnelState state) => state switch
     {
-        TunnelState.Connected => Ok,
-        TunnelState.Warning => Warn,
-        TunnelState.Error => Err,
+        TunnelState.Up => Ok,
+        TunnelState.Connecting => Warn,
+        TunnelState.Failed => Err,
         _ => Off,
     };
 
@@ -64,7 +64,7 @@ public static class DashColors
     }
 
     /// <summary>Rozjaśnienie (dodatni) albo przyciemnienie (ujemny) koloru.</summary>
-    public static Color Lighten(Color c, double amount) => amount >= 0
+    public static Color Lighten(Color c, double amount = 0.25) => amount >= 0
         ? Color.FromRgb((byte)(c.R + (255 - c.R) * amount), (byte)(c.G + (255 - c.G) * amount), (byte)(c.B + (255 - c.B) * amount))
         : Color.FromRgb((byte)(c.R * (1 + amount)), (byte)(c.G * (1 + amount)), (byte)(c.B * (1 + amount)));
 

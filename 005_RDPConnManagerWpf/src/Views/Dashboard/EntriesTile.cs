@@ -11,6 +11,8 @@ public sealed class EntriesTile : DashTile
 {
     EntriesTileViewModel _vm = null!;
 
+    public EntriesTile(DashboardView board, EntriesTileViewModel vm) : base(board, vm) => _vm = vm;
+
     protected override UIElement BuildBody()
     {
         var entries = _vm.Entries;
@@ -37,6 +39,8 @@ public sealed class EntriesTile : DashTile
 public sealed class TermsTile : DashTile
 {
     TermsTileViewModel _vm = null!;
+
+    public TermsTile(DashboardView board, TermsTileViewModel vm) : base(board, vm) => _vm = vm;
 
     protected override UIElement BuildBody()
     {

@@ -10,6 +10,8 @@ public sealed class EventsTile : DashTile
 {
     EventsTileViewModel _vm = null!;
 
+    public EventsTile(DashboardView board, EventsTileViewModel vm) : base(board, vm) => _vm = vm;
+
     protected override UIElement BuildBody()
     {
         // The off state is checked before the rows, so a disabled calendar shows its note even

@@ -35,7 +35,7 @@ public interface IDashboardHost
     /// <summary>Видна ли карточка клиента текущему пользователю.</summary>
     bool CanSeeClient(string clientId);
     /// <summary>Открыть вкладку сообщений с диалогом userId.</summary>
-    void OpenMessages(string userId);
+    void OpenMessages(string? userId);
     /// <summary>Открыть панель VPN.</summary>
     void OpenVpnPanel();
     /// <summary>Открыть узел дерева.</summary>

@@ -71,7 +71,7 @@ public static class DashCatalog
     };
 
     /// <summary>Miasta wyboru strefy czasowej, w kolejności pokazywania.</summary>
-    public static (string Id, string City)[] Zones => new (string, string)[]
+    public static (string Id, string Name)[] Zones => new (string, string)[]
     {
         ("Etc/UTC", "UTC"),
         ("Europe/London", L.T("reports.dashboard.zone.london")), ("Europe/Lisbon", L.T("reports.dashboard.zone.lisbon")), ("Europe/Berlin", L.T("reports.dashboard.zone.berlin")), ("Europe/Kiev", L.T("reports.dashboard.zone.kyiv")), ("Europe/Istanbul", L.T("reports.dashboard.zone.istanbul")),

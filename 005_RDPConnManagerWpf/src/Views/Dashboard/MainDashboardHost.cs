@@ -60,7 +60,7 @@ public sealed class MainDashboardHost : IDashboardHost
         // case-insensitively in the current culture, equals the given label. If there is no start
         // page, the fallback action is used instead.
         Action First(string text, Action fallback) =>
-            start?.Actions.FirstOrDefault(a => a.Text.Replace("+ ", "").Equals(text, StringComparison.CurrentCultureIgnoreCase)).Command ?? fallback;
+            start?.Actions.FirstOrDefault(a => a.Label.Replace("+ ", "").Equals(text, StringComparison.CurrentCultureIgnoreCase)).Run ?? fallback;
 
         // A shared store enables the monitor action, and the manager action when the user is also
         // an admin. Local profiles get neither.

@@ -12,6 +12,8 @@ public sealed class NoteTile : DashTile
 {
     NoteTileViewModel _vm = null!;
 
+    public NoteTile(DashboardView board, NoteTileViewModel vm) : base(board, vm) => _vm = vm;
+
     /// <summary>
     /// The card tint follows the theme when the tile is built, with a dark olive in dark mode so
     /// text stays readable.

@@ -15,6 +15,8 @@ public sealed class QuickTile : DashTile
 {
     QuickTileViewModel _vm = null!;
 
+    public QuickTile(DashboardView board, QuickTileViewModel vm) : base(board, vm) => _vm = vm;
+
     protected override UIElement BuildBody()
     {
         var caps = _vm.Chosen();

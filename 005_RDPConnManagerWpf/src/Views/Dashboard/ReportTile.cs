@@ -12,6 +12,8 @@ public sealed class ReportTile : DashTile
 {
     ReportTileViewModel _vm = null!;
 
+    public ReportTile(DashboardView board, ReportTileViewModel vm) : base(board, vm) => _vm = vm;
+
     protected override UIElement BuildBody()
     {
         if (_vm.ReportId is null)

@@ -13,6 +13,8 @@ public sealed class WorktimeTile : DashTile
 {
     WorktimeTileViewModel _vm = null!;
 
+    public WorktimeTile(DashboardView board, WorktimeTileViewModel vm) : base(board, vm) => _vm = vm;
+
     protected override UIElement BuildBody()
     {
         // A null Days means the week is still loading; once set it is indexed 0 to 6 with Today as
