@@ -1,3 +1,5 @@
+using RDPConnManager.Data.Api;
+using RDPConnManager.Localization;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.ViewModels.Dashboard;
 
@@ -31,5 +33,32 @@ public class DashboardTests
         Assert.Null(tokyo.ZoneCaption);
         tokyo.ZoneIndex = 1;
         Assert.Equal("Etc/UTC", tokyo.Zone);
+    }
+
+    [Fact]
+    public async Task WeatherPlaceSearchNeedsTwoLettersAndPreselectsTheFirstFind()
+    {
+        var server = new FakeApiServer();
+        var api = new ApiConnectionStore("https://rcm.example.test/", server);
+        api.Login(FakeApiServer.Account, FakeApiServer.Password);
+        server.Methods["FindPlaces"] = args => FakeApiServer.Ok(args.GetProperty("query").GetString() == "Kra"
+            ? new[] { new WeatherPlace("Kraków", "Małopolska", "PL", 50.06, 19.94), new WeatherPlace("Kraśnik", "", "PL", 50.9, 22.2) }
+            : Array.Empty<WeatherPlace>());
+
+        var vm = new WeatherPlaceViewModel(api, " K ");
+        await vm.SearchCommand.ExecuteAsync();
+        Assert.Equal(L.T("reports.dashboard.minLetters"), vm.Status);
+        Assert.False(vm.Accept());
+
+        vm.Query = " Kra ";
+        await vm.SearchCommand.ExecuteAsync();
+        Assert.Equal(2, vm.Results.Count);
+        Assert.Equal("Kraków", vm.Chosen?.Name);
+        Assert.True(vm.Accept());
+
+        vm.Query = "Xyz";
+        await vm.SearchCommand.ExecuteAsync();
+        Assert.Null(vm.Chosen);
+        Assert.Equal(L.T("reports.dashboard.placeNotFound"), vm.Status);
     }
 }
