@@ -50,6 +50,18 @@ public enum ConnectionProtocol
     Sql = 6,
     [Description("Citrix (StoreFront)")]
     Citrix = 7,
+    [Description("Telnet")]
+    Telnet = 8,
+    [Description("FTP")]
+    Ftp = 9,
+    [Description("SFTP")]
+    Sftp = 10,
+    /// <summary>VNC straight to the host, not through the gateway.</summary>
+    [LocalizedDescription("core.rdp.protocol.directVnc")]
+    DirectVnc = 11,
+    /// <summary>A place in a client's tree that shows one of the client's stations.</summary>
+    [LocalizedDescription("core.rdp.protocol.freeStation")]
+    FreeStation = 12,
 }
 
 [TypeConverter(typeof(EnumDescriptionConverter))]

@@ -84,4 +84,17 @@ public sealed class ConnectionNode
         copy.ResetCachedJson();
         return copy;
     }
+
+    /// <summary>A copy to be saved as a new node beside this one: a fresh id, the given name and
+    /// no save stamp.</summary>
+    public ConnectionNode Clone(string name)
+    {
+        var clone = Copy();
+        clone.Id = Guid.NewGuid().ToString();
+        clone.Name = name;
+        clone.Version = 0;
+        clone.ModifiedAt = null;
+        clone.ModifiedBy = null;
+        return clone;
+    }
 }

@@ -74,6 +74,14 @@ public sealed class FeedbackReport
     public bool IsOpen => Status is FeedbackStatus.New or FeedbackStatus.InProgress;
 
     /// <summary>
+    /// Changed by someone other than <paramref name="login"/> after <paramref name="seen"/> (the
+    /// round-trip time the user last looked; empty when never).
+    /// </summary>
+    public bool IsUnread(string login, string seen) =>
+        !string.Equals(UpdatedBy ?? CreatedBy, login, StringComparison.OrdinalIgnoreCase)
+        && string.CompareOrdinal(UpdatedAt ?? CreatedAt, seen) > 0;
+
+    /// <summary>
     /// Empty or unparsable text yields DateTime.MinValue instead of throwing, so sorting by these
     /// properties puts such rows first.
     /// </summary>

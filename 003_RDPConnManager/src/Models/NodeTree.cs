@@ -87,6 +87,11 @@ public sealed class NodeTree
     public bool IsDescendantOf(ConnectionNode node, ConnectionNode possibleAncestor)
         => node.Id == possibleAncestor.Id || Ancestors(node).Any(a => a.Id == possibleAncestor.Id);
 
+    /// <summary>The sibling order of the tree as one text: folders first, then the stored sort
+    /// order, then the name.</summary>
+    public string SortKey(ConnectionNode node) =>
+        $"{(node.IsFolder ? 0 : 1)}{(long)node.SortOrder - int.MinValue:D10}{node.Name}";
+
     /// <summary>Breadcrumb path, e.g. "Production / Site / WEBSERVER1".</summary>
     public string PathOf(ConnectionNode node) => string.Join(" / ", Ancestors(node).Reverse().Select(a => a.Name).Append(node.Name));
 

@@ -69,7 +69,13 @@ public sealed record StationInfo(
     string? CodeExpires,
     string? SessionBy,
     bool CanEdit,
-    bool Adhoc = false);
+    bool Adhoc = false)
+{
+    /// <summary>Whether the station allows what a node's settings use: a node that redirects the
+    /// clipboard needs clipboard access, one that redirects drives needs file access.</summary>
+    public bool Matches(RdpSettings settings) =>
+        (!settings.RedirectClipboard || AllowClipboard) && (!settings.RedirectDrives || AllowFiles);
+}
 
 /// <summary>An ad-hoc session code with its lifecycle state, for the Remote Support page.</summary>
 public sealed record StationAdhocConnect(StationInfo Station, StationConnectResult Connect);

@@ -34,5 +34,5 @@ public sealed record StartStat(
     string Title,
     string Value,
     string Detail,
-    Brush Accent,
-    Action Click);
+    Brush? Accent = null,
+    Action? Click = null);

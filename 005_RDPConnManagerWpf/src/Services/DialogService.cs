@@ -30,8 +30,8 @@ public sealed class DialogService : IDialogService
         Dialogs.AskWithOption(Owner, text, optionText, title, defaultNo, optionChecked);
     public bool? AskYesNoCancel(string text, string? title = null) => Dialogs.AskYesNoCancel(Owner, text, title);
     public int Choose(string title, string heading, string text, DialogKind kind, IReadOnlyList<string> buttons,
-        int defaultButton = 0, int cancelButton = -1) =>
-        Dialogs.Choose(Owner, title, heading, text, kind, buttons, defaultButton, cancelButton);
+        int defaultIndex = 0, int cancelIndex = -1) =>
+        Dialogs.Choose(Owner, title, heading, text, kind, buttons, defaultIndex, cancelIndex);
     public string? Prompt(string title, string prompt, bool required = false, bool multiline = false,
         string? initial = null, string okText = "", string cancelText = "") =>
         Dialogs.Prompt(Owner, title, prompt, required, multiline, initial, okText, cancelText);

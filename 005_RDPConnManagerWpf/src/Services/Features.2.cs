@@ -407,7 +407,7 @@ public static partial class Features
                 "file" => OtpUi.QrSource.File,
                 _ => OtpUi.QrSource.Auto,
             };
-            var account = OtpUi.PickQr(ctx.Owner, L.T("security.features.qrTitle"), source, null);
+            var account = OtpUi.PickQr(ctx.Owner, L.T("security.features.qrTitle"), source);
             if (account != null && ctx.Data is Action<QrSecretReader.Account> apply)
                 apply(account);
         });

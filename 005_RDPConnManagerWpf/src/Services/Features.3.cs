@@ -404,7 +404,7 @@ public static partial class Features
             CalendarService.Current = null;
             return;
         }
-        var service = new CalendarService(new ApiCalendarApi(host.Api), clock: CalendarDemoClock);
+        var service = new CalendarService(new ApiCalendarApi(host.Api), utcNow: CalendarDemoClock);
         CalendarService.Current = service;
         host.ServerEvents += service.OnServerEvents;
         service.RemindersDue += reminders => ShowCalendarReminders(host, reminders);
@@ -416,7 +416,7 @@ public static partial class Features
             // The timer ticks every 30 s, so every tenth tick is a refresh about every 5 min;
             // reminders are still checked on each tick. While the service is off, neither happens,
             // and the tick count does not advance.
-            if (++_calendarTicks % 10 == 0) service.RefreshAsync(fromPolling: true);
+            if (++_calendarTicks % 10 == 0) service.RefreshAsync(force: false);
             if (WpfSettings.Current.CalendarReminders) service.CheckReminders();
         };
         _calendarTimer.Start();
@@ -531,7 +531,7 @@ public static partial class Features
             // Reload the tree only when a rotated id matches a node or credential known here, not
             // for rotations elsewhere on the server. The reload is silent.
             if (done.Any(e => host.Tree.Get(e.NodeId!) is not null || host.Tree.GetCredential(e.NodeId!) is not null))
-                host.ReloadFromStore(announce: false);
+                host.ReloadFromStore();
             // Iterate over a copy, because policy windows can leave the set while the events are
             // being handled.
             foreach (var window in RotationWindows.ToList())
@@ -604,13 +604,24 @@ public static partial class Features
                 text = $"{prompt}\n\nCheck the email or SMS the host team holds for it, enter the 2FA Code, and select OK.";
             // The prompt runs on a separate task instead of the calling thread, and its result
             // becomes the provider's answer.
-            return await Task.Run(() =>
-                InputPromptWindow.Ask(RemoteClient.Party.Window, "Host authentication code",
-                    text, "2FA Code", requestAgain: !string.IsNullOrEmpty(invalidAttempt)));
+            return await Task.Run(() => host.Owner.Dispatcher.Invoke(() =>
+                Dialogs.Prompt(host.Owner, "Host authentication code", text, required: true) ?? ""));
         };
         api.ReloginCodeProvider = OnCredentialExpired;
         api.ReloginKeyProvider = OnSecurityKeyRequired;
     }
+
+    /// <summary>An expired session signs back in with an authenticator code, asked on the UI
+    /// thread through the program's login prompts; null declines.</summary>
+    private static string? OnCredentialExpired(string? error) =>
+        Application.Current.Dispatcher.Invoke(() => new WpfSessionPrompts().Code(
+            new CodePromptRequest(L.T("main.relogin.codeTitle"), L.T("main.relogin.codeMessage"), error)));
+
+    /// <summary>An expired session's re-sign-in asks for a security key through the program's
+    /// login prompts; null declines.</summary>
+    private static SecurityKeyAssertion? OnSecurityKeyRequired(SecurityKeyRequest request) =>
+        Application.Current.Dispatcher.Invoke(() =>
+            ((ISessionPrompts)new WpfSessionPrompts()).SecurityKey(request, "", null)?.Assertion);
 
     #region Reports
 

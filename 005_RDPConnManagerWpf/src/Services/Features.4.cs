@@ -100,7 +100,7 @@ public static partial class Features
 
         SystemRegistryFiles files = new();
         AccessReviewsViewModel model = new(
-            new ApiRegistryApi(api), files, RegistryNodes(host, forReview: true), host.IsAdmin, reviewId, clientId);
+            new ApiRegistryApi(api), files, RegistryNodes(host, clientsOnly: true), host.IsAdmin, reviewId, clientId);
         _reviewsWindow = new AccessReviewsWindow(model) { Owner = WindowOwnership.Usable(host.Owner) };
         files.Owner = () => _reviewsWindow;
         _reviewsWindow.Closed += (_, _) =>
@@ -118,7 +118,7 @@ public static partial class Features
     {
         try
         {
-            List<AccessReview> reviews = await Task.Run(() => api.GetAccessReviews(onlyMine: true));
+            List<AccessReview> reviews = await Task.Run(() => api.GetAccessReviews(mine: true));
             // Only reviews in the Open state count. With an empty list the count becomes zero.
             _myPendingReviews = reviews.Count(r => r.State == AccessReviewState.Open);
         }
@@ -218,6 +218,60 @@ public static partial class Features
         // A missing inventory record (last is null) falls through to collection, so the first
         // connection to a machine always collects.
         await CollectInventoryAsync(host, node!, silent: true);
+    }
+
+    /// <summary>How one inventory collection ended.</summary>
+    internal enum InventoryRunResult { Collected, Skipped, Failed }
+
+    /// <summary>
+    /// Collects a machine's inventory over WinRM, without the remote tools window, and saves it;
+    /// a failure is noted on the node. A node already being collected is skipped. A silent run
+    /// reports nothing; otherwise the outcome goes to the status bar, and a failed run the user
+    /// asked for also to a dialog.
+    /// </summary>
+    internal static async Task<InventoryRunResult> CollectInventoryAsync(IMainHost host, ConnectionNode? node,
+        bool silent = false, bool userInitiated = false)
+    {
+        if (node is null || node.IsFolder || !InventoryRunning.Add(node.Id))
+            return InventoryRunResult.Skipped;
+        try
+        {
+            if (!silent) host.SetStatus(L.T("remote.tools.collecting"));
+            var session = RemoteToolsSession.Create(host, node, out var error);
+            if (session is not null)
+            {
+                await using (session)
+                {
+                    try
+                    {
+                        var data = InventoryData.Parse(await session.RunAsync(
+                            RemoteScripts.Inventory(includePrograms: true), CancellationToken.None, TimeSpan.FromMinutes(4)));
+                        await BackupScripts.AddBackupsAsync(session, data, CancellationToken.None);
+                        await Task.Run(() => RemoteToolsData.SaveInventory(host, node, data));
+                        if (!silent) host.SetStatus(L.T("remote.tools.inventorySaved"));
+                        return InventoryRunResult.Collected;
+                    }
+                    catch (Exception ex) when (ex is not OutOfMemoryException)
+                    {
+                        error = session.Explain(ex);
+                    }
+                }
+            }
+            // No session and no error: the connect gate was refused, which is no fault.
+            if (error is null) return InventoryRunResult.Skipped;
+            var message = error;
+            await Task.Run(() => RemoteToolsData.ReportFailure(host, node, message));
+            if (!silent)
+            {
+                host.SetStatus(node.Name + ": " + message);
+                if (userInitiated) Dialogs.Error(host.Owner, message, node.Name);
+            }
+            return InventoryRunResult.Failed;
+        }
+        finally
+        {
+            InventoryRunning.Remove(node.Id);
+        }
     }
 
     /// <summary>
@@ -329,6 +383,9 @@ public static partial class Features
         first.Start();
         return;
 
+        // A server without the work-note service does not know the method.
+        static bool WorkNoteUnavailable(Exception ex) => ApiErrors.IsUnknownMethod(ex);
+
         async Task RefreshWorkNoteStatusAsync()
         {
             if (host.Api == null)
@@ -344,7 +401,7 @@ public static partial class Features
                 missing.Clear();
                 // Network reads run off the UI thread. The visibility and text updates after the
                 // await rely on resuming on the dispatcher thread that owns these controls.
-                missing.AddRange(await Task.Run(host.Api!.GetMissingWorkNotes));
+                missing.AddRange(await Task.Run(() => host.Api!.GetMissingWorkNotes()));
                 status.Visibility = missing.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
                 text.Text = L.F("reports.features.missingNotes", ("count", missing.Count));
             }

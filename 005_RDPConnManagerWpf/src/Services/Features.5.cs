@@ -378,7 +378,7 @@ public static partial class Features
     private sealed class SystemRegistryFiles : IRegistryFiles
     {
         /// <summary>La finestra proprietaria delle finestre di dialogo, letta ad ogni apertura.</summary>
-        public Func<Window?> Owner { get; init; } = () => null;
+        public Func<Window?> Owner { get; set; } = () => null;
 
         public string? Open(string filter)
         {

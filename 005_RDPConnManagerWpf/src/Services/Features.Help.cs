@@ -359,7 +359,7 @@ public static partial class Features
         var login = host.Db.User?.Login ?? "";
         var seen = host.Config.FeedbackSeenAt ?? "";
         // Při chybě serveru zůstane odznak na posledním známém stavu.
-        _ = Task.Run(() => api.FeedbackList(all: admin))
+        _ = Task.Run(() => api.GetFeedback(mine: !admin))
             .ContinueWith(task => button.Dispatcher.BeginInvoke(() =>
             {
                 // Marking the exception handled keeps a failed fetch from surfacing as an
@@ -370,7 +370,7 @@ public static partial class Features
                     var unread = items.Count(report => report.IsUnread(login, seen));
                     // With no unread reports the content is cleared and the button collapsed, so a
                     // zero count never shows; 3 unread shows as "3 🔴".
-                    button.Content = unread > 0 ? unread.ToString(Locale.Format) + " 🔴" : null;
+                    button.Content = unread > 0 ? unread.ToString(L.Culture) + " 🔴" : null;
                     button.Visibility = unread > 0 ? Visibility.Visible : Visibility.Collapsed;
                 }
             }), TaskScheduler.Default);

@@ -38,7 +38,7 @@ public static partial class Features
     {
         // Without a calendar host the call does nothing, so callers get no window and no message.
         if (_calendarHost is not null)
-            Open("calendar.window", new(_calendarHost, date: date));
+            Open("calendar.window", new(_calendarHost, Argument: date));
     }
 
     /// <summary>
@@ -225,7 +225,7 @@ public static partial class Features
         ManagerWindow.Current = opened;
         opened.Closed += (_, _) =>
         {
-            ((host as MainHost)?.Instance ?? MainHost.Instance)?.ReloadFromStore();
+            host.ReloadFromStore();
             ManagerWindow.Current = null;
         };
         opened.Show();
@@ -291,7 +291,7 @@ public static partial class Features
             .ShowDialog();
         // Reloading after the dialog closes is needed because saved group changes can change
         // access across the tree.
-        host.ReloadFromStore(showWarnings: false); // big access changes on save — the tree must follow
+        host.ReloadFromStore(); // big access changes on save — the tree must follow
         AdminState.LoadGroupHints(host);
     }
 

@@ -24,10 +24,10 @@ public interface IDialogService
         (Ask(text, title, defaultNo, DialogKind.Question), optionChecked);
     bool? AskYesNoCancel(string text, string? title = null);
     /// <summary>
-    /// Returns the clicked button's index, or cancelButton for Esc and the X.
+    /// Returns the clicked button's index, or cancelIndex for Esc and the X.
     /// </summary>
     int Choose(string title, string heading, string text, DialogKind kind, IReadOnlyList<string> buttons,
-        int defaultButton = 0, int cancelButton = -1);
+        int defaultIndex = 0, int cancelIndex = -1);
     string? Prompt(string title, string prompt, bool required = false, bool multiline = false,
         string? initial = null, string okText = "", string cancelText = "");
     /// <summary>

@@ -41,7 +41,8 @@ public sealed partial class ApiConnectionStore
 
     // ---------------------------------------------------------------- stations
 
-    public List<StationInfo> GetStations(string clientId) => Call<List<StationInfo>>("GetStations", new { clientId }) ?? [];
+    /// <summary>The stations of one client; with no client, every station the user may see.</summary>
+    public List<StationInfo> GetStations(string? clientId = null) => Call<List<StationInfo>>("GetStations", new { clientId }) ?? [];
     public StationEnrollment CreateStation(string clientId, string name, StationAccessMode mode)
         => Call<StationEnrollment>("CreateStation", new { clientId, name, mode, serverUrl = _baseUri.ToString() })
         ?? throw new InvalidOperationException(L.T("stations.api.noCode"));
@@ -53,7 +54,7 @@ public sealed partial class ApiConnectionStore
         => Call<StationInfo>("UpdateStation",
             new { stationId, name, mode, allowControl, allowFiles, allowClipboard });
     public void DeleteStation(string stationId) => Call("DeleteStation", new { stationId });
-    public StationInfo ClaimStation(string clientId, string code, string name, StationAccessMode mode)
+    public StationInfo ClaimStation(string clientId, string code, string? name, StationAccessMode mode)
         => Call<StationInfo>("ClaimStation", new { clientId, code, name, mode })
         ?? throw new InvalidOperationException(L.T("stations.api.noClaim"));
 

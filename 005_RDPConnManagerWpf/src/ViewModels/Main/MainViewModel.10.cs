@@ -200,21 +200,21 @@ public sealed partial class MainViewModel : WindowViewModel
         var tunControl = admin || tunnel?.CanControl == true;
         if (tunnel is not null)
         {
-            // A tunnel with no known state is treated as Idle.
-            var tunState = _tunnels.FirstOrDefault(s => s.Tunnel.Id == tunnel.Id)?.State ?? TunnelState.Idle;
+            // A tunnel with no known state is treated as Down.
+            var tunState = _tunnels.FirstOrDefault(s => s.Tunnel.Id == tunnel.Id)?.State ?? TunnelState.Down;
             tunHeader = L.F(
                 tunState switch
                 {
-                    TunnelState.Connected => "main.tree.tunnelHeaderUp",
+                    TunnelState.Up => "main.tree.tunnelHeaderUp",
                     TunnelState.Connecting => "main.tree.tunnelHeaderConnecting",
-                    TunnelState.Error => "main.tree.tunnelHeaderFailed",
+                    TunnelState.Failed => "main.tree.tunnelHeaderFailed",
                     _ => tunnel.KeepAlive ? "main.tree.tunnelHeaderDisconnected" : "main.tree.tunnelHeaderOnDemand"
                 }, ("name", tunnel.Name));
             // Reconnect is offered only when the tunnel is neither connecting nor connected.
             // Disconnect is offered in exactly those two states.
-            tunReconnect = tunControl && tunState is not TunnelState.Connecting and not TunnelState.Connected;
-            tunConnectLabel = tunState == TunnelState.Error ? L.T("main.tree.tunnelReconnect") : L.T("main.tree.tunnelConnect");
-            tunDisconnect = tunControl && tunState is TunnelState.Connecting or TunnelState.Connected;
+            tunReconnect = tunControl && tunState is not TunnelState.Connecting and not TunnelState.Up;
+            tunConnectLabel = tunState == TunnelState.Failed ? L.T("main.tree.tunnelReconnect") : L.T("main.tree.tunnelConnect");
+            tunDisconnect = tunControl && tunState is TunnelState.Connecting or TunnelState.Up;
         }
         // New entries go into the selected folder, or beside the selected connection. With no
         // selection the value is null, meaning the root.
@@ -375,7 +375,7 @@ public sealed partial class MainViewModel : WindowViewModel
         {
             var msg = cx.Deleted
                 ? L.F("main.tree.conflictDeleted", ("name", node.Name))
-                : L.F("main.tree.conflictChanged", ("name", node.Name), ("who", ClientCardView.WhoWhen(cx)));
+                : L.F("main.tree.conflictChanged", ("name", node.Name), ("who", RDPConnManager.Wpf.ViewModels.ClientCard.ClientCardViewModel.WhoWhen(cx)));
             if (Dialogs.Ask(msg, L.T("main.tree.conflictTitle"), false, DialogKind.Warning))
             {
                 // Reintenta guardando encima de lo que haya.

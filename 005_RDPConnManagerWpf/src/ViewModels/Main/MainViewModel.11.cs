@@ -112,7 +112,7 @@ public sealed partial class MainViewModel : WindowViewModel
         && SearchText.Length == 0 && _tree.Nodes.Count == 0;
 
     /// <summary>
-    /// Sort key for tunnel rows: Suspended 0, Starting 1, Running 2, and any other state 3, which
+    /// Sort key for tunnel rows: Down 0, Connecting 1, Up 2, and any other state 3, which
     /// puts unknown states last.
     /// </summary>
     internal static int TunnelStateOrder(TunnelState s)
@@ -120,13 +120,13 @@ public sealed partial class MainViewModel : WindowViewModel
         int order;
         switch (s)
         {
-            case TunnelState.Suspended:
+            case TunnelState.Down:
                 order = 0;
                 break;
-            case TunnelState.Starting:
+            case TunnelState.Connecting:
                 order = 1;
                 break;
-            case TunnelState.Running:
+            case TunnelState.Up:
                 order = 2;
                 break;
             default:

@@ -59,7 +59,7 @@ public sealed partial class MainViewModel : WindowViewModel
     /// <summary>Per-host reachability of the active API library. Best-effort:
     /// a failed read keeps the last badges.</summary>
 
-    private async void RefreshHostHealthAsync()
+    private async void RefreshHostHealth()
     {
         // Api is read once, so the whole refresh uses one library even if Api changes during the
         // await.
@@ -85,7 +85,7 @@ public sealed partial class MainViewModel : WindowViewModel
     /// <summary>Remote-tools marks. Best-effort: a failed read keeps the last
     /// badges.</summary>
 
-    private async void RefreshInventoryStatesAsync()
+    private async void RefreshInventoryStates()
     {
         if (!TreeStatusIcons || _closed) return;
         if (_inventoryLoading)

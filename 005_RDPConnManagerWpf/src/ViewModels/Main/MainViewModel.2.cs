@@ -215,7 +215,7 @@ public sealed partial class MainViewModel : WindowViewModel
         var tunnelLaunch = TunnelFor(node);
         if (tunnelLaunch is not null)
         {
-            ConnectThroughTunnel(node, info, tunnelLaunch, external, rdpUser, onAttach: null);
+            ConnectThroughTunnel(node, info, tunnelLaunch, external, rdpUser);
             return;
         }
         Launch(node, info, external, rdpUser);
@@ -343,7 +343,7 @@ public sealed partial class MainViewModel : WindowViewModel
         // request access (0), connect anyway (1) or cancel (2), and only 1 proceeds.
         if (Api is null)
             return Dialogs.Ask(L.F("main.busy.continue", ("text", text)), L.T("main.busy.title"),
-                defaultYes: true, kind: DialogKind.Warning);
+                kind: DialogKind.Warning);
 
         var choice = Dialogs.Choose(L.T("main.busy.title"),
             L.F("main.busy.heading", ("name", node.Name)), text,

@@ -232,7 +232,7 @@ public sealed partial class MainViewModel : WindowViewModel
         string? otp = null;
         // A code is asked for when a previous code was rejected, or when this tunnel is neither Up
         // nor Connecting. A tunnel missing from _tunnels counts as not running, so it asks.
-        if (tunnel.OtpMode == OtpMode.ByCode &&
+        if (tunnel.OtpMode == OtpMode.Prompt &&
             (otpError != null || _tunnels.FirstOrDefault(s => s.Tunnel.Id == tunnel.Id)?.State is not (TunnelState.Up or TunnelState.Connecting)))
         {
             otp = OtpCodeWindow.Ask(Dialogs.Owner, api, tunnel, node.Id, otpError);
@@ -332,7 +332,7 @@ public sealed partial class MainViewModel : WindowViewModel
         var api = Api;
         // Wireguard tunnels are never offered for re-establishment, and nodes without a tunnel are
         // not either. In both cases the caller reports the error itself.
-        if (api == null || TunnelFor(node) is not { } tunnel || tunnel.Type == TunnelType.Wireguard)
+        if (api == null || TunnelFor(node) is not { } tunnel || tunnel.Type == TunnelType.WireGuard)
             return false;
         // A tunnel id in the set means a dialog for that tunnel is already open, so the same
         // question is never shown twice at once. The finally block removes the id on every exit
@@ -368,7 +368,7 @@ public sealed partial class MainViewModel : WindowViewModel
                 return true;
             // jednorázový kód pro obnovení tunelu, pokud ho tunel vyžaduje
             string? otp = null;
-            if (tunnel.OtpMode == OtpMode.ByCode)
+            if (tunnel.OtpMode == OtpMode.Prompt)
             {
                 otp = OtpCodeWindow.Ask(Dialogs.Owner, api, tunnel, node.Id, null);
                 if (otp == null)

@@ -66,7 +66,7 @@ public sealed partial class MainViewModel : WindowViewModel
     Dictionary<string, InventoryStatus> _inventoryStates =
         new(StringComparer.Ordinal);
 
-    readonly Dictionary<string, (DateTime Fetched, List<InventoryHostHit> Hosts)> _inventoryPaletteCache
+    readonly Dictionary<string, (DateTime Stamp, List<InventoryHostHit> Hits)> _inventoryPaletteCache
         = new(StringComparer.OrdinalIgnoreCase);
 
     int _inventoryPaletteGeneration = -1;
@@ -85,7 +85,7 @@ public sealed partial class MainViewModel : WindowViewModel
 
     readonly Dictionary<RdpSessionControl, SessionRecorder> _recorders = new();
 
-    readonly Dictionary<string, (DateTime Start, string User, string Name)> _sessionStarts = new();
+    readonly Dictionary<string, (DateTime Start, string Name, string NodeId)> _sessionStarts = new();
     readonly Dictionary<string, string> _pendingReasons = new();
 
     List<SessionInfo> _activeSessions = new();
@@ -154,7 +154,7 @@ public sealed partial class MainViewModel : WindowViewModel
     public ApiConnectionStore? Api => _db.Store as ApiConnectionStore;
     public bool IsApi => Api != null;
     public bool IsShared => _db.Store.IsShared;
-    public bool IsAdminUser => _db.User is { } user && user.Role == UserRole.Administrator;
+    public bool IsAdminUser => _db.User is { } user && user.Role == UserRole.Admin;
     public bool IsSharedAdmin => IsShared && IsAdminUser;
     public IReadOnlyList<TunnelStatus> Tunnels => _tunnels;
     public IReadOnlyList<SessionInfo> ActiveSessions => _activeSessions;
@@ -368,7 +368,7 @@ public sealed partial class MainViewModel : WindowViewModel
         return node is { IsFolder: false, Locked: false } && string.IsNullOrEmpty(node.Settings.CredentialId) && _access.CanEdit(node);
     });
     /// <summary>True shared admin, or the global administrator working locally outside any client context.</summary>
-    public bool CanManageGlobalCredentials => _db.User == null || _db.User.Role == UserRole.Administrator;
+    public bool CanManageGlobalCredentials => _db.User == null || _db.User.Role == UserRole.Admin;
     public bool CredentialsMenuVisible
     {
         get

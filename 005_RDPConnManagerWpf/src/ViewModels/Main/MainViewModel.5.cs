@@ -212,9 +212,9 @@ public sealed partial class MainViewModel : WindowViewModel
     }
 
     /// <summary>
-    /// Periodically fetches a new bearer token from the API server. The token is stored in
-    /// <see cref="ApiConnectionStore.ApiToken"/> and used from now on. If the refresh token has
-    /// expired or been revoked, the session is closed.
+    /// Periodically hands a fresh Entra token to the API server
+    /// (<see cref="ApiConnectionStore.RefreshEntraToken"/>). If the refresh token has expired or
+    /// been revoked, the session is closed.
     /// </summary>
     private void StartEntraRefresh()
     {
@@ -236,7 +236,10 @@ public sealed partial class MainViewModel : WindowViewModel
         {
             try
             {
-                api.ApiToken = await entra.GetApiAccessTokenAsync(api.Options.BaseUrl);
+                // A token the server refused, or one that could not be had silently, comes back
+                // as a message; the old session stays in use and the next tick tries again.
+                if (await Task.Run(() => entra.Refresh(api.RefreshEntraToken, allowInteractive: false)) is { } problem)
+                    SetStatus(problem, true);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -248,13 +251,13 @@ public sealed partial class MainViewModel : WindowViewModel
                         && (http.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden));
                 if (expired)
                 {
-                    EndEntraSession(L.F("entraui.session.refreshLost", ex.Message));
+                    EndEntraSession(L.F("entraui.session.refreshLost", ("error", ex.Message)));
                 }
                 else
                 {
                     // Any other error, such as a network problem, only shows a warning. The old
                     // token stays in use and the next tick tries again.
-                    SetStatus(L.F("entraui.session.refreshFailedSoon", ex.Message), true);
+                    SetStatus(L.F("entraui.session.refreshFailedSoon", ("error", ex.Message)), true);
                 }
             }
         };
@@ -513,8 +516,7 @@ public sealed partial class MainViewModel : WindowViewModel
                 {
                     continue; // node deleted – cleanup handled elsewhere.
                 }
-                var row = Row(new FavoriteRow(id));
-                row.GroupId = groupId;
+                var row = Row(FavoriteRow.ForItem(id, groupId));
                 FillFavoriteRow(row, node, activeIds);
                 // Items in collapsed groups are left out of the visible rows but still count in
                 // the order, so their numbers stay stable.
@@ -790,7 +792,7 @@ public sealed partial class MainViewModel : WindowViewModel
     public FavoriteGroup? NewFavoriteGroup()
     {
         var name = Dialogs.Prompt(L.T("main.favorites.newGroupTitle"), L.T("main.favorites.newGroupPrompt"),
-            inputWidth: true, actionLabel: L.T("main.favorites.create"));
+            okText: L.T("main.favorites.create"));
         // A cancelled prompt or a blank name creates no group, and the caller gets null.
         if (string.IsNullOrWhiteSpace(name))
         {
@@ -862,7 +864,7 @@ public sealed partial class MainViewModel : WindowViewModel
         }
 
         var name = Dialogs.Prompt(L.T("main.favorites.renameTitle"), L.T("main.favorites.renamePrompt"),
-            inputWidth: true, initial: group.Name, actionLabel: L.T("common.save"));
+            initial: group.Name, okText: L.T("common.save"));
         // A blank name or a rename the service refuses leaves everything unchanged and sets no
         // status.
         if (string.IsNullOrWhiteSpace(name) || !Favorites.RenameGroup(group.Id, name))

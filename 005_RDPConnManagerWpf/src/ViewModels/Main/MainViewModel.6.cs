@@ -74,10 +74,10 @@ public sealed partial class MainViewModel : WindowViewModel
 
     public async Task<FavoritesPullResult> SyncFavoritesFromAccountAsync()
     {
-        if (FavoritesAccount is not { } sync) { return FavoritesPullResult.Unchanged; }
+        if (FavoritesAccount is not { } sync) { return FavoritesPullResult.NoChange; }
         // A second caller while a pull or push is running does not overlap it. It reschedules
         // through the timer instead, so the work is deferred, not lost.
-        if (_favoritesBusy) { ScheduleFavorites(FavoritesPushDelay); return FavoritesPullResult.Unchanged; }
+        if (_favoritesBusy) { ScheduleFavorites(FavoritesPushDelay); return FavoritesPullResult.NoChange; }
         _favoritesBusy = true;
         FavoritesPullResult result;
         try { result = await sync.PullAsync(); }
@@ -87,18 +87,18 @@ public sealed partial class MainViewModel : WindowViewModel
         if (_closed) { return result; }
         switch (result)
         {
-            case FavoritesPullResult.Updated:
+            case FavoritesPullResult.Changed:
                 _favoritesPulled = true;
                 _favoritesOffline = false;
                 PruneFavorites();
                 OnFavoritesChanged();
                 SetStatus(L.T("main.favoritesSync.loaded"), isError: false);
                 break;
-            case FavoritesPullResult.Unchanged:
+            case FavoritesPullResult.NoChange:
                 _favoritesPulled = true;
                 _favoritesOffline = false;
                 break;
-            case FavoritesPullResult.PushedLocal:
+            case FavoritesPullResult.NeedsPush:
                 _favoritesPulled = true;
                 _favoritesOffline = false;
                 // The pull found local changes the server lacks. The busy flag was already cleared
@@ -108,7 +108,7 @@ public sealed partial class MainViewModel : WindowViewModel
             case FavoritesPullResult.Unsupported:
                 ShowFavoritesUnsupported();
                 break;
-            case FavoritesPullResult.Offline:
+            case FavoritesPullResult.Failed:
                 // Being offline still lets local gestures mark changes and schedule pushes, and
                 // the pull is retried after the retry delay.
                 _favoritesOffline = true;
@@ -136,11 +136,11 @@ public sealed partial class MainViewModel : WindowViewModel
     /// <summary>The account favorites changed somewhere else: this process's own writes are
     /// filtered by their request id, so what arrives replaced the server's list - read it back.
     /// While something local is pending, the pull waits for its echo.</summary>
-    private void OnFavoritesChangedOnServer(ServerEvent _)
+    private void OnFavoritesChangedOnServer(ServerEvent e)
     {
         // While a local change is pending, pulling now would replace it with the server's older
         // list. The pull waits until the push's own echo has been filtered out.
-        if (FavoritesAccount is not { } sync || sync.Unsupported || sync.IsOwnStamp(_.RequestId)
+        if (FavoritesAccount is not { } sync || sync.Unsupported || sync.IsOwnStamp(e.RequestId)
             || sync.Pending) { return; }
         _ = SyncFavoritesFromAccountAsync();
     }
@@ -353,7 +353,7 @@ public sealed partial class MainViewModel : WindowViewModel
         RefreshHostHealth();
         _hostHealthTimer.Start();
         StartStationRefresh();
-        CheckForUpdate(interactive: false);
+        CheckForUpdate(manual: false);
     }
 
     /// <summary>Pulls shared configuration from the connected store and applies it - so changes
@@ -414,7 +414,7 @@ public sealed partial class MainViewModel : WindowViewModel
             _dataSignature = signature;
             RebuildTree(SelectedNode?.Id);
             // The shared store is the one truth - the open cards follow it.
-            foreach (var card in OpenCards()) { card.ReloadAll(browseHistory: false); }
+            foreach (var card in OpenCards()) { card.ReloadAll(force: false); }
             SetStatus(L.F("main.live.synced", ("at", DateTime.Now)), isError: false);
         }
         catch (Exception exception)

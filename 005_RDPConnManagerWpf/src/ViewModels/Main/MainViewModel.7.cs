@@ -200,7 +200,7 @@ public sealed partial class MainViewModel : WindowViewModel {
                 : L.F("main.palette.inventoryDetail", ("field", fieldLabel), ("value", hit.Value), ("path", crumb));
             items.Add(new PaletteItem(PaletteKind.Inventory, node.Name, detail,
                 icon, brush, m => RunNode(node, m), node.Host,
-                InventoryValue: hit.Value) { NodeId = node.Id });
+                keywords: hit.Value) { NodeId = node.Id });
         }
 
         return items;
@@ -535,10 +535,10 @@ public sealed partial class MainViewModel : WindowViewModel {
         }
 
         if (tab.Session is { } session) {
-            // The session is unregistered here as well, so its lease is free before RequestClose
+            // The session is unregistered here as well, so its lease is free before Disconnect
             // may close it asynchronously.
             UnregisterSession(session);
-            session.RequestClose();
+            session.Disconnect();
             return;
         }
 

@@ -94,7 +94,7 @@ namespace RDPConnManager.Wpf.ViewModels.Main
       {
         // The server call runs off the UI thread; everything after the await resumes on the
         // dispatcher, so tree changes stay on the UI thread.
-        var list = await Task.Run(Api.GetMyStations);
+        var list = await Task.Run(() => Api.GetStations());
         _stationsUnavailable = false;
         SetStations(list);
         // Command availability depends on the selected station's Enrolled/CanEdit, which may have
@@ -262,7 +262,7 @@ namespace RDPConnManager.Wpf.ViewModels.Main
       if (!(confirmed ?? false))
         return true;
       // Remote means the user chose a plain connection, which the caller creates.
-      if (model.Result == NewConnectionKindViewModel.Choice.Remote)
+      if (model.Result == NewConnectionKindViewModel.Choice.Connection)
         return false;
       _ = AddStationAsync(api, model);
       return true;
@@ -284,7 +284,7 @@ namespace RDPConnManager.Wpf.ViewModels.Main
         else
         {
           var code = model.NormalizedCode;
-          var station = await Task.Run(() => api.ClaimStation(client.Id, code, mode: model.Mode));
+          var station = await Task.Run(() => api.ClaimStation(client.Id, code, null, model.Mode));
           SetStatus(L.F("stations.claim.done",
             ("name", station.Name), ("host", station.Hostname ?? "?"), ("client", client.Name)), false);
           _stationsUnavailable = false;
@@ -618,6 +618,11 @@ namespace RDPConnManager.Wpf.ViewModels.Main
       var visibleCache = new Dictionary<string, bool>();
       var activeIds = ActiveSessionNodeIds();
       TreeNodeItem toSelect = null;
+      // The node and those below it that the user may see and that match the filter.
+      IEnumerable<ConnectionNode> FilterMatches(ConnectionNode node) =>
+        _tree.DescendantsAndSelf(node).Where(n =>
+          (visibleCache.TryGetValue(n.Id, out var v) ? v : visibleCache[n.Id] = _access.CanSee(n))
+          && NodeMatchesFilter(n, filter));
       _rebuilding = true;
       try
       {
@@ -658,7 +663,10 @@ namespace RDPConnManager.Wpf.ViewModels.Main
             if (station != null)
               StationTreeLook.Apply(item, station);
             else
+            {
+              ApplyLook(item, activeIds);
               item.Concurrency = activeIds.Count > 0 && SecondaryBadge(node, activeIds);
+            }
             _items[node.Id] = item;
             if (item.IsStation)
               _stationItems[item.Id] = item;
@@ -699,6 +707,22 @@ namespace RDPConnManager.Wpf.ViewModels.Main
       }
       RelayCommand.Refresh();
     }
+
+    /// <summary>Whether the node's name, host, login or notes contain the filter; an empty
+    /// filter matches every node.</summary>
+    internal static bool NodeMatchesFilter(ConnectionNode node, string filter) =>
+      filter.Length == 0
+      || node.Name.Contains(filter, StringComparison.CurrentCultureIgnoreCase)
+      || (node.Host?.Contains(filter, StringComparison.CurrentCultureIgnoreCase) ?? false)
+      || (node.Username?.Contains(filter, StringComparison.CurrentCultureIgnoreCase) ?? false)
+      || (node.Notes?.Contains(filter, StringComparison.CurrentCultureIgnoreCase) ?? false);
+
+    /// <summary>The concurrency badge: no session of this node is open here, but one of
+    /// another node with the same host is, so the target is already being worked on.</summary>
+    private bool SecondaryBadge(ConnectionNode node, HashSet<string> activeIds) =>
+      !node.IsFolder && !activeIds.Contains(node.Id) && !string.IsNullOrWhiteSpace(node.Host)
+      && activeIds.Any(id => _tree.Get(id)?.Host is { } host
+        && string.Equals(host.Trim(), node.Host.Trim(), StringComparison.OrdinalIgnoreCase));
 
     /// <summary>Updates empty state of tree (first start/search/favorites).</summary>
     private void UpdateTreeEmptyState(string filter)

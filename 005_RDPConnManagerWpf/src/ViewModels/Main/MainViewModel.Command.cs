@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using RDPConnManager.Data;
+using RDPConnManager.Link;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
 using RDPConnManager.Rdp;
@@ -56,7 +57,7 @@ public partial class MainViewModel {
             Dialogs.Info(L.T("main.secret.passwordsHidden"), WindowTitle);
             return null;
         }
-        var enc = property == nameof(ConnectionNode.GatewayPassword) ? node.Settings.GatewayPasswordEnc : node.PasswordEnc;
+        var enc = property == nameof(ConnectionProperties.GatewayPassword) ? node.Settings.GatewayPasswordEnc : node.PasswordEnc;
         string? value;
         // Only crypto and format failures become an error dialog; any other exception still
         // propagates to the caller.
@@ -118,11 +119,11 @@ public partial class MainViewModel {
         var mine = MySessionIds();
         // Distinct logins are counted case-insensitively, so two sessions of the same user count
         // once.
-        var assisted = _activeSessions.Where(s => mine.Contains(s.SessionId)).Select(s => s.UserLogin).Distinct(StringComparer.OrdinalIgnoreCase).Count();
+        var assisted = _activeSessions.Where(s => mine.Contains(s.Id)).Select(s => s.UserLogin).Distinct(StringComparer.OrdinalIgnoreCase).Count();
         var software = AllSessions().Count(s => s.IsActive);
         var stats = new List<RDPConnManager.Wpf.Controls.StartStat>();
         stats.Add(new(L.T("main.start.statClients"), clients.ToString(), L.T("main.start.statClientsDetail")));
-        stats.Add(new(L.T("main.start.statConnections"), connections.ToString(), L.T("main.start.statConnectionsDetail"), Run: QuickConnect));
+        stats.Add(new(L.T("main.start.statConnections"), connections.ToString(), L.T("main.start.statConnectionsDetail"), Click: QuickConnect));
         stats.Add(new(L.T("main.start.statSessions"), software.ToString(), L.N("main.start.statSessionsDetail", software)));
         // The working tile only makes sense for a shared store, where sessions of other staff are
         // known.
@@ -130,7 +131,7 @@ public partial class MainViewModel {
             stats.Add(new(L.T("main.start.statWorking"), assisted.ToString(), L.N("main.start.statWorkingDetail", assisted),
                 assisted > 0 ? _view.Brush("Rcm.PresenceBrush") : null, AssistedSupport));
         if (_tunnels.Count > 0) {
-            var up = _tunnels.Count(t => t.State == TunnelState.Connected);
+            var up = _tunnels.Count(t => t.State == TunnelState.Up);
             var failed = _tunnels.Count(t => t.State == TunnelState.Failed);
             stats.Add(new(L.T("main.start.statTunnels"), $"{up} / {_tunnels.Count}",
                 failed > 0 ? L.F("main.start.statTunnelsFailed", ("failed", failed)) : L.T("main.start.statTunnelsDetail"),
@@ -141,8 +142,8 @@ public partial class MainViewModel {
                 _view.Brush("Rcm.ExpiringBrush"), OpenExpiring));
         var actions = new List<(string, Action)> {
             (L.T("main.start.actionQuickConnect"), QuickConnect),
-            (L.T("main.start.actionNewConnection"), () => AddConnection(null)),
-            (L.T("main.start.actionNewClient"), () => AddClient(null))
+            (L.T("main.start.actionNewConnection"), () => AddNode(NodeKind.Connection)),
+            (L.T("main.start.actionNewClient"), () => AddNode(NodeKind.Client))
         };
         // The user manager entry is offered only to admins of a shared store.
         if (_db.Store.IsShared && user?.Role == UserRole.Admin) actions.Add((L.T("main.start.actionManager"), ShowUsers));
@@ -161,6 +162,23 @@ public partial class MainViewModel {
         if (dlg.ShowInTree) SelectInTree(dlg.Selected.Id);
         else Connect(dlg.Selected, dlg.External);
     }
+
+    /// <summary>The start page's lists: the nodes behind the stored ids that still exist and
+    /// may be seen, each opening its connection when chosen.</summary>
+    private List<StartEntry> ToNodeEntries(IEnumerable<string> ids) =>
+        ids.Select(_tree.Get).OfType<ConnectionNode>().Where(_access.CanSee)
+            .Select(n => { var (glyph, brush) = NodeVisuals.For(n); return new StartEntry(n.Name, _tree.PathOf(n), glyph, brush, () => Connect(n)); })
+            .ToList();
+
+    /// <summary>The node a link names, when it exists and the user may see it.</summary>
+    private ConnectionNode? NodeForLink(string id) => _tree.Get(id) is { } n && _access.CanSee(n) ? n : null;
+
+    private void ShowTunnels() => Open("vpn.panel");
+
+    private void AddStation() => ConnectByCodeCommand.Execute(null);
+
+    /// <summary>The support in progress: the monitor of sessions on this computer.</summary>
+    private void AssistedSupport() => ShowMonitor();
 
     private void HandleLink(string link) {
         _view.ActivateWindow();

@@ -164,7 +164,7 @@ public sealed partial class MainViewModel : WindowViewModel
         {
             // Any failure is captured and returned, not thrown, because an async void method would
             // crash the app on an unhandled exception.
-            try { return (api.CheckClientUpdate(), (Exception?)null); }
+            try { return (api.GetClientUpdate(), (Exception?)null); }
             catch (Exception ex) { return (null, ex); }
         });
         // The window may have closed while the check was running.
@@ -406,7 +406,7 @@ public sealed partial class MainViewModel : WindowViewModel
     private void RevealOnCard(ConnectionNode client, string? kind, string? id,
                               string? entityType = null, string? entityId = null)
     {
-        OpenClientCard(client, pickFromHistory: false);
+        OpenClientCard(client);
         var card = Tabs.FirstOrDefault(t => t.Card?.ClientId == client.Id)?.Card;
         // The card may still be loading, so the reveal is queued on the UI thread. Nothing is
         // revealed if no tab holds the card.

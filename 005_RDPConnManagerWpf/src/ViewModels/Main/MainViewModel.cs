@@ -235,7 +235,7 @@ public sealed partial class MainViewModel : WindowViewModel
         ExitCommand = new RelayCommand(Exit);
         QuickConnectCommand = new RelayCommand(QuickConnect);
         AddNodeCommand = new RelayCommand<NodeKind>(AddNode);
-        OpenClientCardCommand = new RelayCommand(() => OpenClientCard(ClientOf(SelectedNode), internetOnly: false),
+        OpenClientCardCommand = new RelayCommand(() => OpenClientCard(ClientOf(SelectedNode)),
             () => ClientOf(SelectedNode) is not null);
         ShowHistoryCommand = new RelayCommand(() => { if (SelectedNode is not null) ShowNodeHistory(SelectedNode); },
             () => SelectedNode is not null);
@@ -253,7 +253,7 @@ public sealed partial class MainViewModel : WindowViewModel
         MonitorCommand = new RelayCommand(() => ShowMonitor(ClientOf(SelectedNode)?.Id));
         MonitorAllCommand = new RelayCommand(() => ShowMonitor(null));
         OpenFeatureCommand = new RelayCommand<string>(id => Open(id));
-        ServerSettingsCommand = new RelayCommand(() => Open("help.settings", section: "mail"));
+        ServerSettingsCommand = new RelayCommand(() => Open("help.settings", argument: "mail"));
         OpenFeatureForSelectedCommand = new RelayCommand<string>(id => Open(id, SelectedNode));
         FullScreenCommand = new RelayCommand(() => CurrentSession()?.ToggleFullScreen(), HasSession);
         // Recording and sharing require a session in the Connected state. Connecting or
@@ -290,7 +290,7 @@ public sealed partial class MainViewModel : WindowViewModel
         GroupsCommand = new RelayCommand(() => OpenAfterFlush("admin.groups"), () => IsSharedAdmin);
         AuditCommand = new RelayCommand(() => Open("admin.audit"), () => IsSharedAdmin);
         ManualCommand = new RelayCommand(OpenManual);
-        CheckUpdateCommand = new RelayCommand(() => CheckForUpdate(interactive: true));
+        CheckUpdateCommand = new RelayCommand(() => CheckForUpdate(manual: true));
         ShortcutsCommand = new RelayCommand(ShowShortcuts);
         FeedbackCommand = new RelayCommand(() => Open("help.feedback"), () => IsApi);
         ChangePasswordCommand = new RelayCommand(ChangePassword);

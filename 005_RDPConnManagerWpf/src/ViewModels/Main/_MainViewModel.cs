@@ -3,6 +3,7 @@ using System.Net.WebSockets;
 using RDPConnManager.Data;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Data.Share;
+using RDPConnManager.Link;
 using RDPConnManager.Models;
 using RDPConnManager.Rdp;
 using RDPConnManager.Wpf.Services;
@@ -221,7 +222,7 @@ public sealed partial class MainViewModel
                 this.WithShareChecks(() =>
                 {
                     // A blank reply is sent as null, and other replies are trimmed.
-                    api.AnswerShareRequest(requestId, accepted, string.IsNullOrWhiteSpace(reply) ? null : reply.Trim());
+                    api.RespondShareRequest(requestId, accepted, string.IsNullOrWhiteSpace(reply) ? null : reply.Trim(), null);
                     return true;
                 }, e.NodeId, L.T("main.share.reply")),
             new RequestToastButtons(
@@ -374,6 +375,32 @@ public sealed partial class MainViewModel
                 L.T("main.share.helpReply"),
                 "",
                 L.T("main.share.notNowReply")));
+    }
+
+    /// <summary>
+    /// Asks a colleague from the chat for help: shares the session shown now ("help only"), hands
+    /// them control once they join, and invites them to watch. Their refusal ends the share again.
+    /// </summary>
+    private async void AskForHelp(string login, string name)
+    {
+        if (Api is not { } api || CurrentSession() is not { } session)
+        {
+            Dialogs.Info(L.T("main.share.needsSession"), ShareTitle);
+            return;
+        }
+        var fresh = !_shares.ContainsKey(session);
+        if (await EnsureShareAsync(session) is not { } share) return;
+        if (fresh) _helpOnlyShares[session] = login;
+        share.AutoGrantLogin = login;
+        try
+        {
+            await Task.Run(() => api.InviteToShare(share.Info.Code, login, null));
+            SetStatus(L.F("main.share.requestViewSent", ("who", name)));
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or UnauthorizedAccessException)
+        {
+            ShowError(L.T("main.share.shareFailed"), ex);
+        }
     }
 
     /// <summary>Lehnt ein Eingeladener ab, endet die nur für ihn gestartete Freigabe, solange niemand zusieht.</summary>
