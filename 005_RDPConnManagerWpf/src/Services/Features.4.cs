@@ -363,7 +363,7 @@ public static partial class Features
         {
             new MissingWorkNoteWindow(host.Api!, missing) { Owner = Dialogs.Owner(host.Owner) }.ShowDialog();
             _ = RefreshWorkNoteStatusAsync();
-            _ = host.RefreshActionStateAsync();
+            ViewModels.RelayCommand.Refresh();
         };
         host.AddStatusItem(status);
         _notesStatus = status;

@@ -164,9 +164,9 @@ public partial class MainViewModel {
     }
 
     /// <summary>The start page's lists: the nodes behind the stored ids that still exist and
-    /// may be seen, each opening its connection when chosen.</summary>
+    /// the user may open, each opening its connection when chosen.</summary>
     private List<StartEntry> ToNodeEntries(IEnumerable<string> ids) =>
-        ids.Select(_tree.Get).OfType<ConnectionNode>().Where(_access.CanSee)
+        ids.Select(_tree.Get).OfType<ConnectionNode>().Where(_access.HasAccess)
             .Select(n => { var (glyph, brush) = NodeVisuals.For(n); return new StartEntry(n.Name, _tree.PathOf(n), glyph, brush, () => Connect(n)); })
             .ToList();
 
