@@ -618,11 +618,16 @@ namespace RDPConnManager.Wpf.ViewModels.Main
       var visibleCache = new Dictionary<string, bool>();
       var activeIds = ActiveSessionNodeIds();
       TreeNodeItem toSelect = null;
-      // The node and those below it that the user may see and that match the filter.
+      // The node and those below it that the user may see and that match the filter; a
+      // free-station node also matches through the station it shows.
       IEnumerable<ConnectionNode> FilterMatches(ConnectionNode node) =>
         _tree.DescendantsAndSelf(node).Where(n =>
           (visibleCache.TryGetValue(n.Id, out var v) ? v : visibleCache[n.Id] = _access.CanSee(n))
-          && NodeMatchesFilter(n, filter));
+          && (NodeMatchesFilter(n, filter)
+            || n.Settings.Protocol == ConnectionProtocol.FreeStation && _tree.ClientOf(n) is { } client
+              && _stationsByClient.TryGetValue(client.Id, out var shown)
+              && shown.FirstOrDefault(s => s.Matches(n.Settings)) is { } station
+              && StationTreeLook.Matches(station, filter)));
       _rebuilding = true;
       try
       {
