@@ -220,60 +220,6 @@ public static partial class Features
         await CollectInventoryAsync(host, node!, silent: true);
     }
 
-    /// <summary>How one inventory collection ended.</summary>
-    internal enum InventoryRunResult { Collected, Skipped, Failed }
-
-    /// <summary>
-    /// Collects a machine's inventory over WinRM, without the remote tools window, and saves it;
-    /// a failure is noted on the node. A node already being collected is skipped. A silent run
-    /// reports nothing; otherwise the outcome goes to the status bar, and a failed run the user
-    /// asked for also to a dialog.
-    /// </summary>
-    internal static async Task<InventoryRunResult> CollectInventoryAsync(IMainHost host, ConnectionNode? node,
-        bool silent = false, bool userInitiated = false)
-    {
-        if (node is null || node.IsFolder || !InventoryRunning.Add(node.Id))
-            return InventoryRunResult.Skipped;
-        try
-        {
-            if (!silent) host.SetStatus(L.T("remote.tools.collecting"));
-            var session = RemoteToolsSession.Create(host, node, out var error);
-            if (session is not null)
-            {
-                await using (session)
-                {
-                    try
-                    {
-                        var data = InventoryData.Parse(await session.RunAsync(
-                            RemoteScripts.Inventory(includePrograms: true), CancellationToken.None, TimeSpan.FromMinutes(4)));
-                        await BackupScripts.AddBackupsAsync(session, data, CancellationToken.None);
-                        await Task.Run(() => RemoteToolsData.SaveInventory(host, node, data));
-                        if (!silent) host.SetStatus(L.T("remote.tools.inventorySaved"));
-                        return InventoryRunResult.Collected;
-                    }
-                    catch (Exception ex) when (ex is not OutOfMemoryException)
-                    {
-                        error = session.Explain(ex);
-                    }
-                }
-            }
-            // No session and no error: the connect gate was refused, which is no fault.
-            if (error is null) return InventoryRunResult.Skipped;
-            var message = error;
-            await Task.Run(() => RemoteToolsData.ReportFailure(host, node, message));
-            if (!silent)
-            {
-                host.SetStatus(node.Name + ": " + message);
-                if (userInitiated) Dialogs.Error(host.Owner, message, node.Name);
-            }
-            return InventoryRunResult.Failed;
-        }
-        finally
-        {
-            InventoryRunning.Remove(node.Id);
-        }
-    }
-
     /// <summary>
     /// Odešle <c>Wake-on-LAN</c> na cílový stroj. MAC se bere z posledního sběru inventáře, pokud je.
     /// </summary>
