@@ -57,10 +57,17 @@ public sealed class MessengerService
         var messenger = new MessengerService(host, api, myId);
         Current = messenger;
         // Calls go with messaging: the same server, the same people.
+        var calls = new Calls.CallManager(new Calls.ApiCallBackend(api), Calls.CallServices.Engine, myId,
+            () => WpfSettings.Current.Audio);
+        Calls.CallServices.Manager = calls;
+        host.ServerEvents += calls.OnServerEvents;
+        _ = calls.RefreshAsync();
         Calls.CallUiController.Attach(host.Owner, api, myId);
         host.Owner.Closed += (_, _) =>
         {
             messenger.Close();
+            _ = calls.HangUpAsync();
+            if (ReferenceEquals(Calls.CallServices.Manager, calls)) Calls.CallServices.Manager = null;
             if (ReferenceEquals(Current, messenger)) Current = null;
         };
     }

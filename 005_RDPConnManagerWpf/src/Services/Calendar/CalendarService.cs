@@ -41,10 +41,10 @@ public sealed class CalendarService
     readonly HashSet<string> _shownPeople = new(StringComparer.Ordinal);
 
     public CalendarService(ICalendarApi api,
-        Func<DateTime> utcNow = null, TimeZoneInfo zone = null)
+        Func<DateTime> clock = null, TimeZoneInfo zone = null)
     {
         _api = api;
-        _utcNow = utcNow ?? (() => DateTime.UtcNow);
+        _utcNow = clock ?? (() => DateTime.UtcNow);
         _zone = zone ?? TimeZoneInfo.Local;
         _lastReminderCheck = _utcNow();
     }

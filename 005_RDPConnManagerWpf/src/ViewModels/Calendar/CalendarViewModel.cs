@@ -163,7 +163,7 @@ public sealed class CalendarViewModel : WindowViewModel
     {
         if (o == null || !CanDelete(o)) return false;
         var ev = o.Event;
-        if (ev.IsSeries)
+        if (ev.IsRecurring)
         {
             var choice = Dialogs.Choose(WindowTitle, L.T("calendar.series.deleteHeading"),
                 L.F("calendar.series.deleteText", ("title", ev.Title)), DialogKind.Question,
@@ -257,7 +257,7 @@ public sealed class CalendarViewModel : WindowViewModel
 
     /// <summary>A tap on an event that cannot change the calendar says so instead of failing quietly.</summary>
     public void ShowReadOnlyHint(CalendarOccurrence o)
-        => Info.Show(InfoBarSeverity.Informational, text: L.F("calendar.window.readOnlyDrag", ("title", o.Event.Title)));
+        => Info.Show(InfoBarSeverity.Informational, message: L.F("calendar.window.readOnlyDrag", ("title", o.Event.Title)));
 
     /// <summary>Meeting interactions the grid reads synchronously: the occurrence's link state
     /// and whether Join would do anything at all right now.</summary>
@@ -305,7 +305,7 @@ public sealed class CalendarViewModel : WindowViewModel
         await ReloadAsync();
         Service.RefreshAsync(true);
         Info.Show(InfoBarSeverity.Success,
-            text: L.N("calendar.clear.done", count, ("name", calendar.DisplayName)));
+            message: L.N("calendar.clear.done", count, ("name", calendar.DisplayName)));
         return true;
     }
 

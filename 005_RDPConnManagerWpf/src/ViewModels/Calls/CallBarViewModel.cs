@@ -153,7 +153,7 @@ public sealed class CallBarViewModel : WindowViewModel
         // Counts as outgoing ringing only while every other non-left participant is still invited;
         // one joined peer ends it, and with no others it is false.
         var ringingTogether = active != null && others.Count > 0
-            && others.All(p => p.State == CallParticipantState.Invited);
+            && others.All(p => p.State == CallParticipantState.Ringing);
         IsOutgoingRinging = ringingTogether;
         // Only joined peers whose connection failed or dropped make the bar show reconnecting;
         // invited peers never do.
@@ -174,6 +174,6 @@ public sealed class CallBarViewModel : WindowViewModel
         OnPropertyChanged(nameof(IsFull));
     }
 
-    private static void Error(Exception ex) =>
+    private void Error(Exception ex) =>
         Dialogs.Error(L.F("calls.action.failed", ("error", ex.Message)), L.T("calls.title"));
 }

@@ -68,7 +68,7 @@ public sealed class CallPickerViewModel : WindowViewModel
             // Participants that declined still have a row but hold no slot, so they are left out
             // of the count. Without an active call the user alone is counted: Max 5 leaves 4.
             var inCall  = _manager.Active is { } a
-                ?  Math.Max(0,a.Participants.Count(p => p.State != CallParticipantState.Declined))
+                ?  Math.Max(0,a.Participants.Count(p => p.State != CallParticipantState.Left))
                 : 1;
             // For a meeting the running call is ignored. Max 5 always leaves 4, whatever the
             // active call holds.
@@ -137,7 +137,7 @@ public sealed class CallPickerViewModel : WindowViewModel
             // participant row (for a re-invite) but doesn't hold a slot —
             // CallUiState.IsInActiveCall uses the same rule.
             var inCall = IsMeeting || _manager.Active is not { } active ? []
-                : active.Participants.Where(p => p.State != CallParticipantState.Declined)
+                : active.Participants.Where(p => p.State != CallParticipantState.Left)
                     .Select(p => p.UserId).ToHashSet();
             // Only online people are listed, and the user is left out. The ordering uses
             // false-before-true, so people already in the call sort after everyone else.
@@ -221,7 +221,7 @@ public sealed class CallPickerViewModel : WindowViewModel
         // The dialog closes even when some invites failed. The warning lists every failure, one
         // paragraph each.
         if (errors.Count > 0)
-            Wpf.Services.Dialogs.Warning(string.Join("\n\n",errors),L.T("calls.picker.title"));
+            Dialogs.Warning(string.Join("\n\n",errors),L.T("calls.picker.title"));
         RequestClose(true);
     }
 }

@@ -105,7 +105,7 @@ public sealed class CallUiState : ObservableObject
     /// <summary>Is this user participating in the active call (not declined)?</summary>
     public bool IsInActiveCall(string userId)
         => _manager?.Active is { Ended: false } call
-           && call.Participants.Any(p => p.UserId == userId && p.State != CallParticipantState.Declined);
+           && call.Participants.Any(p => p.UserId == userId && p.State != CallParticipantState.Left);
 
     /// <summary>
     /// Whether the «Call» button is active for this person — signaling available,

@@ -46,8 +46,7 @@ namespace RDPConnManager.Wpf.ViewModels.Calls
                 // The custom background choice is listed only when its image path yields a key, so
                 // a missing or unreadable image never shows as an option.
                 effects.AddRange(VideoEffectChoice.Build(
-                    settings.CustomBackgroundPath,
-                    customImageMissing: false)
+                    settings.CustomBackgroundPath)
                     .Where(e => e.Value != "bg:custom"
                         || VideoBackgroundImage.Key(settings.CustomBackgroundPath) is not null));
             }
@@ -406,7 +405,7 @@ namespace RDPConnManager.Wpf.ViewModels.Calls
             // "Calling" needs at least one other person and all of them still ringing; with nobody
             // else the status falls through to the other cases.
             var calling = others.Count > 0 && others.All(p => p.State == CallParticipantState.Ringing);
-            var reconnecting = others.Any(p => p.State == CallParticipantState.Accepted
+            var reconnecting = others.Any(p => p.State == CallParticipantState.Joined
                 && _manager.PeerStates.TryGetValue(p.UserId, out var s)
                 && s is PeerState.Failed or PeerState.Gone);
             StatusText = calling

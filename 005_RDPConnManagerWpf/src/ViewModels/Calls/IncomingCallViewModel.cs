@@ -62,7 +62,7 @@ namespace RDPConnManager.Wpf.ViewModels.Calls
         /// „dzwoni” – bo nie dzwoni.
         /// </summary>
         public bool IsInvite => CallerId != _call.StartedBy
-            || _call.Participants.Any(p => p.State == CallParticipantState.Accepted
+            || _call.Participants.Any(p => p.State == CallParticipantState.Joined
                 && p.UserId != CallerId && p.UserId != _myId);
 
         public string Heading

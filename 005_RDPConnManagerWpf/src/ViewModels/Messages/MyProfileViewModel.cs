@@ -81,7 +81,7 @@ public sealed class MyProfileViewModel : WindowViewModel
         // is required or when the account is already not a local one.
         ShowEntra = _entra is not null && user is not null &&
                     (_entra.Options.Mode == EntraLoginMode.EntraOnly ||
-                     user.AuthSource != UserAuthSource.Local);
+                     user.AuthSource != UserAuthSource.Rcm);
         // The user null check repeats the one above so the compiler sees user as non-null below.
         if (!ShowEntra || user is null) return;
 
@@ -91,14 +91,14 @@ public sealed class MyProfileViewModel : WindowViewModel
             : user.AuthSource switch
             {
                 UserAuthSource.Entra => L.F("entraui.profile.entraAccount", ("upn", upn)),
-                UserAuthSource.Linked => L.F("entraui.profile.linked", ("upn", upn)),
+                UserAuthSource.Both => L.F("entraui.profile.linked", ("upn", upn)),
                 _ => L.T("entraui.profile.notLinked"),
             };
 
         // Linking is offered only when sign-in is required, the account is still local and it is
         // not a break-glass account; the null-forgiving operator holds because ShowEntra was true.
         CanLinkEntra = _entra!.Options.Mode == EntraLoginMode.EntraOnly
-            && user.AuthSource == UserAuthSource.Local
+            && user.AuthSource == UserAuthSource.Rcm
             && !user.BreakGlass;
         // ShowEntra has a private setter with no change notification, so it is raised here by hand
         // after every recompute.
@@ -111,7 +111,7 @@ public sealed class MyProfileViewModel : WindowViewModel
         ErrorText = string.Empty;
         try
         {
-            var token = _entra.Token();
+            var token = _entra.Token(interactive: true);
             // A null token means no Microsoft sign-in came back, so the method leaves without an
             // error text.
             if (token is null) return;

@@ -149,7 +149,7 @@ public sealed class PositionsViewModel : WindowViewModel
         // deleted at once.
         if (users > 0 && !Dialogs.Ask(
                 L.N("main.positions.deleteQuestion", users, ("name", row.Name)),
-                WindowTitle, defaultYes: true, DialogKind.Warning))
+                WindowTitle, destructive: false, DialogKind.Warning))
             return;
 
         var index = Rows.IndexOf(row);

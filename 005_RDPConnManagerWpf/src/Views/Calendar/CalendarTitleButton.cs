@@ -27,7 +27,7 @@ public sealed class CalendarTitleButton : Button
 
 	public CalendarTitleButton()
 	{
-		Click += (_, _) => Features.OpenCalendar();
+		Click += (_, _) => Features.OpenCalendar(null);
 		// The menu is built on open, not at startup.
 		ContextMenu = new ContextMenu();
 		ContextMenuOpening += (_, _) => BuildMenu();
@@ -121,7 +121,7 @@ public sealed class CalendarTitleButton : Button
 		// now.
 		if (service?.SupportsMeetings == true && CalendarMeetings.CanStartNow)
 			menu.Items.Add(Item(L.T("calendar.meeting.newNow"), "\uE717", () => CalendarMeetings.StartNow(Window.GetWindow(this)), null));
-		menu.Items.Add(Item(L.T("calendar.main.open"), "\uE787", () => Features.OpenCalendar(), "Ctrl+Shift+D"));
+		menu.Items.Add(Item(L.T("calendar.main.open"), "\uE787", () => Features.OpenCalendar(null), "Ctrl+Shift+D"));
 	}
 
 	private static MenuItem Item(string text, string glyph, System.Action action, string? gesture)
