@@ -1,0 +1,31 @@
+using RDPConnManager.Models;
+using RDPConnManager.Wpf.ViewModels.Messages;
+
+namespace RDPConnManager.Tests.Messages;
+
+public class ChatRowsTests
+{
+    private static UserMessage M(string id, string from, string? readAt = null) =>
+        new() { Id = id, FromUserId = from, SentAt = "2026-12-13T10:0" + id + ":00Z", ReadAt = readAt };
+
+    [Fact]
+    public void ReceiptsMarkTheLastOwnMessagesOnlyWhileTheOtherPersonHasNotAnswered()
+    {
+        // Read up to the second, the third still unread: seen on 1, sent on 2.
+        Assert.Equal((2, 1), ChatThreadViewModel.ReceiptPositions([M("0", "me"), M("1", "me", "x"), M("2", "me")], "me"));
+        // All read: no sent marker.
+        Assert.Equal((-1, 1), ChatThreadViewModel.ReceiptPositions([M("0", "me", "x"), M("1", "me", "x")], "me"));
+        // The other person wrote last: no markers at all.
+        Assert.Equal((-1, -1), ChatThreadViewModel.ReceiptPositions([M("0", "me", "x"), M("1", "you")], "me"));
+    }
+
+    [Fact]
+    public void LatestPageKeepsOlderLoadedMessagesAndReplacesTheRest()
+    {
+        List<UserMessage> current = [M("1", "a"), M("2", "a"), M("3", "a")];
+        var merged = ChatThreadViewModel.MergeLatest(current, [M("2", "a"), M("3", "a"), M("4", "a")], limit: 3);
+        Assert.Equal(["1", "2", "3", "4"], merged.Select(m => m.Id));
+        // A short page is the whole conversation.
+        Assert.Equal(["4"], ChatThreadViewModel.MergeLatest(current, [M("4", "a")], limit: 3).Select(m => m.Id));
+    }
+}
