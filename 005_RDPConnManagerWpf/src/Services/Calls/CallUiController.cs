@@ -20,6 +20,8 @@ public sealed class CallUiController
     private readonly ICallManager? _manager;
     private CallBarWindow? _bar;
     private CallPickerWindow? _picker;
+    private readonly Dictionary<string, IncomingCallWindow> _incoming = [];
+    private CallVideoWindow? _video;
 
     private CallUiController(Window owner, ApiConnectionStore api, string myId)
     {
@@ -30,7 +32,11 @@ public sealed class CallUiController
         CallUiState.Instance.Attach(_manager);
         if (_manager is null) return;
         _manager.Changed += () => owner.Dispatcher.BeginInvoke(Update);
-        _manager.IncomingCall += (_, _) => owner.Dispatcher.BeginInvoke(() => SoundService.Current.Notify(SoundEvent.IncomingCall));
+        _manager.IncomingCall += (call, callerId) => owner.Dispatcher.BeginInvoke(() =>
+        {
+            SoundService.Current.Notify(SoundEvent.IncomingCall);
+            ShowIncoming(call, callerId);
+        });
         _manager.CallEnded += (_, _) => owner.Dispatcher.BeginInvoke(() =>
         {
             _ = SoundService.Current.StopRingAsync();
@@ -49,6 +55,8 @@ public sealed class CallUiController
         {
             controller._picker?.Close();
             controller._bar?.Close();
+            controller._video?.Close();
+            foreach (var window in controller._incoming.Values.ToList()) window.Close();
             CallUiState.Instance.Attach(null);
             if (ReferenceEquals(Current, controller)) Current = null;
         };
@@ -76,6 +84,33 @@ public sealed class CallUiController
             () => Task.FromResult(_manager.MaxParticipants), meeting);
     }
 
+    /// <summary>The call's video window, one at a time, on the shared engine and the saved camera settings.</summary>
+    private void OpenVideo()
+    {
+        if (_manager is null) return;
+        if (_video is null)
+        {
+            var engine = CallServices.Engine;
+            var view = engine as CallEngine;
+            var vm = new CallVideoViewModel(_manager, _myId, view is null ? null : view.SetLayoutAsync, engine,
+                WpfSettings.Current.Audio, () => WpfSettings.Current.Save());
+            _video = new CallVideoWindow(vm, view, _owner);
+            _video.Closed += (_, _) => _video = null;
+            _video.Show();
+        }
+        _video.Activate();
+    }
+
+    /// <summary>One answer window per ringing call; it closes itself once the call is answered elsewhere or gone.</summary>
+    private void ShowIncoming(CallInfo call, string callerId)
+    {
+        if (_manager is null || _incoming.ContainsKey(call.Id)) return;
+        var window = new IncomingCallWindow(new IncomingCallViewModel(_manager, call, callerId, _myId), _owner);
+        _incoming[call.Id] = window;
+        window.Closed += (_, _) => _incoming.Remove(call.Id);
+        window.Show();
+    }
+
     /// <summary>The bar shows while a call runs; an outgoing call rings until someone joins.</summary>
     private void Update()
     {
@@ -83,7 +118,7 @@ public sealed class CallUiController
         {
             if (_bar is null)
             {
-                _bar = new CallBarWindow(new CallBarViewModel(_manager, _myId, OpenPicker), _owner);
+                _bar = new CallBarWindow(new CallBarViewModel(_manager, _myId, OpenPicker, OpenVideo), _owner);
                 _bar.Closed += (_, _) => _bar = null;
                 _bar.Show();
             }
