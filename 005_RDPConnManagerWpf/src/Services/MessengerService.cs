@@ -63,12 +63,16 @@ public sealed class MessengerService
         host.ServerEvents += calls.OnServerEvents;
         _ = calls.RefreshAsync();
         Calls.CallUiController.Attach(host.Owner, api, myId);
+        // A conversation weaves in its call log with the person.
+        ViewModels.Messages.ChatThreadViewModel.CallLog = withId => api.GetCallLog(withId);
         host.Owner.Closed += (_, _) =>
         {
             messenger.Close();
             _ = calls.HangUpAsync();
             if (ReferenceEquals(Calls.CallServices.Manager, calls)) Calls.CallServices.Manager = null;
-            if (ReferenceEquals(Current, messenger)) Current = null;
+            if (!ReferenceEquals(Current, messenger)) return;
+            Current = null;
+            ViewModels.Messages.ChatThreadViewModel.CallLog = null;
         };
     }
 
