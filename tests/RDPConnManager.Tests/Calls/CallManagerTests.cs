@@ -60,6 +60,8 @@ public class CallManagerTests
     [Fact]
     public async Task IncomingCallIsAnsweredConnectedAndHungUp()
     {
+        // Without a UI context the manager handles events where they arrive.
+        SynchronizationContext.SetSynchronizationContext(null);
         var api = new Api { Calls = [Call(CallParticipantState.Ringing)] };
         var engine = new Engine();
         var manager = new CallManager(api, engine, "u1", () => new AudioSettings());

@@ -71,6 +71,12 @@ public sealed class CallManager : ICallManager
     /// a signal from a peer of the active call goes to the engine.</summary>
     public void OnServerEvents(IReadOnlyList<ServerEvent> events)
     {
+        // The engine lives on the UI thread, so the events are handled there.
+        if (_ui is not null && SynchronizationContext.Current != _ui)
+        {
+            _ui.Post(_ => OnServerEvents(events), null);
+            return;
+        }
         if (events.Any(e => e.Type is ServerEventType.CallInvite or ServerEventType.CallState or ServerEventType.CallConfigChanged))
             _ = RefreshAsync();
         foreach (var e in events.Where(e => e.Type == ServerEventType.CallSignal && !string.IsNullOrEmpty(e.Message)))
