@@ -32,6 +32,7 @@ public sealed class CallUiController
         CallUiState.Instance.Attach(_manager);
         if (_manager is null) return;
         _manager.Changed += () => owner.Dispatcher.BeginInvoke(Update);
+        _manager.MediaError += message => owner.Dispatcher.BeginInvoke(() => Dialogs.Warning(owner, message, L.T("calls.title")));
         _manager.IncomingCall += (call, callerId) => owner.Dispatcher.BeginInvoke(() =>
         {
             SoundService.Current.Notify(SoundEvent.IncomingCall);
