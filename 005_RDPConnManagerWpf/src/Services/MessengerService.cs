@@ -57,11 +57,22 @@ public sealed class MessengerService
         var messenger = new MessengerService(host, api, myId);
         Current = messenger;
         // Calls go with messaging: the same server, the same people.
+        var calls = new Calls.CallManager(new Calls.ApiCallBackend(api), Calls.CallServices.Engine, myId,
+            () => WpfSettings.Current.Audio);
+        Calls.CallServices.Manager = calls;
+        host.ServerEvents += calls.OnServerEvents;
+        _ = calls.RefreshAsync();
         Calls.CallUiController.Attach(host.Owner, api, myId);
+        // A conversation weaves in its call log with the person.
+        ViewModels.Messages.ChatThreadViewModel.CallLog = withId => api.GetCallLog(withId);
         host.Owner.Closed += (_, _) =>
         {
             messenger.Close();
-            if (ReferenceEquals(Current, messenger)) Current = null;
+            _ = calls.HangUpAsync();
+            if (ReferenceEquals(Calls.CallServices.Manager, calls)) Calls.CallServices.Manager = null;
+            if (!ReferenceEquals(Current, messenger)) return;
+            Current = null;
+            ViewModels.Messages.ChatThreadViewModel.CallLog = null;
         };
     }
 
