@@ -404,7 +404,7 @@ public static partial class Features
             CalendarService.Current = null;
             return;
         }
-        var service = new CalendarService(new ApiCalendarApi(host.Api), utcNow: CalendarDemoClock);
+        var service = new CalendarService(new ApiCalendarApi(host.Api), clock: CalendarDemoClock);
         CalendarService.Current = service;
         host.ServerEvents += service.OnServerEvents;
         service.RemindersDue += reminders => ShowCalendarReminders(host, reminders);

@@ -711,7 +711,7 @@ public sealed class CalendarEventEditorViewModel : WindowViewModel
         {
             int choice = Dialogs.Choose(WindowTitle, L.T("calendar.series.editHeading"),
                 L.F("calendar.series.editText", ("title", _original.Title)), DialogKind.Question,
-                [ L.T("calendar.series.onlyThis"), L.T("calendar.series.all"), L.T("common.cancel") ], 0, cancelButton: 2);
+                [ L.T("calendar.series.onlyThis"), L.T("calendar.series.all"), L.T("common.cancel") ], 0, cancelIndex: 2);
             if (choice is < 0 or 2) return;
             if (choice == 0)
             {
@@ -770,7 +770,7 @@ public sealed class CalendarEventEditorViewModel : WindowViewModel
         {
             int choice = Dialogs.Choose(WindowTitle, L.T("calendar.series.deleteHeading"),
                 L.F("calendar.series.deleteText", ("title", _original.Title)), DialogKind.Question,
-                [ L.T("calendar.series.onlyThis"), L.T("calendar.series.all"), L.T("common.cancel") ], 0, cancelButton: 2);
+                [ L.T("calendar.series.onlyThis"), L.T("calendar.series.all"), L.T("common.cancel") ], 0, cancelIndex: 2);
             if (choice is < 0 or 2) return;
             if (choice == 0)
             {
