@@ -34,7 +34,7 @@ public class ChannelTests
         return buffer[..r.Count];
     }
 
-    private static (ApiConnectionStore Store, FakeApiServer Server) SignedIn()
+    internal static (ApiConnectionStore Store, FakeApiServer Server) SignedIn()
     {
         var server = new FakeApiServer();
         var store = new ApiConnectionStore("https://rcm.example.test", server);

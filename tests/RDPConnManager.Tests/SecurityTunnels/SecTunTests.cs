@@ -1,6 +1,8 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using RDPConnManager.Data.Api;
 using RDPConnManager.Link;
+using RDPConnManager.Localization;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Services.Rotation;
 using RDPConnManager.Wpf.ViewModels.Rotation;
@@ -95,6 +97,47 @@ public class SecTunTests
         Assert.False(TunnelViewModel.FieldVisible(Preset("win-ikev2"), "psk"));
         Assert.True(TunnelViewModel.FieldVisible(Preset("gw-stormshield"), "stormshield"));
         Assert.False(TunnelViewModel.FieldVisible(Preset("gw-openvpn"), "stormshield"));
+    }
+
+    [Fact]
+    public void TotpWindowOffersTheNextStepAndARetryWhenTheStatusCannotBeRead()
+    {
+        var (api, server) = ChannelTests.SignedIn();
+        server.Methods["TotpStatus"] = _ => FakeApiServer.Ok(true);
+        var on = new TotpViewModel(api, "jan");
+        on.OnLoaded();
+        Assert.True(SpinWait.SpinUntil(() => on.ActionVisible, 2000));
+        Assert.Equal(L.T("security.totp.action.disable"), on.ActionText);
+        Assert.Equal(L.T("security.totp.status.enabled"), on.StatusTitle);
+
+        server.Methods.Remove("TotpStatus");
+        var failed = new TotpViewModel(api, "jan");
+        failed.OnLoaded();
+        Assert.True(SpinWait.SpinUntil(() => failed.Info.IsOpen, 2000));
+        Assert.False(failed.ActionVisible);
+        Assert.Equal(L.T("security.totp.retry"), failed.Info.ActionText);
+    }
+
+    [Fact]
+    public void SecurityKeysWindowListsTheKeysAndNamesAServerWithoutThem()
+    {
+        var (api, server) = ChannelTests.SignedIn();
+        server.Methods["GetMySecurityKeys"] = _ => FakeApiServer.Ok(new SecurityKeyOverview(
+            [new("k1", "YubiKey", "2026-01-02T10:00:00Z", null, null), new("k2", "Titan", "?", "2026-03-04T10:00:00Z", null)],
+            true, true, "rcm", true));
+        var vm = new SecurityKeysViewModel(api, "jan");
+        vm.OnLoaded();
+        Assert.True(SpinWait.SpinUntil(() => vm.StatusText.Length > 0, 2000));
+        Assert.Equal(["YubiKey", "Titan"], vm.Keys.Select(k => k.Name));
+        Assert.True(vm.IsRequired);
+        Assert.Equal(L.N("security.keys.count", 2), vm.StatusText);
+        Assert.EndsWith(L.T("security.keys.neverUsed"), vm.Keys[0].Detail);
+
+        server.Methods.Remove("GetMySecurityKeys");
+        var old = new SecurityKeysViewModel(api, "jan");
+        old.OnLoaded();
+        Assert.True(SpinWait.SpinUntil(() => old.StatusText.Length > 0, 2000));
+        Assert.Equal(L.T("security.keys.serverTooOld"), old.StatusText);
     }
 
     private sealed class FakeRotation : IRotationApi
