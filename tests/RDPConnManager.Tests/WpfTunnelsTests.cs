@@ -39,6 +39,38 @@ public class WpfTunnelsTests
     }
 
     [Fact]
+    public async Task TunnelHistorySlotsPointsAndWeighsConnectTimesByConnections()
+    {
+        var now = DateTime.Now;
+        var slot = new DateTime(now.AddHours(-2).Ticks - now.AddHours(-2).Ticks % TimeSpan.FromMinutes(15).Ticks, DateTimeKind.Local);
+        string At(DateTime local) => local.ToUniversalTime().ToString("O");
+        List<TunnelHistoryPoint> points =
+        [
+            new(At(slot.AddMinutes(1)), 1000, 10, 3, 1, 100, 450, 1),
+            new(At(slot.AddMinutes(2)), 24, 0, 0, 0, 400, 450, 0),
+            new(At(slot.AddMinutes(30)), 0, 0, 1, 0, null, 900, 0),
+        ];
+        int asked = 0;
+        var vm = new TunnelHistoryViewModel(days => { asked = days; return points; }, new TunnelDefinition { Name = "hq" }) { RangeIndex = 0 };
+        Assert.Equal(0, asked);
+        await vm.LoadAsync();
+
+        Assert.Equal(1, asked);
+        var buckets = vm.Chart!.Buckets;
+        var first = buckets.Single(b => b.Start == slot);
+        Assert.Equal((1024L, 3, 1, 175.0, 1.0), (first.Received, first.Connections, first.Failed, first.ConnectMs!.Value, first.UpShare));
+        Assert.Null(buckets.Single(b => b.Start == slot.AddMinutes(30)).ConnectMs);
+        Assert.Equal("4", vm.Tiles[2].Value);
+        Assert.Equal("175 ms", vm.Tiles[3].Value);
+        Assert.False(vm.IsEmpty);
+
+        var failing = new TunnelHistoryViewModel(_ => throw new InvalidOperationException("offline"), new TunnelDefinition { Name = "hq" });
+        await failing.LoadAsync();
+        Assert.Equal((InfoBarSeverity.Error, "offline"), (failing.Info.Severity, failing.Info.Message));
+        Assert.False(failing.IsLoading);
+    }
+
+    [Fact]
     public void TunnelDiagnosisOffersFixesAndFallsBackToTheFirstFailure()
     {
         var vm = Check();
