@@ -1,5 +1,6 @@
 using System.IO;
 using RDPConnManager.Link;
+using RDPConnManager.Localization;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Controls;
 using RDPConnManager.Wpf.ViewModels.Tunnels;
@@ -68,6 +69,41 @@ public class WpfTunnelsTests
         await failing.LoadAsync();
         Assert.Equal((InfoBarSeverity.Error, "offline"), (failing.Info.Severity, failing.Info.Message));
         Assert.False(failing.IsLoading);
+    }
+
+    [Fact]
+    public void TunnelImportPlansByFolderPathAndGatewayNameAndSkipsWhatHasNoPlace()
+    {
+        TunnelExportEntry Entry(string name, string nodeId, TunnelLocation location, string path, string gateway) =>
+            TunnelExportEntry.From(new TunnelDefinition { Name = name, NodeId = nodeId, Type = TunnelType.OpenVpn, Location = location }, path, gateway);
+        var file = TunnelExportFile.Parse(new TunnelExportFile
+        {
+            ExportedBy = "jan",
+            Tunnels =
+            [
+                Entry("A", "elsewhere", TunnelLocation.Server, "Acme", ""),
+                Entry("B", "b", TunnelLocation.Gateway, "Beta", "gw-x"),
+                Entry("C", "c", TunnelLocation.Gateway, "Gamma", "GW-2"),
+                Entry("D", "gone", TunnelLocation.Server, "Nowhere", ""),
+            ],
+        }.ToJson());
+        var tree = new NodeTree();
+        tree.Load([.. new[] { ("a", "Acme"), ("b", "Beta"), ("c", "Gamma") }.Select(f => new ConnectionNode { Id = f.Item1, Name = f.Item2, Kind = NodeKind.Folder })]);
+        List<TunnelStatus> rows = [new() { Tunnel = new TunnelDefinition { Id = "t-a", NodeId = "a" } }];
+        List<GatewayDefinition> gateways = [new() { Id = "g1", Name = "gw-1" }, new() { Id = "g2", Name = "gw-2" }];
+
+        var plan = new TunnelImportViewModel(null!, tree, rows, file, gateways, "tunnels.json");
+        Assert.Equal(["update", "skip", "new", "skip"], plan.Rows.Select(r => r.ActionKind));
+        Assert.Same(rows[0].Tunnel, plan.Rows[0].Existing);
+        Assert.Equal("g2", plan.Rows[2].Gateway!.Id);
+        Assert.Equal(L.F("tunnels.import.noGateway", ("name", "gw-x")), plan.Rows[1].Problem);
+        Assert.Equal(L.F("tunnels.import.noClient", ("path", "Nowhere")), plan.Rows[3].Problem);
+        Assert.False(plan.Rows[3].Checked);
+        Assert.Equal(["new", "update", "skip"], plan.Counters.Select(c => c.Kind));
+
+        // With one paired gateway, a gateway name that matches nothing lands on it.
+        Assert.Equal("g1", new TunnelImportViewModel(null!, tree, rows, file, [gateways[0]], "t.json").Rows[1].Gateway!.Id);
+        Assert.Throws<InvalidOperationException>(() => TunnelExportFile.Parse("{\"Format\":\"other\"}"));
     }
 
     [Fact]
