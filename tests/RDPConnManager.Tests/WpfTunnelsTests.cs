@@ -1,5 +1,6 @@
 using System.IO;
 using RDPConnManager.Link;
+using RDPConnManager.Localization;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Controls;
 using RDPConnManager.Wpf.ViewModels.Tunnels;
@@ -36,6 +37,73 @@ public class WpfTunnelsTests
         vm.Show(new TunnelCheck { Steps = [new("host", "a", null, true, 3, null)] });
         Assert.Equal(InfoBarSeverity.Success, vm.Info.Severity);
         Assert.Null(vm.Diagnosis);
+    }
+
+    [Fact]
+    public async Task TunnelHistorySlotsPointsAndWeighsConnectTimesByConnections()
+    {
+        var now = DateTime.Now;
+        var slot = new DateTime(now.AddHours(-2).Ticks - now.AddHours(-2).Ticks % TimeSpan.FromMinutes(15).Ticks, DateTimeKind.Local);
+        string At(DateTime local) => local.ToUniversalTime().ToString("O");
+        List<TunnelHistoryPoint> points =
+        [
+            new(At(slot.AddMinutes(1)), 1000, 10, 3, 1, 100, 450, 1),
+            new(At(slot.AddMinutes(2)), 24, 0, 0, 0, 400, 450, 0),
+            new(At(slot.AddMinutes(30)), 0, 0, 1, 0, null, 900, 0),
+        ];
+        int asked = 0;
+        var vm = new TunnelHistoryViewModel(days => { asked = days; return points; }, new TunnelDefinition { Name = "hq" }) { RangeIndex = 0 };
+        Assert.Equal(0, asked);
+        await vm.LoadAsync();
+
+        Assert.Equal(1, asked);
+        var buckets = vm.Chart!.Buckets;
+        var first = buckets.Single(b => b.Start == slot);
+        Assert.Equal((1024L, 3, 1, 175.0, 1.0), (first.Received, first.Connections, first.Failed, first.ConnectMs!.Value, first.UpShare));
+        Assert.Null(buckets.Single(b => b.Start == slot.AddMinutes(30)).ConnectMs);
+        Assert.Equal("4", vm.Tiles[2].Value);
+        Assert.Equal("175 ms", vm.Tiles[3].Value);
+        Assert.False(vm.IsEmpty);
+
+        var failing = new TunnelHistoryViewModel(_ => throw new InvalidOperationException("offline"), new TunnelDefinition { Name = "hq" });
+        await failing.LoadAsync();
+        Assert.Equal((InfoBarSeverity.Error, "offline"), (failing.Info.Severity, failing.Info.Message));
+        Assert.False(failing.IsLoading);
+    }
+
+    [Fact]
+    public void TunnelImportPlansByFolderPathAndGatewayNameAndSkipsWhatHasNoPlace()
+    {
+        TunnelExportEntry Entry(string name, string nodeId, TunnelLocation location, string path, string gateway) =>
+            TunnelExportEntry.From(new TunnelDefinition { Name = name, NodeId = nodeId, Type = TunnelType.OpenVpn, Location = location }, path, gateway);
+        var file = TunnelExportFile.Parse(new TunnelExportFile
+        {
+            ExportedBy = "jan",
+            Tunnels =
+            [
+                Entry("A", "elsewhere", TunnelLocation.Server, "Acme", ""),
+                Entry("B", "b", TunnelLocation.Gateway, "Beta", "gw-x"),
+                Entry("C", "c", TunnelLocation.Gateway, "Gamma", "GW-2"),
+                Entry("D", "gone", TunnelLocation.Server, "Nowhere", ""),
+            ],
+        }.ToJson());
+        var tree = new NodeTree();
+        tree.Load([.. new[] { ("a", "Acme"), ("b", "Beta"), ("c", "Gamma") }.Select(f => new ConnectionNode { Id = f.Item1, Name = f.Item2, Kind = NodeKind.Folder })]);
+        List<TunnelStatus> rows = [new() { Tunnel = new TunnelDefinition { Id = "t-a", NodeId = "a" } }];
+        List<GatewayDefinition> gateways = [new() { Id = "g1", Name = "gw-1" }, new() { Id = "g2", Name = "gw-2" }];
+
+        var plan = new TunnelImportViewModel(null!, tree, rows, file, gateways, "tunnels.json");
+        Assert.Equal(["update", "skip", "new", "skip"], plan.Rows.Select(r => r.ActionKind));
+        Assert.Same(rows[0].Tunnel, plan.Rows[0].Existing);
+        Assert.Equal("g2", plan.Rows[2].Gateway!.Id);
+        Assert.Equal(L.F("tunnels.import.noGateway", ("name", "gw-x")), plan.Rows[1].Problem);
+        Assert.Equal(L.F("tunnels.import.noClient", ("path", "Nowhere")), plan.Rows[3].Problem);
+        Assert.False(plan.Rows[3].Checked);
+        Assert.Equal(["new", "update", "skip"], plan.Counters.Select(c => c.Kind));
+
+        // With one paired gateway, a gateway name that matches nothing lands on it.
+        Assert.Equal("g1", new TunnelImportViewModel(null!, tree, rows, file, [gateways[0]], "t.json").Rows[1].Gateway!.Id);
+        Assert.Throws<InvalidOperationException>(() => TunnelExportFile.Parse("{\"Format\":\"other\"}"));
     }
 
     [Fact]
