@@ -1,6 +1,8 @@
 using System.Xml.Linq;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Services;
+using RDPConnManager.Wpf.ViewModels.ClientCard;
+using RDPConnManager.Wpf.ViewModels.Main;
 
 namespace RDPConnManager.Tests;
 
@@ -67,5 +69,27 @@ public class MainTreeTests
             """), "root");
         Assert.Equal(new[] { "Prod", "App", "db01" }, rdg.Select(n => n.Name));
         Assert.Equal(("root", rdg[0].Id, "app01"), (rdg[0].ParentId, rdg[1].ParentId, rdg[1].Host));
+    }
+
+    [Fact]
+    public void TreeFilterLooksAtNameHostLoginAndNotes()
+    {
+        var node = new ConnectionNode { Name = "Kasa", Host = "srv01.corp", Username = "anna", Notes = "backup nightly" };
+        Assert.True(MainViewModel.NodeMatchesFilter(node, ""));
+        Assert.All(new[] { "kasa", "SRV01", "Ann", "nightly" }, f => Assert.True(MainViewModel.NodeMatchesFilter(node, f)));
+        Assert.False(MainViewModel.NodeMatchesFilter(node, "printer"));
+        Assert.False(MainViewModel.NodeMatchesFilter(new ConnectionNode { Name = "bare" }, "srv"));
+    }
+
+    [Fact]
+    public void CardLimitsAreClampedAndEmptyMeansNone()
+    {
+        Assert.Equal(3650, ClientCardViewModel.ParsePasswordMaxAge(" 99999 "));
+        Assert.Equal(0, ClientCardViewModel.ParsePasswordMaxAge("-5"));
+        Assert.Null(ClientCardViewModel.ParsePasswordMaxAge("soon"));
+        Assert.Null(ClientCardViewModel.ParseBackupWarnHours(""));
+        Assert.Equal(2160, ClientCardViewModel.ParseBackupWarnHours("5000"));
+        Assert.Equal("", ClientCardViewModel.BackupWarnHoursText(null));
+        Assert.Equal("", ClientCardViewModel.WhoWhen(new ConcurrencyException("gone", null, null, deleted: true)));
     }
 }

@@ -666,7 +666,10 @@ namespace RDPConnManager.Wpf.ViewModels.Main
                 ? stations.FirstOrDefault(s => s.Matches(node.Settings)) : null
               : null;
             if (station != null)
+            {
+              item.RebindStation(station);
               StationTreeLook.Apply(item, station);
+            }
             else
             {
               ApplyLook(item, activeIds);
