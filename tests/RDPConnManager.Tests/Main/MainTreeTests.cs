@@ -2,6 +2,7 @@ using System.Xml.Linq;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.ViewModels.ClientCard;
+using RDPConnManager.Wpf.ViewModels.Common;
 using RDPConnManager.Wpf.ViewModels.Main;
 
 namespace RDPConnManager.Tests;
@@ -91,5 +92,21 @@ public class MainTreeTests
         Assert.Equal(2160, ClientCardViewModel.ParseBackupWarnHours("5000"));
         Assert.Equal("", ClientCardViewModel.BackupWarnHoursText(null));
         Assert.Equal("", ClientCardViewModel.WhoWhen(new ConcurrencyException("gone", null, null, deleted: true)));
+    }
+
+    [Fact]
+    public void PaletteOffersServerAndAdminCommandsOnlyWhereTheyApply()
+    {
+        List<object?> Offered(bool api, bool shared, bool admin) =>
+            CommandPaletteViewModel.Available(api, shared, admin).Select(c => c.Parameter).ToList();
+        var local = Offered(false, false, false);
+        Assert.Contains("reports.work", local);
+        Assert.DoesNotContain("help.messages", local);
+        Assert.DoesNotContain("admin.positions", local);
+        // Access grants: a plain user asks for them, an admin manages them; never both entries.
+        Assert.Single(Offered(true, true, false), p => Equals(p, "admin.access-grants"));
+        Assert.Single(Offered(true, true, true), p => Equals(p, "admin.access-grants"));
+        Assert.DoesNotContain("admin.positions", Offered(true, false, true));
+        Assert.Contains("admin.positions", Offered(false, true, true));
     }
 }
