@@ -22,7 +22,7 @@ public static partial class Features
     /// silent run still ask about an untrusted certificate or TrustedHosts.
     /// </summary>
     public static async Task<InventoryRunResult> CollectInventoryAsync(IMainHost host, ConnectionNode? node,
-        bool silent = false, bool userInitiated = false)
+        bool silent = true, bool userInitiated = false)
     {
         if (node is null || node.IsFolder || !InventoryRunning.Add(node.Id))
             return InventoryRunResult.Skipped;

@@ -716,8 +716,9 @@ public sealed partial class UsersViewModel
     {
         // A setting that cannot be read or parsed leaves an empty list of positions, not an error
         // on the page.
-        try { _positions = PositionsWindow.Parse(_db.Store.GetSetting("users.positions")); }
-        catch (Exception e) when (e is InvalidOperationException or UnauthorizedAccessException)
+        // The server keeps positions behind its own endpoint, as EditPositions saves them.
+        try { _positions = _db.Store is ApiConnectionStore api ? api.GetPositions() : PositionsWindow.Parse(_db.Store.GetSetting("users.positions")); }
+        catch (Exception e) when (e is InvalidOperationException or UnauthorizedAccessException or System.Net.Http.HttpRequestException)
         { _positions = new List<Position>(); }
         // Keeps the caller's _loading value, so that calling this during another load does not end
         // that load too early.
