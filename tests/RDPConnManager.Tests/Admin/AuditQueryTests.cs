@@ -1,25 +1,15 @@
-using Microsoft.Data.Sqlite;
 using RDPConnManager.Data;
 using RDPConnManager.Models;
 
 namespace RDPConnManager.Tests.Admin;
 
 /// <summary>The audit page's query (beneath AuditViewModel): the store's SQL and the in-memory filter give the same rows.</summary>
-public sealed class AuditQueryTests : IDisposable
+public sealed class AuditQueryTests : TempStoreTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("rcm-audit-").FullName;
-
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
-
     [Fact]
     public void LoginsAndEventsSplitAndTheSearchAlsoFindsTheEntriesOfMatchedNodes()
     {
-        var store = new AppConfig { DatabaseType = DatabaseType.Sqlite, SqlitePath = Path.Combine(_dir, "a.db") }.CreateStore();
-        store.EnsureSchema();
+        var store = NewStore();
         store.AddAudit("jan", "login");
         store.AddAudit("ewa", "login.failed", null, "10.0.0.5");
         store.AddAudit("jan", "node.delete", "node-1", "usunięto");

@@ -1,25 +1,15 @@
-using Microsoft.Data.Sqlite;
 using RDPConnManager.Data;
 using RDPConnManager.Models;
 
 namespace RDPConnManager.Tests.RemoteTools;
 
 /// <summary>What a failed inventory collection leaves in the store (RemoteToolsData.ReportFailure) and what clears it.</summary>
-public sealed class InventoryFailureTests : IDisposable
+public sealed class InventoryFailureTests : TempStoreTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("rcm-inv-").FullName;
-
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
-
     [Fact]
     public void AFailureMarksTheNodeUntilTheNextSuccessfulCollection()
     {
-        var store = new AppConfig { DatabaseType = DatabaseType.Sqlite, SqlitePath = Path.Combine(_dir, "i.db") }.CreateStore();
-        store.EnsureSchema();
+        var store = NewStore();
 
         store.SaveInventoryFailure("n1", "  WinRM: access denied  ", "jan");
         var failed = store.GetInventoryStatuses().Single();

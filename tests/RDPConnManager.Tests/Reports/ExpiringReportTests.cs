@@ -1,4 +1,3 @@
-using Microsoft.Data.Sqlite;
 using RDPConnManager.Data;
 using RDPConnManager.Localization;
 using RDPConnManager.Models;
@@ -7,22 +6,12 @@ using RDPConnManager.Wpf.ViewModels.Reports;
 namespace RDPConnManager.Tests.Reports;
 
 /// <summary>The expiring report's rows: what the store lists up to the horizon and how the days left read.</summary>
-public sealed class ExpiringReportTests : IDisposable
+public sealed class ExpiringReportTests : TempStoreTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("rcm-expiring-").FullName;
-
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
-
     [Fact]
     public void ItemsUpToTheHorizonComeOldestFirstWithTheirClientAndDaysLeft()
     {
-        var store = new AppConfig { DatabaseType = DatabaseType.Sqlite, SqlitePath = Path.Combine(_dir, "e.db") }.CreateStore();
-        store.EnsureSchema();
-        store.Actor = "jan";
+        var store = NewStore();
         var client = new ConnectionNode { Kind = NodeKind.Client, Name = "Acme" };
         store.UpsertMany([client]);
         static string Day(int days) => DateTime.Today.AddDays(days).ToString("yyyy-MM-dd");
