@@ -18,7 +18,7 @@ namespace RDPConnManager.Wpf.ViewModels.Admin;
 /// file-sync health, and how long the last restore actually took (RTO/RPO).
 /// Polls the HA status while visible.
 /// </summary>
-public sealed class HaViewModel : WindowViewModel
+public sealed class HaViewModel : WindowViewModel, IManagerPage
 {
     private readonly ApiConnectionStore? _api;
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(15) };

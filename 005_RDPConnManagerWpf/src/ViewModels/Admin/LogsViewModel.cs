@@ -10,7 +10,7 @@ using RDPConnManager.Wpf.Views.Admin;
 
 namespace RDPConnManager.Wpf.ViewModels.Admin;
 
-public sealed class LogsViewModel : WindowViewModel
+public sealed class LogsViewModel : WindowViewModel, IManagerPage
 {
     private readonly ApiConnectionStore _api;
     private bool _loading;

@@ -25,7 +25,8 @@ public abstract class ManagerPageViewModel
 
     /// <summary>
     /// A section whose model has no view class of its own: the model is shown through the
-    /// console's data template and loaded once the page is.
+    /// console's data template and loaded once the page is; a model that is an
+    /// <see cref="IManagerPage"/> is also told by the console when its page is shown and closed.
     /// </summary>
     protected static FrameworkElement Hosted(WindowViewModel model)
     {
@@ -52,7 +53,14 @@ public sealed class LogsPageViewModel(ApiConnectionStore api) : ManagerPageViewM
 
 public sealed class HaPageViewModel(ApiConnectionStore api) : ManagerPageViewModel
 {
-    public override object CreateView() => Hosted(new HaViewModel(api));
+    public override object CreateView()
+    {
+        var model = new HaViewModel(api);
+        var view = Hosted(model);
+        // The status is polled only while the page is on screen.
+        view.IsVisibleChanged += (_, e) => model.SetVisible((bool)e.NewValue);
+        return view;
+    }
 }
 
 public sealed class UsersPageViewModel(DatabaseSession db) : ManagerPageViewModel

@@ -48,7 +48,7 @@ public partial class ManagerWindow : Window
 			if (Current == this)
 				Current = null;
 			foreach (var (_, source) in _created.Values)
-				switch (source)
+				switch (PageOf(source) ?? source)
 				{
 					case IManagerPage page:
 						page.PageClosed();
@@ -161,10 +161,34 @@ public partial class ManagerWindow : Window
 		if (current.Source is not Window or AdminWindow
 			&& !Motion.ContainsHwndHost(current.View))
 			Motion.PlayEntrance(current.View, 10);
-		if (current.Source is IManagerPage ip)
+		if (PageOf(current.Source) is { } ip)
 			ip.PageActivated();
 		else if (current.Source is AdminWindow aw)
 			aw.PageActivated();
+	}
+
+	/// <summary>A section's page hooks: the page itself, or the model that a hosted section shows
+	/// (<see cref="ManagerPageViewModel"/>.Hosted).</summary>
+	private static IManagerPage? PageOf(object source) =>
+		source as IManagerPage ?? (source as ContentControl)?.Content as IManagerPage;
+
+	/// <summary>The logs list hands its selection to the model, which details a single selected entry.</summary>
+	private void LogRows_SelectionChanged(object sender, SelectionChangedEventArgs e)
+	{
+		if (sender is not ListView { DataContext: LogsViewModel vm })
+			return;
+		foreach (var row in e.RemovedItems)
+			vm.SelectedRows.Remove(row);
+		foreach (var row in e.AddedItems)
+			vm.SelectedRows.Add(row);
+		vm.SelectionChanged();
+	}
+
+	/// <summary>The logs list lets go of its selection before the model replaces the rows.</summary>
+	private void LogRows_Loaded(object sender, RoutedEventArgs e)
+	{
+		if (sender is ListView { DataContext: LogsViewModel vm } list)
+			vm.RowsReplacing += list.UnselectAll;
 	}
 
 	/// <summary>Przycisk otwarcia sekcji w jej pustym stanie.</summary>
