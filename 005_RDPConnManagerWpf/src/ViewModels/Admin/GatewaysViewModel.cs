@@ -10,7 +10,7 @@ namespace RDPConnManager.Wpf.ViewModels.Admin;
 /// <summary>
 /// Шлюзы: список с живым статусом, выдача агента, удаление.
 /// </summary>
-public sealed class GatewaysViewModel : WindowViewModel
+public sealed class GatewaysViewModel : AdminPageViewModel
 {
     private static string WindowTitle => L.T("admin.gateways.title");
 
@@ -160,7 +160,7 @@ public sealed class GatewaysViewModel : WindowViewModel
     }
 
     /// <summary>Re-load on every activation once the page has been loaded.</summary>
-    public void PageActivated()
+    public override void PageActivated()
     {
         // Before the first OnLoaded, activation does nothing, so there is no double load at
         // startup.
