@@ -22,6 +22,9 @@ public sealed class DiagnosticsViewModel : WindowViewModel
             // A new FeatureContext is built on every call, so each open sees the current host.
             Features.Open(id, new FeatureContext(_host));
         });
+        // The manager console opens on the page named by the parameter.
+        OpenManagerPageCommand = new RelayCommand<string>(page =>
+            Features.Open("admin.manager", new FeatureContext(_host, null, page)));
     }
 
     /// <summary>
@@ -31,4 +34,5 @@ public sealed class DiagnosticsViewModel : WindowViewModel
     public bool HasApi => _host.Api is not null;
 
     public ICommand OpenFeatureCommand { get; }
+    public ICommand OpenManagerPageCommand { get; }
 }
