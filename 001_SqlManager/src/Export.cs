@@ -2,8 +2,9 @@ using System.Globalization;
 
 namespace SqlManager
 {
-    /// <summary>One worksheet of <see cref="XlsxWriter"/>: sheet name, column headers and data rows.</summary>
-    public sealed record XlsxSheet(string Name, IReadOnlyList<string> Headers, IReadOnlyList<object[]> Rows);
+    /// <summary>One worksheet of <see cref="XlsxWriter"/>: sheet name, column headers and data rows;
+    /// without <paramref name="Header"/> the headers only give the column count and the data starts at row 1.</summary>
+    public sealed record XlsxSheet(string Name, IReadOnlyList<string> Headers, IReadOnlyList<object[]> Rows, bool Header = true);
 
     /// <summary>Writes Excel workbooks (OpenXML) with native cell types: numbers, dates, time, bit.
     /// The header row is bold and coloured, gets an AutoFilter and is frozen; column widths are fitted.
@@ -36,8 +37,10 @@ namespace SqlManager
                 int rows = Math.Min(sh.Rows.Count, MaxRows);
                 trimmed += sh.Rows.Count - rows;
 
-                for (int c = 0; c < cols; c++)
-                    ws.Cell(1, c + 1).Value = sh.Headers[c];
+                int first = sh.Header ? 2 : 1;
+                if (sh.Header)
+                    for (int c = 0; c < cols; c++)
+                        ws.Cell(1, c + 1).Value = sh.Headers[c];
 
                 for (int r = 0; r < rows; r++)
                 {
@@ -45,12 +48,12 @@ namespace SqlManager
                     // Rows shorter than the header leave their remaining cells empty, and values
                     // beyond the header count are dropped.
                     for (int c = 0; c < cols && c < v.Length; c++)
-                        SetCell(ws.Cell(r + 2, c + 1), v[c]);
+                        SetCell(ws.Cell(r + first, c + 1), v[c]);
                 }
 
-                // A sheet with no headers gets no styling, filter, freeze or width fitting,
+                // A sheet with no headers (or no header row) gets no styling, filter or freeze,
                 // because ranges of zero columns are skipped.
-                if (cols != 0)
+                if (cols != 0 && sh.Header)
                 {
                     var head = ws.Range(1, 1, 1, cols);
                     head.Style.Font.Bold = true;
@@ -60,10 +63,10 @@ namespace SqlManager
                     // 0 it spans only the header row.
                     ws.Range(1, 1, rows + 1, cols).SetAutoFilter();
                     ws.SheetView.FreezeRows(1);
-                    // Widths are measured over at most the first 500 rows to bound the cost on
-                    // large sheets, and are kept between 8 and 70.
-                    ws.Columns(1, cols).AdjustToContents(1, Math.Min(rows + 1, 500), 8, 70);
                 }
+                // Widths are measured over at most the first 500 rows to bound the cost on
+                // large sheets, and are kept between 8 and 70.
+                if (cols != 0) ws.Columns(1, cols).AdjustToContents(1, Math.Clamp(rows + first - 1, 1, 500), 8, 70);
             }
             wb.SaveAs(path);
             return trimmed;

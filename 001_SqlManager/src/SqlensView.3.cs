@@ -595,7 +595,7 @@ public partial class SqlensView : UserControl, IResultHost
         try
         {
             if (File.Exists(SettingsPath))
-                return JsonSerializer.Deserialize<Settings>(File.ReadAllText(SettingsPath)) ?? new Settings();
+                return JsonSerializer.Deserialize<Settings>(File.ReadAllText(SettingsPath), SettingsJson) ?? new Settings();
         }
         catch { }
         // Ignorujemy niepoprawny plik (np. po uszkodzonym zapisie przerywanym w połowie).

@@ -340,10 +340,10 @@ namespace SqlManager
             {
                 var patched = new StringBuilder(sql);
                 // The id is the position in the full Backups list, taken before filtering to
-                // CanInline, so ids can have gaps. The same id links the inserted query to its
+                // the inlinable ones, so ids can have gaps. The same id links the inserted query to its
                 // result table through the "__sqlens_backup_<id>" column caption.
                 foreach (var (b, i) in analysis.Backups.Select((b, i) => (Value: b, Id: i))
-                             .Where(p => p.Value.Inline)
+                             .Where(p => p.Value.Inline && p.Value.Sql is not null)
                              .OrderByDescending(p => p.Value.Offset))
                 {
                     // Backups are inserted from the highest offset down, so each insertion leaves

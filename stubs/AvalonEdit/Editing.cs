@@ -26,7 +26,7 @@ public sealed class TextArea : Border
             BorderThickness = new Thickness(0), Padding = new Thickness(0),
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
         };
-        TextView = new TextView(Box);
+        TextView = new TextView(Box, options);
         Child = TextView;
         Caret = new Caret(this);
         Focusable = true;

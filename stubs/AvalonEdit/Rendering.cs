@@ -38,9 +38,10 @@ public sealed class TextView : Decorator
     private TextDocument? _document;
     private (ITextSourceVersion Version, IHighlightingDefinition? Definition, List<(int Start, int Length, HighlightingColor Color)> Ranges)? _cache;
 
-    internal TextView(TextBox box)
+    internal TextView(TextBox box, TextEditorOptions options)
     {
         Box = box;
+        Options = options;
         Child = box;
         ClipToBounds = true;
         _hover = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
@@ -56,7 +57,7 @@ public sealed class TextView : Decorator
 
     internal TextBox Box { get; }
     internal IHighlightingDefinition? Highlighting { get; set; }
-    internal bool HighlightCurrentLine { get; set; }
+    internal TextEditorOptions Options { get; }
 
     public TextDocument? Document
     {
@@ -150,7 +151,7 @@ public sealed class TextView : Decorator
     {
         dc.DrawRectangle(Brushes.Transparent, null, new Rect(RenderSize));
         if (!VisualLinesValid) return;
-        if (HighlightCurrentLine && (CurrentLineBackground != null || CurrentLineBorder != null))
+        if (Options.HighlightCurrentLine && (CurrentLineBackground != null || CurrentLineBorder != null))
         {
             var caret = RectAt(Box.CaretIndex);
             if (!caret.IsEmpty) dc.DrawRectangle(CurrentLineBackground, CurrentLineBorder, new Rect(0, caret.Top, RenderSize.Width, caret.Height));

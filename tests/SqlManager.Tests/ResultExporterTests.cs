@@ -31,4 +31,29 @@ public class ResultExporterTests
         }
         finally { dir.Delete(true); }
     }
+
+    [Fact]
+    public void XlsxWithoutHeaderStartsWithTheFirstDataRow()
+    {
+        var table = new DataTable("a");
+        table.Columns.Add("Name", typeof(string));
+        table.Columns.Add("N", typeof(int));
+        table.Rows.Add("first", 1);
+        table.Rows.Add("second", 2);
+
+        var dir = Directory.CreateTempSubdirectory();
+        try
+        {
+            var path = Path.Combine(dir.FullName, "out.xlsx");
+            ResultExporter.Export(table.CreateDataReader(), new ExportOptions { Format = ExportFormat.Xlsx, Path = path, Header = false },
+                null, CancellationToken.None);
+
+            using var wb = new ClosedXML.Excel.XLWorkbook(path);
+            var ws = wb.Worksheet(1);
+            Assert.Equal(("first", 1.0), (ws.Cell(1, 1).GetString(), ws.Cell(1, 2).GetDouble()));
+            Assert.Equal("second", ws.Cell(2, 1).GetString());
+            Assert.Equal(2, ws.LastRowUsed()!.RowNumber());
+        }
+        finally { dir.Delete(true); }
+    }
 }

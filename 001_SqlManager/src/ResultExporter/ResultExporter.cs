@@ -55,7 +55,7 @@ public static class ResultExporter
                     data.Add(values);
                     if (++rows % 10_000 == 0) progress?.Report(rows);
                 }
-                sheets.Add(new XlsxSheet("Wynik " + sets, headers, data));
+                sheets.Add(new XlsxSheet("Wynik " + sets, headers, data, options.Header));
             }
         } while (!token.IsCancellationRequested && reader.NextResult());
         if (sheets.Count > 0)

@@ -1,4 +1,7 @@
 using System.Data;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using ICSharpCode.AvalonEdit;
 
@@ -33,6 +36,35 @@ public partial class SqlensView
                 new("Wyzwalacze", [DbObjectKind.Trigger], DbObjectKind.Trigger),
             ]),
         ];
+        IconFont = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets");
+        CodeFont = new FontFamily("Cascadia Mono, Consolas");
+        SuffixFont = new FontFamily("Segoe UI Variable Text, Segoe UI");
+        ThemedCache = new Dictionary<string, Brush>(StringComparer.OrdinalIgnoreCase);
+        // Glyph, light-theme colour, dark-theme colour for every kind of object in the tree and palette.
+        KindIcons = new Dictionary<DbObjectKind, (string, string, string)>
+        {
+            [DbObjectKind.Table] = ("\uE80A", "#15803D", "#86EFAC"),
+            [DbObjectKind.View] = ("\uE7B3", "#0F766E", "#2DD4BF"),
+            [DbObjectKind.Procedure] = ("\uE943", "#B45309", "#FBBF24"),
+            [DbObjectKind.ScalarFunction] = ("\uE8EF", "#6D28D9", "#C4A5FF"),
+            [DbObjectKind.TableFunction] = ("\uE8FD", "#6D28D9", "#C4A5FF"),
+            [DbObjectKind.Trigger] = ("\uE945", "#C2410C", "#FDBA74"),
+            [DbObjectKind.Database] = ("\uEE94", "#92400E", "#FCD34D"),
+            [DbObjectKind.SystemTable] = ("\uE80A", "#6B7280", "#9CA3AF"),
+            [DbObjectKind.Other] = ("\uE9CE", "#6B7280", "#9CA3AF"),
+        };
+        // SET STATISTICS IO: "Table 'T'. Scan count 1, logical reads 12, physical reads 0, …";
+        // SET STATISTICS TIME: "CPU time = 15 ms,  elapsed time = 20 ms."
+        StatsTableRegex = new Regex(@"^Table '(?<t>.+?)'\.\s*(?<rest>.*)$", RegexOptions.Singleline | RegexOptions.CultureInvariant);
+        StatsPairRegex = new Regex(@"(?<k>[^,.\d]+?)\s+(?<v>\d+)", RegexOptions.CultureInvariant);
+        StatsTimeRegex = new Regex(@"CPU time = (?<cpu>\d+) ms,\s*elapsed time = (?<el>\d+) ms", RegexOptions.CultureInvariant);
+        SettingsJson = new JsonSerializerOptions
+        {
+            WriteIndented = true,
+            DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+            Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+        };
+        SettingsFileLock = new object();
     }
 
     /// <summary>Komunikaty kontrolki należą do okna, w którym ona leży (także w programie-hoście).</summary>

@@ -34,7 +34,12 @@ public partial class SqlensView
                 h => OpenTab(null, h.Sql), h => InsertIntoEditor(h.Sql), audit: true).Show();
 
     private void OpenLibrary()
-        => new QueryLibraryWindow(this, (q, insert) => OpenLibraryQuery(q, insert: insert)).Show();
+    {
+        if (_libraryWindow is { IsLoaded: true }) { _libraryWindow.Activate(); return; }
+        _libraryWindow = new QueryLibraryWindow(this, (q, insert) => OpenLibraryQuery(q, insert: insert));
+        _libraryWindow.Closed += (_, _) => _libraryWindow = null;
+        _libraryWindow.Show();
+    }
 
     private void OpenSnippets() => new SnippetsWindow(this).ShowDialog();
 
@@ -264,6 +269,7 @@ public partial class SqlensView
         foreach (var f in Directory.GetFiles(ConnectionStore.Folder))
             File.Copy(f, Path.Combine(backup, Path.GetFileName(f)));
         File.Delete(SettingsPath);
+        _factoryReset = true;
         _settings = new Settings();
         SetStatus("Ustawienia fabryczne przywrócone; kopia: " + backup);
     }
