@@ -1,5 +1,6 @@
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
+using RDPConnManager.Wpf.Controls;
 using RDPConnManager.Wpf.Services.Sms;
 using RDPConnManager.Wpf.ViewModels.Sms;
 
@@ -18,14 +19,15 @@ public class WpfSmsTests
         public List<SmsInbox> GetSmsInboxes() => Answer(Inboxes);
         public List<SmsMessage> GetSmsMessages(string inboxId, string? before = null, int limit = 100) =>
             Answer(Messages.Where(m => m.InboxId == inboxId).Take(limit).ToList());
-        public SmsInbox SaveSmsInbox(SmsInbox inbox) => throw new NotSupportedException();
+        public List<SmsInbox> Saved = [];
+        public SmsInbox SaveSmsInbox(SmsInbox inbox) { Saved.Add(inbox); Inboxes = [inbox]; return inbox; }
         public void DeleteSmsInbox(string id) => throw new NotSupportedException();
         public SmsWebhookInfo RegenerateSmsWebhook(string id) => throw new NotSupportedException();
         public SmsInbox TestSmsInbox(string id) => throw new NotSupportedException();
         public List<SmsModemInfo> GetSmsModems(string gatewayId) => throw new NotSupportedException();
-        public List<AppUser> GetUsers() => throw new NotSupportedException();
-        public List<AccessGroup> GetGroups() => throw new NotSupportedException();
-        public List<GatewayStatus> GetGateways() => throw new NotSupportedException();
+        public List<AppUser> GetUsers() => [];
+        public List<AccessGroup> GetGroups() => [];
+        public List<GatewayStatus> GetGateways() => [];
     }
 
     [Fact]
@@ -59,6 +61,32 @@ public class WpfSmsTests
         Assert.False(down.IsUnsupported);
         Assert.True(down.Info.IsOpen);
         Assert.Equal("down", down.Info.Message);
+    }
+
+    [Fact]
+    public void InboxEditorSavesTheChosenSourceWithItsSecretAndRefusesABlankName()
+    {
+        var api = new Api { Inboxes = [new() { Id = "p", Name = "Phone", Source = SmsSource.Android, RetentionDays = 30 }] };
+        var vm = new SmsInboxesViewModel(api, [], _ => true);
+        Assert.Equal("Phone", vm.SelectedRow?.Name);
+        Assert.Equal("1", vm.CountText);
+
+        vm.Name = " ";
+        vm.SaveCommand.Execute(null);
+        Assert.Empty(api.Saved);
+        Assert.Equal(InfoBarSeverity.Error, vm.Info.Severity);
+
+        vm.Name = "Bank codes";
+        vm.IsCloud = true;
+        vm.IsTwilio = true;
+        vm.TwilioToken = "secret";
+        Assert.True(vm.ShowTwilioFields && vm.ShowWebhookFields && !vm.ShowModemFields);
+        vm.SaveCommand.Execute(null);
+        var saved = Assert.Single(api.Saved);
+        Assert.Equal((SmsSource.Twilio, "secret", "p", 30), (saved.Source, saved.TwilioAuthToken, saved.Id, saved.RetentionDays));
+        Assert.Null(saved.GatewayId);
+        Assert.False(vm.IsDirty);
+        Assert.Equal("Bank codes", vm.SelectedRow?.Name);
     }
 
     [Fact]
