@@ -16,6 +16,14 @@ public partial class CalendarWindow : Window
         InitializeComponent();
         Model = ViewBinding.Bind(this, new CalendarViewModel(service, host, day));
         TimeGrid.Model = Model;
+        // A picked empty slot has already begun the view model's quick add; the form opens beside it.
+        TimeGrid.QuickAddRequested += (anchor, rect) =>
+        {
+            QuickPopup.PlacementTarget = anchor;
+            QuickPopup.PlacementRectangle = rect;
+        };
+        QuickPopup.Opened += (_, _) => QuickTitleBox.Focus();
+        QuickPopup.Closed += (_, _) => TimeGrid.ClearSelection();
         if (WpfSettings.Current.CalendarBounds is [var left, var top, var width, var height])
         {
             WindowStartupLocation = WindowStartupLocation.Manual;
