@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Windows;
-using System.Windows.Input;
 using System.Windows.Interop;
 using RDPConnManager.Wpf.Services;
 using RDPConnManager.Wpf.Services.Calls;
@@ -36,7 +35,6 @@ public partial class CallVideoWindow : Window
             if (_engine is not null) _engine.ViewEscape -= OnViewEscape;
             _view?.Dispose();
         };
-        KeyDown += (_, e) => { if (e.Key == Key.Escape) ViewModel.IsFullScreen = false; };
         vm.PropertyChanged += OnModelChanged;
     }
 
