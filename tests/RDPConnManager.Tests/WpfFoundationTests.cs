@@ -14,13 +14,15 @@ public class WpfFoundationTests
         var command = new RelayCommand(() => ran++, () => allowed);
         var raised = 0;
         EventHandler handler = (_, _) => raised++;
-        command.CanExecuteChanged += handler;
+        // CanExecuteChanged also joins WPF's CommandManager, which can't load here: the handler
+        // goes on the part of it that Refresh raises.
+        RelayCommand.RequerySuggested += handler;
 
         command.Execute(null);
         allowed = true;
         RelayCommand.Refresh();
         command.Execute(null);
-        command.CanExecuteChanged -= handler;
+        RelayCommand.RequerySuggested -= handler;
         RelayCommand.Refresh();
 
         Assert.Equal(1, ran);

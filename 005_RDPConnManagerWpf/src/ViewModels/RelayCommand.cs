@@ -3,7 +3,8 @@ using System.Windows.Input;
 namespace RDPConnManager.Wpf.ViewModels;
 
 /// <summary>
-/// A command from delegates. <see cref="Refresh"/> asks every command to re-evaluate CanExecute.
+/// A command from delegates. <see cref="Refresh"/> asks every command to re-evaluate CanExecute,
+/// and so does WPF's own re-query (<see cref="CommandManager.RequerySuggested"/>).
 /// </summary>
 public class RelayCommand : ICommand
 {
@@ -24,8 +25,22 @@ public class RelayCommand : ICommand
 
     public event EventHandler? CanExecuteChanged
     {
-        add => RequerySuggested += value;
-        remove => RequerySuggested -= value;
+        add => Subscribe(value);
+        remove => Unsubscribe(value);
+    }
+
+    // WPF's re-query (e.g. after CommandManager.InvalidateRequerySuggested) reaches the handler too.
+    // CommandManager holds it weakly: the command source keeps it alive, as with WPF's own commands.
+    internal static void Subscribe(EventHandler? handler)
+    {
+        RequerySuggested += handler;
+        CommandManager.RequerySuggested += handler;
+    }
+
+    internal static void Unsubscribe(EventHandler? handler)
+    {
+        RequerySuggested -= handler;
+        CommandManager.RequerySuggested -= handler;
     }
 
     public bool CanExecute(object? parameter) => _canExecute?.Invoke() ?? true;
@@ -53,8 +68,8 @@ public class RelayCommand<T> : ICommand
 
     public event EventHandler? CanExecuteChanged
     {
-        add => RelayCommand.RequerySuggested += value;
-        remove => RelayCommand.RequerySuggested -= value;
+        add => RelayCommand.Subscribe(value);
+        remove => RelayCommand.Unsubscribe(value);
     }
 
     public bool CanExecute(object? parameter) => _canExecute?.Invoke(Convert(parameter)) ?? true;
@@ -107,8 +122,8 @@ public class AsyncRelayCommand : ObservableObject, ICommand
 
     public event EventHandler? CanExecuteChanged
     {
-        add => RelayCommand.RequerySuggested += value;
-        remove => RelayCommand.RequerySuggested -= value;
+        add => RelayCommand.Subscribe(value);
+        remove => RelayCommand.Unsubscribe(value);
     }
 
     public bool CanExecute(object? parameter) => !IsRunning && (_canExecute?.Invoke() ?? true);
