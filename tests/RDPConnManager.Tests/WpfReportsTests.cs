@@ -196,4 +196,31 @@ public sealed class WpfRecordingTests : IDisposable
         Assert.Equal(new byte[] { 2, 2 }, File.ReadAllBytes(await path.Task.WaitAsync(TimeSpan.FromSeconds(10))));
         vm.OnClosed();
     }
+
+    [Fact]
+    public void ReportScheduleSaveChecksTimeAndRecipientsAndKeepsOnlyOfferedChannels()
+    {
+        // As the report centre hands a new schedule to its editor: no time, the user's address.
+        var schedule = new ReportSchedule { Enabled = true, Recipients = ["ja@example.org"], Period = "lastMonth" };
+        var catalog = new ReportCatalog([], [], CanMail: true, Email: "ja@example.org", IsAdmin: false, MaxRows: 100);
+        var vm = new ReportScheduleViewModel(schedule, catalog, [new("lastMonth", "Last month")]);
+
+        vm.SaveCommand.Execute(null);
+        Assert.Equal(RDPConnManager.Localization.L.T("reports.schedule.badTime"), vm.Error);
+        Assert.Null(vm.Result);
+
+        vm.Time = "7:05";
+        vm.Recipients = " ";
+        vm.SaveCommand.Execute(null);
+        Assert.Equal(RDPConnManager.Localization.L.T("reports.schedule.noRecipient"), vm.Error);
+        Assert.Null(schedule.Time);
+
+        vm.Recipients = "a@example.org; b@example.org";
+        vm.Teams = true;
+        vm.SaveCommand.Execute(null);
+        Assert.Same(schedule, vm.Result);
+        Assert.Equal("07:05", schedule.Time);
+        Assert.Equal(["a@example.org", "b@example.org"], schedule.Recipients);
+        Assert.Equal(["mail"], schedule.Channels);
+    }
 }

@@ -13,8 +13,8 @@ namespace RDPConnManager.Wpf.Controls;
 
 // The client card as a session tab: administrative data, predefined items, notes, connections,
 // sessions, attachments, access policy, billing, owners and the inventory account, all bound to
-// ClientCardViewModel. The tab order matches the indices the view model selects (items 1, notes 2,
-// attachments 5).
+// ClientCardViewModel, then the client's stations panel. The tab order matches the indices the view
+// model selects (items 1, notes 2, attachments 5).
 public sealed class ClientCardView : UserControl {
     readonly ClientCardViewModel _vm;
     readonly TextBox _nameBox;
@@ -192,6 +192,9 @@ public sealed class ClientCardView : UserControl {
         Info(inventory, null, null).SetBinding(TextBlock.TextProperty, new Binding(nameof(ClientCardViewModel.InventoryAccountTestResult)));
         var inventoryTab = Tab(tabs, "remote.invAccount.title", Scroll(inventory));
         Bind(inventoryTab, VisibilityProperty, nameof(ClientCardViewModel.CanManageInventoryAccount), visibility: true);
+
+        // 10 · the client's stations (with a server only)
+        if (Features.CreateClientStations(host, client.Id) is { } stations) Tab(tabs, "stations.menu.stations", stations);
 
         // header: glyph, title, subtitle, warning and the card's own actions
         var glyph = new TextBlock { Text = _vm.ClientGlyph, FontSize = 26, Margin = new Thickness(0, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center };

@@ -34,12 +34,13 @@ public sealed class ReportScheduleViewModel : WindowViewModel
 
         _enabled = schedule.Enabled;
         _frequency = schedule.Frequency;
-        _time = schedule.Time;
+        // A new schedule comes without a time or recipients; they are edited as empty text.
+        _time = schedule.Time ?? "";
         _dayOfWeek = schedule.DayOfWeek.ToString();
         _dayOfMonth = schedule.DayOfMonth.ToString();
         _period = schedule.Period;
         // Recipients are edited one per line and split again in Save.
-        _recipients = string.Join(Environment.NewLine, schedule.Recipients);
+        _recipients = string.Join(Environment.NewLine, schedule.Recipients ?? []);
         _attachment = schedule.Attachment;
         _skipEmpty = schedule.SkipEmpty;
 

@@ -13,6 +13,20 @@ public partial class ReportsWindow : Window
     {
         InitializeComponent();
         _vm = ViewBinding.Bind(this, new ReportsViewModel(host));
+        _vm.ScheduleEditor = (schedule, catalog, periods) =>
+        {
+            var model = new ReportScheduleViewModel(schedule, catalog, periods);
+            new ReportScheduleWindow(model) { Owner = this }.ShowDialog();
+            return model.Result;
+        };
+        // A column name picked above the SQL goes in at the caret.
+        _vm.InsertRequested += text =>
+        {
+            var at = SqlBox.SelectionStart;
+            SqlBox.SelectedText = text;
+            SqlBox.Select(at + text.Length, 0);
+            SqlBox.Focus();
+        };
         if (reportId is not null) Loaded += (_, _) => _vm.Select(reportId);
     }
 

@@ -24,6 +24,8 @@ public partial class OtpCodeWindow : Window
             // The wait cursor follows IsBusy, so it clears whenever the view model reports it is
             // no longer busy.
             if (e.PropertyName == nameof(OtpCodeViewModel.IsBusy)) Cursor = _vm.IsBusy ? Cursors.Wait : null;
+            // FocusCode turns true when the code box should take the focus (on load, after a rejected code).
+            if (e.PropertyName == nameof(OtpCodeViewModel.FocusCode) && _vm.FocusCode) CodeBox.Focus();
         };
     }
 

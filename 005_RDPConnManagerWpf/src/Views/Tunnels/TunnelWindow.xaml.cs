@@ -19,6 +19,13 @@ public partial class TunnelWindow : Window
         PasswordBox.Password = _vm.Password;
         PskBox.Password = _vm.Psk;
         CertPasswordBox.Password = _vm.CertPassword;
+        // Save names the field that failed validation.
+        _vm.FocusFieldRequested += field =>
+        {
+            var box = field switch { "name" => NameBox, "server" => ServerBox, "timeout" => TimeoutBox, _ => null };
+            box?.Focus();
+            box?.SelectAll();
+        };
     }
 
     private void PasswordBox_PasswordChanged(object sender, RoutedEventArgs e) => _vm.Password = PasswordBox.Password;

@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Controls;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Services;
@@ -13,6 +14,22 @@ public partial class VpnPanelWindow : Window
     public VpnPanelWindow(ApiConnectionStore api, NodeTree tree, bool isAdmin, Action changed, IMainHost? host)
     {
         InitializeComponent();
-        ViewBinding.Bind(this, new VpnPanelViewModel(api, tree, isAdmin, changed, host));
+        _vm = ViewBinding.Bind(this, new VpnPanelViewModel(api, tree, isAdmin, changed, host));
+    }
+
+    private readonly VpnPanelViewModel _vm;
+
+    /// <summary>Add: the folders without a tunnel drop down, and the picked one goes to NewTunnelCommand.</summary>
+    private void NewTunnel_Click(object sender, RoutedEventArgs e)
+    {
+        _vm.RefreshNewTargets();
+        var menu = new ContextMenu { PlacementTarget = (UIElement)sender };
+        foreach (var target in _vm.NewTargets)
+        {
+            var glyph = new TextBlock { Text = target.Glyph, Foreground = target.Brush };
+            glyph.SetResourceReference(TextBlock.FontFamilyProperty, "Rcm.IconFont");
+            menu.Items.Add(new MenuItem { Header = target.Header, Icon = glyph, Command = _vm.NewTunnelCommand, CommandParameter = target });
+        }
+        menu.IsOpen = true;
     }
 }
