@@ -43,4 +43,20 @@ public class InventoryTests
         Assert.Null(InventoryData.Parse("").ComputerName);
         Assert.Equal("A", InventoryData.Parse("[{\"ComputerName\":\"A\"},{\"ComputerName\":\"B\"}]").ComputerName);
     }
+
+    [Fact]
+    public void WakePacketCarriesTheReportedMacSixteenTimesAndRefusesAnEmptyOne()
+    {
+        // Win32_NetworkAdapterConfiguration reports "00:1A:2B:3C:4D:5E"; an adapter without a real address reports zeros.
+        var data = new InventoryData();
+        data.Network.Add(new InventoryNetwork { Mac = "00:00:00:00:00:00", Ip = ["10.0.5.17"] });
+        data.Network.Add(new InventoryNetwork { Mac = "00:1A:2B:3C:4D:5E", Ip = ["fe80::1", "10.0.5.17"], Subnet = ["64", "255.255.255.0"], Gateway = ["10.0.5.1"] });
+
+        var (mac, broadcast) = data.MacFor("10.0.5.17");
+
+        Assert.Equal(("00-1A-2B-3C-4D-5E", "10.0.5.255"), (mac, broadcast));
+        byte[] bytes = [0x00, 0x1A, 0x2B, 0x3C, 0x4D, 0x5E];
+        Assert.Equal([0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, .. Enumerable.Repeat(bytes, 16).SelectMany(b => b)], WakeOnLan.MagicPacket(mac!));
+        Assert.Throws<ArgumentException>(() => WakeOnLan.MagicPacket("00:00:00:00:00:00"));
+    }
 }

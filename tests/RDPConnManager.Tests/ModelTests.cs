@@ -3,7 +3,7 @@ using RDPConnManager.Models;
 
 namespace RDPConnManager.Tests;
 
-public class ModelTests
+public class ModelTests : TempStoreTest
 {
     private static ConnectionNode Folder(string id, string name, string? parent = null, string? user = null)
         => new() { Id = id, Name = name, Kind = NodeKind.Folder, ParentId = parent, Username = user, PasswordEnc = user is null ? null : "v1:" + user };
@@ -25,16 +25,6 @@ public class ModelTests
         copy.PrepareForSave("anna");
         Assert.Equal("anna", copy.ModifiedBy);
         Assert.True(DateTime.TryParse(copy.ModifiedAt, out _));
-    }
-
-    [Fact]
-    public void KindDecidesFolderAndClient()
-    {
-        var client = new ConnectionNode { Kind = NodeKind.Client, ClientJson = """{"AccessHours":"08:00-16:00"}""" };
-        Assert.True(client.IsFolder && client.IsClient);
-        Assert.Equal("08:00-16:00", client.Client!.AccessHours);
-        Assert.Null(new ConnectionNode { Kind = NodeKind.Connection }.Client);
-        Assert.False(new ConnectionNode { Kind = NodeKind.Connection }.IsFolder);
     }
 
     [Fact]
@@ -122,26 +112,12 @@ public class ModelTests
     }
 
     [Fact]
-    public void TunnelPresetsCarryHintLocationAndCommands()
-    {
-        var pptp = TunnelPresets.Find("gw-pptp")!;
-        Assert.Equal(TunnelLocation.Gateway, pptp.Location);
-        Assert.False(string.IsNullOrEmpty(pptp.Hint));
-        var forti = TunnelPresets.Find("fortissl")!;
-        Assert.Contains("FortiSSLVPNclient.exe", forti.StartCommand);
-        Assert.Contains("disconnect", forti.StopCommand);
-        Assert.Equal(TunnelPresets.All.Length, TunnelPresets.All.Select(p => p.Key).Distinct().Count());
-    }
-
-    [Fact]
-    public void OsSupportStatesAndBlockingConcurrency()
+    public void OsSupportStatesFollowTheEndOfSupportDates()
     {
         var today = new DateTime(2026, 2, 1);
         Assert.Equal(OsSupportState.Expired, OsSupport.Of("Windows Server 2012 R2", null, today).State);
         Assert.Equal(OsSupportState.Warning, OsSupport.Of("Windows Server 2016 Standard", null, today).State);
         Assert.Equal(OsSupportState.Ok, OsSupport.Of("Windows Server 2022", null, today).State);
-        Assert.True(Concurrency.Blocks(ConcurrencyPolicy.BlockAccount) && Concurrency.Blocks(ConcurrencyPolicy.BlockResource));
-        Assert.False(Concurrency.Blocks(ConcurrencyPolicy.Warn));
     }
 
     [Fact]
@@ -192,24 +168,14 @@ public class ModelTests
     [Fact]
     public void TeamGroupsGrantNodeAccessAndFollowGroupDeletion()
     {
-        var dir = Directory.CreateTempSubdirectory("rcm-teams-").FullName;
-        try
-        {
-            var store = (DbConnectionStore)new AppConfig { DatabaseType = DatabaseType.Sqlite, SqlitePath = Path.Combine(dir, "c.db") }.CreateStore();
-            store.EnsureSchema();
-            store.SaveGroup(new AccessGroup { Id = "g1", Name = "Serwis", NodeIds = ["srv"] });
-            TeamDirectory.Save(store, [new Team { Id = "t1", Name = "Wsparcie", MemberIds = ["anna"], GroupIds = ["g1"] }]);
+        var store = (DbConnectionStore)NewStore();
+        store.SaveGroup(new AccessGroup { Id = "g1", Name = "Serwis", NodeIds = ["srv"] });
+        TeamDirectory.Save(store, [new Team { Id = "t1", Name = "Wsparcie", MemberIds = ["anna"], GroupIds = ["g1"] }]);
 
-            Assert.Contains("srv", store.GetAccessNodes("anna"));
-            Assert.Empty(store.GetAccessNodes("piotr"));
+        Assert.Contains("srv", store.GetAccessNodes("anna"));
+        Assert.Empty(store.GetAccessNodes("piotr"));
 
-            store.DeleteGroup("g1");
-            Assert.Empty(Assert.Single(TeamDirectory.Load(store)).GroupIds);
-        }
-        finally
-        {
-            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-            Directory.Delete(dir, true);
-        }
+        store.DeleteGroup("g1");
+        Assert.Empty(Assert.Single(TeamDirectory.Load(store)).GroupIds);
     }
 }

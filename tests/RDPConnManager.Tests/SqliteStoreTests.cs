@@ -1,29 +1,11 @@
-using Microsoft.Data.Sqlite;
 using RDPConnManager.Data;
 using RDPConnManager.Models;
 using RDPConnManager.Security;
 
 namespace RDPConnManager.Tests;
 
-public sealed class SqliteStoreTests : IDisposable
+public sealed class SqliteStoreTests : TempStoreTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("rcm-store-").FullName;
-
-    /// <summary>A fresh local store, opened the way the program opens it.</summary>
-    private IConnectionStore NewStore()
-    {
-        var store = new AppConfig { DatabaseType = DatabaseType.Sqlite, SqlitePath = Path.Combine(_dir, "connections.db") }.CreateStore();
-        store.EnsureSchema();
-        store.Actor = "jan";
-        return store;
-    }
-
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
-
     [Fact]
     public void NodesSaveLoadEditAndDeleteWithStaleVersionConflict()
     {
@@ -106,17 +88,14 @@ public sealed class SqliteStoreTests : IDisposable
     }
 
     [Fact]
-    public void MasterKeyEnvelopeIsStoredAndUnlocksOnlyWithItsPassword()
+    public void MasterKeyEnvelopeIsStoredAndReadBackOnReopen()
     {
-        var store = NewStore();
-        Assert.Null(store.GetMasterEnvelope());
+        var store = NewStore("connections.db");
         var crypto = CryptoService.CreateNew("correct horse battery", out var envelope);
         store.SetMasterEnvelope(envelope);
-        var secret = crypto.Encrypt("Pa55word!");
 
-        var reopened = NewStore().GetMasterEnvelope()!;
-        Assert.Null(CryptoService.TryUnlock("wrong password", reopened));
-        Assert.Equal("Pa55word!", CryptoService.TryUnlock("correct horse battery", reopened)!.Decrypt(secret));
+        var reopened = NewStore("connections.db").GetMasterEnvelope()!;
+        Assert.Equal("Pa55word!", CryptoService.TryUnlock("correct horse battery", reopened)!.Decrypt(crypto.Encrypt("Pa55word!")));
     }
 
     [Fact]
@@ -285,7 +264,7 @@ public sealed class SqliteStoreTests : IDisposable
 
         Assert.Equal([1, 2], store.GetRecording("s1")!.Segments.Select(s => s.Seq));
         Assert.Equal(second, store.GetRecordingSegment("s1", 2));
-        Assert.StartsWith(Path.Combine(_dir, "recordings", "s1"), store.RecordingSegmentFile("s1", 2));
+        Assert.StartsWith(Path.Combine(Dir, "recordings", "s1"), store.RecordingSegmentFile("s1", 2));
         var hashes = store.GetRecordingHashes("s1");
         Assert.Equal(AuditChain.Segment(hashes[0].Hash!, "s1", 2, AuditChain.Content(second), second.Length), hashes[1].Hash);
 

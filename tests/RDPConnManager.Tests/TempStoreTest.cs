@@ -6,12 +6,12 @@ namespace RDPConnManager.Tests;
 /// <summary>Base of tests that need a fresh local store in a folder of their own, removed afterwards.</summary>
 public abstract class TempStoreTest : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("rcm-").FullName;
+    protected readonly string Dir = Directory.CreateTempSubdirectory("rcm-").FullName;
 
-    /// <summary>A new SQLite store, opened the way the program opens it.</summary>
-    protected IConnectionStore NewStore()
+    /// <summary>A SQLite store opened the way the program opens it: a new file, or the named one again.</summary>
+    protected IConnectionStore NewStore(string? file = null)
     {
-        var store = new AppConfig { DatabaseType = DatabaseType.Sqlite, SqlitePath = Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".db") }.CreateStore();
+        var store = new AppConfig { DatabaseType = DatabaseType.Sqlite, SqlitePath = Path.Combine(Dir, file ?? Guid.NewGuid().ToString("N") + ".db") }.CreateStore();
         store.EnsureSchema();
         store.Actor = "jan";
         return store;
@@ -20,6 +20,6 @@ public abstract class TempStoreTest : IDisposable
     public void Dispose()
     {
         SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
+        try { Directory.Delete(Dir, true); } catch (IOException) { }
     }
 }

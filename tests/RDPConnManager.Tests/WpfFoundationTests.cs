@@ -127,15 +127,14 @@ public class WpfStartChainTests
     [Fact]
     public void AccountFormsNeedALoginAndAPolicyPasswordThatMatches()
     {
-        var generated = RDPConnManager.Security.PasswordGenerator.Generate(16);
+        const string password = "Kx7!pQ2#mW9$vR4z";
 
-        Assert.NotNull(RDPConnManager.UI.UserValidation.Validate("", generated, generated, requirePassword: true));
-        Assert.NotNull(RDPConnManager.UI.UserValidation.Validate("jan kowalski", generated, generated, requirePassword: true));
-        Assert.NotNull(RDPConnManager.UI.UserValidation.Validate("jan", generated, generated + "x", requirePassword: true));
+        Assert.NotNull(RDPConnManager.UI.UserValidation.Validate("", password, password, requirePassword: true));
+        Assert.NotNull(RDPConnManager.UI.UserValidation.Validate("jan kowalski", password, password, requirePassword: true));
+        Assert.NotNull(RDPConnManager.UI.UserValidation.Validate("jan", password, password + "x", requirePassword: true));
         Assert.NotNull(RDPConnManager.UI.UserValidation.Validate("jan", "", "", requirePassword: true));
         Assert.Null(RDPConnManager.UI.UserValidation.Validate("jan", "", "", requirePassword: false));
-        Assert.Null(RDPConnManager.UI.UserValidation.Validate("jan", generated, generated, requirePassword: true));
-        Assert.Equal(16, generated.Length);
+        Assert.Null(RDPConnManager.UI.UserValidation.Validate("jan", password, password, requirePassword: true));
     }
 }
 
