@@ -1,6 +1,6 @@
 // Stand-in for Vortice.MediaFoundation (not served): attribute stores, media types, memory buffers and
-// samples work; there is no codec, so start-up reports that Media Foundation is unavailable and the
-// sink writer and source reader cannot be created.
+// samples work; there is no codec, so start-up reports that Media Foundation is unavailable, no decoder
+// transform is found, and the sink writer, source reader and transforms cannot be created.
 using System.Runtime.InteropServices;
 
 namespace Vortice.MediaFoundation;
@@ -9,6 +9,7 @@ namespace Vortice.MediaFoundation;
 public readonly record struct Result(int Code)
 {
     public bool Failure => Code < 0;
+    public bool Success => Code >= 0;
 
     public void CheckError()
     {
@@ -26,6 +27,46 @@ public enum SourceReaderControlFlag { None = 0 }
 [Flags]
 public enum SourceReaderFlag { None = 0, EndOfStream = 2 }
 
+[Flags]
+public enum EnumFlag { SyncMft = 1, AsyncMft = 2, Hardware = 4, SortAndFilter = 0x40 }
+
+public enum TMessageType { CommandFlush = 0, NotifyBeginStreaming = 0x10000000, NotifyStartOfStream = 0x10000003 }
+
+public enum MediaEventTypes { TransformNeedInput = 601, TransformHaveOutput = 602 }
+
+/// <summary>MFT_REGISTER_TYPE_INFO.</summary>
+public struct RegisterTypeInfo
+{
+    public Guid GuidMajorType;
+    public Guid GuidSubtype;
+}
+
+/// <summary>MFT_OUTPUT_STREAM_INFO.</summary>
+public struct OutputStreamInfo
+{
+    public int Flags;
+    public int Size;
+}
+
+/// <summary>MFT_OUTPUT_DATA_BUFFER.</summary>
+public struct OutputDataBuffer
+{
+    public int StreamID;
+    public IMFSample? Sample;
+}
+
+public static class TransformCategoryGuids
+{
+    public static readonly Guid VideoDecoder = new("d6c02d4b-6833-45b4-971a-05a4b04bab91");
+}
+
+public static class TransformAttributeKeys
+{
+    public static readonly Guid TransformAsync = new("f81a699a-649a-497d-8c73-29f8fed6ad7a");
+    public static readonly Guid TransformAsyncUnlock = new("e5666d6b-3422-4eb6-a421-da7db1f8e207");
+    public static readonly Guid LowLatency = new("9c27891a-ed7a-40e1-88e8-b22727a024ee");
+}
+
 public static class MediaTypeGuids
 {
     public static readonly Guid Video = new("73646976-0000-0010-8000-00aa00389b71");
@@ -35,6 +76,7 @@ public static class VideoFormatGuids
 {
     public static readonly Guid H264 = new("34363248-0000-0010-8000-00aa00389b71");
     public static readonly Guid Rgb32 = new("00000016-0000-0010-8000-00aa00389b71");
+    public static readonly Guid NV12 = new("3231564e-0000-0010-8000-00aa00389b71");
 }
 
 public static class MediaTypeAttributeKeys
@@ -71,6 +113,7 @@ public class IMFAttributes : IDisposable
 
     public ulong GetUInt64(Guid key) => Convert.ToUInt64(Get(key));
     public uint GetUInt32(Guid key) => Convert.ToUInt32(Get(key));
+    public Guid GetGuid(Guid key) => (Guid)Get(key);
     public bool Contains(Guid key) => _values.ContainsKey(key);
 
     private object Get(Guid key) => _values.TryGetValue(key, out var value)
@@ -161,6 +204,39 @@ public sealed class IMFSourceReader : IDisposable
     public void Dispose() { }
 }
 
+/// <summary>A transform's activation object; this stand-in enumerates none.</summary>
+public sealed class IMFActivate : IMFAttributes
+{
+    public T ActivateObject<T>() where T : class => throw MediaFactory.NoCodec();
+    public void ShutdownObject() { }
+}
+
+public sealed class IMFTransform : IDisposable
+{
+    public IMFAttributes Attributes => throw MediaFactory.NoCodec();
+    public T QueryInterface<T>() where T : class => throw MediaFactory.NoCodec();
+    public void SetInputType(int inputStreamID, IMFMediaType type, int flags) => throw MediaFactory.NoCodec();
+    public void SetOutputType(int outputStreamID, IMFMediaType type, int flags) => throw MediaFactory.NoCodec();
+    public Result GetOutputAvailableType(int outputStreamID, int typeIndex, out IMFMediaType? type) => throw MediaFactory.NoCodec();
+    public OutputStreamInfo GetOutputStreamInfo(int outputStreamID) => throw MediaFactory.NoCodec();
+    public void ProcessMessage(TMessageType message, nuint param) => throw MediaFactory.NoCodec();
+    public Result ProcessInput(int inputStreamID, IMFSample sample, int flags) => throw MediaFactory.NoCodec();
+    public Result ProcessOutput(int flags, OutputDataBuffer[] outputSamples, out int status) => throw MediaFactory.NoCodec();
+    public void Dispose() { }
+}
+
+public sealed class IMFMediaEventGenerator : IDisposable
+{
+    public IMFMediaEvent GetEvent(int flags) => throw MediaFactory.NoCodec();
+    public void Dispose() { }
+}
+
+public sealed class IMFMediaEvent : IDisposable
+{
+    public MediaEventTypes Type => throw MediaFactory.NoCodec();
+    public void Dispose() { }
+}
+
 public static class MediaFactory
 {
     /// <summary>MF_E_PLATFORM_NOT_INITIALIZED: this stand-in carries no codec.</summary>
@@ -169,6 +245,10 @@ public static class MediaFactory
     internal static COMException NoCodec() => new("Media Foundation is not available in this stand-in.", PlatformNotInitialized);
 
     public static Result MFStartup(bool lite) => new(PlatformNotInitialized);
+    public static Result MFShutdown() => new(PlatformNotInitialized);
+
+    /// <summary>The transforms of a category that take and give these types: none in this stand-in.</summary>
+    public static IMFActivate[] MFTEnumEx(Guid category, EnumFlag flags, RegisterTypeInfo? inputType, RegisterTypeInfo? outputType) => [];
 
     public static IMFAttributes MFCreateAttributes(int initialSize) => new();
     public static IMFMediaType MFCreateMediaType() => new();
