@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
+using RDPConnManager.Security;
 
 namespace RDPConnManager.Tests;
 
@@ -33,6 +34,8 @@ internal sealed class FakeApiServer : HttpMessageHandler
     public bool RequireCode { get; set; }
     /// <summary>When set, a login must carry a security-key assertion over this challenge.</summary>
     public SecurityKeyRequest? KeyRequest { get; set; }
+    /// <summary>The account's data-key envelope that a login hands back, when set.</summary>
+    public KeyEnvelope? Envelope { get; set; }
 
     /// <summary>Events queued for the event channel; a poll returns those after its bookmark.</summary>
     public List<ServerEvent> Queued { get; } = [];
@@ -112,7 +115,9 @@ internal sealed class FakeApiServer : HttpMessageHandler
         _sessions[sid] = (sessionKey, 0);
         LastSid = sid;
         var proof = ApiCrypto.ServerProof(ForgeServerProof ? RandomNumberGenerator.GetBytes(32) : _authKey, login, sn, cn);
-        var payload = new LoginPayload(new AppUser { Login = Account, Role = UserRole.Admin }, 30);
+        var user = new AppUser { Login = Account, Role = UserRole.Admin };
+        if (Envelope is not null) user.Envelope = Envelope;
+        var payload = new LoginPayload(user, 30);
         return Json(new LoginResponse(sid, ApiCrypto.B64(proof), ApiCrypto.SealJson(sessionKey, payload, "RCM-LOGIN-PAYLOAD|" + sid)));
     }
 

@@ -4,6 +4,7 @@ using RDPConnManager.Data;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Localization;
 using RDPConnManager.Models;
+using RDPConnManager.Security;
 using RDPConnManager.UI;
 
 namespace RDPConnManager.Tests;
@@ -204,6 +205,61 @@ public class WpfSessionTests : IDisposable
         Assert.Null(fresh.AdminLogin);
     }
 
+    [Fact]
+    public void SecurityKeyChallengeIsAnsweredByThePromptAndAClosedPromptEndsTheSignIn()
+    {
+        var server = new FakeApiServer { KeyRequest = new SecurityKeyRequest("ch1", "example.test", "https://rcm.example.test", ["a2V5"], "required", 60000) };
+        CryptoService.CreateNew(FakeApiServer.Password, out var envelope);
+        server.Envelope = envelope;
+        var prompts = new ScriptedPrompts();
+        prompts.Keys.Enqueue(null);
+        prompts.Keys.Enqueue(new SecurityKeyPromptResult(null, "no key here"));
+        prompts.Keys.Enqueue(new SecurityKeyPromptResult(new SecurityKeyAssertion("a2V5", "{}", "ad", "signed:ch1")));
+        var answers = new List<string?>();
+        prompts.Logins.Enqueue(request =>
+        {
+            for (var i = 0; i < 3; i++) answers.Add(request.Authenticate(FakeApiServer.Account, FakeApiServer.Password));
+            return null;
+        });
+
+        Assert.Null(DatabaseSession.Open(prompts, LocalConfig(), reuseStore: new ApiConnectionStore("https://rcm.example.test/", server)));
+        // Closed prompt, a key-only account without a key, then the key's assertion that the server accepts.
+        Assert.Equal(L.T("core.session.signInCancelledCode"), answers[0]);
+        Assert.Equal("no key here", answers[1]);
+        Assert.Null(answers[2]);
+        Assert.Equal(["login", "key:ch1", "key:ch1", "key:ch1"], prompts.Asked);
+        Assert.Equal(1, server.Logins);
+    }
+
+    [Fact]
+    public void LoginWindowsActivationLinkRunsTheActivationWithTheTypedAccount()
+    {
+        var server = new FakeApiServer();
+        var prompts = new ScriptedPrompts { CodeAnswer = "WRONG-CODE-0000" };
+        string? caption = null, missing = null, refused = null, activated = "";
+        prompts.Logins.Enqueue(request =>
+        {
+            var vm = new RDPConnManager.Wpf.ViewModels.Login.LoginViewModel(request) { LoginText = "ewa" };
+            caption = vm.ExtraActionCaption;
+            vm.ExtraActionCommand.Execute(null);
+            missing = vm.Error;
+            vm.Password = "Ewa-pass-1234";
+            vm.ExtraActionCommand.Execute(null);
+            refused = vm.Error;
+            // A right code activates the account (the window then signs in with it).
+            prompts.CodeAnswer = server.SetupCode;
+            activated = request.ExtraAction!.Value.Item2("ewa", "Ewa-pass-1234");
+            return null;
+        });
+
+        Assert.Null(DatabaseSession.Open(prompts, LocalConfig(), reuseStore: new ApiConnectionStore("https://rcm.example.test/", server)));
+        Assert.Equal(L.T("core.session.activateLink"), caption);
+        Assert.Equal(L.T("ui.login.missing"), missing);
+        Assert.Equal("Invalid activation code", refused);
+        Assert.Null(activated);
+        Assert.NotNull(server.ActivatedKek);
+    }
+
     /// <summary>A store seen as shared (a file with accounts), over a SQLite file.</summary>
     public class SharedStore : DispatchProxy
     {
@@ -239,6 +295,7 @@ public class WpfSessionTests : IDisposable
         public Queue<Func<MasterPasswordRequest, PasswordPromptResult?>> Master { get; } = new();
         public Queue<Func<LoginPromptRequest, PasswordPromptResult?>> Logins { get; } = new();
         public Queue<AdminSetupResult?> Admins { get; } = new();
+        public Queue<SecurityKeyPromptResult?> Keys { get; } = new();
         public List<string> Asked { get; } = [];
 
         public bool ShiftPressed => false;
@@ -248,7 +305,8 @@ public class WpfSessionTests : IDisposable
         public void Info(string title, string message) => Asked.Add("info");
         public bool UpdateBecauseTooOld(ApiConnectionStore api, VersionMismatchException mismatch) => false;
         public IConnectionStore? ChooseStore(AppConfig config) => throw new InvalidOperationException("no picker in these tests");
-        public string? Code(CodePromptRequest request) => null;
+        public string? CodeAnswer { get; set; }
+        public string? Code(CodePromptRequest request) => CodeAnswer;
         public string? TextAnswer { get; set; }
 
         public string? Text(string title, string prompt)
@@ -267,6 +325,12 @@ public class WpfSessionTests : IDisposable
         {
             Asked.Add("login");
             return Logins.Dequeue()(request);
+        }
+
+        public SecurityKeyPromptResult? SecurityKey(SecurityKeyRequest request, string login, string? error)
+        {
+            Asked.Add("key:" + request.Challenge);
+            return Keys.Dequeue();
         }
 
         public AdminSetupResult? AdminSetup(string databaseDescription)

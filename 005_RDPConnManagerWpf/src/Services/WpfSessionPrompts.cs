@@ -7,7 +7,7 @@ using RDPConnManager.Wpf.Views.SecurityUi;
 
 namespace RDPConnManager.Wpf.Services;
 
-/// <summary>The program's session prompts: the store picker, login, code, master password and first-admin windows.</summary>
+/// <summary>The program's session prompts: the store picker, login, code, security-key, master password and first-admin windows.</summary>
 public sealed class WpfSessionPrompts : ISessionPrompts
 {
     /// <summary>An update was installed during the login; the process ends.</summary>
@@ -94,6 +94,29 @@ public sealed class WpfSessionPrompts : ISessionPrompts
     {
         new TotpWindow(api, login).ShowDialog();
         return api.GetTotpEnabled();
+    }
+
+    /// <summary>The system's security-key prompt over the server's challenge, after the previous
+    /// attempt's error; null when the user closed it.</summary>
+    public SecurityKeyPromptResult? SecurityKey(SecurityKeyRequest request, string login, string? error)
+    {
+        HideSplash();
+        if (!WindowsWebAuthn.IsAvailable)
+            return new SecurityKeyPromptResult(null, L.T("core.session.securityKeyUnsupported"));
+        if (error is not null)
+            Dialogs.Warning(null, error, L.T("core.session.securityKeyTitle"));
+        try
+        {
+            return new SecurityKeyPromptResult(WindowsWebAuthn.GetAssertion(WindowsWebAuthn.ActiveWindowHandle(), request));
+        }
+        catch (WebAuthnException ex) when (ex.Cancelled)
+        {
+            return null;
+        }
+        catch (WebAuthnException ex)
+        {
+            return new SecurityKeyPromptResult(null, L.F("security.keys.deviceError", ("error", ex.Name.Length > 0 ? ex.Name : ex.Message)));
+        }
     }
 
     public bool SetupSecurityKey(ApiConnectionStore api, string login, string? password)

@@ -66,6 +66,7 @@ namespace RDPConnManager.Wpf.ViewModels.Login
                 BreakGlassShown?.Invoke();
             });
             TrustNewKeyCommand = new RelayCommand(TrustNewKey, () => CanTrustNewKey);
+            ExtraActionCommand = new RelayCommand(RunExtraAction, () => ShowExtraAction && !_busy);
             UpdateDomainHint();
         }
 
@@ -96,6 +97,13 @@ namespace RDPConnManager.Wpf.ViewModels.Login
         public ICommand BreakGlassCommand { get; }
 
         public ICommand TrustNewKeyCommand { get; }
+
+        /// <summary>The request's extra action (account activation), shown as a link under the password.</summary>
+        public bool ShowExtraAction => _request.ExtraAction != null;
+
+        public string ExtraActionCaption => _request.ExtraAction?.Item1 ?? "";
+
+        public ICommand ExtraActionCommand { get; }
 
         public event Action BreakGlassShown;
 
@@ -319,6 +327,37 @@ namespace RDPConnManager.Wpf.ViewModels.Login
             {
                 WaitCursor.Hide();
             }
+        }
+
+        /// <summary>
+        /// Runs the extra action with the typed login and password; its error is shown, and on
+        /// success the same login and password sign in.
+        /// </summary>
+        private void RunExtraAction()
+        {
+            if (Login.Length == 0 || Password.Length == 0)
+            {
+                Error = L.T("ui.login.missing");
+                return;
+            }
+
+            Error = "";
+            Notice = "";
+            string? result;
+            try
+            {
+                result = _request.ExtraAction!.Value.Item2(Login, Password);
+            }
+            catch (Exception ex)
+            {
+                Error = L.F("ui.login.databaseError", ("error", ex.Message));
+                return;
+            }
+
+            if (result != null)
+                Error = result;
+            else
+                Accept();
         }
 
         /// <summary>
