@@ -33,8 +33,8 @@ public sealed class DialogService : IDialogService
         int defaultIndex = 0, int cancelIndex = -1) =>
         Dialogs.Choose(Owner, title, heading, text, kind, buttons, defaultIndex, cancelIndex);
     public string? Prompt(string title, string prompt, bool required = false, bool multiline = false,
-        string? initial = null, string okText = "", string cancelText = "") =>
-        Dialogs.Prompt(Owner, title, prompt, required, multiline, initial, okText, cancelText);
+        string? initial = null, string okText = "", string cancelText = "", bool secret = false) =>
+        Dialogs.Prompt(Owner, title, prompt, required, multiline, initial, okText, cancelText, secret);
 
     public bool? ShowDialog(Window window)
     {

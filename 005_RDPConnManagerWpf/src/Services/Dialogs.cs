@@ -75,11 +75,11 @@ public static class Dialogs
         DialogKind kind, IReadOnlyList<string> buttons, int defaultButton = 0, int cancelButton = -1) =>
         Show(owner, title, heading, text, kind, buttons, defaultButton, cancelButton);
 
-    /// <summary>Text input; null when cancelled.</summary>
+    /// <summary>Text input, masked when <paramref name="secret"/>; null when cancelled.</summary>
     public static string? Prompt(Window? owner, string title, string prompt, bool required = false,
-        bool multiline = false, string? initial = null, string okText = "", string cancelText = "")
+        bool multiline = false, string? initial = null, string okText = "", string cancelText = "", bool secret = false)
     {
-        var window = new TextPromptWindow(title, prompt, required, multiline, initial, okText, cancelText);
+        var window = new TextPromptWindow(title, prompt, required, multiline, initial, okText, cancelText, secret);
         window.Owner = Owner(owner);
         if (window.Owner is null)
             window.WindowStartupLocation = WindowStartupLocation.CenterScreen;

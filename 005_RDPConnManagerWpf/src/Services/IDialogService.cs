@@ -28,8 +28,9 @@ public interface IDialogService
     /// </summary>
     int Choose(string title, string heading, string text, DialogKind kind, IReadOnlyList<string> buttons,
         int defaultIndex = 0, int cancelIndex = -1);
+    /// <summary>Text input; <paramref name="secret"/> masks what is typed. Null when cancelled.</summary>
     string? Prompt(string title, string prompt, bool required = false, bool multiline = false,
-        string? initial = null, string okText = "", string cancelText = "");
+        string? initial = null, string okText = "", string cancelText = "", bool secret = false);
     /// <summary>
     /// Shows a window that's open outside the form flow, owned as above.
     /// </summary>

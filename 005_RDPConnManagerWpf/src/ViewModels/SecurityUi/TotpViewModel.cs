@@ -288,7 +288,7 @@ public sealed class TotpViewModel : WindowViewModel
     {
         // A null result means the prompt was cancelled and nothing is sent; an empty string is
         // still sent.
-        var code = Dialogs.Prompt(L.T("security.totp.disable.title"), L.T("security.totp.disable.prompt"));
+        var code = Dialogs.Prompt(L.T("security.totp.disable.title"), L.T("security.totp.disable.prompt"), secret: true);
         if (code is null) return;
 
         try
