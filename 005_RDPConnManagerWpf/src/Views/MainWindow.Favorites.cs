@@ -37,6 +37,9 @@ public partial class MainWindow : Window,
     private void WireFavorites()
     {
         ApplyFavoritesHeight();
+        // Ctrl+1…9 open the favourite with that number, as its tile shows.
+        for (var number = 1; number <= 9; number++)
+            InputBindings.Add(new KeyBinding(_vm.ConnectFavoriteNumberCommand, Key.D0 + number, ModifierKeys.Control) { CommandParameter = number });
 
         TreeArea.SizeChanged += (_, _) => ApplyFavoritesHeight();
         // The cap is lifted during the drag so the splitter can grow the list past the saved

@@ -132,6 +132,7 @@ public partial class MainWindow {
         session.Items.Add(Item(L.T("main.menu.closeAllSessions"), vm.CloseAllSessionsCommand, null, null, null));
         session.Items.Add(new Separator());
         session.Items.Add(Item(L.T("main.menu.monitor"), vm.MonitorCommand, null, "Ctrl+Shift+M", null));
+        session.Items.Add(Item(L.T("main.menu.monitorAll"), vm.MonitorAllCommand, null, null, null));
         session.Items.Add(Item(L.T("main.menu.shadow"), vm.OpenFeatureForSelectedCommand, "reports.shadow", null, null));
 
         MenuItem tools = null;
@@ -148,6 +149,9 @@ public partial class MainWindow {
                 calendarItem.Visibility = CalendarService.IsOnNow ? Visibility.Visible : Visibility.Collapsed;
             };
             tools.Items.Add(calendarItem);
+            // The shortcut runs only while the calendar item would be shown.
+            InputBindings.Add(new KeyBinding(new RelayCommand(() => vm.OpenFeatureCommand.Execute("calendar.window"), () => CalendarService.IsOnNow),
+                Key.D, ModifierKeys.Control | ModifierKeys.Shift));
             MenuItem smsItem = Item(L.T("smsui.menu.open"), vm.OpenFeatureCommand, "sms.window", null, "\uE8BD");
             smsItem.Visibility = Visibility.Collapsed;
             tools.SubmenuOpened += (_, _) => {
@@ -275,6 +279,7 @@ public partial class MainWindow {
             // shortcuts.
             reportCenter.FontWeight = FontWeights.SemiBold;
             reports.Items.Add(reportCenter);
+            InputBindings.Add(new KeyBinding(vm.OpenFeatureCommand, Key.Y, ModifierKeys.Control | ModifierKeys.Shift) { CommandParameter = "reports.center" });
             foreach (var (title, reportId, glyph) in new[] {
                          (L.T("main.menu.reportWorkByClient"), "builtin.work.clients", "\uE823"),
                          (L.T("main.menu.reportTunnelAvailability"), "builtin.tunnels.availability", "\uE968"),
@@ -307,6 +312,7 @@ public partial class MainWindow {
             admin.Items.Add(new Separator());
             admin.Items.Add(Item(L.T("main.menu.users"), vm.UsersCommand, null, "Ctrl+Shift+U", "\uE77B"));
             admin.Items.Add(Item(L.T("main.menu.groups"), vm.GroupsCommand, null, "Ctrl+Shift+G", "\uE902"));
+            admin.Items.Add(Item(L.T("main.palette.cmd.audit.title"), vm.AuditCommand, null, "Ctrl+Shift+E", "\uE81C"));
             if (isApi) {
                 MenuItem teams = Item(L.T("main.menu.teams"), new RelayCommand(() => vm.OpenFeatureWith("admin.manager", "teams"), null), null, null, "\uE716");
                 admin.SubmenuOpened += (_, _) => {

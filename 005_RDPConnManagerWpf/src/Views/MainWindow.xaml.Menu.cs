@@ -91,8 +91,9 @@ public partial class MainWindow
             L.T("main.tree.iconColor"), vm.OpenFeatureForSelectedCommand, "help.icon-picker", null, "\uE790");
         var groups = new MenuItem { Header = L.T("main.tree.groups"), Icon = GlyphIcon("\uE902") };
         var treeLayout = Item(L.T("main.layout.menu"), vm.TreeLayoutCommand, null, null, "\uE8A9");
+        var statusIcons = Item(L.T("remote.treeIcons.menu"), vm.ToggleTreeStatusIconsCommand);
         var moreMenu = Submenu(L.T("main.tree.moreMenu"), "\uE712", iconColor, groups, makeClient, applySettings,
-            new Separator(), treeLayout);
+            new Separator(), treeLayout, statusIcons);
 
         foreach (var item in new object[] { connect, connectExternal, openInBrowser, connectAll, card, edit, new Separator(),
                                             tunnelMenu, remoteMenu, clientMenu, requestAccess, new Separator(), notes, history, favorite, copyLink, new Separator(),
@@ -215,6 +216,7 @@ public partial class MainWindow
             applySettings.IsEnabled = s.ApplySettingsEnabled;
             applyClient.IsEnabled = s.ApplyClientEnabled;
             Show(treeLayout, vm.CanOpenTreeLayout);
+            statusIcons.IsChecked = vm.TreeStatusIcons;
 
             // Každá podnabídka upraví své oddělovače, nadřazená položka se pak ukáže
             // jen tehdy, když je v ní něco vidět.

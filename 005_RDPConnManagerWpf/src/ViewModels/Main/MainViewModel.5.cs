@@ -552,6 +552,10 @@ public sealed partial class MainViewModel : WindowViewModel
         }
 
         // Only the first nine get numbers – the rest are mouse-only
+        for (var i = 0; i < Math.Min(9, order.Count); i++)
+        {
+            order[i].ShortcutText = "Ctrl+" + (i + 1);
+        }
         foreach (var row in order.Skip(9))
         {
             // Entries past the ninth lose any shortcut text they had from an earlier refresh, when
