@@ -47,7 +47,7 @@ public partial class SqlensView
         if (_conn is null || _busy) return;
         var verb = enable ? "ENABLE" : "DISABLE";
         var sql = o.Parent is { Length: > 0 } parent
-            ? $"ALTER TABLE {DbObject.Quote(o.Schema)}.{DbObject.Quote(parent)} {verb} TRIGGER {DbObject.Quote(o.Name)};"
+            ? $"ALTER TABLE {QuoteParent(parent)} {verb} TRIGGER {DbObject.Quote(o.Name)};"
             : $"{verb} TRIGGER {o.FullName} ON DATABASE;";
         if (IsProduction && MessageBox.Show(this, $"Połączenie PRODUKCYJNE.{Environment.NewLine}{sql}", "Wyzwalacz",
                 MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
