@@ -304,7 +304,7 @@ public static class BackupStore
         for (int i = 0; i < cols.Length; i++)
         {
             w.WriteStartObject();
-            w.WriteString("name", cols[i].ColumnName);
+            w.WriteString("name", cols[i].Caption);
             w.WriteString("type", codes[i]);
             w.WriteEndObject();
         }
