@@ -18,7 +18,8 @@ public sealed class QueryLibraryWindow : Window
     private sealed record Item(LibraryQuery Query, string Text);
 
     /// <param name="open">Otwiera zapytanie w edytorze; drugi argument – od razu wykonać.</param>
-    public QueryLibraryWindow(DependencyObject owner, Action<LibraryQuery, bool> open)
+    /// <param name="sqlToSave">Tekst z edytora do zapisania w bibliotece pod nazwą wpisaną w oknie.</param>
+    public QueryLibraryWindow(DependencyObject owner, Action<LibraryQuery, bool> open, string? sqlToSave = null)
     {
         _open = open;
         SqlensHost.SetOwner(this, owner);
@@ -32,6 +33,18 @@ public sealed class QueryLibraryWindow : Window
         ApplyEditorTheme(_preview);
 
         var left = new DockPanel { Margin = new Thickness(10) };
+        if (sqlToSave != null)
+        {
+            var name = new TextBox { ToolTip = "Nazwa zapisywanego zapytania" };
+            var save = new Button { Content = "Zapisz w bibliotece", Margin = new Thickness(6, 0, 0, 0), Padding = new Thickness(8, 2, 8, 2) };
+            save.Click += (_, _) => { if (name.Text.Trim() is { Length: > 0 } n) QueryLibrary.SaveUser(new LibraryQuery { Name = n, Sql = sqlToSave }); };
+            var row = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
+            DockPanel.SetDock(save, Dock.Right);
+            row.Children.Add(save);
+            row.Children.Add(name);
+            DockPanel.SetDock(row, Dock.Top);
+            left.Children.Add(row);
+        }
         DockPanel.SetDock(_search, Dock.Top);
         left.Children.Add(_search);
         left.Children.Add(_list);

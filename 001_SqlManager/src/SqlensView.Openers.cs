@@ -33,10 +33,13 @@ public partial class SqlensView
         => new HistoryWindow(this, this, () => _profile?.Name,
                 h => OpenTab(null, h.Sql), h => InsertIntoEditor(h.Sql), audit: true).Show();
 
-    private void OpenLibrary()
+    private void OpenLibrary() => OpenLibrary(null);
+
+    private void OpenLibrary(string? sqlToSave)
     {
-        if (_libraryWindow is { IsLoaded: true }) { _libraryWindow.Activate(); return; }
-        _libraryWindow = new QueryLibraryWindow(this, (q, insert) => OpenLibraryQuery(q, insert: insert));
+        if (_libraryWindow is { IsLoaded: true } && sqlToSave == null) { _libraryWindow.Activate(); return; }
+        _libraryWindow?.Close();
+        _libraryWindow = new QueryLibraryWindow(this, (q, execute) => OpenLibraryQuery(q, execute, insert: !execute), sqlToSave);
         _libraryWindow.Closed += (_, _) => _libraryWindow = null;
         _libraryWindow.Show();
     }

@@ -279,7 +279,7 @@ public partial class SqlensView : UserControl, IResultHost
         };
         m.Items.Add(syntax);
         AddMenuItem("Wstawki (skróty + Tab)…", null, () => OpenSnippets());
-        AddMenuItem("Zapisz w bibliotece…", null, OpenLibrary);
+        AddMenuItem("Zapisz w bibliotece…", null, () => OpenLibrary(hasSelection ? ed.SelectedText : ed.Text));
         m.Items.Add(new Separator());
         AddMenuItem("Wytnij", "Ctrl+X", () => ed.Cut(), hasSelection);
         AddMenuItem("Kopiuj", "Ctrl+C", () => ed.Copy(), hasSelection);
