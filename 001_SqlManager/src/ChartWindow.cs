@@ -22,8 +22,8 @@ internal sealed class ChartWindow : Window
         Width = 900;
         Height = 560;
         var columns = table.Columns.Cast<DataColumn>().Where(c => !c.ColumnName.StartsWith("__")).ToList();
-        var numeric = columns.Where(c => IsNumeric(c.DataType)).Select(c => c.ColumnName).ToList();
-        _options.Category = columns.FirstOrDefault(c => !IsNumeric(c.DataType))?.ColumnName ?? columns.FirstOrDefault()?.ColumnName;
+        var numeric = columns.Where(c => IsNumeric(c.DataType)).Select(c => c.Caption).ToList();
+        _options.Category = columns.FirstOrDefault(c => !IsNumeric(c.DataType))?.Caption ?? columns.FirstOrDefault()?.Caption;
         _options.Values = numeric.Where(n => n != _options.Category).Take(1).ToList();
         if (_options.Values.Count > 0) _options.Agg = Agg.Sum;
 
@@ -36,7 +36,7 @@ internal sealed class ChartWindow : Window
             bar.Children.Add(combo);
             return combo;
         }
-        Combo("Kategoria", columns.Select(c => (object)c.ColumnName), _options.Category, v => _options.Category = v as string);
+        Combo("Kategoria", columns.Select(c => (object)c.Caption), _options.Category, v => _options.Category = v as string);
         Combo("Wartość", numeric.Prepend("(liczba wierszy)"), _options.Values.FirstOrDefault() ?? "(liczba wierszy)",
               v => { _options.Values = v is string s && numeric.Contains(s) ? [s] : []; if (_options.Values.Count == 0) _options.Agg = Agg.Count; });
         Combo("Funkcja", Enum.GetValues<Agg>().Cast<object>(), _options.Agg, v => _options.Agg = v is Agg a ? a : Agg.Count);
@@ -56,13 +56,15 @@ internal sealed class ChartWindow : Window
 
     private void Rebuild() => _view.Data = Build(_table, _options);
 
-    /// <summary>Dane wykresu: wiersze pogrupowane po kategorii, wartości zagregowane.</summary>
+    /// <summary>Dane wykresu: wiersze pogrupowane po kategorii, wartości zagregowane; kolumny wskazane nagłówkami (Caption).</summary>
     internal static ChartData Build(DataTable table, ChartOptions o)
     {
+        DataColumn? Column(string? caption) => table.Columns.Cast<DataColumn>().FirstOrDefault(c => c.Caption == caption);
         var d = new ChartData { Kind = o.Kind, Title = table.TableName, Group = o.Group };
-        if (o.Category is null || table.Columns[o.Category] is not { } category) { d.Empty = "Brak kolumny kategorii."; return d; }
+        if (Column(o.Category) is not { } category) { d.Empty = "Brak kolumny kategorii."; return d; }
         d.TimeAxis = category.DataType == typeof(DateTime);
         var valueName = o.Values.FirstOrDefault();
+        var valueColumn = Column(valueName);
         var groups = new Dictionary<string, (long Time, List<double> Values)>();
         foreach (DataRow row in table.Rows)
         {
@@ -78,7 +80,7 @@ internal sealed class ChartWindow : Window
             else label = key is DBNull ? "(NULL)" : Convert.ToString(key, Pl) ?? "";
             if (!groups.TryGetValue(label, out var g)) groups[label] = g = (time, []);
             if (valueName is null) g.Values.Add(1);
-            else if (row[valueName] is not DBNull and { } v) g.Values.Add(Convert.ToDouble(v, CultureInfo.InvariantCulture));
+            else if (row[valueColumn!] is not DBNull and { } v) g.Values.Add(Convert.ToDouble(v, CultureInfo.InvariantCulture));
         }
         if (groups.Count == 0) { d.Empty = "Wynik nie zawiera wierszy."; return d; }
         var items = groups.Select(kv => (Label: kv.Key, kv.Value.Time, Value: Aggregate(o.Agg, kv.Value.Values))).ToList();

@@ -77,7 +77,14 @@ public sealed class ResultView : UserControl
     public void ShowChart() => new ChartWindow(Table) { Owner = Window.GetWindow(this) }.Show();
 
     private string Database => Table.ExtendedProperties["db"] as string ?? "";
-    private List<string> ColumnNames => Table.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList();
+
+    /// <summary>Para GID kolumny szukana po nagłówkach (prawdziwych nazwach); zwraca nazwy kolumn tabeli (c0, c1, …).</summary>
+    private (string TypColumn, string NumerColumn)? GidPair(string columnName)
+    {
+        var captions = Table.Columns.Cast<DataColumn>().Select(c => c.Caption).ToList();
+        if (XlTypes.FindGidPair(captions, Table.Columns[columnName]?.Caption ?? "") is not { } pair) return null;
+        return (Table.Columns[captions.IndexOf(pair.TypColumn)].ColumnName, Table.Columns[captions.IndexOf(pair.NumerColumn)].ColumnName);
+    }
 
     private void Grid_AutoGeneratingColumn(object? sender, DataGridAutoGeneratingColumnEventArgs e)
     {
@@ -89,7 +96,7 @@ public sealed class ResultView : UserControl
         bool integer = column.DataType == typeof(int) || column.DataType == typeof(long) || column.DataType == typeof(short);
         if (XlDates && kind != XlDateKind.None && integer)
             bound.Binding = new Binding($"[{e.PropertyName}]") { Converter = new XlDateConverter(kind) };
-        else if (ObjectNames && integer && XlTypes.FindGidPair(ColumnNames, column.ColumnName) is { } pair
+        else if (ObjectNames && integer && GidPair(column.ColumnName) is { } pair
                  && column.ColumnName.Equals(pair.NumerColumn, StringComparison.OrdinalIgnoreCase))
             bound.Binding = new Binding(".") { Converter = new GidNameConverter(this, pair.TypColumn, pair.NumerColumn) };
         else if (column.DataType == typeof(DateTime))
@@ -101,7 +108,7 @@ public sealed class ResultView : UserControl
         var keys = new HashSet<(int, int)>();
         foreach (DataColumn c in Table.Columns)
         {
-            if (XlTypes.FindGidPair(ColumnNames, c.ColumnName) is not { } pair || !c.ColumnName.Equals(pair.NumerColumn, StringComparison.OrdinalIgnoreCase)) continue;
+            if (GidPair(c.ColumnName) is not { } pair || !c.ColumnName.Equals(pair.NumerColumn, StringComparison.OrdinalIgnoreCase)) continue;
             foreach (DataRow row in Table.Rows.Cast<DataRow>().Take(5000))
                 if (row[pair.TypColumn] is IConvertible t && row[pair.NumerColumn] is IConvertible n and not DBNull)
                     keys.Add((Convert.ToInt32(t, CultureInfo.InvariantCulture), Convert.ToInt32(n, CultureInfo.InvariantCulture)));
@@ -169,7 +176,7 @@ public sealed class ResultView : UserControl
     private (int Typ, int Numer)? CurrentGid()
     {
         if (_grid.CurrentCell.Item is not DataRowView row || _grid.CurrentCell.Column?.SortMemberPath is not { } column) return null;
-        if (XlTypes.FindGidPair(ColumnNames, column) is not { } pair) return null;
+        if (GidPair(column) is not { } pair) return null;
         if (row[pair.TypColumn] is not IConvertible t || row[pair.NumerColumn] is not IConvertible n || t is DBNull || n is DBNull) return null;
         return (Convert.ToInt32(t, CultureInfo.InvariantCulture), Convert.ToInt32(n, CultureInfo.InvariantCulture));
     }
