@@ -14,7 +14,7 @@ public partial class SqlensView
 
     /// <summary>
     /// Zapisuje stan bieżącej przestrzeni, zamyka jej zakładki (z pytaniem o niezapisane),
-    /// otwiera zakładki wybranej przestrzeni i łączy jej aktywny profil.
+    /// otwiera zakładki wybranej przestrzeni i łączy wszystkie jej profile (ConnectWorkspaceAsync).
     /// </summary>
     private async Task SwitchWorkspaceAsync(string name)
     {
@@ -36,6 +36,8 @@ public partial class SqlensView
         _settings.Workspace = target.Name;
         // CloseTab leaves one empty tab; it gives way to the workspace's own tabs.
         var empty = AllTabs.Where(t => t.Editor.Text.Length == 0).ToList();
+        // Tabs of profiles not yet connected keep their server until ConnectWorkspaceAsync has tried them.
+        _pendingWorkspaceProfiles.UnionWith(target.Profiles);
         foreach (var tab in target.Tabs) RestoreTab(tab);
         if (target.Tabs.Count > 0)
             foreach (var tab in empty) { tab.Syntax?.Dispose(); RemoveEditorTab(tab.Tab); }
@@ -45,7 +47,6 @@ public partial class SqlensView
         UpdateWorkspaceButton();
         SaveSettings(false);
         SetStatus("Przestrzeń robocza: " + target.Name);
-        if (target.ActiveProfile is { } profileName && LoadProfiles().FirstOrDefault(p => p.Name == profileName) is { } profile)
-            await ConnectAsync(profile);
+        await ConnectWorkspaceAsync(target);
     }
 }
