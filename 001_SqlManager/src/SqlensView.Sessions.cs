@@ -87,9 +87,13 @@ public partial class SqlensView
         await PushAsync(scope.Server, scope.Database, link.FullName);
     }
 
+    /// <summary>Wysyła wersje bazy do jej repozytorium; bez repozytorium otwiera jego ustawienia.</summary>
     private Task SyncDatabaseAsync(string database)
-        => VersionServer is { } server && GitHubSync.Link(server, database) is { } link
-            ? PushAsync(server, database, link.FullName) : Task.CompletedTask;
+    {
+        if (VersionServer is { } server && GitHubSync.Link(server, database) is { } link) return PushAsync(server, database, link.FullName);
+        OpenGitHubRepoSettings(database);
+        return Task.CompletedTask;
+    }
 
     private async Task PushAsync(string server, string database, string repo)
     {
