@@ -354,11 +354,9 @@ public partial class SqlensView : UserControl, IResultHost
         // tutorial is then silently skipped.
         var layer = System.Windows.Documents.AdornerLayer.GetAdornerLayer(adornerElement);
         if (layer == null) return;
-        // The callback writes the "show at startup" checkbox back into the settings.
-        _tutorial = new TutorialAdorner(adornerElement, TutorialSteps(), _settings!.ShowTutorial, show =>
-        {
-            _settings.ShowTutorial = show;
-        });
+        // DismissTutorial clears _tutorial, so the tutorial can be started again, and stores the
+        // inverse of the "don't show" checkbox as ShowTutorial.
+        _tutorial = new TutorialAdorner(adornerElement, TutorialSteps(), _settings!.ShowTutorial, DismissTutorial);
         layer.Add(_tutorial);
     }
 
