@@ -19,7 +19,11 @@ public partial class App : Application
         };
         view.TitleChanged += (_, _) => window.Title = view.Title;
         // Closing is refused while the view holds unsaved tabs or an open transaction that the user keeps.
-        window.Closing += (_, args) => args.Cancel = !view.TryClose();
+        var closing = false;
+        window.Closing += (_, args) => { closing = true; args.Cancel = !view.TryClose(); closing = false; };
+        // The view asks to close after "Zaktualizuj teraz"; its cleanup in TryClose raises the event
+        // again while the window is already closing, and that call is skipped.
+        view.CloseRequested += (_, _) => { if (!closing) window.Close(); };
         window.ContentRendered += (_, _) => StartupSplash.Close();
         MainWindow = window;
         window.Show();
