@@ -184,14 +184,16 @@ public partial class SqlensView
         catch (Exception ex) { SetStatus("Analiza indeksów: " + ex.Message); }
     }
 
-    /// <summary>Generator szkieletów: rodzaj i nazwa obiektu; szkielet otwiera się w karcie zapytania.</summary>
+    /// <summary>Generator szkieletów: rodzaj, obiekt ERP i nazwa obiektu; szkielet otwiera się w karcie zapytania.</summary>
     private void OpenSkeletons()
     {
         var kind = new ComboBox { ItemsSource = Enum.GetValues<SkeletonKind>(), SelectedIndex = 0, Margin = new Thickness(0, 0, 0, 8) };
+        var target = new ComboBox { ItemsSource = SkeletonGenerator.Objects, DisplayMemberPath = nameof(SkeletonObject.Label), SelectedIndex = 0, Margin = new Thickness(0, 0, 0, 8) };
         var name = new TextBox { Text = new SkeletonOptions().Name, Margin = new Thickness(0, 0, 0, 8) };
         var ok = new Button { Content = "Generuj", IsDefault = true, Style = (Style)FindResource("PrimaryButton") };
         var panel = new StackPanel { Margin = new Thickness(16) };
         panel.Children.Add(kind);
+        panel.Children.Add(target);
         panel.Children.Add(name);
         panel.Children.Add(ok);
         var w = new Window { Title = "Generator szkieletów", Content = panel, Width = 420, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner };
@@ -199,7 +201,7 @@ public partial class SqlensView
         w.SetResourceReference(BackgroundProperty, "PanelBrush");
         ok.Click += (_, _) =>
         {
-            var o = new SkeletonOptions { Kind = (SkeletonKind)kind.SelectedItem, Name = name.Text, Object = SkeletonGenerator.Objects[0] };
+            var o = new SkeletonOptions { Kind = (SkeletonKind)kind.SelectedItem, Name = name.Text, Object = (SkeletonObject)target.SelectedItem };
             if (CurrentDatabase is { } db) o.Database = db;
             OpenScriptTab(SkeletonGenerator.ObjectName(o), SkeletonGenerator.Generate(o));
             w.Close();
