@@ -90,7 +90,7 @@ public partial class SqlensView : UserControl, IResultHost
         items.Add(new PaletteItem("\uE8A7", "Powiększ wyniki / przywróć edytor", "Ctrl+Shift+M", "Polecenie", ToggleMaximizeResults, "Ctrl+Shift+M"));
         if (SqlensHost.Options.PersistProfiles)
             items.Add(new PaletteItem("\uE77B", "Menedżer połączeń…", null, "Polecenie", () =>
-            { new ConnectionManagerWindow(_sessionPasswords) { Owner = Window.GetWindow(this) }.ShowDialog(); LoadProfiles(); }));
+            { ManagerButton_Click(this, new RoutedEventArgs()); }));
         if (!SqlensHost.Embedded)
             items.Add(new PaletteItem("\uE713", "Ustawienia…", null, "Polecenie", () =>
             { SettingsButton_Click(this, new RoutedEventArgs()); }));
