@@ -236,6 +236,7 @@ public partial class SqlensView : UserControl, IResultHost
         Loaded += OnViewLoaded;
 
         SqlSyntaxChecker.Enabled = _settings.SyntaxCheck;
+        SqlSyntaxChecker.EnabledChanged += OnSyntaxEnabledChanged;
         SqlSyntaxChecker.ResultsChanged += OnSyntaxResultsChanged;
         ResultView.XlDates = _settings.XlDates;
         ResultView.XlDatesRaw = _settings.XlDatesRaw;

@@ -146,6 +146,13 @@ public partial class SqlensView
         if (!_closed) SaveSettings(true);
     }
 
+    /// <summary>Przełącznik sprawdzania składni zapisywany w ustawieniach (odczyt przy starcie).</summary>
+    private void OnSyntaxEnabledChanged()
+    {
+        _settings.SyntaxCheck = SqlSyntaxChecker.Enabled;
+        _stateChanged = true;
+    }
+
     private void OnSyntaxResultsChanged(TextEditor editor, int errors, string first)
         => Dispatcher.BeginInvoke(() => OnSyntaxResults(editor, errors, first));
 
@@ -166,6 +173,7 @@ public partial class SqlensView
         ThemeManager.Changed -= OnThemeChanged;
         ObjectVersionStore.Changed -= OnObjectVersionsChanged;
         GitHubSync.Pushed -= OnGitHubPushed;
+        SqlSyntaxChecker.EnabledChanged -= OnSyntaxEnabledChanged;
         SqlSyntaxChecker.ResultsChanged -= OnSyntaxResultsChanged;
         if (Application.Current is { } app) app.SessionEnding -= OnSessionEnding;
         _autosaveTimer.Stop();
