@@ -47,7 +47,7 @@ public partial class SqlensView
         if (_conn is null || _busy) return;
         var verb = enable ? "ENABLE" : "DISABLE";
         var sql = o.Parent is { Length: > 0 } parent
-            ? $"ALTER TABLE {DbObject.Quote(o.Schema)}.{DbObject.Quote(parent)} {verb} TRIGGER {DbObject.Quote(o.Name)};"
+            ? $"ALTER TABLE {QuoteParent(parent)} {verb} TRIGGER {DbObject.Quote(o.Name)};"
             : $"{verb} TRIGGER {o.FullName} ON DATABASE;";
         if (IsProduction && MessageBox.Show(this, $"Połączenie PRODUKCYJNE.{Environment.NewLine}{sql}", "Wyzwalacz",
                 MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK) return;
@@ -87,9 +87,13 @@ public partial class SqlensView
         await PushAsync(scope.Server, scope.Database, link.FullName);
     }
 
+    /// <summary>Wysyła wersje bazy do jej repozytorium; bez repozytorium otwiera jego ustawienia.</summary>
     private Task SyncDatabaseAsync(string database)
-        => VersionServer is { } server && GitHubSync.Link(server, database) is { } link
-            ? PushAsync(server, database, link.FullName) : Task.CompletedTask;
+    {
+        if (VersionServer is { } server && GitHubSync.Link(server, database) is { } link) return PushAsync(server, database, link.FullName);
+        OpenGitHubRepoSettings(database);
+        return Task.CompletedTask;
+    }
 
     private async Task PushAsync(string server, string database, string repo)
     {
