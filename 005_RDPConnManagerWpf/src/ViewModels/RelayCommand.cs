@@ -20,8 +20,19 @@ public class RelayCommand : ICommand
     /// <summary>Raised for all commands at once by <see cref="Refresh"/>.</summary>
     internal static event EventHandler? RequerySuggested;
 
-    /// <summary>Re-evaluates CanExecute of every command bound in the views.</summary>
-    public static void Refresh() => RequerySuggested?.Invoke(null, EventArgs.Empty);
+    // The UI thread and its context, taken when a view first binds a command (WPF binds on the UI thread).
+    private static SynchronizationContext? _uiContext;
+    private static int _uiThread;
+
+    /// <summary>Re-evaluates CanExecute of every command bound in the views; called off the UI thread,
+    /// it raises the re-query on the UI thread, as the bound controls can be touched only there.</summary>
+    public static void Refresh()
+    {
+        if (_uiContext is null || Environment.CurrentManagedThreadId == _uiThread)
+            RequerySuggested?.Invoke(null, EventArgs.Empty);
+        else
+            _uiContext.Post(_ => Refresh(), null);
+    }
 
     public event EventHandler? CanExecuteChanged
     {
@@ -33,6 +44,8 @@ public class RelayCommand : ICommand
     // CommandManager holds it weakly: the command source keeps it alive, as with WPF's own commands.
     internal static void Subscribe(EventHandler? handler)
     {
+        if (_uiContext is null && SynchronizationContext.Current is { } context)
+            (_uiContext, _uiThread) = (context, Environment.CurrentManagedThreadId);
         RequerySuggested += handler;
         CommandManager.RequerySuggested += handler;
     }
