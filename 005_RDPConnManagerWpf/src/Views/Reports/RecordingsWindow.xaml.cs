@@ -24,11 +24,15 @@ public partial class RecordingsWindow : Window
         // embedded.
         vm.Dialogs = new DialogService(() => WindowEmbedding.OwnerFor(this));
 
-        // When embedded inside another window, the header is hidden.
-        Loaded += (_, _) =>
+        // When embedded inside another window, the header is hidden and the list loads with the
+        // content, since the window's own Loaded never comes.
+        Root.Loaded += (_, _) =>
         {
-            if (WindowEmbedding.IsEmbedded(this))
+            if (WindowEmbedding.IsEmbedded(this) && HeaderPanel.Visibility == Visibility.Visible)
+            {
                 HeaderPanel.Visibility = Visibility.Collapsed;
+                vm.OnLoaded();
+            }
         };
     }
 }
