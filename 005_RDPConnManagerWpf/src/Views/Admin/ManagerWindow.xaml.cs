@@ -66,7 +66,8 @@ public partial class ManagerWindow : Window
 		// Any embedded admin section that refuses to leave cancels the whole window close, checked
 		// before anything is shut down.
 		foreach (var (_, source) in _created.Values)
-			if (source is AdminWindow aw && !aw.CanLeave())
+			if (source is AdminWindow aw && !aw.CanLeave()
+				|| (source as ContentControl)?.Content is AdminPageViewModel pm && !pm.CanLeave())
 			{
 				e.Cancel = true;
 				return;
@@ -165,6 +166,8 @@ public partial class ManagerWindow : Window
 			ip.PageActivated();
 		else if (current.Source is AdminWindow aw)
 			aw.PageActivated();
+		else if ((current.Source as ContentControl)?.Content is AdminPageViewModel pm)
+			pm.PageActivated();
 	}
 
 	/// <summary>A section's page hooks: the page itself, or the model that a hosted section shows
