@@ -19,6 +19,12 @@ public partial class ClientItemWindow : Window
         InitializeComponent();
         ClientItemViewModel vm = ViewBinding.Bind(this, new ClientItemViewModel(item, crypto, readOnly, hideSecret));
         vm.SecretRevealed += (_, _) => SecretRevealed?.Invoke(this, EventArgs.Empty);
+        if (!vm.CanShowSecret)
+        {
+            // A secret that can't be shown can still be typed: the masked box (it can't bind) fills the VM's secret.
+            SecretInput.Visibility = Visibility.Visible;
+            SecretInput.PasswordChanged += (_, _) => vm.Secret = SecretInput.Password;
+        }
         // Focus waits for Loaded because a window not yet shown cannot take keyboard focus.
         Loaded += (_, _) => TitleBox.Focus();
     }
