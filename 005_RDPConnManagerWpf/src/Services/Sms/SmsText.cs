@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using RDPConnManager.Models;
@@ -14,10 +13,7 @@ public static class SmsText
         or NotSupportedException or HttpRequestException or IOException or TaskCanceledException;
 
     /// <summary>A server time (ISO 8601, UTC) or null when it does not parse.</summary>
-    public static DateTime? ParseUtc(string? iso) =>
-        DateTime.TryParse(iso, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var dt)
-            ? DateTime.SpecifyKind(dt, DateTimeKind.Utc)
-            : null;
+    public static DateTime? ParseUtc(string? iso) => InventoryStatus.ParseUtc(iso);
 
     /// <summary>A server time in local time: the time alone today, date and time otherwise; an
     /// unreadable value is shown as it came.</summary>
