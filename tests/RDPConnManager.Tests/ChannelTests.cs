@@ -34,10 +34,11 @@ public class ChannelTests
         return buffer[..r.Count];
     }
 
-    internal static (ApiConnectionStore Store, FakeApiServer Server) SignedIn()
+    /// <summary>An API store signed in to a fresh fake server as its admin account.</summary>
+    internal static (ApiConnectionStore Store, FakeApiServer Server) SignedIn(string url = "https://rcm.example.test")
     {
         var server = new FakeApiServer();
-        var store = new ApiConnectionStore("https://rcm.example.test", server);
+        var store = new ApiConnectionStore(url, server);
         store.Login(FakeApiServer.Account, FakeApiServer.Password);
         return (store, server);
     }

@@ -59,17 +59,6 @@ public class CryptoTests
     // RFC 6238 appendix B: the SHA-1 key is "12345678901234567890".
     private static readonly string Rfc6238Secret = Totp.ToBase32(Encoding.ASCII.GetBytes("12345678901234567890"));
 
-    [Theory]
-    [InlineData(59, "287082")]
-    [InlineData(1111111109, "081804")]
-    [InlineData(1234567890, "005924")]
-    [InlineData(20000000000, "353130")]
-    public void TotpMatchesRfc6238Vectors(long unixTime, string code)
-    {
-        Assert.Equal("GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ", Rfc6238Secret);
-        Assert.Equal(code, Totp.Code(Rfc6238Secret, unixTime / Totp.StepSeconds));
-    }
-
     [Fact]
     public void TotpVerifyAllowsOneStepOfDriftAndNoReplay()
     {

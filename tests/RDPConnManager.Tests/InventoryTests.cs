@@ -5,7 +5,7 @@ namespace RDPConnManager.Tests;
 
 public class InventoryTests
 {
-    private static string Marker(char ok, string text) => "RCM" + ok + ":" + Convert.ToBase64String(Encoding.UTF8.GetBytes(text)) + ":RCM";
+    internal static string Marker(char ok, string text) => "RCM" + ok + ":" + Convert.ToBase64String(Encoding.UTF8.GetBytes(text)) + ":RCM";
 
     [Fact]
     public void InventoryScriptOutputIsReadIntoTheSnapshot()

@@ -72,7 +72,7 @@ public class NetworkRelayTests
         await Assert.ThrowsAsync<TimeoutException>(() => client.SendAsync(new NetPipeRequest { Op = "detach" }));
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

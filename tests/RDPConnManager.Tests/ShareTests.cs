@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using RDPConnManager.Data.Api;
@@ -57,18 +56,13 @@ public class ShareTests
     public async Task ConnectionDeliversRelayedMessagesAndReportsTheRelaysClose()
     {
         // The share relay's side: a loopback WebSocket endpoint.
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = NetworkRelayTests.FreePort();
         using var relay = new HttpListener();
         relay.Prefixes.Add($"http://localhost:{port}/api/");
         relay.Start();
         var accepted = Task.Run(async () => (await (await relay.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket);
 
-        var fake = new FakeApiServer();
-        using var store = new ApiConnectionStore($"http://localhost:{port}", fake);
-        store.Login(FakeApiServer.Account, FakeApiServer.Password);
+        var (store, fake) = ChannelTests.SignedIn($"http://localhost:{port}");
         var uri = store.PrepareShare("ABCDEFGHJKMN", owner: false);
         var connection = await ShareConnection.ConnectAsync(uri, CancellationToken.None);
         var socket = await accepted.WaitAsync(TimeSpan.FromSeconds(10));

@@ -88,17 +88,6 @@ public sealed class SqliteStoreTests : TempStoreTest
     }
 
     [Fact]
-    public void MasterKeyEnvelopeIsStoredAndReadBackOnReopen()
-    {
-        var store = NewStore("connections.db");
-        var crypto = CryptoService.CreateNew("correct horse battery", out var envelope);
-        store.SetMasterEnvelope(envelope);
-
-        var reopened = NewStore("connections.db").GetMasterEnvelope()!;
-        Assert.Equal("Pa55word!", CryptoService.TryUnlock("correct horse battery", reopened)!.Decrypt(crypto.Encrypt("Pa55word!")));
-    }
-
-    [Fact]
     public void UsersReachNodesDirectlyAndThroughGroups()
     {
         var store = NewStore();

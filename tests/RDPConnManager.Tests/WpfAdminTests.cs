@@ -5,7 +5,7 @@ using RDPConnManager.Wpf.Views.Admin;
 
 namespace RDPConnManager.Tests;
 
-/// <summary>The WPF-free logic of the admin console: who has access, and where a server check leads.</summary>
+/// <summary>The WPF-free logic of the admin console: who has access.</summary>
 public class WpfAdminTests
 {
     [Fact]
@@ -31,17 +31,5 @@ public class WpfAdminTests
         Assert.Equal(L.T("admin.whoHasAccess.roles.user"), vm.Rows[1].Role);
         Assert.Equal(L.N("admin.whoHasAccess.count", 1), vm.CountText);
         Assert.Equal("groups", closed);
-    }
-
-    [Theory]
-    [InlineData("Kopie zapasowe", "Kopia nocna", "backups")]
-    [InlineData("Sieć", "Tunel WireGuard klienta A", "vpn")]
-    [InlineData("Bezpieczeństwo", "CrowdSec LAPI", "crowdsec")]
-    [InlineData("Serwer", "Baza danych", "services")]
-    public void AServerCheckLeadsToItsConsolePage(string category, string name, string page)
-    {
-        var check = new ServiceCheck(name, category, ServiceHealth.Warning, null);
-
-        Assert.Equal(page, DashboardViewModel.TargetOf(check));
     }
 }

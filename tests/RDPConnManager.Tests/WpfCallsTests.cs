@@ -9,9 +9,7 @@ public class WpfCallsTests
 {
     private static (ICallApi Api, FakeApiServer Server) Connect()
     {
-        var server = new FakeApiServer();
-        var store = new ApiConnectionStore("https://rcm.example.test/", server);
-        store.Login(FakeApiServer.Account, FakeApiServer.Password);
+        var (store, server) = ChannelTests.SignedIn();
         return (new ApiCallBackend(store), server);
     }
 

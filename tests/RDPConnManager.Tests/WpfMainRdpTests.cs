@@ -11,7 +11,7 @@ public class WpfMainRdpTests
     {
         Assert.Equal("srv-app01.example.local", TargetValidation.Host("  srv-app01.example.local "));
         Assert.Equal("[fe80::1%eth0]", TargetValidation.Host("[fe80::1%eth0]"));
-        foreach (var bad in new[] { "", "-oProxyCommand=x", "host name", "host\"", "a/b", ".lead" })
+        foreach (var bad in new[] { "", "-oProxyCommand=x", "-oProxyJump", "host name", "host\"", "a/b", ".lead" })
             Assert.Throws<InvalidOperationException>(() => TargetValidation.Host(bad));
         Assert.Equal(@"DOMAIN\admin", TargetValidation.User(@"DOMAIN\admin"));
         Assert.Throws<InvalidOperationException>(() => TargetValidation.User("-l root"));

@@ -149,30 +149,20 @@ public class WpfRemoteToolsTests
     [Fact]
     public void RemoteScriptOutputYieldsJsonOrAScriptError()
     {
-        static string Marker(char ok, string text) => $"RCM{ok}:{Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(text))}:RCM";
-        Assert.Equal("{\"a\":1}", RemotePowerShell.ParseOutput(new WinRmResult("banner " + Marker('1', "{\"a\":1}"), "", 0)));
-        var failed = Assert.Throws<RemoteScriptException>(() => RemotePowerShell.ParseOutput(new WinRmResult(Marker('0', "Get-Thing: not found"), "", 1)));
+        Assert.Equal("{\"a\":1}", RemotePowerShell.ParseOutput(new WinRmResult("banner " + InventoryTests.Marker('1', "{\"a\":1}"), "", 0)));
+        var failed = Assert.Throws<RemoteScriptException>(() => RemotePowerShell.ParseOutput(new WinRmResult(InventoryTests.Marker('0', "Get-Thing: not found"), "", 1)));
         Assert.Equal("Get-Thing: not found", failed.Message);
         Assert.Throws<ArgumentException>(() => RemoteScripts.Events("Security", 50));
         Assert.Contains("AddDays(-7)", RemoteScripts.Events("System", 50));
     }
 }
 
-public sealed class WpfRecordingTests : IDisposable
+public sealed class WpfRecordingTests : TempStoreTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("rcm-rec-").FullName;
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
-
     [Fact]
     public async Task PlayerTimelineLaysSegmentsEndToEndAndFetchesTheChosenOne()
     {
-        var store = new AppConfig { DatabaseType = DatabaseType.Sqlite, SqlitePath = Path.Combine(_dir, "c.db") }.CreateStore();
-        store.EnsureSchema();
+        var store = NewStore();
         var at = DateTime.UtcNow.AddHours(-1);
         foreach (var (ms, fill) in new[] { (1000, (byte)1), (2000, (byte)2), (1500, (byte)3) })
         {

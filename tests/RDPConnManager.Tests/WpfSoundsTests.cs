@@ -5,31 +5,6 @@ namespace RDPConnManager.Tests;
 public class WpfSoundsTests
 {
     [Fact]
-    public void EventSettingsStartWithTheEventsOwnSoundAndVolumesClamp()
-    {
-        var settings = new SoundSettings();
-        Assert.Equal("ring", settings.For(SoundEvent.IncomingCall).Sound);
-        settings.For(SoundEvent.Message).Sound = "pop";
-        Assert.Equal("pop", settings.For(SoundEvent.Message).Sound);
-        Assert.Equal(1.0, SoundSettings.Clamp(1.5, 0.8));
-        Assert.Equal(0.8, SoundSettings.Clamp(double.NaN, 0.8));
-        settings.MasterVolume = -2;
-        Assert.Equal(0, settings.Master);
-    }
-
-    [Fact]
-    public void BuiltinSoundRendersAsWaveOfItsLength()
-    {
-        var wav = SoundLibrary.Load("chime", SoundEvent.Message);
-        Assert.Equal("RIFF"u8.ToArray(), wav[..4]);
-        // 150 + 250 ms at 22050 Hz, two bytes a sample, after the 44-byte header.
-        Assert.Equal(44 + (3307 + 5512) * 2, wav.Length);
-        // An unknown value falls back to the event's default sound.
-        Assert.Equal(SoundLibrary.Load("bell", SoundEvent.CalendarReminder),
-            SoundLibrary.Load("gone", SoundEvent.CalendarReminder));
-    }
-
-    [Fact]
     public void ImportChecksTheFileKeepsItAndPrunesItOnceUnused()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;

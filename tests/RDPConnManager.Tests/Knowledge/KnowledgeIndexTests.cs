@@ -7,18 +7,10 @@ namespace RDPConnManager.Tests.Knowledge;
 /// <summary>The knowledge base's shared article index, which the knowledge window and the hints read.</summary>
 public class KnowledgeIndexTests
 {
-    private static (ApiConnectionStore Store, FakeApiServer Server) Connect()
-    {
-        var server = new FakeApiServer();
-        var store = new ApiConnectionStore("https://rcm.example.test/", server);
-        store.Login(FakeApiServer.Account, FakeApiServer.Password);
-        return (store, server);
-    }
-
     [Fact]
     public async Task TheIndexIsAskedOnceWhileFreshAgainAfterInvalidationAndNeverAgainOfAServerWithoutIt()
     {
-        var (store, server) = Connect();
+        var (store, server) = ChannelTests.SignedIn();
         server.Methods["GetKbIndex"] = _ => FakeApiServer.Ok(new[] { new KbArticle { Title = "VPN" } });
         int Asked(FakeApiServer s) => s.Calls.Count(c => c == "GetKbIndex");
 
@@ -32,7 +24,7 @@ public class KnowledgeIndexTests
         await KnowledgeIndex.GetAsync(store);
         Assert.Equal(2, Asked(server));
 
-        var (older, olderServer) = Connect();
+        var (older, olderServer) = ChannelTests.SignedIn();
         Assert.Empty(await KnowledgeIndex.GetAsync(older));
         Assert.Empty(KnowledgeIndex.Cached(store));
         KnowledgeIndex.Invalidate();

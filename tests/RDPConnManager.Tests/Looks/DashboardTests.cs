@@ -38,9 +38,7 @@ public class DashboardTests
     [Fact]
     public async Task WeatherPlaceSearchNeedsTwoLettersAndPreselectsTheFirstFind()
     {
-        var server = new FakeApiServer();
-        var api = new ApiConnectionStore("https://rcm.example.test/", server);
-        api.Login(FakeApiServer.Account, FakeApiServer.Password);
+        var (api, server) = ChannelTests.SignedIn();
         server.Methods["FindPlaces"] = args => FakeApiServer.Ok(args.GetProperty("query").GetString() == "Kra"
             ? new[] { new WeatherPlace("Kraków", "Małopolska", "PL", 50.06, 19.94), new WeatherPlace("Kraśnik", "", "PL", 50.9, 22.2) }
             : Array.Empty<WeatherPlace>());
