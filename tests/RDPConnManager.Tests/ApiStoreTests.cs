@@ -46,8 +46,7 @@ public class ApiStoreTests
     [Fact]
     public void ImportTakesTheServersVersionsAndOlderServersGetSingleCalls()
     {
-        var (store, server) = Connect();
-        store.Login(FakeApiServer.Account, FakeApiServer.Password);
+        var (store, server) = ChannelTests.SignedIn();
         server.Methods["ImportNodes"] = args => FakeApiServer.Ok(args.GetProperty("nodes").EnumerateArray()
             .Select(n => new ConnectionNode { Id = n.GetProperty("id").GetString()!, Version = 7, ModifiedBy = "server" }).ToList());
         var imported = new ConnectionNode { Kind = NodeKind.Connection, Name = "DC01" };
@@ -87,9 +86,8 @@ public class ApiStoreTests
     [Fact]
     public void TamperedReplyIsRejected()
     {
-        var (store, server) = Connect();
+        var (store, server) = ChannelTests.SignedIn();
         server.Methods["GetSetting"] = _ => FakeApiServer.Ok("value");
-        store.Login(FakeApiServer.Account, FakeApiServer.Password);
         Assert.Equal("value", store.GetSetting("k"));
 
         server.TamperReplies = true;
@@ -99,9 +97,8 @@ public class ApiStoreTests
     [Fact]
     public void ExpiredSessionSignsInAgainOnceAndRetries()
     {
-        var (store, server) = Connect();
+        var (store, server) = ChannelTests.SignedIn();
         server.Methods["GetSetting"] = _ => FakeApiServer.Ok("value");
-        store.Login(FakeApiServer.Account, FakeApiServer.Password);
 
         server.ExpireSessions();
         Assert.Equal("value", store.GetSetting("k"));
@@ -116,22 +113,6 @@ public class ApiStoreTests
 
         store.Logout();
         Assert.Throws<InvalidOperationException>(() => store.GetSetting("k"));
-    }
-
-    [Fact]
-    public void SetupAndActivationSealCredentialsUnderTheOneTimeCode()
-    {
-        var (store, server) = Connect();
-        Assert.Throws<ApiAuthException>(() => store.Setup("WRONG-CODE-0000", new AppUser { Login = "owner" }, "Owner-pass-123"));
-        store.Setup("abcd efgh 2345", new AppUser { Login = "owner" }, "Owner-pass-123");
-        Assert.Equal("owner", server.AdminLogin);
-        store.Login("owner", "Owner-pass-123");
-
-        Assert.Equal("Invalid activation code", Assert.Throws<ApiAuthException>(() => store.Activate("WRONG-CODE-0000", "ewa", "Ewa-pass-1234")).Message);
-        store.Activate("ABCD-EFGH-2345", "ewa", "Ewa-pass-1234");
-        var kek = CryptoService.DeriveKek("Ewa-pass-1234", new KeyEnvelope(ApiCrypto.B64(server.KeySalt), 1000, ""));
-        Assert.Equal(ApiCrypto.B64(kek), server.ActivatedKek);
-        store.Login("ewa", "Ewa-pass-1234");
     }
 
     [Fact]
@@ -191,8 +172,7 @@ public class ApiStoreTests
     [Fact]
     public void EventChannelPollsSealedBatchesFromItsBookmark()
     {
-        var (store, server) = Connect();
-        store.Login(FakeApiServer.Account, FakeApiServer.Password);
+        var (store, server) = ChannelTests.SignedIn();
         server.Methods["OpenEventChannel"] = _ => FakeApiServer.Ok(new EventChannelInfo(server.LastSid!, 1));
         server.Queued.AddRange([new ServerEvent(1, "old", "t"), new ServerEvent(2, "access.request", "t", FromLogin: "ewa"), new ServerEvent(3, "nodes", "t")]);
 
@@ -215,10 +195,7 @@ public class ApiStoreTests
     {
         var installer = "MZ installer bytes"u8.ToArray();
         var hash = Convert.ToHexString(SHA256.HashData(installer));
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = NetworkRelayTests.FreePort();
         using var web = new System.Net.HttpListener();
         web.Prefixes.Add($"http://localhost:{port}/api/update/");
         web.Start();
@@ -253,9 +230,8 @@ public class ApiStoreTests
     [Fact]
     public void ServerErrorKindsMapToTheirExceptions()
     {
-        var (store, server) = Connect();
+        var (store, server) = ChannelTests.SignedIn();
         server.Methods["GetSetting"] = _ => new RpcResult(false, null, "no", "forbidden", null, "server.errors.forbidden");
-        store.Login(FakeApiServer.Account, FakeApiServer.Password);
 
         Assert.Equal("server.errors.forbidden", Assert.Throws<ApiForbiddenException>(() => store.GetSetting("k")).Code);
         Assert.True(ApiErrors.IsUnknownMethod(Assert.ThrowsAny<Exception>(() => store.GetUsers())));

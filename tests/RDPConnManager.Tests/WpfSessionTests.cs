@@ -1,5 +1,3 @@
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using RDPConnManager.Data;
 using RDPConnManager.Data.Api;
 using RDPConnManager.Localization;
@@ -15,16 +13,6 @@ public class WpfSessionTests : IDisposable
     private const string Master = "Master-Pass-1234";
     private const string AdminPassword = "Admin-Pass-1234";
     private readonly string _folder = Directory.CreateTempSubdirectory("rcm-session-").FullName;
-
-    // The session saves the configuration; tests keep it out of the user's profile.
-    [ModuleInitializer]
-    internal static void UseTemporaryConfigFolder()
-    {
-        if (Environment.GetEnvironmentVariable("RDPCONNMANAGER_CONFIG_DIR") is not { Length: > 0 })
-        {
-            Environment.SetEnvironmentVariable("RDPCONNMANAGER_CONFIG_DIR", Directory.CreateTempSubdirectory("rcm-config-").FullName);
-        }
-    }
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
@@ -92,16 +80,22 @@ public class WpfSessionTests : IDisposable
         Assert.False(config.RememberedMasterPasswords.ContainsKey(key));
     }
 
+    /// <summary>A file with an account, saved by the store as the users page saves it: its start goes to the login window.</summary>
+    private static CryptoService SeedAccount(AppConfig config, bool isActive = true, bool mustChangePassword = false)
+    {
+        var crypto = CryptoService.CreateNew(AdminPassword, out var envelope);
+        new SqliteConnectionStore(config.SqlitePath).Schema().SaveUser(new AppUser
+        {
+            Login = "admin", DisplayName = "Admin", Role = UserRole.Admin, Envelope = envelope, IsActive = isActive, MustChangePassword = mustChangePassword,
+        });
+        return crypto;
+    }
+
     [Fact]
-    public void SharedFileCreatesTheFirstAdminThenLogsInWithTheAccount()
+    public void SharedFileLogsInWithTheSavedAccount()
     {
         var config = LocalConfig();
-        var shared = SharedStore.Over(new SqliteConnectionStore(config.SqlitePath).Schema());
-        var setup = new ScriptedPrompts();
-        setup.Admins.Enqueue(new AdminSetupResult("admin", "Admin", AdminPassword, false));
-        var first = DatabaseSession.Open(setup, config, reuseStore: shared);
-
-        // The file now has an account, so a plain open goes to the login window.
+        SeedAccount(config);
         var prompts = new ScriptedPrompts();
         string? wrong = null, right = null;
         prompts.Logins.Enqueue(request =>
@@ -112,8 +106,7 @@ public class WpfSessionTests : IDisposable
         });
         var session = DatabaseSession.Open(prompts, config);
 
-        Assert.Equal(["admin"], setup.Asked);
-        Assert.Equal(UserRole.Admin, first!.User!.Role);
+        Assert.Equal(["login"], prompts.Asked);
         Assert.Equal(L.T("core.api.badLogin"), wrong);
         Assert.Null(right);
         Assert.Equal("admin", session!.User!.Login);
@@ -124,13 +117,7 @@ public class WpfSessionTests : IDisposable
     public void AccountLoginRefusesUnknownAndBlockedAccountsAndACancelledWindow()
     {
         var config = LocalConfig();
-        var shared = SharedStore.Over(new SqliteConnectionStore(config.SqlitePath).Schema());
-        var setup = new ScriptedPrompts();
-        setup.Admins.Enqueue(new AdminSetupResult("admin", "Admin", AdminPassword, false));
-        var admin = DatabaseSession.Open(setup, config, reuseStore: shared)!.User!;
-        admin.IsActive = false;
-        shared.SaveUser(admin);
-
+        SeedAccount(config, isActive: false);
         var prompts = new ScriptedPrompts();
         string? unknown = null, blocked = null;
         prompts.Logins.Enqueue(request =>
@@ -150,13 +137,7 @@ public class WpfSessionTests : IDisposable
     {
         const string NewPassword = "Own-Pass-567890";
         var config = LocalConfig();
-        var shared = SharedStore.Over(new SqliteConnectionStore(config.SqlitePath).Schema());
-        var setup = new ScriptedPrompts();
-        setup.Admins.Enqueue(new AdminSetupResult("admin", "Admin", AdminPassword, false));
-        var first = DatabaseSession.Open(setup, config, reuseStore: shared)!;
-        var secret = first.Crypto.Encrypt("secret");
-        first.User!.MustChangePassword = true;
-        shared.SaveUser(first.User);
+        var secret = SeedAccount(config, mustChangePassword: true).Encrypt("secret");
 
         var prompts = new ScriptedPrompts();
         prompts.Logins.Enqueue(request => request.Authenticate("admin", AdminPassword) is null ? new PasswordPromptResult(AdminPassword, false) : null);
@@ -195,6 +176,9 @@ public class WpfSessionTests : IDisposable
         Assert.Equal(["text", "admin", "info", "login"], prompts.Asked);
         Assert.Equal("boss", server.AdminLogin);
         Assert.Equal("boss", shown!.LastLogin);
+        // The server now signs the new admin in with the password sealed under the setup code.
+        api.Login("boss", AdminPassword);
+        Assert.True(api.IsLoggedIn);
 
         // A wrong setup code is refused by the server and ends the start without a login window.
         var refused = new ScriptedPrompts { TextAnswer = "WRONG-CODE" };
@@ -235,6 +219,7 @@ public class WpfSessionTests : IDisposable
     public void LoginWindowsActivationLinkRunsTheActivationWithTheTypedAccount()
     {
         var server = new FakeApiServer();
+        var api = new ApiConnectionStore("https://rcm.example.test/", server);
         var prompts = new ScriptedPrompts { CodeAnswer = "WRONG-CODE-0000" };
         string? caption = null, missing = null, refused = null, activated = "";
         prompts.Logins.Enqueue(request =>
@@ -252,42 +237,16 @@ public class WpfSessionTests : IDisposable
             return null;
         });
 
-        Assert.Null(DatabaseSession.Open(prompts, LocalConfig(), reuseStore: new ApiConnectionStore("https://rcm.example.test/", server)));
+        Assert.Null(DatabaseSession.Open(prompts, LocalConfig(), reuseStore: api));
         Assert.Equal(L.T("core.session.activateLink"), caption);
         Assert.Equal(L.T("ui.login.missing"), missing);
         Assert.Equal("Invalid activation code", refused);
         Assert.Null(activated);
-        Assert.NotNull(server.ActivatedKek);
-    }
-
-    /// <summary>A store seen as shared (a file with accounts), over a SQLite file.</summary>
-    public class SharedStore : DispatchProxy
-    {
-        private IConnectionStore _inner = null!;
-
-        public static IConnectionStore Over(IConnectionStore inner)
-        {
-            var proxy = Create<IConnectionStore, SharedStore>();
-            ((SharedStore)(object)proxy)._inner = inner;
-            return proxy;
-        }
-
-        protected override object? Invoke(MethodInfo? method, object?[]? args)
-        {
-            if (method!.Name == "get_" + nameof(IConnectionStore.IsShared))
-            {
-                return true;
-            }
-
-            try
-            {
-                return method.Invoke(_inner, args);
-            }
-            catch (TargetInvocationException ex) when (ex.InnerException is not null)
-            {
-                throw ex.InnerException;
-            }
-        }
+        // The account's key is derived from its password with the server's salt, and the password now signs in.
+        var kek = CryptoService.DeriveKek("Ewa-pass-1234", new KeyEnvelope(ApiCrypto.B64(server.KeySalt), 1000, ""));
+        Assert.Equal(ApiCrypto.B64(kek), server.ActivatedKek);
+        api.Login("ewa", "Ewa-pass-1234");
+        Assert.True(api.IsLoggedIn);
     }
 
     private sealed class ScriptedPrompts : ISessionPrompts
