@@ -1,4 +1,3 @@
-using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Services.Knowledge;
 

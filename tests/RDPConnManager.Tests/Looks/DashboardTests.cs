@@ -1,4 +1,3 @@
-using RDPConnManager.Data.Api;
 using RDPConnManager.Localization;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.ViewModels.Dashboard;
