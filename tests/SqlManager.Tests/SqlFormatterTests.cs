@@ -26,7 +26,8 @@ public class SqlFormatterTests
 
         Assert.StartsWith("select\n  a.Id\n  , b.Name\nfrom dbo.A a\n  inner join", SqlFormatter.Format(Query, options).Replace(Environment.NewLine, "\n"));
         var wide = new SqlFormatOptions { OneColumnPerLine = false, IndentSize = 99 };
-        Assert.Equal("SELECT a, b" + Environment.NewLine + "FROM t", SqlFormatter.Format("select a, b from t", wide));
+        Assert.Equal("SELECT a, b\nFROM t\nWHERE x = 1\n" + new string(' ', 16) + "AND y = 2",
+            SqlFormatter.Format("select a, b from t where x = 1 and y = 2", wide).Replace(Environment.NewLine, "\n"));
         Assert.Equal(99, wide.IndentSize);
     }
 

@@ -5,13 +5,15 @@ namespace SqlManager.Tests;
 public class SqlSafetyTests
 {
     [Fact]
-    public void DeleteWithoutWhereIsFlaggedAndFilteredDeleteIsNot()
+    public void DeleteWithoutWhereIsFlaggedAndFilteredOrJoinedDeleteIsNot()
     {
         var risky = SqlSafety.Analyze("DELETE FROM dbo.Orders");
         var safe = SqlSafety.Analyze("DELETE FROM dbo.Orders WHERE Id = 1");
+        var joined = SqlSafety.Analyze("DELETE o FROM dbo.Orders o JOIN dbo.Gone g ON g.Id = o.Id;\nUPDATE o SET Qty = 0 FROM dbo.Lines o CROSS APPLY dbo.Open(o.Id) f");
 
         Assert.Contains(risky.Unfiltered, r => r.Target.Contains("Orders"));
         Assert.Empty(safe.Unfiltered);
+        Assert.Empty(joined.Unfiltered);
         Assert.True(risky.ModifiesData);
     }
 
