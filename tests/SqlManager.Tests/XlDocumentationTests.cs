@@ -2,7 +2,8 @@ using SqlManager;
 
 namespace SqlManager.Tests;
 
-/// <summary>XlDocumentation keeps the active product in static state, so every case that switches it stays in this class.</summary>
+/// <summary>XlDocumentation keeps the active product in static state, so every class that switches it joins this collection.</summary>
+[Collection(nameof(XlDocumentation))]
 public class XlDocumentationTests
 {
     [Fact]
