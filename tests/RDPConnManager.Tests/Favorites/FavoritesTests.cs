@@ -51,18 +51,10 @@ public sealed class FavoritesTests : TempStoreTest
         Assert.Equal(["x", "y"], favorites.Ids);
     }
 
-    private static (ApiConnectionStore Api, FakeApiServer Server) SignedIn()
-    {
-        var server = new FakeApiServer();
-        var api = new ApiConnectionStore("https://rcm.example.test/", server);
-        api.Login(FakeApiServer.Account, FakeApiServer.Password);
-        return (api, server);
-    }
-
     [Fact]
     public async Task TheAccountSetIsPulledThenALocalChangeIsPushedAndItsEchoKnown()
     {
-        var (api, server) = SignedIn();
+        var (api, server) = ChannelTests.SignedIn();
         var onServer = new AccountFavorites { Stamp = "s1", Ids = ["n1", "n2"], Groups = [new FavoriteGroup { Id = "g1", Name = "Prod", Items = ["n2"] }] };
         server.Methods["GetMyFavorites"] = _ => FakeApiServer.Ok(onServer);
         server.Methods["SaveMyFavorites"] = args =>
@@ -92,7 +84,7 @@ public sealed class FavoritesTests : TempStoreTest
     [Fact]
     public async Task AFreshAccountTakesOnlyItsOwnSetAndAPendingChangeWinsOverThePull()
     {
-        var (api, server) = SignedIn();
+        var (api, server) = ChannelTests.SignedIn();
         server.Methods["GetMyFavorites"] = _ => FakeApiServer.Ok(null);
         var config = new AppConfig();
         var favorites = new FavoritesService(config, api.ProfileKey, () => { });
@@ -114,7 +106,7 @@ public sealed class FavoritesTests : TempStoreTest
     [Fact]
     public async Task AServerWithoutTheCallKeepsTheSetLocalAndAFailedPushStaysPending()
     {
-        var (api, server) = SignedIn();
+        var (api, server) = ChannelTests.SignedIn();
         var config = new AppConfig();
         var favorites = new FavoritesService(config, api.ProfileKey, () => { });
         var sync = new FavoritesSync(favorites, api, config, api.ProfileKey, FakeApiServer.Account, () => { });

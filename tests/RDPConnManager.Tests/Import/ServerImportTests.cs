@@ -37,7 +37,7 @@ public class ServerImportTests
         var stored = new ConnectionNode { Kind = NodeKind.Connection, Name = "srv-x", Host = "10.9.9.9:3390" };
 
         var match = ServerImport.Match(list, [stored], preferDns: true).Single();
-        Assert.Equal((ImportStatus.Changed, "srv-x.corp.local"), (match.Status, match.Address));
+        Assert.Equal((ImportStatus.AddressChanged, "srv-x.corp.local"), (match.Status, match.Address));
 
         var moved = ServerImport.WithAddress(stored, match.Address!, list, match.Candidate!.Key);
         Assert.Equal(("srv-x.corp.local:3390", "ad:corp", "guid-x"), (moved.Host, moved.Settings.ImportSource, moved.Settings.ImportKey));

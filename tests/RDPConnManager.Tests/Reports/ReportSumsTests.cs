@@ -22,9 +22,7 @@ public class ReportSumsTests
     [Fact]
     public async Task AClosedMonthFlagsWhatMovedSinceClosingAndSumsEachCurrency()
     {
-        var server = new FakeApiServer();
-        var api = new ApiConnectionStore("https://rcm.example.test/", server);
-        api.Login(FakeApiServer.Account, FakeApiServer.Password);
+        var (api, server) = ChannelTests.SignedIn();
         var lastMonth = DateTime.Today.AddMonths(-1).ToString("yyyy-MM");
         var closure = new BillingClosure
         {

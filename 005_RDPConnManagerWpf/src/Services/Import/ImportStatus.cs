@@ -4,4 +4,4 @@ namespace RDPConnManager.Wpf.Services.Import;
 public enum ImportSourceKind { ActiveDirectory, HyperV, NetworkScan }
 
 /// <summary>How a source record relates to the nodes already in the tree.</summary>
-public enum ImportStatus { New, Exists, AddressChanged, Changed, Missing }
+public enum ImportStatus { New, Exists, AddressChanged, Missing }

@@ -140,10 +140,10 @@ public static class ServerImport
             if (node != null)
             {
                 used.Add(node.Id);
-                // Changed only when a name match hit a connection stored by IP while the candidate
+                // AddressChanged only when a name match hit a connection stored by IP while the candidate
                 // gave no address; a key match stays Exists even after an address change.
                 var moved = byKey == null && candidate.Addresses.Count == 0 && IsIp(hosts[node.Id]);
-                matches.Add(new ImportMatch(moved ? ImportStatus.Changed : ImportStatus.Exists,
+                matches.Add(new ImportMatch(moved ? ImportStatus.AddressChanged : ImportStatus.Exists,
                                             candidate, node, address, node.Settings.Protocol));
             }
             else
