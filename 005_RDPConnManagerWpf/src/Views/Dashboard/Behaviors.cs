@@ -5,10 +5,11 @@ using System.Windows.Media;
 
 namespace RDPConnManager.Wpf.Views.Dashboard;
 
-/// <summary>Attached behaviours of the dashboard dialogs.</summary>
+/// <summary>Attached behaviours of lists (dashboard dialogs, admin and tunnel windows).</summary>
 public static class Behaviors
 {
-    /// <summary>A command run when an item of a list is activated: double-clicked or Enter pressed.</summary>
+    /// <summary>A command run with the activated item of a list as parameter: the row under a left
+    /// double-click (found from the pointer, as a row style may be replaced in code), or the selected item on Enter.</summary>
     public static readonly DependencyProperty ItemActivateCommandProperty =
         DependencyProperty.RegisterAttached("ItemActivateCommand", typeof(ICommand), typeof(Behaviors),
             new PropertyMetadata(null, OnItemActivateCommandChanged));
@@ -29,21 +30,22 @@ public static class Behaviors
 
     private static void OnDoubleClick(object sender, MouseButtonEventArgs e)
     {
-        // Only a double-click on an item counts, not one on the scroll bar or the empty area.
+        // Only a left double-click on a row counts, not one on the scroll bar, the empty area or a group header.
         var list = (ItemsControl)sender;
-        if (ItemsControl.ContainerFromElement(list, (DependencyObject)e.OriginalSource) is null) return;
-        e.Handled = Run(list);
+        if (e.ChangedButton != MouseButton.Left
+            || ItemsControl.ContainerFromElement(list, (DependencyObject)e.OriginalSource) is not ListBoxItem row) return;
+        e.Handled = Run(list, list.ItemContainerGenerator.ItemFromContainer(row));
     }
 
     private static void OnKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter) e.Handled = Run((ItemsControl)sender);
+        if (e.Key == Key.Enter && sender is System.Windows.Controls.Primitives.Selector { SelectedItem: { } item }) e.Handled = Run((ItemsControl)sender, item);
     }
 
-    private static bool Run(ItemsControl list)
+    private static bool Run(ItemsControl list, object item)
     {
-        if (GetItemActivateCommand(list) is not { } command || !command.CanExecute(null)) return false;
-        command.Execute(null);
+        if (GetItemActivateCommand(list) is not { } command || !command.CanExecute(item)) return false;
+        command.Execute(item);
         return true;
     }
 }
