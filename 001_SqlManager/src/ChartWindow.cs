@@ -22,23 +22,24 @@ internal sealed class ChartWindow : Window
         Width = 900;
         Height = 560;
         var columns = table.Columns.Cast<DataColumn>().Where(c => !c.ColumnName.StartsWith("__")).ToList();
-        var numeric = columns.Where(c => IsNumeric(c.DataType)).Select(c => c.Caption).ToList();
-        _options.Category = columns.FirstOrDefault(c => !IsNumeric(c.DataType))?.Caption ?? columns.FirstOrDefault()?.Caption;
-        _options.Values = numeric.Where(n => n != _options.Category).Take(1).ToList();
+        var numeric = columns.Where(c => IsNumeric(c.DataType)).ToList();
+        _options.Category = columns.FirstOrDefault(c => !IsNumeric(c.DataType))?.ColumnName ?? columns.FirstOrDefault()?.ColumnName;
+        _options.Values = numeric.Select(c => c.ColumnName).Where(n => n != _options.Category).Take(1).ToList();
         if (_options.Values.Count > 0) _options.Agg = Agg.Sum;
 
         var bar = new WrapPanel { Margin = new Thickness(6) };
-        ComboBox Combo(string label, IEnumerable<object> items, object? selected, Action<object?> set)
+        ComboBox Combo(string label, IEnumerable<object> items, object? selected, Action<object?> set, string? display = null)
         {
             bar.Children.Add(new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 4, 0) });
-            var combo = new ComboBox { ItemsSource = items.ToList(), SelectedItem = selected, MinWidth = 110 };
+            var combo = new ComboBox { ItemsSource = items.ToList(), SelectedItem = selected, DisplayMemberPath = display, MinWidth = 110 };
             combo.SelectionChanged += (_, _) => { set(combo.SelectedItem); Rebuild(); };
             bar.Children.Add(combo);
             return combo;
         }
-        Combo("Kategoria", columns.Select(c => (object)c.Caption), _options.Category, v => _options.Category = v as string);
-        Combo("Wartość", numeric.Prepend("(liczba wierszy)"), _options.Values.FirstOrDefault() ?? "(liczba wierszy)",
-              v => { _options.Values = v is string s && numeric.Contains(s) ? [s] : []; if (_options.Values.Count == 0) _options.Agg = Agg.Count; });
+        Combo("Kategoria", columns, columns.FirstOrDefault(c => c.ColumnName == _options.Category), v => _options.Category = (v as DataColumn)?.ColumnName, nameof(DataColumn.Caption));
+        var rows = new DataColumn("(liczba wierszy)");
+        Combo("Wartość", numeric.Prepend(rows), numeric.FirstOrDefault(c => _options.Values.Contains(c.ColumnName)) ?? rows,
+              v => { _options.Values = v is DataColumn c && numeric.Contains(c) ? [c.ColumnName] : []; if (_options.Values.Count == 0) _options.Agg = Agg.Count; }, nameof(DataColumn.Caption));
         Combo("Funkcja", Enum.GetValues<Agg>().Cast<object>(), _options.Agg, v => _options.Agg = v is Agg a ? a : Agg.Count);
         Combo("Rodzaj", Enum.GetValues<ChartKind>().Distinct().Cast<object>(), _options.Kind, v => _options.Kind = v is ChartKind k ? k : ChartKind.Column);
         Combo("Daty wg", Enum.GetValues<DateGroup>().Cast<object>(), _options.Group, v => _options.Group = v is DateGroup g ? g : DateGroup.Month);
@@ -56,10 +57,10 @@ internal sealed class ChartWindow : Window
 
     private void Rebuild() => _view.Data = Build(_table, _options);
 
-    /// <summary>Dane wykresu: wiersze pogrupowane po kategorii, wartości zagregowane; kolumny wskazane nagłówkami (Caption).</summary>
+    /// <summary>Dane wykresu: wiersze pogrupowane po kategorii, wartości zagregowane; kolumny wskazane nazwami (ColumnName), opisane nagłówkami (Caption).</summary>
     internal static ChartData Build(DataTable table, ChartOptions o)
     {
-        DataColumn? Column(string? caption) => table.Columns.Cast<DataColumn>().FirstOrDefault(c => c.Caption == caption);
+        DataColumn? Column(string? name) => name is null ? null : table.Columns[name];
         var d = new ChartData { Kind = o.Kind, Title = table.TableName, Group = o.Group };
         if (Column(o.Category) is not { } category) { d.Empty = "Brak kolumny kategorii."; return d; }
         d.TimeAxis = category.DataType == typeof(DateTime);
@@ -96,8 +97,8 @@ internal sealed class ChartWindow : Window
             d.IsRest.Add(true);
             values.Add(rest.Sum(r => r.Value ?? 0));
         }
-        var name = valueName is null ? "Liczba wierszy" : $"{o.Agg}({valueName})";
-        d.Subtitle = $"{name} wg {o.Category}";
+        var name = valueName is null ? "Liczba wierszy" : $"{o.Agg}({valueColumn!.Caption})";
+        d.Subtitle = $"{name} wg {category.Caption}";
         d.Series.Add(new SeriesData { Name = name, Values = [.. values], Decimals = values.All(v => v is null || Fmt.IsInteger(v.Value)) ? 0 : 2 });
         return d;
     }

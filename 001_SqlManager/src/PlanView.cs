@@ -5,13 +5,13 @@ namespace SqlManager;
 
 /// <summary>
 /// Plan wykonania (showplan XML) jako drzewo operatorów: koszt, szacowane (i rzeczywiste) wiersze,
-/// obiekt; propozycje brakujących indeksów (skrypt) zgłaszane przy budowie widoku; zapis planu do pliku .sqlplan.
+/// obiekt; propozycje brakujących indeksów otwierane jako skrypt; zapis planu do pliku .sqlplan.
 /// </summary>
 public sealed class PlanView : UserControl
 {
     private static readonly XNamespace Ns = "http://schemas.microsoft.com/sqlserver/2004/07/showplan";
 
-    public PlanView(IReadOnlyList<string> plans, bool actual, Action<string, string> reportMissingIndex)
+    public PlanView(IReadOnlyList<string> plans, bool actual, Action<string, string> openScript)
     {
         var root = new DockPanel();
         var bar = new WrapPanel { Margin = new Thickness(4) };
@@ -28,7 +28,11 @@ public sealed class PlanView : UserControl
             save.Click += (_, _) => Save(xml);
             bar.Children.Add(save);
             foreach (var (title, script) in MissingIndexScripts(xml))
-                reportMissingIndex(title, script);
+            {
+                var b = new Button { Content = title, Margin = new Thickness(0, 0, 6, 0) };
+                b.Click += (_, _) => openScript(title, script);
+                bar.Children.Add(b);
+            }
             XElement doc;
             try { doc = XElement.Parse(xml); }
             catch (System.Xml.XmlException ex) { tree.Items.Add(new TreeViewItem { Header = "Nieczytelny plan: " + ex.Message }); continue; }

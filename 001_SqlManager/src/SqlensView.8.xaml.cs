@@ -501,8 +501,7 @@ namespace SqlManager
                 {
                     Header = IconHeader("\uE9D2", ThemeManager.Brush("AccentBrush"),
                         plan == PlanMode.Estimated ? "Plan szacowany" : "Plan wykonania", xml.Count.ToString()),
-                    Content = new PlanView(xml, plan == PlanMode.Actual,
-                        (table, link) => AddMessage($"-- {table}: {link}"))
+                    Content = new PlanView(xml, plan == PlanMode.Actual, OpenScriptTab)
                 });
             }
 

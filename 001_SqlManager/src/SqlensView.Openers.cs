@@ -203,6 +203,8 @@ public partial class SqlensView
         {
             var o = new SkeletonOptions { Kind = (SkeletonKind)kind.SelectedItem, Name = name.Text, Object = (SkeletonObject)target.SelectedItem };
             if (CurrentDatabase is { } db) o.Database = db;
+            if (o.Kind == SkeletonKind.Trigger)
+                (o.TriggerTable, o.TriggerPrefix) = (o.Object.Table, SkeletonGenerator.TablePrefix(o.Object.Table, o.Object.NumberExpr.Split(o.Object.Alias + ".").Skip(1)));
             OpenScriptTab(SkeletonGenerator.ObjectName(o), SkeletonGenerator.Generate(o));
             w.Close();
         };
