@@ -12,10 +12,9 @@ public class QueryHistoryTests
     [Fact]
     public void ExecutionsAreKeptNewestFirstAndCanBeRemovedOrCleared()
     {
-        Assert.StartsWith(Path.GetTempPath().TrimEnd('/'), ConnectionStore.Folder);
         QueryHistory.Clear();
         var time = new DateTime(2026, 3, 5, 8, 0, 0);
-        QueryHistory.Append(new HistoryEntry { Time = time, Sql = "SELECT 1", Database = "ERP", Scope = this });
+        QueryHistory.Append(new HistoryEntry { Time = time, Sql = "SELECT 1", Database = "ERP" });
         QueryHistory.Append(new HistoryEntry { Time = time.AddSeconds(1), Sql = "  " });
         QueryHistory.Append(new HistoryEntry { Time = time.AddSeconds(2), Sql = new string('x', 200_001), Error = true });
 

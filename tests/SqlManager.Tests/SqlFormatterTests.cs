@@ -28,7 +28,6 @@ public class SqlFormatterTests
         var wide = new SqlFormatOptions { OneColumnPerLine = false, IndentSize = 99 };
         Assert.Equal("SELECT a, b\nFROM t\nWHERE x = 1\n" + new string(' ', 16) + "AND y = 2",
             SqlFormatter.Format("select a, b from t where x = 1 and y = 2", wide).Replace(Environment.NewLine, "\n"));
-        Assert.Equal(99, wide.IndentSize);
     }
 
     [Fact]

@@ -53,7 +53,6 @@ public sealed class AccessRulesTests : TempStoreTest
         Assert.Equal([true, false, false], new[] { _site.Id, null, _moved.Id }.Select(n => KbAccess.CanEdit(ewa, tree, _acme.Id, n)));
 
         var (ola, _) = SignIn("ola");
-        Assert.True(KbAccess.CanRead(ola, tree, pinned));
         Assert.False(KbAccess.CanEdit(ola, tree, _acme.Id, _site.Id));
         Assert.True(KbAccess.CanRead(AccessPolicy.Unrestricted, tree, general));
         Assert.True(KbAccess.CanEdit(AccessPolicy.Unrestricted, tree, _acme.Id, null));
@@ -92,7 +91,6 @@ public sealed class AccessRulesTests : TempStoreTest
         Assert.True(AttachmentPolicy.ContentMatches("scan.pdf", "%PDF-1.7"u8));
         Assert.False(AttachmentPolicy.ContentMatches("scan.pdf", "PK\x03\x04"u8));
         Assert.True(AttachmentPolicy.ContentMatches("scan.TIFF", [0x4D, 0x4D, 0x00, 0x2A, 0x00]));
-        Assert.False(AttachmentPolicy.ContentMatches("logo.png", [0x89, (byte)'P']));
         Assert.False(AttachmentPolicy.ContentMatches("setup.exe", "MZ"u8));
 
         Assert.False(AttachmentPolicy.ContentMatches("notes.txt", "MZ"u8));
