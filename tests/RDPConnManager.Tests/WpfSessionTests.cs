@@ -8,15 +8,12 @@ using RDPConnManager.UI;
 namespace RDPConnManager.Tests;
 
 /// <summary>DatabaseSession.Open as the program runs it, with scripted prompts in place of the login windows.</summary>
-public class WpfSessionTests : IDisposable
+public class WpfSessionTests : TempStoreTest
 {
     private const string Master = "Master-Pass-1234";
     private const string AdminPassword = "Admin-Pass-1234";
-    private readonly string _folder = Directory.CreateTempSubdirectory("rcm-session-").FullName;
 
-    public void Dispose() => Directory.Delete(_folder, recursive: true);
-
-    private AppConfig LocalConfig() => new() { DatabaseType = DatabaseType.Sqlite, SqlitePath = Path.Combine(_folder, "connections.db"), SkipStartupDialog = true };
+    private AppConfig LocalConfig() => new() { DatabaseType = DatabaseType.Sqlite, SqlitePath = Path.Combine(Dir, "connections.db"), SkipStartupDialog = true };
 
     /// <summary>The master-password window: each typed password is checked as the window checks it; null when all failed (cancelled).</summary>
     private static Func<MasterPasswordRequest, PasswordPromptResult?> Typed(params string[] passwords) => request =>
@@ -59,7 +56,7 @@ public class WpfSessionTests : IDisposable
 
         Assert.Null(DatabaseSession.Open(wrong, config));
         Assert.Null(DatabaseSession.Open(cancelled, config));
-        Assert.Null(DatabaseSession.Open(newFile, LocalConfig(), reuseStore: new SqliteConnectionStore(Path.Combine(_folder, "other.db")).Schema()));
+        Assert.Null(DatabaseSession.Open(newFile, LocalConfig(), reuseStore: NewStore("other.db")));
     }
 
     [Fact]
@@ -81,10 +78,10 @@ public class WpfSessionTests : IDisposable
     }
 
     /// <summary>A file with an account, saved by the store as the users page saves it: its start goes to the login window.</summary>
-    private static CryptoService SeedAccount(AppConfig config, bool isActive = true, bool mustChangePassword = false)
+    private CryptoService SeedAccount(bool isActive = true, bool mustChangePassword = false)
     {
         var crypto = CryptoService.CreateNew(AdminPassword, out var envelope);
-        new SqliteConnectionStore(config.SqlitePath).Schema().SaveUser(new AppUser
+        NewStore("connections.db").SaveUser(new AppUser
         {
             Login = "admin", DisplayName = "Admin", Role = UserRole.Admin, Envelope = envelope, IsActive = isActive, MustChangePassword = mustChangePassword,
         });
@@ -95,7 +92,7 @@ public class WpfSessionTests : IDisposable
     public void SharedFileLogsInWithTheSavedAccount()
     {
         var config = LocalConfig();
-        SeedAccount(config);
+        SeedAccount();
         var prompts = new ScriptedPrompts();
         string? wrong = null, right = null;
         prompts.Logins.Enqueue(request =>
@@ -117,7 +114,7 @@ public class WpfSessionTests : IDisposable
     public void AccountLoginRefusesUnknownAndBlockedAccountsAndACancelledWindow()
     {
         var config = LocalConfig();
-        SeedAccount(config, isActive: false);
+        SeedAccount(isActive: false);
         var prompts = new ScriptedPrompts();
         string? unknown = null, blocked = null;
         prompts.Logins.Enqueue(request =>
@@ -137,7 +134,7 @@ public class WpfSessionTests : IDisposable
     {
         const string NewPassword = "Own-Pass-567890";
         var config = LocalConfig();
-        var secret = SeedAccount(config, mustChangePassword: true).Encrypt("secret");
+        var secret = SeedAccount(mustChangePassword: true).Encrypt("secret");
 
         var prompts = new ScriptedPrompts();
         prompts.Logins.Enqueue(request => request.Authenticate("admin", AdminPassword) is null ? new PasswordPromptResult(AdminPassword, false) : null);
@@ -297,14 +294,5 @@ public class WpfSessionTests : IDisposable
             Asked.Add("admin");
             return Admins.Dequeue();
         }
-    }
-}
-
-internal static class StoreTestExtensions
-{
-    public static IConnectionStore Schema(this IConnectionStore store)
-    {
-        store.EnsureSchema();
-        return store;
     }
 }

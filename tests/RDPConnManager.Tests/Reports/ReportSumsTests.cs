@@ -12,15 +12,8 @@ public class ReportSumsTests
 
     private static string Money(decimal amount, string currency) => amount.ToString("N2", L.Culture) + " " + currency;
 
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 500 && !done(); i++)
-            await Task.Delay(10);
-        Assert.True(done());
-    }
-
     [Fact]
-    public async Task AClosedMonthFlagsWhatMovedSinceClosingAndSumsEachCurrency()
+    public void AClosedMonthFlagsWhatMovedSinceClosingAndSumsEachCurrency()
     {
         var (api, server) = ChannelTests.SignedIn();
         var lastMonth = DateTime.Today.AddMonths(-1).ToString("yyyy-MM");
@@ -37,7 +30,7 @@ public class ReportSumsTests
         var vm = new BillingViewModel(api);
 
         vm.OnLoaded();
-        await Until(() => vm.Status.Length > 0);
+        Assert.True(SpinWait.SpinUntil(() => vm.Status.Length > 0, 5000));
 
         Assert.Equal((18, lastMonth, true), (vm.Months.Count, vm.Month!.Key, vm.Months[1].Closed));
         Assert.Equal(["Acme", "Beta", "Walk-in", "Gone"], vm.Rows.Select(r => r.Client));
@@ -48,7 +41,7 @@ public class ReportSumsTests
         Assert.EndsWith(L.F("reports.billing.changedAfter", ("clients", L.N("reports.billing.clients", 3))), vm.Status);
 
         vm.Month = vm.Months[0];
-        await Until(() => vm.Status == L.T("reports.billing.statusOpen"));
+        Assert.True(SpinWait.SpinUntil(() => vm.Status == L.T("reports.billing.statusOpen"), 5000));
         Assert.Equal(["Acme", "Beta", "Walk-in"], vm.Rows.Select(r => r.Client));
         Assert.All(vm.Rows, r => Assert.Equal((false, ""), (r.Changed, r.ClosedBillable)));
     }
