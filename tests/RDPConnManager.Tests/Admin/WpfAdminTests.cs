@@ -3,7 +3,7 @@ using RDPConnManager.Models;
 using RDPConnManager.Wpf.ViewModels.Admin;
 using RDPConnManager.Wpf.Views.Admin;
 
-namespace RDPConnManager.Tests;
+namespace RDPConnManager.Tests.Admin;
 
 /// <summary>The WPF-free logic of the admin console: who has access.</summary>
 public class WpfAdminTests

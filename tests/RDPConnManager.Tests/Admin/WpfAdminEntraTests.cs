@@ -5,7 +5,7 @@ using RDPConnManager.Localization;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.Services.Entra;
 
-namespace RDPConnManager.Tests;
+namespace RDPConnManager.Tests.Admin;
 
 /// <summary>The Entra auto-setup run against an in-memory Graph tenant and server.</summary>
 public class WpfAdminEntraTests

@@ -1,7 +1,7 @@
 using System.Text;
 using RDPConnManager.Models;
 
-namespace RDPConnManager.Tests;
+namespace RDPConnManager.Tests.RemoteTools;
 
 public class InventoryTests
 {

@@ -1,6 +1,6 @@
 using RDPConnManager.Wpf.Services.RemoteTools;
 
-namespace RDPConnManager.Tests.MainWin;
+namespace RDPConnManager.Tests.RemoteTools;
 
 public class InventoryHostScriptTests
 {
