@@ -206,4 +206,18 @@ public class WpfTunnelsTests
         Assert.Equal(["10.0.0.9", "10.0.0.10", "fe80::1"],
             new[] { "fe80::1", "10.0.0.10", "10.0.0.9" }.OrderBy(NetworkScan.SortKey, StringComparer.Ordinal));
     }
+
+    [Fact]
+    public void TunnelFormShowsTheFieldsItsPresetUses()
+    {
+        TunnelPreset Preset(string key) => TunnelPresets.All.Single(p => p.Key == key);
+        // The agent has no keep-alive switch; the certificate password comes with the certificate.
+        Assert.False(TunnelViewModel.FieldVisible(Preset("agent"), "keepalive"));
+        Assert.True(TunnelViewModel.FieldVisible(Preset("agent"), "name"));
+        Assert.True(TunnelViewModel.FieldVisible(Preset("gw-gp"), "certpass"));
+        Assert.False(TunnelViewModel.FieldVisible(Preset("win-ikev2"), "certpass"));
+        Assert.False(TunnelViewModel.FieldVisible(Preset("win-ikev2"), "psk"));
+        Assert.True(TunnelViewModel.FieldVisible(Preset("gw-stormshield"), "stormshield"));
+        Assert.False(TunnelViewModel.FieldVisible(Preset("gw-openvpn"), "stormshield"));
+    }
 }

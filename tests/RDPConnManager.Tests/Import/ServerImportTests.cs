@@ -3,7 +3,7 @@ using RDPConnManager.Wpf.Services.Import;
 
 namespace RDPConnManager.Tests.Import;
 
-/// <summary>The server import's Hyper-V source and how a found host becomes or updates a connection.</summary>
+/// <summary>The server import's sources (network scan, directory, Hyper-V) and how a found host becomes or updates a connection.</summary>
 public class ServerImportTests
 {
     [Fact]
@@ -44,5 +44,50 @@ public class ServerImportTests
         Assert.Equal("10.9.9.9:3390", stored.Host);
         Assert.Equal("https://10.0.0.9:8443/app", ServerImport.ReplaceHost("https://portal:8443/app", "10.0.0.9"));
         Assert.Equal("fe80::1", ServerImport.ReplaceHost("fe80::2", "fe80::1"));
+    }
+
+    [Fact]
+    public void NetworkScanResultBecomesAnImportListInAddressOrder()
+    {
+        const string json = """
+            {"range":"10.0.0.0/24","scanner":"","scanned":254,"total":254,"elapsedMs":2500,"truncated":true,
+             "hosts":[{"address":"10.0.0.10","name":"srv10.corp.local.","ports":[3389]},
+                      {"address":"10.0.0.9","ports":[22]},
+                      {"address":"not-an-ip"}]}
+            """;
+        var list = ImportParser.Scan(json);
+
+        Assert.Equal(ImportSourceKind.NetworkScan, list.Kind);
+        Assert.Equal("scan:10.0.0.0/24", list.SourceKey);
+        Assert.True(list.Partial);
+        Assert.Equal(["10.0.0.9", "10.0.0.10"], list.Items.Select(i => i.Key));
+        Assert.Equal("10.0.0.9", list.Items[0].Name);
+        Assert.Equal("srv10.corp.local", list.Items[1].DnsName);
+        Assert.Equal("RDP", list.Items[1].ServicesText);
+        Assert.Empty(ImportParser.Scan("null").Items);
+    }
+
+    [Fact]
+    public void DirectoryImportKeysItemsAndMatchesThemToExistingConnections()
+    {
+        const string json = """
+            [{"Name":"SRV-A","Id":"GUID-A","Dn":"CN=SRV-A,OU=Oddzialy\\, IT,DC=corp,DC=local","Domain":"corp.local","Ip":"10.1.0.5, 10.1.0.6","Enabled":true},
+             {"Name":"SRV-B","Id":"GUID-B","Ip":["10.1.0.7"]},
+             {"Name":"","Id":"GUID-C"}]
+            """;
+        var list = ImportParser.ActiveDirectory(json, "fallback");
+        Assert.Equal("ad:corp.local", list.SourceKey);
+        Assert.Equal(["guid-a", "guid-b"], list.Items.Select(i => i.Key));
+        Assert.Equal(["10.1.0.5", "10.1.0.6"], list.Items[0].Addresses);
+
+        var existing = new ConnectionNode { Name = "old", Kind = NodeKind.Connection, Host = "10.1.0.7:3389" };
+        var gone = new ConnectionNode { Name = "gone", Kind = NodeKind.Connection, Host = "10.1.0.99" };
+        gone.Settings.ImportSource = "ad:corp.local";
+        gone.Settings.ImportKey = "guid-z";
+        var matches = ServerImport.Match(list, [existing, gone], preferDns: false);
+
+        Assert.Equal([ImportStatus.New, ImportStatus.Exists, ImportStatus.Missing], matches.Select(m => m.Status));
+        Assert.Same(existing, matches[1].Node);
+        Assert.Same(gone, matches[2].Node);
     }
 }

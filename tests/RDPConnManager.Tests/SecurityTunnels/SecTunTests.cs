@@ -7,7 +7,6 @@ using RDPConnManager.Models;
 using RDPConnManager.Wpf.Services.Rotation;
 using RDPConnManager.Wpf.ViewModels.Rotation;
 using RDPConnManager.Wpf.ViewModels.SecurityUi;
-using RDPConnManager.Wpf.ViewModels.Tunnels;
 using RDPConnManager.Wpf.Views.Admin;
 
 namespace RDPConnManager.Tests.SecurityTunnels;
@@ -83,20 +82,6 @@ public class SecTunTests
         Assert.DoesNotContain("(+", ServerTrust.Info(Convert.ToBase64String(root.RawData)));
 
         Assert.ThrowsAny<CryptographicException>(() => ServerTrust.Info(Convert.ToBase64String([1, 2, 3])));
-    }
-
-    [Fact]
-    public void TunnelFormShowsTheFieldsItsPresetUses()
-    {
-        TunnelPreset Preset(string key) => TunnelPresets.All.Single(p => p.Key == key);
-        // The agent has no keep-alive switch; the certificate password comes with the certificate.
-        Assert.False(TunnelViewModel.FieldVisible(Preset("agent"), "keepalive"));
-        Assert.True(TunnelViewModel.FieldVisible(Preset("agent"), "name"));
-        Assert.True(TunnelViewModel.FieldVisible(Preset("gw-gp"), "certpass"));
-        Assert.False(TunnelViewModel.FieldVisible(Preset("win-ikev2"), "certpass"));
-        Assert.False(TunnelViewModel.FieldVisible(Preset("win-ikev2"), "psk"));
-        Assert.True(TunnelViewModel.FieldVisible(Preset("gw-stormshield"), "stormshield"));
-        Assert.False(TunnelViewModel.FieldVisible(Preset("gw-openvpn"), "stormshield"));
     }
 
     [Fact]
