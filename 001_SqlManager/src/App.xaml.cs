@@ -251,18 +251,20 @@ public sealed class FeedbackWindow : Window
                 body += Environment.NewLine + $"(Zrzut ekranu: dołącz plik {attachment} – jest też w schowku)" + Environment.NewLine;
             // The body is cut to 1800 characters to keep the mailto URI short enough for the shell
             // and mail programs. The full text is meant to be taken from the clipboard.
-            if (body.Length > 1800)
+            bool truncated = body.Length > 1800;
+            if (truncated)
                 body = body[..1800] + Environment.NewLine + "… (treść skrócona – pełna w schowku, wklej poniżej)";
             var uri = $"mailto:zgloszenia@feedback.example?subject={Uri.EscapeDataString(MailSubject)}&body={Uri.EscapeDataString(body)}";
             Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
 
-            // With a screenshot, the clipboard receives the image rather than the text, so the
-            // text is copied only when there is no attachment.
+            // With a screenshot, the clipboard receives the image rather than the text, unless the
+            // body was cut; then the full text is copied and the image stays in the file.
             if (attachment != null)
             {
                 // A clipboard failure is ignored here so Explorer still opens with the file
                 // selected.
-                try { System.Windows.Clipboard.SetImage(LoadImage(attachment)); } catch { }
+                if (truncated) CopyAll();
+                else try { System.Windows.Clipboard.SetImage(LoadImage(attachment)); } catch { }
                 Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{attachment}\"") { UseShellExecute = true });
             }
             else
@@ -272,7 +274,9 @@ public sealed class FeedbackWindow : Window
             MessageBox.Show(this,
                 "Otworzył się program pocztowy z gotową wiadomością." +
                 (attachment != null
-                    ? Environment.NewLine + Environment.NewLine + "Zrzut ekranu jest w schowku (Ctrl+V w treści wiadomości) oraz w pliku zaznaczonym w Eksploratorze – dołącz go do wiadomości."
+                    ? Environment.NewLine + Environment.NewLine + (truncated
+                        ? "Pełna treść zgłoszenia jest w schowku, a zrzut ekranu w pliku zaznaczonym w Eksploratorze – dołącz go do wiadomości."
+                        : "Zrzut ekranu jest w schowku (Ctrl+V w treści wiadomości) oraz w pliku zaznaczonym w Eksploratorze – dołącz go do wiadomości.")
                     : ""),
                 Title, MessageBoxButton.OK, MessageBoxImage.Information);
             DialogResult = true;
