@@ -384,7 +384,7 @@ internal sealed class ChartView : FrameworkElement
             for (int i = 0; i < n; i += stride)
             {
                 var t = cat[i];
-                dc.DrawText(t, new Point(Math.Clamp(_pos[i] - t.Width / 2, area.Left, area.Right - t.Width), bottom + 4));
+                dc.DrawText(t, new Point(Math.Clamp(_pos[i] - t.Width / 2, area.Left, Math.Max(area.Left, area.Right - t.Width)), bottom + 4));
             }
         }
 
@@ -517,7 +517,7 @@ internal sealed class ChartView : FrameworkElement
                 // Math.Max(1, ...) keeps the division finite when all times are equal.
                 double x = _plot.Left + (double)(cur.Ticks - t0) / Math.Max(1, t1 - t0) * _plot.Width;
                 var t = Text(cur.ToString(fmt, ChartWindow.Pl), 11.5, col);
-                double tx = Math.Clamp(x - t.Width / 2, _plot.Left - 20, ActualWidth - Pad - t.Width);
+                double tx = Math.Clamp(x - t.Width / 2, _plot.Left - 20, Math.Max(_plot.Left - 20, ActualWidth - Pad - t.Width));
                 // A label is drawn only when it starts at least 8 px past the end of the last one
                 // drawn, so crowded ticks drop out instead of overlapping.
                 if (tx > lastEnd + 8)
@@ -560,7 +560,7 @@ internal sealed class ChartView : FrameworkElement
         bool side = area.Width - sideW - 40 >= 200;
         var donutArea = side
             ? new Rect(area.Left, area.Top, area.Width - sideW - 40, area.Height)
-            : new Rect(area.Left, area.Top, area.Width, area.Height - rows.Count * 38 - 10);
+            : new Rect(area.Left, area.Top, area.Width, Math.Max(0, area.Height - rows.Count * 38 - 10));
 
         // The outer radius is clamped to 30..190 and the hole is 62% of it.
         double r1 = Math.Max(30, Math.Min(Math.Min(donutArea.Width, donutArea.Height) / 2 - 6, 190));
