@@ -230,6 +230,7 @@ public partial class ConnectionManagerWindow : Window
     private async void TestButton_Click(object sender, RoutedEventArgs e)
     {
         if (_current == null) return;
+        var server = _current.Server;
         TestButton.IsEnabled = false;
         TestResult.Foreground = ThemeManager.Brush("MutedBrush");
         TestResult.Text = "Łączenie...";
@@ -245,7 +246,7 @@ public partial class ConnectionManagerWindow : Window
         catch (Exception ex)
         {
             TestResult.Foreground = ThemeManager.Brush("DangerBrush");
-            var desc = SqlConnect.Describe(ex, _current.Server);
+            var desc = SqlConnect.Describe(ex, server);
             TestResult.Text = "Błąd: " + desc.Split(Environment.NewLine)[0];
             TestResult.ToolTip = desc;
         }
@@ -258,6 +259,7 @@ public partial class ConnectionManagerWindow : Window
     private async void LoadDatabasesButton_Click(object sender, RoutedEventArgs e)
     {
         if (_current == null) return;
+        var profile = _current;
         var old = DatabaseCombo.Text;
         try
         {
@@ -271,6 +273,7 @@ public partial class ConnectionManagerWindow : Window
                 "SELECT name FROM sys.databases WHERE HAS_DBACCESS(name) = 1 AND state = 0 ORDER BY name", conn);
             await using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync()) dbs.Add(r.GetString(0));
+            if (!ReferenceEquals(_current, profile)) return;
 
             // Swapping ItemsSource can clear or change Text; _loading keeps those events out of
             // the profile while the typed value is put back. The finally block resets it again if
@@ -283,7 +286,7 @@ public partial class ConnectionManagerWindow : Window
         }
         catch (Exception ex)
         {
-            MessageBox.Show(this, SqlConnect.Describe(ex, _current.Server), "Błąd połączenia",
+            MessageBox.Show(this, SqlConnect.Describe(ex, profile.Server), "Błąd połączenia",
                 MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
