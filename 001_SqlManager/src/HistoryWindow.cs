@@ -181,7 +181,7 @@ public sealed partial class HistoryWindow : Window
                 Open();
                 e.Handled = true;
             }
-            else if (e.Key == Key.Delete)
+            else if (e.Key == Key.Delete && !_audit)
             {
                 // Marking Delete handled stops the grid from reacting to the key as well.
                 DeleteSelected();
