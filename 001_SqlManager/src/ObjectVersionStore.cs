@@ -448,7 +448,8 @@ ORDER BY CASE WHEN s.name = SCHEMA_NAME() THEN 0 WHEN s.name = N'dbo' THEN 1 ELS
                     var def = definition;
                     // Save takes the lock and does file and git work synchronously, so it runs off
                     // the caller's thread.
-                    await Task.Run(() => Save(server, database!, realSchema, realName, kind, def, reason), token).ConfigureAwait(false);
+                    var dbName = string.IsNullOrEmpty(database) ? cn.Database : database;
+                    await Task.Run(() => Save(server, dbName, realSchema, realName, kind, def, reason), token).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
