@@ -220,6 +220,7 @@ public static class SchemaSyncScript
 
         L();
         L($"-- ---------- Tabela {full}: {item.Summary}");
+        L("BEGIN TRANSACTION;");
 
         var colChanges = changes.Where(c => c.Part == TablePart.Column).ToList();
         var columnPlans = new List<(SchemaColumn Src, SchemaColumn Tgt, bool Type, bool Computed)>();
@@ -423,6 +424,7 @@ public static class SchemaSyncScript
 
         // Each table's changes end with their own batch, so one failing table does not run into
         // the next.
+        L("COMMIT TRANSACTION;");
         sb.AppendLine("GO");
     }
 
