@@ -36,6 +36,10 @@ public sealed class SqlCompletionProvider
         @"|,\s*(?<name>(?:\[(?:[^\]]|\]\])+\]|""[^""]+""|[A-Za-z_@#][\w@#$]*)(?:\s*\.\s*(?:\[(?:[^\]]|\]\])+\]|""[^""]+""|[A-Za-z_@#][\w@#$]*)){0,2})(?:\s+(?:AS\s+)?(?<alias>(?:\[(?:[^\]]|\]\])+\]|""[^""]+""|[A-Za-z_@#][\w@#$]*)))?",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
+    /// <summary>FROM, SELECT or ';': a name after a comma is a table only when the nearest of these
+    /// before it is FROM.</summary>
+    private static readonly Regex ClauseMark = new(@"\b(?:FROM|SELECT)\b|;", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
     private static readonly Regex VariableRegex = new(
         @"(?<![\w@])@[A-Za-z_][\w@#$]*", RegexOptions.Compiled);
 
@@ -457,7 +461,7 @@ public sealed class SqlCompletionProvider
         var result = new List<TableRef>();
         // Comments and strings are stripped first so that FROM or JOIN inside them is not read as
         // a table reference.
-        foreach (Match m in TableRefRegex.Matches(StripCommentsAndStrings(batch)))
+        foreach (Match m in TableRefMatches(StripCommentsAndStrings(batch)))
         {
             var name = m.Groups["name"].Value;
             // Table variables, derived tables and reserved words caught after FROM/INTO and
@@ -469,6 +473,26 @@ public sealed class SqlCompletionProvider
             result.Add(new(name, alias));
         }
         return result;
+    }
+
+    /// <summary>
+    /// TableRefRegex matches, but a comma outside a FROM list, as in a select list, starts no table
+    /// reference; the text after such a comma is read again.
+    /// </summary>
+    private static IEnumerable<Match> TableRefMatches(string code)
+    {
+        var marks = ClauseMark.Matches(code);
+        int k = -1;
+        for (var m = TableRefRegex.Match(code); m.Success;)
+        {
+            while (k + 1 < marks.Count && marks[k + 1].Index < m.Index) k++;
+            if (m.Groups["kw"].Success || k >= 0 && marks[k].Value.Equals("FROM", StringComparison.OrdinalIgnoreCase))
+            {
+                yield return m;
+                m = m.NextMatch();
+            }
+            else m = TableRefRegex.Match(code, m.Index + 1);
+        }
     }
 
     /// <summary>
