@@ -243,8 +243,8 @@ public partial class SqlensView : UserControl, IResultHost
         {
             foreach (var o in items.OfType<TreeViewItem>())
             {
-                // Only modules sitting directly under a database node are marked, as the owner
-                // check is on the immediate parent.
+                // Only modules sitting inside a database node are marked, as the owner is the
+                // nearest database ancestor.
                 if (o.Tag is DbObject db && db.IsModule && owner?.Tag is DatabaseNode dn)
                 {
                     var states = GitHubSync.CachedObjectStates(VersionServer, db.Database);
@@ -254,7 +254,7 @@ public partial class SqlensView : UserControl, IResultHost
                     else if (o.Header is StackPanel header) ApplyGitMark(header, db, states);
                 }
 
-                Walk(o.Items, o);
+                Walk(o.Items, o.Tag is DatabaseNode ? o : owner);
             }
         }
 
