@@ -207,6 +207,7 @@ public partial class SqlensView : UserControl, IResultHost
         // Cached metadata is reused per database name unless the caller forces a reload.
         if (!force && session.MetaCache.TryGetValue(db, out var cached))
         {
+            ++_metaVersion;
             session.Meta = cached;
             ApplyErpProduct();
             if (_serverMode)
