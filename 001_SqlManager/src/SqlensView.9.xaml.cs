@@ -57,11 +57,12 @@ public partial class SqlensView : UserControl, IResultHost
                     line.SetResourceReference(Border.BackgroundProperty, "BorderSoftBrush");
                     var splitterHost = new Grid();
                     splitterHost.Children.Add(line);
-                    splitterHost.Children.Add(splitter);
                     // Count - 1 is the row just added, placing each splitter between two result
                     // rows; the first view gets none.
                     Grid.SetRow(splitterHost, _grid.RowDefinitions.Count - 1);
                     _grid.Children.Add(splitterHost);
+                    Grid.SetRow(splitter, _grid.RowDefinitions.Count - 1);
+                    _grid.Children.Add(splitter);
                 }
                 // Equal star weights split the height evenly until a splitter is dragged;
                 // MinHeight keeps each section at least 90 tall.
