@@ -53,6 +53,7 @@ public static class WorkspaceStore
 
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
     private static readonly object FileLock = new();
+    private static volatile bool _loadFailed;
     public static string FilePath => Path.Combine(ConnectionStore.Folder, "workspaces.json");
 
     public static List<Workspace> Load()
@@ -63,7 +64,7 @@ public static class WorkspaceStore
                 if (File.Exists(FilePath))
                     return JsonSerializer.Deserialize<List<Workspace>>(File.ReadAllText(FilePath)) ?? new();
         }
-        catch { }
+        catch { _loadFailed = true; }
         return new();
     }
 
@@ -78,6 +79,12 @@ public static class WorkspaceStore
             // Writing to a temp file and then replacing the target means an interrupted save
             // leaves the previous file intact.
             File.WriteAllText(tmp, json);
+            // A file that could not be read is kept aside before it is replaced.
+            if (_loadFailed && File.Exists(FilePath))
+            {
+                File.Copy(FilePath, FilePath + ".bak", overwrite: true);
+                _loadFailed = false;
+            }
             File.Move(tmp, FilePath, overwrite: true);
         }
     }
