@@ -23,6 +23,7 @@ public sealed class WorkspacesWindow : Window
     private readonly Button _switch, _delete;
     private Workspace? _selected;
     private TextBox? _nameBox;
+    private readonly Workspace? _current;
 
     /// <summary>Nazwa bieżącej przestrzeni.</summary>
     public string? CurrentName { get; private set; }
@@ -44,6 +45,7 @@ public sealed class WorkspacesWindow : Window
         _list = list;
         _snapshot = snapshot;
         CurrentName = current;
+        _current = WorkspaceStore.Find(_list, current);
         SqlensHost.SetOwner(this, owner);
         Icon = SqlensHost.IconFor(owner);
         Title = "Przestrzenie robocze";
@@ -313,7 +315,7 @@ public sealed class WorkspacesWindow : Window
         {
             var was = w.Name;
             w.Name = _nameBox.Text.Trim();
-            if (was.Equals(CurrentName, StringComparison.CurrentCultureIgnoreCase))
+            if (ReferenceEquals(w, _current) && was.Equals(CurrentName, StringComparison.CurrentCultureIgnoreCase))
             {
                 CurrentName = w.Name;
             }
