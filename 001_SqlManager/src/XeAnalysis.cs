@@ -26,7 +26,7 @@ public static class XeAnalysis
 
     /// <summary><c>INSERT [INTO] t</c>, <c>UPDATE t</c>, <c>DELETE [FROM] t</c>, <c>MERGE [INTO] t</c> – the target of a write.</summary>
     private static readonly Regex WriteRx = new(
-        $@"(?<!\b(?:FOR|ON)\s+)\b(?<op>INSERT(?:\s+INTO)?|UPDATE|DELETE(?:\s+FROM)?|MERGE(?:\s+INTO)?)\s+(?:TOP\s*\(\s*\d+\s*\)\s*)?{TableRef}",
+        $@"(?<!\b(?:FOR|ON)\s+)\b(?<op>INSERT(?:\s+INTO)?|UPDATE|DELETE(?:\s+FROM)?|MERGE(?:\s+INTO)?)\s+(?:TOP\s*\(\s*\d+\s*\)\s*(?:(?:INTO|FROM)\s+)?)?{TableRef}",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary><c>FROM t</c>, <c>JOIN t</c> – a read, with an optional alias that is not a keyword.</summary>
