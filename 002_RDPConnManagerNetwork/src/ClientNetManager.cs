@@ -155,11 +155,12 @@ public sealed class ClientNetManager : IDisposable
         }
         catch
         {
-            // Any failure, including cancellation, removes the entry and asks the server to
-            // detach. The detach gets no token so it still runs after cancellation. Its errors are
-            // swallowed so the original exception propagates.
+            // Any failure, including cancellation, removes the entry and asks the service and the
+            // server to detach. The detaches get no token so they still run after cancellation.
+            // Their errors are swallowed so the original exception propagates.
             lock (_entries) _entries.Remove(entry);
             var id = attachment.Id;
+            try { await SendDetachAsync(id); } catch { }
             try { await Task.Run(() => _api.Detach(id)); } catch { }
             throw;
         }
@@ -222,12 +223,7 @@ public sealed class ClientNetManager : IDisposable
         {
             // The service is told first. Failures other than cancellation are ignored so the
             // server detach and the local removal still happen.
-            await _service.SendAsync(new NetPipeRequest
-            {
-                Op = "detach",
-                Attach = new NetAttachSpec { Id = id, ClientName = "" },
-                Ticket = new NetTicket { Url = "", Up = "", Down = "" }
-            }, CancellationToken.None);
+            await SendDetachAsync(id);
         }
         catch (Exception ex) when (ex is not OperationCanceledException) { }
         try { await Task.Run(() => _api.Detach(id)); } catch { }
@@ -235,6 +231,13 @@ public sealed class ClientNetManager : IDisposable
         // Polling stops once the last entry is gone.
         if (_entries.Count == 0) { _timer?.Dispose(); _timer = null; }
     }
+
+    private Task SendDetachAsync(string id) => _service.SendAsync(new NetPipeRequest
+    {
+        Op = "detach",
+        Attach = new NetAttachSpec { Id = id, ClientName = "" },
+        Ticket = new NetTicket { Url = "", Up = "", Down = "" }
+    }, CancellationToken.None);
 
     public async Task DisconnectAllAsync()
     {
