@@ -97,9 +97,10 @@ public sealed class NetAttachmentLink
             while (true)
             {
                 int length = await NetChannel.ReceiveAsync(socket, opener, frame, plain, stop.Token);
-                // A negative length means the peer closed the link; returning then ends the pump.
+                // A negative length means the peer closed the link; throwing then ends the pump and
+                // RunAsync waits before it reconnects.
                 if (length < 0)
-                    return;
+                    throw new WebSocketException(WebSocketError.ConnectionClosedPrematurely);
 
                 var batch = plain.AsSpan(0, length);
                 if (!PacketBatch.Decode(batch,
