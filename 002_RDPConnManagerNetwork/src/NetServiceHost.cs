@@ -103,9 +103,21 @@ namespace RDPConnManager.Network
             while (!stop.IsCancellationRequested)
             {
                 // 64 KiB input and 8 KiB output buffer sizes.
-                var pipe = NamedPipeServerStreamAcl.Create(name, PipeDirection.InOut, 8,
-                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 64 * 1024, 8 * 1024,
-                    Security());
+                NamedPipeServerStream pipe;
+                try
+                {
+                    pipe = NamedPipeServerStreamAcl.Create(name, PipeDirection.InOut, 8,
+                        PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 64 * 1024, 8 * 1024,
+                        Security());
+                }
+                catch (IOException ex)
+                {
+                    // Wszystkie instancje zajęte – ponowna próba po chwili.
+                    NetLog.Write("Potok: " + ex.Message);
+                    try { await Task.Delay(TimeSpan.FromSeconds(1), stop); }
+                    catch (OperationCanceledException) { break; }
+                    continue;
+                }
                 try
                 {
                     await pipe.WaitForConnectionAsync(stop);
