@@ -12,7 +12,7 @@ public sealed partial class ApiConnectionStore
         Call<List<KbArticle>>("GetKbArticles", new { clientId }) ?? [];
 
     public List<KbArticle> GetKbIndex(IReadOnlyCollection<string>? clientIds = null) =>
-        Call<List<KbArticle>>("GetKbIndex", new { }) ?? [];
+        Call<List<KbArticle>>("GetKbIndex", new { clientIds }) ?? [];
 
     public KbArticle? GetKbArticle(string articleId) => Call<KbArticle?>("GetKbArticle", new { articleId });
 
