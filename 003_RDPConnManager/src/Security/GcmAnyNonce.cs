@@ -36,9 +36,9 @@ public static class GcmAnyNonce
         var hash = GHash(hashKey, associatedData, cipherText);
         for (var i = 0; i < 16; i++) expectedTag[i] ^= hash[i];
 
-        // Only the first tag.Length bytes are compared, so shorter tags are accepted; an empty tag
-        // matches whatever the computed tag is.
-        if (!CryptographicOperations.FixedTimeEquals(expectedTag.AsSpan(0, tag.Length), tag))
+        // A tag may be cut to 12..16 bytes (SP 800-38D); its bytes are compared with the start of
+        // the computed tag, and a shorter tag never matches.
+        if (tag.Length < 12 || !CryptographicOperations.FixedTimeEquals(expectedTag.AsSpan(0, tag.Length), tag))
             throw new CryptographicException(L.T("core.crypto.badTag"));
 
         var plain = new byte[cipherText.Length];
