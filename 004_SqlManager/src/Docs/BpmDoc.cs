@@ -109,8 +109,8 @@ internal static partial class BpmDoc
         "DF_ConfAPAccess", "APA", "uprawnienia użytkowników do punktów", "ACD\nTabela przechowuje informacje o uprawnieniach użytkowników do punktów konfiguracyjnych ACD",
         [
         OptimaDocBuilder.C("APA_APDId", "int", "Relacja do słownika elementów punktu konfiguracyjnego w\nfunkcjonalności OCR DF_ConfAPDictionary", "", "", pk: true),
-        OptimaDocBuilder.C("APA_DCDId", "bit", "Relacja do tabeli słownika pracowników DF_ConfOSDictionary", "", ""),
-        OptimaDocBuilder.C("APA_Archival", "int", "Czy rekord archiwalny", "", ""),
+        OptimaDocBuilder.C("APA_DCDId", "int", "Relacja do tabeli słownika pracowników DF_ConfOSDictionary", "", ""),
+        OptimaDocBuilder.C("APA_Archival", "bit", "Czy rekord archiwalny", "", ""),
         OptimaDocBuilder.C("APA_CanEditDocument", "bit", "Parametr wprowadzony w wersji 2024.0.0 – pokazuje, czy w konfiguracji\npunktu ACD typu „Import dokumentów zakupu z KSeF” na zakładce\n„Uprawnienia” dla danego operatora zaznaczono parametr „Edycja\ndokumentu”, dotyczący uprawnień do edycji zmapowanych wartości w\nkontrolkach w punkcie ACD.\nJeżeli w kolumnie znajduje się wartość:\n0 – parametr „Edycja dokumentów” dla danego operatora nie jest\nzaznaczony\n1 – parametr „Edycja dokumentów” dla danego operatora jest zaznaczony", "", "")],
         [],
         [OptimaDocBuilder.R("DF_ConfAPDictionary", "DF_ConfAPAccess", "1:MANY", "APD_ID = APA_APDId"),
