@@ -604,6 +604,7 @@ public static class SqlFormatter
         public bool ListDone;
         public bool Multi;
         public bool IsAlter;
+        public bool GrantTarget;
         public string Kind = "";
         public string HeaderType = "";
     }
@@ -1454,9 +1455,11 @@ public static class SqlFormatter
             if (tok.Kind != TK.Word || st == null)
                 return false;
             string u = tok.Up;
-            // Inside object headers, MERGE and GRANT statements, statement keywords are part of
-            // the statement's own syntax.
-            if (st.Kind == "HEADER" || st.Kind == "MERGE" || st.Kind == "GRANT")
+            // Inside object headers, MERGE statements and the permission list of GRANT statements,
+            // statement keywords are part of the statement's own syntax.
+            if (st.Kind == "GRANT" && (u == "TO" || u == "FROM"))
+                st.GrantTarget = true;
+            if (st.Kind == "HEADER" || st.Kind == "MERGE" || (st.Kind == "GRANT" && !st.GrantTarget))
                 return false;
             if (u == "WITH")
                 return IsCte(i);
