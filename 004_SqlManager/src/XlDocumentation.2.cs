@@ -428,8 +428,8 @@ public static class XlDocumentation
                         break;
                     case "group":
                         if (doc is null) break;
-                        // <group .../> opens nothing, </group> ends it — only the former fills <group>
-                        group = reader.IsEmptyElement ? "" : Clean(reader.GetAttribute("description"));
+                        // <group .../> sets the group for the columns after it, </group> ends it
+                        group = Clean(reader.GetAttribute("description"));
                         break;
                     case "column":
                     {
