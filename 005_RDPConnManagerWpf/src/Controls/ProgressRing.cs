@@ -8,7 +8,7 @@ namespace RDPConnManager.Wpf.Controls;
 public class ProgressRing : FrameworkElement {
     public static readonly DependencyProperty IsActiveProperty = DependencyProperty.Register(
         nameof(IsActive), typeof(bool), typeof(ProgressRing),
-        new PropertyMetadata(true, (d, _) => ((ProgressRing)d).UpdateSpin()));
+        new FrameworkPropertyMetadata(true, FrameworkPropertyMetadataOptions.AffectsRender, (d, _) => ((ProgressRing)d).UpdateSpin()));
     public static readonly DependencyProperty ThicknessProperty = DependencyProperty.Register(
         nameof(Thickness), typeof(double), typeof(ProgressRing),
         new FrameworkPropertyMetadata(3.0, FrameworkPropertyMetadataOptions.AffectsRender));
