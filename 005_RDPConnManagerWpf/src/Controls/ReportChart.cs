@@ -118,9 +118,17 @@ public sealed class ReportChart : FrameworkElement
         var rows = Result.Rows.Take(200).ToList();
         var labels = rows.Select(row => Convert.ToString(row[x], Fmt) ?? "").ToList();
         var series = yIdx.Select(i => (Result.Columns[i].Name,
-            rows.Select(row => row[i] is IConvertible v ? v.ToType(typeof(double), CultureInfo.InvariantCulture) is double d ? (double?)d : null : (double?)null)
+            rows.Select(row => ToDouble(row[i]))
                 .ToArray())).ToList();
         return (labels, series);
+    }
+
+    /// <summary>Converts a cell to a double, or null when it is not numeric.</summary>
+    private static double? ToDouble(object? o)
+    {
+        if (o is not IConvertible v) return null;
+        try { return v.ToDouble(CultureInfo.InvariantCulture); }
+        catch (Exception e) when (e is FormatException or InvalidCastException or OverflowException) { return null; }
     }
 
     /// <summary>Brush resource lookup with a hardcoded fallback for when the
