@@ -24,7 +24,7 @@ namespace RDPConnManager.Data
         {
             // An empty stored string counts as no pin, so a blank entry reopens trust-on-first-use
             // for that profile.
-            if (config.EntraIdentityKeys.TryGetValue(profileKey, out var raw) && raw.Length > 0)
+            if (config.EntraIdentityKeys.TryGetValue(profileKey, out var raw) && !string.IsNullOrEmpty(raw))
             {
                 return raw;
             }
