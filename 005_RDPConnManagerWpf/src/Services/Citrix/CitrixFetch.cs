@@ -72,7 +72,7 @@ public static class CitrixScripts
   function tick() {{
     if (location.origin !== ORIGIN || Date.now() - started > 600000) {{ clearInterval(window.__rcmCitrixWatch); return; }}
     var u = q(USER), p = q(PASSF);
-    if (!p) {{ var g = generic(); if (g) {{ u = u || g.u; p = g.p; }} }}
+    if (!p) {{ var g = generic(); if (g && !OTP.some(function (s) {{ try {{ return g.p.matches(s); }} catch (e) {{ return false; }} }})) {{ u = u || g.u; p = g.p; }} }}
     var o = q(OTP); if (o === p) o = null;
     if (o && !otpSeen) {{ otpSeen = true; send({{ type: 'otpField' }}); }}
     if (!p || p === filled || p.value) return;
