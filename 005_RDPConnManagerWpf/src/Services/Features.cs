@@ -339,9 +339,9 @@ public static partial class Features
         foreach (var user in users)
         {
             List<(AccessVia, string)> reasons = [];
-            // Group reasons are taken from group membership alone; the group's nodes are not
-            // compared with the scope here.
-            reasons.AddRange(groups.Where(g => g.UserIds.Contains(user.Id))
+            // Group reasons count only groups the user belongs to that hold the node or one of
+            // its ancestors.
+            reasons.AddRange(groups.Where(g => g.UserIds.Contains(user.Id) && g.NodeIds.Any(scope.Contains))
                 .Select(g => (AccessVia.Group, (string)L.F("admin.whoHasAccess.viaGroup", ("group", g.Name)))));
             HashSet<string> direct = store.GetUserNodes(user.Id);
             // A direct grant counts only if it is on the node or one of its ancestors; a granted
