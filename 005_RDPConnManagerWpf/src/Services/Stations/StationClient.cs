@@ -148,6 +148,11 @@ public sealed class StationClient : IAsyncDisposable
                 // A failed status poll is ignored; the relay wait still limits the whole attempt.
                 continue;
             }
+            catch (OperationCanceledException)
+            {
+                await AbandonAsync(api, connect, session);
+                throw;
+            }
             // Any other state, including one still pending, keeps the loop waiting.
             string refused = state.State switch
             {
@@ -175,7 +180,25 @@ public sealed class StationClient : IAsyncDisposable
             await session.DisposeAsync();
             throw new InvalidOperationException(ex.Message, ex);
         }
+        catch (OperationCanceledException)
+        {
+            await AbandonAsync(api, connect, session);
+            throw;
+        }
         return new StationClient(api, station, connect, session);
+    }
+
+    /// <summary>Closes the relay session and ends the server session of an attempt
+    /// that was cancelled before it connected.</summary>
+    private static async Task AbandonAsync(ApiConnectionStore api, StationConnectResult connect,
+        StationViewerSession session)
+    {
+        await session.DisposeAsync();
+        await Task.Run(() =>
+        {
+            try { api.EndStationSession(connect.SessionId); }
+            catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or IOException or UnauthorizedAccessException) { }
+        });
     }
 
     /// <summary>
