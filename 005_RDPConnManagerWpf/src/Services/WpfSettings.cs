@@ -52,11 +52,12 @@ public sealed class WpfSettings
     public bool StationDirect { get; set; } = true;
     public List<string>? LoginAlertsMuted { get; set; }
     /// <summary>Is a user's alert on (global switch on and not muted).</summary>
-    public bool LoginAlertFor(string userId) => LoginAlerts && !LoginAlertsMuted.Contains(userId);
+    public bool LoginAlertFor(string userId) => LoginAlerts && !(LoginAlertsMuted?.Contains(userId) ?? false);
     public void SetLoginAlert(string userId, bool on)
     {
         // Removing every copy first keeps the mute list free of duplicates however often the
         // switch is toggled.
+        LoginAlertsMuted ??= new();
         LoginAlertsMuted.RemoveAll(id => id == userId);
         if (!on)
             LoginAlertsMuted.Add(userId);
