@@ -86,10 +86,17 @@ public sealed class AccessTreeViewModel : ObservableObject
 
     private void ClearAll()
     {
-        // Under a filter, only the visible ids are removed. An explicit ancestor that the filter
-        // hides keeps its check, and its subtree stays inherited.
+        // Under a filter, only the visible ids whose whole subtree is shown are removed. An
+        // explicit ancestor that the filter hides, or shows with part of its subtree hidden,
+        // keeps its check, and its subtree stays inherited.
         if (_filter.Trim().Length == 0) Explicit.Clear();
-        else foreach (var item in Visible()) Explicit.Remove(item.Node.Id);
+        else
+        {
+            var shown = Visible().Select(i => i.Node.Id).ToHashSet();
+            foreach (var item in Visible())
+                if (_tree != null && _tree.DescendantsAndSelf(item.Node).All(d => shown.Contains(d.Id)))
+                    Explicit.Remove(item.Node.Id);
+        }
         RefreshChecks();
         Changed?.Invoke(this, EventArgs.Empty);
     }
