@@ -510,6 +510,7 @@ public sealed class BackupOffsiteViewModel : WindowViewModel
         var target = dialog.Target;
         // A new target is appended. An edited one replaces the entry with the same id and keeps
         // its position.
+        var previous = s.Targets;
         s.Targets = existing is null
             ? [..s.Targets, target]
             : s.Targets.Select(t => t.Id == target.Id ? target : t).ToList();
@@ -517,6 +518,8 @@ public sealed class BackupOffsiteViewModel : WindowViewModel
             Info.Show(InfoBarSeverity.Success,
                 existing is null ? L.T("admin.offsite.target.added") : L.T("admin.offsite.target.saved"),
                 L.F("admin.offsite.target.quoted", ("name", target.Name)));
+        else
+            s.Targets = previous;
     }
 
     private async void Remove()
@@ -528,10 +531,13 @@ public sealed class BackupOffsiteViewModel : WindowViewModel
                 WindowTitle, false, DialogKind.Question)) return;
 
         var s = status.Settings;
+        var previous = s.Targets;
         s.Targets = s.Targets.Where(t => t.Id != target.Id).ToList();
         if (await Save(s))
             Info.Show(InfoBarSeverity.Success, L.T("admin.offsite.target.deleted"),
                 L.F("admin.offsite.target.quoted", ("name", target.Name)));
+        else
+            s.Targets = previous;
     }
 
     private async void Test()
