@@ -903,8 +903,21 @@ public sealed class EntraViewModel : AdminPageViewModel
 		// Erst neu laden, danach erst die Meldung — ein späteres Laden
 		// ließe sie sofort wieder verschwinden.
 		bool keep = _dirty;
-		// keepInfo is true so that Load does not close the info bar that is shown right after it.
-		Load(true);
+		if (keep)
+		{
+			// Only the certificate state is refreshed, so unsaved edits on the page are kept.
+			TryApi(() => _settings = _api.GetEntraSettings(),
+				error => L.F("entraui.admin.loadFailed", ("error", error)));
+			_removeCert = false;
+			_pfx = _pfxPassword = null;
+			PendingCertText = "";
+			OnPropertyChanged(nameof(CertText));
+		}
+		else
+		{
+			// keepInfo is true so that Load does not close the info bar that is shown right after it.
+			Load(true);
+		}
 		Info.Show(InfoBarSeverity.Success, L.T("entraui.admin.cert.header"), saved);
 		if (keep)
 		{
