@@ -195,6 +195,14 @@ public sealed class GroupsViewModel : AdminPageViewModel {
     /// <summary>Wybór grupy z listy: najpierw pytanie o niezapisane zmiany.</summary>
     private void SelectGroup(AccessGroup group) {
         if (!ConfirmDiscard()) { ReselectCurrent(); return; }
+        if (!_groups.Contains(group)) {
+            // Saving reloaded the list, so the chosen group is taken from the new list and the
+            // list selection is matched to the group shown afterwards.
+            var fresh = _groups.FirstOrDefault(g => g.Id == group.Id);
+            if (fresh != null) ShowGroup(fresh);
+            ReselectCurrent();
+            return;
+        }
         ShowGroup(group);
     }
 
