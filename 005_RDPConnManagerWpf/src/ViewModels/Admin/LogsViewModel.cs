@@ -199,7 +199,7 @@ public sealed class LogsViewModel : WindowViewModel, IManagerPage
         }
 
         var sources = files.Select(f => new Source(
-            L.F("admin.logs.source.server", ("name", f.Name.Length >= 20 ? f.Name[10..20] : f.Name), ("size", (f.Size / 1024d).ToString("0"))),
+            L.F("admin.logs.source.server", ("name", f.Name), ("size", (f.Size / 1024d).ToString("0"))),
             f.Name, null))
             .Concat(gateways.Select(g => new Source(L.F("admin.logs.source.gateway", ("name", g.Gateway.Name), ("host", g.Gateway.Host)), null, g.Gateway.Id)))
             .ToList();
