@@ -288,7 +288,11 @@ public sealed class TeamsViewModel : AdminPageViewModel
             ReselectCurrent();
             return;
         }
-        ShowTeam(team);
+        // Saving reloads the list with new instances, so the chosen team is looked up again by id.
+        var fresh = _teams.FirstOrDefault(t => t.Id == team.Id) ?? team;
+        ShowTeam(fresh);
+        if (!ReferenceEquals(fresh, team))
+            ReselectCurrent();
     }
 
     /// <summary>Načte tým do editoru bez ptaní na rozpracované změny.</summary>
