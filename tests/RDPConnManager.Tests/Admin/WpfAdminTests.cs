@@ -29,7 +29,7 @@ public class WpfAdminTests
         Assert.Equal([("Helpdesk", Tone.Success)], vm.Rows[0].Sources.Select(s => (s.Text, s.Tone)));
         Assert.Equal(Tone.Info, vm.Rows[1].Sources.Single().Tone);
         Assert.Equal(L.T("admin.whoHasAccess.roles.user"), vm.Rows[1].Role);
-        Assert.Equal(L.N("admin.whoHasAccess.count", 1), vm.CountText);
+        Assert.Equal(L.N("admin.whoHasAccess.count", 2), vm.CountText);
         Assert.Equal("groups", closed);
     }
 }

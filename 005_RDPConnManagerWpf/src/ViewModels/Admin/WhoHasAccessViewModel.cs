@@ -54,8 +54,8 @@ public sealed class WhoHasAccessViewModel : WindowViewModel
                 Sources: sources);
         }).ToList();
 
-        // Yönetici olmayan kullanıcıların sayısı.
-        var fullAccess = rows.Count(r => r.User.Role != UserRole.Admin);
+        // Erişimi olan tüm hesapların sayısı.
+        var fullAccess = rows.Count;
         CountText = L.N("admin.whoHasAccess.count", fullAccess);
 
         UsersCommand = new RelayCommand(() => CloseWith("users"));
