@@ -90,7 +90,7 @@ public sealed class AudioSettingsViewModel : ObservableObject
         // Same fallback as RestoreEffect: the saved effect is normalized and the first tile is
         // used if nothing matches.
         _effect = Effects.FirstOrDefault(e => e.Value == VideoEffects.Normalize(settings.VideoEffect)) ?? Effects[0];
-        RefreshCommand = new AsyncRelayCommand(RefreshAsync, () => EngineAvailable && !_loading);
+        RefreshCommand = new AsyncRelayCommand(RefreshAsync, () => _engine is not null && !_loading);
         MicTestCommand = new AsyncRelayCommand(ToggleMicTestAsync, () => EngineAvailable);
         PlayTestSoundCommand = new AsyncRelayCommand(PlayTestSoundAsync, () => EngineAvailable);
         EchoTestCommand = new AsyncRelayCommand(RunEchoTestAsync, () => EngineAvailable && !_echoBusy);
@@ -592,6 +592,7 @@ public sealed class AudioSettingsViewModel : ObservableObject
         try
         {
             FillDevices(await _engine.GetDevicesAsync());
+            EngineError = null;
         }
         catch (Exception e)
         {
