@@ -1207,9 +1207,20 @@ public sealed class SettingsViewModel : WindowViewModel
         OnPropertyChanged(nameof(AlertsEnabled));
         AccessRequestsEnabled = _accessRequests;
         TotpForAll = _totpForAll;
-        // This read runs after the parallel batch, outside its try. A failure here is not caught
-        // by the handler above.
-        var keyAdmins = await System.Threading.Tasks.Task.Run(() => _api.GetSetting(KeyForAdminsKey));
+        // This read runs after the parallel batch, outside its try, so it has a handler of its
+        // own.
+        string? keyAdmins;
+        try
+        {
+            keyAdmins = await System.Threading.Tasks.Task.Run(() => _api.GetSetting(KeyForAdminsKey));
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or UnauthorizedAccessException or
+                                   System.Net.Http.HttpRequestException)
+        {
+            ErrorLog.Write("Ustawienia serwera", ex);
+            ServerStatus = L.T("ui.settings.server.timeoutHint");
+            return;
+        }
         _keyForAdminsLoaded = keyAdmins is "on" or "1";
         KeyForAdmins = _keyForAdminsLoaded;
         SmtpServer = alerts.SmtpServer ?? "";
@@ -1218,8 +1229,8 @@ public sealed class SettingsViewModel : WindowViewModel
         SmtpUser = alerts.SmtpUser ?? "";
         SmtpPasswordHint = alerts.HasSmtpPassword ? SecretKept : null;
         MailFrom = alerts.MailFrom ?? "";
-        // Taken once here so the setters below have a baseline, and taken again at the end, after
-        // every await, so the final value covers all fields as loaded.
+        // Taken here, once every mail field is set, so the baseline holds only the values as
+        // loaded.
         _mailLoaded = MailSignature();
 
         ApplyReminders(reminders);
@@ -1256,8 +1267,6 @@ public sealed class SettingsViewModel : WindowViewModel
         await LoadCalendarAsync(_api);
         await LoadAiAsync(_api);
 
-        _mailLoaded = MailSignature();
-        _remindersLoaded = RemindersSignature();
         // Set last. The server commands, and Save's server branch, wait for this, so a load that
         // fails early never overwrites server values with the defaults.
         _serverLoaded = true;
