@@ -51,6 +51,7 @@ public sealed class ReportTileViewModel : DashTileViewModel
                         {
                             System.Text.Json.JsonValueKind.String => j.GetString(),
                             System.Text.Json.JsonValueKind.Number => j.TryGetInt64(out var l) ? l : (object)j.GetDouble(),
+                            System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False => j.GetBoolean(),
                             _ => null,
                         };
             // Definition and result are assigned together in the callback, so chart and rows come
