@@ -501,6 +501,8 @@ public sealed class KnowledgeViewModel : WindowViewModel
             {
                 return;
             }
+            // Another load for the same article may have filled the list meanwhile.
+            History.Clear();
             foreach (var version in versions)
             {
                 History.Add(new VersionRow(version));
