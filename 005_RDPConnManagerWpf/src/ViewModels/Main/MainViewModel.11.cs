@@ -205,7 +205,7 @@ public sealed partial class MainViewModel : WindowViewModel
     private ConnectionNode? ResolveNode(string v) =>
         _tree.Get(v) ?? _tree.Nodes.Values.FirstOrDefault(n => n.IsClient
             && (string.Equals(n.Name, v, StringComparison.CurrentCultureIgnoreCase)
-                || (n.Client.TaxId?.Replace("-", "") == v.Replace("-", "") && v.Length >= NoteHitsLimit)));
+                || (n.Client.TaxId?.Replace("-", "") == v.Replace("-", "") && v.Length > 0)));
 
     private QuickEntry ToQuickEntry(ConnectionNode node)
     {
