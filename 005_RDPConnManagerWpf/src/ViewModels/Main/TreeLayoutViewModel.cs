@@ -327,7 +327,7 @@ public sealed class TreeLayoutViewModel : WindowViewModel
         // Inserting at the count of folder siblings places the new folder after the last folder
         // and before the first connection.
         siblings.Insert(siblings.Count(IsFolderId), id);
-        _state.Touched.Add(folder ?? RootKey);
+        if (siblings.All(CanEdit)) _state.Touched.Add(folder ?? RootKey);
         Change(L.F("main.layout.changeNewFolder", ("folder", NameOf(folder))));
         Rebuild(id);
         // Rebuild(id) has just selected the new folder, so the rename starts on it.
