@@ -77,6 +77,11 @@ public sealed partial class MainViewModel
         try
         {
             var share = await ShareOwnerSession.StartAsync(api, session, info.NodeId, _db.Crypto.ExportKey());
+            if (_shares.TryGetValue(session, out var running))
+            {
+                _ = share.DisposeAsync();
+                return running;
+            }
             // The share is registered before the handlers are attached, because the pointer and
             // end handlers check this dictionary to see whether the share is still running.
             _shares[session] = share;
