@@ -51,7 +51,7 @@ public static class EmojiCatalog
     private static bool IsEmojiRune(int cp, int next)
     {
         // These are standalone emoji glyphs -> always shown as an emoji.
-        if (cp is >= 0x1F000 and <= 0x1FAFF || BmpEmoji.Contains(cp))
+        if (!IsModifier(cp) && (cp is >= 0x1F000 and <= 0x1FAFF || BmpEmoji.Contains(cp)))
             return true;
         // For other BMP symbols an explicit "emoji" presentation request is
         // required (VS16 = U+FE0F), so plain text like © ® isn't hijacked.
