@@ -29,6 +29,7 @@ public sealed class MyProfileViewModel : WindowViewModel
     private string _errorText = "";
     private bool _isLoading;
     private bool _isSaving;
+    private bool _loaded;
 
     // --- microsoft entra user ui. -------------------------------------
     private readonly EntraSessionState? _entra;
@@ -211,6 +212,7 @@ public sealed class MyProfileViewModel : WindowViewModel
                 // Fill runs after the await, back on the UI thread.
                 _profile = await Task.Run(_api.GetMyProfile);
                 Fill();
+                _loaded = true;
             }
             catch (Exception ex) when (ex is InvalidOperationException or UnauthorizedAccessException
                                          or IOException or HttpRequestException)
@@ -251,6 +253,8 @@ public sealed class MyProfileViewModel : WindowViewModel
 
     private async Task SaveAsync()
     {
+        // Nothing is saved until the stored profile has been loaded into the fields.
+        if (!_loaded) return;
         var notify = new NotificationPrefs
         {
             MailMessages = MailMessages,
