@@ -154,7 +154,11 @@ public sealed class TeamViewModel : WindowViewModel
     public ICommand EditProfileCommand { get; }
     public AsyncRelayCommand RefreshCommand { get; }
 
-    public override void OnLoaded() => _ = RefreshAsync();
+    public override async void OnLoaded()
+    {
+        try { await RefreshAsync(); }
+        catch (Exception ex) { ErrorText = ex.Message; }
+    }
 
     public string? ShowOnLoad { get; set; }
 
