@@ -327,6 +327,7 @@ public sealed partial class CertificatesViewModel : WindowViewModel
         // is picked again. That forces the details to reload after every refresh.
         _selected = null;
         Selected = select;
+        if (select is null) _ = LoadDetailsAsync(null);
         // The setter raises no change when the value matches, so this notification tells the list
         // to show the selection in every case.
         OnPropertyChanged(nameof(Selected));
