@@ -177,6 +177,14 @@ public sealed class RemoteToolsViewModel : WindowViewModel
         {
             IsBusy = false;
             BusyText = null;
+
+            // Klik w zakładkę padł w trakcie zbierania kopii – dociągamy go tutaj.
+            if (_pendingTab is { } pending && pending == SelectedTab
+                && !_closed.IsCancellationRequested)
+            {
+                _pendingTab = null;
+                _ = LoadTab(pending, false);
+            }
         }
     }
 
@@ -703,8 +711,12 @@ public sealed class RemoteToolsViewModel : WindowViewModel
             // The tab is marked unloaded before the reload. If the reload is deferred because
             // another operation is running, the tab still counts as stale and reloads on the next
             // visit.
-            if (Set(ref _eventLog, value) && _loaded.Remove(TabEvents) && SelectedTab == TabEvents)
-                _ = LoadTab(TabEvents, true);
+            if (Set(ref _eventLog, value))
+            {
+                _loaded.Remove(TabEvents);
+                if (SelectedTab == TabEvents)
+                    _ = LoadTab(TabEvents, true);
+            }
         }
     }
 
@@ -1197,8 +1209,16 @@ public sealed class RemoteToolsViewModel : WindowViewModel
         var hits = Programs.Select(p => new RDPConnManager.Models.InventoryHit(
             Node.Id, Node.Name, Path, p.Name, p.Version, p.Publisher,
             _inventory?.CollectedAt ?? ""));
-        File.WriteAllText(dialog.FileName,
-            RDPConnManager.Models.InventorySearch.ToCsv(hits), new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+        try
+        {
+            File.WriteAllText(dialog.FileName,
+                RDPConnManager.Models.InventorySearch.ToCsv(hits), new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Info.Show(InfoBarSeverity.Error, dialog.FileName, ex.Message);
+            return;
+        }
         Info.Show(InfoBarSeverity.Success, L.T("remote.tools.saved"), dialog.FileName);
     }
 
