@@ -527,7 +527,7 @@ public sealed class RecordingViewModel : WindowViewModel
                         ?? throw new InvalidOperationException(L.T("reports.recording.segmentGone")));
                     return;
                 }
-                using var zip = ZipFile.Open(target, ZipArchiveMode.Create);
+                using var zip = new ZipArchive(File.Create(target), ZipArchiveMode.Create);
                 var packed = new List<(string Name, RecordingSegment Segment)>();
                 foreach (var segment in segments)
                 {
