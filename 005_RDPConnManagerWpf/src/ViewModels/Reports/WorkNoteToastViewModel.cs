@@ -166,10 +166,10 @@ public sealed class WorkNoteToastViewModel : WindowViewModel
 
 	private void SkipAll()
 	{
-		// Clears every card, required ones included, without going through CanSkip, and closes the
-		// window.
-		Entries.Clear();
-		RequestClose(null);
+		// Clears every card that may be skipped; required ones stay, and the window closes once
+		// no card remains.
+		foreach (var entry in Entries.Where(e => e.CanSkip).ToList())
+			Remove(entry);
 	}
 
 	private void Remove(Entry entry)
