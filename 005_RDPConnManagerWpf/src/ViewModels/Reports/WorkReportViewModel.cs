@@ -50,6 +50,7 @@ public sealed class WorkReportViewModel : WindowViewModel
     private Dictionary<string, int> _recorded = new();
     private bool _ready;
     private bool _closed;
+    private int _loadVersion;
 
     // Okres: null, gdy pole nie ma wartości (wtedy używany jest bieżący miesiąc).
     private DateTime? _fromDate;
@@ -490,6 +491,7 @@ public sealed class WorkReportViewModel : WindowViewModel
         var to = To.AddDays(1);
         var store = _host.Db.Store;
         var userFilter = _userFilter;
+        var version = ++_loadVersion;
         IsBusy = true;
         (List<SessionInfo> rows, Dictionary<string, int> recorded) payload;
         try
@@ -518,6 +520,11 @@ public sealed class WorkReportViewModel : WindowViewModel
         }
         catch (Exception ex)
         {
+            if (version != _loadVersion)
+            {
+                return;
+            }
+
             IsBusy = false;
             // If the window was closed during loading, no notification is shown.
             if (!_closed)
@@ -525,6 +532,11 @@ public sealed class WorkReportViewModel : WindowViewModel
                 Info.Show(InfoBarSeverity.Error, L.T("reports.work.loadFailed"), ex.GetBaseException().Message);
             }
 
+            return;
+        }
+
+        if (version != _loadVersion)
+        {
             return;
         }
 
