@@ -488,7 +488,7 @@ public sealed class AuthenticatorEntryViewModel : WindowViewModel
             GeneratorUserIds = Generators.Count == 0 && _existing != null
                 ? _existing.GeneratorUserIds
                 : [.. Generators.Where(g => g.Checked && !g.Group).Select(g => g.Id)],
-            GeneratorGroupIds = Generators.Count == 0 && _existing != null
+            GeneratorGroupIds = !Generators.Any(g => g.Group) && _existing != null
                 ? _existing.GeneratorGroupIds
                 : [.. Generators.Where(g => g.Checked && g.Group).Select(g => g.Id)],
         };
