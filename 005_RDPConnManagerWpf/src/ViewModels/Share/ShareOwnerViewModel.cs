@@ -18,7 +18,11 @@ public sealed class ShareOwnerViewModel : WindowViewModel
 		_session = session;
 		Code = Data.Share.ShareRules.Format(session.Info.Code);
 		NodeName = session.Info.NodeName;
-		CopyCodeCommand = new RelayCommand(() => System.Windows.Clipboard.SetText(Code));
+		CopyCodeCommand = new RelayCommand(() =>
+		{
+			try { System.Windows.Clipboard.SetText(Code); }
+			catch (System.Runtime.InteropServices.COMException) { }
+		});
 		StopCommand = new RelayCommand(stop);
 		HideCommand = new RelayCommand(() => RequestClose());
 		GrantCommand = new RelayCommand<Services.Share.ShareViewerState>(viewer => _session.Grant(viewer.Id),
