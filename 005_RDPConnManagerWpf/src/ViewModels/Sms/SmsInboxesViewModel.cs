@@ -485,7 +485,15 @@ public sealed class SmsInboxesViewModel : AdminPageViewModel
     private void SelectInbox(SmsInbox inbox)
     {
         // The list has already moved its selection, so ReselectCurrent puts it back.
+        SmsInbox? before = _current;
         if (!ConfirmDiscard()) { ReselectCurrent(); return; }
+        if (!ReferenceEquals(_current, before))
+        {
+            // Saving reloaded the list, so the clicked inbox is picked again from the new rows.
+            InboxRow? row = Rows.FirstOrDefault(r => r.Inbox.Id == inbox.Id);
+            if (row is not null) SelectedRow = row;
+            return;
+        }
         ShowInbox(inbox);
     }
 
@@ -622,13 +630,14 @@ public sealed class SmsInboxesViewModel : AdminPageViewModel
         string? gatewayId = _gateway?.Id;
         if (gatewayId is null) return;
         string? keep = _modem?.Id;
+        SmsInbox? inbox = _current;
         ModemInfo = L.T("smsui.admin.modem.loading");
         try
         {
             List<SmsModemInfo> modems = await Task.Run(() => _api.GetSmsModems(gatewayId));
             // The modem list may arrive after the admin picked another gateway. The result is
             // dropped then, so it never overwrites the list for the newer gateway.
-            if (_gateway?.Id != gatewayId) return; // the gateway has changed in the meantime
+            if (_gateway?.Id != gatewayId || !ReferenceEquals(_current, inbox)) return; // the gateway or inbox has changed in the meantime
             // The previous _loading value is restored rather than set to false, so a refresh
             // finishing during a load cannot end that load early. Setting Modem under _loading
             // does not mark the inbox dirty.
