@@ -38,7 +38,7 @@ public sealed class SqlSessionViewModel
             : ProtocolLauncher.DefaultPort(ConnectionProtocol.Sql); // 1433
         // A named instance is kept as typed only on the default port 1433; otherwise the instance
         // is dropped and the port appended, e.g. "db\SQLEXPRESS" on 1500 gives "db,1500".
-        Server = info.Host.Contains('\\') && port == 1433 ? info.Host : $"{info.Host.Split('\\')[0]},{port}";
+        Server = port == 1433 ? info.Host : $"{info.Host.Split('\\')[0]},{port}";
         _client = node.IsClient ? node : host.Tree.Ancestors(node).FirstOrDefault(a => a.IsClient);
         _path = host.Tree.PathOf(node);
 
