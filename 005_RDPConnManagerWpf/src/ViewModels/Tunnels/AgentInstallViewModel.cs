@@ -83,10 +83,9 @@ internal sealed class AgentInstallViewModel : WindowViewModel
         if (_api == null) return;
 
         AgentDownloadInfo agent;
-        // Only the listed exception types are caught, and any other still escapes this async void.
+        // Every exception type is caught, so none escapes this async void.
         try { agent = _api.GetAgentDownload(os); }
-        catch (Exception ex) when (ex is InvalidOperationException or UnauthorizedAccessException
-                                   or HttpRequestException or IOException)
+        catch (Exception ex)
         {
             // Żadnego wyjątku z async void: błąd wprost w oknie.
             Info.Show(Controls.InfoBarSeverity.Error, L.T("tunnels.agent.infoFailed"), ex.Message);
