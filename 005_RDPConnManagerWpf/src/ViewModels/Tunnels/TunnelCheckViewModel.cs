@@ -293,7 +293,7 @@ public sealed class TunnelCheckViewModel : WindowViewModel
     /// </summary>
     private async void ApplyFix(StepRow? row)
     {
-        if (row?.Fix is not { } fix || _checking)
+        if (row?.Fix is not { } fix || _checking || _preview)
         {
             return;
         }
