@@ -700,6 +700,7 @@ sealed partial class TunnelViewModel : WindowViewModel
     private void LoadOtpEntries()
     {
         // Nur Einträge des eigenen Knotens und seiner Vorfahren; ohne Baum alle.
+        var previousId = SelectedOtpEntry?.Id;
         try
         {
             // An entry counts when it belongs to this node or, with a tree, to one of its
@@ -720,7 +721,7 @@ sealed partial class TunnelViewModel : WindowViewModel
 
         // The selected id is read before the list is cleared so the same entry can be selected
         // again after rebuilding.
-        var selectedId = SelectedOtpEntry?.Id;
+        var selectedId = previousId;
         // _updating stops ShowOtp from running while the list is briefly inconsistent.
         _updating = true;
         OtpEntryItems.Clear();
@@ -1171,7 +1172,7 @@ sealed partial class TunnelViewModel : WindowViewModel
             Notify(InfoBarSeverity.Warning, L.T("tunnels.edit.testTimeout"), L.T("tunnels.edit.testTimeoutDetail"), InfoExtra.Log);
         }
         catch (Exception ex) when (ex is InvalidOperationException or UnauthorizedAccessException
-            or HttpRequestException or IOException)
+            or HttpRequestException or IOException or TaskCanceledException)
         {
             Notify(InfoBarSeverity.Error, L.T("tunnels.edit.testFailed"), ex.Message, InfoExtra.Log);
         }
