@@ -478,7 +478,7 @@ public sealed class UserWizardViewModel : WizardViewModel
                 // the message is shown in the success text and the audit entry leaves out the
                 // tunnel list.
                 try { tunnelStore.SetUserTunnels(user.Id, tunnelIds); }
-                catch (InvalidOperationException ex) { tunnelError = ex.Message; }
+                catch (Exception ex) when (ex is InvalidOperationException or UnauthorizedAccessException or System.Net.Http.HttpRequestException) { tunnelError = ex.Message; }
             }
             if (teamIds.Count > 0 && db.Store is ApiConnectionStore teamStore)
             {
