@@ -67,7 +67,7 @@ public sealed class CalendarTimeGrid : Grid
         // Unloaded detaches it so a removed grid is not kept alive by the static event.
         ThemeService.Changed += Rebuild;
         Unloaded += (_, _) => ThemeService.Changed -= Rebuild;
-        Loaded += (_, _) => ThemeService.Changed += Rebuild;
+        Loaded += (_, _) => { ThemeService.Changed -= Rebuild; ThemeService.Changed += Rebuild; };
     }
 
     public CalendarViewModel? Model
@@ -348,6 +348,7 @@ public sealed class CalendarTimeGrid : Grid
             base.OnMouseLeftButtonUp(e);
             var vm = _owner.Vm;
             if (vm == null) return;
+            if (_dropping) { if (IsMouseCaptured) ReleaseMouseCapture(); return; }
             if (_drag is { } drag)
             {
                 _drag = null;
@@ -700,9 +701,9 @@ public sealed class CalendarTimeGrid : Grid
                     break;
                 case DragMode.Resize when _target is { } resizeTarget:
                     _previewDay = resizeTarget.Block.Day; _previewStart = resizeTarget.Block.StartMinutes;
-                    // The end snaps to 15 minutes, at least 15 past the start and never beyond
-                    // midnight.
-                    _previewEnd = Math.Clamp(CalendarLayout.Snap(hit.Minute, 15), resizeTarget.Block.StartMinutes + 15, 1440);
+                    // The end snaps to 15 minutes, at least 15 past the start where midnight
+                    // allows, and never beyond midnight.
+                    _previewEnd = Math.Clamp(CalendarLayout.Snap(hit.Minute, 15), Math.Min(resizeTarget.Block.StartMinutes + 15, 1440), 1440);
                     break;
             }
             InvalidateMeasure();
