@@ -116,6 +116,7 @@ public partial class CitrixPortalWindow
         {
             // Removal alone is enough; disposing a half-initialised control throws.
             BrowserHost.Children.Remove(web);            // never disposed: safe, never initialised
+            _web = null;
             BrowserStatus.Text = ex.Message;
             _vm.OnBrowserFailed(ex.Message);
             return;
