@@ -51,6 +51,7 @@ public abstract class DashTile : Grid
     readonly StackPanel _tools = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
     Point _downAt;
     bool _down;
+    DockPanel? _header;
 
     protected abstract UIElement BuildBody();
 
@@ -95,6 +96,7 @@ public abstract class DashTile : Grid
         header.MouseEnter += (_, _) => UpdateTitleColor(hover: true);
         header.MouseLeave += (_, _) => UpdateTitleColor(hover: false);
         Children.Add(header);
+        _header = header;
 
         Grid.SetRow(_body, 1);
         Children.Add(_body);
@@ -283,6 +285,7 @@ public abstract class DashTile : Grid
         _down = false;
         ReleaseMouseCapture();
         if (Board.IsDragging) Board.EndDrag();
+        else if (!Editing && Tile.HeaderClick is { } hc && _header is not null && new Rect(_header.RenderSize).Contains(e.GetPosition(_header))) { hc(); e.Handled = true; }
     }
 
     // ------------------------------------------------------------------ Shared body helpers -
