@@ -21,7 +21,7 @@ public static class Manual
         // One folder per version, so an upgrade gets a fresh copy instead of old pages.
         var root = Path.Combine (Environment.GetFolderPath (Environment.SpecialFolder.LocalApplicationData), "RDPConnManager", "Instrukcja", Versions.CurrentText);
         var assembly = typeof (Manual).Assembly;
-        var pages = assembly.GetManifestResourceNames().Where (n => n.StartsWith ("Instrukcja/", StringComparison.Ordinal)).ToList();
+        var pages = assembly.GetManifestResourceNames().Where (n => n.Replace ('\\', '/').StartsWith ("Instrukcja/", StringComparison.Ordinal)).ToList();
 
         var wanted = new List<string?>();
         var language = L.Normalize (L.Language);
