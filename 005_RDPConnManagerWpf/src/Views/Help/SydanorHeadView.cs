@@ -40,12 +40,12 @@ internal sealed class SydanorHeadView : FrameworkElement
     private DogBlinker _blink;
     private DogGlance _glance;
     private double _nextSway;
-    private double _swayStart;
-    private double _landStart;
-    private double _barkStart;
+    private double _swayStart = double.NegativeInfinity;
+    private double _landStart = double.NegativeInfinity;
+    private double _barkStart = double.NegativeInfinity;
 
     private double _hoverStart;
-    private double _hoverEnd;
+    private double _hoverEnd = double.NegativeInfinity;
     private bool _hover;
     private bool _wasAnimating;
     private UIElement? _item;
@@ -193,8 +193,8 @@ internal sealed class SydanorHeadView : FrameworkElement
     private static bool Within(double start, double now, double length)
     {
         var since = now - start;
-        // The 1e9 bound rejects a start far enough in the past to be meaningless; a zero start
-        // counts only during the first seconds of the clock.
+        // The 1e9 bound rejects a start far enough in the past to be meaningless, such as the
+        // negative infinity of an effect that has not run yet.
         return since >= 0 && since < 1e9 && now - start < length;
     }
 
