@@ -396,7 +396,7 @@ public partial class MainWindow : Window, INodePageActions, IMainHost, IMainView
         // default case covers unknown density values too.
         var (margin, iconBox, glyphSize) = _vm.TreeDensity switch
         {
-            "compact" => (new Thickness(0, -4, 0, -4), 16d, TreeScrollBarGap),
+            "compact" => (new Thickness(0, -4, 0, -4), 16d, 12d),
             "comfortable" => (new Thickness(0, 4, 0, 4), 24d, 20d),
             _ => (new Thickness(0, 0, 0, 0), 20d, 16d)
         };
