@@ -195,10 +195,10 @@ public partial class MainWindow
         };
         splitter.DragDelta += (_, e) =>
         {
-            // The overlay width stays within the sidebar range and leaves at least 120 px of
-            // MainGrid uncovered.
+            // The overlay width stays within the sidebar range and, where the minimum width
+            // allows, leaves at least 120 px of MainGrid uncovered.
             _sidebarWidth = Math.Clamp(_sidebarWidth + e.HorizontalChange, SidebarMinWidth,
-                Math.Min(SidebarMaxWidth, MainGrid.ActualWidth - 120));
+                Math.Max(SidebarMinWidth, Math.Min(SidebarMaxWidth, MainGrid.ActualWidth - 120)));
             // The extra 12 matches the host's right padding, which leaves room for the flyout
             // shadow.
             if (_sidebarHost != null) _sidebarHost.Width = _sidebarWidth + 12;
