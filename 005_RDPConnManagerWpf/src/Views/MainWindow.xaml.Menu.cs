@@ -422,13 +422,18 @@ public partial class MainWindow
                 Run(12, 0, 2000, EasingFunctions.InOut, hand: 0.18);
                 // While hovering, an eager reel and a sparkle timer replace the calm reel. The
                 // timer gets a small random offset so the sparkles are not perfectly regular.
+                reel?.Stop(); reel?.Dispose();
                 reel = new Motion.Reel(wand, spin, () => 4, () => eager);
+                showTimer?.Stop();
                 showTimer = new System.Windows.Threading.DispatcherTimer
                 { Interval = TimeSpan.FromSeconds(0.7) + Motion.RandomSpan(0.1) };
                 showTimer.Tick += (_, _) => reel?.Spark(); showTimer.Start(); }); };
         item.MouseLeave += (_, _) => { hovering = false;
-            // A short tilt to 15 degrees and back on leaving. The eager reel and showTimer are not
-            // stopped here.
+            // A short tilt to 15 degrees and back on leaving. The eager reel and showTimer are
+            // stopped here and the calm reel takes over again.
+            showTimer?.Stop(); showTimer = null;
+            reel?.Stop(); reel?.Dispose(); reel = null;
+            if (calm > 0 && item.IsLoaded) reel = new Motion.Reel(wand, spin, () => 4, () => calm);
             Run(0, 15, 150, EasingFunctions.Out, hand: 0.5, done: () =>
             { Run(15, 0, 400, EasingFunctions.Out, hand: 0.18); }); };
         _wandBurst = () =>
