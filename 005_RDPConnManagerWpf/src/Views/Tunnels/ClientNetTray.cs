@@ -106,7 +106,7 @@ internal sealed class ClientNetTray : IDisposable
             // state stay silent.
             if (was == "up" && e.LocalState is "dropped" or "server")
                 _icon.ShowBalloonTip(6000, L.F("tunnels.clientNet.tray.droppedTitle", ("name", e.Server.ClientName)),
-                    e.Error ?? L.T("tunnels.clientNet.tray.reconnecting"), ToolTipIcon.Warning);
+                    string.IsNullOrEmpty(e.Error) ? L.T("tunnels.clientNet.tray.reconnecting") : e.Error, ToolTipIcon.Warning);
             else if (was is "dropped" or "server" && e.LocalState == "up")
                 _icon.ShowBalloonTip(4000, L.F("tunnels.clientNet.tray.backTitle", ("name", e.Server.ClientName)),
                     L.T("tunnels.clientNet.tray.backText"), ToolTipIcon.Info);
