@@ -45,6 +45,17 @@ public class SchemaCompareTests
     }
 
     [Fact]
+    public void AChangedTableIsAlteredInsideItsOwnTransaction()
+    {
+        var src = Snapshot("Src", Orders(Col(1, "Id", "int", false), Col(2, "Note", "nvarchar(50)", false)), "SELECT 1;");
+        var tgt = Snapshot("Tgt", Orders(Col(1, "Id", "int", false), Col(2, "Note", "nvarchar(50)")), "SELECT 1;");
+
+        var script = SchemaSyncScript.Build(src, tgt, SchemaCompare.Compare(src, tgt, new SchemaCompareOptions()).Items, "test");
+
+        Assert.Matches(@"BEGIN TRANSACTION;[\s\S]*ALTER COLUMN \[Note\] nvarchar\(50\) NOT NULL;[\s\S]*COMMIT TRANSACTION;", script);
+    }
+
+    [Fact]
     public void IgnoringWhitespaceAndCaseMakesReformattedModulesIdentical()
     {
         var table = Orders(Col(1, "Id", "int", false));
