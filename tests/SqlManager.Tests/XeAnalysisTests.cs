@@ -28,4 +28,18 @@ public class XeAnalysisTests
         Assert.Equal((0, 2), (items.Writes, items.Reads));
         Assert.DoesNotContain(tables, t => t.Name.Contains("#tmp"));
     }
+
+    [Fact]
+    public void ATopClauseBeforeFromOrIntoStillNamesTheWrittenTable()
+    {
+        var tables = XeAnalysis.Tables(
+        [
+            new() { Kind = XeKind.Statement, Text = "DELETE TOP (100) FROM dbo.Log WHERE Id < 5" },
+            new() { Kind = XeKind.Statement, Text = "INSERT TOP (5) INTO dbo.Archive SELECT * FROM dbo.Log" },
+        ], null);
+
+        var log = Assert.Single(tables, t => t.Name == "dbo.Log");
+        Assert.Equal((1, 1, 1), (log.Writes, log.Deletes, log.Reads));
+        Assert.Equal(1, Assert.Single(tables, t => t.Name == "dbo.Archive").Inserts);
+    }
 }
