@@ -36,4 +36,24 @@ public class XlDocumentationTests
         Assert.NotEmpty(index);
         Assert.All(index, e => Assert.Equal(e.Name, XlDocumentation.GetTableDoc(e.Name)?.Name, ignoreCase: true));
     }
+
+    [Fact]
+    public void ABuilderPageGivesEachColumnTheGroupBeforeIt()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(folder, "TraNag.xml"), "<ROOT><table name=\"TraNag\" prefix=\"TrN\">"
+            + "<group description=\"Klucz\"/><column sqlname=\"TrN_GIDNumer\" sqltype=\"INT\"/>"
+            + "<group description=\"Daty\"/><column sqlname=\"TrN_Data2\" sqltype=\"INT\"/></table></ROOT>");
+        XlDocumentation.Activate(ErpProduct.Xl);
+        XlDocumentation.SetFolder(folder);
+        try
+        {
+            Assert.Equal(["Klucz", "Daty"], XlDocumentation.GetTableDoc("TraNag")!.ColumnList.Select(c => c.Group));
+        }
+        finally
+        {
+            XlDocumentation.SetFolder(null);
+            Directory.Delete(folder, true);
+        }
+    }
 }
