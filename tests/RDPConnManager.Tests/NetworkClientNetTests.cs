@@ -130,7 +130,8 @@ public class NetworkClientNetTests
     {
         var api = new FakeClientNetApi();
         // The service never reports the attachment, so the manager keeps asking the server.
-        using var manager = new ClientNetManager(api, new FakeNetService(_ => new NetPipeResponse { Ok = true, Version = Versions.CurrentText }))
+        var service = new FakeNetService(_ => new NetPipeResponse { Ok = true, Version = Versions.CurrentText });
+        using var manager = new ClientNetManager(api, service)
         {
             PollInterval = TimeSpan.FromMinutes(1)
         };
@@ -139,5 +140,7 @@ public class NetworkClientNetTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => manager.ConnectAsync("node1", "mapped", null));
         Assert.Empty(manager.Entries);
         Assert.Equal(["att1"], api.Detached);
+        // The service, which took the attach, lets it go too.
+        Assert.Equal(("detach", "att1"), (service.Requests[^1].Op, service.Requests[^1].Attach?.Id));
     }
 }
