@@ -1083,9 +1083,13 @@ public sealed partial class UsersViewModel
         // When switching is cancelled, the list highlight goes back to the account still being
         // edited.
         if (!ConfirmDiscard()) { ReselectCurrent(); return; }
-        _current = user;
+        // Saving reloads the list with new instances, so the chosen account is looked up again
+        // by id.
+        _current = _users.FirstOrDefault(u => u.Id == user.Id) ?? user;
         _isNew = false;
         ShowCurrent(_db.Store.GetUserNodes(user.Id));
+        if (!ReferenceEquals(_current, user))
+            ReselectCurrent();
     }
 
     private void NewUser()
