@@ -15,6 +15,7 @@ public sealed class RecordingsViewModel : WindowViewModel
   private readonly string? _userFilter;
   private bool _ready;
   private bool _closed;
+  private int _loadVersion;
 
   private static string WindowTitle => L.T("reports.recordings.title");
   private List<SessionInfo> _rows = [];
@@ -271,6 +272,7 @@ public sealed class RecordingsViewModel : WindowViewModel
     DateTime to = (_toDate ?? DateTime.Today).Date.AddDays(1);
     var store = _host.Db.Store;
     string? userFilter = _userFilter;
+    var version = ++_loadVersion;
     IsBusy = true;
     (List<SessionInfo> sessions, Dictionary<string, int> recorded) data;
     try
@@ -289,10 +291,12 @@ public sealed class RecordingsViewModel : WindowViewModel
     }
     catch (Exception ex)
     {
+      if (version != _loadVersion) return;
       IsBusy = false;
       if (!_closed) Info.Show(InfoBarSeverity.Error, L.T("reports.recordings.loadFailed"), ex.GetBaseException().Message);
       return;
     }
+    if (version != _loadVersion) return;
     IsBusy = false;
     // If the window closed while the load ran, the results are dropped and nothing is bound to it.
     if (_closed) return;
