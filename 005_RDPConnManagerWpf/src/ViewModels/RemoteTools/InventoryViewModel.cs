@@ -273,7 +273,15 @@ public sealed class InventoryViewModel : WindowViewModel
         if ((owner != null ? dialog.ShowDialog(owner) : dialog.ShowDialog()) != true) return;
         // The CSV is written with a UTF-8 byte order mark, which lets spreadsheet programs detect
         // the encoding.
-        File.WriteAllText(dialog.FileName, InventorySearch.ToCsv(Hits), new UTF8Encoding(true));
+        try
+        {
+            File.WriteAllText(dialog.FileName, InventorySearch.ToCsv(Hits), new UTF8Encoding(true));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Info.Show(InfoBarSeverity.Error, dialog.FileName, ex.Message);
+            return;
+        }
         Info.Show(InfoBarSeverity.Success, L.T("remote.tools.saved"), dialog.FileName);
     }
 }
