@@ -28,4 +28,12 @@ public class ChatRowsTests
         // A short page is the whole conversation.
         Assert.Equal(["4"], ChatThreadViewModel.MergeLatest(current, [M("4", "a")], limit: 3).Select(m => m.Id));
     }
+
+    [Fact]
+    public void ASkinToneStaysWithItsEmojiAndIsNotCountedAsAnother()
+    {
+        Assert.Equal([new EmojiSegment("\U0001F44D", true), new EmojiSegment(" ok", false)], EmojiCatalog.Segments("\U0001F44D\U0001F3FD ok"));
+        Assert.True(EmojiCatalog.IsEmojiOnly("\U0001F44D\U0001F3FD\U0001F44D\U0001F3FD\U0001F44D\U0001F3FD"));
+    }
+
 }
