@@ -1,3 +1,5 @@
+using System.Text.Json;
+using RDPConnManager.Data.Api;
 using RDPConnManager.Models;
 using RDPConnManager.Wpf.ViewModels.Messages;
 
@@ -36,4 +38,26 @@ public class ChatRowsTests
         Assert.True(EmojiCatalog.IsEmojiOnly("\U0001F44D\U0001F3FD\U0001F44D\U0001F3FD\U0001F44D\U0001F3FD"));
     }
 
+    [Fact]
+    public async Task ProfileSaveWaitsForTheStoredProfileSoItIsNotErased()
+    {
+        var (api, server) = ChannelTests.SignedIn();
+        server.Methods["GetMyProfile"] = _ => FakeApiServer.Ok(new MyProfile { Email = "jan@example.org" });
+        string? savedEmail = null;
+        server.Methods["SaveMyProfile"] = args =>
+        {
+            savedEmail = args.GetProperty("profile").Deserialize<MyProfile>(ApiCrypto.Json)!.Email;
+            return FakeApiServer.Ok(null);
+        };
+        var vm = new MyProfileViewModel(api, isAdmin: false);
+
+        // Save pressed before the profile has loaded writes nothing.
+        await vm.SaveCommand.ExecuteAsync();
+        Assert.DoesNotContain("SaveMyProfile", server.Calls);
+
+        vm.OnLoaded();
+        for (var i = 0; vm.IsLoading && i < 500; i++) await Task.Delay(10);
+        await vm.SaveCommand.ExecuteAsync();
+        Assert.Equal("jan@example.org", savedEmail);
+    }
 }
