@@ -35,7 +35,7 @@ namespace RDPConnManager.Wpf.ViewModels.Admin
                 ErrorRow? row = Selected;
                 if (row != null)
                 {
-                    Clipboard.SetText(Describe(row.Group));
+                    SecretClipboard.SetText(Describe(row.Group));
                 }
             }, () => Selected != null);
             // Command states depend on Selected and _loading, so RelayCommand.Refresh is called
