@@ -253,7 +253,7 @@ public sealed class ApiDiagnosticsViewModel : WindowViewModel {
             + string.Join("\n", this.Requests.Select(r =>
                 $"{r.At}\t{r.Login}\t{r.Method}\t{r.Channel}\t{r.Ip}\t{r.Ms}\t{r.Size}\t{r.Error}"));
 
-        Clipboard.SetText(text);
+        Services.SecretClipboard.SetText(text);
     }
 
     public sealed record MethodRow(string Method, string Count,
