@@ -17,6 +17,6 @@ public partial class ClientNetworksWindow : Window
         // clipboard setter.
         _ = ViewBinding.Bind(this, new ClientNetworksViewModel(manager, api.CheatSheet,
             () => ClientNetActions.InstallServiceAsync(this, manager),
-            text => System.Windows.Clipboard.SetText(text)));
+            text => SecretClipboard.SetText(text)));
     }
 }
