@@ -181,7 +181,7 @@ public partial class SqlensView
         }
         Item("Zapisz", () => SaveTab(tab, saveAs: false));
         Item("Zapisz jako…", () => SaveTab(tab, saveAs: true));
-        var copyPath = Item("Kopiuj ścieżkę pliku", () => Clipboard.SetText(tab.FilePath!));
+        var copyPath = Item("Kopiuj ścieżkę pliku", () => { try { Clipboard.SetText(tab.FilePath!); } catch (System.Runtime.InteropServices.ExternalException) { } });
         menu.Items.Add(new Separator());
         Item("Zamknij", () => CloseTab(tab));
         Item("Zamknij pozostałe", () =>
