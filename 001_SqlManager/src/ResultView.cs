@@ -169,7 +169,7 @@ public sealed class ResultView : UserControl
     {
         var values = _grid.SelectedCells.Select(c => c.Item is DataRowView r && c.Column?.SortMemberPath is { } p ? r[p] : null)
             .Where(v => v is not null and not DBNull).Distinct().Select(SqlLiteral).ToList();
-        if (values.Count > 0) Clipboard.SetText("IN (" + string.Join(", ", values) + ")");
+        if (values.Count > 0) try { Clipboard.SetText("IN (" + string.Join(", ", values) + ")"); } catch (System.Runtime.InteropServices.ExternalException) { }
     }
 
     /// <summary>GID (typ, numer) z wiersza i kolumny zaznaczonej komórki.</summary>
