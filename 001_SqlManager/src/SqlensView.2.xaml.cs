@@ -126,7 +126,7 @@ public partial class SqlensView : UserControl, IResultHost
                     // name.
                     string n = name;
                     items.Add(new PaletteItem("\uEE94", name, "Ustaw jako bieżącą bazę", "Baza", () => DatabaseCombo.SelectedItem = n,
-                        Alternate: () => Clipboard.SetText(n)));
+                        Alternate: () => { try { Clipboard.SetText(n); } catch (System.Runtime.InteropServices.ExternalException) { } }));
                 }
         }
         if (_meta is not null)
@@ -139,7 +139,7 @@ public partial class SqlensView : UserControl, IResultHost
                 string label = o.KindLabel + (SubtypeLabel(o) is { } s ? " (" + s + ")" : "")
                     + (o.Parent is not null ? " na " + o.Parent : "")
                     + (doc?.Description is { Length: > 0 } d ? " · " + d : "");
-                Action copy = () => Clipboard.SetText(ScriptFor(o));
+                Action copy = () => { try { Clipboard.SetText(ScriptFor(o)); } catch (System.Runtime.InteropServices.ExternalException) { } };
                 // Tables and views load their data. Other objects insert their full name at the
                 // cursor.
                 Action a = o.Kind is DbObjectKind.Table or DbObjectKind.View
@@ -157,7 +157,7 @@ public partial class SqlensView : UserControl, IResultHost
             LibraryQuery query = q;
             items.Add(new PaletteItem("\uE8F1", q.Name, string.Join(" · ", new[] { q.Folder, q.Description }.Where(x => !string.IsNullOrEmpty(x))),
                 "Biblioteka", () => OpenLibraryQuery(query), null,
-                () => Clipboard.SetText(query.Sql)));
+                () => { try { Clipboard.SetText(query.Sql); } catch (System.Runtime.InteropServices.ExternalException) { } }));
         }
         return items;
     }
