@@ -24,7 +24,8 @@ public class WpfSmsTests
         public void DeleteSmsInbox(string id) => throw new NotSupportedException();
         public SmsWebhookInfo RegenerateSmsWebhook(string id) => throw new NotSupportedException();
         public SmsInbox TestSmsInbox(string id) => throw new NotSupportedException();
-        public List<SmsModemInfo> GetSmsModems(string gatewayId) => throw new NotSupportedException();
+        public Func<List<SmsModemInfo>>? Modems;
+        public List<SmsModemInfo> GetSmsModems(string gatewayId) => Modems?.Invoke() ?? throw new NotSupportedException();
         public List<AppUser> GetUsers() => [];
         public List<AccessGroup> GetGroups() => [];
         public List<GatewayStatus> GetGateways() => [];
@@ -87,6 +88,35 @@ public class WpfSmsTests
         Assert.Null(saved.GatewayId);
         Assert.False(vm.IsDirty);
         Assert.Equal("Bank codes", vm.SelectedRow?.Name);
+    }
+
+    [Fact]
+    public void AModemListThatArrivesAfterAnotherInboxWasPickedIsDropped()
+    {
+        using var firstCall = new ManualResetEventSlim();
+        int calls = 0;
+        var api = new Api
+        {
+            Inboxes =
+            [
+                new() { Id = "a", Name = "A", Source = SmsSource.GatewayModem, GatewayId = "g", ModemId = "m1", RetentionDays = 30 },
+                new() { Id = "b", Name = "B", Source = SmsSource.GatewayModem, GatewayId = "g", ModemId = "m2", RetentionDays = 30 },
+            ],
+            Modems = () =>
+            {
+                if (Interlocked.Increment(ref calls) == 1) firstCall.Wait(5000);
+                return [new() { Id = "m1" }, new() { Id = "m2" }];
+            },
+        };
+        var vm = new SmsInboxesViewModel(api, [], _ => true);
+        Assert.Equal("A", vm.SelectedRow?.Name);
+        vm.SelectedRow = vm.Rows[1];
+        Assert.True(SpinWait.SpinUntil(() => vm.Modems.Count == 3, 2000));
+        firstCall.Set();
+        Assert.False(SpinWait.SpinUntil(() => vm.Modem?.Id != "m2", 500));
+
+        vm.SaveCommand.Execute(null);
+        Assert.Equal(("b", "m2"), (api.Saved[0].Id, api.Saved[0].ModemId));
     }
 
     [Fact]
