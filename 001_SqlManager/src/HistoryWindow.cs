@@ -259,7 +259,7 @@ public sealed partial class HistoryWindow : Window
         var btnCopy = new Button { Content = "Kopiuj", MinWidth = 90, Margin = new Thickness(8, 0, 0, 0) };
         // Copy and Insert act on a single entry, the one reported by SelectedItem, even when
         // several rows are selected.
-        btnCopy.Click += (_, _) => { if (Selected is { } e) Clipboard.SetText(e.Sql); };
+        btnCopy.Click += (_, _) => { if (Selected is { } e) try { Clipboard.SetText(e.Sql); } catch (System.Runtime.InteropServices.ExternalException) { } };
         var btnInsert = new Button { Content = "Wstaw do edytora", MinWidth = 120, Margin = new Thickness(8, 0, 0, 0) };
         btnInsert.Click += (_, _) => { if (Selected is { } e) _insert(e); };
         var btnOpen = new Button

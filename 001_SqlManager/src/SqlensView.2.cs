@@ -421,7 +421,7 @@ public partial class SqlensView : UserControl, IResultHost
                 m.Items.Add(new Separator());
                 Add("Zależności", () => InsertIntoEditor(DependenciesScript(o)));
                 m.Items.Add(new Separator());
-                Add("Kopiuj nazwę", () => Clipboard.SetText(o.FullName));
+                Add("Kopiuj nazwę", () => { try { Clipboard.SetText(o.FullName); } catch (System.Runtime.InteropServices.ExternalException) { } });
                 Add("Wstaw nazwę do edytora", () => InsertIntoEditor(DbObject.QuoteIfNeeded(o.Name), false));
                 m.Items.Add(new Separator());
                 Add($"Nowy obiekt: {o.KindLabel}…", () => _ = DesignObjectAsync(o.Kind, o.Database));
@@ -429,7 +429,7 @@ public partial class SqlensView : UserControl, IResultHost
 
             case ColumnNode col:
                 Add("Wstaw nazwę do edytora", () => InsertIntoEditor(DbObject.QuoteIfNeeded(col.Name), false), "2× klik");
-                Add("Kopiuj nazwę", () => Clipboard.SetText(col.Name));
+                Add("Kopiuj nazwę", () => { try { Clipboard.SetText(col.Name); } catch (System.Runtime.InteropServices.ExternalException) { } });
                 if (XlDocumentation.PagePath(col.Owner) != null)
                 {
                     m.Items.Add(new Separator());
@@ -442,7 +442,7 @@ public partial class SqlensView : UserControl, IResultHost
                 Add("Nowe zapytanie w tej bazie", () => NewTab(null, db.Name));
                 m.Items.Add(new Separator());
                 Add("Odśwież obiekty bazy", () => { _meta = null; _conn!.ChangeDatabase(db.Name); _ = OnDatabaseChangedAsync(); });
-                Add("Kopiuj nazwę", () => Clipboard.SetText(db.Name));
+                Add("Kopiuj nazwę", () => { try { Clipboard.SetText(db.Name); } catch (System.Runtime.InteropServices.ExternalException) { } });
                 m.Items.Add(new Separator());
                 if (SqlensHost.GitHubAllowed)
                     Add(GitHubMenuHeader(db.Name), () => _ = SyncDatabaseAsync(db.Name));
