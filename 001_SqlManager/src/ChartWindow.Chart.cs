@@ -2,10 +2,8 @@ using System.Windows;
 using System.Windows.Media;
 using ICSharpCode.AvalonEdit;
 using Colors = System.Windows.Media.Colors;
-using FontFamilyC = System.Windows.Media.FontFamily;
 using FormattedText = System.Windows.Media.FormattedText;
 using Matrix = System.Windows.Media.Matrix;
-using MC = System.Windows.Media.Color;
 using Path = System.Windows.Shapes.Path;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
@@ -160,7 +158,7 @@ internal static class ChartPalette
         // Brushes are cached per hex string, so both themes' colours stay reused once created. The
         // cache is an unlocked Dictionary, so it should only be touched from one thread.
         if (Cache.TryGetValue(hex, out var b)) return b;
-        b = new SolidColorBrush((MC)ColorConverter.ConvertFromString(hex));
+        b = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
         // A frozen brush can't be changed, so a shared cached instance can't be altered by one
         // chart and show up in another.
         b.Freeze();
