@@ -493,8 +493,7 @@ public sealed class WorkspacesWindow : Window
         RenderFavorites();
         UpdateCount();
 
-        var editorScroll = new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(0, 0, 8, 0) };
-        return editorScroll;
+        return new ScrollViewer { Content = panel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(0, 0, 8, 0) };
     }
 
     private TextBox? note, filter;
