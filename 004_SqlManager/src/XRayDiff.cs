@@ -59,23 +59,23 @@ public sealed class XRayDiff
         var r = new XRayDiff();
 
         // If a Label appears more than once, only its first value is compared.
-        var f0 = before.Facts.GroupBy(f => f.Label).ToDictionary(g => g.Key, g => g.First().Value);
-        var f1 = after.Facts.GroupBy(f => f.Label).ToDictionary(g => g.Key, g => g.First().Value);
+        var factsBefore = before.Facts.GroupBy(f => f.Label).ToDictionary(g => g.Key, g => g.First().Value);
+        var factsAfter = after.Facts.GroupBy(f => f.Label).ToDictionary(g => g.Key, g => g.First().Value);
         // After's keys come first, so new and changed facts precede removed ones. A Label missing on
         // one side gives null there.
-        foreach (var sub in after.Facts.Select(f => f.Label).Concat(before.Facts.Select(f => f.Label)).Distinct())
+        foreach (var label in after.Facts.Select(f => f.Label).Concat(before.Facts.Select(f => f.Label)).Distinct())
         {
-            f0.TryGetValue(sub, out var was);
-            f1.TryGetValue(sub, out var now);
-            if (was != now) r.Facts.Add((sub, was, now));
+            factsBefore.TryGetValue(label, out var was);
+            factsAfter.TryGetValue(label, out var now);
+            if (was != now) r.Facts.Add((label, was, now));
         }
 
         // Links are matched by (Typ, Numer) only, so a change of name or roles is not reported.
-        var l0 = before.Links.Select(l => (l.Typ, l.Numer)).ToHashSet();
-        var l1 = after.Links.Select(l => (l.Typ, l.Numer)).ToHashSet();
-        foreach (var l in after.Links.Where(l => !l0.Contains((l.Typ, l.Numer))))
+        var linksBefore = before.Links.Select(l => (l.Typ, l.Numer)).ToHashSet();
+        var linksAfter = after.Links.Select(l => (l.Typ, l.Numer)).ToHashSet();
+        foreach (var l in after.Links.Where(l => !linksBefore.Contains((l.Typ, l.Numer))))
             r.Links.Add($"+ {l.Name} ({string.Join(", ", l.Roles)})");
-        foreach (var l in before.Links.Where(l => !l1.Contains((l.Typ, l.Numer))))
+        foreach (var l in before.Links.Where(l => !linksAfter.Contains((l.Typ, l.Numer))))
             r.Links.Add($"− {l.Name} ({string.Join(", ", l.Roles)})");
 
         foreach (var s in after.Sections)
