@@ -496,10 +496,10 @@ SELECT (SELECT COUNT(*) FROM sys.triggers WHERE parent_id = @id),
         // końcowe spacje pokazywane jako kropki – inaczej „abc " i „abc" wyglądają identycznie
         if (v is string && s.Length > 0 && s[^1] == ' ')
         {
-            var t2 = s.TrimEnd(' ');
+            var trimmed = s.TrimEnd(' ');
             // Trailing spaces are shown as dots, one per space. For example, "abc  " becomes
             // "abc··".
-            s = t2 + new string('·', s.Length - t2.Length);
+            s = trimmed + new string('·', s.Length - trimmed.Length);
         }
         return s.Length <= max ? s : s[..max] + "…";
     }

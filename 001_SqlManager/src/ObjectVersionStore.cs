@@ -666,7 +666,7 @@ ORDER BY CASE WHEN s.name = SCHEMA_NAME() THEN 0 WHEN s.name = N'dbo' THEN 1 ELS
                             case "Powód": v.Reason = val; break;
                             case "Czas":
                                 if (DateTime.TryParseExact(val, "yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture,
-                                        System.Globalization.DateTimeStyles.None, out var t2)) v.Time = t2;
+                                        System.Globalization.DateTimeStyles.None, out var time)) v.Time = time;
                                 break;
                         }
                     }

@@ -429,10 +429,10 @@ public static class QueryLibrary
                 if (numeric)
                 {
                     if (value is null || value.Length == 0) return $"DECLARE {var} int = NULL;";
-                    long lv2 = long.Parse(value.Trim(), NumberStyles.AllowLeadingSign, inv);
+                    long number = long.Parse(value.Trim(), NumberStyles.AllowLeadingSign, inv);
                     string lab = options.FirstOrDefault(o => o.Value == value.Trim()).Label;
                     string c = string.IsNullOrEmpty(lab) || lab == value.Trim() ? "" : " -- " + OneLine(lab);
-                    return $"DECLARE {var} {(lv2 >= int.MinValue && lv2 <= int.MaxValue ? "int" : "bigint")} = {lv2.ToString(inv)};{c}";
+                    return $"DECLARE {var} {(number >= int.MinValue && number <= int.MaxValue ? "int" : "bigint")} = {number.ToString(inv)};{c}";
                 }
                 return value is null ? $"DECLARE {var} nvarchar(4000) = NULL;" : $"DECLARE {var} nvarchar({SqlLen(value)}) = {SqlString(value)};";
             }
