@@ -281,7 +281,7 @@ public static class SchemaSyncScript
         foreach (var f in tgt.ForeignKeys.Where(f => f.Columns.Any(fc => touchedCols.Contains(fc, StringComparer.OrdinalIgnoreCase))))
         {
             // Foreign keys already handled as changes get no extra warning.
-            if (fkChanges.Any(c => c.Target == (object)f)) continue;
+            if (fkChanges.Any(c => c.Target == f)) continue;
             L($"-- UWAGA: klucz obcy {Q(f.Name)} używa zmienianej kolumny – jeśli ALTER COLUMN się nie powiedzie, usuń go i odtwórz.");
         }
 
@@ -307,7 +307,7 @@ public static class SchemaSyncScript
             L($"-- ALTER TABLE {full} DROP CONSTRAINT {Q(((SchemaCheck)c.Target!).Name)};   -- CHECK tylko w celu");
         foreach (var ck in tgt.Checks)
         {
-            if (chkChanges.Any(c => c.Target == (object)ck)) continue;
+            if (chkChanges.Any(c => c.Target == ck)) continue;
             // This is a text match on the bracketed column name. A check that names the column
             // some other way is not caught.
             if (touchedCols.Any(col => ck.Definition.Contains("[" + col + "]", StringComparison.OrdinalIgnoreCase)))

@@ -202,7 +202,7 @@ public partial class SqlensView : UserControl, IResultHost
         };
         var tab = new TabItem
         {
-            Content = views.Count == 1 ? (object)views[0] : new StackedResults(views),
+            Content = views.Count == 1 ? views[0] : new StackedResults(views),
             Tag = data,
         };
         UpdateResultTabHeader(tab);

@@ -473,7 +473,7 @@ public partial class SqlensView : UserControl, IResultHost
     private bool IsAdHocProfile(string? name) => _adHocProfiles.Any(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>Zakres historii wykonań: bez trwałej historii – ta kontrolka, w przeciwnym razie wspólny.</summary>
-    private object? HistoryScope => SqlensHost.Options.PersistHistory ? null : (object)this;
+    private object? HistoryScope => SqlensHost.Options.PersistHistory ? null : this;
 
     private void AppendHistory(HistoryEntry entry)
     {
