@@ -142,15 +142,12 @@ public partial class SqlensView : UserControl, IResultHost
         if (current is null) return;
         foreach (var q in FavoriteQueries(current))
         {
-            // Local copy captured by both palette actions (open and the alternative open with the
-            // third flag set).
-            var query = q;
             items.Add(new PaletteItem("\uE734", q.Name,
                 "Ulubione w przestrzeni " + current.Name + (q.Folder.Length > 0 ? " · " + q.Folder : ""),
                 "Ulubione",
-                () => OpenLibraryQuery(query, false, false),
+                () => OpenLibraryQuery(q, false, false),
                 null,
-                () => OpenLibraryQuery(query, false, true),
+                () => OpenLibraryQuery(q, false, true),
                 null, 9));
         }
     }

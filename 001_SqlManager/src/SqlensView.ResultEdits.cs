@@ -349,14 +349,13 @@ public partial class SqlensView : UserControl, IResultHost
     {
         // Guards against showing the tutorial twice.
         if (_tutorial != null) return;
-        var adornerElement = RootPanel;
         // The adorner layer is null until the element is in a visual tree with a decorator, so the
         // tutorial is then silently skipped.
-        var layer = System.Windows.Documents.AdornerLayer.GetAdornerLayer(adornerElement);
+        var layer = System.Windows.Documents.AdornerLayer.GetAdornerLayer(RootPanel);
         if (layer == null) return;
         // DismissTutorial clears _tutorial, so the tutorial can be started again, and stores the
         // inverse of the "don't show" checkbox as ShowTutorial.
-        _tutorial = new TutorialAdorner(adornerElement, TutorialSteps(), _settings!.ShowTutorial, DismissTutorial);
+        _tutorial = new TutorialAdorner(RootPanel, TutorialSteps(), _settings!.ShowTutorial, DismissTutorial);
         layer.Add(_tutorial);
     }
 
