@@ -154,7 +154,7 @@ SELECT (SELECT COUNT(*) FROM sys.triggers WHERE parent_id = @id AND is_disabled 
         sb.Append("-- Instrukcja:  ").Append(backup.Statement).Append(backup.Line > 0 ? $" (wiersz {backup.Line} w edytorze)" : "").Append(crlf);
         sb.Append("-- Wiersze:     ").Append(rows.Rows.Count.ToString(Inv)).Append(crlf);
         if (!backup.Complete)
-            sb.Append("-- !!! KOPIA NIEPEŁNA: osiągnięto limit ").Append(100000.ToString("N0", Inv))
+            sb.Append("-- !!! KOPIA NIEPEŁNA: osiągnięto limit ").Append(BackupStore.MaxRowsPerBackup.ToString("N0", Inv))
               .Append(" wierszy – instrukcja zmieniła więcej wierszy,").Append(crlf)
               .Append("-- !!! skrypt przywraca tylko wiersze zapisane w kopii.").Append(crlf);
         sb.Append("-- Oryginalna instrukcja:").Append(crlf);

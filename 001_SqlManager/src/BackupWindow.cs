@@ -75,7 +75,7 @@ public sealed partial class BackupWindow : Window
         _count.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
         _usage = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextAlignment = TextAlignment.Right, TextWrapping = TextWrapping.Wrap };
         _usage.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
-        _usage.ToolTip = $"Przed wykonaniem instrukcji UPDATE, DELETE lub TRUNCATE program zapisuje wiersze, które zostaną zmienione (stan sprzed zmiany).{Environment.NewLine}Jedna kopia obejmuje najwyżej {100000:N0} wierszy – większa jest oznaczana jako niepełna.{Environment.NewLine}Starsze kopie są usuwane automatycznie przy uruchomieniu programu.";
+        _usage.ToolTip = $"Przed wykonaniem instrukcji UPDATE, DELETE lub TRUNCATE program zapisuje wiersze, które zostaną zmienione (stan sprzed zmiany).{Environment.NewLine}Jedna kopia obejmuje najwyżej {BackupStore.MaxRowsPerBackup:N0} wierszy – większa jest oznaczana jako niepełna.{Environment.NewLine}Starsze kopie są usuwane automatycznie przy uruchomieniu programu.";
         var searchBar = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
         var searchLeft = new StackPanel { Orientation = Orientation.Horizontal };
         searchLeft.Children.Add(searchBox);
@@ -137,7 +137,7 @@ public sealed partial class BackupWindow : Window
 
         // ---- podgląd kopii ----
         _detailTitle = new TextBlock { FontWeight = FontWeights.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(2, 0, 0, 6) };
-        var partial = new TextBlock { TextWrapping = TextWrapping.Wrap, Text = $"Kopia niepełna – instrukcja zmieniła więcej niż {100000:N0} wierszy; zapisano tylko pierwsze z nich." };
+        var partial = new TextBlock { TextWrapping = TextWrapping.Wrap, Text = $"Kopia niepełna – instrukcja zmieniła więcej niż {BackupStore.MaxRowsPerBackup:N0} wierszy; zapisano tylko pierwsze z nich." };
         partial.SetResourceReference(TextBlock.ForegroundProperty, "WarnFgBrush");
         _partialBar = new Border { Padding = new Thickness(10, 5, 10, 5), CornerRadius = new CornerRadius(6), Margin = new Thickness(0, 0, 0, 6), Visibility = Visibility.Collapsed, Child = partial };
         _partialBar.SetResourceReference(Border.BackgroundProperty, "WarnBgBrush");

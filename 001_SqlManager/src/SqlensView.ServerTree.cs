@@ -316,7 +316,7 @@ public partial class SqlensView
         Add("\uE8C8", "Kopie zapasowe wierszy…", null, true, OpenBackups, "Wiersze zapisane przed UPDATE / DELETE / TRUNCATE – podgląd i skrypt przywracania");
         // Added directly instead of through Add so that it carries a checked state, which makes it
         // a toggle item in the menu.
-        list.Add(new ToolCommand(group, "\uE8C8", "Rób kopię wierszy przed UPDATE / DELETE", null, true, ToggleRowBackup, $"Przed wykonaniem skryptu zmienione wiersze (do {100000:N0} na instrukcję) są zapisywane lokalnie", _settings.RowBackup));
+        list.Add(new ToolCommand(group, "\uE8C8", "Rób kopię wierszy przed UPDATE / DELETE", null, true, ToggleRowBackup, $"Przed wykonaniem skryptu zmienione wiersze (do {BackupStore.MaxRowsPerBackup:N0} na instrukcję) są zapisywane lokalnie", _settings.RowBackup));
         Add("\uE7BA", "Dziennik zmian na produkcji", null, true, OpenAuditLog, "Skrypty zmieniające dane / strukturę, edycje w siatce, COMMIT i ROLLBACK na połączeniach produkcyjnych");
         if (SqlensHost.ObjectVersionsAllowed)
             Add("\uE81C", "Historia wersji obiektów…", null, true, OpenObjectVersions, "Poprzednie definicje procedur, funkcji, widoków i wyzwalaczy zapisywane przed każdą zmianą (dysk, Git, GitHub)");
