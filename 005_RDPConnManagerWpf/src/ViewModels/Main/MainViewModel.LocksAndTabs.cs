@@ -17,17 +17,17 @@ namespace RDPConnManager.Wpf.ViewModels.Main;
 
 /// <summary>
 ///     Main window state — the host counterpart of the WinForms MainForm. Owns the session
-///     tabs, the dashboard and the context-aware top menu (#404 · III). The window chrome
+///     tabs, the dashboard and the context-aware top menu. The window chrome
 ///     (theme, bilingual labels, status bar, About, Check-for-updates) comes from
 ///     <see cref="WindowViewModel" />.
 ///     <para>
-///         This is the biggest window, so it is a partial class (#738), one partial per concern.
+///         This is the biggest window, so it is a partial class, one partial per concern.
 ///         This one holds the palette sources, the session locks and the session tabs.
 ///     </para>
 /// </summary>
 public sealed partial class MainViewModel : WindowViewModel {
     /// <summary>
-    ///     Everything the palette can find in this window (#540 · M): every connection by
+    ///     Everything the palette can find in this window: every connection by
     ///     name or host (or both at once), credentials, and the window's own commands.
     ///     Commands are listed fresh on each open, so their enabled state reflects the
     ///     window as it is, not as it was.
@@ -46,13 +46,13 @@ public sealed partial class MainViewModel : WindowViewModel {
         return sources;
     }
 
-    /// <summary>The API-gated half — the knowledge base rides the same bridge (#781).</summary>
+    /// <summary>The API-gated half — the knowledge base rides the same bridge.</summary>
     private void AddPaletteSources(List<IPaletteSource> sources) =>
         sources.Add(new DelegatePaletteSource(
             "knowledge", KnowledgePaletteItems, SearchKnowledgeAsync));
 
     /// <summary>
-    ///     One item per credential in play (#1238): its named variants, then the base account.
+    ///     One item per credential in play: its named variants, then the base account.
     /// </summary>
     private List<PaletteItem> CredentialPaletteItems() {
         var items = new List<PaletteItem>();
@@ -115,7 +115,7 @@ public sealed partial class MainViewModel : WindowViewModel {
     }
 
     /// <summary>
-    ///     Asset inventory hosts the user can see (#968). Database installs search the local
+    ///     Asset inventory hosts the user can see. Database installs search the local
     ///     inventory index, limited to the connections the user may open.
     /// </summary>
     public async Task<IReadOnlyList<PaletteItem>> SearchInventoryAsync(string query, CancellationToken cancel) {
@@ -134,7 +134,7 @@ public sealed partial class MainViewModel : WindowViewModel {
         if (gen != _inventoryPaletteGeneration) {
             _inventoryPaletteCache.Clear();
             _inventoryPaletteGeneration = gen;
-            // #998 / #983 — drop the matcher-side index too, so the next search rehydrates
+            // Drop the matcher-side index too, so the next search rehydrates
             // from MainForm's refreshed store.
             if (store is DbConnectionStore dbStore)
                 InventoryHostIndex.For(dbStore).Invalidate();
@@ -192,7 +192,7 @@ public sealed partial class MainViewModel : WindowViewModel {
             if (node is null || node.IsFolder || !_access.HasAccess(node)) continue;
 
             var (icon, brush) = NodeVisuals.For(node);
-            // #732 — the folder crumb, so two hosts that share a name never read twice.
+            // The folder crumb, so two hosts that share a name never read twice.
             var crumb = string.Join("  ›  ", _tree.Ancestors(node).Reverse().Select(a => a.Name));
             var fieldLabel = InventoryFieldLabel(hit.Field);
             var detail = crumb.Length == 0
@@ -205,7 +205,7 @@ public sealed partial class MainViewModel : WindowViewModel {
 
         return items;
     }
-    /// <summary>A matched inventory field, translated (#540 · M).</summary>
+    /// <summary>A matched inventory field, translated.</summary>
     public static string InventoryFieldLabel(string field) => field switch {
         "ip" => L.T("main.palette.field.ip"),
         "serial" => L.T("main.palette.field.serial"),
@@ -218,7 +218,7 @@ public sealed partial class MainViewModel : WindowViewModel {
     };
 
     /// <summary>
-    ///     One session per machine (#1509), seen from the launching pc. Direct database installs
+    ///     One session per machine, seen from the launching pc. Direct database installs
     ///     keep the single-write-access rule — their one shared table cannot carry locks.
     /// </summary>
     private bool LocksSupported => Api?.Supports62 == true;
@@ -238,7 +238,7 @@ public sealed partial class MainViewModel : WindowViewModel {
         try {
             result = api.AcquireSessionLock(node.Id, "program", false, null);
         } catch (InvalidOperationException ioe) when (ApiErrors.IsUnknownMethod(ioe)) {
-            // Pre-#1509 server: it never locks anything, so connecting locks nothing either.
+            // An older server: it never locks anything, so connecting locks nothing either.
             return true;
         } catch (Exception e) when (e is InvalidOperationException or UnauthorizedAccessException or IOException
             or HttpRequestException) {
@@ -352,7 +352,7 @@ public sealed partial class MainViewModel : WindowViewModel {
     });
 
     /// <summary>
-    ///     Renew every lease this program holds (#1509/#1511), drop the ones the server no
+    ///     Renew every lease this program holds, drop the ones the server no
     ///     longer has — taken over, ended, or gone stale — and drop pendings whose card was
     ///     never saved. One batched request for all of them. Off the UI thread; timer beat.
     /// </summary>
@@ -389,7 +389,7 @@ public sealed partial class MainViewModel : WindowViewModel {
         foreach (var entry in lost) OnLockLost(entry.LeaseId, entry.NodeName, entry.Message);
     }
 
-    /// <summary>A live notice that an administrator took a program session's lock over (#1509).</summary>
+    /// <summary>A live notice that an administrator took a program session's lock over.</summary>
     private void OnSessionLockTaken(ServerEvent e) {
         if (e.RequestId is not { } leaseId) return;
 
@@ -421,14 +421,14 @@ public sealed partial class MainViewModel : WindowViewModel {
     }
 
     private void WireSessions() {
-        // No session time any more (#739) — the idle timer is the only thing left.
+        // No session time any more — the idle timer is the only thing left.
         _heartbeatTimer.Tick += (_, _) => Heartbeat();
         _heartbeatTimer.Start();
 
         if (Api is not null) {
             _presenceTimer.Tick += (_, _) => {
                 RefreshActiveSessions();
-                // #695 — a new pooled station claim would otherwise wait for the
+                // A new pooled station claim would otherwise wait for the
                 // next foreground resume.
                 LoadTunnels();
             };
@@ -478,7 +478,7 @@ public sealed partial class MainViewModel : WindowViewModel {
     public void RemoveTab(SessionTab tab, bool toDashboard = false) {
         if (!Tabs.Contains(tab)) return;
 
-        // One direction, always (#1509): the tab leaves the registry before its surface
+        // One direction, always: the tab leaves the registry before its surface
         // goes away, so a close the session starts itself is free of the lease again.
         if (tab.Session is { } session) UnregisterSession(session);
 
@@ -511,8 +511,8 @@ public sealed partial class MainViewModel : WindowViewModel {
     }
 
     /// <summary>
-    ///     Close one tab behind its own × (#538). A card first goes through its own
-    ///     close handling — the save-before-leave asking the card owns (#1091). Connection
+    ///     Close one tab behind its own ×. A card first goes through its own
+    ///     close handling — the save-before-leave asking the card owns. Connection
     ///     sessions go through <see cref="IClientSession.RequestClose" /> — confirm-or-disconnect,
     ///     then Closed — instead of the ViewModel's blunt tab removal.
     /// </summary>
@@ -553,7 +553,7 @@ public sealed partial class MainViewModel : WindowViewModel {
             CloseTab(tab);
     }
 
-    /// <summary>Close every session tab but one — the right-click "Close others" (#538).</summary>
+    /// <summary>Close every session tab but one — the right-click "Close others".</summary>
     public void CloseTabs(SessionTab? keep) {
         if (keep != null && !Tabs.Contains(keep))
             keep = null;
@@ -583,7 +583,7 @@ public sealed partial class MainViewModel : WindowViewModel {
             SelectedTab = keep;
     }
 
-    /// <summary>Context flags for the tab menu (#404 · III).</summary>
+    /// <summary>Context flags for the tab menu.</summary>
     public TabMenuState GetTabMenuState(SessionTab? tab) {
         var session = tab?.Session;
         return new TabMenuState(
