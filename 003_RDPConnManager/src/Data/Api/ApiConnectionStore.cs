@@ -645,9 +645,8 @@ public sealed partial class ApiConnectionStore : IAuditApi, IConnectionStore, IM
         var salt = RandomNumberGenerator.GetBytes(16);
         // New credentials always use 210 000 iterations; existing accounts keep whatever count the
         // server reports in their challenge.
-        const int it = 210_000;
-        var authKey = ApiCrypto.DeriveAuthKey(password, salt, it);
-        return (salt, new ApiCredentials(ApiCrypto.B64(salt), it, ApiCrypto.B64(authKey)));
+        var authKey = ApiCrypto.DeriveAuthKey(password, salt, ApiCrypto.AuthIterations);
+        return (salt, new ApiCredentials(ApiCrypto.B64(salt), ApiCrypto.AuthIterations, ApiCrypto.B64(authKey)));
     }
 
     // ------------------------------------------------------------------ store: schema / version
