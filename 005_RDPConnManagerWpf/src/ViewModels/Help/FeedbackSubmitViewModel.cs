@@ -83,14 +83,14 @@ public sealed class FeedbackSubmitViewModel : WindowViewModel
     public string Title { get => _title; set => Set(ref _title, value ?? ""); }
     public string Description { get => _description; set => Set(ref _description, value ?? ""); }
 
-    public int MaxTitle => 200;
-    public int MaxDescription => 20000;
+    public int MaxTitle => FeedbackReport.MaxTitle;
+    public int MaxDescription => FeedbackReport.MaxDescription;
     /// <summary>
     /// The caption repeats the limits Add enforces: 10 files and 26214400 bytes, which is 25 MiB,
     /// in total.
     /// </summary>
     public string FilesCaption => L.F("help.feedback.files",
-        ("max", 10), ("size", Attachment.FormatSize(26214400L)));
+        ("max", FeedbackReport.MaxFiles), ("size", Attachment.FormatSize(FeedbackReport.MaxTotalSize)));
 
     private bool _includeInfo = true;
     public bool IncludeInfo { get => _includeInfo; set => Set(ref _includeInfo, value); }
@@ -230,9 +230,9 @@ public sealed class FeedbackSubmitViewModel : WindowViewModel
                 var size = new FileInfo(path).Length;
                 // 10485760 bytes is 10 MiB per file, checked before reading so a large file is
                 // never loaded into memory.
-                if (size > 10485760L)
+                if (size > FeedbackReport.MaxFileSize)
                 {
-                    ErrorText = L.F("help.feedback.tooLarge", ("name", name), ("size", Attachment.FormatSize(size)), ("limit", Attachment.FormatSize(10485760L)));
+                    ErrorText = L.F("help.feedback.tooLarge", ("name", name), ("size", Attachment.FormatSize(size)), ("limit", Attachment.FormatSize(FeedbackReport.MaxFileSize)));
                     continue;
                 }
                 var data = File.ReadAllBytes(path);
@@ -251,15 +251,15 @@ public sealed class FeedbackSubmitViewModel : WindowViewModel
     {
         // These checks also cover pictures, which skip the per-file limit in AddFiles; a refused
         // item leaves the earlier error text replaced.
-        if (_pending.Count >= 10)
+        if (_pending.Count >= FeedbackReport.MaxFiles)
         {
-            ErrorText = L.N("help.feedback.tooMany", 10); return;
+            ErrorText = L.N("help.feedback.tooMany", FeedbackReport.MaxFiles); return;
         }
         // Summed as long so many large buffers cannot overflow int; the new file counts toward the
         // 25 MiB total.
-        if (_pending.Sum(p => (long)p.Data.Length) + pending.Data.Length > 26214400L)
+        if (_pending.Sum(p => (long)p.Data.Length) + pending.Data.Length > FeedbackReport.MaxTotalSize)
         {
-            ErrorText = L.F("help.feedback.totalTooLarge", ("size", Attachment.FormatSize(26214400L))); return;
+            ErrorText = L.F("help.feedback.totalTooLarge", ("size", Attachment.FormatSize(FeedbackReport.MaxTotalSize))); return;
         }
         // A successful add clears the message of an earlier refusal.
         ErrorText = "";
