@@ -80,9 +80,9 @@ public sealed class GroupChatEditorViewModel : WindowViewModel
 
     public string Description { get => _description; set => Set(ref _description, value ?? ""); }
 
-    public int NameMaxLength => 100;
+    public int NameMaxLength => GroupChat.MaxName;
 
-    public int DescriptionMaxLength => 500;
+    public int DescriptionMaxLength => GroupChat.MaxDescription;
 
     public ObservableCollection<ChatMemberRow> Members { get; } = [];
 
