@@ -252,9 +252,9 @@ public sealed class DashboardViewModel : WindowViewModel
 		if (!Dialogs.ShowDialog(picker).GetValueOrDefault() || picker.Chosen is null) return;
 		// Counts the saved layout, including unavailable tiles, so the limit of 30 covers hidden
 		// ones too.
-		if (_layout.Tiles.Count >= 30)
+		if (_layout.Tiles.Count >= DashboardLayout.MaxTiles)
 		{
-			Dialogs.Info(L.N("reports.dashboard.maxTiles", 30), L.T("reports.dashboard.caption"));
+			Dialogs.Info(L.N("reports.dashboard.maxTiles", DashboardLayout.MaxTiles), L.T("reports.dashboard.caption"));
 			return;
 		}
 		var model = new DashboardTile { Type = picker.Chosen.Type, Size = picker.Chosen.DefaultSize };
