@@ -67,7 +67,7 @@ public sealed class FeedbackListViewModel : WindowViewModel
     public string ReplyHint => _isAdmin? T("admin.feedback.reply.hintAdmin")
                                      : T("admin.feedback.reply.hintUser");
     public string SendText => _isAdmin? T("admin.feedback.reply.sendAdmin") : T("admin.feedback.reply.sendUser");
-    public int ReplyMaxLength => 10000;
+    public int ReplyMaxLength => FeedbackReport.MaxComment;
 
     // ---- filtry listy
     public IReadOnlyList<string> NewStatusOptions{ get; }
