@@ -126,7 +126,7 @@ public sealed class BillingViewModel : WindowViewModel
         return (name.Length > 0 ? char.ToUpper(name[0], Pl) + name[1..] : name) + " " + month.Year.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
-    private static string H(double hours) => F("reports.work.hours", ("hours", hours.ToString("0.00", Pl)));
+    private static string HoursText(double hours) => F("reports.work.hours", ("hours", hours.ToString("0.00", Pl)));
     private static string Money(decimal? amount, string? currency) =>
         amount is null ? "—" : amount.Value.ToString("N2", Pl) + " " + (currency ?? "PLN");
 
@@ -223,16 +223,16 @@ public sealed class BillingViewModel : WindowViewModel
             // closing-hours column shows "—" only when the month is closed and the client had no
             // frozen row.
             Rows.Add(new Row((now ?? then)!.ClientId, now?.Client ?? then!.Client,
-                now?.Sessions ?? 0, H(now?.Hours ?? 0), H(now?.BillableHours ?? 0),
+                now?.Sessions ?? 0, HoursText(now?.Hours ?? 0), HoursText(now?.BillableHours ?? 0),
                 Money(now?.Amount, now?.Currency),
-                then is null ? _data.Closure is not null ? "—" : "" : H(then.BillableHours),
+                then is null ? _data.Closure is not null ? "—" : "" : HoursText(then.BillableHours),
                 then is null ? "" : Money(then.Amount, then.Currency), change, changed));
         }
 
         // Sumy kwot osobno dla każdej waluty; „PLN", gdy waluty brak.
         var totals = _data.Current.Where(r => r.Amount.HasValue).GroupBy(r => r.Currency ?? "PLN")
             .Select(g => Money(g.Sum(r => r.Amount), g.Key));
-        Totals = F("reports.billing.totals", ("sessions", N("reports.work.sessionCount", _data.Current.Sum(r => r.Sessions))), ("hours", H(_data.Current.Sum(r => r.Hours))), ("billable", H(_data.Current.Sum(r => r.BillableHours)))) +
+        Totals = F("reports.billing.totals", ("sessions", N("reports.work.sessionCount", _data.Current.Sum(r => r.Sessions))), ("hours", HoursText(_data.Current.Sum(r => r.Hours))), ("billable", HoursText(_data.Current.Sum(r => r.BillableHours)))) +
                  (totals.Any() ? " · " + string.Join(" + ", totals) : "");
 
         var closure = _data.Closure;
