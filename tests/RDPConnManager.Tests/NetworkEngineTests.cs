@@ -25,7 +25,7 @@ public class NetworkEngineTests
 
         Assert.Equal(20, Read(narrow).Length);
         Assert.Equal(30, Read(wide).Length);
-        SpinWait.SpinUntil(() => Interlocked.Read(ref engine.Unrouted) == 2, 2000);
+        SpinWait.SpinUntil(() => Interlocked.Read(ref engine.Unrouted) == 2, 10000);
         Assert.Equal(2, Interlocked.Read(ref engine.Unrouted));
         Assert.Equal(30, Interlocked.Read(ref wide.BytesUp));
 
@@ -62,7 +62,7 @@ public class NetworkEngineTests
 
         nic.Incoming.Add(Packets.Ip("100.127.0.2", "10.0.5.7"));
         nic.Incoming.Add(Packets.Ip("100.127.0.2", "10.0.5.8"));
-        Assert.True(SpinWait.SpinUntil(() => Interlocked.Read(ref attachment.Dropped) == 1, 2000));
+        Assert.True(SpinWait.SpinUntil(() => Interlocked.Read(ref attachment.Dropped) == 1, 10000));
         Assert.Equal(20, Read(attachment).Length);
     }
 

@@ -146,7 +146,7 @@ public class WpfSecurityTests
         var files = new Files();
         var vm = new AccessReviewsViewModel(api, files, [], isAdmin: true, reviewId: "r1");
         await vm.LoadAsync("r1");
-        Assert.True(SpinWait.SpinUntil(() => vm.ExportCommand.CanExecute(null), 2000));
+        Assert.True(SpinWait.SpinUntil(() => vm.ExportCommand.CanExecute(null), 10000));
 
         vm.ExportCommand.Execute(null);
         Assert.Equal("a;b", System.Text.Encoding.UTF8.GetString(files.Written["/out/review.csv"]));

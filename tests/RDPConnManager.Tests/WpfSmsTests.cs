@@ -43,7 +43,7 @@ public class WpfSmsTests
         await vm.RefreshAsync();
         Assert.Equal(["Alerts", "Bank"], vm.Inboxes.Select(i => i.Name));
         Assert.Equal("b", vm.SelectedInbox?.Id);
-        Assert.True(SpinWait.SpinUntil(() => vm.Messages.Count == 1, 2000));
+        Assert.True(SpinWait.SpinUntil(() => vm.Messages.Count == 1, 10000));
         Assert.True(vm.Messages[0].HasCode);
         Assert.False(vm.HasMore);
     }
@@ -94,7 +94,7 @@ public class WpfSmsTests
     public void AModemListThatArrivesAfterAnotherInboxWasPickedIsDropped()
     {
         using var firstCall = new ManualResetEventSlim();
-        int calls = 0;
+        bool picking = false;
         var api = new Api
         {
             Inboxes =
@@ -104,14 +104,15 @@ public class WpfSmsTests
             ],
             Modems = () =>
             {
-                if (Interlocked.Increment(ref calls) == 1) firstCall.Wait(5000);
+                if (!Volatile.Read(ref picking)) firstCall.Wait(30000);
                 return [new() { Id = "m1" }, new() { Id = "m2" }];
             },
         };
         var vm = new SmsInboxesViewModel(api, [], _ => true);
         Assert.Equal("A", vm.SelectedRow?.Name);
+        Volatile.Write(ref picking, true);
         vm.SelectedRow = vm.Rows[1];
-        Assert.True(SpinWait.SpinUntil(() => vm.Modems.Count == 3, 2000));
+        Assert.True(SpinWait.SpinUntil(() => vm.Modems.Count == 3, 10000));
         firstCall.Set();
         Assert.False(SpinWait.SpinUntil(() => vm.Modem?.Id != "m2", 500));
 

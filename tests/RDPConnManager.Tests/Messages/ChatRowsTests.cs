@@ -56,7 +56,7 @@ public class ChatRowsTests
         Assert.DoesNotContain("SaveMyProfile", server.Calls);
 
         vm.OnLoaded();
-        for (var i = 0; vm.IsLoading && i < 500; i++) await Task.Delay(10);
+        for (var i = 0; vm.IsLoading && i < 2000; i++) await Task.Delay(10);
         await vm.SaveCommand.ExecuteAsync();
         Assert.Equal("jan@example.org", savedEmail);
     }

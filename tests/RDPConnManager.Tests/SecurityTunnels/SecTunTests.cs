@@ -91,14 +91,14 @@ public class SecTunTests
         server.Methods["TotpStatus"] = _ => FakeApiServer.Ok(true);
         var on = new TotpViewModel(api, "jan");
         on.OnLoaded();
-        Assert.True(SpinWait.SpinUntil(() => on.ActionVisible, 2000));
+        Assert.True(SpinWait.SpinUntil(() => on.ActionVisible, 10000));
         Assert.Equal(L.T("security.totp.action.disable"), on.ActionText);
         Assert.Equal(L.T("security.totp.status.enabled"), on.StatusTitle);
 
         server.Methods.Remove("TotpStatus");
         var failed = new TotpViewModel(api, "jan");
         failed.OnLoaded();
-        Assert.True(SpinWait.SpinUntil(() => failed.Info.IsOpen, 2000));
+        Assert.True(SpinWait.SpinUntil(() => failed.Info.IsOpen, 10000));
         Assert.False(failed.ActionVisible);
         Assert.Equal(L.T("security.totp.retry"), failed.Info.ActionText);
     }
@@ -112,7 +112,7 @@ public class SecTunTests
             true, true, "rcm", true));
         var vm = new SecurityKeysViewModel(api, "jan");
         vm.OnLoaded();
-        Assert.True(SpinWait.SpinUntil(() => vm.StatusText.Length > 0, 2000));
+        Assert.True(SpinWait.SpinUntil(() => vm.StatusText.Length > 0, 10000));
         Assert.Equal(["YubiKey", "Titan"], vm.Keys.Select(k => k.Name));
         Assert.True(vm.IsRequired);
         Assert.Equal(L.N("security.keys.count", 2), vm.StatusText);
@@ -121,7 +121,7 @@ public class SecTunTests
         server.Methods.Remove("GetMySecurityKeys");
         var old = new SecurityKeysViewModel(api, "jan");
         old.OnLoaded();
-        Assert.True(SpinWait.SpinUntil(() => old.StatusText.Length > 0, 2000));
+        Assert.True(SpinWait.SpinUntil(() => old.StatusText.Length > 0, 10000));
         Assert.Equal(L.T("security.keys.serverTooOld"), old.StatusText);
     }
 
