@@ -28,10 +28,9 @@ public partial class SqlensView : UserControl, IResultHost
 {
     /// <summary>
     /// Runs the before batches, then each user batch in turn, then the after batches, all on one
-    /// connection. Tuple order is (ok, affected), but the first value returned is anyError, so true
-    /// means at least one batch raised a SqlException.
+    /// connection. anyError is true when at least one batch raised a SqlException.
     /// </summary>
-    private (bool ok, long affected) RunBatches(SqlConnection conn, List<string> batches, List<string> before,
+    private (bool anyError, long affected) RunBatches(SqlConnection conn, List<string> batches, List<string> before,
         List<string> after, int timeout, int maxRows, List<DataTable> tables, CancellationToken token)
     {
         bool anyError = false;

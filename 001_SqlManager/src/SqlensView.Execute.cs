@@ -455,9 +455,8 @@ namespace SqlManager
 
                 if (!aborted)
                 {
-                    // RunBatches returns (anyError, affected) under the names (ok, affected).
                     var r = await Task.Run(() => RunBatches(conn, batches, before, after, timeout, maxRows, tables, token));
-                    hadError = r.ok;
+                    hadError = r.anyError;
                     affected = r.affected;
                 }
                 else
