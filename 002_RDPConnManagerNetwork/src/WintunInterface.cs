@@ -22,6 +22,7 @@ namespace RDPConnManager.Network
         private nint _session;
         private readonly nint _readEvent;
         private readonly object _sync = new();
+        private int _readers;
 
         /// <summary>LUID adaptera.</summary>
         public ulong Luid { get; }
@@ -61,30 +62,34 @@ namespace RDPConnManager.Network
         public int Read(byte[] buffer, int timeoutMs)
         {
             nint session;
-            // Only the handle copy is taken under the lock, so a blocking wait does not hold up
-            // Write or Dispose.
-            lock (_sync) session = _session;
+            // The handle copy and the reader count are taken under the lock, so a blocking wait does
+            // not hold up Write; Dispose ends the session only once no reader is left inside.
+            lock (_sync) { session = _session; if (session != nint.Zero) _readers++; }
             if (session == nint.Zero) return -1;
-            var packet = Wintun.WintunReceivePacket(session, out var size);
-            if (packet == nint.Zero)
-            {
-                var error = Marshal.GetLastWin32Error();
-                // No packet queued: waits on the read event at least 1 ms, then returns 0 so the
-                // caller loops again.
-                if (error == ErrorNoMoreItems) { Wintun.WaitForSingleObject(_readEvent, (uint)Math.Max(1, timeoutMs)); return 0; }
-                if (error == ErrorHandleEof) return -1;
-                // Any other error is reported as a timeout, not as the end of the interface.
-                return 0;
-            }
             try
             {
-                // Longer packets are truncated to the buffer without notice; a 2000-byte packet in
-                // a 1500-byte buffer returns 1500.
-                var length = (int)Math.Min(size, (uint)buffer.Length);
-                Marshal.Copy(packet, buffer, 0, length);
-                return length;
+                var packet = Wintun.WintunReceivePacket(session, out var size);
+                if (packet == nint.Zero)
+                {
+                    var error = Marshal.GetLastWin32Error();
+                    // No packet queued: waits on the read event at least 1 ms, then returns 0 so the
+                    // caller loops again.
+                    if (error == ErrorNoMoreItems) { Wintun.WaitForSingleObject(_readEvent, (uint)Math.Max(1, timeoutMs)); return 0; }
+                    if (error == ErrorHandleEof) return -1;
+                    // Any other error is reported as a timeout, not as the end of the interface.
+                    return 0;
+                }
+                try
+                {
+                    // Longer packets are truncated to the buffer without notice; a 2000-byte packet in
+                    // a 1500-byte buffer returns 1500.
+                    var length = (int)Math.Min(size, (uint)buffer.Length);
+                    Marshal.Copy(packet, buffer, 0, length);
+                    return length;
+                }
+                finally { Wintun.WintunReleaseReceivePacket(session, packet); }
             }
-            finally { Wintun.WintunReleaseReceivePacket(session, packet); }
+            finally { lock (_sync) { _readers--; Monitor.PulseAll(_sync); } }
         }
 
         public unsafe void Write(ReadOnlySpan<byte> packet)
@@ -104,12 +109,13 @@ namespace RDPConnManager.Network
         {
             lock (_sync)
             {
-                // The session ends before the adapter closes; the zeroed handles make repeated
-                // Dispose calls harmless.
-                if (_session != nint.Zero) Wintun.WintunEndSession(_session);
-                _session = nint.Zero;
-                if (_adapter != nint.Zero) Wintun.WintunCloseAdapter(_adapter);
-                _adapter = nint.Zero;
+                // The handles are zeroed first, so new reads and writes stop and repeated Dispose calls
+                // are harmless; the session ends once no reader is left in Read, then the adapter closes.
+                var session = _session; var adapter = _adapter;
+                _session = _adapter = nint.Zero;
+                while (_readers > 0) Monitor.Wait(_sync);
+                if (session != nint.Zero) Wintun.WintunEndSession(session);
+                if (adapter != nint.Zero) Wintun.WintunCloseAdapter(adapter);
             }
         }
     }
