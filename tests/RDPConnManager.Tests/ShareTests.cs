@@ -73,6 +73,7 @@ public class ShareTests
         var closed = new TaskCompletionSource<string?>();
         connection.Received += (header, body) => received.TrySetResult((header, body));
         connection.Closed += reason => closed.TrySetResult(reason);
+        connection.Start();
 
         await connection.SendAsync(ShareMessage.Plain(ShareMessageType.Hello, 0, [1, 2]));
         var buffer = new byte[64];
@@ -85,6 +86,33 @@ public class ShareTests
         await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "owner left", CancellationToken.None);
         Assert.Equal("owner left", await closed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Equal(ShareHeader.Size + 2, connection.BytesSent);
+        await connection.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task ConnectionKeepsWhatTheRelaySendsBeforeTheCallerSubscribed()
+    {
+        var port = NetworkRelayTests.FreePort();
+        using var relay = new HttpListener();
+        relay.Prefixes.Add($"http://localhost:{port}/api/");
+        relay.Start();
+        var accepted = Task.Run(async () => (await (await relay.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket);
+        var (store, _) = ChannelTests.SignedIn($"http://localhost:{port}");
+        var connection = await ShareConnection.ConnectAsync(store.PrepareShare("ABCDEFGHJKMN", owner: false), CancellationToken.None);
+
+        // The relay speaks and closes at once, well before the caller subscribes.
+        var socket = await accepted.WaitAsync(TimeSpan.FromSeconds(10));
+        await socket.SendAsync(ShareMessage.Plain(ShareMessageType.Joined, 7, ShareMessage.Text("ewa")), WebSocketMessageType.Binary, true, CancellationToken.None);
+        await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "owner left", CancellationToken.None);
+        await Task.Delay(500);
+
+        var received = new List<ShareMessageType>();
+        var closed = new TaskCompletionSource<string?>();
+        connection.Received += (header, _) => received.Add(header.Type);
+        connection.Closed += reason => closed.TrySetResult(reason);
+        connection.Start();
+        Assert.Equal("owner left", await closed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal([ShareMessageType.Joined], received);
         await connection.DisposeAsync();
     }
 

@@ -56,12 +56,16 @@ public sealed class ShareConnection : IAsyncDisposable
             throw;
         }
 
-        var connection = new ShareConnection(socket);
-        // The receive loop runs detached; every way out of it ends in Close, so Closed is raised
-        // even when nobody awaits the loop.
-        _ = Task.Run(connection.ReceiveLoopAsync);
-        return connection;
+        // The receive loop starts in Start, once the caller has subscribed to Received and Closed.
+        return new ShareConnection(socket);
     }
+
+    /// <summary>
+    /// Starts the receive loop; called once Received and Closed have their handlers, so nothing
+    /// the relay sends right after the connect is lost. The loop runs detached; every way out of it
+    /// ends in Close, so Closed is raised even when nobody awaits the loop.
+    /// </summary>
+    public void Start() => _ = Task.Run(ReceiveLoopAsync);
 
     /// <summary>Envoie un message. Les envois sont sérialisés : WebSocket les interdit simultanés.</summary>
     public async Task SendAsync(byte[] message)

@@ -78,6 +78,7 @@ public sealed class ShareOwnerSession : IAsyncDisposable
         _timer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(100) };
         _timer.Tick += (_, _) => Tick();
         _timer.Start();
+        _connection.Start();
     }
 
     public ShareInfo Info { get; }

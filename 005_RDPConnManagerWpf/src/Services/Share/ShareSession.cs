@@ -43,6 +43,7 @@ public sealed class ShareViewerSession : IAsyncDisposable  {
         _dataKey = dataKey;
         _connection.Received += OnReceived;
         _connection.Closed += reason => End(reason ?? L.T("remote.share.viewEnded"));
+        _connection.Start();
     }
 
     public RDPConnManager.Data.Api.ShareInfo Info { get; }
