@@ -181,6 +181,16 @@ public sealed class SqliteStoreTests : TempStoreTest
     }
 
     [Fact]
+    public void ContentSearchMatchesAnUnderscoreLiterally()
+    {
+        var store = (DbConnectionStore)NewStore();
+        store.SaveClientItem(new ClientItem { ClientId = "c1", Title = "srv_db01" });
+        store.SaveClientItem(new ClientItem { ClientId = "c1", Title = "srvxdb02" });
+
+        Assert.Equal("srv_db01", store.SearchContent("srv_db", null, includeHistory: false).Single().Title);
+    }
+
+    [Fact]
     public void KnowledgeArticlesAreVersionedAndFound()
     {
         var store = (DbConnectionStore)NewStore();

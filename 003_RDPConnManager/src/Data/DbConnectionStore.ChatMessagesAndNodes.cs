@@ -308,9 +308,9 @@ public abstract partial class DbConnectionStore : IConnectionStore
 
     /// <summary>Operátor pro hledání podřetězce; výchozí je LIKE.</summary>
     protected virtual string LikeOperator => "LIKE";
-    /// <summary>Vzor pro hledání podřetězce; speciální znaky LIKE se ze vstupu escapují.</summary>
+    /// <summary>Vzor pro hledání podřetězce; speciální znaky LIKE se ze vstupu escapují (dotazy mají ESCAPE '!').</summary>
     protected virtual string LikePattern(string text)
-        => "%" + text.Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]") + "%";
+        => "%" + text.Replace("!", "!!").Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]") + "%";
 
     /// <summary>
     /// The connection is returned already open; the caller owns it and must dispose it.

@@ -33,7 +33,7 @@ bool IsAllowed(string clientId) => allowed == null || allowed.Contains(clientId)
 var hits = new List<ContentHit>();
 using (System.Data.Common.DbConnection connection = Open()) {
 foreach (ItemHitRow row in connection.Query<ItemHitRow>(
-$"SELECT Id, ClientId, Title, Description, Address, ModifiedAt FROM RcmClientItems WHERE (Title {op} @like OR Description {op} @like OR Address {op} @like)"
+$"SELECT Id, ClientId, Title, Description, Address, ModifiedAt FROM RcmClientItems WHERE (Title {op} @like ESCAPE '!' OR Description {op} @like ESCAPE '!' OR Address {op} @like ESCAPE '!')"
 + ClientFilter("ClientId") + " ORDER BY ModifiedAt DESC", new {like, ids}, buffered: false)
 .Where(r => IsAllowed(r.ClientId)).Take(fetch).ToList().Take(limit)) {
 var (field, snippet) = BestSnippet(normalized, new[] {
@@ -43,7 +43,7 @@ var (field, snippet) = BestSnippet(normalized, new[] {
 hits.Add(new ContentHit {Kind = "item", Id = row.Id, ClientId = row.ClientId, Title = row.Title ?? "", Field = field, Snippet = snippet, At = row.ModifiedAt});
 }
 foreach (AttachmentHitRow row in connection.Query<AttachmentHitRow>(
-$"SELECT Id, ClientId, FileName, Description, AddedAt FROM RcmAttachments WHERE (FileName {op} @like OR Description {op} @like)"
+$"SELECT Id, ClientId, FileName, Description, AddedAt FROM RcmAttachments WHERE (FileName {op} @like ESCAPE '!' OR Description {op} @like ESCAPE '!')"
 + ClientFilter("ClientId") + " ORDER BY AddedAt DESC", new {like, ids}, buffered: false)
 .Where(r => IsAllowed(r.ClientId)).Take(fetch).ToList().Take(limit)) {
 var (field, snippet) = BestSnippet(normalized, new[] {
@@ -53,7 +53,7 @@ hits.Add(new ContentHit {Kind = "attachment", Id = row.Id, ClientId = row.Client
 }
 if (includeHistory) {
 foreach (HistoryHitRow row in connection.Query<HistoryHitRow>(
-$"SELECT Id, EntityType, EntityId, ClientId, ChangedAt, Summary, Title FROM RcmHistory WHERE ClientId IS NOT NULL AND (Title {op} @like OR Summary {op} @like)"
+$"SELECT Id, EntityType, EntityId, ClientId, ChangedAt, Summary, Title FROM RcmHistory WHERE ClientId IS NOT NULL AND (Title {op} @like ESCAPE '!' OR Summary {op} @like ESCAPE '!')"
 + ClientFilter("ClientId") + " ORDER BY Id DESC", new {like, ids}, buffered: false)
 .Where(r => IsAllowed(r.ClientId)).Take(fetch).ToList()
 .DistinctBy(r => (r.EntityType, r.EntityId)).Take(Math.Max(1, limit / 2))) {
@@ -91,7 +91,7 @@ var text = query.Text?.Trim() ?? "";
 var ids = (query.NodeIds ?? new List<string>()).Take(500).ToList();
 if (text.Length > 0)
 {
-where.Add($"(UserLogin {LikeOperator} @like OR Action {LikeOperator} @like OR Details {LikeOperator} @like"
+where.Add($"(UserLogin {LikeOperator} @like ESCAPE '!' OR Action {LikeOperator} @like ESCAPE '!' OR Details {LikeOperator} @like ESCAPE '!'"
 + (ids.Count > 0 ? $" OR {InList("NodeId", "nodeIds")}" : "") + ")");
 }
 var like = LikePattern(text);

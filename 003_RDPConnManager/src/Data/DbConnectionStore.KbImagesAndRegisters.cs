@@ -60,7 +60,7 @@ public abstract partial class DbConnectionStore : IConnectionStore
         using var conn = Open();
         var matches = conn.Query<KbArticle>(
             $"SELECT {KbColumns} FROM RcmKbArticles " +
-            $"WHERE Title {LikeOperator} @like OR Tags {LikeOperator} @like OR Body {LikeOperator} @like",
+            $"WHERE Title {LikeOperator} @like ESCAPE '!' OR Tags {LikeOperator} @like ESCAPE '!' OR Body {LikeOperator} @like ESCAPE '!'",
             new { like = pattern }).ToList();
         // When the longest word matched nothing, the pool widens to up to 5000 articles so that
         // KbSearch can still score them, for example through folded Polish spellings. This happens

@@ -338,11 +338,11 @@ public sealed class SqliteConnectionStore : DbConnectionStore
 	/// </summary>
 	protected override string AuditFilteredSql => "SELECT At, UserLogin, Action, NodeId, Details FROM RcmAudit WHERE {0} ORDER BY Id DESC LIMIT @top";
 	/// <summary>
-	/// Strips % and _ instead of escaping them, so a search for "50%" matches like "50" and the
-	/// user's text can never act as a wildcard. The result is wrapped for a contains match, e.g.
-	/// "a_b" becomes "%ab%".
+	/// Escapes !, % and _ with ! (the queries give ESCAPE '!'), so the user's text matches literally
+	/// and can never act as a wildcard. The result is wrapped for a contains match, e.g. "a_b"
+	/// becomes "%a!_b%".
 	/// </summary>
-	protected override string LikePattern(string text) => "%" + text.Replace("%", "").Replace("_", "") + "%";
+	protected override string LikePattern(string text) => "%" + text.Replace("!", "!!").Replace("%", "!%").Replace("_", "!_") + "%";
 	/// <summary>
 	/// Columns added to existing tables after their first creation; each is added only when
 	/// ColumnExists reports it missing. A NOT NULL column must carry a DEFAULT here, because SQLite
