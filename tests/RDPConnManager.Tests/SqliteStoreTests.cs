@@ -191,6 +191,18 @@ public sealed class SqliteStoreTests : TempStoreTest
     }
 
     [Fact]
+    public void ReplacingTheUsersKeepsTheirTwoFactorLanguageAndEntraSettings()
+    {
+        var store = (SqliteConnectionStore)NewStore();
+        store.ReplaceUsers([new AppUser { Login = "ewa", RequireTotp = true, RequireSecurityKey = true, Language = "en",
+            AuthSource = UserAuthSource.Entra, EntraObjectId = "oid-1", EntraUpn = "ewa@acme.test" }], []);
+
+        var user = store.FindUser("ewa")!;
+        Assert.Equal((true, true, "en", UserAuthSource.Entra, "oid-1", "ewa@acme.test"),
+            (user.RequireTotp, user.RequireSecurityKey, user.Language, user.AuthSource, user.EntraObjectId, user.EntraUpn));
+    }
+
+    [Fact]
     public void KnowledgeArticlesAreVersionedAndFound()
     {
         var store = (DbConnectionStore)NewStore();
