@@ -181,6 +181,28 @@ public sealed class SqliteStoreTests : TempStoreTest
     }
 
     [Fact]
+    public void ContentSearchMatchesAnUnderscoreLiterally()
+    {
+        var store = (DbConnectionStore)NewStore();
+        store.SaveClientItem(new ClientItem { ClientId = "c1", Title = "srv_db01" });
+        store.SaveClientItem(new ClientItem { ClientId = "c1", Title = "srvxdb02" });
+
+        Assert.Equal("srv_db01", store.SearchContent("srv_db", null, includeHistory: false).Single().Title);
+    }
+
+    [Fact]
+    public void ReplacingTheUsersKeepsTheirTwoFactorLanguageAndEntraSettings()
+    {
+        var store = (SqliteConnectionStore)NewStore();
+        store.ReplaceUsers([new AppUser { Login = "ewa", RequireTotp = true, RequireSecurityKey = true, Language = "en",
+            AuthSource = UserAuthSource.Entra, EntraObjectId = "oid-1", EntraUpn = "ewa@acme.test" }], []);
+
+        var user = store.FindUser("ewa")!;
+        Assert.Equal((true, true, "en", UserAuthSource.Entra, "oid-1", "ewa@acme.test"),
+            (user.RequireTotp, user.RequireSecurityKey, user.Language, user.AuthSource, user.EntraObjectId, user.EntraUpn));
+    }
+
+    [Fact]
     public void KnowledgeArticlesAreVersionedAndFound()
     {
         var store = (DbConnectionStore)NewStore();

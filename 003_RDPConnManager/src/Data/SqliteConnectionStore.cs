@@ -338,11 +338,11 @@ public sealed class SqliteConnectionStore : DbConnectionStore
 	/// </summary>
 	protected override string AuditFilteredSql => "SELECT At, UserLogin, Action, NodeId, Details FROM RcmAudit WHERE {0} ORDER BY Id DESC LIMIT @top";
 	/// <summary>
-	/// Strips % and _ instead of escaping them, so a search for "50%" matches like "50" and the
-	/// user's text can never act as a wildcard. The result is wrapped for a contains match, e.g.
-	/// "a_b" becomes "%ab%".
+	/// Escapes !, % and _ with ! (the queries give ESCAPE '!'), so the user's text matches literally
+	/// and can never act as a wildcard. The result is wrapped for a contains match, e.g. "a_b"
+	/// becomes "%a!_b%".
 	/// </summary>
-	protected override string LikePattern(string text) => "%" + text.Replace("%", "").Replace("_", "") + "%";
+	protected override string LikePattern(string text) => "%" + text.Replace("!", "!!").Replace("%", "!%").Replace("_", "!_") + "%";
 	/// <summary>
 	/// Columns added to existing tables after their first creation; each is added only when
 	/// ColumnExists reports it missing. A NOT NULL column must carry a DEFAULT here, because SQLite
@@ -439,11 +439,11 @@ public sealed class SqliteConnectionStore : DbConnectionStore
 	/// <summary>
 	/// Users and user-to-node links are replaced as a unit. Login is UNIQUE with NOCASE collation,
 	/// so two users whose logins differ only in letter case abort the whole replace and keep the
-	/// old data. Duplicate link pairs are skipped by INSERT OR IGNORE. Only the listed columns are
-	/// written; columns added later by AddedColumns, such as RequireTotp, Language or the Entra
-	/// fields, fall back to their defaults on every reinserted user.
+	/// old data. Duplicate link pairs are skipped by INSERT OR IGNORE. Every user column is written,
+	/// those added later by AddedColumns included, so a replace keeps two-factor, language and Entra
+	/// settings.
 	/// </summary>
-	internal void ReplaceUsers(IEnumerable<AppUser> users, IEnumerable<(string UserId, string NodeId)> userNodes) { using var c = Open(); using var tx = c.BeginTransaction(); c.Execute("DELETE FROM RcmUsers", transaction: tx); c.Execute("DELETE FROM RcmUserNodes", transaction: tx); foreach (var user in users) c.Execute("INSERT INTO RcmUsers (Id, Login, DisplayName, Role, IsActive, MustChangePassword, KeySalt, KeyIterations, WrappedKey, CreatedAt, LastLoginAt, WindowsAccount, Email, Phone, PositionId, NotifyJson, RequireConnectCode, ConnectCodeMinutes, Bio) VALUES (@Id, @Login, @DisplayName, @Role, @IsActive, @MustChangePassword, @KeySalt, @KeyIterations, @WrappedKey, @CreatedAt, @LastLoginAt, @WindowsAccount, @Email, @Phone, @PositionId, @NotifyJson, @RequireConnectCode, @ConnectCodeMinutes, @Bio)", user, tx); foreach (var (userId, nodeId) in userNodes) c.Execute("INSERT OR IGNORE INTO RcmUserNodes (UserId, NodeId) VALUES (@userId, @nodeId)", new { userId, nodeId }, tx); tx.Commit(); }
+	internal void ReplaceUsers(IEnumerable<AppUser> users, IEnumerable<(string UserId, string NodeId)> userNodes) { using var c = Open(); using var tx = c.BeginTransaction(); c.Execute("DELETE FROM RcmUsers", transaction: tx); c.Execute("DELETE FROM RcmUserNodes", transaction: tx); foreach (var user in users) c.Execute("INSERT INTO RcmUsers (Id, Login, DisplayName, Role, IsActive, MustChangePassword, KeySalt, KeyIterations, WrappedKey, CreatedAt, LastLoginAt, WindowsAccount, Email, Phone, PositionId, NotifyJson, RequireConnectCode, ConnectCodeMinutes, Bio, RequireTotp, Language, RequireSecurityKey, AllowClientNetwork, AllowCalls, LastSeenAt, AuthSource, EntraObjectId, EntraUpn, BreakGlass, EntraDisabled) VALUES (@Id, @Login, @DisplayName, @Role, @IsActive, @MustChangePassword, @KeySalt, @KeyIterations, @WrappedKey, @CreatedAt, @LastLoginAt, @WindowsAccount, @Email, @Phone, @PositionId, @NotifyJson, @RequireConnectCode, @ConnectCodeMinutes, @Bio, @RequireTotp, @Language, @RequireSecurityKey, @AllowClientNetwork, @AllowCalls, @LastSeenAt, @AuthSource, @EntraObjectId, @EntraUpn, @BreakGlass, @EntraDisabled)", user, tx); foreach (var (userId, nodeId) in userNodes) c.Execute("INSERT OR IGNORE INTO RcmUserNodes (UserId, NodeId) VALUES (@userId, @nodeId)", new { userId, nodeId }, tx); tx.Commit(); }
 
 	/// <summary>
 	/// Runs arbitrary SQL text on a fresh connection with no parameters and no transaction.
