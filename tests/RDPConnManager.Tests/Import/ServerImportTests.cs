@@ -47,6 +47,15 @@ public class ServerImportTests
     }
 
     [Fact]
+    public void AHostInOneDomainDoesNotMatchTheSameShortNameInAnother()
+    {
+        var list = ImportParser.ActiveDirectory("""[{"Name":"SRV1","Id":"GUID-1","Dns":"srv1.b.pl"}]""", "b");
+        var stored = new ConnectionNode { Kind = NodeKind.Connection, Name = "web", Host = "srv1.a.pl" };
+
+        Assert.Equal(ImportStatus.New, ServerImport.Match(list, [stored], preferDns: true).Single().Status);
+    }
+
+    [Fact]
     public void NetworkScanResultBecomesAnImportListInAddressOrder()
     {
         const string json = """

@@ -87,9 +87,9 @@ public static class ServerImport
         if (IsIp(host)) return false;
 
         var key = ShortName(host);
-        // A short-name match on the candidate name requires the host to have no domain or the
+        // A short-name match requires the host to have no domain or, on the candidate name, the
         // candidate to have no DNS name, so "srv1.a.pl" does not match another domain's "srv1".
-        return (!string.IsNullOrWhiteSpace(candidate.DnsName)
+        return (host.IndexOf('.') < 0 && !string.IsNullOrWhiteSpace(candidate.DnsName)
                 && string.Equals(ShortName(candidate.DnsName), key, StringComparison.OrdinalIgnoreCase))
             || (!IsIp(candidate.Name)
                 && string.Equals(ShortName(candidate.Name), key, StringComparison.OrdinalIgnoreCase)
