@@ -56,6 +56,18 @@ public class ServerImportTests
     }
 
     [Fact]
+    public void AnImportedConnectionFoundByItsKeyWithANewAddressIsChanged()
+    {
+        var list = ImportParser.ActiveDirectory("""[{"Name":"SRV-Y","Id":"GUID-Y","Ip":"10.1.0.21"}]""", "corp");
+        var stored = new ConnectionNode { Kind = NodeKind.Connection, Name = "old name", Host = "10.1.0.20" };
+        stored.Settings.ImportSource = "ad:corp";
+        stored.Settings.ImportKey = "guid-y";
+
+        var match = ServerImport.Match(list, [stored], preferDns: false).Single();
+        Assert.Equal((ImportStatus.AddressChanged, "10.1.0.21"), (match.Status, match.Address));
+    }
+
+    [Fact]
     public void NetworkScanResultBecomesAnImportListInAddressOrder()
     {
         const string json = """

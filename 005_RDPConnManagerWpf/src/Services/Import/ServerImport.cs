@@ -140,9 +140,9 @@ public static class ServerImport
             if (node != null)
             {
                 used.Add(node.Id);
-                // AddressChanged only when a name match hit a connection stored by IP while the candidate
-                // gave no address; a key match stays Exists even after an address change.
-                var moved = byKey == null && candidate.Addresses.Count == 0 && IsIp(hosts[node.Id]);
+                // The host no longer matches by address: a key match has moved, and so has a name match
+                // stored by IP, which is not among the candidate's addresses.
+                var moved = byKey != null || IsIp(hosts[node.Id]);
                 matches.Add(new ImportMatch(moved ? ImportStatus.AddressChanged : ImportStatus.Exists,
                                             candidate, node, address, node.Settings.Protocol));
             }
