@@ -87,9 +87,9 @@ public static class ServerImport
         if (IsIp(host)) return false;
 
         var key = ShortName(host);
-        // A short-name match on the candidate name requires the host to have no domain or the
+        // A short-name match requires the host to have no domain or, on the candidate name, the
         // candidate to have no DNS name, so "srv1.a.pl" does not match another domain's "srv1".
-        return (!string.IsNullOrWhiteSpace(candidate.DnsName)
+        return (host.IndexOf('.') < 0 && !string.IsNullOrWhiteSpace(candidate.DnsName)
                 && string.Equals(ShortName(candidate.DnsName), key, StringComparison.OrdinalIgnoreCase))
             || (!IsIp(candidate.Name)
                 && string.Equals(ShortName(candidate.Name), key, StringComparison.OrdinalIgnoreCase)
@@ -140,9 +140,9 @@ public static class ServerImport
             if (node != null)
             {
                 used.Add(node.Id);
-                // AddressChanged only when a name match hit a connection stored by IP while the candidate
-                // gave no address; a key match stays Exists even after an address change.
-                var moved = byKey == null && candidate.Addresses.Count == 0 && IsIp(hosts[node.Id]);
+                // The host no longer matches by address: a key match has moved, and so has a name match
+                // stored by IP, which is not among the candidate's addresses.
+                var moved = byKey != null || IsIp(hosts[node.Id]);
                 matches.Add(new ImportMatch(moved ? ImportStatus.AddressChanged : ImportStatus.Exists,
                                             candidate, node, address, node.Settings.Protocol));
             }
