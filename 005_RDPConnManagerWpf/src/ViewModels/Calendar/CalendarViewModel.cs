@@ -175,9 +175,10 @@ public sealed class CalendarViewModel : WindowViewModel
                 case 0: // only this occurrence → add an EXDATE
                     var detached = ev.Clone();
                     detached.ExDates = [.. detached.ExDates, o.Key];
-                    // A failed save returns null here, yet the method still goes on to record an
-                    // undo and return true.
-                    await SaveEventAsync(detached);
+                    // A failed save stops here without an undo entry; the saved series, with the
+                    // version its save produced, is what the undo puts back.
+                    if (await SaveEventAsync(detached) is not { } saved) return false;
+                    ev = saved;
                     break;
                 case 1: // the whole series
                     var api = Service.Api ?? throw new InvalidOperationException(L.T("calendar.errors.disabled"));
