@@ -183,6 +183,7 @@ public sealed class CalendarViewModel : WindowViewModel
                 case 1: // the whole series
                     var api = Service.Api ?? throw new InvalidOperationException(L.T("calendar.errors.disabled"));
                     await Task.Run(() => api.DeleteCalendarEvent(ev.Id));
+                    _dirty = true; await ReloadAsync(); Service.RefreshAsync(true);
                     break;
                 default:
                     // Any other choice, including a dismissed dialog, cancels without a delete and
@@ -194,6 +195,7 @@ public sealed class CalendarViewModel : WindowViewModel
         {
             var api = Service.Api ?? throw new InvalidOperationException(L.T("calendar.errors.disabled"));
             await Task.Run(() => api.DeleteCalendarEvent(ev.Id));
+            _dirty = true; await ReloadAsync(); Service.RefreshAsync(true);
         }
 
         // Undo: a single event can come straight back; a series re-includes the EXDATE first.
