@@ -410,7 +410,7 @@ public sealed class CalendarViewModel : WindowViewModel
             OnPropertyChanged(p);
         // The mini month follows the anchor once the anchor leaves it (not in the agenda).
         if (_miniMonth > _anchor || _anchor >= _miniMonth.AddMonths(1))
-            if (_mode != CalendarViewMode.Agenda) _miniMonth = new DateTime(_anchor.Year, _anchor.Month, 1);
+            if (_mode != CalendarViewMode.Agenda) MiniMonth = _anchor;
         // A period change closes the quick-add form, whose slot may no longer be on screen.
         QuickOpen = false;
         var (f, t) = Range;
