@@ -1012,8 +1012,15 @@ public sealed class CalendarViewModel : WindowViewModel
         var savedSeries = await SaveEventAsync(series);
         if (savedSeries == null) return false;
         var savedSingle = await SaveEventAsync(single);
-        // If the copy fails the series keeps its new exclusion and no undo is recorded.
-        if (savedSingle == null) return false;
+        // If the copy fails the series takes the occurrence back, on top of the version its save
+        // produced, and no undo is recorded.
+        if (savedSingle == null)
+        {
+            var back = savedSeries.Clone();
+            back.ExDates = [.. back.ExDates.Where(d => d != occurrence.Key)];
+            await SaveEventAsync(back);
+            return false;
+        }
 
         var key = occurrence.Key;
         SetUndo(L.F("calendar.window.moved", ("title", series.Title)), api =>
