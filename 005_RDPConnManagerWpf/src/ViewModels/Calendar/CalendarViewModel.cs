@@ -175,13 +175,15 @@ public sealed class CalendarViewModel : WindowViewModel
                 case 0: // only this occurrence → add an EXDATE
                     var detached = ev.Clone();
                     detached.ExDates = [.. detached.ExDates, o.Key];
-                    // A failed save returns null here, yet the method still goes on to record an
-                    // undo and return true.
-                    await SaveEventAsync(detached);
+                    // A failed save stops here without an undo entry; the saved series, with the
+                    // version its save produced, is what the undo puts back.
+                    if (await SaveEventAsync(detached) is not { } saved) return false;
+                    ev = saved;
                     break;
                 case 1: // the whole series
                     var api = Service.Api ?? throw new InvalidOperationException(L.T("calendar.errors.disabled"));
                     await Task.Run(() => api.DeleteCalendarEvent(ev.Id));
+                    _dirty = true; await ReloadAsync(); Service.RefreshAsync(true);
                     break;
                 default:
                     // Any other choice, including a dismissed dialog, cancels without a delete and
@@ -193,6 +195,7 @@ public sealed class CalendarViewModel : WindowViewModel
         {
             var api = Service.Api ?? throw new InvalidOperationException(L.T("calendar.errors.disabled"));
             await Task.Run(() => api.DeleteCalendarEvent(ev.Id));
+            _dirty = true; await ReloadAsync(); Service.RefreshAsync(true);
         }
 
         // Undo: a single event can come straight back; a series re-includes the EXDATE first.
@@ -407,7 +410,7 @@ public sealed class CalendarViewModel : WindowViewModel
             OnPropertyChanged(p);
         // The mini month follows the anchor once the anchor leaves it (not in the agenda).
         if (_miniMonth > _anchor || _anchor >= _miniMonth.AddMonths(1))
-            if (_mode != CalendarViewMode.Agenda) _miniMonth = new DateTime(_anchor.Year, _anchor.Month, 1);
+            if (_mode != CalendarViewMode.Agenda) MiniMonth = _anchor;
         // A period change closes the quick-add form, whose slot may no longer be on screen.
         QuickOpen = false;
         var (f, t) = Range;
@@ -1009,8 +1012,15 @@ public sealed class CalendarViewModel : WindowViewModel
         var savedSeries = await SaveEventAsync(series);
         if (savedSeries == null) return false;
         var savedSingle = await SaveEventAsync(single);
-        // If the copy fails the series keeps its new exclusion and no undo is recorded.
-        if (savedSingle == null) return false;
+        // If the copy fails the series takes the occurrence back, on top of the version its save
+        // produced, and no undo is recorded.
+        if (savedSingle == null)
+        {
+            var back = savedSeries.Clone();
+            back.ExDates = [.. back.ExDates.Where(d => d != occurrence.Key)];
+            await SaveEventAsync(back);
+            return false;
+        }
 
         var key = occurrence.Key;
         SetUndo(L.F("calendar.window.moved", ("title", series.Title)), api =>
