@@ -161,7 +161,7 @@ public sealed class ServicesViewModel : WindowViewModel
                 Detail = check.Detail,
                 ToolTip = check.Detail,
                 StateTone = AdminUi.HealthTone(check.Health),
-                Tone = check.Health == RDPConnManager.Models.ServiceHealth.Off ? Tone.Error : Tone.Success,
+                Tone = AdminUi.HealthTone(check.Health),
                 Target = DashboardViewModel.TargetOf(check),
                 Section = RDPConnManager.Models.ServiceSections.Of(check),
             }));
