@@ -124,7 +124,7 @@ public static class ImportRunner
 
       if (plan.Deletions.Count > 0)
       {
-         // Deletions always go to the local store, even when an API server is present.
+         // Deletions go through the session's store, which is the API server's when one is connected.
          host.Db.Store.Delete(plan.Deletions.Select(n => n.Id).ToList());
          host.Db.Audit("import.delete", plan.FolderId,
             ImportTexts.DeletedAudit(sourceKey, plan.Deletions.Count) + " " +

@@ -511,7 +511,8 @@ namespace RDPConnManager.Wpf.ViewModels.Main
       {
         if (changes.Upserts.Count > 0)
         {
-          // With a server, upserts go to the server; deletions always go through the local store.
+          // With a server, upserts go to the server as an import; deletions go through the session's store,
+          // which is then the server's.
           if (Api is { } api)
             api.ImportNodes(changes.Upserts, changes.Summary);
           else
